@@ -1,0 +1,22 @@
+namespace Brireria.Base.Threading;
+
+/// <summary>
+/// 任务优先级
+/// </summary>
+public enum TaskPriority
+{
+    /// <summary>
+    /// 低优先级
+    /// </summary>
+    Low = 0,
+    
+    /// <summary>
+    /// 普通优先级
+    /// </summary>
+    Normal = 1,
+    
+    /// <summary>
+    /// 高优先级
+    /// </summary>
+    High = 2
+}

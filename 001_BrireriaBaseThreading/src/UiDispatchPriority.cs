@@ -1,0 +1,32 @@
+namespace Brireria.Base.Threading;
+
+/// <summary>
+/// UI调度优先级
+/// </summary>
+public enum UiDispatchPriority
+{
+    /// <summary>
+    /// 空闲
+    /// </summary>
+    Idle = 0,
+    
+    /// <summary>
+    /// 后台
+    /// </summary>
+    Low = 1,
+    
+    /// <summary>
+    /// 普通
+    /// </summary>
+    Normal = 2,
+    
+    /// <summary>
+    /// 用户输入相关 - 高优先级
+    /// </summary>
+    High = 3,
+    
+    /// <summary>
+    /// 立即执行 - 最高优先级
+    /// </summary>
+    Send = 4
+}

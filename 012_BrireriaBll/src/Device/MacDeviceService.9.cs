@@ -1,0 +1,63 @@
+using System.Text.Json;
+using System.Collections.Concurrent;
+using Brireria.Bll.SmallFunction;
+using Brireria.Dal;
+using Brireria.Base.Utils;
+using SharpPcap;
+using SharpPcap.LibPcap;
+using PacketDotNet;
+using System.Text.Json.Serialization;
+using Brireria.Bll.Cloudcontrol;
+
+using System.Net.NetworkInformation;
+using System.Security.Cryptography;
+
+using Brireria.Base.AdminLog;
+using Config;
+using Core.Program.WOL;
+using Brireria.Base.Network;
+using Brireria.Base.Program;
+using Core.Program.POLL;
+using Core.Performance;
+using Core.ProgramImport;
+using Core.QrCode;
+using Core.Device;
+using static Brireria.Base.Utils.TcpNotification;
+
+
+
+namespace Brireria.Bll.Device
+{
+    public partial class MacDeviceService
+    {
+
+        /// <summary>
+        /// 设备信息请求状态
+        /// </summary>
+        private enum DeviceInfoRequestStatus
+        {
+            /// <summary>未发送</summary>
+            NotSent,
+            /// <summary>等待响应中</summary>
+            WaitingResponse,
+            /// <summary>获取成功</summary>
+            Success,
+            /// <summary>获取失败</summary>
+            Failed,
+            /// <summary>
+            /// Values are implicit and follow declaration order, so this is 4; inserting a member
+            /// above it renumbers this one and all later members.
+            /// </summary>
+            SettingNetworkInfo,
+            /// <summary>
+            /// Unlike the network queue below, this queue is not limited to requests that have
+            /// already failed.
+            /// </summary>
+            QueuedForProcessing,
+            QueuedForNetworkProcessing,  // 失败后进入网络重试队列
+        }
+
+
+
+    }
+}

@@ -1,0 +1,65 @@
+namespace Brireria.Bll.ProgramScheduleCommon;
+
+/// <summary>
+/// 导出的时候出现异常的时候需要的
+/// Common_success 导出成功
+/// Common_storageNotEnough 存储空间不足
+/// Common_userCanceled 用户取消操作
+/// Common_unknownError 未知错误
+/// Common_getMediaUuidAndPathFailed 获取节目素材的路径和uuid失败
+/// Common_getSourceFileFailed 获取应打包的原文件失败
+/// Common_storageToUsbFailed	存储到U盘失败
+/// Common_createProtocolAndCmdPackageFailed   	创建协议包和指令失败
+/// Common_createWoRunCmdFailed		创建WoRun指令失败
+/// </summary>
+public enum ExportErrorCode
+{
+    /// <summary>
+    /// 成功
+    /// </summary>
+    Success,
+    /// <summary>
+    /// 空间不足
+    /// </summary>
+    SpaceNotEnough,
+    /// <summary>
+    /// 取消了操作
+    /// </summary>
+    Cancel,
+    /// <summary>
+    /// 不知道的错误
+    /// </summary>
+    Unknown,
+    /// <summary>
+    /// 素材丢失
+    /// </summary>
+    MediaMissing,
+    /// <summary>
+    /// 源不对
+    /// </summary>
+    SourceInvalid,
+    /// <summary>
+    /// 拷贝失败了
+    /// </summary>
+    CopyFailed,
+    /// <summary>
+    /// 协议生成错误
+    /// </summary>
+    ProtocolFailed,
+    /// <summary>
+    /// 写入命令
+    /// </summary>
+    CommandWriteFailed,
+    /// <summary>
+    /// 节目丢失
+    /// </summary>
+    ProgramMissing,
+    /// <summary>
+    /// 视频转码失败
+    /// </summary>
+    TranscodeFailed,
+    /// <summary>
+    /// 图片无法获取到
+    /// </summary>
+    ThumbnailMissing
+}

@@ -1,0 +1,12 @@
+using Brireria.Base.DB.DAL.DapperData;
+using Brireria.Core.Program.Models.Entity;
+
+namespace Brireria.Core.Program.DbAccess.DataAccess;
+
+/// <summary>
+/// All access comes from DataAccessBase for ScheduleEntity. Nothing is added here.
+/// </summary>
+public class ScheduleDataAccess : DataAccessBase<ScheduleEntity>
+{
+
+}

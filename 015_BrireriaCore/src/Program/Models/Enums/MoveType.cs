@@ -1,0 +1,30 @@
+using System.Runtime.Serialization;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+
+namespace Brireria.Core.Program.Models.Enums
+{
+    /// <summary>
+    /// NONE sits fifth, so CLOCK_WISE is 5 here but 4 in CopyOfMoveType. JSON uses names.
+    /// </summary>
+    [JsonConverter(typeof(StringEnumConverter))]
+    public enum MoveType
+    {
+        [EnumMember]
+        MARQUEE_LEFT,
+        [EnumMember]
+        MARQUEE_RIGHT,
+        [EnumMember]
+        MARQUEE_DOWN,
+        [EnumMember]
+        MARQUEE_UP,
+        [EnumMember]
+        NONE,
+        [EnumMember]
+        CLOCK_WISE,
+        [EnumMember]
+        ANTI_CLOCK_WISE,
+        [EnumMember]
+        PAN_LEFT
+    }
+}

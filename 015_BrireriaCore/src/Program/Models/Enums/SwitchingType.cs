@@ -1,0 +1,24 @@
+using System.Runtime.Serialization;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+
+namespace Brireria.Core.Program.Models.Enums
+{
+    /// <summary>
+    /// PAGE_SWITCH and SCROLL keep the same positions as in CopyOfSwitchingType.
+    /// </summary>
+    [JsonConverter(typeof(StringEnumConverter))]
+    public enum SwitchingType
+    {
+        [EnumMember]
+        PAGE_SWITCH,
+        [EnumMember]
+        SCROLL,
+        [EnumMember]
+        STATIC,
+        [EnumMember]
+        SCROLL_TABLE,
+        [EnumMember]
+        PAGE_SWITCH_TABLE
+    }
+}

@@ -1,0 +1,10 @@
+namespace Brireria.Core.Program.Models.JsonModel
+{ 
+    /// <summary>
+    /// Without a string converter, Newtonsoft stores these as integers, so keep member order.
+    /// </summary>
+    public enum DesUnitType
+    {
+        CopyAndImport, OnlyImport // 复制并导入、导入
+    }
+}

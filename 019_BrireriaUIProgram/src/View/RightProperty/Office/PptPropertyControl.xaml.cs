@@ -1,0 +1,16 @@
+using System.Windows.Controls;
+
+namespace Brireria.UI.Program.View.RightProperty.Office;
+/// <summary>
+/// PptPropertyControl.xaml 的交互逻辑
+/// </summary>
+public partial class PptPropertyControl : UserControl
+{
+    /// <summary>
+    /// The constructor only loads the layout, a single numeric double control.
+    /// </summary>
+    public PptPropertyControl()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,11 @@
+namespace Brireria.Core.AiBeautify.Asset;
+
+/// <summary>
+/// Zero is Retryable, so a default value reads as Retryable.
+/// </summary>
+public enum AiBeautifyLocalizeFailKind
+{
+    Retryable = 0,
+    Expired = 1,
+    BeautifyContentInvalid = 2,
+}
