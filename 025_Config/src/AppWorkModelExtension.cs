@@ -1,3 +1,5 @@
+using Config.Models;
+
 namespace Config
 {
     /// <summary>

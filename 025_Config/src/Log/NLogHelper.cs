@@ -1,0 +1,88 @@
+using NLog;
+using NLog.Config;
+using NLog.Targets;
+
+namespace Brireria.Base.Log
+{
+    /// <summary>
+    /// 日志帮助类：按天写入日志目录下的文件，每行带级别与模块名
+    /// </summary>
+    public static class NLogHelper
+    {
+        private const string FileTargetName = "logfile";
+
+        private static readonly Logger _logger = LogManager.GetLogger("Brireria");
+
+        /// <summary>
+        /// 日志初始化，写入 logFolder 下按日期命名的文件
+        /// </summary>
+        public static void Init(string logFolder)
+        {
+            var config = new LoggingConfiguration();
+            var fileTarget = new FileTarget(FileTargetName)
+            {
+                FileName = Path.Combine(logFolder, "${shortdate}.log"),
+                Layout = "${longdate}|${level:uppercase=true}|${event-properties:item=module}|${message}${onexception:${newline}${exception:format=tostring}}",
+                Encoding = System.Text.Encoding.UTF8,
+                KeepFileOpen = false
+            };
+            config.AddRule(LogLevel.Debug, LogLevel.Fatal, fileTarget);
+            LogManager.Configuration = config;
+        }
+
+        /// <summary>
+        /// 日志目录变化后，改写文件目标的路径
+        /// </summary>
+        public static void UpdateLogPath(string logFolder)
+        {
+            if (LogManager.Configuration?.FindTargetByName(FileTargetName) is FileTarget fileTarget)
+            {
+                fileTarget.FileName = Path.Combine(logFolder, "${shortdate}.log");
+                LogManager.ReconfigExistingLoggers();
+            }
+            else
+            {
+                Init(logFolder);
+            }
+        }
+
+        public static void LogDebug(string msg) => Write(LogLevel.Debug, LogModuleType.Default, msg, null);
+
+        public static void LogDebug(string msg, Exception ex) => Write(LogLevel.Debug, LogModuleType.Default, msg, ex);
+
+        public static void LogDebug(LogModuleType module, string msg) => Write(LogLevel.Debug, module, msg, null);
+
+        public static void LogDebug(LogModuleType module, string msg, Exception ex) => Write(LogLevel.Debug, module, msg, ex);
+
+        public static void LogInfo(string msg) => Write(LogLevel.Info, LogModuleType.Default, msg, null);
+
+        public static void LogInfo(string msg, Exception ex) => Write(LogLevel.Info, LogModuleType.Default, msg, ex);
+
+        public static void LogInfo(LogModuleType module, string msg) => Write(LogLevel.Info, module, msg, null);
+
+        public static void LogInfo(LogModuleType module, string msg, Exception ex) => Write(LogLevel.Info, module, msg, ex);
+
+        public static void LogWarn(string msg) => Write(LogLevel.Warn, LogModuleType.Default, msg, null);
+
+        public static void LogWarn(string msg, Exception ex) => Write(LogLevel.Warn, LogModuleType.Default, msg, ex);
+
+        public static void LogWarn(LogModuleType module, string msg) => Write(LogLevel.Warn, module, msg, null);
+
+        public static void LogWarn(LogModuleType module, string msg, Exception ex) => Write(LogLevel.Warn, module, msg, ex);
+
+        public static void LogError(string msg) => Write(LogLevel.Error, LogModuleType.Default, msg, null);
+
+        public static void LogError(string msg, Exception ex) => Write(LogLevel.Error, LogModuleType.Default, msg, ex);
+
+        public static void LogError(LogModuleType module, string msg) => Write(LogLevel.Error, module, msg, null);
+
+        public static void LogError(LogModuleType module, string msg, Exception ex) => Write(LogLevel.Error, module, msg, ex);
+
+        private static void Write(LogLevel level, LogModuleType module, string msg, Exception ex)
+        {
+            var logEvent = LogEventInfo.Create(level, _logger.Name, ex, null, msg);
+            logEvent.Properties["module"] = module;
+            _logger.Log(logEvent);
+        }
+    }
+}
