@@ -28,5 +28,25 @@ public enum UiDispatchPriority
     /// <summary>
     /// 立即执行 - 最高优先级
     /// </summary>
-    Send = 4
+    Send = 4,
+
+    /// <summary>
+    /// 非活动 - 应用空闲时执行
+    /// </summary>
+    Inactive = 5,
+
+    /// <summary>
+    /// 后台 - 其他非空闲操作完成后执行
+    /// </summary>
+    Background = 6,
+
+    /// <summary>
+    /// 渲染相关
+    /// </summary>
+    Render = 7,
+
+    /// <summary>
+    /// 输入相关
+    /// </summary>
+    Input = 8
 }

@@ -1,0 +1,30 @@
+namespace Base.MessageCenter
+{
+    /// <summary>
+    /// 消息参数：Message 是订阅的键，Data 是本次的值，OldData 是变化前的值（或发布方附带的第二个值）
+    /// </summary>
+    public class MessageEventArgs : EventArgs
+    {
+        public MessageEventArgs(string message, object data = null, object oldData = null, object tag = null, object extra = null)
+        {
+            Message = message;
+            Data = data;
+            OldData = oldData;
+            Tag = tag;
+            Extra = extra;
+        }
+
+        /// <summary>
+        /// 消息键，发布时按它找到订阅者
+        /// </summary>
+        public string Message { get; }
+
+        public object Data { get; }
+
+        public object OldData { get; }
+
+        public object Tag { get; }
+
+        public object Extra { get; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Brireria.Base.Utils.Models
+{
+    /// <summary>
+    /// Marks a business model that ModelAdapter pairs with a UI model.
+    /// </summary>
+    public interface IModel
+    {
+    }
+}
