@@ -1,10 +1,8 @@
 using Brireria.Base.DB.UpgradeTask;
 
 using Brireria.Base.DB.DAL;
-using Brireria.Base.DB.InternalDB;
 using Brireria.Base.DB.DAL.Upgrade;
 using Brireria.Base.Log;
-using Brireria.Base.DB.DataEntity;
 
 namespace Brireria.Base.DB
 {

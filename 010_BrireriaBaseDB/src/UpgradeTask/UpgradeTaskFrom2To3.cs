@@ -1,8 +1,6 @@
 using System.Data;
-using Brireria.Base.DB.DataEntity;
 
 using System.Data.SQLite;
-using Brireria.Base.DB.InternalDB;
 using Brireria.Base.DB.DAL;
 using Brireria.Base.DB.DAL.Upgrade;
 
