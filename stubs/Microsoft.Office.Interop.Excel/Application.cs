@@ -1,0 +1,12 @@
+// Stand-in for Microsoft.Office.Interop.Excel (the Excel COM interop assembly; Excel itself is a host
+// program). Plain stand-in written from the program's callers: no Excel is behind it.
+namespace Microsoft.Office.Interop.Excel;
+
+public interface Application
+{
+    bool DisplayAlerts { get; set; }
+
+    Workbooks Workbooks { get; }
+
+    void Quit();
+}

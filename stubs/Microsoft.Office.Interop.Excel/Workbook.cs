@@ -1,0 +1,10 @@
+// Stand-in for Microsoft.Office.Interop.Excel (the Excel COM interop assembly; Excel itself is a host
+// program). Plain stand-in written from the program's callers: no Excel is behind it.
+namespace Microsoft.Office.Interop.Excel;
+
+public interface Workbook
+{
+    Sheets Sheets { get; }
+
+    void Close(object SaveChanges, object Filename, object RouteWorkbook);
+}

@@ -1,0 +1,13 @@
+// Stand-in for the WPF.UI.Toolkit library, written from the program's callers; the library itself
+// is not served by any registry here.
+namespace WPF.UI.Toolkit.Controls.ItemsControls;
+
+public class VirtualizingWrapPanelGridKeyboardCommandEventArgs : EventArgs
+{
+    public VirtualizingWrapPanelGridKeyboardCommandEventArgs(VirtualizingWrapPanelGridKeyboardCommand command)
+    {
+        Command = command;
+    }
+
+    public VirtualizingWrapPanelGridKeyboardCommand Command { get; }
+}
