@@ -1,4 +1,5 @@
-using Brireria.Base.Config;
+using Config;
+using Config.Models;
 
 namespace Brireria.Base.Utils.Helper
 {
@@ -18,18 +19,18 @@ namespace Brireria.Base.Utils.Helper
             // unlike the rest.
             return lanuage switch
             {
-                LanguageType.Chinese => "zh-cn",
-                LanguageType.Chinese_tw => "zh-tw",
-                LanguageType.English => "en-us",
-                LanguageType.Japanese => "ja-jp",
-                LanguageType.Spainish => "es-es",
-                LanguageType.Frech => "fr-fr",
-                LanguageType.Korean => "ko-kr",
-                LanguageType.Italian => "it-it",
-                LanguageType.Arabic => "ar-sa",
-                LanguageType.Portuguese => "pt-pt",
-                LanguageType.German => "de",
-                LanguageType.Turkish => "tr",
+                LanguageType.ZH => "zh-cn",
+                LanguageType.TW => "zh-tw",
+                LanguageType.EN => "en-us",
+                LanguageType.JP => "ja-jp",
+                LanguageType.ES => "es-es",
+                LanguageType.FR => "fr-fr",
+                LanguageType.KR => "ko-kr",
+                LanguageType.IT => "it-it",
+                LanguageType.AR => "ar-sa",
+                LanguageType.PT => "pt-pt",
+                LanguageType.DE => "de",
+                LanguageType.TR => "tr",
                 _ => "zh-cn",
             };
         }
@@ -43,18 +44,18 @@ namespace Brireria.Base.Utils.Helper
             // map to the bare language subtag.
             return lanuage switch
             {
-                LanguageType.Chinese => "zh-CN",
-                LanguageType.Chinese_tw => "zh-TW",
-                LanguageType.English => "en-US",
-                LanguageType.Japanese => "ja",
-                LanguageType.Spainish => "es",
-                LanguageType.Frech => "fr",
-                LanguageType.Korean => "ko",
-                LanguageType.Italian => "it",
-                LanguageType.Arabic => "ar",
-                LanguageType.Portuguese => "pt",
-                LanguageType.German => "de",
-                LanguageType.Turkish => "tr",
+                LanguageType.ZH => "zh-CN",
+                LanguageType.TW => "zh-TW",
+                LanguageType.EN => "en-US",
+                LanguageType.JP => "ja",
+                LanguageType.ES => "es",
+                LanguageType.FR => "fr",
+                LanguageType.KR => "ko",
+                LanguageType.IT => "it",
+                LanguageType.AR => "ar",
+                LanguageType.PT => "pt",
+                LanguageType.DE => "de",
+                LanguageType.TR => "tr",
                 _ => "en-US",
             };
         }
@@ -68,7 +69,7 @@ namespace Brireria.Base.Utils.Helper
         public static string GetOtaUpgradeLanguage()
         {
             // Only Chinese gets "zh-CN". Chinese_tw and every other language get "en".
-            if (CommonAppConfig.AppCurrentLanguage == LanguageType.Chinese)
+            if (CommonAppConfig.AppCurrentLanguage == LanguageType.ZH)
             {
                 return "zh-CN";
             }
@@ -84,18 +85,18 @@ namespace Brireria.Base.Utils.Helper
             // "pt-br", and Arabic and Italian drop the region. The fallback is "en-us".
             return lanuage switch
             {
-                LanguageType.Chinese => "zh-cn",
-                LanguageType.Chinese_tw => "zh-hk",
-                LanguageType.English => "en-us",
-                LanguageType.Japanese => "ja-jp",
-                LanguageType.Spainish => "es-es",
-                LanguageType.Frech => "fr-fr",
-                LanguageType.Korean => "ko-kr",
-                LanguageType.Arabic => "ar",
-                LanguageType.Italian => "it",
-                LanguageType.Portuguese => "pt-br",
-                LanguageType.German => "de",
-                LanguageType.Turkish => "tr",
+                LanguageType.ZH => "zh-cn",
+                LanguageType.TW => "zh-hk",
+                LanguageType.EN => "en-us",
+                LanguageType.JP => "ja-jp",
+                LanguageType.ES => "es-es",
+                LanguageType.FR => "fr-fr",
+                LanguageType.KR => "ko-kr",
+                LanguageType.AR => "ar",
+                LanguageType.IT => "it",
+                LanguageType.PT => "pt-br",
+                LanguageType.DE => "de",
+                LanguageType.TR => "tr",
                 _ => "en-us",
             };
         }
@@ -107,29 +108,29 @@ namespace Brireria.Base.Utils.Helper
             // interchangeable.
             switch (CommonAppConfig.AppCurrentLanguage)
             {
-                case LanguageType.Chinese:
+                case LanguageType.ZH:
                     return "zh-cn";
-                case LanguageType.Chinese_tw:
+                case LanguageType.TW:
                     return "zh-hk";
-                case LanguageType.English:
+                case LanguageType.EN:
                     return "en-us";
-                case LanguageType.Arabic:
+                case LanguageType.AR:
                     return "ar";
-                case LanguageType.Frech:
+                case LanguageType.FR:
                     return "fr-FR";
-                case LanguageType.Spainish:
+                case LanguageType.ES:
                     return "es-ES";
-                case LanguageType.Japanese:
+                case LanguageType.JP:
                     return "ja-JP";
-                case LanguageType.Korean:
+                case LanguageType.KR:
                     return "ko";
-                case LanguageType.Italian:
+                case LanguageType.IT:
                     return "it";
-                case LanguageType.Portuguese:
+                case LanguageType.PT:
                     return "pt";
-                case LanguageType.German:
+                case LanguageType.DE:
                     return "de";
-                case LanguageType.Turkish:
+                case LanguageType.TR:
                     return "tr";
                 default:
                     return "zh-cn";
@@ -146,8 +147,8 @@ namespace Brireria.Base.Utils.Helper
             // included, sends 0.
             return languageType switch
             {
-                LanguageType.Chinese => 1,
-                LanguageType.English => 2,
+                LanguageType.ZH => 1,
+                LanguageType.EN => 2,
                 _ => 0,
             };
         }

@@ -1,4 +1,4 @@
-using Brireria.Base.Config;
+using Config.Models;
 using System;
 using System.Globalization;
 
@@ -30,32 +30,32 @@ namespace Brireria.Base.Utils.Helper
                     || langAndLocal.Contains("HK", StringComparison.Ordinal)
                     || langAndLocal.Contains("MO", StringComparison.Ordinal)
                     || langAndLocal.Contains("HANT", StringComparison.Ordinal))
-                    return LanguageType.Chinese_tw;
-                return LanguageType.Chinese;
+                    return LanguageType.TW;
+                return LanguageType.ZH;
             }
 
             switch (lang)
             {
                 case "EN":
-                    return LanguageType.English;
+                    return LanguageType.EN;
                 case "FR":
-                    return LanguageType.Frech;
+                    return LanguageType.FR;
                 case "ES":
-                    return LanguageType.Spainish;
+                    return LanguageType.ES;
                 case "JA":
-                    return LanguageType.Japanese;
+                    return LanguageType.JP;
                 case "KO":
-                    return LanguageType.Korean;
+                    return LanguageType.KR;
                 case "AR":
-                    return LanguageType.Arabic;
+                    return LanguageType.AR;
                 case "IT":
-                    return LanguageType.Italian;
+                    return LanguageType.IT;
                 case "PT":
-                    return LanguageType.Portuguese;
+                    return LanguageType.PT;
                 case "DE":
-                    return LanguageType.German;
+                    return LanguageType.DE;
                 case "TR":
-                    return LanguageType.Turkish;
+                    return LanguageType.TR;
             }
 
             // Falls back on the three-letter code, accepting both ISO 639-2 forms where they
@@ -64,27 +64,27 @@ namespace Brireria.Base.Utils.Helper
             switch (local)
             {
                 case "ENG":
-                    return LanguageType.English;
+                    return LanguageType.EN;
                 case "FRA":
                 case "FRE":
-                    return LanguageType.Frech;
+                    return LanguageType.FR;
                 case "SPA":
-                    return LanguageType.Spainish;
+                    return LanguageType.ES;
                 case "JPN":
-                    return LanguageType.Japanese;
+                    return LanguageType.JP;
                 case "KOR":
-                    return LanguageType.Korean;
+                    return LanguageType.KR;
                 case "ARA":
-                    return LanguageType.Arabic;
+                    return LanguageType.AR;
                 case "ITA":
-                    return LanguageType.Italian;
+                    return LanguageType.IT;
                 case "POR":
-                    return LanguageType.Portuguese;
+                    return LanguageType.PT;
                 case "DEU":
                 case "GER":
-                    return LanguageType.German;
+                    return LanguageType.DE;
                 case "TUR":
-                    return LanguageType.Turkish;
+                    return LanguageType.TR;
                 default:
                     return null;
             }

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using Brireria.Base.Helper;
 using Brireria.Base.Threading;
 
 namespace Brireria.Base.Utils.Helper
