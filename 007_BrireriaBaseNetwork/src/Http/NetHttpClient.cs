@@ -5,7 +5,6 @@ using Brireria.Base.Network.Http.Interface;
 using Brireria.Base.Uitls;
 using System.Net.Http.Headers;
 using System.Text;
-using Brireria.iDevices.Base.Extension;
 using Brireria.Base.Utils.Helper;
 using System.Collections.Concurrent;
 
