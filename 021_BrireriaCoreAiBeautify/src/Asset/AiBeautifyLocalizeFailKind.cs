@@ -8,4 +8,7 @@ public enum AiBeautifyLocalizeFailKind
     Retryable = 0,
     Expired = 1,
     BeautifyContentInvalid = 2,
+    SourceExpired = 3,
+    FontMissing = 4,
+    ImageExpired = 5,
 }

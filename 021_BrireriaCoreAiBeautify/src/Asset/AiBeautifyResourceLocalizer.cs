@@ -71,9 +71,7 @@ namespace Brireria.Core.AiBeautify.Asset
 			catch (RegexMatchTimeoutException timeoutException)
 			{
 				NLogHelper.LogError((LogModuleType)2, "【AiBeautify】解析页面字体超时 path=" + indexHtmlPath,
-					timeoutException, "EnsurePageFontsAsync",
-					"C:\\home\\jenkins\\agent\\workspace\\VPlayer\\StandAlone\\TalleDex_PKG\\code\\CoreAiBeautify\\Asset\\AiBeautifyResourceLocalizer.cs",
-					320);
+					timeoutException);
 				return;
 			}
 
@@ -108,10 +106,7 @@ namespace Brireria.Core.AiBeautify.Asset
 				var fontUrl = manifestFont?.Url;
 				if (!IsHttpUrl(fontUrl))
 				{
-					NLogHelper.LogInfo((LogModuleType)2, "【AiBeautify】页面字体不在列表且无法补下载 family=" + family,
-						"EnsurePageFontsAsync",
-						"C:\\home\\jenkins\\agent\\workspace\\VPlayer\\StandAlone\\TalleDex_PKG\\code\\CoreAiBeautify\\Asset\\AiBeautifyResourceLocalizer.cs",
-						355);
+					NLogHelper.LogInfo((LogModuleType)2, "【AiBeautify】页面字体不在列表且无法补下载 family=" + family);
 					continue;
 				}
 
@@ -122,9 +117,7 @@ namespace Brireria.Core.AiBeautify.Asset
 				if (!success)
 				{
 					NLogHelper.LogInfo((LogModuleType)2,
-						$"【AiBeautify】页面字体补下载失败 family={family} status={statusCode}", "EnsurePageFontsAsync",
-						"C:\\home\\jenkins\\agent\\workspace\\VPlayer\\StandAlone\\TalleDex_PKG\\code\\CoreAiBeautify\\Asset\\AiBeautifyResourceLocalizer.cs",
-						365);
+						$"【AiBeautify】页面字体补下载失败 family={family} status={statusCode}");
 					continue;
 				}
 
@@ -201,18 +194,13 @@ namespace Brireria.Core.AiBeautify.Asset
 						// point at it with a relative path.
 						localPath = MaterializeExistingFont(family, existingPath);
 						NLogHelper.LogDebug((LogModuleType)2, "【AiBeautify】复用已注册字体 family=" + family
-						                                      + " file=" + Path.GetFileName(localPath), "LocalizeAsync",
-							"C:\\home\\jenkins\\agent\\workspace\\VPlayer\\StandAlone\\TalleDex_PKG\\code\\CoreAiBeautify\\Asset\\AiBeautifyResourceLocalizer.cs",
-							131);
+						                                      + " file=" + Path.GetFileName(localPath));
 					}
 					else
 					{
 						if (!IsHttpUrl(font.Url))
 						{
-							NLogHelper.LogInfo((LogModuleType)2, "【AiBeautify】字体缺少有效下载地址 family=" + family,
-								"LocalizeAsync",
-								"C:\\home\\jenkins\\agent\\workspace\\VPlayer\\StandAlone\\TalleDex_PKG\\code\\CoreAiBeautify\\Asset\\AiBeautifyResourceLocalizer.cs",
-								139);
+							NLogHelper.LogInfo((LogModuleType)2, "【AiBeautify】字体缺少有效下载地址 family=" + family);
 							// Any single asset that can't be fetched or registered fails the whole
 							// page and removes the temp folder.
 							return FailAfterCleanup(tempDir, AiBeautifyLocalizeFailKind.Retryable);
@@ -223,10 +211,7 @@ namespace Brireria.Core.AiBeautify.Asset
 						if (!success)
 						{
 							NLogHelper.LogInfo((LogModuleType)2,
-								$"【AiBeautify】字体下载失败 expired={expired} status={statusCode} family={family}",
-								"LocalizeAsync",
-								"C:\\home\\jenkins\\agent\\workspace\\VPlayer\\StandAlone\\TalleDex_PKG\\code\\CoreAiBeautify\\Asset\\AiBeautifyResourceLocalizer.cs",
-								152);
+								$"【AiBeautify】字体下载失败 expired={expired} status={statusCode} family={family}");
 							return FailAfterCleanup(tempDir,
 								expired ? AiBeautifyLocalizeFailKind.SourceExpired : AiBeautifyLocalizeFailKind.Retryable);
 						}
@@ -238,17 +223,12 @@ namespace Brireria.Core.AiBeautify.Asset
 						if (string.IsNullOrWhiteSpace(registeredFamily))
 						{
 							NLogHelper.LogInfo((LogModuleType)2,
-								"【AiBeautify】字体注册失败 family=" + family + " file=" + fileName, "LocalizeAsync",
-								"C:\\home\\jenkins\\agent\\workspace\\VPlayer\\StandAlone\\TalleDex_PKG\\code\\CoreAiBeautify\\Asset\\AiBeautifyResourceLocalizer.cs",
-								166);
+								"【AiBeautify】字体注册失败 family=" + family + " file=" + fileName);
 							return FailAfterCleanup(tempDir, AiBeautifyLocalizeFailKind.Retryable);
 						}
 
 						NLogHelper.LogDebug((LogModuleType)2,
-							$"【AiBeautify】字体已注册 manifestFamily={family} registeredFamily={registeredFamily} file={fileName}",
-							"LocalizeAsync",
-							"C:\\home\\jenkins\\agent\\workspace\\VPlayer\\StandAlone\\TalleDex_PKG\\code\\CoreAiBeautify\\Asset\\AiBeautifyResourceLocalizer.cs",
-							172);
+							$"【AiBeautify】字体已注册 manifestFamily={family} registeredFamily={registeredFamily} file={fileName}");
 						if (!string.Equals(registeredFamily, family, StringComparison.OrdinalIgnoreCase))
 						{
 							_fontRegistrar.RegisterFamilyAlias(family, localPath, registeredFamily);
@@ -270,18 +250,14 @@ namespace Brireria.Core.AiBeautify.Asset
 					if (!success)
 					{
 						NLogHelper.LogInfo((LogModuleType)2,
-							$"【AiBeautify】图片下载失败 expired={expired} status={statusCode} url={url}", "LocalizeAsync",
-							"C:\\home\\jenkins\\agent\\workspace\\VPlayer\\StandAlone\\TalleDex_PKG\\code\\CoreAiBeautify\\Asset\\AiBeautifyResourceLocalizer.cs",
-							204);
+							$"【AiBeautify】图片下载失败 expired={expired} status={statusCode} url={url}");
 						return FailAfterCleanup(tempDir,
 							expired ? AiBeautifyLocalizeFailKind.SourceExpired : AiBeautifyLocalizeFailKind.Retryable);
 					}
 
 					var localPath = Path.Combine(_store.ImagesDir, fileName);
 					imageSrcMap[url] = ToWebRelativePath(tempDir, localPath);
-					NLogHelper.LogDebug((LogModuleType)2, "【AiBeautify】图片已本地化 file=" + fileName, "LocalizeAsync",
-						"C:\\home\\jenkins\\agent\\workspace\\VPlayer\\StandAlone\\TalleDex_PKG\\code\\CoreAiBeautify\\Asset\\AiBeautifyResourceLocalizer.cs",
-						216);
+					NLogHelper.LogDebug((LogModuleType)2, "【AiBeautify】图片已本地化 file=" + fileName);
 					done++;
 					Report(progress, done, total, false);
 				}
@@ -294,10 +270,7 @@ namespace Brireria.Core.AiBeautify.Asset
 				{
 					var sample = residualRemote.FirstOrDefault() ?? string.Empty;
 					NLogHelper.LogWarn((LogModuleType)2,
-						$"【AiBeautify】本地化后仍有远程图 count={residualRemote.Count} sample={sample}",
-						"LocalizeAsync",
-						"C:\\home\\jenkins\\agent\\workspace\\VPlayer\\StandAlone\\TalleDex_PKG\\code\\CoreAiBeautify\\Asset\\AiBeautifyResourceLocalizer.cs",
-						235);
+						$"【AiBeautify】本地化后仍有远程图 count={residualRemote.Count} sample={sample}");
 					return FailAfterCleanup(tempDir, AiBeautifyLocalizeFailKind.BeautifyContentInvalid);
 				}
 
@@ -324,9 +297,7 @@ namespace Brireria.Core.AiBeautify.Asset
 			catch (Exception exception)
 			{
 				CleanupTempDirectory(tempDir);
-				NLogHelper.LogError((LogModuleType)2, "【AiBeautify】HTML 本地化失败", exception, "LocalizeAsync",
-					"C:\\home\\jenkins\\agent\\workspace\\VPlayer\\StandAlone\\TalleDex_PKG\\code\\CoreAiBeautify\\Asset\\AiBeautifyResourceLocalizer.cs",
-					275);
+				NLogHelper.LogError((LogModuleType)2, "【AiBeautify】HTML 本地化失败", exception);
 				return Fail(AiBeautifyLocalizeFailKind.Retryable);
 			}
 		}
@@ -347,10 +318,7 @@ namespace Brireria.Core.AiBeautify.Asset
 			}
 			catch (Exception exception)
 			{
-				NLogHelper.LogError((LogModuleType)2, "【AiBeautify】解析页面字体路径失败 fontSource=" + fontSource, exception,
-					"ResolvePageFontPath",
-					"C:\\home\\jenkins\\agent\\workspace\\VPlayer\\StandAlone\\TalleDex_PKG\\code\\CoreAiBeautify\\Asset\\AiBeautifyResourceLocalizer.cs",
-					395);
+				NLogHelper.LogError((LogModuleType)2, "【AiBeautify】解析页面字体路径失败 fontSource=" + fontSource, exception);
 				return null;
 			}
 
@@ -407,10 +375,7 @@ namespace Brireria.Core.AiBeautify.Asset
 				}
 				catch (Exception exception)
 				{
-					NLogHelper.LogError((LogModuleType)2, "【AiBeautify】清理字体复制临时文件失败 path=" + copyPath, exception,
-						"MaterializeExistingFont",
-						"C:\\home\\jenkins\\agent\\workspace\\VPlayer\\StandAlone\\TalleDex_PKG\\code\\CoreAiBeautify\\Asset\\AiBeautifyResourceLocalizer.cs",
-						446);
+					NLogHelper.LogError((LogModuleType)2, "【AiBeautify】清理字体复制临时文件失败 path=" + copyPath, exception);
 				}
 			}
 		}
@@ -424,9 +389,7 @@ namespace Brireria.Core.AiBeautify.Asset
 			// The name depends only on the URL, so every page using the same URL shares one file.
 			if (File.Exists(localPath) && new FileInfo(localPath).Length > 0)
 			{
-				NLogHelper.LogDebug((LogModuleType)2, "【AiBeautify】命中资源缓存 file=" + fileName, "DownloadSharedAsync",
-					"C:\\home\\jenkins\\agent\\workspace\\VPlayer\\StandAlone\\TalleDex_PKG\\code\\CoreAiBeautify\\Asset\\AiBeautifyResourceLocalizer.cs",
-					463);
+				NLogHelper.LogDebug((LogModuleType)2, "【AiBeautify】命中资源缓存 file=" + fileName);
 				return (true, false, fileName, 200);
 			}
 
@@ -447,10 +410,7 @@ namespace Brireria.Core.AiBeautify.Asset
 			}
 			catch (Exception exception)
 			{
-				NLogHelper.LogError((LogModuleType)2, "【AiBeautify】清理下载失败文件异常 file=" + localPath, exception,
-					"DownloadSharedAsync",
-					"C:\\home\\jenkins\\agent\\workspace\\VPlayer\\StandAlone\\TalleDex_PKG\\code\\CoreAiBeautify\\Asset\\AiBeautifyResourceLocalizer.cs",
-					488);
+				NLogHelper.LogError((LogModuleType)2, "【AiBeautify】清理下载失败文件异常 file=" + localPath, exception);
 			}
 
 			// Only 403, 404 and 410 mark the source as expired. Every other failure status comes
@@ -471,10 +431,7 @@ namespace Brireria.Core.AiBeautify.Asset
 			}
 			catch (Exception exception)
 			{
-				NLogHelper.LogError((LogModuleType)2, "【AiBeautify】提取资源文件名失败 url=" + url, exception,
-					"BuildStableFileName",
-					"C:\\home\\jenkins\\agent\\workspace\\VPlayer\\StandAlone\\TalleDex_PKG\\code\\CoreAiBeautify\\Asset\\AiBeautifyResourceLocalizer.cs",
-					514);
+				NLogHelper.LogError((LogModuleType)2, "【AiBeautify】提取资源文件名失败 url=" + url, exception);
 			}
 
 			if (string.IsNullOrWhiteSpace(extension))
@@ -572,9 +529,7 @@ namespace Brireria.Core.AiBeautify.Asset
 			catch (Exception ex)
 			{
 				NLogHelper.LogError((LogModuleType)2, "【AiBeautify】清理页面临时目录失败 path=" + tempDir,
-					ex, "CleanupTempDirectory",
-					"C:\\home\\jenkins\\agent\\workspace\\VPlayer\\StandAlone\\TalleDex_PKG\\code\\CoreAiBeautify\\Asset\\AiBeautifyResourceLocalizer.cs",
-					614);
+					ex);
 			}
 		}
 
