@@ -42,8 +42,8 @@ public static class AiBeautifyResultDataParser
                 {
                     // For numbers, TryGetInt32 rejects fractions and out-of-range values, so
                     // 1080.5 leaves the width null.
-                    if (canvasEl.TryGetProperty("width", out var we) && we.TryGetInt32(out var wi)) cw = wi;
-                    if (canvasEl.TryGetProperty("height", out var he) && he.TryGetInt32(out var hi)) ch = hi;
+                    if (canvasEl.TryGetProperty("width", out var we) && we.ValueKind == JsonValueKind.Number && we.TryGetInt32(out var wi)) cw = wi;
+                    if (canvasEl.TryGetProperty("height", out var he) && he.ValueKind == JsonValueKind.Number && he.TryGetInt32(out var hi)) ch = hi;
                 }
             }
             return new AiBeautifyResultPayload { RenderHtml = html, Fonts = fonts, Layers = layers, CanvasWidth = cw, CanvasHeight = ch };
