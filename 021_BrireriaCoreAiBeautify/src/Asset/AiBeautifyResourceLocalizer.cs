@@ -71,7 +71,9 @@ namespace Brireria.Core.AiBeautify.Asset
 			catch (RegexMatchTimeoutException timeoutException)
 			{
 				NLogHelper.LogError((LogModuleType)2, "【AiBeautify】解析页面字体超时 path=" + indexHtmlPath,
-					timeoutException);
+					timeoutException, "EnsurePageFontsAsync",
+					"C:\\home\\jenkins\\agent\\workspace\\VPlayer\\StandAlone\\TalleDex_PKG\\code\\CoreAiBeautify\\Asset\\AiBeautifyResourceLocalizer.cs",
+					320);
 				return;
 			}
 
@@ -106,7 +108,10 @@ namespace Brireria.Core.AiBeautify.Asset
 				var fontUrl = manifestFont?.Url;
 				if (!IsHttpUrl(fontUrl))
 				{
-					NLogHelper.LogInfo((LogModuleType)2, "【AiBeautify】页面字体不在列表且无法补下载 family=" + family);
+					NLogHelper.LogInfo((LogModuleType)2, "【AiBeautify】页面字体不在列表且无法补下载 family=" + family,
+						"EnsurePageFontsAsync",
+						"C:\\home\\jenkins\\agent\\workspace\\VPlayer\\StandAlone\\TalleDex_PKG\\code\\CoreAiBeautify\\Asset\\AiBeautifyResourceLocalizer.cs",
+						355);
 					continue;
 				}
 
@@ -117,7 +122,9 @@ namespace Brireria.Core.AiBeautify.Asset
 				if (!success)
 				{
 					NLogHelper.LogInfo((LogModuleType)2,
-						$"【AiBeautify】页面字体补下载失败 family={family} status={statusCode}");
+						$"【AiBeautify】页面字体补下载失败 family={family} status={statusCode}", "EnsurePageFontsAsync",
+						"C:\\home\\jenkins\\agent\\workspace\\VPlayer\\StandAlone\\TalleDex_PKG\\code\\CoreAiBeautify\\Asset\\AiBeautifyResourceLocalizer.cs",
+						365);
 					continue;
 				}
 
@@ -194,13 +201,18 @@ namespace Brireria.Core.AiBeautify.Asset
 						// point at it with a relative path.
 						localPath = MaterializeExistingFont(family, existingPath);
 						NLogHelper.LogDebug((LogModuleType)2, "【AiBeautify】复用已注册字体 family=" + family
-						                                      + " file=" + Path.GetFileName(localPath));
+						                                      + " file=" + Path.GetFileName(localPath), "LocalizeAsync",
+							"C:\\home\\jenkins\\agent\\workspace\\VPlayer\\StandAlone\\TalleDex_PKG\\code\\CoreAiBeautify\\Asset\\AiBeautifyResourceLocalizer.cs",
+							131);
 					}
 					else
 					{
 						if (!IsHttpUrl(font.Url))
 						{
-							NLogHelper.LogInfo((LogModuleType)2, "【AiBeautify】字体缺少有效下载地址 family=" + family);
+							NLogHelper.LogInfo((LogModuleType)2, "【AiBeautify】字体缺少有效下载地址 family=" + family,
+								"LocalizeAsync",
+								"C:\\home\\jenkins\\agent\\workspace\\VPlayer\\StandAlone\\TalleDex_PKG\\code\\CoreAiBeautify\\Asset\\AiBeautifyResourceLocalizer.cs",
+								139);
 							// Any single asset that can't be fetched or registered fails the whole
 							// page and removes the temp folder.
 							return FailAfterCleanup(tempDir, AiBeautifyLocalizeFailKind.Retryable);
@@ -211,7 +223,10 @@ namespace Brireria.Core.AiBeautify.Asset
 						if (!success)
 						{
 							NLogHelper.LogInfo((LogModuleType)2,
-								$"【AiBeautify】字体下载失败 expired={expired} status={statusCode} family={family}");
+								$"【AiBeautify】字体下载失败 expired={expired} status={statusCode} family={family}",
+								"LocalizeAsync",
+								"C:\\home\\jenkins\\agent\\workspace\\VPlayer\\StandAlone\\TalleDex_PKG\\code\\CoreAiBeautify\\Asset\\AiBeautifyResourceLocalizer.cs",
+								152);
 							return FailAfterCleanup(tempDir,
 								expired ? AiBeautifyLocalizeFailKind.SourceExpired : AiBeautifyLocalizeFailKind.Retryable);
 						}
@@ -223,12 +238,17 @@ namespace Brireria.Core.AiBeautify.Asset
 						if (string.IsNullOrWhiteSpace(registeredFamily))
 						{
 							NLogHelper.LogInfo((LogModuleType)2,
-								"【AiBeautify】字体注册失败 family=" + family + " file=" + fileName);
+								"【AiBeautify】字体注册失败 family=" + family + " file=" + fileName, "LocalizeAsync",
+								"C:\\home\\jenkins\\agent\\workspace\\VPlayer\\StandAlone\\TalleDex_PKG\\code\\CoreAiBeautify\\Asset\\AiBeautifyResourceLocalizer.cs",
+								166);
 							return FailAfterCleanup(tempDir, AiBeautifyLocalizeFailKind.Retryable);
 						}
 
 						NLogHelper.LogDebug((LogModuleType)2,
-							$"【AiBeautify】字体已注册 manifestFamily={family} registeredFamily={registeredFamily} file={fileName}");
+							$"【AiBeautify】字体已注册 manifestFamily={family} registeredFamily={registeredFamily} file={fileName}",
+							"LocalizeAsync",
+							"C:\\home\\jenkins\\agent\\workspace\\VPlayer\\StandAlone\\TalleDex_PKG\\code\\CoreAiBeautify\\Asset\\AiBeautifyResourceLocalizer.cs",
+							172);
 						if (!string.Equals(registeredFamily, family, StringComparison.OrdinalIgnoreCase))
 						{
 							_fontRegistrar.RegisterFamilyAlias(family, localPath, registeredFamily);
@@ -250,14 +270,18 @@ namespace Brireria.Core.AiBeautify.Asset
 					if (!success)
 					{
 						NLogHelper.LogInfo((LogModuleType)2,
-							$"【AiBeautify】图片下载失败 expired={expired} status={statusCode} url={url}");
+							$"【AiBeautify】图片下载失败 expired={expired} status={statusCode} url={url}", "LocalizeAsync",
+							"C:\\home\\jenkins\\agent\\workspace\\VPlayer\\StandAlone\\TalleDex_PKG\\code\\CoreAiBeautify\\Asset\\AiBeautifyResourceLocalizer.cs",
+							204);
 						return FailAfterCleanup(tempDir,
 							expired ? AiBeautifyLocalizeFailKind.SourceExpired : AiBeautifyLocalizeFailKind.Retryable);
 					}
 
 					var localPath = Path.Combine(_store.ImagesDir, fileName);
 					imageSrcMap[url] = ToWebRelativePath(tempDir, localPath);
-					NLogHelper.LogDebug((LogModuleType)2, "【AiBeautify】图片已本地化 file=" + fileName);
+					NLogHelper.LogDebug((LogModuleType)2, "【AiBeautify】图片已本地化 file=" + fileName, "LocalizeAsync",
+						"C:\\home\\jenkins\\agent\\workspace\\VPlayer\\StandAlone\\TalleDex_PKG\\code\\CoreAiBeautify\\Asset\\AiBeautifyResourceLocalizer.cs",
+						216);
 					done++;
 					Report(progress, done, total, false);
 				}
@@ -270,7 +294,10 @@ namespace Brireria.Core.AiBeautify.Asset
 				{
 					var sample = residualRemote.FirstOrDefault() ?? string.Empty;
 					NLogHelper.LogWarn((LogModuleType)2,
-						$"【AiBeautify】本地化后仍有远程图 count={residualRemote.Count} sample={sample}");
+						$"【AiBeautify】本地化后仍有远程图 count={residualRemote.Count} sample={sample}",
+						"LocalizeAsync",
+						"C:\\home\\jenkins\\agent\\workspace\\VPlayer\\StandAlone\\TalleDex_PKG\\code\\CoreAiBeautify\\Asset\\AiBeautifyResourceLocalizer.cs",
+						235);
 					return FailAfterCleanup(tempDir, AiBeautifyLocalizeFailKind.BeautifyContentInvalid);
 				}
 
@@ -297,7 +324,9 @@ namespace Brireria.Core.AiBeautify.Asset
 			catch (Exception exception)
 			{
 				CleanupTempDirectory(tempDir);
-				NLogHelper.LogError((LogModuleType)2, "【AiBeautify】HTML 本地化失败", exception);
+				NLogHelper.LogError((LogModuleType)2, "【AiBeautify】HTML 本地化失败", exception, "LocalizeAsync",
+					"C:\\home\\jenkins\\agent\\workspace\\VPlayer\\StandAlone\\TalleDex_PKG\\code\\CoreAiBeautify\\Asset\\AiBeautifyResourceLocalizer.cs",
+					275);
 				return Fail(AiBeautifyLocalizeFailKind.Retryable);
 			}
 		}
@@ -318,7 +347,10 @@ namespace Brireria.Core.AiBeautify.Asset
 			}
 			catch (Exception exception)
 			{
-				NLogHelper.LogError((LogModuleType)2, "【AiBeautify】解析页面字体路径失败 fontSource=" + fontSource, exception);
+				NLogHelper.LogError((LogModuleType)2, "【AiBeautify】解析页面字体路径失败 fontSource=" + fontSource, exception,
+					"ResolvePageFontPath",
+					"C:\\home\\jenkins\\agent\\workspace\\VPlayer\\StandAlone\\TalleDex_PKG\\code\\CoreAiBeautify\\Asset\\AiBeautifyResourceLocalizer.cs",
+					395);
 				return null;
 			}
 
@@ -375,7 +407,10 @@ namespace Brireria.Core.AiBeautify.Asset
 				}
 				catch (Exception exception)
 				{
-					NLogHelper.LogError((LogModuleType)2, "【AiBeautify】清理字体复制临时文件失败 path=" + copyPath, exception);
+					NLogHelper.LogError((LogModuleType)2, "【AiBeautify】清理字体复制临时文件失败 path=" + copyPath, exception,
+						"MaterializeExistingFont",
+						"C:\\home\\jenkins\\agent\\workspace\\VPlayer\\StandAlone\\TalleDex_PKG\\code\\CoreAiBeautify\\Asset\\AiBeautifyResourceLocalizer.cs",
+						446);
 				}
 			}
 		}
@@ -389,7 +424,9 @@ namespace Brireria.Core.AiBeautify.Asset
 			// The name depends only on the URL, so every page using the same URL shares one file.
 			if (File.Exists(localPath) && new FileInfo(localPath).Length > 0)
 			{
-				NLogHelper.LogDebug((LogModuleType)2, "【AiBeautify】命中资源缓存 file=" + fileName);
+				NLogHelper.LogDebug((LogModuleType)2, "【AiBeautify】命中资源缓存 file=" + fileName, "DownloadSharedAsync",
+					"C:\\home\\jenkins\\agent\\workspace\\VPlayer\\StandAlone\\TalleDex_PKG\\code\\CoreAiBeautify\\Asset\\AiBeautifyResourceLocalizer.cs",
+					463);
 				return (true, false, fileName, 200);
 			}
 
@@ -410,7 +447,10 @@ namespace Brireria.Core.AiBeautify.Asset
 			}
 			catch (Exception exception)
 			{
-				NLogHelper.LogError((LogModuleType)2, "【AiBeautify】清理下载失败文件异常 file=" + localPath, exception);
+				NLogHelper.LogError((LogModuleType)2, "【AiBeautify】清理下载失败文件异常 file=" + localPath, exception,
+					"DownloadSharedAsync",
+					"C:\\home\\jenkins\\agent\\workspace\\VPlayer\\StandAlone\\TalleDex_PKG\\code\\CoreAiBeautify\\Asset\\AiBeautifyResourceLocalizer.cs",
+					488);
 			}
 
 			// Only 403, 404 and 410 mark the source as expired. Every other failure status comes
@@ -431,7 +471,10 @@ namespace Brireria.Core.AiBeautify.Asset
 			}
 			catch (Exception exception)
 			{
-				NLogHelper.LogError((LogModuleType)2, "【AiBeautify】提取资源文件名失败 url=" + url, exception);
+				NLogHelper.LogError((LogModuleType)2, "【AiBeautify】提取资源文件名失败 url=" + url, exception,
+					"BuildStableFileName",
+					"C:\\home\\jenkins\\agent\\workspace\\VPlayer\\StandAlone\\TalleDex_PKG\\code\\CoreAiBeautify\\Asset\\AiBeautifyResourceLocalizer.cs",
+					514);
 			}
 
 			if (string.IsNullOrWhiteSpace(extension))
@@ -529,7 +572,9 @@ namespace Brireria.Core.AiBeautify.Asset
 			catch (Exception ex)
 			{
 				NLogHelper.LogError((LogModuleType)2, "【AiBeautify】清理页面临时目录失败 path=" + tempDir,
-					ex);
+					ex, "CleanupTempDirectory",
+					"C:\\home\\jenkins\\agent\\workspace\\VPlayer\\StandAlone\\TalleDex_PKG\\code\\CoreAiBeautify\\Asset\\AiBeautifyResourceLocalizer.cs",
+					614);
 			}
 		}
 

@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using NLog;
 using NLog.Config;
 using NLog.Targets;
@@ -22,7 +23,7 @@ namespace Brireria.Base.Log
             var fileTarget = new FileTarget(FileTargetName)
             {
                 FileName = Path.Combine(logFolder, "${shortdate}.log"),
-                Layout = "${longdate}|${level:uppercase=true}|${event-properties:item=module}|${message}${onexception:${newline}${exception:format=tostring}}",
+                Layout = "${longdate}|${level:uppercase=true}|${event-properties:item=module}|${event-properties:item=caller}|${message}${onexception:${newline}${exception:format=tostring}}",
                 Encoding = System.Text.Encoding.UTF8,
                 KeepFileOpen = false
             };
@@ -46,42 +47,43 @@ namespace Brireria.Base.Log
             }
         }
 
-        public static void LogDebug(string msg) => Write(LogLevel.Debug, LogModuleType.Default, msg, null);
+        public static void LogDebug(string msg, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0) => Write(LogLevel.Debug, LogModuleType.Default, msg, null, memberName, sourceLineNumber);
 
-        public static void LogDebug(string msg, Exception ex) => Write(LogLevel.Debug, LogModuleType.Default, msg, ex);
+        public static void LogDebug(string msg, Exception ex, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0) => Write(LogLevel.Debug, LogModuleType.Default, msg, ex, memberName, sourceLineNumber);
 
-        public static void LogDebug(LogModuleType module, string msg) => Write(LogLevel.Debug, module, msg, null);
+        public static void LogDebug(LogModuleType module, string msg, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0) => Write(LogLevel.Debug, module, msg, null, memberName, sourceLineNumber);
 
-        public static void LogDebug(LogModuleType module, string msg, Exception ex) => Write(LogLevel.Debug, module, msg, ex);
+        public static void LogDebug(LogModuleType module, string msg, Exception ex, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0) => Write(LogLevel.Debug, module, msg, ex, memberName, sourceLineNumber);
 
-        public static void LogInfo(string msg) => Write(LogLevel.Info, LogModuleType.Default, msg, null);
+        public static void LogInfo(string msg, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0) => Write(LogLevel.Info, LogModuleType.Default, msg, null, memberName, sourceLineNumber);
 
-        public static void LogInfo(string msg, Exception ex) => Write(LogLevel.Info, LogModuleType.Default, msg, ex);
+        public static void LogInfo(string msg, Exception ex, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0) => Write(LogLevel.Info, LogModuleType.Default, msg, ex, memberName, sourceLineNumber);
 
-        public static void LogInfo(LogModuleType module, string msg) => Write(LogLevel.Info, module, msg, null);
+        public static void LogInfo(LogModuleType module, string msg, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0) => Write(LogLevel.Info, module, msg, null, memberName, sourceLineNumber);
 
-        public static void LogInfo(LogModuleType module, string msg, Exception ex) => Write(LogLevel.Info, module, msg, ex);
+        public static void LogInfo(LogModuleType module, string msg, Exception ex, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0) => Write(LogLevel.Info, module, msg, ex, memberName, sourceLineNumber);
 
-        public static void LogWarn(string msg) => Write(LogLevel.Warn, LogModuleType.Default, msg, null);
+        public static void LogWarn(string msg, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0) => Write(LogLevel.Warn, LogModuleType.Default, msg, null, memberName, sourceLineNumber);
 
-        public static void LogWarn(string msg, Exception ex) => Write(LogLevel.Warn, LogModuleType.Default, msg, ex);
+        public static void LogWarn(string msg, Exception ex, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0) => Write(LogLevel.Warn, LogModuleType.Default, msg, ex, memberName, sourceLineNumber);
 
-        public static void LogWarn(LogModuleType module, string msg) => Write(LogLevel.Warn, module, msg, null);
+        public static void LogWarn(LogModuleType module, string msg, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0) => Write(LogLevel.Warn, module, msg, null, memberName, sourceLineNumber);
 
-        public static void LogWarn(LogModuleType module, string msg, Exception ex) => Write(LogLevel.Warn, module, msg, ex);
+        public static void LogWarn(LogModuleType module, string msg, Exception ex, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0) => Write(LogLevel.Warn, module, msg, ex, memberName, sourceLineNumber);
 
-        public static void LogError(string msg) => Write(LogLevel.Error, LogModuleType.Default, msg, null);
+        public static void LogError(string msg, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0) => Write(LogLevel.Error, LogModuleType.Default, msg, null, memberName, sourceLineNumber);
 
-        public static void LogError(string msg, Exception ex) => Write(LogLevel.Error, LogModuleType.Default, msg, ex);
+        public static void LogError(string msg, Exception ex, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0) => Write(LogLevel.Error, LogModuleType.Default, msg, ex, memberName, sourceLineNumber);
 
-        public static void LogError(LogModuleType module, string msg) => Write(LogLevel.Error, module, msg, null);
+        public static void LogError(LogModuleType module, string msg, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0) => Write(LogLevel.Error, module, msg, null, memberName, sourceLineNumber);
 
-        public static void LogError(LogModuleType module, string msg, Exception ex) => Write(LogLevel.Error, module, msg, ex);
+        public static void LogError(LogModuleType module, string msg, Exception ex, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0) => Write(LogLevel.Error, module, msg, ex, memberName, sourceLineNumber);
 
-        private static void Write(LogLevel level, LogModuleType module, string msg, Exception ex)
+        private static void Write(LogLevel level, LogModuleType module, string msg, Exception ex, string memberName, int sourceLineNumber)
         {
             var logEvent = LogEventInfo.Create(level, _logger.Name, ex, null, msg);
             logEvent.Properties["module"] = module;
+            logEvent.Properties["caller"] = $"{memberName}:{sourceLineNumber}";
             _logger.Log(logEvent);
         }
     }
