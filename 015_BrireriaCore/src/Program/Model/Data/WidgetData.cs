@@ -1,6 +1,4 @@
-using MediaToolkit.Model;
 using Newtonsoft.Json;
-using Brireria.Base.Network.Models;
 using Brireria.Base.Uitls.Models;
 using Brireria.Base.Utils;
 using Brireria.Base.Utils.Helper;
@@ -9,12 +7,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
 using Brireria.Core.Program.Models.Enums;
-using Brireria.Base.Utils.Language;
-using Brireria.Base.Utils.Config;
 using Config;
-using static Brireria.Base.Utils.UpgrdeFwHelper;
 using Brireria.Base.Log;
-using Brireria.Base.Utils.Pool;
 using Brireria.Core.Program.Models.JsonModel;
 
 namespace Brireria.Core.Program.Model.Data

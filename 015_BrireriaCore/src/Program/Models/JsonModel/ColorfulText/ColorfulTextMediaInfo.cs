@@ -1,0 +1,6 @@
+namespace Brireria.Core.Program.Models.JsonModel.ColorfulText
+{
+    public class ColorfulTextMediaInfo
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Brireria.Core.Program.Models.JsonModel.RichText
+{
+    public class RichTextContent
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Brireria.Core.Program.Models.JsonModel.TimerMedia
+{
+    public class TimerMedia
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Brireria.Core.Program.Models.JsonModel.USBProgram
+{
+    public class ProgramInfo
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace Brireria.Core.Program.Models.JsonModel.WeatherMedia.RealTimeMedia
+{
+    public class RealTimeMediaInfo
+    {
+    }
+}

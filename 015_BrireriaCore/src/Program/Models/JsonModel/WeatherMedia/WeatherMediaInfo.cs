@@ -1,0 +1,6 @@
+namespace Brireria.Core.Program.Models.JsonModel.WeatherMedia
+{
+    public class WeatherMediaInfo
+    {
+    }
+}
