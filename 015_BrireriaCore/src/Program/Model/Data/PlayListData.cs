@@ -111,8 +111,16 @@ namespace Brireria.Core.Program.Model.Data
 
         public bool IsUsbPlugPlayProgram { get; set; }
 
+        [JsonIgnore]
         public bool IsSelected { get => _isSelected; set => SetProperty(ref _isSelected, value); }
         private bool _isSelected;
+
+        /// <summary>
+        /// 列表中是否显示
+        /// </summary>
+        [JsonIgnore]
+        public bool IsVisibility { get => _isVisibility; set => SetProperty(ref _isVisibility, value); }
+        private bool _isVisibility = true;
 
         /// <summary>
         /// 列表查询时库中的 TotalDuration 列（-1 为待回填），写入时同步到 TotalDuration
