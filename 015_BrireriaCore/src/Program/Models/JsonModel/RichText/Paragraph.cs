@@ -15,7 +15,7 @@ namespace Brireria.Core.Program.Models.JsonModel.RichText
 
         public int LetterSpacing { get; set; }
 
-        public int LineSpacing { get; set; }
+        public float LineSpacing { get; set; }
 
         public ObservableCollection<Line> Lines { get; set; } = new ObservableCollection<Line>();
     }
