@@ -23,7 +23,7 @@ namespace Brireria.Base.Log
             var fileTarget = new FileTarget(FileTargetName)
             {
                 FileName = Path.Combine(logFolder, "${shortdate}.log"),
-                Layout = "${longdate}|${level:uppercase=true}|${event-properties:item=module}|${event-properties:item=caller}|${message}${onexception:${newline}${exception:format=tostring}}",
+                Layout = "${longdate}|${level:uppercase=true}|${event-properties:item=module}|${message}|${event-properties:item=caller}${onexception:${newline}${exception:format=tostring}}",
                 Encoding = System.Text.Encoding.UTF8,
                 KeepFileOpen = false
             };
