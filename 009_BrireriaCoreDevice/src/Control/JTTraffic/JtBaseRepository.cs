@@ -24,7 +24,7 @@ public abstract class JtBaseRepository : BaseRepository
         return result != null && result.IsSuccess && recvData.TrafficData != null && recvData.TrafficData.Length > lenth;
     }
 
-    protected static void SetResultInvoke<T>(ResultData<JTData> result, Action<ResultData<T>>? onResult, T? res)
+    protected static void SetResultInvoke<T>(ResultData<JTData> result, Action<ResultData<T>>? onResult, T? res = default)
     {
         // Code, Sn and the original message are carried over from the traffic reply.
         var resultData = new ResultData<T>(result.Code, default)

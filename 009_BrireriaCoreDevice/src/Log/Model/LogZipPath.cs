@@ -1,0 +1,13 @@
+using Newtonsoft.Json;
+
+namespace Brireria.Core.Device.Log.Model
+{
+	/// <summary>
+	/// 设备日志压缩包在设备上的路径
+	/// </summary>
+	public class LogZipPath
+	{
+		[JsonProperty("zipUrl")]
+		public string ZipUrl { get; set; }
+	}
+}

@@ -1,0 +1,14 @@
+namespace brireria.Core.Device.Model.Publish.Enum
+{
+	/// <summary>
+	/// 发布文件类别
+	/// </summary>
+	public enum FileType
+	{
+		JSON,
+		CONFIG,
+		THUMBNAIL,
+		MEDIA,
+		FONT,
+	}
+}
