@@ -1,6 +1,8 @@
 using brireria.Core.Device.Control.Auth;
+using brireria.Core.Device.Control.Publish;
 using brireria.Core.Device.Model.Device;
 using Brireria.Core.Device.Control.JTTraffic;
+using Brireria.Core.Device.Control.Publish;
 using Brireria.Core.Device.Control.TbPublicSdk;
 using Brireria.Core.Device.Log;
 using Brireria.Core.Device.Model.JTTraffic;
@@ -28,6 +30,11 @@ namespace brireria.Core.Device
 		/// 交通（JT）设备才有
 		/// </summary>
 		public IJTRepository JTRepository => DeviceModel.IsJtDevice() ? new JTRepository(DeviceModel) : null;
+
+		/// <summary>
+		/// 交通（JT）设备走 JT 节目发布
+		/// </summary>
+		public IPublishRepository PublishRepository => DeviceModel.IsJtDevice() ? new JtPublishRepository(DeviceModel) : null;
 
 		public ITbPublicSdkCore TbPublicSdkCore => TbPublicSdkCoreFactory.Create();
 	}

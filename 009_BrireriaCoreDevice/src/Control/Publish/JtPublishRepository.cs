@@ -84,12 +84,12 @@ namespace brireria.Core.Device.Control.Publish
             _curFileIndex = _curFontFileIndex = 0;
             foreach (var fileDetail in fileDetailInfos)
             {
-                if (fileDetail.FileType == FileType.Media)
+                if (fileDetail.FileType == FileType.MEDIA)
                 {
                     _filePaths.Add(fileDetail.FileInfo.Path);
                     _allFileSize += fileDetail.FileInfo.FileSize;
                 }
-                else if (fileDetail.FileType == FileType.Font)
+                else if (fileDetail.FileType == FileType.FONT)
                 {
                     _fontFilePaths.Add(fileDetail);
                     _allFileSize += fileDetail.FileInfo.FileSize;
@@ -97,7 +97,7 @@ namespace brireria.Core.Device.Control.Publish
             }
 
             NLogHelper.LogDebug(LogModuleType.ViplexManager,
-                $"{DeviceModel.Sn} JT节目发布 _fontFilePaths.Count:{_fontFilePaths.Count}", "Publish");
+                $"{DeviceModel.Sn} JT节目发布 _fontFilePaths.Count:{_fontFilePaths.Count}");
 
             // Font uploads start only after CheckFontFile, with TransferNextFile passed as its
             // continuation.
@@ -188,8 +188,7 @@ namespace brireria.Core.Device.Control.Publish
                 {
                     NLogHelper.LogError(LogModuleType.ViplexManager,
                         $"{DeviceModel.Sn} JT UpdateFontInfo failed, fail publish. font={curFile?.FileInfo?.Name} " +
-                        $"code={result.Code} message={result.Message} original={result.OriginalMessage}",
-                        exceptionMessage: null, memberName: nameof(UpdateFontInfo));
+                        $"code={result.Code} message={result.Message} original={result.OriginalMessage}");
                     if (CheckIsCancel()) return;
                     // Failing to register a font that did upload ends the publish with code 6, and
                     // no later fonts or media are sent.
@@ -219,8 +218,7 @@ namespace brireria.Core.Device.Control.Publish
 
             NLogHelper.LogDebug(LogModuleType.ViplexManager,
                 $"{DeviceModel.Sn} JT节目发布 EndTransfer start jtProgramId={_jtPublishRequest.JtProgramId} " +
-                $"isPartiallyPublish={_jtPublishRequest.isPartiallyPublish} contextLen={_jtPublishRequest.Context?.Length ?? 0}",
-                memberName: nameof(EndTransfer));
+                $"isPartiallyPublish={_jtPublishRequest.isPartiallyPublish} contextLen={_jtPublishRequest.Context?.Length ?? 0}");
 
             // A partial update sends the content in a single RealTimeUpdate. A full publish chains
             // play list name, then content, then id, and each step runs only after the previous
@@ -243,7 +241,7 @@ namespace brireria.Core.Device.Control.Publish
 
         private void TransferFileResult(ResultData<GatewayFilePath> resultData)
         {
-            NLogHelper.LogDebug(LogModuleType.ViplexManager, DeviceModel.Sn + " 节目发布，UploadAsync:" + resultData.Message, memberName: nameof(TransferFileResult));
+            NLogHelper.LogDebug(LogModuleType.ViplexManager, DeviceModel.Sn + " 节目发布，UploadAsync:" + resultData.Message);
             if (resultData.IsSuccess)
             {
                 _curFileIndex++;
@@ -315,7 +313,7 @@ namespace brireria.Core.Device.Control.Publish
             var jtData = new JTData(InstructionCode.SetPlayProgramName, Encoding.UTF8.GetBytes(playList), new byte[] { 0xFF, 0xFF });
             GetJTData(jtData, (res) =>
             {
-                NLogHelper.LogDebug(LogModuleType.ViplexManager, DeviceModel.Sn + " JT节目发布 SendPlayList:" + res.Message, memberName: nameof(SendPlayList));
+                NLogHelper.LogDebug(LogModuleType.ViplexManager, DeviceModel.Sn + " JT节目发布 SendPlayList:" + res.Message);
                 var recvData = res.Data;
                 if (recvData != null && ValidateData(recvData, 0x12, 1, 1))
                 {
@@ -333,7 +331,7 @@ namespace brireria.Core.Device.Control.Publish
             var jtData = new JTData(InstructionCode.SetPlayProgramSend, Encoding.UTF8.GetBytes(context), new byte[] { 0x01, 0x00 });
             GetJTData(jtData, (res) =>
             {
-                NLogHelper.LogDebug(LogModuleType.ViplexManager, DeviceModel.Sn + " JT节目发布 SendContent:" + res.Message, memberName: nameof(SendContent));
+                NLogHelper.LogDebug(LogModuleType.ViplexManager, DeviceModel.Sn + " JT节目发布 SendContent:" + res.Message);
                 var recvData = res.Data;
                 if (recvData != null && ValidateData(recvData, 0xF9, 1, 1))
                 {
@@ -352,7 +350,7 @@ namespace brireria.Core.Device.Control.Publish
             var jtData = new JTData(InstructionCode.SetPlayListSend, null, new[] { (byte)id });
             GetJTData(jtData, (res) =>
             {
-                NLogHelper.LogDebug(LogModuleType.ViplexManager, DeviceModel.Sn + " JT节目发布 SendId:" + res.Message, memberName: nameof(SendId)); 
+                NLogHelper.LogDebug(LogModuleType.ViplexManager, DeviceModel.Sn + " JT节目发布 SendId:" + res.Message);
                 var recvData = res.Data;
                 if (recvData != null && ValidateData(recvData, 0x1C, 1, 1))
                 {
@@ -372,7 +370,7 @@ namespace brireria.Core.Device.Control.Publish
             GetJTData(jtData, (result) =>
             {
                 NLogHelper.LogDebug(LogModuleType.ViplexManager, DeviceModel.Sn +
-                    " JT节目发布 SendProgarmPartialUpdate:" + result.Message, memberName: nameof(SendProgarmPartialUpdate));
+                    " JT节目发布 SendProgarmPartialUpdate:" + result.Message);
                 var recvData = result.Data;
                 if (recvData != null && ValidateData(recvData, 0x89, 1, 1))
                 {
