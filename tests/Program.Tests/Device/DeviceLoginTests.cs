@@ -1,0 +1,175 @@
+using System.Net;
+using System.Net.Sockets;
+using brireria.Core.Device;
+using brireria.Core.Device.Control.Auth;
+using brireria.Core.Device.Model.Auth;
+using brireria.Core.Device.Model.Constant;
+using brireria.Core.Device.Model.Device;
+using Config;
+using Program.Tests.DB;
+using Xunit;
+
+namespace Program.Tests.Device
+{
+    [Collection(LocalDbCollection.Name)]
+    public class DeviceLoginTests : IDisposable
+    {
+        private const string Login = "/terminal/core/v1/login";
+        private const string Version = "/terminal/core/v1/version";
+        private const string SfConfig = "/terminal/core/v1/support/function/config";
+
+        private readonly DeviceDb _db = new();
+        private readonly GatewayStandIn _gateway = new();
+
+        public void Dispose()
+        {
+            _gateway.Dispose();
+            _db.Dispose();
+        }
+
+        /// <summary>The device as the list holds it: known to DeviceManager, pointing at the stand-in.</summary>
+        private DeviceModel ListedDevice(string sn, DeviceStatus status)
+        {
+            DeviceManager.Instance.TryMarkDeviceIpNotSet(sn, 7, "Screen");
+            DeviceManager.Instance.UpdateDeviceStatusInfo(sn, new DeviceUpdateModel(status));
+            DeviceManager.Instance.QueryDeviceModelsBySn(sn, out var device);
+            device.IpAddress = "127.0.0.1";
+            device.TerminalEntrancePortHttps = _gateway.Port;
+            return device;
+        }
+
+        private void DeviceAnswersVersionAndConfig(string region = "GLOBAL")
+        {
+            _gateway.Map("GET", Version, 200, "{\"systemVersion\":\"V1.2\",\"terminalMainVersion\":\"3.4\",\"supportRegion\":[{\"region\":\"" + region + "\"}]}");
+            _gateway.Map("GET", SfConfig, 200, "{\"configInfo\":{\"screenPower\":true,\"traffic\":{\"monitoring_Control\":true}}}");
+        }
+
+        [Fact]
+        public async Task LoggingInStoresTheTokenAndReturnsVersionAndCapabilities()
+        {
+            var device = ListedDevice("SN-LOGIN", DeviceStatus.Online);
+            _gateway.Map("POST", Login, 200, "{\"logined\":true,\"validition\":true,\"token\":\"tok-1\"}");
+            DeviceAnswersVersionAndConfig();
+
+            var result = await new DeviceControlRepositories(device).AuthRepository.ConnectAsync(true, "pw-1");
+
+            var success = Assert.IsType<ConnectSuccess>(result);
+            Assert.Equal(("tok-1", "pw-1", "V1.2"), (success.Token, success.Password, success.VersionInfo.SystemVersion));
+            Assert.True(success.SFConfig.ConfigInfo.ScreenPower);
+            var body = _gateway.For(Login).Single().Json;
+            Assert.Equal(("SN-LOGIN", "admin", "pw-1"), ((string)body["sn"], (string)body["username"], (string)body["password"]));
+            DeviceManager.Instance.QueryDeviceModelsBySn("SN-LOGIN", out var stored);
+            Assert.Equal(("tok-1", "admin"), (stored.Token, stored.user));
+            // the checks after the login carry the new token
+            Assert.Equal("tok-1", _gateway.For(Version).Single().Token);
+        }
+
+        [Theory]
+        [InlineData(200, "{\"logined\":false,\"validition\":false,\"errorCode\":21}", typeof(PasswordFail))]
+        [InlineData(200, "{\"logined\":false,\"validition\":false,\"waitingTime\":30}", typeof(ExplosionProofLogin))]
+        [InlineData(200, "{\"logined\":false,\"validition\":true}", typeof(Logined))]
+        [InlineData(500, "{}", typeof(OtherFail))]
+        public async Task ARefusedLoginIsReportedByItsCause(int status, string answer, Type expected)
+        {
+            var device = ListedDevice("SN-REFUSED", DeviceStatus.Online);
+            _gateway.Map("POST", Login, status, answer);
+
+            var result = await new DeviceControlRepositories(device).AuthRepository.ConnectAsync(false, "bad");
+
+            Assert.IsType(expected, result);
+            switch (result)
+            {
+                case PasswordFail fail: Assert.Equal(21, fail.ErrorCode); break;
+                case ExplosionProofLogin wait: Assert.Equal(30, wait.WaitingTime); break;
+                case OtherFail other: Assert.Equal(500, other.ErrorCode); break;
+            }
+            Assert.Empty(_gateway.For(Version));
+        }
+
+        [Fact]
+        public async Task VersionRegionAndCapabilityChecksDecideTheResult()
+        {
+            var device = ListedDevice("SN-CHECKS", DeviceStatus.Online);
+            _gateway.Map("POST", Login, 200, "{\"logined\":true,\"validition\":true,\"token\":\"t\"}");
+            var auth = new DeviceControlRepositories(device).AuthRepository;
+
+            // no version answer
+            Assert.IsType<GetVersionFail>(await auth.ConnectAsync(false, "pw"));
+            Assert.IsType<GetVersionFail>(auth.Connect(false, "pw"));
+
+            // a region list without GLOBAL must hold the region of the app language
+            DeviceAnswersVersionAndConfig("XX");
+            Assert.IsType<UnSupportRegion>(await auth.ConnectAsync(false, "pw"));
+            Assert.IsType<UnSupportRegion>(auth.Connect(false, "pw"));
+            DeviceAnswersVersionAndConfig(CommonAppConfig.AppCurrentLanguage.GetRegion());
+            Assert.IsType<ConnectSuccess>(await auth.ConnectAsync(false, "pw"));
+            Assert.IsType<ConnectSuccess>(auth.Connect(false, "pw"));
+
+            // no capability answer
+            _gateway.Map("GET", SfConfig, 404, "{}");
+            Assert.IsType<GetSFConfigFail>(await auth.ConnectAsync(false, "pw"));
+            Assert.IsType<GetSFConfigFail>(auth.Connect(false, "pw"));
+        }
+
+        [Fact]
+        public async Task ANetworkErrorIsRetriedThreeTimesUnlessTheDeviceIsOffline()
+        {
+            // a gateway port that accepts and drops every connection
+            var dropper = new TcpListener(IPAddress.Loopback, 0);
+            dropper.Start();
+            var attempts = 0;
+            _ = Task.Run(async () =>
+            {
+                while (true)
+                {
+                    using var client = await dropper.AcceptTcpClientAsync();
+                    Interlocked.Increment(ref attempts);
+                    client.Client.LingerState = new LingerOption(true, 0);
+                }
+            });
+            try
+            {
+                var online = ListedDevice("SN-RETRY", DeviceStatus.Online);
+                online.TerminalEntrancePortHttps = ((IPEndPoint)dropper.LocalEndpoint).Port;
+                var result = await new DeviceControlRepositories(online).AuthRepository.ConnectAsync(true, "pw", isRetry: true);
+                Assert.Equal((int)ErrorCode.SDK_LOGIN_FAIL_NETWORK_ERROR, Assert.IsType<OtherFail>(result).ErrorCode);
+                Assert.Equal(4, attempts);
+
+                Assert.IsType<OtherFail>(new DeviceControlRepositories(online).AuthRepository.Connect(true, "pw", isRetry: true));
+                Assert.Equal(8, attempts);
+
+                // without isRetry a network error is not retried
+                await new DeviceControlRepositories(online).AuthRepository.ConnectAsync(true, "pw");
+                Assert.Equal(9, attempts);
+
+                var offline = ListedDevice("SN-OFFLINE", DeviceStatus.Offline);
+                offline.TerminalEntrancePortHttps = online.TerminalEntrancePortHttps;
+                await new DeviceControlRepositories(offline).AuthRepository.ConnectAsync(true, "pw", isRetry: true);
+                Assert.Equal(10, attempts);
+            }
+            finally
+            {
+                dropper.Stop();
+            }
+        }
+
+        [Fact]
+        public async Task ChangingThePasswordSendsTheAccountWithTheToken()
+        {
+            var device = _gateway.Device("SN-PWD");
+            device.Token = "tok-9";
+            _gateway.Map("PUT", "/terminal/core/v1/login/account/modify", 200, "{}");
+
+            var result = await new DeviceControlRepositories(device).AuthRepository.ChangePwdAsync(
+                new ChangePwdReqData { username = "admin", oldPassword = "old", newPassword = "new" });
+
+            Assert.True(result.IsSuccess);
+            var request = _gateway.For("/terminal/core/v1/login/account/modify").Single();
+            Assert.Equal(("tok-9", "old", "new"), (request.Token, (string)request.Json["oldPassword"], (string)request.Json["newPassword"]));
+
+            _gateway.Map("PUT", "/terminal/core/v1/login/account/modify", 401, "{\"message\":\"token expired\"}");
+            var refused = await new DeviceControlRepositories(device).AuthRepository.ChangePwdAsync(new ChangePwdReqData());
+            Assert.Equal(401, refused.Code);
+        }
+    }
+}
