@@ -124,7 +124,16 @@ namespace Program.Tests.Device
                 {
                     using var client = await dropper.AcceptTcpClientAsync();
                     Interlocked.Increment(ref attempts);
-                    client.Client.LingerState = new LingerOption(true, 0);
+                    // read the request to its end so that closing sends no reset
+                    var stream = client.GetStream();
+                    var buffer = new byte[8192];
+                    var received = "";
+                    while (!received.Contains("\r\n\r\n") || !received.EndsWith("}"))
+                    {
+                        var n = await stream.ReadAsync(buffer);
+                        if (n == 0) break;
+                        received += System.Text.Encoding.UTF8.GetString(buffer, 0, n);
+                    }
                 }
             });
             try
