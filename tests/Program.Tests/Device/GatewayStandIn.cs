@@ -19,6 +19,7 @@ namespace Program.Tests.Device
         }
 
         private readonly ConcurrentDictionary<string, Func<Request, (int Status, string Json)>> _routes = new();
+        private readonly ConcurrentDictionary<string, byte[]> _files = new();
         private readonly LocalHttpServer _server;
 
         public ConcurrentQueue<Request> Requests { get; } = new();
@@ -37,6 +38,9 @@ namespace Program.Tests.Device
 
         public void Map(string method, string path, int status, string json) => Map(method, path, _ => (status, json));
 
+        /// <summary>A device file served at its path.</summary>
+        public void MapFile(string path, byte[] content) => _files[path] = content;
+
         public Request[] For(string path) => Requests.Where(r => r.Path == path).ToArray();
 
         private async Task HandleAsync(HttpListenerContext context)
@@ -45,6 +49,11 @@ namespace Program.Tests.Device
             var request = new Request(context.Request.HttpMethod, context.Request.Url!.AbsolutePath, context.Request.Url.Query,
                 context.Request.Headers["token"], body);
             Requests.Enqueue(request);
+            if (request.Method == "GET" && _files.TryGetValue(request.Path, out var file))
+            {
+                await LocalHttpServer.WriteAsync(context.Response, 200, "application/octet-stream", file);
+                return;
+            }
             if (!_routes.TryGetValue(request.Method + " " + request.Path, out var answer))
             {
                 await LocalHttpServer.WriteAsync(context.Response, 404, "application/json", Encoding.UTF8.GetBytes("{\"message\":\"not found\"}"));
