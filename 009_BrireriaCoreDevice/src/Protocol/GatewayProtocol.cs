@@ -145,7 +145,9 @@ namespace brireria.Core.Device.Protocol
 			{
 				try
 				{
-					callBack?.Invoke(t.Result);
+					callBack?.Invoke(t.IsCompletedSuccessfully
+						? t.Result
+						: ResultData<T>.Error(StatusCodesError, t.Exception?.GetBaseException().Message));
 				}
 				catch (Exception e)
 				{
