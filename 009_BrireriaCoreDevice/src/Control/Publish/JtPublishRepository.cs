@@ -97,7 +97,7 @@ namespace brireria.Core.Device.Control.Publish
             }
 
             NLogHelper.LogDebug(LogModuleType.ViplexManager,
-                $"{DeviceModel.Sn} JT节目发布 _fontFilePaths.Count:{_fontFilePaths.Count}");
+                $"{DeviceModel.Sn} JT节目发布 _fontFilePaths.Count:{_fontFilePaths.Count}", "Publish");
 
             // Font uploads start only after CheckFontFile, with TransferNextFile passed as its
             // continuation.
@@ -188,7 +188,8 @@ namespace brireria.Core.Device.Control.Publish
                 {
                     NLogHelper.LogError(LogModuleType.ViplexManager,
                         $"{DeviceModel.Sn} JT UpdateFontInfo failed, fail publish. font={curFile?.FileInfo?.Name} " +
-                        $"code={result.Code} message={result.Message} original={result.OriginalMessage}");
+                        $"code={result.Code} message={result.Message} original={result.OriginalMessage}",
+                        memberName: nameof(UpdateFontInfo));
                     if (CheckIsCancel()) return;
                     // Failing to register a font that did upload ends the publish with code 6, and
                     // no later fonts or media are sent.
@@ -218,7 +219,8 @@ namespace brireria.Core.Device.Control.Publish
 
             NLogHelper.LogDebug(LogModuleType.ViplexManager,
                 $"{DeviceModel.Sn} JT节目发布 EndTransfer start jtProgramId={_jtPublishRequest.JtProgramId} " +
-                $"isPartiallyPublish={_jtPublishRequest.isPartiallyPublish} contextLen={_jtPublishRequest.Context?.Length ?? 0}");
+                $"isPartiallyPublish={_jtPublishRequest.isPartiallyPublish} contextLen={_jtPublishRequest.Context?.Length ?? 0}",
+                memberName: nameof(EndTransfer));
 
             // A partial update sends the content in a single RealTimeUpdate. A full publish chains
             // play list name, then content, then id, and each step runs only after the previous
@@ -241,7 +243,7 @@ namespace brireria.Core.Device.Control.Publish
 
         private void TransferFileResult(ResultData<GatewayFilePath> resultData)
         {
-            NLogHelper.LogDebug(LogModuleType.ViplexManager, DeviceModel.Sn + " 节目发布，UploadAsync:" + resultData.Message);
+            NLogHelper.LogDebug(LogModuleType.ViplexManager, DeviceModel.Sn + " 节目发布，UploadAsync:" + resultData.Message, memberName: nameof(TransferFileResult));
             if (resultData.IsSuccess)
             {
                 _curFileIndex++;
@@ -313,7 +315,7 @@ namespace brireria.Core.Device.Control.Publish
             var jtData = new JTData(InstructionCode.SetPlayProgramName, Encoding.UTF8.GetBytes(playList), new byte[] { 0xFF, 0xFF });
             GetJTData(jtData, (res) =>
             {
-                NLogHelper.LogDebug(LogModuleType.ViplexManager, DeviceModel.Sn + " JT节目发布 SendPlayList:" + res.Message);
+                NLogHelper.LogDebug(LogModuleType.ViplexManager, DeviceModel.Sn + " JT节目发布 SendPlayList:" + res.Message, memberName: nameof(SendPlayList));
                 var recvData = res.Data;
                 if (recvData != null && ValidateData(recvData, 0x12, 1, 1))
                 {
@@ -331,7 +333,7 @@ namespace brireria.Core.Device.Control.Publish
             var jtData = new JTData(InstructionCode.SetPlayProgramSend, Encoding.UTF8.GetBytes(context), new byte[] { 0x01, 0x00 });
             GetJTData(jtData, (res) =>
             {
-                NLogHelper.LogDebug(LogModuleType.ViplexManager, DeviceModel.Sn + " JT节目发布 SendContent:" + res.Message);
+                NLogHelper.LogDebug(LogModuleType.ViplexManager, DeviceModel.Sn + " JT节目发布 SendContent:" + res.Message, memberName: nameof(SendContent));
                 var recvData = res.Data;
                 if (recvData != null && ValidateData(recvData, 0xF9, 1, 1))
                 {
@@ -350,7 +352,7 @@ namespace brireria.Core.Device.Control.Publish
             var jtData = new JTData(InstructionCode.SetPlayListSend, null, new[] { (byte)id });
             GetJTData(jtData, (res) =>
             {
-                NLogHelper.LogDebug(LogModuleType.ViplexManager, DeviceModel.Sn + " JT节目发布 SendId:" + res.Message);
+                NLogHelper.LogDebug(LogModuleType.ViplexManager, DeviceModel.Sn + " JT节目发布 SendId:" + res.Message, memberName: nameof(SendId)); 
                 var recvData = res.Data;
                 if (recvData != null && ValidateData(recvData, 0x1C, 1, 1))
                 {
@@ -370,7 +372,7 @@ namespace brireria.Core.Device.Control.Publish
             GetJTData(jtData, (result) =>
             {
                 NLogHelper.LogDebug(LogModuleType.ViplexManager, DeviceModel.Sn +
-                    " JT节目发布 SendProgarmPartialUpdate:" + result.Message);
+                    " JT节目发布 SendProgarmPartialUpdate:" + result.Message, memberName: nameof(SendProgarmPartialUpdate));
                 var recvData = result.Data;
                 if (recvData != null && ValidateData(recvData, 0x89, 1, 1))
                 {
