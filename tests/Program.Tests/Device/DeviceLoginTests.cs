@@ -6,6 +6,7 @@ using brireria.Core.Device.Model.Auth;
 using brireria.Core.Device.Model.Constant;
 using brireria.Core.Device.Model.Device;
 using Config;
+using Device.Standin;
 using Program.Tests.DB;
 using Xunit;
 
@@ -15,15 +16,15 @@ namespace Program.Tests.Device
     public class DeviceLoginTests : IDisposable
     {
         private const string Login = "/terminal/core/v1/login";
-        private const string Version = "/terminal/core/v1/version";
-        private const string SfConfig = "/terminal/core/v1/support/function/config";
+        private const string Version = DeviceStandin.VersionPath;
+        private const string SfConfig = DeviceStandin.FunctionConfigPath;
 
         private readonly DeviceDb _db = new();
-        private readonly GatewayStandIn _gateway = new();
+        private readonly DeviceStandin _device = new();
 
         public void Dispose()
         {
-            _gateway.Dispose();
+            _device.Dispose();
             _db.Dispose();
         }
 
@@ -34,79 +35,80 @@ namespace Program.Tests.Device
             DeviceManager.Instance.UpdateDeviceStatusInfo(sn, new DeviceUpdateModel(status));
             DeviceManager.Instance.QueryDeviceModelsBySn(sn, out var device);
             device.IpAddress = "127.0.0.1";
-            device.TerminalEntrancePortHttps = _gateway.Port;
+            device.TerminalEntrancePortHttps = _device.HttpPort;
             return device;
         }
 
-        private void DeviceAnswersVersionAndConfig(string region = "GLOBAL")
-        {
-            _gateway.Map("GET", Version, 200, "{\"systemVersion\":\"V1.2\",\"terminalMainVersion\":\"3.4\",\"supportRegion\":[{\"region\":\"" + region + "\"}]}");
-            _gateway.Map("GET", SfConfig, 200, "{\"configInfo\":{\"screenPower\":true,\"traffic\":{\"monitoring_Control\":true}}}");
-        }
+        private void DeviceAnswersVersionFor(string region) =>
+            _device.Store(Version, "{\"systemVersion\":\"V1.2\",\"terminalMainVersion\":\"3.4\",\"supportRegion\":[{\"region\":\"" + region + "\"}]}");
 
         [Fact]
         public async Task LoggingInStoresTheTokenAndReturnsVersionAndCapabilities()
         {
             var device = ListedDevice("SN-LOGIN", DeviceStatus.Online);
-            _gateway.Map("POST", Login, 200, "{\"logined\":true,\"validition\":true,\"token\":\"tok-1\"}");
-            DeviceAnswersVersionAndConfig();
+            (_device.Password, _device.Token) = ("pw-1", "tok-1");
+            DeviceAnswersVersionFor("GLOBAL");
 
             var result = await new DeviceControlRepositories(device).AuthRepository.ConnectAsync(true, "pw-1");
 
             var success = Assert.IsType<ConnectSuccess>(result);
             Assert.Equal(("tok-1", "pw-1", "V1.2"), (success.Token, success.Password, success.VersionInfo.SystemVersion));
             Assert.True(success.SFConfig.ConfigInfo.ScreenPower);
-            var body = _gateway.For(Login).Single().Json;
+            var body = _device.RequestsTo(Login).Single().Json();
             Assert.Equal(("SN-LOGIN", "admin", "pw-1"), ((string)body["sn"], (string)body["username"], (string)body["password"]));
             DeviceManager.Instance.QueryDeviceModelsBySn("SN-LOGIN", out var stored);
             Assert.Equal(("tok-1", "admin"), (stored.Token, stored.user));
             // the checks after the login carry the new token
-            Assert.Equal("tok-1", _gateway.For(Version).Single().Token);
+            Assert.Equal("tok-1", _device.RequestsTo(Version).Single().Token);
         }
 
         [Theory]
-        [InlineData(200, "{\"logined\":false,\"validition\":false,\"errorCode\":21}", typeof(PasswordFail))]
+        [InlineData(0, null, typeof(PasswordFail))]
         [InlineData(200, "{\"logined\":false,\"validition\":false,\"waitingTime\":30}", typeof(ExplosionProofLogin))]
         [InlineData(200, "{\"logined\":false,\"validition\":true}", typeof(Logined))]
         [InlineData(500, "{}", typeof(OtherFail))]
         public async Task ARefusedLoginIsReportedByItsCause(int status, string answer, Type expected)
         {
             var device = ListedDevice("SN-REFUSED", DeviceStatus.Online);
-            _gateway.Map("POST", Login, status, answer);
+            if (answer != null)
+            {
+                _device.Map("POST", Login, _ => DeviceResponse.Raw(status, answer));
+            }
 
             var result = await new DeviceControlRepositories(device).AuthRepository.ConnectAsync(false, "bad");
 
             Assert.IsType(expected, result);
             switch (result)
             {
-                case PasswordFail fail: Assert.Equal(21, fail.ErrorCode); break;
+                case PasswordFail fail: Assert.Equal(DeviceStandin.PasswordErrorCode, fail.ErrorCode); break;
                 case ExplosionProofLogin wait: Assert.Equal(30, wait.WaitingTime); break;
                 case OtherFail other: Assert.Equal(500, other.ErrorCode); break;
             }
-            Assert.Empty(_gateway.For(Version));
+            Assert.Empty(_device.RequestsTo(Version));
         }
 
         [Fact]
         public async Task VersionRegionAndCapabilityChecksDecideTheResult()
         {
             var device = ListedDevice("SN-CHECKS", DeviceStatus.Online);
-            _gateway.Map("POST", Login, 200, "{\"logined\":true,\"validition\":true,\"token\":\"t\"}");
+            _device.Password = "pw";
             var auth = new DeviceControlRepositories(device).AuthRepository;
 
             // no version answer
+            _device.Store(Version, null);
             Assert.IsType<GetVersionFail>(await auth.ConnectAsync(false, "pw"));
             Assert.IsType<GetVersionFail>(auth.Connect(false, "pw"));
 
             // a region list without GLOBAL must hold the region of the app language
-            DeviceAnswersVersionAndConfig("XX");
+            DeviceAnswersVersionFor("XX");
             Assert.IsType<UnSupportRegion>(await auth.ConnectAsync(false, "pw"));
             Assert.IsType<UnSupportRegion>(auth.Connect(false, "pw"));
-            DeviceAnswersVersionAndConfig(CommonAppConfig.AppCurrentLanguage.GetRegion());
+            DeviceAnswersVersionFor(CommonAppConfig.AppCurrentLanguage.GetRegion());
             Assert.IsType<ConnectSuccess>(await auth.ConnectAsync(false, "pw"));
             Assert.IsType<ConnectSuccess>(auth.Connect(false, "pw"));
 
             // no capability answer
-            _gateway.Map("GET", SfConfig, 404, "{}");
+            _device.Store(SfConfig, null);
             Assert.IsType<GetSFConfigFail>(await auth.ConnectAsync(false, "pw"));
             Assert.IsType<GetSFConfigFail>(auth.Connect(false, "pw"));
         }
@@ -165,18 +167,18 @@ namespace Program.Tests.Device
         [Fact]
         public async Task ChangingThePasswordSendsTheAccountWithTheToken()
         {
-            var device = _gateway.Device("SN-PWD");
-            device.Token = "tok-9";
-            _gateway.Map("PUT", "/terminal/core/v1/login/account/modify", 200, "{}");
+            var device = _device.Model("SN-PWD");
+            _device.Password = "old";
 
             var result = await new DeviceControlRepositories(device).AuthRepository.ChangePwdAsync(
                 new ChangePwdReqData { username = "admin", oldPassword = "old", newPassword = "new" });
 
             Assert.True(result.IsSuccess);
-            var request = _gateway.For("/terminal/core/v1/login/account/modify").Single();
-            Assert.Equal(("tok-9", "old", "new"), (request.Token, (string)request.Json["oldPassword"], (string)request.Json["newPassword"]));
+            var request = _device.RequestsTo("/terminal/core/v1/login/account/modify").Single();
+            Assert.Equal((_device.Token, "old", "new"), (request.Token, (string)request.Json()["oldPassword"], (string)request.Json()["newPassword"]));
 
-            _gateway.Map("PUT", "/terminal/core/v1/login/account/modify", 401, "{\"message\":\"token expired\"}");
+            // a stale token is refused
+            device.Token = "expired";
             var refused = await new DeviceControlRepositories(device).AuthRepository.ChangePwdAsync(new ChangePwdReqData());
             Assert.Equal(401, refused.Code);
         }

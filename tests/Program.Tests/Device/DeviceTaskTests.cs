@@ -13,6 +13,7 @@ using Brireria.Core.Device.Model.JTTraffic;
 using Brireria.Core.Device.Model.TbPublicSdk;
 using Brireria.Core.TaskCenter;
 using Brireria.Core.TaskCenter.Models.Entity;
+using Device.Standin;
 using Newtonsoft.Json;
 using Program.Tests.DB;
 using Xunit;
@@ -24,14 +25,14 @@ namespace Program.Tests.Device
     public class DeviceTaskTests : IDisposable
     {
         private readonly DeviceDb _db = new();
-        private readonly GatewayStandIn _gateway = new();
+        private readonly DeviceStandin _device = new();
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "devicetask-" + Guid.NewGuid().ToString("N"));
 
         public DeviceTaskTests() => Directory.CreateDirectory(_folder);
 
         public void Dispose()
         {
-            _gateway.Dispose();
+            _device.Dispose();
             _db.Dispose();
             Directory.Delete(_folder, true);
         }
@@ -39,20 +40,17 @@ namespace Program.Tests.Device
         [Fact]
         public async Task ThePublicSdkServerIsStartedStoppedAndRead()
         {
-            var device = _gateway.Device("SN-SDK");
+            var device = _device.Model("SN-SDK");
             var core = TbPublicSdkCoreFactory.Create();
-            _gateway.Map("PUT", "/terminal/core/v1/server/start/reverse", r => (200, r.Body));
-            _gateway.Map("PUT", "/terminal/core/v1/server/stop/reverse", 200, "{}");
-            _gateway.Map("GET", "/terminal/core/v1/server/reverse", 200, "{\"host\":\"sdk.example\",\"port\":9000,\"isEncrypt\":true}");
 
-            var started = await core.StartAsync(device, new TbPublicSdkConfig("10.0.0.9", 9000, 2500, false), CancellationToken.None);
+            var started = await core.StartAsync(device, new TbPublicSdkConfig("10.0.0.9", 9000, 2500, true), CancellationToken.None);
             Assert.Equal(("10.0.0.9", 9000, 2500L), (started.Data.Host, started.Data.Port, started.Data.Timeout));
             Assert.True((await core.StopAsync(device, CancellationToken.None)).IsSuccess);
             var read = await core.GetAsync(device, CancellationToken.None);
-            Assert.Equal(("sdk.example", true), (read.Data.Host, read.Data.IsEncrypt));
+            Assert.Equal(("10.0.0.9", true), (read.Data.Host, read.Data.IsEncrypt));
 
             // the start request waits config.Timeout milliseconds
-            _gateway.Map("PUT", "/terminal/core/v1/server/start/reverse", r => { Thread.Sleep(1500); return (200, "{}"); });
+            _device.Map("PUT", "/terminal/core/v1/server/start/reverse", r => { Thread.Sleep(1500); return DeviceResponse.Ok(new { }); });
             var late = await core.StartAsync(device, new TbPublicSdkConfig("10.0.0.9", 9000, 200, false), CancellationToken.None);
             Assert.Equal((int)ErrorCode.SDK_LOGIN_FAIL_NETWORK_ERROR, late.Code);
         }
@@ -63,14 +61,9 @@ namespace Program.Tests.Device
             var media = Path.Combine(_folder, "clip.mp4");
             File.WriteAllBytes(media, new byte[4096]);
             var uploads = 0;
-            _gateway.Map("PUT", "/terminal/tools/v1/file/uploadUseBinary", _ => ++uploads < 3 ? (500, "{}") : (200, "{\"filePath\":\"/sdcard/x\"}"));
-            _gateway.Map("POST", "/terminal/core/v1/traffic/tcp", r =>
-            {
-                var frame = JsonConvert.DeserializeObject<JTData>(r.Body)!.TrafficData;
-                var reply = frame[0] switch { 0x11 => (byte)0x12, 0xF8 => (byte)0xF9, _ => (byte)0x1C };
-                return (200, JsonConvert.SerializeObject(new JTData { TrafficData = new byte[] { reply, 0x01 } }));
-            });
-            var device = _gateway.Device("SN-PUB");
+            // the device fails the first two uploads
+            _device.Map("PUT", DeviceStandin.UploadPath, r => ++uploads < 3 ? DeviceResponse.Json(500, new { }) : DeviceResponse.Ok(new { filePath = "/sdcard/x" }));
+            var device = _device.Model("SN-PUB");
             device.SFConfig = new SupportedFunctionConfig { ConfigInfo = new() { Traffic = new() } };
             var done = new TaskCompletionSource<ResultData<string>>();
             var progress = new List<double>();
@@ -87,22 +80,19 @@ namespace Program.Tests.Device
             Assert.True(result.IsSuccess);
             // the duplicate file is sent once; the failed tries do not count twice
             Assert.Equal(3, uploads);
-            Assert.Equal("?targetDir=sdcard%2fnova%2fviplex_terminal%2fmedia&fileName=clip.mp4", _gateway.For("/terminal/tools/v1/file/uploadUseBinary").Last().Query);
+            Assert.Equal("?targetDir=sdcard%2fnova%2fviplex_terminal%2fmedia&fileName=clip.mp4", _device.RequestsTo(DeviceStandin.UploadPath).Last().Query);
             Assert.Equal(100, progress.Max());
-            var frames = _gateway.For("/terminal/core/v1/traffic/tcp").Select(r => JsonConvert.DeserializeObject<JTData>(r.Body)!.TrafficData[0]);
+            var frames = _device.RequestsTo("/terminal/core/v1/traffic/tcp").Select(r => JsonConvert.DeserializeObject<JTData>(r.Body)!.TrafficData[0]);
             Assert.Equal(new byte[] { 0x11, 0xF8, 0x1B }, frames);
         }
 
         [Fact]
         public void ASystemLogIsPackedOnTheDeviceThenDownloaded()
         {
-            var device = _gateway.Device("SN-LOG");
+            var device = _device.Model("SN-LOG");
             DeviceManager.Instance.TryMarkDeviceIpNotSet("SN-LOG", 1, "Screen");
             DeviceManager.Instance.QueryDeviceModelsBySn("SN-LOG", out var listed);
-            (listed.IpAddress, listed.TerminalEntrancePortHttps) = (device.IpAddress, device.TerminalEntrancePortHttps);
-            _gateway.Map("GET", "/terminal/core/v1/log/system/zip", 200, "{\"zipUrl\":\"/sdcard/logs/sys.zip\"}");
-            _gateway.Map("GET", "/terminal/core/v1/log/system/zip/status", 200, "{\"result\":true}");
-            _gateway.MapFile("/sdcard/logs/sys.zip", new byte[] { 1, 2, 3, 4 });
+            (listed.IpAddress, listed.TerminalEntrancePortHttps, listed.Token) = (device.IpAddress, device.TerminalEntrancePortHttps, device.Token);
 
             // the task center the download reads from is the one on this test's database
             typeof(DataAccessBase<TaskCenterEntity>).GetField("_dbPath", BindingFlags.NonPublic | BindingFlags.Instance)!
@@ -118,11 +108,11 @@ namespace Program.Tests.Device
             var ok = new DownLoadLogTask().DownLoadingLogNew("log-1", "SN-LOG", new CancellationTokenSource(), (s, _) => statuses.Add(s), r => finished = r);
 
             Assert.True(ok);
-            Assert.Equal(new byte[] { 1, 2, 3, 4 }, File.ReadAllBytes(Path.Combine(_folder, "sys.zip")));
+            Assert.Equal(_device.Files["/sdcard/logs/system.zip"], File.ReadAllBytes(Path.Combine(_folder, "system.zip")));
             Assert.True(finished.IsSuccess);
             Assert.Contains(CustomTaskStatus.Running, statuses);
             Assert.Contains(CustomTaskStatus.Transfer, statuses);
-            Assert.Equal("sys.zip", JsonConvert.DeserializeObject<DownLoadLogTask.DownloadModel>(new TaskCenterDB().QueryTaskByGuid("log-1").TaskContent).FileName);
+            Assert.Equal("system.zip", JsonConvert.DeserializeObject<DownLoadLogTask.DownloadModel>(new TaskCenterDB().QueryTaskByGuid("log-1").TaskContent).FileName);
             Assert.False(new DownLoadLogTask().DownLoadingLogNew("no-such-task", "SN-LOG", new CancellationTokenSource(), null, null));
         }
     }

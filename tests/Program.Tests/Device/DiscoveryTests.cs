@@ -4,19 +4,24 @@ using System.Net.Sockets;
 using System.Text;
 using Brireria.Base.Utils.Helper;
 using brireria.Core.Device.Discovery;
+using brireria.Core.Device.Model.Device;
+using Device.Standin;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace Program.Tests.Device
 {
     public class DiscoveryTests
     {
-        /// <summary>A device answer: the packet the program sends, turned into a search-info reply.</summary>
-        private static byte[] DeviceAnswer(string json)
+        /// <summary>The device's answer to the program's search packet.</summary>
+        private static byte[] DeviceAnswer(DeviceStandin device)
         {
-            var packet = new UdpPackageConvert().OnCreatePackage(Encoding.UTF8.GetBytes(json), 0, Encoding.UTF8.GetByteCount(json));
-            XBitConverter.ShortToBytes(packet, 10, 0x01);
-            XBitConverter.ShortToBytes(packet, 22, MiscHelper.CheckSum(packet, 0, 22));
-            return packet;
+            using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            udp.Client.ReceiveTimeout = 5000;
+            var search = new UdpPackageConvert().OnCreatePackage();
+            udp.Send(search, search.Length, new IPEndPoint(IPAddress.Loopback, device.DiscoveryPort));
+            var from = new IPEndPoint(IPAddress.Any, 0);
+            return udp.Receive(ref from);
         }
 
         [Fact]
@@ -42,17 +47,20 @@ namespace Program.Tests.Device
         public void OnlyAnIntactSearchInfoReplyIsParsed()
         {
             var convert = new UdpPackageConvert();
-            const string json = "{\"sn\":\"SN1\",\"width\":1920}";
+            using var device = new DeviceStandin("SN1");
+            var answer = DeviceAnswer(device);
 
-            Assert.Equal(json, convert.OnParsePackage(DeviceAnswer(json)));
+            var found = JsonConvert.DeserializeObject<SearchResultDeviceModel>(convert.OnParsePackage(answer));
+            Assert.Equal(("SN1", device.HttpPort), (found.sn, found.terminalEntrancePortHttps));
 
             // the program's own request is not an answer
+            const string json = "{\"sn\":\"SN1\",\"width\":1920}";
             Assert.Equal("", convert.OnParsePackage(convert.OnCreatePackage(Encoding.UTF8.GetBytes(json), 0, json.Length)));
-            var tampered = DeviceAnswer(json);
+            var tampered = answer.ToArray();
             tampered[30] ^= 0x01;
             Assert.Equal("", convert.OnParsePackage(tampered));
-            Assert.Equal("", convert.OnParsePackage(DeviceAnswer(json)[..^1]));
-            var badFlag = DeviceAnswer(json);
+            Assert.Equal("", convert.OnParsePackage(answer[..^1]));
+            var badFlag = answer.ToArray();
             badFlag[0] = 0;
             Assert.Equal("", convert.OnParsePackage(badFlag));
         }

@@ -5,6 +5,7 @@ using brireria.Core.Device.Model.Device;
 using Brireria.Core.Device.Control.JTTraffic.Crypto;
 using Brireria.Core.Device.Control.JTTraffic.Extension;
 using Brireria.Core.Device.Model.JTTraffic;
+using Device.Standin;
 using Newtonsoft.Json;
 using Program.Tests.DB;
 using Xunit;
@@ -18,31 +19,31 @@ namespace Program.Tests.Device
         private const string Udp = "/terminal/core/v1/traffic/udp";
 
         private readonly DeviceDb _db = new();
-        private readonly GatewayStandIn _gateway = new();
+        private readonly DeviceStandin _device = new();
 
         public void Dispose()
         {
-            _gateway.Dispose();
+            _device.Dispose();
             _db.Dispose();
         }
 
         /// <summary>A JT device: its capabilities carry the traffic block.</summary>
         private IJTRepository Jt(string sn)
         {
-            var device = _gateway.Device(sn);
+            var device = _device.Model(sn);
             device.SFConfig = new SupportedFunctionConfig { ConfigInfo = new() { Traffic = new() } };
             return new DeviceControlRepositories(device).JTRepository;
         }
 
-        /// <summary>Answers each frame on the path with the frame the reply function gives (null: HTTP 500).</summary>
+        /// <summary>The device answers each frame on the path with the frame the reply function gives (null: HTTP 500).</summary>
         private void Answer(string path, Func<byte[], byte[]> reply) =>
-            _gateway.Map("POST", path, r =>
+            _device.Map("POST", path, r =>
             {
                 var answer = reply(JsonConvert.DeserializeObject<JTData>(r.Body)!.TrafficData);
-                return answer == null ? (500, "{}") : (200, JsonConvert.SerializeObject(new JTData { TrafficData = answer }));
+                return answer == null ? DeviceResponse.Json(500, new { }) : DeviceResponse.Raw(200, JsonConvert.SerializeObject(new JTData { TrafficData = answer }));
             });
 
-        private byte[][] Sent(string path) => _gateway.For(path).Select(r => JsonConvert.DeserializeObject<JTData>(r.Body)!.TrafficData).ToArray();
+        private byte[][] Sent(string path) => _device.RequestsTo(path).Select(r => JsonConvert.DeserializeObject<JTData>(r.Body)!.TrafficData).ToArray();
 
         private static Task<T> Call<T>(Action<Action<T>> command)
         {
@@ -56,14 +57,6 @@ namespace Program.Tests.Device
         [Fact]
         public async Task ProgramContentIsSentAsPlaylistNameThenContentThenId()
         {
-            Answer(Tcp, frame => frame[0] switch
-            {
-                0x11 => Bytes(0x12, 0x01),
-                0xF8 => Bytes(0xF9, 0x01),
-                0x1B => Bytes(0x1C, 0x01),
-                _ => null
-            });
-
             var result = await Call<brireria.Core.Device.Model.Protocol.ResultData<bool>>(cb => Jt("SN-JT1").SetProgramContent(7, "[content]", cb));
 
             Assert.True(result.IsSuccess && result.Data);
@@ -83,17 +76,13 @@ namespace Program.Tests.Device
         public async Task RepliesAreParsedAndFailuresReportMinus1002()
         {
             var jt = Jt("SN-JT2");
-            Answer(Tcp, frame => frame[0] switch
-            {
-                0xB8 => Bytes(0xB9).Concat(Encoding.UTF8.GetBytes("[\"b.bin\",\"a.bin\"]")).ToArray(),
-                0xE6 => Bytes(0xE6, 0x01, 0x00, 0x01),
-                0xF3 => Bytes(0xF4, 0x01),
-                0xEF => Bytes(0xEF, 0x0C, 0x01, 0x03),
-                _ => null
-            });
+            _device.Files[JtTraffic.PartialUpdateFolder + "b.bin"] = Bytes(1);
+            _device.Files[JtTraffic.PartialUpdateFolder + "a.bin"] = Bytes(2);
+            _device.Jt.Settings[0xE6] = Bytes(0x01, 0x00, 0x01);
+            _device.Jt.Settings[0xEF] = Bytes(0x03);
 
             var files = await Call<brireria.Core.Device.Model.Protocol.ResultData<JtFileInfo>>(cb => jt.GetFileNameList(JtFileType.PartialUpdate, cb));
-            Assert.Equal(new[] { "b.bin", "a.bin" }, files.Data.FileNames);
+            Assert.Equal(new[] { "a.bin", "b.bin" }, files.Data.FileNames);
 
             var textBox = (await Call<brireria.Core.Device.Model.Protocol.ResultData<TextBoxInfo>>(jt.GetTextBoxInfo)).Data;
             Assert.Equal((true, false, true), (textBox.IsTextAntiAliasing, textBox.IsTextAdaptation, textBox.IsStreamingPlayback));
@@ -106,22 +95,21 @@ namespace Program.Tests.Device
             // device value 3 is reported one lower
             Assert.Equal(2, (await Call<brireria.Core.Device.Model.Protocol.ResultData<Encryption>>(jt.GetEncryption)).Data.Encry);
 
-            // the gateway refuses the switching-protocol frame
-            var protocol = await Call<brireria.Core.Device.Model.Protocol.ResultData<SwitchingProtocol>>(cb => jt.SetSwitchingProtocol(new SwitchingProtocol { Protocol = 2 }, cb));
-            Assert.Equal((-1002, (SwitchingProtocol)null), (protocol.Code, protocol.Data));
-            Assert.Equal(Bytes(0x04, 0x02), Sent(Udp).Single());
-
-            Answer(Udp, frame => Bytes(0x01, 0x01));
             var sdk = await Call<brireria.Core.Device.Model.Protocol.ResultData<PublicSdk>>(cb => jt.SetPublicSDK(new PublicSdk { IsClient = 1, IP = "192.168.1.2", Port = 8080 }, cb));
             Assert.True(sdk.IsSuccess);
-            Assert.Equal(Bytes(0x00, 0x01, 192, 168, 1, 2, 0x90, 0x1F), Sent(Udp).Last());
+            Assert.Equal(Bytes(0x00, 0x01, 192, 168, 1, 2, 0x90, 0x1F), Sent(Udp).Single());
+
+            // the gateway refuses the switching-protocol frame
+            Answer(Udp, frame => null);
+            var protocol = await Call<brireria.Core.Device.Model.Protocol.ResultData<SwitchingProtocol>>(cb => jt.SetSwitchingProtocol(new SwitchingProtocol { Protocol = 2 }, cb));
+            Assert.Equal((-1002, (SwitchingProtocol)null), (protocol.Code, protocol.Data));
+            Assert.Equal(Bytes(0x04, 0x02), Sent(Udp).Last());
         }
 
         [Fact]
         public async Task AnAcceptedEncryptionChangeIsKeptPerDevice()
         {
             var jt = Jt("SN-JT3");
-            Answer(Tcp, frame => frame[0] == 0x70 ? Bytes(0x71, 0x01) : null);
 
             var set = await Call<brireria.Core.Device.Model.Protocol.ResultData<Encryption>>(cb => jt.SetEncryption(
                 new Encryption { Encry = 1, Password = "p", PasswordKey = "abc", OldPasswordKey = "123456789" }, cb));
@@ -135,7 +123,7 @@ namespace Program.Tests.Device
             Assert.Equal("SN-JT3_0", row.SnKey);
 
             // replies of an encrypted device still arrive, unchanged
-            Answer(Tcp, frame => Bytes(0xE6, 0x01, 0x01, 0x01));
+            _device.Jt.Settings[0xE6] = Bytes(0x01, 0x01, 0x01);
             Assert.True((await Call<brireria.Core.Device.Model.Protocol.ResultData<TextBoxInfo>>(jt.GetTextBoxInfo)).Data.IsTextAdaptation);
 
             // a refused change keeps the stored setting; level 0 removes it

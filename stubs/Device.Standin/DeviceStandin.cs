@@ -1,0 +1,382 @@
+// Plain stand-in for the LED controller (a device/host that is not rebuilt): the device's HTTP gateway
+// (/terminal/...), its WebSocket push and its UDP discovery reply, all on 127.0.0.1, so that device jobs
+// run from tests. No firmware logic beyond keeping what was set and answering it.
+using System.Collections.Concurrent;
+using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace Device.Standin;
+
+/// <summary>
+/// One device. Usage: <c>using var device = new DeviceStandin("SN1");</c>, then point a DeviceModel at it:
+/// IpAddress = <see cref="IpAddress"/>, TerminalEntrancePortHttps = <see cref="HttpPort"/>,
+/// TerminalEntrancePortWebSocket = <see cref="WebSocketPort"/> (Token = <see cref="Token"/> to skip the login).
+/// Gateway: a route table (method + path → handler, <see cref="Map"/>). A path without a route falls back to
+/// the generic store: PUT/POST keep the JSON body under the path's resource name and answer it, GET answers
+/// what is kept (404 when nothing), DELETE forgets it; a GET outside /terminal/ reads a device file
+/// (<see cref="Files"/>). Every request but the login needs the token the login hands out (else 401).
+/// Every request is kept in <see cref="Requests"/>.
+/// </summary>
+public sealed class DeviceStandin : IDisposable
+{
+    public const string IpAddress = "127.0.0.1";
+    public const string VersionPath = "/terminal/core/v1/version";
+    public const string FunctionConfigPath = "/terminal/core/v1/support/function/config";
+    public const string UploadPath = "/terminal/tools/v1/file/uploadUseBinary";
+    private const string LoginPath = "/terminal/core/v1/login";
+    private const string FontPath = "/terminal/core/v1/update/font";
+
+    /// <summary>The login's errorCode for a wrong user or password (the code reads 10–12 as a password error).</summary>
+    public const int PasswordErrorCode = 10;
+
+    /// <summary>Path segments left out of a resource name: PUT …/server/start/reverse and GET …/server/reverse share one.</summary>
+    private static readonly HashSet<string> Verbs = new(StringComparer.OrdinalIgnoreCase) { "get", "set", "modify", "start", "stop" };
+
+    private readonly HttpListener _listener = new();
+    private readonly ConcurrentDictionary<string, Func<DeviceRequest, DeviceResponse>> _routes = new(StringComparer.OrdinalIgnoreCase);
+    private readonly ConcurrentDictionary<string, string> _store = new();
+    private readonly ConcurrentQueue<DeviceRequest> _requests = new();
+    private readonly ConcurrentDictionary<WebSocket, SemaphoreSlim> _sockets = new();
+    private readonly DiscoveryResponder _discovery;
+
+    /// <summary>Ports of 0 take free ones; the ports taken are in <see cref="HttpPort"/>, <see cref="WebSocketPort"/>, <see cref="DiscoveryPort"/>.</summary>
+    public DeviceStandin(string sn = "STANDIN0001", int httpPort = 0, int webSocketPort = 0, int discoveryPort = 0)
+    {
+        Sn = sn;
+        HttpPort = httpPort > 0 ? httpPort : FreePort();
+        WebSocketPort = webSocketPort > 0 ? webSocketPort : FreePort();
+        _listener.Prefixes.Add($"http://{IpAddress}:{HttpPort}/");
+        _listener.Prefixes.Add($"http://{IpAddress}:{WebSocketPort}/");
+        _listener.Start();
+        Jt = new JtTraffic(Files);
+        _discovery = new DiscoveryResponder(discoveryPort, SearchInfo);
+
+        Store(VersionPath, "{\"systemVersion\":\"V1.0.0\",\"systemVersionName\":\"standin\",\"terminalMainVersion\":\"1.0.0\",\"supportRegion\":[{\"region\":\"GLOBAL\"}]}");
+        Store(FunctionConfigPath, "{\"configInfo\":{\"isSupportWebsocket\":true,\"screenPower\":true,\"tbPublicSdk\":true,\"traffic\":{}}}");
+        Store(FontPath, "{\"fonts\":[],\"fontPath\":\"/sdcard/fonts\"}");
+        Map("POST", LoginPath, Login);
+        Map("PUT", "/terminal/core/v1/login/account/modify", ModifyAccount);
+        Map("PUT", "/terminal/core/v1/version/userinfo/modify", r => StoreAndAnswer("/terminal/core/v1/screen/name/address", r.Body));
+        Map("PUT", FontPath, UpdateFont);
+        Map("PUT", UploadPath, Upload);
+        Map("POST", UploadPath, Upload);
+        Map("POST", "/terminal/core/v1/traffic/tcp", Jt.Answer);
+        Map("POST", "/terminal/core/v1/traffic/udp", Jt.Answer);
+        foreach (var kind in new[] { "system", "running" })
+        {
+            Map("GET", $"/terminal/core/v1/log/{kind}/zip", _ => PackLog(kind));
+            Map("GET", $"/terminal/core/v1/log/{kind}/zip/status", _ => DeviceResponse.Ok(new { result = true }));
+        }
+
+        _ = Task.Run(LoopAsync);
+    }
+
+    public string Sn { get; }
+
+    public int HttpPort { get; }
+
+    public int WebSocketPort { get; }
+
+    public int DiscoveryPort => _discovery.Port;
+
+    public string User { get; set; } = "admin";
+
+    public string Password { get; set; } = "123456";
+
+    /// <summary>The token a login hands out and every other request must carry.</summary>
+    public string Token { get; set; } = "standin-token";
+
+    /// <summary>Device files by path ("/sdcard/…"): uploads land here, downloads read here.</summary>
+    public ConcurrentDictionary<string, byte[]> Files { get; } = new();
+
+    /// <summary>State behind the JT traffic frames.</summary>
+    public JtTraffic Jt { get; }
+
+    public IReadOnlyCollection<DeviceRequest> Requests => _requests.ToArray();
+
+    public DeviceRequest[] RequestsTo(string path) => _requests.Where(r => r.Path == path).ToArray();
+
+    /// <summary>Adds or replaces the handler of a method and path.</summary>
+    public void Map(string method, string path, Func<DeviceRequest, DeviceResponse> handler) => _routes[method + " " + path] = handler;
+
+    /// <summary>Keeps a JSON text as the path's resource (what a GET answers); null forgets it.</summary>
+    public void Store(string path, string json)
+    {
+        if (json == null)
+        {
+            _store.TryRemove(ResourceName(path), out _);
+        }
+        else
+        {
+            _store[ResourceName(path)] = json;
+        }
+    }
+
+    /// <summary>The JSON text kept for the path's resource (null when nothing).</summary>
+    public string Stored(string path) => _store.TryGetValue(ResourceName(path), out var json) ? json : null;
+
+    /// <summary>Sends { "topic": topic, "data": data } to every open WebSocket; returns how many got it.</summary>
+    public int PushTopic(string topic, object data)
+    {
+        var message = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(new { topic, data }));
+        var sent = 0;
+        foreach (var (socket, gate) in _sockets)
+        {
+            gate.Wait();
+            try
+            {
+                socket.SendAsync(message, WebSocketMessageType.Text, true, CancellationToken.None).GetAwaiter().GetResult();
+                sent++;
+            }
+            catch (Exception)
+            {
+                // the client went away
+            }
+            finally
+            {
+                gate.Release();
+            }
+        }
+
+        return sent;
+    }
+
+    private static string ResourceName(string path) =>
+        "/" + string.Join('/', path.Split('?')[0].Split('/', StringSplitOptions.RemoveEmptyEntries).Where(s => !Verbs.Contains(s)));
+
+    private static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    private async Task LoopAsync()
+    {
+        while (_listener.IsListening)
+        {
+            HttpListenerContext context;
+            try
+            {
+                context = await _listener.GetContextAsync().ConfigureAwait(false);
+            }
+            catch
+            {
+                return;
+            }
+
+            _ = Task.Run(() => HandleAsync(context));
+        }
+    }
+
+    private async Task HandleAsync(HttpListenerContext context)
+    {
+        try
+        {
+            if (context.Request.IsWebSocketRequest)
+            {
+                await ServeWebSocketAsync(context).ConfigureAwait(false);
+                return;
+            }
+
+            using var body = new MemoryStream();
+            await context.Request.InputStream.CopyToAsync(body).ConfigureAwait(false);
+            var request = new DeviceRequest
+            {
+                Method = context.Request.HttpMethod,
+                Path = Uri.UnescapeDataString(context.Request.Url!.AbsolutePath),
+                Query = context.Request.Url.Query,
+                Token = context.Request.Headers["token"] ?? "",
+                Content = body.ToArray(),
+            };
+            _requests.Enqueue(request);
+
+            var response = Answer(request);
+            context.Response.StatusCode = response.Status;
+            context.Response.ContentType = response.ContentType;
+            context.Response.ContentLength64 = response.Content.Length;
+            await context.Response.OutputStream.WriteAsync(response.Content).ConfigureAwait(false);
+        }
+        catch
+        {
+            // the client went away
+        }
+        finally
+        {
+            try { context.Response.Close(); } catch { }
+        }
+    }
+
+    private DeviceResponse Answer(DeviceRequest request)
+    {
+        if (!(request.Method == "POST" && request.Path == LoginPath) && request.Token != Token)
+        {
+            return DeviceResponse.Json(401, new { message = "token invalid" });
+        }
+
+        if (_routes.TryGetValue(request.Method + " " + request.Path, out var handler))
+        {
+            return handler(request);
+        }
+
+        if (request.Method == "GET" && !request.Path.StartsWith("/terminal/", StringComparison.Ordinal))
+        {
+            return Files.TryGetValue(request.Path, out var file) ? DeviceResponse.File(file) : DeviceResponse.NotFound();
+        }
+
+        switch (request.Method)
+        {
+            case "GET":
+                var json = Stored(request.Path);
+                return json == null ? DeviceResponse.NotFound() : DeviceResponse.Raw(200, json);
+            case "PUT":
+            case "POST":
+                return StoreAndAnswer(request.Path, request.Body);
+            case "DELETE":
+                Store(request.Path, null);
+                return DeviceResponse.Raw(200, "");
+            default:
+                return DeviceResponse.NotFound();
+        }
+    }
+
+    /// <summary>An empty body keeps what is stored (a "stop" carries none); the answer is what is kept.</summary>
+    private DeviceResponse StoreAndAnswer(string path, string json)
+    {
+        if (!string.IsNullOrWhiteSpace(json))
+        {
+            Store(path, json);
+        }
+
+        return DeviceResponse.Raw(200, Stored(path));
+    }
+
+    private DeviceResponse Login(DeviceRequest request)
+    {
+        var body = JsonNode.Parse(request.Body);
+        if ((string)body?["username"] != User || (string)body?["password"] != Password)
+        {
+            return DeviceResponse.Ok(new { logined = false, validition = false, errorCode = PasswordErrorCode, waitingTime = 0 });
+        }
+
+        return DeviceResponse.Ok(new { logined = true, validition = true, token = Token });
+    }
+
+    private DeviceResponse ModifyAccount(DeviceRequest request)
+    {
+        var body = JsonNode.Parse(request.Body);
+        if ((string)body?["oldPassword"] != Password)
+        {
+            return DeviceResponse.Json(406, new { errorCode = PasswordErrorCode, message = "password verification failed" });
+        }
+
+        Password = (string)body["newPassword"];
+        return DeviceResponse.Ok(new { });
+    }
+
+    /// <summary>{ fonts, isAdd }: adds to the device's fonts, or replaces them.</summary>
+    private DeviceResponse UpdateFont(DeviceRequest request)
+    {
+        var stored = JsonNode.Parse(Stored(FontPath) ?? "{}")!.AsObject();
+        var body = JsonNode.Parse(request.Body);
+        if ((bool?)body?["isAdd"] != true || stored["fonts"] == null)
+        {
+            stored["fonts"] = new JsonArray();
+        }
+
+        foreach (var font in body?["fonts"]?.AsArray() ?? new JsonArray())
+        {
+            stored["fonts"]!.AsArray().Add(font?.DeepClone());
+        }
+
+        Store(FontPath, stored.ToJsonString());
+        return DeviceResponse.Raw(200, "");
+    }
+
+    /// <summary>?targetDir=…&amp;fileName=…, the file's bytes as the body; answers { filePath }.</summary>
+    private DeviceResponse Upload(DeviceRequest request)
+    {
+        var path = "/" + (request.QueryValue("targetDir").Trim('/') + "/" + request.QueryValue("fileName")).TrimStart('/');
+        Files[path] = request.Content;
+        return DeviceResponse.Ok(new { filePath = path });
+    }
+
+    /// <summary>Packs a small log archive on the "device" and answers its path.</summary>
+    private DeviceResponse PackLog(string kind)
+    {
+        var path = $"/sdcard/logs/{kind}.zip";
+        using var zip = new MemoryStream();
+        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+        using (var writer = new StreamWriter(archive.CreateEntry(kind + ".log").Open()))
+        {
+            writer.Write($"{Sn} {kind} log");
+        }
+
+        Files[path] = zip.ToArray();
+        return DeviceResponse.Ok(new { zipUrl = path });
+    }
+
+    private object SearchInfo() => new
+    {
+        sn = Sn,
+        productName = "Standin",
+        platform = "standin",
+        aliasName = Sn,
+        key = "",
+        width = 1920,
+        height = 1080,
+        maxWidth = 4096,
+        ftpPort = 0,
+        tcpPort = 0,
+        syssetFtpPort = 0,
+        syssetTcpPort = 0,
+        terminalEntrancePortHttps = HttpPort,
+        terminalEntrancePortWebSocket = WebSocketPort,
+        modelId = 0,
+        privacy = false,
+        ipBeans = new[] { new { ip = IpAddress, type = 0 } },
+    };
+
+    private async Task ServeWebSocketAsync(HttpListenerContext context)
+    {
+        var socket = (await context.AcceptWebSocketAsync(null).ConfigureAwait(false)).WebSocket;
+        _sockets[socket] = new SemaphoreSlim(1);
+        var buffer = new byte[4096];
+        try
+        {
+            // read until the client closes (what it sends is not used)
+            while (socket.State == WebSocketState.Open)
+            {
+                var received = await socket.ReceiveAsync(buffer, CancellationToken.None).ConfigureAwait(false);
+                if (received.MessageType == WebSocketMessageType.Close)
+                {
+                    await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None).ConfigureAwait(false);
+                }
+            }
+        }
+        finally
+        {
+            _sockets.TryRemove(socket, out _);
+            socket.Dispose();
+        }
+    }
+
+    public void Dispose()
+    {
+        foreach (var socket in _sockets.Keys)
+        {
+            socket.Abort();
+        }
+
+        _listener.Stop();
+        _listener.Close();
+        _discovery.Dispose();
+    }
+}
