@@ -18,15 +18,12 @@ using Brireria.Core.Program.Models.JsonModel.DataBase;
 using Brireria.Core.Program.Models.JsonModel.Office;
 using Brireria.Core.Program.Models.JsonModel.RichText;
 using Brireria.Core.Program.Models.JsonModel.Table;
-using Brireria.Core.Program.Models.JsonModel.TableItem;
 using Brireria.Base.Log;
 using Brireria.Base.Uitls;
 using Brireria.Base.Utils;
 using Brireria.Base.Utils.Helper;
-using Brireria.Core.Data;
 using Brireria.ProgramManager.Models.JsonModel;
 using Config;
-using Brireria.Core.Base.Model.Platform;
 using brireria.Core.Device.Model.Device;
 using brireria.Core.Device.Model.Publish;
 using Brireria.Core.Program.Model;
@@ -34,9 +31,9 @@ using Brireria.Core.Program.Watermark;
 using Brireria.UI.Program.Models;
 using DeviceModel = brireria.Core.Device.Model.Device.DeviceModel;
 using FileInfo = brireria.Core.Device.Model.Publish.FileInfo;
+using TextAttribute = Brireria.Core.Program.Models.JsonModel.RichText.TextAttribute;
+using Paragraph = System.Windows.Documents.Paragraph;
 using Brireria.Base.Threading;
-using Brireria.Core.Base.Model;
-using Brireria.Base.Model.Data;
 
 namespace Brireria.Core.Program.Convert
 {
@@ -513,7 +510,7 @@ namespace Brireria.Core.Program.Convert
                 var list = ConvertPlaylist(playListData, deviceModel);
                 if (list == null)
                 {
-                    NLogHelper.LogError(LogModuleType.Publish, "ScheduleData ConvertPlaylist playListData == null", null);
+                    NLogHelper.LogError(LogModuleType.Publish, "ScheduleData ConvertPlaylist playListData == null");
                     // Stops at the first failure. Later playlists are left out of the result and
                     // so get no relation and no file.
                     break;
@@ -1407,7 +1404,7 @@ namespace Brireria.Core.Program.Convert
                 // Unnamed segments are skipped.
                 if (string.IsNullOrWhiteSpace(segment.Name)) continue;
                 
-                string splitPath = CommonFolderHelper.GetVideoSplitPath(segment.Name);
+                string splitPath = CommonFolderHelper.GetVideoSplitPath(segment.Name, false);
                 // A segment whose file is missing is still listed, with size 0.
                 long fileSize = File.Exists(splitPath) ? FileManager.GetFileSizeByFilePath(splitPath) : 0L;
                 
@@ -1484,7 +1481,7 @@ namespace Brireria.Core.Program.Convert
                         OfficeData? officeData = wm.GetMetadata<OfficeData>();
                         if (officeData == null)
                         {
-                            NLogHelper.LogError(LogModuleType.Publish, "GetMetadata == null", null);
+                            NLogHelper.LogError(LogModuleType.Publish, "GetMetadata == null");
                             continue;
                         }
                         // Export also ships the Office source file, with Md5 taken from
@@ -2824,7 +2821,7 @@ namespace Brireria.Core.Program.Convert
                 OfficeData? officeData = wm.GetMetadata<OfficeData>();
                 if (officeData == null)
                 {
-                    NLogHelper.LogError(LogModuleType.Publish, "GetMetadata == null", null);
+                    NLogHelper.LogError(LogModuleType.Publish, "GetMetadata == null");
                     return null;
                 }
                 PictureList pictureListData = new PictureList()

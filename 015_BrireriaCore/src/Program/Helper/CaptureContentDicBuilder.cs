@@ -70,10 +70,10 @@ internal static class CaptureContentDicBuilder
         // values beyond int range throw OverflowException.
         layoutDic = new Dictionary<string, object?>
         {
-            { "x", Convert.ToInt32(layout.xNum) },
-            { "y", Convert.ToInt32(layout.yNum) },
-            { "width", Convert.ToInt32(layout.widthNum) },
-            { "height", Convert.ToInt32(layout.heightNum) }
+            { "x", System.Convert.ToInt32(layout.xNum) },
+            { "y", System.Convert.ToInt32(layout.yNum) },
+            { "width", System.Convert.ToInt32(layout.widthNum) },
+            { "height", System.Convert.ToInt32(layout.heightNum) }
         };
         return true;
     }

@@ -5,15 +5,10 @@ using System.Linq;
 using System.Windows.Markup;
 using Brireria.Base.Uitls.Models;
 using Brireria.Base.TrackingPoint;
-using Brireria.Base.Utils.Services;
-using Brireria.Base.Utils.Windows;
-using Brireria.Base.Utils.Entensions;
 using Config;
+using Config.Models;
 using Newtonsoft.Json;
-using Brireria.Base.TrackingPoint.Model;
 using Brireria.Base.Utils.Helper;
-using Brireria.Base.Utils.Entensions.LoginProject;
-using Brireria.Base.Utils.Entensions.Result;
 using Brireria.Core.Program.Helper;
 using Newtonsoft.Json.Linq;
 
@@ -78,7 +73,7 @@ namespace Brireria.UI.Program.Models
                     {
                         // The default font shows a fixed localized label even when a display name
                         // was set.
-                        return CommonAppConfig.AppCurrentLanguage == LanguageType.CHINESE_SIMPLIFIED ? "默认字体" : "Default Font";
+                        return CommonAppConfig.AppCurrentLanguage == LanguageType.ZH ? "默认字体" : "Default Font";
                     }
 
                     // A non-empty set name wins over any FamilyNames lookup.
@@ -96,7 +91,7 @@ namespace Brireria.UI.Program.Models
                         // 对于材质编辑里的默认字体，使用友好名称
                         if (FontFamilyName == CustomFontManager.DefaultFontName)
                         {
-                            result = CommonAppConfig.AppCurrentLanguage == LanguageType.CHINESE_SIMPLIFIED ? "默认字体" : "Default Font";
+                            result = CommonAppConfig.AppCurrentLanguage == LanguageType.ZH ? "默认字体" : "Default Font";
                         }
                         else
                         {
@@ -148,7 +143,7 @@ namespace Brireria.UI.Program.Models
                                     if (isValidName)
                                     {
                                         // 当前语言为英文时，不使用包含中文字符的名称
-                                        bool isEnglishNeeded = CommonAppConfig.AppCurrentLanguage == LanguageType.ENGLISH;
+                                        bool isEnglishNeeded = CommonAppConfig.AppCurrentLanguage == LanguageType.EN;
                                         bool isChineseName = ContainsChineseCharacters(languageName);
 
                                         // An English UI rejects a name containing CJK ideographs
@@ -160,7 +155,7 @@ namespace Brireria.UI.Program.Models
                                         }
                                     }
                                 }
-                                else if (CommonAppConfig.AppCurrentLanguage == LanguageType.CHINESE_SIMPLIFIED && FontFamily.FamilyNames.Count > 0)
+                                else if (CommonAppConfig.AppCurrentLanguage == LanguageType.ZH && FontFamily.FamilyNames.Count > 0)
                                 {
                                     // 回退到简体中文名称，优先 zh-cn，然后 zh-hans / zh-sg
                                     string fallbackChineseName = null;
