@@ -5,6 +5,7 @@ using Brireria.Base.Utils.Helper;
 using brireria.Core.Device.Model.Device;
 using Brireria.Core.Program.Convert;
 using Brireria.Core.Program.Model.Data;
+using Brireria.Core.Program.Models.Enums;
 using Brireria.Core.Program.Overspec;
 using Brireria.Core.Program.Overspec.DAL;
 using Brireria.Core.Program.Overspec.VideoSplit;
@@ -20,6 +21,8 @@ using MediaInfo = Brireria.Core.Program.Overspec.DAL.MediaInfo;
 
 namespace Brireria.Core.Program.Overspec
 {
+    using Helper = Brireria.Base.Utils.Helper;
+
     /// <summary>
     /// Runs the pre-publish media pipeline for a set of playlists: rotation, over-spec ruling,
     /// transcoding, optional split, and picture resizing. Counters and probe caches are instance
@@ -1153,7 +1156,7 @@ namespace Brireria.Core.Program.Overspec
 
         private static void ReportRotateProgress(PublishPreprocessCallback? progressCallback, int completed, int total)
         {
-            var schedule = VideoRotationCbbCallback.ComputeSchedule(completed, total);
+            var schedule = VideoRotationCbbCallback.ComputeSchedule(completed, total, 0);
             progressCallback?.Invoke(PublishMediaProgress.Rotating(schedule));
         }
 

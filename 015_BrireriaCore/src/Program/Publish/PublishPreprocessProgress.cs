@@ -5,21 +5,6 @@ using brireria.Core.Device.Control.Publish;
 using Brireria.Core.TaskCenter;
 
 /// <summary>
-/// 发布节目文件预处理子阶段。
-/// </summary>
-public enum PublishPreprocessPhase
-{
-    /// <summary>
-    /// 文件预处理阶段，该阶段处于发布过程的[0, 30]%百分比
-    /// </summary>
-    Transcoding = 1,
-    /// <summary>
-    /// 共享盘节目同步阶段，该阶段处于发布过程的[0, 30]%百分比
-    /// </summary>
-    Syncing = 2
-}
-
-/// <summary>
 /// 节目发布预处理进度。
 /// </summary>
 /// <remarks>

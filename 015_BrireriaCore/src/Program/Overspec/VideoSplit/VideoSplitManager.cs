@@ -18,8 +18,7 @@ using Brireria.Core.Program.Overspec.DAL;
 using Brireria.Core.Program.Publish;
 using Brireria.Core.TaskCenter;
 using Brireria.ProgramManager.Models.JsonModel;
-using Brireria.ProgramManager.Models.ProgramManager.JsonModel;
-using BRIRERIA.Modules.Program.Publish;
+using MediaInfo = Brireria.Core.Program.Overspec.DAL.MediaInfo;
 
 namespace Brireria.Core.Program.Overspec.VideoSplit;
 
