@@ -4,6 +4,7 @@ using Brireria.Base.Uitls;
 using Brireria.Base.Utils.Helper;
 using brireria.Core.Device.Model.Device;
 using Brireria.Core.Program.Convert;
+using Brireria.Core.Program.Helper;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models.Enums;
 using Brireria.Core.Program.Overspec;
@@ -1633,7 +1634,7 @@ namespace Brireria.Core.Program.Overspec
             // on an unparsable progress string, or on any non-zero code. Cancellation does not set
             // Flag by itself, so the wait ends only when a later callback reports completion or an
             // error.
-            Helper.WaitForFlag.WaitForSomeFlag(1, ref Flag);
+            WaitForFlag.WaitForSomeFlag(1, ref Flag);
 
             return overSpecCode;
         }

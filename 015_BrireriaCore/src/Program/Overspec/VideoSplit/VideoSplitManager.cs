@@ -13,6 +13,7 @@ using Brireria.Base.Overspec;
 using Brireria.Base.Uitls;
 using Brireria.Base.Utils.Helper;
 using Brireria.Core.Device.Log;
+using Brireria.Core.Program.Helper;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Overspec.DAL;
 using Brireria.Core.Program.Publish;
