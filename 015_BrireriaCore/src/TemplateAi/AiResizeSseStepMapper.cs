@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text.Json;
+using Brireria.Base.Network.Http.Sse;
 
 namespace Brireria.Core.TemplateAi
 {

@@ -7,7 +7,6 @@ using Brireria.Core.Program.Models.Enums;
 using Brireria.Core.Program.Models.JsonModel;
 using Brireria.Core.Program.Models.JsonModel.ColorfulText;
 using Brireria.Core.Program.Models.JsonModel.RichText;
-using Brireria.Core.Program.Helper;
 using Brireria.Core.Program.PolotnoImport.Model;
 
 namespace Brireria.Core.Program.PolotnoImport.Scale;
