@@ -1,4 +1,5 @@
 using Brireria.Base.Network.Http.Sse;
+using Brireria.Core.Program.Model.Data;
 using Brireria.Core.TemplateAi;
 using CloudPlatform.Standin;
 using Xunit;
@@ -203,6 +204,41 @@ namespace Program.Tests.Core.TemplateAi
             Assert.Equal(0, Map("stage_done", "{\"stepName\":5}"));
             Assert.Null(Map("narration"));
             Assert.Null(Map("narration", "{\"text\":\"hi\"}"));
+        }
+        [Fact]
+        public void AppliedResultReplacesThePageButKeepsTheSceneIdentity()
+        {
+            var core = new TemplateSceneCore();
+            var oldPageUuid = Guid.NewGuid();
+            var old = new SceneData { Uuid = Guid.NewGuid(), Name = "Scene 1", OrderNumber = 2, Thumbnail = "t.jpg", Page = new PageData { Uuid = oldPageUuid, Name = "Page 1" } };
+            var playList = new PlayListData { Width = 1080, Height = 1920 };
+            playList.SceneItems.Add(old);
+
+            var container = new WidgetContainerData { Uuid = Guid.NewGuid() };
+            container.Contents.Widgets.Add(new WidgetData { ZOrder = 7 });
+            container.Contents.Widgets.Add(new WidgetData { ZOrder = 7 });
+            var imported = new SceneData { Uuid = Guid.NewGuid(), Name = "AI", Duration = 5000, PolotnoDesignWidth = 1000, PolotnoDesignHeight = 500, Page = new PageData { Uuid = Guid.NewGuid() } };
+            imported.Page.WidgetContainers.Add(container);
+
+            Assert.True(core.ReplacePageContent(playList, 0, imported));
+
+            var now = playList.SceneItems[0];
+            Assert.NotSame(imported, now);
+            Assert.Equal((old.Uuid, "Scene 1", 2, "t.jpg"), (now.Uuid, now.Name, now.OrderNumber.Value, now.Thumbnail));
+            Assert.Equal((oldPageUuid, "Page 1"), (now.Page.Uuid, now.Page.Name));
+            Assert.Equal((5000L, 1000), (now.Duration.Value, now.PolotnoDesignWidth.Value));
+            var widgets = now.Page.WidgetContainers[0].Contents.Widgets;
+            Assert.NotEqual(container.Uuid, now.Page.WidgetContainers[0].Uuid);
+            Assert.DoesNotContain(widgets, w => container.Contents.Widgets.Any(o => o.Uuid == w.Uuid));
+            Assert.Equal(new[] { 1, 2 }, widgets.Select(w => w.ZOrder));
+
+            // Kept ids when asked; nothing changes on a bad index or an empty import.
+            Assert.True(core.ReplacePageContent(playList, 0, imported, regenerateWidgetUuids: false));
+            Assert.Equal(container.Uuid, playList.SceneItems[0].Page.WidgetContainers[0].Uuid);
+            var before = playList.SceneItems[0];
+            Assert.False(core.ReplacePageContent(playList, 1, imported));
+            Assert.False(core.ReplacePageContent(playList, 0, new SceneData()));
+            Assert.Same(before, playList.SceneItems[0]);
         }
     }
 }
