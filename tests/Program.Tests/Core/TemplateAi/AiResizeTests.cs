@@ -205,6 +205,7 @@ namespace Program.Tests.Core.TemplateAi
             Assert.Null(Map("narration"));
             Assert.Null(Map("narration", "{\"text\":\"hi\"}"));
         }
+
         [Fact]
         public void AppliedResultReplacesThePageButKeepsTheSceneIdentity()
         {
