@@ -36,5 +36,26 @@ namespace Brireria.Base.Utils.Helper
             image.SaveAsJpeg(thumbPath);
             return thumbPath;
         }
+
+        /// <summary>
+        /// 图片像素宽高（只读文件头）；文件不存在或无法识别时为 (0, 0)。
+        /// </summary>
+        public static (int Width, int Height) GetIntResolution(string filePath)
+        {
+            if (string.IsNullOrWhiteSpace(filePath) || !File.Exists(filePath))
+            {
+                return (0, 0);
+            }
+
+            try
+            {
+                var info = Image.Identify(filePath);
+                return info == null ? (0, 0) : (info.Width, info.Height);
+            }
+            catch (Exception)
+            {
+                return (0, 0);
+            }
+        }
     }
 }
