@@ -3,7 +3,6 @@ using Brireria.Base.Log;
 using Brireria.Base.Utils;
 using Brireria.Base.Vplayer;
 using Brireria.Core.Program.Convert;
-using Brireria.Core.Program.Manager;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models;
 using Brireria.Core.Program.Models.Enums;
@@ -19,6 +18,8 @@ using System.Threading.Tasks;
 using Config;
 
 namespace Brireria.Core.Program.Publish;
+
+using Helper = Brireria.Base.Utils.Helper;
 
 /// <summary>
 /// 预览

@@ -1,5 +1,4 @@
 using System.IO;
-using MediaToolkit.Util;
 using Newtonsoft.Json;
 using Brireria.Base.Log;
 using Brireria.Base.Uitls;
@@ -21,7 +20,6 @@ using Brireria.Core.Program.Models.JsonModel.AnalogClockMedia;
 using Brireria.Core.Program.Overspec;
 using Brireria.Core.Program.ProgramCheck;
 using Brireria.Core.TaskCenter;
-using Core.Program.Utils;
 using Brireria.Core.Program.JtProgram;
 using ResourceDictionaryManager = Brireria.Base.Utils.Helper.ResourceDictionaryManager;
 using FileInfo = brireria.Core.Device.Model.Publish.FileInfo;
@@ -185,7 +183,7 @@ public class Publish
         var genErr = string.Empty;
         // A transcoding failure is delivered to requestCallback with the transcoder's message.
         // True is returned because the caller has already been told the result.
-        if (overspecManager.VideoTranscodingProtocolConversion(playListDatas,deviceModel,cancelToken,PublishPreprocessProgressMapper.BridgeToProgressCallback(progressCallback), out genErr) != OsReturnType.Success)
+        if (overspecManager.VideoTranscodingProtocolConversion(playListDatas,deviceModel,cancelToken,PublishPreprocessProgressMapper.BridgeToProgressCallback(progressCallback), ref genErr) != OverspecManager.OverSpecCode.Success)
         {
             requestCallback?.Invoke(ResultData<string>.Create(-1, genErr));
             return true;
@@ -295,8 +293,8 @@ public class Publish
 
                 // A scene with no rule is treated as TIMES.
                 string originalRule = scene.Rules ?? "TIMES";
-                string convertedRule = DevicePlayRuleUtils.ConvertRuleForDevice(originalRule, isSupportPageDuration);
-                bool isDurationRule = DevicePlayRuleUtils.IsDurationRule(convertedRule);
+                string convertedRule = Utils.ConvertRuleForDevice(originalRule, isSupportPageDuration);
+                bool isDurationRule = Utils.IsDurationRule(convertedRule);
 
                 NLogHelper.LogDebug(LogModuleType.Common, $"{deviceModel?.Sn} 预览 页面 {scene.Page.Name} (UUID: {scene.Uuid}) 播放规则: {originalRule} -> {convertedRule} (按时长播放: {isDurationRule})");
 
@@ -446,8 +444,8 @@ public class Publish
                 // A scene with no rule is treated as TIMES, so it never enters the duration
                 // branch.
                 string originalRule = scene.Rules ?? "TIMES";
-                string convertedRule = DevicePlayRuleUtils.ConvertRuleForDevice(originalRule, isSupportPageDuration);
-                bool isDurationRule = DevicePlayRuleUtils.IsDurationRule(convertedRule);
+                string convertedRule = Utils.ConvertRuleForDevice(originalRule, isSupportPageDuration);
+                bool isDurationRule = Utils.IsDurationRule(convertedRule);
 
                 NLogHelper.LogDebug(LogModuleType.Common, $"{deviceSn} 页面 {scene.Page.Name} (UUID: {scene.Uuid}) 播放规则: {originalRule} -> {convertedRule} (按时长播放: {isDurationRule})");
 
@@ -551,7 +549,7 @@ public class Publish
         // list.
         overspecManager.PicTranscodingProtocolConversion(new() { playListModel });
         var genErr = string.Empty;
-        if (overspecManager.VideoTranscodingProtocolConversion(new() { playListModel }, deviceModel,cancelToken, PublishPreprocessProgressMapper.BridgeToProgressCallback(progressCallback), out genErr) != OsReturnType.Success)
+        if (overspecManager.VideoTranscodingProtocolConversion(new() { playListModel }, deviceModel,cancelToken, PublishPreprocessProgressMapper.BridgeToProgressCallback(progressCallback), ref genErr) != OverspecManager.OverSpecCode.Success)
         {
             requestCallback?.Invoke(ResultData<string>.Create(-1, genErr));
             // True because the transcoder error was already sent to requestCallback.
@@ -563,7 +561,7 @@ public class Publish
             progressCallback.Invoke(CustomTaskStatus.Running, 0);
         }
 
-        OverspecManager.RefreshPlayListFileSizesAfterTranscoding(new() { playListModel });
+        OverspecManager.RefreshPlayListFileSizesAfterTranscoding(new List<PlayListData> { playListModel });
         
         
         NLogHelper.LogDebug(LogModuleType.Common, $"{deviceSn} 节目发布,视频超规格转码协议转换");

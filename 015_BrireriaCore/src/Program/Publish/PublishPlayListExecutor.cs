@@ -3,7 +3,6 @@ namespace Brireria.Core.Program.Publish;
 using System;
 using Newtonsoft.Json;
 using brireria.Core.Device.Control.Publish;
-using brireria.Core.Device.DeviceControl.Terminal;
 using brireria.Core.Device.Model.Device;
 using brireria.Core.Device.Model.Protocol;
 using brireria.Core.Device.Model.Publish.Enum;
@@ -111,7 +110,7 @@ public class PublishPlayListExecutor : ITaskExecutor
                     DeviceModel? deviceModel = null;
                     // deviceModel stays null when no device matches, and the code below tolerates
                     // that through null-conditionals.
-                    DeviceManager.Instance.QueryDeviceModelsBySn(task.DeviceSn, ref deviceModel);
+                    DeviceManager.Instance.QueryDeviceModelsBySn(task.DeviceSn, out deviceModel);
 
                     var operationType = PublishOperationType.PublishProgram;
                     // The count includes this task itself, so only a batch with two or more
@@ -120,8 +119,8 @@ public class PublishPlayListExecutor : ITaskExecutor
                     if (!string.IsNullOrEmpty(task.BatchId) &&
                         TaskCenterDB.Instance.CountTasks(
                             r => r.BatchId == task.BatchId &&
-                                 (r.TaskType == TaskCenter.TaskCenterType.UploadPublishTask ||
-                                  r.TaskType == TaskCenter.TaskCenterType.UploadPublishMultipleTask)) > 1)
+                                 (r.TaskType == TaskCenter.TaskType.Program ||
+                                  r.TaskType == TaskCenter.TaskType.Schedule)) > 1)
                     {
                         operationType = PublishOperationType.BatchPublishProgram;
                     }
