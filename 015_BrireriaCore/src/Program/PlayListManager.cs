@@ -15,9 +15,12 @@ namespace Brireria.Core.Program
     /// </summary>
     public class PlayListManager : NormalSingleton<PlayListManager>
     {
-        private readonly PlaylistDataAccess _playlistDataAccess = new PlaylistDataAccess();
+        /// <summary>
+        /// 每次访问都按当前的 CommonFolderHelper.DbPath 打开
+        /// </summary>
+        private PlaylistDataAccess PlaylistAccess => new PlaylistDataAccess();
 
-        private readonly DataAccessBase<DeviceRelatedProgramsEntity> _deviceRelatedProgramsAccess =
+        private DataAccessBase<DeviceRelatedProgramsEntity> DeviceRelatedProgramsAccess =>
             new DataAccessBase<DeviceRelatedProgramsEntity>();
 
         /// <summary>
@@ -25,12 +28,12 @@ namespace Brireria.Core.Program
         /// </summary>
         public List<PlayListData> QueryPlayLists()
         {
-            return _playlistDataAccess.Entities?.Select(ConvertPlayListData.ToPlayListData).ToList();
+            return PlaylistAccess.Entities?.Select(ConvertPlayListData.ToPlayListData).ToList();
         }
 
         public List<PlayListData> QueryPlayListsByProgramType(ProgramType programType)
         {
-            return _playlistDataAccess.Select(p => p.ProgramType == programType)
+            return PlaylistAccess.Select(p => p.ProgramType == programType)
                 .Select(ConvertPlayListData.ToPlayListData).ToList();
         }
 
@@ -39,7 +42,7 @@ namespace Brireria.Core.Program
         /// </summary>
         public List<PlayListData> QueryPlayListMetaList(ProgramType programType)
         {
-            return _playlistDataAccess.QueryPlayListMetaList(programType);
+            return PlaylistAccess.QueryPlayListMetaList(programType);
         }
 
         /// <summary>
@@ -47,14 +50,14 @@ namespace Brireria.Core.Program
         /// </summary>
         public PlayListData QueryPlayList(string uuid)
         {
-            PlaylistEntity entity = _playlistDataAccess.SelectByPrimaryKey(uuid);
+            PlaylistEntity entity = PlaylistAccess.SelectByPrimaryKey(uuid);
             return entity == null ? null : ConvertPlayListData.ToPlayListData(entity);
         }
 
         public bool AddPlayList(PlayListData data)
         {
             PlaylistEntity entity = ConvertPlayListData.ToPlayList(data);
-            if (entity == null || _playlistDataAccess.Insert(entity) == null)
+            if (entity == null || PlaylistAccess.Insert(entity) == null)
             {
                 NLogHelper.LogError(LogModuleType.DataBase, $"AddPlayList failed uuid={data?.Uuid}");
                 return false;
@@ -68,7 +71,7 @@ namespace Brireria.Core.Program
         public bool ModifyPlayList(PlayListData data)
         {
             PlaylistEntity entity = ConvertPlayListData.ToPlayList(data);
-            if (entity == null || !_playlistDataAccess.Update(entity))
+            if (entity == null || !PlaylistAccess.Update(entity))
             {
                 NLogHelper.LogError(LogModuleType.DataBase, $"ModifyPlayList failed uuid={data?.Uuid}");
                 return false;
@@ -84,7 +87,7 @@ namespace Brireria.Core.Program
         /// </summary>
         public bool DeletePlayList(string uuid)
         {
-            return _playlistDataAccess.Delete(p => p.Uuid == uuid);
+            return PlaylistAccess.Delete(p => p.Uuid == uuid);
         }
 
         /// <summary>
@@ -92,16 +95,16 @@ namespace Brireria.Core.Program
         /// </summary>
         public bool UpdateDeviceRelatedProgram(string sn, string programId, int programType = 0)
         {
-            DeviceRelatedProgramsEntity entity = _deviceRelatedProgramsAccess.SelectByPrimaryKey(sn);
+            DeviceRelatedProgramsEntity entity = DeviceRelatedProgramsAccess.SelectByPrimaryKey(sn);
             if (entity == null)
             {
                 entity = new DeviceRelatedProgramsEntity { Sn = sn, ProgramId = programId, Programtype = programType };
-                return _deviceRelatedProgramsAccess.Insert(entity) != null;
+                return DeviceRelatedProgramsAccess.Insert(entity) != null;
             }
 
             entity.ProgramId = programId;
             entity.Programtype = programType;
-            return _deviceRelatedProgramsAccess.Update(entity);
+            return DeviceRelatedProgramsAccess.Update(entity);
         }
 
         /// <summary>
@@ -109,7 +112,7 @@ namespace Brireria.Core.Program
         /// </summary>
         public DeviceRelatedProgramsEntity QueryDeviceRelatedProgram(string sn)
         {
-            return _deviceRelatedProgramsAccess.SelectByPrimaryKey(sn);
+            return DeviceRelatedProgramsAccess.SelectByPrimaryKey(sn);
         }
 
         /// <summary>

@@ -10,14 +10,17 @@ namespace Brireria.Core.Program
     /// </summary>
     public class Schedule2PlaylistManager : NormalSingleton<Schedule2PlaylistManager>
     {
-        private readonly Schedule2PlaylistDataAccess _dataAccess = new Schedule2PlaylistDataAccess();
+        /// <summary>
+        /// 每次访问都按当前的 CommonFolderHelper.DbPath 打开
+        /// </summary>
+        private Schedule2PlaylistDataAccess RelationAccess => new Schedule2PlaylistDataAccess();
 
         /// <summary>
         /// 排期的全部条目；没有为空列表
         /// </summary>
         public List<Schedule2Playlist> QueryScheduleRelationsByScheduleUuid(string scheduleUuid)
         {
-            return _dataAccess.Select(r => r.ScheduleUuid == scheduleUuid)
+            return RelationAccess.Select(r => r.ScheduleUuid == scheduleUuid)
                 .Select(ConvertSchedule2PlaylistData.ToData).ToList();
         }
     }
