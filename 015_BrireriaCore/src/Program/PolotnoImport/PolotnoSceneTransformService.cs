@@ -1,6 +1,5 @@
 using Brireria.Base.Log;
 using Brireria.Base.Utils.Models;
-using Brireria.Core.Program.Manager;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.PolotnoImport.Font;
 using Brireria.Core.Program.PolotnoImport.Media;

@@ -287,7 +287,7 @@ public sealed class FontPipeline
         var bytes = System.Text.Encoding.UTF8.GetBytes(url);
         var hash = System.Security.Cryptography.SHA256.HashData(bytes);
         // 32 hex characters are the first 16 of the 32 hash bytes.
-        return Convert.ToHexString(hash).ToLowerInvariant()[..32];
+        return System.Convert.ToHexString(hash).ToLowerInvariant()[..32];
     }
 
     private static string GuessExtension(string url)

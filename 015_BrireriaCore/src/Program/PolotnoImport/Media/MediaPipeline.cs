@@ -180,11 +180,11 @@ public sealed class MediaPipeline
         var thumbPath = EnsureMediaThumbnail(dst, md5);
 
         return new MediaLocalFile(
-            absolutePath: dst,
-            fileName: md5FileName,
-            md5: md5,
-            displayName: displayName,
-            thumbnailPath: thumbPath);
+            AbsolutePath: dst,
+            DataSourceFileName: md5FileName,
+            Md5: md5,
+            DisplayName: displayName,
+            ThumbnailPath: thumbPath);
     }
 
     /// <summary>
@@ -243,7 +243,7 @@ public sealed class MediaPipeline
         var last = Path.GetFileNameWithoutExtension(noQuery);
         if (!string.IsNullOrWhiteSpace(last) && last.Length >= 16)
             return last.ToLowerInvariant();
-        return Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
+        return System.Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(
             System.Text.Encoding.UTF8.GetBytes(url))).ToLowerInvariant().Substring(0, 32);
     }
 
