@@ -4,7 +4,9 @@ using Brireria.Base.Uitls;
 using Brireria.Base.Utils.Helper;
 using brireria.Core.Device.Model.Device;
 using Brireria.Core.Program.Convert;
+using Brireria.Core.Program.Helper;
 using Brireria.Core.Program.Model.Data;
+using Brireria.Core.Program.Models.Enums;
 using Brireria.Core.Program.Overspec;
 using Brireria.Core.Program.Overspec.DAL;
 using Brireria.Core.Program.Overspec.VideoSplit;
@@ -20,6 +22,8 @@ using MediaInfo = Brireria.Core.Program.Overspec.DAL.MediaInfo;
 
 namespace Brireria.Core.Program.Overspec
 {
+    using Helper = Brireria.Base.Utils.Helper;
+
     /// <summary>
     /// Runs the pre-publish media pipeline for a set of playlists: rotation, over-spec ruling,
     /// transcoding, optional split, and picture resizing. Counters and probe caches are instance
@@ -1153,7 +1157,7 @@ namespace Brireria.Core.Program.Overspec
 
         private static void ReportRotateProgress(PublishPreprocessCallback? progressCallback, int completed, int total)
         {
-            var schedule = VideoRotationCbbCallback.ComputeSchedule(completed, total);
+            var schedule = VideoRotationCbbCallback.ComputeSchedule(completed, total, 0);
             progressCallback?.Invoke(PublishMediaProgress.Rotating(schedule));
         }
 
@@ -1630,7 +1634,7 @@ namespace Brireria.Core.Program.Overspec
             // on an unparsable progress string, or on any non-zero code. Cancellation does not set
             // Flag by itself, so the wait ends only when a later callback reports completion or an
             // error.
-            Helper.WaitForFlag.WaitForSomeFlag(1, ref Flag);
+            WaitForFlag.WaitForSomeFlag(1, ref Flag);
 
             return overSpecCode;
         }

@@ -13,13 +13,13 @@ using Brireria.Base.Overspec;
 using Brireria.Base.Uitls;
 using Brireria.Base.Utils.Helper;
 using Brireria.Core.Device.Log;
+using Brireria.Core.Program.Helper;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Overspec.DAL;
 using Brireria.Core.Program.Publish;
 using Brireria.Core.TaskCenter;
 using Brireria.ProgramManager.Models.JsonModel;
-using Brireria.ProgramManager.Models.ProgramManager.JsonModel;
-using BRIRERIA.Modules.Program.Publish;
+using MediaInfo = Brireria.Core.Program.Overspec.DAL.MediaInfo;
 
 namespace Brireria.Core.Program.Overspec.VideoSplit;
 
