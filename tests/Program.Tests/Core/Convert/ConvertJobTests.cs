@@ -15,6 +15,7 @@ namespace Program.Tests.Core.Convert
     /// Jobs: a playlist or a schedule becomes the planlist file set a device plays (normal
     /// protocol), and a JT program becomes its traffic play list.
     /// </summary>
+    [Collection(Program.Tests.Core.Watermark.AiWatermarkSwitchCollection.Name)]
     public class ConvertJobTests : IDisposable
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "convert-" + Guid.NewGuid().ToString("N"));
