@@ -8,7 +8,7 @@ namespace Program.Tests.Core.Convert
     internal static class ProgramSamples
     {
         public static DeviceModel Screen(int width = 1920, int height = 1080) =>
-            new DeviceModel { Sn = "SN-TEST", ScreenWidth = width, ScreenHeight = height };
+            new DeviceModel { Sn = "SN-TEST", ScreenWidth = width, ScreenHeight = height, MaxWidth = 4096 };
 
         public static Layout Layout(string x, string y, string w, string h)
         {
