@@ -288,6 +288,9 @@ namespace Nova.GrabText
                     // Cancellation does not end this wait. The result only comes once the process
                     // exits, either on its own after cancel or after the kill.
                     var exitCode = await exited.Task.ConfigureAwait(false);
+                    // The exit event can come before the last stdout lines are handled, so
+                    // allFinished gets up to 2 s more to arrive.
+                    await Task.WhenAny(protocolFinished.Task, Task.Delay(2000)).ConfigureAwait(false);
 
                     // ---- 汇总 ----
                     var taskResults = new List<GrabTextTaskResult>();
