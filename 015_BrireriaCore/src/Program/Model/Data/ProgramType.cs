@@ -6,5 +6,13 @@ namespace Brireria.Core.Program.Model.Data;
 public enum ProgramType
 {
     Common,
-    JtProgram
+    JtProgram,
+
+    // Names other parts use for the same two kinds: each picks them by "is JT".
+    Normal = Common,
+    Playlist = Common,
+    Edit = Common,
+    Jt = JtProgram,
+    Program = JtProgram,
+    JtDiscolor = JtProgram
 }
