@@ -1,0 +1,61 @@
+using Config;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.PixelFormats;
+using SixLabors.ImageSharp.Processing;
+
+namespace Brireria.Base.Utils.Helper
+{
+    /// <summary>
+    /// 图片帮助类（缩略图）
+    /// </summary>
+    public static class ImageHelper
+    {
+        /// <summary>
+        /// 生成不超过 maxWidth × maxHeight 的等比 JPG 缩略图，写入 Medias/Thumbnail/&lt;md5&gt;.jpg 并返回其路径；
+        /// 同一内容已有缩略图时直接复用。position 为视频取帧位置，静态图片（GIF 取首帧）不使用。
+        /// </summary>
+        public static string GetThumbnail(string filePath, TimeSpan position, int maxWidth, int maxHeight)
+        {
+            var md5 = FileManager.GetMD5WithFilePath(filePath);
+            var thumbPath = CommonFolderHelper.GetMediasThumbnailPath(md5 + ".jpg");
+            if (File.Exists(thumbPath))
+            {
+                return thumbPath;
+            }
+
+            using var image = Image.Load<Rgba32>(filePath);
+            // Max only shrinks to fit the box, never enlarges. Example: 1920x1080 in 360x360 gives
+            // 360x203.
+            if (image.Width > maxWidth || image.Height > maxHeight)
+            {
+                image.Mutate(x => x.Resize(new ResizeOptions { Mode = ResizeMode.Max, Size = new Size(maxWidth, maxHeight) }));
+            }
+
+            // JPG has no alpha, so transparent areas become white instead of black.
+            image.Mutate(x => x.BackgroundColor(Color.White));
+            image.SaveAsJpeg(thumbPath);
+            return thumbPath;
+        }
+
+        /// <summary>
+        /// 图片像素宽高（只读文件头）；文件不存在或无法识别时为 (0, 0)。
+        /// </summary>
+        public static (int Width, int Height) GetIntResolution(string filePath)
+        {
+            if (string.IsNullOrWhiteSpace(filePath) || !File.Exists(filePath))
+            {
+                return (0, 0);
+            }
+
+            try
+            {
+                var info = Image.Identify(filePath);
+                return info == null ? (0, 0) : (info.Width, info.Height);
+            }
+            catch (Exception)
+            {
+                return (0, 0);
+            }
+        }
+    }
+}
