@@ -8,7 +8,7 @@ using Brireria.Core.Device.Log.Model;
 namespace Brireria.Core.Device.Log
 {
 	/// <summary>
-	/// 设备日志：请求设备压缩系统日志 / 运行日志，查询压缩状态，下载压缩包
+	/// 设备日志：请求设备压缩系统日志 / 运行日志，查询压缩状态，下载压缩包；4G 日志记录；告警与运行记录
 	/// </summary>
 	public class LogRepository : BaseRepository
 	{
@@ -40,6 +40,24 @@ namespace Brireria.Core.Device.Log
 		public void CheckRunningLogZip(Action<ResultData<LogZipStatus>> onResult)
 		{
 			GatewayProtocol.Instance.GetAsync(new GatewayProtocolCallBack<LogZipStatus>(onResult), DeviceModel, "/terminal/core/v1/log/running/zip/status");
+		}
+
+		/// <summary>
+		/// 4G 日志记录：operation 0 开始记录 durationSeconds 秒，1 结束记录
+		/// </summary>
+		public void FourGLogOperation(int operation, int? durationSeconds, Action<ResultData<object>> onResult)
+		{
+			SendPut("/terminal/core/v1/log/fourg", new { operation, duration = durationSeconds }, onResult);
+		}
+
+		public void GetAlertRecordList(AlertRecordQueryRequest request, Action<ResultData<RecordPage<AlertRecordItem>>> onResult)
+		{
+			SendPost("/terminal/core/v1/log/alert/list", request, onResult);
+		}
+
+		public void GetRunRecordList(RunRecordQueryRequest request, Action<ResultData<RecordPage<RunRecordItem>>> onResult)
+		{
+			SendPost("/terminal/core/v1/log/run/list", request, onResult);
 		}
 
 		/// <summary>

@@ -28,6 +28,11 @@ namespace brireria.Core.Device.Protocol
 			return _httpClient.Get<T>(url, headers, parameters, null, timeout);
 		}
 
+		public Task<HttpResponseData<T>> PostAsyncTask<T>(string url, Dictionary<string, string> headers, object content, TimeSpan? timeout = null)
+		{
+			return _httpClient.Post<T>(url, headers, null, content, timeout);
+		}
+
 		public HttpResponseData<T> Get<T>(string url, Dictionary<string, string> headers = null, Dictionary<string, string> parameters = null, TimeSpan? timeout = null)
 		{
 			return Task.Run(() => GetAsyncTask<T>(url, headers, parameters, timeout)).GetAwaiter().GetResult();

@@ -1,0 +1,9 @@
+namespace brireria.Core.Device.Control.DisplayEcho.Model
+{
+	/// <summary>
+	/// 画面回显开关（调用方未读取其中的项）
+	/// </summary>
+	public class DisplayEchoEnableData
+	{
+	}
+}
