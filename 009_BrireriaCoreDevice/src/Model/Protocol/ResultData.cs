@@ -38,9 +38,9 @@ namespace brireria.Core.Device.Model.Protocol
 
 		public bool IsSuccess => Code == 0;
 
-		public static ResultData<T> Success(T data = default)
+		public static ResultData<T> Success(T data = default, string sn = null)
 		{
-			return new ResultData<T>(0, data);
+			return new ResultData<T>(0, data) { Sn = sn };
 		}
 
 		public static ResultData<T> Error(int code, string message = null)
