@@ -1,6 +1,5 @@
 using Config.Upgrade;
 using Brireria.Base.Log;
-using Brireria.Base.Log.Route;
 using Brireria.Bll.Model.CheckUpdate;
 
 namespace Brireria.Bll.Software.Upgrade;

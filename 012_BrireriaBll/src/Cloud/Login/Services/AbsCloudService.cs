@@ -18,11 +18,11 @@ namespace Brireria.BLL.Cloud.Login.Services
             string nodeName,
             LanguageType currentLanguage)
         {
-            IReadOnlyList<ServerNode>? primaryNodes = currentLanguage == LanguageType.ENGLISH || currentLanguage == LanguageType.VIETNAMESE
+            IReadOnlyList<ServerNode>? primaryNodes = currentLanguage == LanguageType.EN
                 ? serverNodes.CalranoConfig?.ZhAddress
                 : serverNodes.CalranoConfig?.EnAddress;
 
-            IReadOnlyList<ServerNode>? fallbackNodes = currentLanguage == LanguageType.ENGLISH || currentLanguage == LanguageType.VIETNAMESE
+            IReadOnlyList<ServerNode>? fallbackNodes = currentLanguage == LanguageType.EN
                 ? serverNodes.CalranoConfig?.EnAddress
                 : serverNodes.CalranoConfig?.ZhAddress;
 
@@ -101,7 +101,7 @@ namespace Brireria.BLL.Cloud.Login.Services
         /// </summary>
         private static async Task<ServerNodeCollection> FetchAndCacheServerNodes(string serverNodeFilePath)
         {
-            HttpResponseData<string> responseData = await brireria.Core.Device.Protocol.HttpsProtocol.Instance.GetAsyncTask<string>(Config.CommonRequestUrl.ServerNodesUrl, null, null);
+            HttpResponseData<object> responseData = await brireria.Core.Device.Protocol.HttpsProtocol.Instance.GetAsyncTask<object>(Config.CommonRequestUrl.ServerNodesUrl, null, null);
             if (responseData.Code == 200 && responseData.Data is not null)
             {
                 ServerNodeCollection? nodeCollection = iJsonConvert.DeserializeObject<ServerNodeCollection>(responseData.Data.ToString());

@@ -40,8 +40,7 @@ namespace Brireria.BLL.Cloud.Login.Services
         public void UpdateSelectServerNode(ServerNode serverNode)
         {
             this._selectServerNode = serverNode;
-            // Also writes the node into the cached user, which has no effect until a user has been
-            // cached.
+            // Also writes the node into the cached user, starting a new one when none is cached.
             UpdateUserInfo(null, null, serverNode.Key, serverNode.Node, serverNode.PlatformHost);
         }
 
@@ -59,7 +58,7 @@ namespace Brireria.BLL.Cloud.Login.Services
             {
                 var result = await CloudPlatformClient.ForNode(_selectServerNode).PostAsync<UserInfo>(
                     "v1/web-backend-service/authenticate/password/puzzle",
-                    data: request);
+                    content: request);
 
 
                 if (result.IsSuccess && result.Data != null)
@@ -136,10 +135,10 @@ namespace Brireria.BLL.Cloud.Login.Services
             var udpateToCacheInfo = getUserInfoResult.Data.ToCloudUserInfo(_selectServerNode);
             if (userToken is not null)
             {
-                UpdateUserInfo( token:  userToken.AccessToken, expires: userToken.ExpiresIn,userInfo:udpateToCacheInfo);  
+                UpdateUserInfo( newToken:  userToken.AccessToken, tokenExpiresIn: userToken.ExpiresIn,newCloudUserInfo:udpateToCacheInfo);  
             }else
             {
-                UpdateUserInfo( userInfo:udpateToCacheInfo);  
+                UpdateUserInfo( newCloudUserInfo:udpateToCacheInfo);  
             }
 
             return udpateToCacheInfo;
@@ -413,7 +412,7 @@ namespace Brireria.BLL.Cloud.Login.Services
                 {
                     // Only the token, expiry and refresh date change; lastRefreshTime only has to
                     // be non-null for the date to be stamped.
-                    UpdateUserInfo(token: result.Data.AccessToken,expires: result.Data.ExpiresIn,lastRefreshTime: DateTime.Today);
+                    UpdateUserInfo(newToken: result.Data.AccessToken,tokenExpiresIn: result.Data.ExpiresIn,newLastRefreshDate: DateTime.Today);
                     NLogHelper.LogInfo(LogModuleType.User, "Token刷新成功");
                     return true;
                 }else if (result.Code == 401)

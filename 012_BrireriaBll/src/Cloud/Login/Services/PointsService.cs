@@ -44,7 +44,7 @@ public class PointsService : AbsCloudService, IPointsService
         var query = new Dictionary<string, object> { ["timezone"] = timezone };
 
         var result = await CloudPlatformClient.ForNode(serverNode)
-            .GetAsync<CreditBalanceResponse>(BalanceEndpoint, query: query);
+            .GetAsync<CreditBalanceResponse>(BalanceEndpoint, parameters: query);
 
         if (result.IsSuccess && result.Data != null)
         {
@@ -98,7 +98,7 @@ public class PointsService : AbsCloudService, IPointsService
         };
 
         var result = await CloudPlatformClient.ForNode(serverNode)
-            .GetAsync<CreditDetailResponse>(DetailEndpoint, query: query);
+            .GetAsync<CreditDetailResponse>(DetailEndpoint, parameters: query);
 
         if (result.IsSuccess && result.Data != null)
         {
@@ -154,7 +154,7 @@ public class PointsService : AbsCloudService, IPointsService
         };
 
         var result = await CloudPlatformClient.ForNode(serverNode)
-            .PutAsync<object>("v1/web-backend-service/aigc/watermark", data: body);
+            .PutAsync<object>("v1/web-backend-service/aigc/watermark", content: body);
 
         return result.IsSuccess;
     }
