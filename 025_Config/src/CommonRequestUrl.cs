@@ -26,9 +26,15 @@ namespace Config
             {
                 // Re-evaluated on every read, so SetIsShowTestNode changes the URL for later
                 // callers; values already read are not updated.
-                return CommonAppConfig.IsShowTestNode ? _serverTestNodesUrl : _serverNodesUrl;
+                return ServerNodesUrlSetting ?? (CommonAppConfig.IsShowTestNode ? _serverTestNodesUrl : _serverNodesUrl);
             }
         }
+
+        /// <summary>
+        /// Setting that points the node list elsewhere (e.g. the cloud stand-in on 127.0.0.1); null
+        /// keeps the built-in addresses.
+        /// </summary>
+        public static string ServerNodesUrlSetting { get; set; }
 
         #region Private
 

@@ -14,7 +14,7 @@ namespace CloudPlatform.Standin;
 /// Usage: <c>using var cloud = new CloudPlatformStandin();</c>, point the code at <see cref="BaseUrl"/>,
 /// add routes with <see cref="Map"/>; every request is kept in <see cref="Requests"/>.
 /// </summary>
-public sealed class CloudPlatformStandin : IDisposable
+public sealed partial class CloudPlatformStandin : IDisposable
 {
     public const string FeedbackPath = "v1/web-backend-service/evaluation/pc";
 
@@ -45,6 +45,7 @@ public sealed class CloudPlatformStandin : IDisposable
         _listener.Start();
 
         Map("POST", FeedbackPath, _ => FeedbackBusy ? CloudResponse.Json(429, new { message = "busy" }) : CloudResponse.Ok(new { }));
+        MapServices();
 
         _ = Task.Run(LoopAsync);
     }
@@ -78,7 +79,7 @@ public sealed class CloudPlatformStandin : IDisposable
             var response = Answer(context.Request);
             var bytes = Encoding.UTF8.GetBytes(response.Body);
             context.Response.StatusCode = response.Status;
-            context.Response.ContentType = "application/json";
+            context.Response.ContentType = response.ContentType;
             context.Response.ContentLength64 = bytes.Length;
             await context.Response.OutputStream.WriteAsync(bytes).ConfigureAwait(false);
         }
@@ -132,12 +133,21 @@ public sealed class CloudPlatformStandin : IDisposable
         };
         _requests.Enqueue(request);
 
-        if (authenticated && request.Header("authorization") != AccessToken)
+        if (authenticated && request.Header("authorization") != AccessToken && !OpenPaths.Contains(path))
         {
             return CloudResponse.Json(401, new { message = "unauthorized" });
         }
 
-        return _routes.TryGetValue(http.HttpMethod + " " + path, out var handler)
+        // A route mapped as "a/b/*" answers every path under "a/b/" that has no exact route.
+        var key = http.HttpMethod + " " + path;
+        var probe = path;
+        while (!_routes.ContainsKey(key) && probe.Contains('/'))
+        {
+            probe = probe[..probe.LastIndexOf('/')];
+            key = http.HttpMethod + " " + probe + "/*";
+        }
+
+        return _routes.TryGetValue(key, out var handler)
             ? handler(request)
             : CloudResponse.Json(404, new { message = "not found" });
     }

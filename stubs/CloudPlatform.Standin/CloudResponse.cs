@@ -9,6 +9,8 @@ public sealed class CloudResponse
 
     public string Body { get; init; } = "{}";
 
+    public string ContentType { get; init; } = "application/json";
+
     /// <summary>JSON body from an object; property names are written as given (use the wire names).</summary>
     public static CloudResponse Json(int status, object body) => new() { Status = status, Body = JsonSerializer.Serialize(body) };
 

@@ -3,6 +3,7 @@ using Xunit;
 
 namespace Program.Tests.Config
 {
+    [Collection("CommonAppConfig")]
     public class CommonRequestUrlTests
     {
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Text;
 
 namespace Config.Cloud;
 
@@ -20,5 +21,15 @@ public static class CloudGatewayUrlBuilder
         }
 
         return domain + "/" + (pathWithQuery ?? string.Empty).TrimStart('/');
+    }
+
+    /// <summary>
+    /// 已登录主路由的完整地址（供 SSE 等自行发请求的调用方）：与 CloudApisRequest 一致，
+    /// {PlatformHost}/apis?calrano=Base64(UTF8(resourcePath))。
+    /// </summary>
+    public static string BuildPlatformApisUrl(string platformHost, string resourcePath)
+    {
+        var calrano = Convert.ToBase64String(Encoding.UTF8.GetBytes(resourcePath ?? string.Empty));
+        return platformHost.Trim().TrimEnd('/') + "/apis?calrano=" + calrano;
     }
 }

@@ -1,0 +1,160 @@
+// Stand-in for the cloud platform (a host that is not rebuilt): the routes of the program's cloud
+// jobs (node list, sign-in, user, token refresh, credits, watermark, AIGC queue, desktop update
+// check), answering from what was sent and from the state a test set. Sign-in is a plain comparison
+// with the account the test configured; there is no licence, purchase or expiry check.
+using System.Text.Json;
+
+namespace CloudPlatform.Standin;
+
+public sealed partial class CloudPlatformStandin
+{
+    public const string NodesPath = "api_host/nodes.json";
+    public const string LoginPath = "v1/web-backend-service/authenticate/password/puzzle";
+    private const string Service = "v1/web-backend-service/";
+
+    /// <summary>Paths on the {host}/apis route answered without a matching authorization header.</summary>
+    public HashSet<string> OpenPaths { get; } = new(StringComparer.OrdinalIgnoreCase) { LoginPath };
+
+    /// <summary>Node list address ({BaseUrl}api_host/nodes.json); its one node points back here.</summary>
+    public string NodesUrl => BaseUrl + NodesPath;
+
+    public string NodeKey { get; set; } = "cn";
+
+    /// <summary>The account sign-in compares against; null refuses every sign-in.</summary>
+    public CloudAccount Account { get; set; }
+
+    public int Credits { get; set; }
+
+    /// <summary>Amounts of the credit history, newest first; the detail route pages them by top/skip.</summary>
+    public List<int> CreditHistory { get; } = new();
+
+    public bool WatermarkEnable { get; set; }
+
+    public int WatermarkPosition { get; set; }
+
+    public bool HasQueuedTask { get; set; }
+
+    /// <summary>The release the update check offers to any caller with a lower versionCode; null offers none.</summary>
+    public CloudRelease Release { get; set; }
+
+    private int _tokenCount;
+
+    private void MapServices()
+    {
+        Map("GET", NodesPath, _ =>
+        {
+            var node = new { key = NodeKey, node = "127.0.0.1", platformHost = BaseUrl };
+            return CloudResponse.Ok(new { calranoConfig = new { zhAddress = new[] { node }, enAddress = new[] { node } } });
+        });
+
+        Map("POST", LoginPath, r =>
+        {
+            var body = Parse(r.Body);
+            return Account != null && Read(body, "username") == Account.Username && Read(body, "password") == Account.Password
+                ? CloudResponse.Ok(new
+                {
+                    code = "0",
+                    token = new { accessToken = AccessToken, expiresIn = 86400 },
+                    userId = Account.UserId,
+                    username = Account.Username,
+                    name = Account.Name,
+                    authList = Account.AuthList,
+                })
+                : CloudResponse.Ok(new { code = "1001002", message = "wrong username or password" });
+        });
+
+        Map("GET", Service + "account/token", _ => CloudResponse.Ok(new
+        {
+            userId = Account?.UserId,
+            username = Account?.Username,
+            name = Account?.Name,
+            authList = Account?.AuthList,
+        }));
+
+        // The token sent was checked against AccessToken above; a new one replaces it.
+        Map("POST", Service + "authorize/refresh", _ =>
+        {
+            AccessToken = "standin-access-token-" + Interlocked.Increment(ref _tokenCount);
+            return CloudResponse.Ok(new { accessToken = AccessToken, expiresIn = 86400 });
+        });
+
+        Map("GET", Service + "aigc/credit/balance", _ => CloudResponse.Ok(new { balance = Credits }));
+
+        Map("GET", Service + "aigc/credit/detail", r =>
+        {
+            var top = int.Parse(r.Query.GetValueOrDefault("top", "20"));
+            var skip = int.Parse(r.Query.GetValueOrDefault("skip", "0"));
+            var items = CreditHistory.Select((amount, i) => new { id = i + 1, amount }).Skip(skip).Take(top);
+            return CloudResponse.Ok(new { total = CreditHistory.Count, items });
+        });
+
+        Map("GET", Service + "aigc/watermark", _ => CloudResponse.Ok(new { enable = WatermarkEnable, watermarkPosition = WatermarkPosition }));
+        Map("PUT", Service + "aigc/watermark", r =>
+        {
+            var body = Parse(r.Body);
+            WatermarkEnable = body.GetProperty("enable").GetBoolean();
+            WatermarkPosition = body.GetProperty("watermarkPosition").GetInt32();
+            return CloudResponse.Ok(new { });
+        });
+
+        Map("GET", Service + "aigc/queue-status", _ => CloudResponse.Ok(new { hasQueuedTask = HasQueuedTask }));
+        Map("POST", Service + "aigc/cancel", _ =>
+        {
+            HasQueuedTask = false;
+            return CloudResponse.Ok(new { code = "0" });
+        });
+
+        Map("GET", Service + "desktop/check", r =>
+        {
+            var sent = r.Query.GetValueOrDefault("versionCode", "");
+            return Release != null && long.Parse(Release.VersionCode) > long.Parse(sent)
+                ? CloudResponse.Ok(new
+                {
+                    version = Release.Version,
+                    versionCode = Release.VersionCode,
+                    url = Release.Url,
+                    md5 = Release.Md5,
+                    size = Release.Size,
+                    versionDesc = Release.VersionDesc,
+                    packageName = Release.PackageName,
+                })
+                : CloudResponse.Ok(new { version = "", versionCode = sent, url = "" });
+        });
+    }
+
+    private static JsonElement Parse(string body) => JsonDocument.Parse(string.IsNullOrEmpty(body) ? "{}" : body).RootElement;
+
+    private static string Read(JsonElement body, string name) => body.TryGetProperty(name, out var value) ? value.GetString() : null;
+}
+
+/// <summary>The test account the stand-in's sign-in compares with.</summary>
+public sealed class CloudAccount
+{
+    public string Username { get; init; } = "";
+
+    public string Password { get; init; } = "";
+
+    public string UserId { get; init; } = "1";
+
+    public string Name { get; init; } = "";
+
+    public string[] AuthList { get; init; } = Array.Empty<string>();
+}
+
+/// <summary>The release the desktop update check offers.</summary>
+public sealed class CloudRelease
+{
+    public string Version { get; init; } = "";
+
+    public string VersionCode { get; init; } = "0";
+
+    public string Url { get; init; } = "";
+
+    public string Md5 { get; init; } = "";
+
+    public string Size { get; init; } = "";
+
+    public string VersionDesc { get; init; } = "";
+
+    public string PackageName { get; init; } = "";
+}
