@@ -19,7 +19,7 @@ namespace Brireria.BLL.Cloud.Template
         /// copy exists. Cancellation is rethrown; any other failure returns false with a short
         /// error code.
         /// </summary>
-        public static async Task<(bool IsSucceeded, string JsonFilePath, string ErrorMessage)> DownloadOrReuseAsync(
+        public static async Task<(bool Success, string LocalPath, string ErrorCode)> DownloadOrReuseAsync(
             string fileUrl,
             IProgress<TemplateApplyProgress>? progress,
             CancellationToken cancellationToken)

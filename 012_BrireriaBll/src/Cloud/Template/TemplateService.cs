@@ -25,7 +25,7 @@ namespace Brireria.BLL.Cloud.Template
     /// failures come back as result error codes rather than exceptions, except cancellation, which
     /// is always rethrown.
     /// </summary>
-    public sealed class TemplateService : AbsCloudService, ITemplateService
+    public sealed class TemplateService : Login.Services.AbsCloudService, ITemplateService
     {
         private readonly ITemplateSceneCore _sceneCore;
         private readonly PolotnoSceneTransformService _transformService;
@@ -96,7 +96,7 @@ namespace Brireria.BLL.Cloud.Template
                 var result = await CloudPlatformClient.ForNode(node)
                     .GetAsync<CreatorHubTemplateListData>(
                         "v1/web-backend-service/creatorhub/templates",
-                        queryParam: queryParams);
+                        parameters: queryParams);
 
                 // 401 starts a logout and returns at once with IsUnauthorized set; the logout is
                 // not awaited here.
@@ -196,7 +196,7 @@ namespace Brireria.BLL.Cloud.Template
                 var result = await CloudPlatformClient.ForNode(node)
                     .GetAsync<CreatorHubTemplateDetailData>(
                         path,
-                        queryParam: query);
+                        parameters: query);
 
                 if (result.Code == 401)
                 {
@@ -301,7 +301,7 @@ namespace Brireria.BLL.Cloud.Template
                 var result = await CloudPlatformClient.ForNode(node)
                     .GetAsync<CreatorHubTemplateListData>(
                         path,
-                        queryParam: query);
+                        parameters: query);
 
                 if (result.Code == 401)
                 {
@@ -480,7 +480,7 @@ namespace Brireria.BLL.Cloud.Template
                 progress?.Report(new TemplateApplyProgress(90, string.Empty));
                 // playList is changed in memory here, before the save. If UpdatePlayList fails,
                 // this method returns save_failed without restoring the page.
-                if (!_sceneCore.ReplacePageContent(playList, sceneIndex, importResult.Value!.Scene, convertChildTemplates: true))
+                if (!_sceneCore.ReplacePageContent(playList, sceneIndex, importResult.Value!.Scene, regenerateWidgetUuids: true))
                 {
                     return TemplateApplyResult.Fail("replace_failed");
                 }
@@ -531,8 +531,8 @@ namespace Brireria.BLL.Cloud.Template
                 var vn = node.CalranoConfig;
                 // Languages other than zh_cn and zh_hk look in EnAddress first; those two look in
                 // ZhAddress first.
-                if (appLang != Config.LanguageType.zh_cn &&
-                    appLang != Config.LanguageType.zh_hk)
+                if (appLang != Config.Models.LanguageType.ZH &&
+                    appLang != Config.Models.LanguageType.TW)
                 {
                     resolved = vn?.EnAddress?.FirstOrDefault(n => !string.IsNullOrWhiteSpace(n.PlatformHost));
                 }

@@ -1,0 +1,11 @@
+namespace Brireria.BLL.Cloud.AiResize.Models
+{
+    /// <summary>
+    /// 进度条阶段：云端处理中 / 下载并导入结果
+    /// </summary>
+    public enum AiResizeUiPhase
+    {
+        Running,
+        Downloading
+    }
+}
