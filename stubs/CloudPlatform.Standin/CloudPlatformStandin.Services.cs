@@ -1,8 +1,9 @@
 // Stand-in for the cloud platform (a host that is not rebuilt): the routes of the program's cloud
 // jobs (node list, sign-in, user, token refresh, credits, watermark, AIGC queue, desktop update
-// check), answering from what was sent and from the state a test set. Sign-in is a plain comparison
+// check, creator-hub templates and their JSON files, AI resize submit/SSE/status/delete), answering from what was sent and from the state a test set. Sign-in is a plain comparison
 // with the account the test configured; there is no licence, purchase or expiry check.
 using System.Text.Json;
+using System.Text.Json.Nodes;
 
 namespace CloudPlatform.Standin;
 
@@ -37,7 +38,14 @@ public sealed partial class CloudPlatformStandin
     /// <summary>The release the update check offers to any caller with a lower versionCode; null offers none.</summary>
     public CloudRelease Release { get; set; }
 
+    /// <summary>The creator-hub templates the list, detail, similar and file routes serve.</summary>
+    public List<CloudTemplate> Templates { get; } = new();
+
+    /// <summary>AI resize tasks by id: the polotno JSON sent, resized to the target size.</summary>
+    public Dictionary<long, string> ResizeResults { get; } = new();
+
     private int _tokenCount;
+    private long _resizeCount;
 
     private void MapServices()
     {
@@ -120,6 +128,90 @@ public sealed partial class CloudPlatformStandin
                 })
                 : CloudResponse.Ok(new { version = "", versionCode = sent, url = "" });
         });
+
+        MapTemplatesAndResize();
+    }
+
+    private void MapTemplatesAndResize()
+    {
+        object Card(CloudTemplate t) => new { id = t.Id, name = t.Name, width = t.Width, height = t.Height, coverUrl = BaseUrl + "covers/" + t.Id + ".png" };
+
+        CloudResponse Page(CloudRequest r, IEnumerable<CloudTemplate> source)
+        {
+            var orientation = r.Query.GetValueOrDefault("orientation", "");
+            var matching = source.Where(t => orientation == "" || t.Orientation == orientation).ToList();
+            var page = int.Parse(r.Query.GetValueOrDefault("page", "1"));
+            var pageSize = int.Parse(r.Query.GetValueOrDefault("pageSize", "20"));
+            return CloudResponse.Ok(new { total = matching.Count, list = matching.Skip((page - 1) * pageSize).Take(pageSize).Select(Card) });
+        }
+
+        Map("GET", Service + "creatorhub/templates", r => Page(r, Templates));
+        Map("GET", Service + "creatorhub/templates/*", r =>
+        {
+            var template = Templates.FirstOrDefault(t => r.Path.EndsWith("/" + t.Id));
+            return template == null
+                ? CloudResponse.Json(404, new { message = "not found" })
+                : CloudResponse.Ok(new
+                {
+                    value = new
+                    {
+                        id = template.Id, name = template.Name, width = template.Width, height = template.Height,
+                        templateFiles = new Dictionary<string, string> { ["zh-cn"] = BaseUrl + "templates/" + template.Id + ".json" },
+                    },
+                });
+        });
+        Map("GET", Service + "creatorhub/recommend/*", r => Page(r, Templates.Where(t => !r.Path.EndsWith("/" + t.Id))));
+        Map("GET", "templates/*", r =>
+        {
+            var template = Templates.FirstOrDefault(t => r.Path == "templates/" + t.Id + ".json");
+            return template == null ? CloudResponse.Json(404, new { message = "not found" }) : new CloudResponse { Body = template.PolotnoJson };
+        });
+
+        Map("POST", Service + "aigc/resize", r =>
+        {
+            var body = Parse(r.Body);
+            var result = JsonNode.Parse(Read(body, "polotnoJsonText"))!;
+            result["width"] = body.GetProperty("targetWidth").GetInt32();
+            result["height"] = body.GetProperty("targetHeight").GetInt32();
+            var id = Interlocked.Increment(ref _resizeCount);
+            lock (ResizeResults)
+            {
+                ResizeResults[id] = result.ToJsonString();
+            }
+
+            return CloudResponse.Ok(new { id });
+        });
+
+        // The progress stream: one event per cloud step, then done (the result comes from the status route).
+        Map("GET", Service + "aigc/resize/*", _ => new CloudResponse
+        {
+            ContentType = "text/event-stream",
+            Body = string.Concat(new[] { "renderSource", "qwenResize", "reverseToPolotno", "validation" }
+                .Select(step => "event: stage_start\ndata: {\"stepName\":\"" + step + "\"}\n\n")) + "event: done\ndata: {}\n\n",
+        });
+
+        Map("GET", Service + "aigc/history/status", r =>
+        {
+            var id = long.Parse(r.Query.GetValueOrDefault("ids", "0"));
+            string result;
+            lock (ResizeResults)
+            {
+                ResizeResults.TryGetValue(id, out result);
+            }
+
+            var item = result == null ? (object)new { id, status = 6, errorCode = 404 } : new { id, status = 5, resultData = result };
+            return CloudResponse.Ok(new { data = new { value = new[] { item } } });
+        });
+
+        Map("DELETE", Service + "aigc/history/*", r =>
+        {
+            lock (ResizeResults)
+            {
+                ResizeResults.Remove(long.Parse(r.Path[(r.Path.LastIndexOf('/') + 1)..]));
+            }
+
+            return CloudResponse.Ok(new { });
+        });
     }
 
     private static JsonElement Parse(string body) => JsonDocument.Parse(string.IsNullOrEmpty(body) ? "{}" : body).RootElement;
@@ -139,6 +231,23 @@ public sealed class CloudAccount
     public string Name { get; init; } = "";
 
     public string[] AuthList { get; init; } = Array.Empty<string>();
+}
+
+/// <summary>A creator-hub template: its card and the polotno JSON its file holds.</summary>
+public sealed class CloudTemplate
+{
+    public string Id { get; init; } = "";
+
+    public string Name { get; init; } = "";
+
+    public int Width { get; init; }
+
+    public int Height { get; init; }
+
+    /// <summary>landscape, portrait or square, as the list query filters.</summary>
+    public string Orientation { get; init; } = "landscape";
+
+    public string PolotnoJson { get; init; } = "{}";
 }
 
 /// <summary>The release the desktop update check offers.</summary>
