@@ -71,11 +71,20 @@ namespace Program.Tests.Bll.Cloud
             var rebuilt = await service.GetCurrentServerNodeAsync();
             Assert.Equal(("eu", "eu.node", "http://127.0.0.1:1"), (rebuilt.Key, rebuilt.Node, rebuilt.PlatformHost));
 
-            File.Delete(CommonFolderHelper.GetConfigPath("CloudServerNode.cfg"));
-            CommonRequestUrl.ServerNodesUrlSetting = session.Cloud.BaseUrl + "api_host/missing.json";
-            var empty = await service.GetServerAddress();
-            Assert.Empty(empty.CalranoConfig.EnAddress);
-            Assert.Empty(empty.CalranoConfig.ZhAddress);
+            // The test-node list has its own cache file, which no refresh above writes.
+            CommonAppConfig.SetIsShowTestNode(true);
+            try
+            {
+                File.Delete(CommonFolderHelper.GetConfigPath("CloudServerNodeTest.cfg"));
+                CommonRequestUrl.ServerNodesUrlSetting = session.Cloud.BaseUrl + "api_host/missing.json";
+                var empty = await service.GetServerAddress();
+                Assert.Empty(empty.CalranoConfig.EnAddress);
+                Assert.Empty(empty.CalranoConfig.ZhAddress);
+            }
+            finally
+            {
+                CommonAppConfig.SetIsShowTestNode(false);
+            }
         }
 
         [Fact]
