@@ -27,6 +27,19 @@ namespace Config.Models
         public DateTime LastRefreshDate { get; set; }
 
         /// <summary>
+        /// 令牌非空且有效时长为正（接口刚下发的令牌尚未计算过期时间）
+        /// </summary>
+        [JsonIgnore]
+        public bool IsTokenValid => !string.IsNullOrEmpty(AccessToken) && ExpiresIn > 0;
+
+        /// <summary>
+        /// 今日尚未刷新，且距上次刷新已满 1 小时
+        /// </summary>
+        [JsonIgnore]
+        public bool CanRefreshToken => LastRefreshDate.Date < DateTime.Today
+                                       && DateTime.Now - LastRefreshDate >= TimeSpan.FromHours(1);
+
+        /// <summary>
         /// 按有效时长（秒）从现在起更新过期时间
         /// </summary>
         public void UpdateExpiresDate(int expiresIn)
