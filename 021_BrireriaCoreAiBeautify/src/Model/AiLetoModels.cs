@@ -16,6 +16,23 @@ public enum BeautifyStatus
     DownloadRetry = 3,
     DownloadExpired = 4,
     Ready = 5,
+    NotStarted = 6,
+    FontMissing = 7,
+    CreditRefused = 8,
+    BiggerThanOriginal = 9,
+    Canceled = 10,
+    MissingOriginalAsset = 11,
+    Pending = 12,
+    Submitting = 13,
+
+    // Other names the callers use for the same stored states.
+    Processing = Running,
+    LocalizeFailed = DownloadRetry,
+    Succeeded = Ready,
+    Success = Ready,
+    Completed = Ready,
+    BeautifyLayoutDone = Ready,
+    Unbeautified = NotStarted,
 }
 
 /// <summary>通知状态机。</summary>
@@ -25,6 +42,13 @@ public enum AiNotifyState
     SucceededUnread = 1,
     FailedUnread = 2,
     Read = 3,
+    InProgress = 4,
+    Unread = 5,
+
+    // Other names the callers use for the same stored states.
+    Succeeded = SucceededUnread,
+    Ready = SucceededUnread,
+    Failed = FailedUnread,
 }
 
 /// <summary>AI 可还原图层的可还原状态。</summary>
@@ -42,4 +66,10 @@ public enum AiPageFeatureKind
 {
     Beautify = 0,
     Resize = 1,
+    Asr = 2,
+
+    // Other names the callers use for the beautify page kind.
+    AiBeautify = Beautify,
+    BeautifyImage = Beautify,
+    Material = Beautify,
 }

@@ -8,7 +8,6 @@ using Brireria.Core.AiBeautify.Asset;
 using Brireria.Core.AiBeautify.Model;
 using Brireria.Core.AiBeautify.Repository;
 using Brireria.Core.Program.Model.Data;
-using Brireria.Utils.Util.Common;
 
 namespace Brireria.Bll.Impl.AiBeautify
 {

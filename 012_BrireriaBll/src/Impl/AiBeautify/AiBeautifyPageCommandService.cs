@@ -5,12 +5,9 @@ using DB.DAL.DBModels;
 using Brireria.Base.Log;
 using Brireria.Bll.Interface.AiBeautify;
 using Brireria.Core.AiBeautify.Asset;
-using Brireria.Core.AiBeautify.Bea;
 using Brireria.Core.AiBeautify.Model;
 using Brireria.Core.AiBeautify.Repository;
-using Brireria.Core.AiBeautify.Undo;
 using Brireria.Core.Program.Model.Data;
-using Brireria.Utils.Util.Common;
 
 namespace Brireria.Bll.Impl.AiBeautify
 {
