@@ -1,6 +1,7 @@
 // Stand-in for the cloud platform (a host that is not rebuilt): the routes of the program's cloud
 // jobs (node list, sign-in, user, token refresh, credits, watermark, AIGC queue, desktop update
-// check, creator-hub templates and their JSON files, AI resize submit/SSE/status/delete), answering from what was sent and from the state a test set. Sign-in is a plain comparison
+// check, creator-hub templates and their JSON files, AI resize submit/SSE/status/delete; AI beautify in
+// CloudPlatformStandin.AiBeautify.cs), answering from what was sent and from the state a test set. Sign-in is a plain comparison
 // with the account the test configured; there is no licence, purchase or expiry check.
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -130,6 +131,7 @@ public sealed partial class CloudPlatformStandin
         });
 
         MapTemplatesAndResize();
+        MapAiBeautify();
     }
 
     private void MapTemplatesAndResize()
@@ -199,7 +201,7 @@ public sealed partial class CloudPlatformStandin
                 ResizeResults.TryGetValue(id, out result);
             }
 
-            var item = result == null ? (object)new { id, status = 6, errorCode = 404 } : new { id, status = 5, resultData = result };
+            var item = result == null ? BeautifyHistoryItem(id) : new { id, status = 5, resultData = result };
             return CloudResponse.Ok(new { data = new { value = new[] { item } } });
         });
 
@@ -208,6 +210,11 @@ public sealed partial class CloudPlatformStandin
             lock (ResizeResults)
             {
                 ResizeResults.Remove(long.Parse(r.Path[(r.Path.LastIndexOf('/') + 1)..]));
+            }
+
+            lock (BeautifyResults)
+            {
+                BeautifyResults.Remove(long.Parse(r.Path[(r.Path.LastIndexOf('/') + 1)..]));
             }
 
             return CloudResponse.Ok(new { });
