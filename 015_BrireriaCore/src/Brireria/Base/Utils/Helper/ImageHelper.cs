@@ -1,3 +1,4 @@
+using Brireria.Base.Log;
 using Config;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
@@ -55,6 +56,44 @@ namespace Brireria.Base.Utils.Helper
             catch (Exception)
             {
                 return (0, 0);
+            }
+        }
+
+        /// <summary>
+        /// 设备可解的图片最大边长（与设备默认最大宽度一致）
+        /// </summary>
+        private const int MaxPicSide = 4096;
+
+        /// <summary>
+        /// 发布前图片的目标尺寸：宽或高超过 4096 时等比缩到 4096 × 4096 以内（如 8192x2048 → 4096x1024）；
+        /// 无需缩放或文件无法识别时为 Size.Empty。
+        /// </summary>
+        public static System.Drawing.Size GetTargetPicSize(string filePath)
+        {
+            var (width, height) = GetIntResolution(filePath);
+            if (width <= 0 || height <= 0 || (width <= MaxPicSide && height <= MaxPicSide))
+            {
+                return System.Drawing.Size.Empty;
+            }
+
+            var scale = Math.Min((double)MaxPicSide / width, (double)MaxPicSide / height);
+            return new System.Drawing.Size(Math.Max(1, (int)Math.Round(width * scale)), Math.Max(1, (int)Math.Round(height * scale)));
+        }
+
+        /// <summary>
+        /// 把图片缩放到 width × height 写入 destPath（格式按扩展名）；失败只记日志，不写出文件。
+        /// </summary>
+        public static void ResizeImage(string srcPath, string destPath, int width, int height)
+        {
+            try
+            {
+                using var image = Image.Load(srcPath);
+                image.Mutate(x => x.Resize(width, height));
+                image.Save(destPath);
+            }
+            catch (Exception e)
+            {
+                NLogHelper.LogError(LogModuleType.OverspecMedia, $"ResizeImage {srcPath} -> {destPath} 失败", e);
             }
         }
     }
