@@ -12,6 +12,8 @@ using Brireria.Core.Device.Control.ServerConfig;
 using Brireria.Core.Device.Control.ServerConfig.Model;
 using Brireria.Core.Device.Control.Tools.Model;
 using Brireria.Core.Device.Program.Model;
+using CloudPlatform.Standin;
+using Device.Standin;
 using Xunit;
 using FileInfo = brireria.Core.Device.Model.Publish.FileInfo;
 
@@ -19,15 +21,13 @@ namespace Program.Tests.Device
 {
     public class DeviceRepositoryTests : IDisposable
     {
-        private readonly GatewayStandIn _gateway = new();
+        private readonly DeviceStandin _gateway = new("SN-REPO") { Token = "tok-9" };
         private readonly DeviceControlRepositories _repositories;
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "devicerepo-" + Guid.NewGuid().ToString("N"));
 
         public DeviceRepositoryTests()
         {
-            var device = _gateway.Device("SN-REPO");
-            device.Token = "tok-9";
-            _repositories = new DeviceControlRepositories(device);
+            _repositories = new DeviceControlRepositories(_gateway.Model("SN-REPO"));
             Directory.CreateDirectory(_folder);
         }
 
@@ -47,27 +47,26 @@ namespace Program.Tests.Device
         [Fact]
         public async Task ScreenStateIsReadAndTheLayoutIsSentWithItsLoadCheck()
         {
-            _gateway.Map("GET", "/terminal/core/v1/screen/status", 200, "{\"status\":\"CLOSE\"}");
-            _gateway.Map("PUT", "/terminal/core/v1/screen/status/mode", r => (200, r.Body));
-            _gateway.Map("PUT", "/terminal/core/v1/screen/config", 200,
-                "{\"errorCode\":2,\"portsLoadInfo\":[{\"portIndex\":0,\"portMaxLoad\":650000,\"loadRate\":1.2}]}");
+            _gateway.Store("/terminal/core/v1/screen/status", "{\"status\":\"CLOSE\"}");
+            _gateway.Map("PUT", "/terminal/core/v1/screen/config", _ => DeviceResponse.Raw(200,
+                "{\"errorCode\":2,\"portsLoadInfo\":[{\"portIndex\":0,\"portMaxLoad\":650000,\"loadRate\":1.2}]}"));
             var status = _repositories.ScreenStatusRepository;
             var screen = _repositories.ScreenControlRepository;
 
             Assert.Equal("CLOSE", (await Call<ScreenStatusData>(status.GetScreenState)).Data.Status);
             var mode = await Call<ScreenStatusMode>(cb => status.SetModel(new ScreenStatusMode { AdjustModel = AdjustModel.TIMING }, cb));
             Assert.Equal(AdjustModel.TIMING, mode.Data.AdjustModel);
-            Assert.Equal("TIMING", (string)_gateway.For("/terminal/core/v1/screen/status/mode").Single().Json["adjustModel"]);
+            Assert.Equal("TIMING", (string)_gateway.RequestsTo("/terminal/core/v1/screen/status/mode").Single().Json()["adjustModel"]);
 
             var config = new ScreenConfigInfo { IsCheckPortLoad = true };
             config.ScreenAttributes.Add(new ScreenInfo { XCount = 2, YCount = 1, ScanInfos = { new ScanBoardInfo { PortIndex = 0, Width = 128, XInPort = 1 } } });
             var load = await Call<OverLoadInfo>(cb => screen.SetScreenConfigInfo(config, cb));
 
             Assert.Equal((2, 650000, 1.2f), (load.Data.ErrorCode, load.Data.portsLoadInfo[0].PortMaxLoad, load.Data.portsLoadInfo[0].LoadRate));
-            var sent = _gateway.For("/terminal/core/v1/screen/config").Single();
+            var sent = _gateway.RequestsTo("/terminal/core/v1/screen/config").Single();
             Assert.Equal(("PUT", "tok-9"), (sent.Method, sent.Token));
-            Assert.True((bool)sent.Json["isCheckPortLoad"]);
-            Assert.Equal(1, (int)sent.Json["screenAttributes"][0]["scanInfos"][0]["xInPort"]);
+            Assert.True((bool)sent.Json()["isCheckPortLoad"]);
+            Assert.Equal(1, (int)sent.Json()["screenAttributes"][0]["scanInfos"][0]["xInPort"]);
             // a refused request comes back as the gateway's status code
             Assert.Equal(404, (await Call<ScreenSize>(screen.GetRealScreenResolution)).Code);
         }
@@ -75,8 +74,8 @@ namespace Program.Tests.Device
         [Fact]
         public void SyncPlayAndThePlayerVersionAreReadSynchronously()
         {
-            _gateway.Map("GET", "/terminal/core/v1/play/sync", 200, "{\"enable\":true}");
-            _gateway.Map("GET", "/terminal/core/v1/play/version", 200, "{\"value\":\"V2.0\"}");
+            _gateway.Store("/terminal/core/v1/play/sync", "{\"enable\":true}");
+            _gateway.Store("/terminal/core/v1/play/version", "{\"value\":\"V2.0\"}");
             var play = _repositories.PlayRepository;
 
             Assert.True(play.GetSyncPlay().Data.enable);
@@ -86,19 +85,20 @@ namespace Program.Tests.Device
         [Fact]
         public void ACloudServerBindGetsItsTokenFromTheServerThenBindsTheDevice()
         {
-            using var cloud = new GatewayStandIn();
-            var baseUrl = $"http://127.0.0.1:{cloud.Port}/";
-            cloud.Map("POST", "/v1/player/token", r => (string)r.Json["password"] == "pw" ? (200, "{\"token\":\"cloud-tok\"}") : (401, "{}"));
-            cloud.Map("GET", "/v1/player/exist", 200, "{\"status\":[1]}");
-            _gateway.Map("POST", "/terminal/core/v1/server/calrano/bind", r => (200, r.Json["data"].ToString()));
+            using var cloud = new CloudPlatformStandin();
+            var baseUrl = cloud.BaseUrl;
+            cloud.Map("POST", "v1/player/token", r => (string)Newtonsoft.Json.Linq.JToken.Parse(r.Body)["password"] == "pw"
+                ? CloudResponse.Ok(new { token = "cloud-tok" }) : CloudResponse.Json(401, new { }));
+            cloud.Map("GET", "v1/player/exist", _ => CloudResponse.Ok(new { status = new[] { 1 } }));
+            _gateway.Map("POST", "/terminal/core/v1/server/calrano/bind", r => DeviceResponse.Raw(200, r.Json()["data"].ToString()));
             var server = _repositories.ServerConfigRepository;
 
             Assert.Equal("cloud-tok", server.GetPlayerToken(baseUrl, new GetPlayerInfo("user", "pw", 2)).Data);
             Assert.Equal(IServerConfigRepository.RequestFail_PwdFail, server.GetPlayerToken(baseUrl, new GetPlayerInfo("user", "bad", 2)).Code);
             var exist = server.GetPlayerExist(baseUrl, "Hall A", "cloud-tok");
             Assert.Equal(IServerConfigRepository.RequestFail_PlayerNameExsit, exist.Data.Status[0]);
-            var query = cloud.For("/v1/player/exist").Single();
-            Assert.Equal(("?name=Hall+A", "cloud-tok"), (query.Query.Replace("%20", "+"), query.Token));
+            var query = cloud.Requests.Single(r => r.Path == "v1/player/exist");
+            Assert.Equal(("Hall A", "cloud-tok"), (query.Query["name"].Replace('+', ' '), query.Header("token")));
 
             var bound = server.BindServer(new MessData
             {
@@ -114,37 +114,35 @@ namespace Program.Tests.Device
         [Fact]
         public async Task AScreenshotIsTakenOnTheDeviceThenReadBack()
         {
-            _gateway.Map("POST", "/terminal/core/v1/screenshot", 200, "{\"path\":\"/sdcard/shot/1.jpg\"}");
-            _gateway.MapFile("/sdcard/shot/1.jpg", new byte[] { 0xFF, 0xD8, 0x01 });
+            _gateway.Map("POST", "/terminal/core/v1/screenshot", _ => DeviceResponse.Ok(new { path = "/sdcard/shot/1.jpg" }));
+            _gateway.Files["/sdcard/shot/1.jpg"] = new byte[] { 0xFF, 0xD8, 0x01 };
             var echo = _repositories.DisplayEchoRepository;
 
             var bytes = await echo.GetScreenShotV2(new ScreenShotRequestData(960, 540, "jpg"), CancellationToken.None);
 
             Assert.Equal(new byte[] { 0xFF, 0xD8, 0x01 }, bytes);
-            var request = _gateway.For("/terminal/core/v1/screenshot").Single().Json;
+            var request = _gateway.RequestsTo("/terminal/core/v1/screenshot").Single().Json();
             Assert.Equal((960, 540, "jpg"), ((int)request["width"], (int)request["height"], (string)request["suffix"]));
             // a screenshot the device refuses, or one whose file is missing, gives no image
-            _gateway.Map("POST", "/terminal/core/v1/screenshot", 200, "{\"path\":\"/sdcard/shot/gone.jpg\"}");
+            _gateway.Map("POST", "/terminal/core/v1/screenshot", _ => DeviceResponse.Ok(new { path = "/sdcard/shot/gone.jpg" }));
             Assert.Null(await echo.GetScreenShotV2(new ScreenShotRequestData(960, 540, "jpg"), CancellationToken.None));
-            _gateway.Map("POST", "/terminal/core/v1/screenshot", 500, "{}");
+            _gateway.Map("POST", "/terminal/core/v1/screenshot", _ => DeviceResponse.Json(500, new { }));
             Assert.Null(await echo.GetScreenShotV2(new ScreenShotRequestData(960, 540, "jpg"), CancellationToken.None));
         }
 
         [Fact]
         public async Task TheHdmiConfigIsWrittenBackWithTheItemsItWasReadWith()
         {
-            _gateway.Map("GET", "/terminal/core/v1/video/hdmi", 200, "{\"videoSource\":1,\"isScale\":true,\"edidMode\":3}");
-            _gateway.Map("PUT", "/terminal/core/v1/video/hdmi", r => (200, r.Body));
-            _gateway.Map("GET", "/terminal/core/v1/video/source/all", 200,
+            _gateway.Store("/terminal/core/v1/video/hdmi", "{\"videoSource\":1,\"isScale\":true,\"edidMode\":3}");
+            _gateway.Store("/terminal/core/v1/video/source/all",
                 "{\"currentSource\":2,\"videoSourceList\":[{\"sourceNum\":1,\"isInternalSource\":true,\"name\":\"Internal\"},{\"sourceNum\":2,\"isInternalSource\":false,\"name\":\"HDMI 1\"}]}");
-            _gateway.Map("PUT", "/terminal/core/v1/video/zoom", r => (200, r.Body));
             var video = _repositories.VideoSourceRepository;
 
             var config = (await Call<VideoSourceConfigData>(video.GetHDMIConfig)).Data;
             config.IsScale = false;
             await Call<VideoSourceConfigData>(cb => video.SetHDMIConfig(config, cb));
 
-            var written = _gateway.For("/terminal/core/v1/video/hdmi").Single(r => r.Method == "PUT").Json;
+            var written = _gateway.RequestsTo("/terminal/core/v1/video/hdmi").Single(r => r.Method == "PUT").Json();
             Assert.Equal((1, false, 3), ((int)written["videoSource"], (bool)written["isScale"], (int)written["edidMode"]));
             var all = (await Call<AllVideoSourceInfo>(video.GetALLVideoSourceInfo)).Data;
             Assert.Equal("HDMI 1", all.VideoSourceList.Single(x => x.SourceNum == all.CurrentSource).Name);
@@ -154,39 +152,36 @@ namespace Program.Tests.Device
         [Fact]
         public async Task DeviceProgramsAreListedWithTheCallersQueryAndDeletedByIdentifier()
         {
-            _gateway.Map("GET", "/terminal/core/v1/program/list", 200,
+            _gateway.Store("/terminal/core/v1/program/list",
                 "{\"programInfos\":[{\"id\":\"p1\",\"identifier\":\"id-1\",\"name\":\"Menu\",\"statusCode\":1,\"source\":4,\"programType\":\"schedule\"," +
                 "\"thumbnailUrl\":\"/thumb/1.png\",\"programBaseInfo\":{\"uuid\":\"u1\",\"width\":1920,\"height\":1080,\"size\":2048,\"duration\":15000,\"isSchedule\":true}}," +
                 "{\"name\":\"7\",\"programType\":\"partialUpdate\"}]}");
-            _gateway.Map("POST", "/terminal/core/v1/program/delete", 200, "{}");
             var programs = _repositories.DeviceProgramRepository;
 
             var list = await Call<DevicePlayListData>(cb => programs.GetDeviceProgramList(cb, new Dictionary<string, string> { ["page"] = "2", ["programType"] = "all" }));
 
-            Assert.Equal("?page=2&programType=all", _gateway.For("/terminal/core/v1/program/list").Single().Query);
+            Assert.Equal("?page=2&programType=all", _gateway.RequestsTo("/terminal/core/v1/program/list").Single().Query);
             var first = list.Data.programInfos[0];
             Assert.Equal((DeviceProgramType.Schedule, 4, 15000L, 2048L), (first.programType, first.source, first.programBaseInfo.duration, first.programBaseInfo.size));
             Assert.Equal((DeviceProgramType.PartialUpdate, null), (list.Data.programInfos[1].programType, list.Data.programInfos[1].programBaseInfo));
 
             var delete = new SolutionListData { Solutions = { new SolutionData { name = "Menu", identifier = "id-1" } }, PartialUpdates = { 7 } };
             Assert.True((await Call<object>(cb => programs.Delete(delete, cb))).IsSuccess);
-            var body = _gateway.For("/terminal/core/v1/program/delete").Single().Json;
+            var body = _gateway.RequestsTo("/terminal/core/v1/program/delete").Single().Json();
             Assert.Equal(("id-1", 7), ((string)body["solutions"][0]["identifier"], (int)body["partialUpdates"][0]));
         }
 
         [Fact]
         public async Task InstalledAppsAreListedAndOneIsStartedByPackageName()
         {
-            _gateway.Map("GET", "/terminal/core/v1/tools/app/installed", 200,
+            _gateway.Store("/terminal/core/v1/tools/app/installed",
                 "{\"appInfos\":[{\"packageName\":\"com.example.player\",\"label\":\"Player\"}]}");
-            _gateway.Map("PUT", "/terminal/core/v1/tools/app/run", 200, "{}");
-            _gateway.Map("PUT", "/terminal/core/v1/tools/serial485", r => (200, r.Body));
             var tools = _repositories.ToolsRepository;
 
             var app = (await Call<InstalledAppInfoList>(tools.GetInstalledSoftwareInfo)).Data.AppInfos.Single();
             Assert.Equal(("Player", SoftwareStatus.NotRunning), (app.Label, app.Status));
             Assert.True((await Call<object>(cb => tools.RunSoftware(new RunSoftwareRequest { PackageName = app.PackageName }, cb))).IsSuccess);
-            Assert.Equal("com.example.player", (string)_gateway.For("/terminal/core/v1/tools/app/run").Single().Json["packageName"]);
+            Assert.Equal("com.example.player", (string)_gateway.RequestsTo("/terminal/core/v1/tools/app/run").Single().Json()["packageName"]);
 
             var serial = await Call<Serial485Model>(cb => tools.SetSerial485StateInfo(new Serial485Model { Value = Serial485Model.SERIAL_485_DISABLE }, cb));
             Assert.Equal(Serial485Model.SERIAL_485_DISABLE, serial.Data.Value);
@@ -198,16 +193,14 @@ namespace Program.Tests.Device
             var ota = _repositories.OtaUpgradeRespository;
             Assert.False((await Call<Brireria.Core.Device.Model.Upgrade.OtaUpgradeState>(ota.GetUpgradeState)).IsSuccess);
 
-            _gateway.Map("GET", "/terminal/core/v1/upgrade/ota/state", 200, "{}");
+            _gateway.Store("/terminal/core/v1/upgrade/ota/state", "{}");
             Assert.True((await Call<Brireria.Core.Device.Model.Upgrade.OtaUpgradeState>(ota.GetUpgradeState)).IsSuccess);
-            Assert.Equal(2, _gateway.For("/terminal/core/v1/upgrade/ota/state").Length);
+            Assert.Equal(2, _gateway.RequestsTo("/terminal/core/v1/upgrade/ota/state").Length);
         }
 
         [Fact]
         public async Task ALanProgramIsPublishedAfterItsFilesAreUploaded()
         {
-            _gateway.Map("PUT", "/terminal/tools/v1/file/uploadUseBinary", 200, "{\"filePath\":\"/sdcard/x\"}");
-            _gateway.Map("POST", "/terminal/core/v1/program/publish", 200, "{}");
             var plan = Path.Combine(_folder, "planlist.json");
             var media = Path.Combine(_folder, "clip.mp4");
             File.WriteAllText(plan, "{}");
@@ -227,10 +220,10 @@ namespace Program.Tests.Device
             Assert.True((await done.Task.WaitAsync(TimeSpan.FromSeconds(20))).IsSuccess);
             // the duplicate file is uploaded once, media under its given name
             Assert.Equal(new[] { "fileName=planlist.json", "fileName=m1.mp4" },
-                _gateway.For("/terminal/tools/v1/file/uploadUseBinary").Select(r => r.Query.Split('&').Last()));
-            Assert.StartsWith("?targetDir=%2fsdcard%2fnova%2fviplex_terminal%2fprogram", _gateway.For("/terminal/tools/v1/file/uploadUseBinary")[0].Query);
+                _gateway.RequestsTo("/terminal/tools/v1/file/uploadUseBinary").Select(r => r.Query.Split('&').Last()));
+            Assert.StartsWith("?targetDir=%2fsdcard%2fnova%2fviplex_terminal%2fprogram", _gateway.RequestsTo("/terminal/tools/v1/file/uploadUseBinary")[0].Query);
             Assert.Equal(100, progress.Max());
-            var command = _gateway.For("/terminal/core/v1/program/publish").Single().Json;
+            var command = _gateway.RequestsTo("/terminal/core/v1/program/publish").Single().Json();
             Assert.Equal(("u-1", "DISCOVER"), ((string)command["programInfo"]["uuid"], (string)command["solutionType"]));
             Assert.Equal(new[] { "JSON", "MEDIA" }, command["files"].Select(f => (string)f["type"]));
         }
