@@ -19,6 +19,11 @@ namespace Brireria.Core.Program.Models.Enums
         [EnumMember]
         SCROLL_TABLE,
         [EnumMember]
-        PAGE_SWITCH_TABLE
+        PAGE_SWITCH_TABLE,
+        /// <summary>
+        /// Excel 信息列表（可带固定表头行）
+        /// </summary>
+        [EnumMember]
+        InfoList
     }
 }
