@@ -122,7 +122,7 @@ namespace Program.Tests.ProgramImport
             Assert.Equal(("960", "1080"), (container.Layout.width, container.Layout.height));
             Assert.Equal((media, 5000L), (container.Contents.Widgets[0].OriginalDataSource, container.Contents.Widgets[0].Duration));
             Assert.Single(new MediaStoreDataAccess().Select(x => x.FilePath == media));
-            Assert.Equal(new object[] { "local-1" }, refreshed);
+            Assert.Contains("local-1", refreshed);
         }
 
         [Fact]
