@@ -18,5 +18,10 @@ public enum TaskPriority
     /// <summary>
     /// 高优先级
     /// </summary>
-    High = 2
+    High = 2,
+
+    /// <summary>
+    /// 默认通道（即普通优先级）
+    /// </summary>
+    DefaultLane = Normal
 }
