@@ -37,7 +37,7 @@ public enum ExportErrorCode
     /// <summary>
     /// 源不对
     /// </summary>
-    SourceInvalid,
+    SourceInvalid = SourceUnavailable,
     /// <summary>
     /// 拷贝失败了
     /// </summary>
@@ -49,17 +49,29 @@ public enum ExportErrorCode
     /// <summary>
     /// 写入命令
     /// </summary>
-    CommandWriteFailed,
+    CommandWriteFailed = PlanningFailed,
     /// <summary>
     /// 节目丢失
     /// </summary>
-    ProgramMissing,
+    ProgramMissing = SourceUnavailable,
     /// <summary>
     /// 视频转码失败
     /// </summary>
-    TranscodeFailed,
+    TranscodeFailed = PlanningFailed,
     /// <summary>
     /// 图片无法获取到
     /// </summary>
-    ThumbnailMissing
+    ThumbnailMissing = SourceUnavailable,
+
+    // 新版导出流程的错误分类（界面按这些名称生成失败提示）；上面的旧名称是其同义名称
+    InsufficientDiskSpace = SpaceNotEnough,
+    Cancelled = Cancel,
+    SourceUnavailable = MediaMissing,
+    DiskUnavailable = CopyFailed,
+    PlanningFailed = ProtocolFailed,
+    ValidationFailed = 12,
+    AccessDenied = 13,
+    SourceIdentityChanged = 14,
+    DestinationIdentityUnavailable = 15,
+    RollbackFailed = 16
 }

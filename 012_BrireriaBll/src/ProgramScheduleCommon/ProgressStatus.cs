@@ -26,4 +26,9 @@ public enum ProgressStatus
     /// 出现了问题
     /// </summary>
     Failed,
+
+    /// <summary>
+    /// 成功完成（即 Finish）
+    /// </summary>
+    Success = Finish,
 }
