@@ -26,7 +26,7 @@ namespace Brireria.Bll.ProgramScheduleCommon
         /// <summary>
         /// 失败的方案结果（方案名、错误信息、错误码），供调用方输出日志后再展示错误弹幕
         /// </summary>
-        public BatchImportExportItemResult FailedItem { get; init; }
+        public BatchImportExportItemResult FailedItem { get; private set; }
 
         /// <summary>
         /// 构建完全成功的批量结果

@@ -75,7 +75,7 @@ namespace Brireria.Bll.ProgramScheduleCommon
                         var videoTranscodingError = string.Empty;
                         if (overspecMgr.VideoTranscodingProtocolConversion(
                                 new List<PlayListData> { playlistData }, deviceModel,
-                                transcodeCts, publishPreprocess, ref videoTranscodingError) != OverspecManager.OverSpecCode.SUCCESS)
+                                transcodeCts, publishPreprocess, ref videoTranscodingError) != OverspecManager.OverSpecCode.Success)
                         {
                             NLogHelper.LogError($"ExportPlayList VideoTranscodingProtocolConversion failed: {videoTranscodingError}", null);
                             return Fail(ExportErrorCode.TranscodeFailed, videoTranscodingError);
@@ -269,14 +269,14 @@ namespace Brireria.Bll.ProgramScheduleCommon
                     updateProgress?.Invoke(ProgressStatus.MediaCopy, totalProgress, "");
                 }, cancellationToken);
 
-                if (copyResult == Base.Threading.ResultStatus.Failed)
+                if (copyResult == ResultStatus.Failed)
                 {
                     NLogHelper.LogError("CopyFileToDesPath failed", null);
                     errorCode = ExportErrorCode.CopyFailed;
                     return false;
                 }
                 
-                if (copyResult == Base.Threading.ResultStatus.Canceled)
+                if (copyResult == ResultStatus.Canceled)
                 {
                     NLogHelper.LogInfo($"CopyFileToDesPath Canceled");
                     errorCode = ExportErrorCode.Cancel;

@@ -107,7 +107,7 @@ namespace Brireria.Bll.ProgramScheduleCommon
                     ref overSpecMessage);
                 // Any code other than NONE stops the export before anything is written to the
                 // drive.
-                if (overspecCode != OverspecManager.OverSpecCode.NONE)
+                if (overspecCode != OverspecManager.OverSpecCode.Success)
                 {
                     NLogHelper.LogError($"ExportSchedule VideoTranscodingProtocolConversion failed: {overSpecMessage}");
                     return ReportFailure(ExportErrorCode.TranscodeFailed, overSpecMessage);

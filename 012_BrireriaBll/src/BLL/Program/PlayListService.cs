@@ -6,12 +6,10 @@ using Brireria.Core.Device.DAL.DBModel;
 using brireria.Core.Device.Model.Device;
 using brireria.Core.Device.Model.Protocol;
 using Brireria.Base.Log;
-using Brireria.Base.Log.Route;
 using Brireria.Base.Utils.Helper;
 using Brireria.Bll.Model.Device;
 using Brireria.Core.Program;
 using Brireria.Core.Program.Models.Enums;
-using CompositionMessageCenter;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models;
 using System.Linq;
@@ -19,7 +17,6 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using Brireria.Base.Utils.Models;
-using Brireria.Base.TrackingPoint.Manage;
 
 namespace BLL.Program
 {

@@ -1,5 +1,4 @@
 using Brireria.Base.Log;
-using Brireria.Base.Log.Route;
 using Brireria.Base.Utils.Helper;
 using Brireria.Core.Program.DbAccess.DataAccess;
 using Brireria.Core.Program.Models;
