@@ -13,7 +13,7 @@ using System.IO;
 using Brireria.Base.Utils.Helper;
 using Brireria.Base.Utils.Models;
 using Brireria.Bll.Impl.AiBeautify;
-using Brireria.Bll.Impl.CommandOps;
+using USBProgram = Brireria.Core.Program.Models.JsonModel.USBProgram;
 using Brireria.Bll.Schedule;
 using System.Linq;
 using System.Threading;
