@@ -1,5 +1,4 @@
 using Base.MessageCenter;
-using Base.Network;
 using Config;
 using brireria.Core.Device;
 using brireria.Core.Device.Control.Auth;
@@ -106,7 +105,7 @@ namespace Brireria.Bll.Device
             AddToAutoLoginQueue(res);
         }
 
-        private bool IsAutoLoginWaitingOrRunning(string sn, Action<bool>? loginCallback = null, string actionTag = "def")
+        internal bool IsAutoLoginWaitingOrRunning(string sn, Action<bool>? loginCallback = null, string actionTag = "def")
         {
             if (!_autoLoginDeviceStatusDic.TryGetValue(sn, out DeviceAutoLoginInfo? existingDeviceStatus))
             {

@@ -9,6 +9,7 @@ using Brireria.Bll.Model.ScreenConfig;
 using Brireria.Base.Network.Http.Interface;
 using Brireria.Core.Device.Control;
 using brireria.Core.Device.Protocol;
+using brireria.Core.Device.Model.Publish;
 
 namespace Brireria.Bll.Device.Control
 {

@@ -20,6 +20,9 @@ namespace Brireria.Bll.Device.Control
     {
         public const string ScreenStateReadbackMessage = "SCREEN_STATE_READBACK";
 
+        /// <summary>本地错误码（与 Model.Constant.ErrorCode 的 -1001/-1002 不重叠）</summary>
+        private enum ErrorCode { CODE_POINTER_NULL = -1003, CODE_RESPONSE_FORMAT_ERROR = -1004 }
+
         private static readonly ScreenStatusService _instance = new ScreenStatusService();
         public static ScreenStatusService Instance => _instance;
         /// <summary>
