@@ -82,7 +82,7 @@ namespace Brireria.Bll.ProgramScheduleCommon
                         }
                         // overspec 转码可能替换媒体/缩略图并更新 OwnFileSize；双机协议也可能替换路径。
                         OverspecManager.RefreshPlayListFileSizesAfterTranscoding(new List<PlayListData> { playlistData });
-                        ConvertProtocolFactory.CreateProtocolConvert(ProtocolType.TCP)
+                        ConvertProtocolFactory.CreateProtocolConvert(ProtocolType.Normal)
                             .PointToPointConverter(playlistData, deviceModel, transcodeCts.Token);
                     }
                     catch (Exception ex)
@@ -158,7 +158,7 @@ namespace Brireria.Bll.ProgramScheduleCommon
         {
             var programPath = Path.Combine(exportRootPath, "program",playlistData.Name);
             ConvertToJsonFile jsonFile = new ConvertToJsonFile();
-            var convert = ConvertProtocolFactory.CreateProtocolConvert(ProtocolType.TCP);
+            var convert = ConvertProtocolFactory.CreateProtocolConvert(ProtocolType.Normal);
             // 画廊也会创建 ffmpeg 生成对应图片
             List<brireria.Core.Device.Model.Publish.FileInfo> fileInfosR = new List<brireria.Core.Device.Model.Publish.FileInfo>();
 
@@ -228,7 +228,7 @@ namespace Brireria.Bll.ProgramScheduleCommon
                 }
                 // For Bin entries the destination name always comes from the source path, and the
                 // list item itself is changed.
-                if (desUnit.Type == MediaTypeEnum.Bin.ToString())
+                if (desUnit.Type == "Bin")
                     desUnit.FileName = Path.GetFileName(desUnit.Url); 
                 var sourceMediaName = desUnit.Url;
 

@@ -119,7 +119,7 @@ namespace Brireria.Bll.ProgramScheduleCommon
                 OverspecManager.RefreshPlayListFileSizesAfterTranscoding(playListDatas);
                 scheduleModel.FileSize = playListDatas.Sum(p => p.GetOwnFileSize(p));
 
-                var pointPointCovert = ConvertProtocolFactory.CreateProtocolConvert(ProtocolType.NormalProtocol);
+                var pointPointCovert = ConvertProtocolFactory.CreateProtocolConvert(ProtocolType.Normal);
                 foreach (var item in playListDatas)
                 {
                     pointPointCovert.PointToPointConverter(item, deviceModel, transcodeLinkedCts.Token);
@@ -203,7 +203,7 @@ namespace Brireria.Bll.ProgramScheduleCommon
             string programPath = Path.Combine(exportRootPath, "program", scheduleModel.Name);
 
             // 通过协议转换工厂获取普通协议转换器
-            var protocolConvertNormal = ConvertProtocolFactory.CreateProtocolConvert(ProtocolType.NormalProtocol);
+            var protocolConvertNormal = ConvertProtocolFactory.CreateProtocolConvert(ProtocolType.Normal);
             var convertToJsonFile = new ConvertToJsonFile();
 
             // 将播放单数据转换为协议格式
