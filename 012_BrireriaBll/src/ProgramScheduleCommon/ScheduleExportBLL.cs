@@ -13,7 +13,7 @@ using System.IO;
 using Brireria.Base.Utils.Helper;
 using Brireria.Base.Utils.Models;
 using Brireria.Bll.Impl.AiBeautify;
-using Brireria.Bll.Impl.CommandOps;
+using USBProgram = Brireria.Core.Program.Models.JsonModel.USBProgram;
 using Brireria.Bll.Schedule;
 using System.Linq;
 using System.Threading;
@@ -107,7 +107,7 @@ namespace Brireria.Bll.ProgramScheduleCommon
                     ref overSpecMessage);
                 // Any code other than NONE stops the export before anything is written to the
                 // drive.
-                if (overspecCode != OverspecManager.OverSpecCode.NONE)
+                if (overspecCode != OverspecManager.OverSpecCode.Success)
                 {
                     NLogHelper.LogError($"ExportSchedule VideoTranscodingProtocolConversion failed: {overSpecMessage}");
                     return ReportFailure(ExportErrorCode.TranscodeFailed, overSpecMessage);
@@ -119,7 +119,7 @@ namespace Brireria.Bll.ProgramScheduleCommon
                 OverspecManager.RefreshPlayListFileSizesAfterTranscoding(playListDatas);
                 scheduleModel.FileSize = playListDatas.Sum(p => p.GetOwnFileSize(p));
 
-                var pointPointCovert = ConvertProtocolFactory.CreateProtocolConvert(ProtocolType.NormalProtocol);
+                var pointPointCovert = ConvertProtocolFactory.CreateProtocolConvert(ProtocolType.Normal);
                 foreach (var item in playListDatas)
                 {
                     pointPointCovert.PointToPointConverter(item, deviceModel, transcodeLinkedCts.Token);
@@ -203,7 +203,7 @@ namespace Brireria.Bll.ProgramScheduleCommon
             string programPath = Path.Combine(exportRootPath, "program", scheduleModel.Name);
 
             // 通过协议转换工厂获取普通协议转换器
-            var protocolConvertNormal = ConvertProtocolFactory.CreateProtocolConvert(ProtocolType.NormalProtocol);
+            var protocolConvertNormal = ConvertProtocolFactory.CreateProtocolConvert(ProtocolType.Normal);
             var convertToJsonFile = new ConvertToJsonFile();
 
             // 将播放单数据转换为协议格式
