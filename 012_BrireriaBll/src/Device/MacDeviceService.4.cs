@@ -9,7 +9,6 @@ using Brireria.Base.Log;
 using Brireria.Base.Threading;
 using Brireria.Bll.Model;
 using Brireria.Bll.Model.ArpData;
-using Brireria.Bll.Model.WebSocketData;
 using Brireria.Core.Device.Model;
 using PacketDotNet;
 using SharpPcap;

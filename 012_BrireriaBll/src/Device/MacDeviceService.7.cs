@@ -18,7 +18,7 @@ namespace Brireria.Bll.Device
         /// <summary>
         /// 处理设备搜索响应指令中的设备
         /// </summary>
-        private async Task ProcessDeviceSearchResponseCore(ILiveDevice liveDevice, ArpPacket arpPacket, string senderMac, string senderIP, DeviceSearchResponseData rspSearch)
+        private async Task ProcessDeviceSearchResponseCore(string senderMac, string senderIP, DeviceSearchResponseData rspSearch, ILiveDevice liveDevice, ArpPacket arpPacket)
         {
             // Refresh the ARP timestamp before any branching, so even an ignored or skipped reply
             // counts as proof the device is alive.

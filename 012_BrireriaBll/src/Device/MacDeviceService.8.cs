@@ -1,41 +1,17 @@
-using AutoUpdaterDotNET;
 using Brireria.Base.DB;
-using Brireria.Base.DB.MysqlAdapter;
-using Brireria.Base.Device;
 using Brireria.Base.Log;
 using Base.MessageCenter;
 using Brireria.Base.Network;
 using Brireria.Base.Threading;
-using Brireria.Base.Update;
 using Brireria.Base.Utils;
 using Brireria.Base.Utils.Helper;
 using Brireria.Bll.Model.ArpData;
-using Brireria.Bll.Model.Config;
 using Brireria.Bll.Model.Device;
 using Brireria.Bll.Model.Upgrade;
 using Brireria.Core.Device;
-using Brireria.Core.Device.DataBase.Entity;
-using Brireria.Core.Device.DataBase.Model;
-using Brireria.Core.Device.Interface;
-using Brireria.Core.Device.Model.Auth;
-using Brireria.Core.Device.Model.Device;
-using Brireria.Core.Device.Model.Message;
-using Brireria.Core.Device.Parser;
-using Brireria.Core.File;
-using Brireria.Core.Program.BLL.Cache;
-using Brireria.Core.Program.Config;
-using Brireria.Core.Program.Model.Config;
-using Brireria.Core.Program.Model.DevicenInfo;
-using Brireria.Core.Program.Services;
-using Brireria.Core.Program.Tools;
-using Brireria.Core.Program.View.Update;
-using Brireria.Core.ProgramImport;
-using Brireria.Core.ProgramImport.BLL.Import;
-using Brireria.Core.ProgramImport.Model;
+using brireria.Core.Device.Model.Device;
 using PacketDotNet;
 using Brireria.Bll.ArpExtensions;
-using Brireria.Bll.DeviceExtensions;
-using PrismExtensions.Aop;
 using SharpPcap;
 using System;
 using System.Buffers.Binary;
@@ -53,11 +29,10 @@ namespace Brireria.Bll.Device
     public partial class MacDeviceService
     {
         /// <summary>
-        /// Returns void, so callers cannot await it or observe its completion. Every path,
-        /// including early returns, passes through the finally block, which writes the closing
-        /// timing line.
+        /// Handles a device info reply for SetDeviceInfoResponse. Every path, including early
+        /// returns, passes through the finally block, which writes the closing timing line.
         /// </summary>
-        public async void SetDeviceInfoResponse(ICaptureDevice liveDevice, ArpPacket arpPacket, TalleDexArpPacket novaFrame, string senderMac, string senderIP, string perfTraceId = null, DateTime? perfEnqueueUtc = null)
+        private async Task ProcessArpPacket(string senderMac, string senderIP, NovaFrame novaFrame, ILiveDevice liveDevice, ArpPacket arpPacket, string perfTraceId = null, DateTime? perfEnqueueUtc = null)
 		{
             var traceId = perfTraceId ?? CreatePerfTraceId("DeviceInfoGet", senderMac, senderIP);
             var deviceInfoSw = Stopwatch.StartNew();
@@ -105,7 +80,7 @@ namespace Brireria.Bll.Device
 					if (sn != null)
 					{
                         //更新设备最新的Arp处理时间
-                        Brireria.Core.Device.DeviceManager.Instance.TouchDeviceArpTime(sn, "ArpDeviceInfoResponse");
+                        brireria.Core.Device.DeviceManager.Instance.TouchDeviceArpTime(sn, "ArpDeviceInfoResponse");
                         bool isNetworkSettingInFlight = false;
 						// The status check and update happen under a lock on the state object, so
 						// two replies for the same serial number cannot both see "not in flight".
@@ -225,7 +200,7 @@ namespace Brireria.Bll.Device
                                         && modifiedTreeDevice.DeviceModel.Status != DeviceStatus.Online
                                         && modifiedTreeDevice.DeviceModel.Status != DeviceStatus.IPConflict)
                                     {
-                                        if (Brireria.Core.Device.DeviceManager.Instance.UpdateDeviceStatusIfArpVisibleForConflict(
+                                        if (brireria.Core.Device.DeviceManager.Instance.UpdateDeviceStatusIfArpVisibleForConflict(
                                             sn,
                                             new DeviceUpdateModel(DeviceStatus.IPConflict)))
                                         {
@@ -286,7 +261,7 @@ namespace Brireria.Bll.Device
 						if (needSendNetworkInfo)
 						{
 							// 先在DeviceManager层检查和应用冲突状态（确保状态一致性）
-							if (Brireria.Core.Device.DeviceManager.Instance.HasIpConflictForDevice(sn))
+							if (brireria.Core.Device.DeviceManager.Instance.HasIpConflictForDevice(sn))
 							{
                                 ApplyConflictTargetStatusIfNeeded(sn, "ArpDeviceInfoResponseBeforeAlloc");
                             }
@@ -400,7 +375,7 @@ namespace Brireria.Bll.Device
 								//模型存在时置为IPConflict
 								if (_treeDeviceDic.ContainsKey(sn))
 								{
-                                    Brireria.Core.Device.DeviceManager.Instance.UpdateDeviceStatusInfo(
+                                    brireria.Core.Device.DeviceManager.Instance.UpdateDeviceStatusInfo(
                                         sn,
                                         new DeviceUpdateModel(DeviceStatus.IPConflict), true);
                                 }

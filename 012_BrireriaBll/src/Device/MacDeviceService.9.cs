@@ -1,28 +1,16 @@
 using System.Text.Json;
 using System.Collections.Concurrent;
-using Brireria.Bll.SmallFunction;
-using Brireria.Dal;
 using Brireria.Base.Utils;
 using SharpPcap;
 using SharpPcap.LibPcap;
 using PacketDotNet;
 using System.Text.Json.Serialization;
-using Brireria.Bll.Cloudcontrol;
 
 using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 
-using Brireria.Base.AdminLog;
 using Config;
-using Core.Program.WOL;
 using Brireria.Base.Network;
-using Brireria.Base.Program;
-using Core.Program.POLL;
-using Core.Performance;
-using Core.ProgramImport;
-using Core.QrCode;
-using Core.Device;
-using static Brireria.Base.Utils.TcpNotification;
 
 
 
@@ -38,6 +26,7 @@ namespace Brireria.Bll.Device
         {
             /// <summary>未发送</summary>
             NotSent,
+            None = NotSent,
             /// <summary>等待响应中</summary>
             WaitingResponse,
             /// <summary>获取成功</summary>

@@ -1,6 +1,5 @@
 using Base.MessageCenter;
 using Brireria.Base.Threading;
-using Config.ServiceLogSetting;
 using Brireria.Base.Log;
 using Brireria.Base.Network;
 using brireria.Core.Device;
