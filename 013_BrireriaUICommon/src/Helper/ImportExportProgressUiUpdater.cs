@@ -45,7 +45,7 @@ public sealed class ImportExportProgressUiUpdater : IDisposable
     private int _scheduled;
     private bool _disposed;
 
-    public ImportExportProgressUiUpdater(ProgressWindow window, bool isBatch, bool isExport)
+    public ImportExportProgressUiUpdater(ProgressWindow window, bool isBatch, bool isExport = false)
     {
         _window = window;
         _isBatch = isBatch;

@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Input;
 
-namespace Brireria.UI.Common.Component.Controls;
+namespace Brireria.UI.Common.View;
 
 /// <summary>
 /// 进度窗口：标题、说明文字、0–100 的进度，可选的取消/查看按钮。
