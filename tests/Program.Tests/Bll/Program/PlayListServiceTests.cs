@@ -1,0 +1,103 @@
+using BLL.Program;
+using Brireria.Bll.Schedule;
+using Brireria.Core.Program.Model.Data;
+using Program.Tests.DB;
+using Xunit;
+using static Program.Tests.Core.Convert.ProgramSamples;
+
+namespace Program.Tests.Bll.Program
+{
+    /// <summary>
+    /// Playlists and schedules kept in the program's own SQLite database (temp app-data folder,
+    /// upgraded to version 11) through the services the program and schedule pages call.
+    /// </summary>
+    [Collection(LocalDbCollection.Name)]
+    public class PlayListServiceTests : IDisposable
+    {
+        private readonly TempAppData _appData = new();
+
+        public PlayListServiceTests()
+        {
+            TempAppData.NewDbAtVersion11(_appData);
+        }
+
+        public void Dispose() => _appData.Dispose();
+
+        private static PlayListService Playlists => PlayListService.Instance;
+
+        private PlayListData Show(string uuid) =>
+            PlayList(uuid, "Show", Scene("Page1", 5000, Container(Layout("0", "0", "100", "100"),
+                Picture(MediaFile(_appData.Folder, "a.png", "a"), "a.png"))));
+
+        [Fact]
+        public void PlaylistPagesAreEditedAndTheProgramCopiedAndDeleted()
+        {
+            var show = Show("p-1");
+            var firstPage = show.SceneItems[0].Uuid;
+            Assert.True(Playlists.AddPlayList(show));
+            Assert.True(Playlists.CheckProgramNameIsExists("Show"));
+            Assert.False(Playlists.CheckProgramIsNull("p-1"));
+
+            Assert.True(Playlists.CopyPage(firstPage, "Page2", "p-1", out var copiedPage));
+            Assert.True(Playlists.UpdatePageName("p-1", copiedPage, "Page2", "Intro"));
+            Assert.True(Playlists.RefreshProgramPage("p-1", new List<Guid> { copiedPage, firstPage }));
+            var stored = Playlists.GetPlayListDataByUuid("p-1");
+            Assert.Equal(new[] { "Intro", "Page1" }, stored.SceneItems.Select(s => s.Page.Name));
+            // The copied page's widgets are new ones.
+            Assert.NotEqual(stored.SceneItems[1].Page.WidgetContainers[0].Contents.Widgets[0].Uuid,
+                stored.SceneItems[0].Page.WidgetContainers[0].Contents.Widgets[0].Uuid);
+            Assert.True(Playlists.CheckPageNameIsExists("p-1", "Intro"));
+
+            Assert.True(Playlists.DeletePage(firstPage, "p-1"));
+            Assert.Equal("Intro", Assert.Single(Playlists.GetPlayListDataByUuid("p-1").SceneItems).Page.Name);
+
+            var copy = Playlists.GetPlayListDataByUuid("p-1");
+            copy.Name = "Show copy";
+            Assert.True(Playlists.CopyPlayList(ref copy));
+            Assert.NotEqual("p-1", copy.Uuid);
+            Assert.Equal("Show copy", Playlists.GetPlayListDataByUuid(copy.Uuid).Name);
+
+            Assert.True(Playlists.UpdateDeviceRelatedProgram("SN-1", copy.Uuid));
+            Assert.Equal(copy.Uuid, Playlists.QueryDeviceRelatedProgram("SN-1").ProgramId);
+
+            Assert.True(Playlists.DeletePlayList("p-1"));
+            Assert.Null(Playlists.GetPlayListDataByUuid("p-1"));
+            Assert.Equal(new[] { "Show copy" }, Playlists.GetPlayListDatas().Select(p => p.Name));
+        }
+
+        [Fact]
+        public void ScheduleIsStoredWithItsItemsCopiedAndDeleted()
+        {
+            Assert.True(Playlists.AddPlayList(Show("p-1")));
+            var schedule = new ScheduleData { Uuid = "s-1", Name = "Week", Width = 1920, Height = 1080 };
+            Assert.True(ScheduleListService.Instance.AddScheduleData(schedule));
+            Assert.True(ScheduleListService.Instance.CheckScheduleIsNull("s-1"));
+            Assert.True(Schedule2PlayListService.Instance.AddScheduleRelation(new Schedule2Playlist
+            {
+                Uuid = "r-1", ScheduleUuid = "s-1", PlaylistUuid = "p-1", ConstraintName = "Show", ConstraintPriority = 2
+            }));
+
+            // Renaming the program renames its items.
+            Assert.True(Schedule2PlayListService.Instance.UpdateScheduleNamesByPlaylistUuid("p-1", "Show 2"));
+            var stored = ScheduleListService.Instance.GetScheduleDataByUuid("s-1");
+            var item = Assert.Single(stored.RelationList);
+            Assert.Equal(("Show 2", 2, "Show"), (item.ConstraintName, item.ConstraintPriority, item.PlayListModel.Name));
+            Assert.False(ScheduleListService.Instance.CheckScheduleIsNull("s-1"));
+            Assert.True(ScheduleListService.Instance.CheckScheduleNameIsExists("Week"));
+
+            stored.Name = "Week copy";
+            Assert.True(ScheduleListService.Instance.CopyScheduleData(ref stored));
+            var copy = ScheduleListService.Instance.GetScheduleDataByUuid(stored.Uuid);
+            Assert.Equal(("Week copy", "p-1"), (copy.Name, Assert.Single(copy.RelationList).PlaylistUuid));
+            Assert.NotEqual("r-1", copy.RelationList[0].Uuid);
+
+            Assert.True(ScheduleListService.Instance.DeleteScheduleData("s-1"));
+            Assert.Null(ScheduleListService.Instance.GetScheduleDataByUuid("s-1"));
+            Assert.Equal(new[] { "Week copy" }, ScheduleListService.Instance.GetScheduleDatas().Select(s => s.Name));
+            // The copy's items are its own.
+            Assert.False(ScheduleListService.Instance.CheckScheduleIsNull(copy.Uuid));
+            Assert.True(Schedule2PlayListService.Instance.DeleteScheduleRelationByPlayListUuid(copy.Uuid, "p-1"));
+            Assert.True(ScheduleListService.Instance.CheckScheduleIsNull(copy.Uuid));
+        }
+    }
+}
