@@ -1,12 +1,9 @@
 using Brireria.Base.Log;
-using Brireria.Base.Network.Define;
 using Brireria.Base.Threading;
 using Brireria.Base.Uitls.Models;
 using Brireria.Base.Utils.Helper;
 using brireria.Core.Device.Control.Auth;
-using brireria.Core.Device.Define;
 using brireria.Core.Device.Model.Device;
-using brireria.Core.ProgramImport.Define;
 using System;
 using System.Collections.Generic;
 using System.IO;
