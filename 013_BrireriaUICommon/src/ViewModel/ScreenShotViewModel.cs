@@ -1,9 +1,9 @@
 using BLL.Program;
 using Config;
+using Config.Models;
 using Microsoft.Practices.Composite;
 using Microsoft.Practices.Composite.Presentation.Commands;
 using Brireria.Base.Log;
-using Brireria.Base.Network.WebSocket;
 using Base.MessageCenter;
 using Brireria.Base.Threading;
 using Brireria.Base.Utils.Helper;
