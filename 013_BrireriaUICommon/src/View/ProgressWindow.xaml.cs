@@ -33,6 +33,7 @@ public partial class ProgressWindow : Window
     public ProgressWindow()
     {
         InitializeComponent();
+        Owner = Application.Current.MainWindow;
     }
 
     public string WindowTitle
@@ -83,7 +84,7 @@ public partial class ProgressWindow : Window
     public Action CloseAction { get; set; }
 
     /// <summary>
-    /// 设置所有者，窗口在所有者中央打开。所有者为空时忽略。
+    /// 设置所有者（默认为主窗口），窗口在所有者中央打开。所有者为空时忽略。
     /// </summary>
     public void SetOwner(Window owner)
     {

@@ -15,8 +15,8 @@ namespace Brireria.UI.Common.ViewModel;
 /// （数据为该树项）。本类把它们转成 OnTreeItemSelectChanged / OnTreeDeviceItemListSelectChanged /
 /// OnTreeDeviceItemStatusChanged / OnTreeDeviceItemLogined / OnTreeDeviceItemLogout。
 /// 消息只在加载期间接收（构造参数 isAlwaysSubscribe 为 true 时从创建起一直接收）。
-/// 用 RegisterLanguageChangedHandler / RegisterThemeChangedHandler 注册的处理方法在卸载期间断开，
-/// 重新加载时若语言或主题已变化则补调一次。
+/// 用 RegisterLanguageChangedHandler / RegisterThemeChangedHandler 注册的处理方法从注册起生效，卸载期间断开，
+/// 重新加载时接回，若期间语言或主题已变化则补调一次。
 /// </summary>
 public abstract class UiDeviceSelectedViewModel : LifecycleViewModelBase
 {
@@ -30,7 +30,7 @@ public abstract class UiDeviceSelectedViewModel : LifecycleViewModelBase
     private IMessageSubscription _stateSubscription;
     private TreeDeviceItemModel _selectedTreeItemModel;
     private DeviceStatus? _selectedDeviceStatus;
-    private bool _handlersAttached;
+    private bool _handlersAttached = true;
     private LanguageType _handledLanguage = CommonAppConfig.AppCurrentLanguage;
     private AppThemeType _handledTheme = CommonAppConfig.AppCurrentThemeType;
 
@@ -154,7 +154,7 @@ public abstract class UiDeviceSelectedViewModel : LifecycleViewModelBase
     }
 
     /// <summary>
-    /// 注册语言变化处理方法（加载期间生效）
+    /// 注册语言变化处理方法（卸载期间不生效）
     /// </summary>
     protected void RegisterLanguageChangedHandler(EventHandler<LanguageType> handler)
     {
@@ -166,7 +166,7 @@ public abstract class UiDeviceSelectedViewModel : LifecycleViewModelBase
     }
 
     /// <summary>
-    /// 注册主题变化处理方法（加载期间生效）
+    /// 注册主题变化处理方法（卸载期间不生效）
     /// </summary>
     protected void RegisterThemeChangedHandler(EventHandler<AppThemeType> handler)
     {

@@ -12,13 +12,8 @@ public class FocusWindow : Window
     public FocusWindow()
     {
         Focusable = true;
-        MouseDown += (_, e) =>
+        MouseDown += (_, _) =>
         {
-            if (e.Handled)
-            {
-                return;
-            }
-
             Keyboard.ClearFocus();
             Focus();
         };
