@@ -1,6 +1,3 @@
-using Base.Utils;
-using Base.Utils.ToolkitHelper;
-using Main;
 using Brireria.Base.Log;
 using Brireria.Base.Utils.Helper;
 using Brireria.Base.Utils.Models;
@@ -9,13 +6,9 @@ using Brireria.Core.Program.Helper;
 using Brireria.Core.Program.Models.JsonModel;
 using Brireria.Core.Program.Models.JsonModel.USBProgram;
 using Brireria.Core.ProgramImport.Common;
-using Brireria.Bll.MediaSchedule;
-using Brireria.Bll.ProgramImport;
-using Brireria.Bll.ProgramImport.models;
-using Brireria.Bll.ProgramMaker;
 using BLL.Program;
-using DAL.ProgramDB.Context;
 using System.Collections.Concurrent;
+using System.IO;
 using System.Collections.ObjectModel;
 
 namespace Brireria.Bll.ProgramScheduleCommon
