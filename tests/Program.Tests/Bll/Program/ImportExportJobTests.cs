@@ -79,11 +79,11 @@ namespace Program.Tests.Bll.Program
             Stored("p-2", "Menu", "b.png");
             var schedule = new ScheduleData { Uuid = "s-1", Name = "Week", Width = 1920, Height = 1080 };
             Assert.True(ScheduleListService.Instance.AddScheduleData(schedule));
-            foreach (var (uuid, playlist, priority) in new[] { ("r-1", "p-1", 1), ("r-2", "p-2", 2) })
+            foreach (var (uuid, playlist, name, priority) in new[] { ("r-1", "p-1", "Shop", 1), ("r-2", "p-2", "Menu", 2) })
             {
                 Assert.True(Schedule2PlayListService.Instance.AddScheduleRelation(new Schedule2Playlist
                 {
-                    Uuid = uuid, ScheduleUuid = "s-1", PlaylistUuid = playlist, ConstraintPriority = priority,
+                    Uuid = uuid, ScheduleUuid = "s-1", PlaylistUuid = playlist, ConstraintName = name, ConstraintPriority = priority,
                     ConstraintStartTime = "2025-01-01T00:00:00Z+08:00", ConstraintEndTime = "2025-12-31T23:59:59Z+08:00",
                     ConstraintCron = "0 0 8 ? * 1,2,3,4,5"
                 }));
@@ -101,6 +101,36 @@ namespace Program.Tests.Bll.Program
             Assert.Equal(FileManager.GetMD5WithFilePath(Path.Combine(folder, "planlist.json")), entry.Identifier);
             Assert.True(File.Exists(Path.Combine(folder, "playlist0.json")) && File.Exists(Path.Combine(folder, "playlist1.json")));
             Assert.True(File.Exists(Path.Combine(disk, "nova", "media", "b.png")));
+        }
+
+        [Fact]
+        public void ExportedPlaylistsAreImportedBackInABatch()
+        {
+            var shop = Stored("p-1", "Shop", "a.png");
+            // A page that plays only in 2025 is imported as always playing, with a notice.
+            var menu = Stored("p-2", "Menu", "b.png");
+            menu.SceneItems[0].Constraints = new List<Brireria.Core.Program.Models.JsonModel.Constraints>
+            {
+                Window("2025-01-01T00:00:00Z+08:00", "2025-12-31T23:59:59Z+08:00", true)
+            };
+            var disk = Disk("udisk");
+            Assert.Equal(BatchImportExportOutcome.Success, BatchPlayListExportBLL.Export(new[] { shop, menu }, Screen(), disk, null, CancellationToken.None).Outcome);
+            Assert.True(PlayListService.Instance.DeletePlayList("p-1") && PlayListService.Instance.DeletePlayList("p-2"));
+            File.Delete(Path.Combine(Path.GetDirectoryName(shop.SceneItems[0].Page.WidgetContainers[0].Contents.Widgets[0].OriginalDataSource)!, "a.png"));
+            var progress = new List<int>();
+
+            var outcome = BatchPlayListImportBLL.Import(disk, new List<string>(), (_, _, pct) => progress.Add(pct), CancellationToken.None);
+
+            Assert.Equal((BatchImportExportOutcome.Success, 2, true), (outcome.Result.Outcome, outcome.Result.CompletedCount, outcome.IsTooltip));
+            Assert.Equal(100, progress[^1]);
+            var imported = PlayListService.Instance.GetPlayListDatas().OrderBy(p => p.Name).ToList();
+            Assert.Equal(new[] { "Menu", "Shop" }, imported.Select(p => p.Name));
+            Assert.Equal(outcome.FirstImported.Uuid, imported[1].Uuid);
+            Assert.DoesNotContain(imported, p => p.Uuid == "p-1" || p.Uuid == "p-2");
+            Assert.Equal("4012-01-01T23:59:59Z+08:00", imported[0].SceneItems[0].Constraints.Single().EndTime);
+            // The picture now comes from the package, into the local media folder.
+            var picture = imported[1].SceneItems[0].Page.WidgetContainers[0].Contents.Widgets[0];
+            Assert.Equal(("Shop", CommonFolderHelper.GetMediaPath("a.png")), (File.ReadAllText(picture.OriginalDataSource), picture.OriginalDataSource));
         }
     }
 }
