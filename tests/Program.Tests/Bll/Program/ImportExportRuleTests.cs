@@ -155,5 +155,37 @@ namespace Program.Tests.Bll.Program
                 audios.Select(a => a.originalDataSource));
             Assert.Equal(("original", "packed"), (System.IO.File.ReadAllText(Resolve("moved.mp3")), System.IO.File.ReadAllText(Resolve("packed.mp3"))));
         }
+
+        [Fact]
+        public void CommandFileVersionsSeparatePlaylistsFromSchedules()
+        {
+            var command = Path.Combine(_folder, "nova", "command.json");
+            foreach (var (name, version) in new[] { ("p", "1.0"), ("p-next", "1.9"), ("s", "2.0"), ("old", "0.9"), ("new", "3.0") })
+            {
+                Assert.True(CommandJsonMergeHelper.UpsertProgramInfo(command, new ProgramInfo { Name = name, Url = name, Version = version }));
+            }
+
+            Assert.Equal(new[] { "p", "p-next" }, PlayListImportBLL.GetJsonFileData(command).ProgramInfos.Select(p => p.Name));
+            Assert.Equal("s", ScheduleImportBLL.GetJsonFileData(command).ProgramInfos.Single().Name);
+            Assert.Null(PlayListImportBLL.GetJsonFileData(Path.Combine(_folder, "none.json")));
+        }
+
+        [Fact]
+        public void CanceledBatchesStopBeforeTheNextItem()
+        {
+            var command = File("nova/command.json", "old");
+            var canceled = new CancellationToken(true);
+
+            // The export clears the old command file first, then stops with nothing done.
+            var export = BatchPlayListExportBLL.Export(new[] { new Brireria.Core.Program.Model.Data.PlayListData { Name = "a" } },
+                null, _folder, null, canceled);
+            Assert.Equal((BatchImportExportOutcome.Canceled, 0, 1), (export.Outcome, export.CompletedCount, export.TotalCount));
+            Assert.False(System.IO.File.Exists(command));
+
+            Assert.True(CommandJsonMergeHelper.UpsertProgramInfo(command, new ProgramInfo { Name = "a", Url = "a", Version = "1.0" }));
+            Directory.CreateDirectory(Path.Combine(_folder, "nova", "program", "a"));
+            var import = BatchPlayListImportBLL.Import(_folder, new List<string>(), null, canceled);
+            Assert.Equal((BatchImportExportOutcome.Canceled, 0, 1, null), (import.Result.Outcome, import.Result.CompletedCount, import.Result.TotalCount, import.FirstImported));
+        }
     }
 }

@@ -99,5 +99,46 @@ namespace Program.Tests.Bll.Program
             Assert.True(Schedule2PlayListService.Instance.DeleteScheduleRelationByPlayListUuid(copy.Uuid, "p-1"));
             Assert.True(ScheduleListService.Instance.CheckScheduleIsNull(copy.Uuid));
         }
+
+        [Fact]
+        public void EditsThatCannotApplyLeaveTheStoredProgram()
+        {
+            var show = Show("p-1");
+            var page = show.SceneItems[0].Uuid;
+            Assert.True(Playlists.AddPlayList(show));
+
+            // An unknown page in the new order stops the refresh before anything is saved.
+            Assert.False(Playlists.RefreshProgramPage("p-1", new List<Guid> { page, Guid.NewGuid() }));
+            Assert.Single(Playlists.GetPlayListDataByUuid("p-1").SceneItems);
+            Assert.False(Playlists.UpdatePageName("p-1", null, "Page1", "x"));
+            Assert.False(Playlists.CopyPage(Guid.NewGuid(), "x", "p-1", out _));
+            Assert.False(Playlists.DeletePage(Guid.NewGuid(), "p-1"));
+            Assert.False(Playlists.CheckPageNameIsExists("", "Page1"));
+
+            // Missing pages and programs count as empty.
+            Assert.False(Playlists.CheckProgramPageIsNull(page, "p-1"));
+            Assert.True(Playlists.CheckProgramPageIsNull(Guid.NewGuid(), "p-1"));
+            Assert.True(Playlists.CheckProgramIsNull("missing"));
+            Assert.False(Playlists.DeletePlayList(""));
+            Assert.True(ScheduleListService.Instance.CheckScheduleIsNull(""));
+            Assert.False(ScheduleListService.Instance.DeleteScheduleData("missing"));
+        }
+
+        [Fact]
+        public void CopiedProgramGetsItsOwnFileForEachMediaListWidget()
+        {
+            var show = Show("p-1");
+            var list = show.SceneItems[0].Page.WidgetContainers[0].Contents.Widgets[0];
+            list.Type = "MedialistMedia";
+            var picture = Picture(MediaFile(_appData.Folder, "b.png", "b"), "b.png");
+            show.SceneItems[0].Page.WidgetContainers[0].Contents.Widgets.Add(picture);
+
+            Assert.True(Playlists.CopyPlayList(ref show));
+
+            var widgets = Playlists.GetPlayListDataByUuid(show.Uuid).SceneItems[0].Page.WidgetContainers[0].Contents.Widgets;
+            Assert.Equal(Path.Combine(_appData.Folder, widgets[0].Uuid + ".png"), widgets[0].OriginalDataSource);
+            Assert.Equal("a", File.ReadAllText(widgets[0].OriginalDataSource));
+            Assert.Equal(Path.Combine(_appData.Folder, "b.png"), widgets[1].OriginalDataSource);
+        }
     }
 }

@@ -1,3 +1,4 @@
+using System.Reflection;
 using BLL.Program;
 using Brireria.Core.Program;
 using Brireria.Core.Program.DbAccess.DataAccess;
@@ -20,6 +21,11 @@ namespace Program.Tests.Bll.Program
         public PlaylistBackfillTests()
         {
             TempAppData.NewDbAtVersion11(_appData);
+            // The services keep the database path they were first made with.
+            foreach (var service in new[] { typeof(PlaylistDurationBackfillService), typeof(PlaylistJtProgramIdBackfillService) })
+            {
+                service.GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, null);
+            }
         }
 
         public void Dispose() => _appData.Dispose();
@@ -52,6 +58,23 @@ namespace Program.Tests.Bll.Program
                 "SELECT Uuid, TotalDuration, JTProgramId FROM Playlist ORDER BY Uuid;").ToList();
             // Only JT programs take the id from their JSON; the common row keeps -1.
             Assert.Equal(new[] { ("common", 8000L, -1), ("jt", 3000L, 5) }, rows);
+        }
+
+        [Fact]
+        public void UnreadableRowsAreSkippedAndLeftPendingWithoutLoopingForever()
+        {
+            Assert.True(PlayListManager.Instance.AddPlayList(Playlist(new JtPlayListData { JTProgramId = 5 }, "jt", ProgramType.JtProgram, 3000)));
+            var access = new PlaylistDataAccess();
+            Assert.Equal(1, access.ExecuteWriteSql("UPDATE Playlist SET TotalDuration = -1, JTProgramId = -1, PlaylistJson = '{\"SceneItems\": 5';"));
+
+            Assert.False(PlaylistDurationBackfillService.Instance.Run());
+            Assert.False(PlaylistJtProgramIdBackfillService.Instance.Run());
+            Assert.True(PlaylistColumnBackfillService.NeedBackfill());
+
+            // Blank JSON is a program of 0 ms; a missing or too small id becomes 1.
+            Assert.Equal((true, 0L), (PlaylistDurationBackfillService.TryComputeDurationMs(" ", ProgramType.Common, out var ms), ms));
+            Assert.Equal((true, 1), (PlaylistJtProgramIdBackfillService.TryExtractJtProgramId("{\"JTProgramId\": 0}", out var id), id));
+            Assert.Equal((true, 1), (PlaylistJtProgramIdBackfillService.TryExtractJtProgramId("", out id), id));
         }
     }
 }
