@@ -105,7 +105,7 @@ namespace Brireria.Bll.ProgramScheduleCommon
                 var overspecCode = overspecManager.VideoTranscodingProtocolConversion(playListDatas, deviceModel,
                     transcodeLinkedCts, publishPreprocessCallback,
                     ref overSpecMessage);
-                // Any code other than NONE stops the export before anything is written to the
+                // Any code other than Success stops the export before anything is written to the
                 // drive.
                 if (overspecCode != OverspecManager.OverSpecCode.Success)
                 {
