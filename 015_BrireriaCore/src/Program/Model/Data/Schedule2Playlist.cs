@@ -8,7 +8,7 @@ namespace Brireria.Core.Program.Model.Data
     /// </summary>
     public class Schedule2Playlist : ViewModelBase
     {
-        public string Uuid { get; set; }
+        public string Uuid { get; set; } = Guid.NewGuid().ToString();
 
         public string ScheduleUuid { get; set; }
 

@@ -17,7 +17,7 @@ namespace Brireria.Core.Program.Model.Data
 
         public int Id { get; set; }
 
-        public string Uuid { get; set; }
+        public string Uuid { get; set; } = Guid.NewGuid().ToString();
 
         public string Name { get => _name; set => SetProperty(ref _name, value); }
         private string _name;
