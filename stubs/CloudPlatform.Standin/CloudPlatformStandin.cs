@@ -18,7 +18,7 @@ public sealed partial class CloudPlatformStandin : IDisposable
 {
     public const string FeedbackPath = "v1/web-backend-service/evaluation/pc";
 
-    private readonly HttpListener _listener = new();
+    private HttpListener _listener;
     private readonly ConcurrentDictionary<string, Func<CloudRequest, CloudResponse>> _routes = new(StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentQueue<CloudRequest> _requests = new();
 
@@ -35,14 +35,27 @@ public sealed partial class CloudPlatformStandin : IDisposable
 
     public CloudPlatformStandin()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        // A free port can be taken by another listener between the probe and Start: try again.
+        for (var attempt = 1; ; attempt++)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
 
-        BaseUrl = $"http://127.0.0.1:{port}/";
-        _listener.Prefixes.Add(BaseUrl);
-        _listener.Start();
+            BaseUrl = $"http://127.0.0.1:{port}/";
+            _listener = new HttpListener();
+            _listener.Prefixes.Add(BaseUrl);
+            try
+            {
+                _listener.Start();
+                break;
+            }
+            catch (HttpListenerException) when (attempt < 10)
+            {
+                _listener.Close();
+            }
+        }
 
         Map("POST", FeedbackPath, _ => FeedbackBusy ? CloudResponse.Json(429, new { message = "busy" }) : CloudResponse.Ok(new { }));
         MapServices();

@@ -37,7 +37,7 @@ public sealed class DeviceStandin : IDisposable
     /// <summary>Path segments left out of a resource name: PUT …/server/start/reverse and GET …/server/reverse share one.</summary>
     private static readonly HashSet<string> Verbs = new(StringComparer.OrdinalIgnoreCase) { "get", "set", "modify", "start", "stop" };
 
-    private readonly HttpListener _listener = new();
+    private HttpListener _listener;
     private readonly ConcurrentDictionary<string, Func<DeviceRequest, DeviceResponse>> _routes = new(StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentDictionary<string, string> _store = new();
     private readonly ConcurrentQueue<DeviceRequest> _requests = new();
@@ -48,11 +48,24 @@ public sealed class DeviceStandin : IDisposable
     public DeviceStandin(string sn = "STANDIN0001", int httpPort = 0, int webSocketPort = 0, int discoveryPort = 0)
     {
         Sn = sn;
-        HttpPort = httpPort > 0 ? httpPort : FreePort();
-        WebSocketPort = webSocketPort > 0 ? webSocketPort : FreePort();
-        _listener.Prefixes.Add($"http://{IpAddress}:{HttpPort}/");
-        _listener.Prefixes.Add($"http://{IpAddress}:{WebSocketPort}/");
-        _listener.Start();
+        // A free port can be taken by another listener between the probe and Start: try again.
+        for (var attempt = 1; ; attempt++)
+        {
+            HttpPort = httpPort > 0 ? httpPort : FreePort();
+            WebSocketPort = webSocketPort > 0 ? webSocketPort : FreePort();
+            _listener = new HttpListener();
+            _listener.Prefixes.Add($"http://{IpAddress}:{HttpPort}/");
+            _listener.Prefixes.Add($"http://{IpAddress}:{WebSocketPort}/");
+            try
+            {
+                _listener.Start();
+                break;
+            }
+            catch (HttpListenerException) when (attempt < 10)
+            {
+                _listener.Close();
+            }
+        }
         Jt = new JtTraffic(Files);
         _discovery = new DiscoveryResponder(discoveryPort, SearchInfo);
 

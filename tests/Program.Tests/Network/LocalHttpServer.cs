@@ -8,17 +8,29 @@ namespace Program.Tests.Network
     /// </summary>
     internal sealed class LocalHttpServer : IDisposable
     {
-        private readonly HttpListener _listener = new();
+        private HttpListener _listener;
         private readonly Func<HttpListenerContext, Task> _handler;
 
-        public string BaseUrl { get; }
+        public string BaseUrl { get; private set; }
 
         public LocalHttpServer(Func<HttpListenerContext, Task> handler)
         {
             _handler = handler;
-            BaseUrl = $"http://127.0.0.1:{FreePort()}/";
-            _listener.Prefixes.Add(BaseUrl);
-            _listener.Start();
+            for (var attempt = 1; ; attempt++)
+            {
+                BaseUrl = $"http://127.0.0.1:{FreePort()}/";
+                _listener = new HttpListener();
+                _listener.Prefixes.Add(BaseUrl);
+                try
+                {
+                    _listener.Start();
+                    break;
+                }
+                catch (HttpListenerException) when (attempt < 10)
+                {
+                    _listener.Close();
+                }
+            }
             _ = Task.Run(LoopAsync);
         }
 
