@@ -83,7 +83,7 @@ namespace Brireria.Bll.Device.Maintenance
             // Clears any partial file left by an earlier attempt before writing again.
             FileHelper.DeleteFile(localPathTemp);
             NLogHelper.LogInfo(LogModuleType.Upgrade, $"文件下载路径:{downloadRequest.Url} {localPathTemp}");
-            Protocol.HttpsProtocol.Instance.DownloadAsync<string>(回调, downloadRequest.Url, null, localPathTemp,
+            brireria.Core.Device.Protocol.HttpsProtocol.Instance.DownloadAsync<string>(回调, downloadRequest.Url, null, localPathTemp,
                 progressCallback: 回调函数);
             return;
 

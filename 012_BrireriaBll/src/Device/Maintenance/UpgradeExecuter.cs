@@ -1,7 +1,6 @@
 using brireria.Core.Device;
 using Brireria.Core.Device.Control.Upgrade.Local;
 using Brireria.Core.Device.Control.Upgrade.Online;
-using brireria.Core.Device.DeviceAdapter;
 using brireria.Core.Device.Model.Auth;
 using brireria.Core.Device.Model.Device;
 using Brireria.Core.Device.Model.Upgrade;

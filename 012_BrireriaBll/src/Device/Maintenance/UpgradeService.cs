@@ -49,7 +49,7 @@ public class UpgradeService
     }
 
     // 升级期间禁止系统睡眠（锁屏/熄屏/休眠），结束后立即恢复
-    private readonly Base.Utils.Helper.SleepPreventer _sleepPreventer = new();
+    private readonly Brireria.Base.Utils.Helper.SleepPreventer _sleepPreventer = new();
 
     // 本地升级会话（每个由"浏览"产生的升级包一个）
     private readonly List<UpgradePackageSession> _localPackages = new();
