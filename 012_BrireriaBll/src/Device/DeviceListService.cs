@@ -108,6 +108,11 @@ namespace Brireria.Bll.Device
         public void Init(bool isDemo = false, Action<TreeGroupItemModel> callback = null)
         {
             CancelPendingInit();
+            lock (_treeLock)
+            {
+                // 每次初始化都重新读取本地库中的分组
+                _groups = null;
+            }
             var cts = new CancellationTokenSource();
             _initCts = cts;
             Task.Run(() =>

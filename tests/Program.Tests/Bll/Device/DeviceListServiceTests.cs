@@ -1,0 +1,190 @@
+using System.Net;
+using Brireria.Base.DB.DAL.DapperData;
+using Brireria.Bll.Device;
+using Brireria.Bll.Model.Device;
+using brireria.Core.Device;
+using brireria.Core.Device.Control.Auth;
+using brireria.Core.Device.DAL.DBModel;
+using brireria.Core.Device.Model.Device;
+using brireria.Core.Device.Model.Protocol;
+using Device.Standin;
+using Program.Tests.DB;
+using Program.Tests.Device;
+using Xunit;
+
+namespace Program.Tests.Bll.Device
+{
+    [Collection(LocalDbCollection.Name)]
+    public class DeviceListServiceTests : IDisposable
+    {
+        private readonly DeviceDb _db = new();
+        private readonly DeviceStandin _device = new("SN-LIST");
+        private readonly DeviceListService _service = DeviceListService.Instance;
+
+        public void Dispose()
+        {
+            _device.Dispose();
+            _db.Dispose();
+        }
+
+        private TreeGroupItemModel Init(bool isDemo = false)
+        {
+            var done = new TaskCompletionSource<TreeGroupItemModel>(TaskCreationOptions.RunContinuationsAsynchronously);
+            _service.Init(isDemo, tree => done.TrySetResult(tree));
+            return done.Task.WaitAsync(TimeSpan.FromSeconds(10)).GetAwaiter().GetResult();
+        }
+
+        /// <summary>A device the list knows, at the given status, answering on the stand-in.</summary>
+        private DeviceModel Listed(string sn, DeviceStatus status)
+        {
+            DeviceManager.Instance.TryMarkDeviceIpNotSet(sn, 1, sn);
+            DeviceManager.Instance.UpdateDeviceStatusInfo(sn, new DeviceUpdateModel(status));
+            DeviceManager.Instance.QueryDeviceModelsBySn(sn, out var device);
+            device.IpAddress = DeviceStandin.IpAddress;
+            device.TerminalEntrancePortHttps = _device.HttpPort;
+            DeviceManager.Instance.SaveDeviceModelBySn(sn);
+            return device;
+        }
+
+        private static T Stored<T>(DeviceModel device, Func<DeviceModelEntity, T> read) =>
+            read(new DataAccessBase<DeviceModelEntity>().SelectByPrimaryKey(device.Sn));
+
+        [Fact]
+        public async Task TheLanSearchListsTheDeviceThatAnswers()
+        {
+            Init();
+            var previous = DeviceListService.SearchEndPoint;
+            DeviceListService.SearchEndPoint = new IPEndPoint(IPAddress.Loopback, _device.DiscoveryPort);
+            var found = new TaskCompletionSource<TreeGroupItemModel>(TaskCreationOptions.RunContinuationsAsynchronously);
+            try
+            {
+                _service.SearchDevices(tree =>
+                {
+                    if (tree.Children.OfType<TreeDeviceItemModel>().Any(x => x.SN == "SN-LIST"))
+                    {
+                        found.TrySetResult(tree);
+                    }
+                });
+                await found.Task.WaitAsync(TimeSpan.FromSeconds(15));
+            }
+            finally
+            {
+                DeviceListService.StopSearchDevices();
+                DeviceListService.SearchEndPoint = previous;
+            }
+
+            var item = _service.QueryTreeDevice(x => x.SN == "SN-LIST").Single();
+            Assert.Equal((DeviceStatus.Online, DeviceStandin.IpAddress, _device.HttpPort, 1920),
+                (item.Status, item.IpAddress, item.DeviceModel.TerminalEntrancePortHttps, item.DeviceModel.DisplayWidth));
+            Assert.True(DeviceManager.Instance.QueryDeviceModelsBySn("SN-LIST", out var listed));
+            Assert.Same(listed, item.DeviceModel);
+            await _service.FlushPendingDevicePersistAsync(TimeSpan.FromSeconds(5));
+            Assert.Equal(_device.HttpPort, Stored(listed, x => x.TerminalEntrancePortHttps));
+        }
+
+        [Fact]
+        public void TheTreeIsBuiltFromTheStoreAndGroupsAreKept()
+        {
+            var root = Init();
+            Assert.Equal("Group1", DeviceListService.GetMaxName(GroupType.Device, "Root"));
+            TreeGroupItemModel tree = null;
+            _service.AddDeviceGroupModel(root, "Group1", GroupType.Device, res => tree = res);
+            var group = tree.Children.OfType<TreeGroupItemModel>().Single();
+            Assert.Equal(("Root", 1, "Group2"), (group.Pid, group.Level, DeviceListService.GetMaxName(GroupType.Device, "Root")));
+
+            // another group may not take a used name; the group itself may keep its own
+            var other = new TreeGroupItemModel(new DeviceGroupModel { Id = "other", Name = " Group1 ", GroupType = GroupType.Device });
+            Assert.True(DeviceListService.CheckGroupNameExists(other));
+            Assert.False(DeviceListService.CheckGroupNameExists(group));
+            Assert.False(DeviceListService.CheckGroupNameExists(new TreeGroupItemModel(new DeviceGroupModel { Id = "v", Name = "Group1", GroupType = GroupType.Virtual })));
+
+            // a stored device of the group is read back under it, offline until found again
+            var device = Listed("SN-GROUPED", DeviceStatus.Online);
+            device.DeviceGroupId = group.Id;
+            DeviceManager.Instance.SaveDeviceModelBySn(device.Sn);
+            group.Name = "Hall";
+            _service.UpdateDeviceGroupModel(group);
+            DeviceDb.ResetSingletons();
+
+            Assert.Empty(Init(isDemo: true).Children);
+            root = Init();
+            group = root.Children.OfType<TreeGroupItemModel>().Single();
+            var grouped = Assert.IsType<TreeDeviceItemModel>(group.Children.Single());
+            Assert.Equal(("Hall", "SN-GROUPED", DeviceStatus.Offline, 2), (group.Name, grouped.SN, grouped.Status, grouped.Level));
+
+            // dissolving keeps the device, one level up
+            _service.RemoveDeviceGroupModel(group.Id, res => tree = res);
+            Assert.Equal(1, grouped.Level);
+            Assert.Same(grouped, tree.Children.Single());
+            Assert.Equal("Root", Stored(grouped.DeviceModel, x => x.DeviceGroupId));
+            Assert.Empty(Init().Children.OfType<TreeGroupItemModel>());
+        }
+
+        [Fact]
+        public async Task LoginRenameResolutionAndLogoutGoThroughTheDevice()
+        {
+            Init();
+            var device = Listed("SN-LIST", DeviceStatus.Online);
+
+            Assert.IsType<PasswordFail>(await _service.ConnectAsync(true, "wrong", device));
+            Assert.Equal(DeviceStatus.Online, device.Status);
+
+            var success = Assert.IsType<ConnectSuccess>(await _service.ConnectAsync(true, _device.Password, device));
+            Assert.Equal((DeviceStatus.Logged, _device.Token, true), (device.Status, device.Token, device.IsLogin));
+            Assert.NotNull(device.SFConfig);
+            Assert.Equal((_device.Password, true), (Stored(device, x => x.Password), Stored(device, x => x.AutoLogin)));
+
+            var renamed = new TaskCompletionSource<object>(TaskCreationOptions.RunContinuationsAsynchronously);
+            _service.Rename(device, "Hall A", result => renamed.TrySetResult(result));
+            Assert.True(Assert.IsType<ResultData<object>>(await renamed.Task.WaitAsync(TimeSpan.FromSeconds(10))).IsSuccess);
+            Assert.Equal("Hall A", (string)_device.RequestsTo("/terminal/core/v1/version/userinfo/modify").Single().Json()["name"]);
+            Assert.Equal(("Hall A", "Hall A"), (device.AliasName, Stored(device, x => x.AliasName)));
+
+            _service.ResetScreenSize(device, 1280, 720);
+            Assert.Equal((1280, 720, 1280, 720), (device.Width, device.Height, Stored(device, x => x.Width), Stored(device, x => x.Height)));
+            _device.Store("/terminal/core/v1/screen/resolution/real", "{\"width\":3840,\"height\":1080}");
+            _service.UpdateScreenSize(device);
+            await WaitUntil(() => device.ScreenWidth == 3840);
+            Assert.Equal(1080, Stored(device, x => x.Height));
+            // 0 × 0 falls back to the device's own resolution
+            device.DisplayWidth = 1920;
+            _service.ResetScreenSize(device, 0, 0);
+            Assert.Equal(1920, device.Width);
+
+            _service.LoginOut(device);
+            Assert.Equal((DeviceStatus.OnlineNotLogged, "", false), (device.Status, device.Token, device.IsLogin));
+            Assert.False(_service.IsDeviceAutoLogining(device.Sn));
+        }
+
+        [Fact]
+        public void BatchOperationsReportEachDevice()
+        {
+            var online = Listed("SN-ONLINE", DeviceStatus.Logged);
+            var offline = Listed("SN-OFFLINE", DeviceStatus.Offline);
+            var root = Init();
+            var items = root.Children.OfType<TreeDeviceItemModel>().ToList();
+
+            var logout = _service.BatchLogout(new List<DeviceModel> { online });
+            Assert.Equal(("SN-ONLINE", true), (logout.Single().Sn, logout.Single().Success));
+            Assert.Equal(DeviceStatus.OnlineNotLogged, online.Status);
+
+            // only an offline device is removed, from the tree and the store
+            var removed = _service.BatchRemoveOfflineDevices(items);
+            Assert.Equal(new[] { ("SN-OFFLINE", true, (string)null), ("SN-ONLINE", false, "Device_NotOffline") },
+                removed.OrderBy(x => x.Sn).Select(x => (x.Sn, x.Success, x.FailReason)).ToArray());
+            Assert.Equal("SN-ONLINE", Assert.IsType<TreeDeviceItemModel>(root.Children.Single()).SN);
+            Assert.Null(new DataAccessBase<DeviceModelEntity>().SelectByPrimaryKey("SN-OFFLINE"));
+            Assert.Empty(_service.QueryTreeDevice(x => x.SN == "SN-OFFLINE"));
+            Assert.Equal(DeviceStatus.NotVisible, offline.Status);
+        }
+
+        private static async Task WaitUntil(Func<bool> condition)
+        {
+            for (var i = 0; i < 100 && !condition(); i++)
+            {
+                await Task.Delay(100);
+            }
+            Assert.True(condition());
+        }
+    }
+}
