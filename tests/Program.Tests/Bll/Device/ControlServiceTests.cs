@@ -1,0 +1,107 @@
+using Brireria.Bll.DisplayEcho;
+using Brireria.Bll.Device.Control;
+using Brireria.Bll.Model.Device;
+using Brireria.Bll.Model.ScreenConfig;
+using brireria.Core.Device.Control.DisplayEcho.Model;
+using brireria.Core.Device.Control.ScreenStatus.Model;
+using brireria.Core.Device.Model.Device;
+using brireria.Core.Device.Model.Protocol;
+using Brireria.Core.Device.Control.ScreenConfig.Model;
+using Brireria.Core.Device.Control.Tools.Model;
+using Device.Standin;
+using Program.Tests.Device;
+using Xunit;
+
+namespace Program.Tests.Bll.Device
+{
+    /// <summary>The control services (screen, screen status, video source, tools, display echo) against the device stand-in.</summary>
+    public class ControlServiceTests : IDisposable
+    {
+        private readonly DeviceStandin _device = new("SN-CTRL");
+        private readonly DeviceModel _model;
+
+        public ControlServiceTests()
+        {
+            _model = _device.Model("SN-CTRL");
+        }
+
+        public void Dispose() => _device.Dispose();
+
+        private static Task<ResultData<T>> Call<T>(Action<Action<ResultData<T>>> request)
+        {
+            var done = new TaskCompletionSource<ResultData<T>>(TaskCreationOptions.RunContinuationsAsynchronously);
+            request(r => done.TrySetResult(r));
+            return done.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        }
+
+        [Fact]
+        public async Task TheCabinetLayoutIsSentAsOneScreenWithItsPortCount()
+        {
+            ScreenControlService.Instance.SetDeviceModel(_model);
+            var cabinets = new List<CabnietData>
+            {
+                new() { LocationX = 0, LocationY = 0, PortIndex = 0, Width = 128, Height = 128 },
+                new() { LocationX = 1, LocationY = 0, PortIndex = 0, X = 128, Width = 128, Height = 128, ConnectIndex = 1 },
+                new() { LocationX = 0, LocationY = 1, PortIndex = 1, Y = 128, Width = 128, Height = 128 },
+                new() { LocationX = 1, LocationY = 1, PortIndex = 255, X = 128, Y = 128, Width = 128, Height = 128 },
+            };
+
+            await Call<OverLoadInfo>(cb => ScreenControlService.Instance.SetScreenConfigInfo(cabinets, cb, isCheckPortLoad: false));
+
+            var body = _device.RequestsTo("/terminal/core/v1/screen/config").Single().Json();
+            Assert.False((bool)body["isCheckPortLoad"]);
+            var screen = body["screenAttributes"].Single();
+            Assert.Equal((2, 2, 2), ((int)screen["xCount"], (int)screen["yCount"], (int)screen["portNumber"]));
+            // an unconnected cabinet is sent with port -1
+            Assert.Equal(new[] { 0, 0, 1, -1 }, screen["scanInfos"].Select(x => (int)x["portIndex"]).ToArray());
+            Assert.Equal(ScreenControlService.FILEPATHPRE, "/sdcard/nova/viplex_terminal/receive_card/");
+        }
+
+        [Fact]
+        public async Task AScreenStateOtherThanOpenOrCloseIsAnError()
+        {
+            _device.Store("/terminal/core/v1/screen/status", "{\"status\":\"STANDBY\"}");
+
+            var result = await Call<ScreenStatusData>(cb => ScreenStatusService.Instance.GetScreenState(_model, cb));
+
+            Assert.False(result.IsSuccess);
+            Assert.Equal((-1004, "Unknown screen power state"), (result.Code, result.Message));
+            // a failed read is passed on as it came
+            _device.Store("/terminal/core/v1/screen/status", null);
+            Assert.Equal(404, (await Call<ScreenStatusData>(cb => ScreenStatusService.Instance.GetScreenState(_model, cb))).Code);
+        }
+
+        [Fact]
+        public async Task VideoSourceRepliesAreReducedToWhatTheScreensShow()
+        {
+            VideoSourceService.Instance.SetDeviceModel(new TreeDeviceItemModel(_model, 1));
+            _device.Store("/terminal/core/v1/video/resolution/supported",
+                "{\"resolutions\":[{\"resolution\":\"1920x1080\"},{\"resolution\":\"3840x2160\"}]}");
+
+            var supported = await Call<List<string>>(VideoSourceService.Instance.GetSupportedResolution);
+            var switched = await Call<int>(cb => VideoSourceService.Instance.SwitchSource(2, cb));
+
+            Assert.Equal(new[] { "1920x1080", "3840x2160" }, supported.Data);
+            Assert.Equal((true, 2), (switched.IsSuccess, switched.Data));
+            Assert.Equal(2, (int)_device.RequestsTo("/terminal/core/v1/video/source/current").Single().Json()["source"]);
+        }
+
+        [Fact]
+        public async Task ToolsAndDisplayEchoGoToTheSelectedDevice()
+        {
+            ToolsService.Instance.SetDeviceModel(_model);
+            var set = await Call<ADBModel>(cb => ToolsService.Instance.SetADBStateInfo(new ADBModel { Value = ADBModel.USB_AVAILABLE }, cb));
+            var read = await Call<ADBModel>(ToolsService.Instance.GetADBStateInfo);
+            Assert.Equal((1, 1), (set.Data.Value, read.Data.Value));
+
+            // a group selected in the tree gives no device: nothing is sent
+            var echo = new DisplayEchoService(new TreeGroupItemModel(new DeviceGroupModel { Id = "g" }));
+            echo.StopDisplayEcho(new StopDisplayEchoData(), _ => throw new InvalidOperationException("no device"));
+            echo.SetDeviceModel(new TreeDeviceItemModel(_model, 1));
+            var enabled = await Call<DisplayEchoResult>(cb => echo.SetDisplayEchoEnabledAsync(new DisplayEchoEnableData(), cb));
+            Assert.True(enabled.IsSuccess);
+            Assert.Single(_device.RequestsTo("/terminal/core/v1/display/echo/enable"));
+            Assert.Empty(_device.RequestsTo("/terminal/core/v1/display/echo/stop"));
+        }
+    }
+}
