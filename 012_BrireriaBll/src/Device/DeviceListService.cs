@@ -56,6 +56,7 @@ namespace Brireria.Bll.Device
         public static DeviceListService Instance => _instance.Value;
 
         private readonly object _treeLock = new();
+        private readonly object _groupsLock = new();
         private readonly object _udpLock = new();
         private readonly ConcurrentDictionary<string, TreeDeviceItemModel> _treeDeviceDic = new();
         private readonly ConcurrentDictionary<string, byte> _pendingPersistSns = new();
@@ -108,7 +109,7 @@ namespace Brireria.Bll.Device
         public void Init(bool isDemo = false, Action<TreeGroupItemModel> callback = null)
         {
             CancelPendingInit();
-            lock (_treeLock)
+            lock (_groupsLock)
             {
                 // 每次初始化都重新读取本地库中的分组
                 _groups = null;
@@ -144,7 +145,7 @@ namespace Brireria.Bll.Device
         {
             get
             {
-                lock (_treeLock)
+                lock (_groupsLock)
                 {
                     return _groups ??= (DeviceGroupModelDBAccess.Instance.Entities ?? new List<DeviceGroupModelEntity>())
                         .Select(DeviceGroupModelConvert.DeviceGroupModelByDB).ToList();
@@ -456,18 +457,21 @@ namespace Brireria.Bll.Device
 
         private TreeDeviceItemModel AddToTree(DeviceModel device)
         {
+            TreeGroupItemModel parent;
+            TreeDeviceItemModel item;
             lock (_treeLock)
             {
                 if (_treeDeviceDic.TryGetValue(device.Sn, out var existing))
                 {
                     return existing;
                 }
-                var parent = FindGroup(DeviceTreeModel, device.DeviceGroupId) ?? DeviceTreeModel;
-                var item = new TreeDeviceItemModel(device, parent.Level + 1);
+                parent = FindGroup(DeviceTreeModel, device.DeviceGroupId) ?? DeviceTreeModel;
+                item = new TreeDeviceItemModel(device, parent.Level + 1);
                 _treeDeviceDic[device.Sn] = item;
-                UiDispatcherProvider.Invoke(() => parent.Children.Add(item));
-                return item;
             }
+            // 界面线程上修改树，不在持锁时等待界面线程
+            UiDispatcherProvider.Invoke(() => parent.Children.Add(item));
+            return item;
         }
 
         private void OnDeviceStatusChanged(object sender, MessageEventArgs e)
@@ -692,14 +696,15 @@ namespace Brireria.Bll.Device
         public void RemoveDeviceModelBySn(TreeDeviceItemModel device)
         {
             var sn = device.SN;
+            TreeGroupItemModel parent;
             lock (_treeLock)
             {
                 _treeDeviceDic.TryRemove(sn, out _);
-                var parent = FindParent(DeviceTreeModel, device);
-                if (parent != null)
-                {
-                    UiDispatcherProvider.Invoke(() => parent.Children.Remove(device));
-                }
+                parent = FindParent(DeviceTreeModel, device);
+            }
+            if (parent != null)
+            {
+                UiDispatcherProvider.Invoke(() => parent.Children.Remove(device));
             }
             _pendingPersistSns.TryRemove(sn, out _);
             new DataAccessBase<DeviceModelEntity>().Delete(x => x.Sn == sn);
