@@ -1,6 +1,5 @@
 using Brireria.Base.DB.DAL.DapperData;
 using Brireria.Base.DB.DAL.DBModels;
-using Brireria.Base.DB.DAL.DBWindowData;
 using Brireria.Base.Log;
 using Brireria.Base.Utils.Models;
 using Brireria.Base.Utils.Models.Enum;
@@ -47,7 +46,7 @@ public static class ConvertMediaModel
             // Reflects the disk only at conversion time.
             mediaStore.IsExist  = File.Exists(model.FilePath);
             // Duration is shown only for videos.
-            mediaStore.IsVisDurationTime = model.MediaType == MediaStoreType.Video.ToString();
+            mediaStore.IsVisDurationTime = model.MediaType == MediaStoreType.VIDEO.ToString();
 
             // Loading counts as complete only when the thumbnail file already exists.
             if (File.Exists(model.ThumbPath))
@@ -106,13 +105,10 @@ public static class ConvertMediaModel
     {
         return fileExtendType switch
         {
-            MediaStoreType.Image => MediaTypeEnum.Image,
-            MediaStoreType.Video => MediaTypeEnum.Video,
-            MediaStoreType.Audio => MediaTypeEnum.Audio,
-            MediaStoreType.Swf or MediaStoreType.Pdf or MediaStoreType.Html or MediaStoreType.Word => MediaTypeEnum.Text,
-            MediaStoreType.Webpage => MediaTypeEnum.URL,
-            MediaStoreType.AIWeather => MediaTypeEnum.AIWeather,
-            _ => MediaTypeEnum.Unknown
+            MediaStoreType.PICTURE => MediaTypeEnum.PICTURE,
+            MediaStoreType.VIDEO => MediaTypeEnum.VIDEO,
+            MediaStoreType.PDF or MediaStoreType.WORD => MediaTypeEnum.OfficeControl,
+            _ => MediaTypeEnum.None
         };
     }
 }

@@ -1,15 +1,14 @@
 using Brireria.Base.Log;
 using Brireria.Base.Utils.Helper;
 using Brireria.Core.Program.Models.Enums;
-using Brireria.UI.Program.Commons;
 using Brireria.UI.Program.Helper;
 using Brireria.Core.Program.Model.Data;
 using Brireria.UI.Program.Models;
-using Brireria.UI.Program.Models.Events;
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
 using Config;
+using Config.Models;
 
 namespace Brireria.UI.Program.ViewModel.BottomTab
 {

@@ -1,42 +1,14 @@
-using BLL.Bll;
-using BLL.Http.TempControl;
-using BLL.Local.model;
-using BLL.Net.Models;
-using BLL.Net.Models.Screen;
-using BLL.Net.Models.Tag.Download;
 using BLL.Program;
-using brireria.Base.Log;
 using brireria.Core.Device;
 using brireria.Core.Device.Model.Device;
-using brireria.Core.Interface;
-using brireria.Core.Small;
-using brireria.Core.Small.Start;
-using brireria.phy.Device;
 using Brireria.Base.Log;
-using Brireria.Base.MessageCenter;
 using Brireria.Base.Threading;
 using Brireria.Base.Uitls.Models;
-using Brireria.Base.Uitls.Static;
-using Brireria.Base.Uitls.View;
 using Brireria.Base.Utils.Models;
-using Brireria.Core.Example;
-using Brireria.Core.Interface;
-using Brireria.Core.MessageCenter;
-using Brireria.Core.Program.Abstract.EventArgs.Task;
-using Brireria.Core.Program.Data;
-using Brireria.Core.Program.Data.Global;
 using Brireria.Core.Program.Model.Data;
-using Brireria.Core.Program.Model.Data.Widget;
-using Brireria.Core.TaskCenter.Data;
-using Brireria.Core.TaskCenter.Data.MessageArgs;
 using Brireria.UI.Common.Models;
-using Brireria.UI.Common.Models.Message;
-using Brireria.UI.Common.Uitls.Windows;
-using Brireria.UI.Program.Data.Enum;
 using Brireria.UI.Program.Models;
-using Brireria.UI.Program.RightEdit.Program.Model;
 using Brireria.UI.Program.View;
-using Brireria.UI.Program.ViewModel.RightEdit.SettingCustomView.AddProgram;
 using System;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
@@ -47,7 +19,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Threading;
-using UI.Common.Models.MessageCenter;
 
 namespace Brireria.UI.Program.ViewModel.LeftProgramList;
 
@@ -144,7 +115,7 @@ public abstract partial class LocalProgramListUCViewModel : ViewModelBase
         // therefore marshalled through UiDispatcherProvider.InvokeAsync.
         PlayListData? playListData = await BackgroundTaskQueue.Instance.RunAsync(
             _ => NormalSingleton<PlayListService>.Instance.GetPlayListDataByUuid(uuid),
-            TaskPriority.UserAction).ConfigureAwait(false);
+            TaskPriority.High).ConfigureAwait(false);
         NLogHelper.LogInfo(LogModuleType.EditPage, $"[PerfTiming] LocalProgramList StartEditLoad phase=dbLoad hasData={playListData != null} sn={snTag} progUuid={uuid} gen={generation}");
         // The generation is checked again after the read, because the user may have picked another
         // program while the query ran on the background queue.
@@ -186,7 +157,7 @@ public abstract partial class LocalProgramListUCViewModel : ViewModelBase
             }
             LoadEditPageAsync(playListData!, SceneDataChanged, pageIndex, pageUuid);
             NLogHelper.LogInfo(LogModuleType.EditPage, $"[PerfTiming] LocalProgramList StartEditLoad end sn={snTag} progUuid={uuid} gen={generation}");
-        }, UiDispatchPriority.UserInteraction).ConfigureAwait(false);
+        }, UiDispatchPriority.High).ConfigureAwait(false);
     }
 
     /// <summary>

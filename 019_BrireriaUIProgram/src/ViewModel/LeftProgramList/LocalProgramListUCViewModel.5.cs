@@ -2,8 +2,6 @@ using Microsoft.Practices.Composite.Presentation.Commands;
 using Microsoft.WindowsAPICodePack.Dialogs;
 using Newtonsoft.Json;
 using Brireria.Base.Log;
-using Brireria.Base.MessageCenter;
-using Brireria.Base.MessageCenter.Modle;
 using Brireria.Base.TrackingPoint.Models.Enums;
 using Brireria.Base.TrackingPoint.Models.Properties;
 using Brireria.Base.TrackingPoint;
@@ -36,7 +34,6 @@ using System.Windows.Threading;
 using Brireria.UI.Program.AiBeautify;
 using System.Windows.Documents;
 using BLL.Program;
-using Brireria.Base.Uitls.Helper;
 
 namespace Brireria.UI.Program.ViewModel.LeftProgramList
 {
@@ -80,7 +77,7 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
             // 选中有效路径后再保存：取消选择不得污染上次导出路径
             SaveLastExportPath(selectedPath);
 
-            await ExcuteExportPlayList(uuid, selectedPath);
+            await ExcuteExportPlayList(selectedPath, uuid);
         }
 
         /// <summary>
@@ -236,7 +233,7 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
             // callback.
             progressWindow.CancelCommand = new RelayCommand(_ =>
             {
-                var dlg = new DialogWindow(hasTitle: true);
+                var dlg = new DialogWindow(true);
                 if (dlg.DataContext is DialogBoxViewModel ctx)
                 {
                     ctx.SetDialogType(DialogType.OkCancelType);
@@ -253,7 +250,7 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
                 // 进度条更新需回到 UI 线程
                 progressWindow.Dispatcher.Invoke(() =>
                 {
-                    if (taskStatus == ProgressStatus.taskFail)
+                    if (taskStatus == ProgressStatus.Failed)
                     {
                         if (!string.IsNullOrEmpty(errorMsg))
                         {
@@ -376,7 +373,7 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
                 return;
             }
 
-            var dialog = new DialogWindow(hasTitle: true);
+            var dialog = new DialogWindow(true);
             var vm = dialog.DataContext as DialogBoxViewModel;
             if (vm != null)
             {
@@ -455,7 +452,7 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
             // selection as it was when the dialog was shown.
             var uuids = list.Select(r => r.Uuid).ToList();
 
-            var dialog = new DialogWindow(hasTitle: true);
+            var dialog = new DialogWindow(true);
             if (dialog.DataContext is DialogBoxViewModel ctx)
             {
                 ctx.SetDialogType(DialogType.YesNoType);
@@ -601,7 +598,7 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
                 ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("Device_RenameFailed"), ResultType.Error);
                 return false;
             }
-            playListData.GroupType = ProgramGroupEnum.programGroup;
+            playListData.GroupType = ProgramGroupEnum.Current;
 
             #region 添加节目到节目列表: 构造节目对象
             var programModel = new ProgramModel(playListData.Name, playListData.DesktopUpdatetime, (int)playListData.Width, (int)playListData.Height, playListData.Uuid, playListData.DesktopCreatetime, playListData.OwnFileSize)

@@ -1,40 +1,21 @@
-using BLL.Common;
 using BLL.Program;
-using BLL.Program.Model;
 using Brireria.Base.TrackingPoint;
 using Brireria.Base.TrackingPoint.Models;
 using Brireria.Base.TrackingPoint.Models.Enums;
 using Brireria.Base.Uitls.Models;
 using Brireria.Base.Utils.Helper;
 using Brireria.Base.Utils.Models;
-using Bll.Model;
 using Brireria.Bll.Model.Device;
-using Brireria.Bll.Model.JT;
-using Brireria.Bll.Program.Service;
-using Brireria.Bll.Wb;
-using Brireria.Config;
 using Config;
-using Brireria.Core.Device.Enum.Device;
 using brireria.Core.Device.Model.Device;
-using Brireria.Core.JT;
-using Core.JT;
 using Brireria.Core.Program;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models;
-using Core.Resolution;
 using Brireria.Core.ProgramImport;
 using Brireria.Core.ProgramImport.Model;
 using Brireria.UI.Common.Enum;
 using Brireria.UI.Common.View;
 using Brireria.UI.Program.Models;
-using Brireria.UI.Program.View.ProgramDetail;
-using Brireria.UI.Program.ViewModel.ProgramDetail;
-using Brireria.Core.Wb.MessageId;
-using Brireria.Core.Wb.Model;
-using Brireria.Core.Wb.Model.Download;
-using Brireria.Core.Wb.Model.Enum;
-using Brireria.Core.Wb.Wbsp.Message.MessageBody;
-using Brireria.Core.Wb.Wbsp.Message.MessageBody.Enums;
 using Brireria.UI.Program.AiBeautify;
 using System.Diagnostics;
 using System.Windows;
@@ -43,23 +24,13 @@ using NLogHelper = Brireria.Base.Log.NLogHelper;
 using LogModuleType = Brireria.Base.Log.LogModuleType;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Brireria.Core.ProgramImport.Base;
 using Brireria.UI.Common.ViewModel;
-using Brireria.Core.AiBeautify.Models;
-using Brireria.Bll.AiBeautify.Services;
 using Brireria.Bll.Interface.AiBeautify;
 using Brireria.Bll.Impl.AiBeautify;
 using Brireria.Base.Uitls;
-using Cloud.Api;
-using Core.AiBeautify.Models;
-using Core.AiBeautify;
-using Core.TaskCenter;
-using Brireria.UI.TaskCenter.Models;
-using Brireria.UI.TaskCenter.Services;
 using Brireria.Core.TaskCenter;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using Brireria.Core.Wb.Model.HttpDownload;
 using System.Text.Json;
 using Brireria.Base.Threading;
 
@@ -75,7 +46,7 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
         {
             // A successful import task is removed from the manager and from the model the first
             // time its program is selected. Tasks in any other status stay attached to the model.
-            if (programModel.ImportTask != null && programModel.ImportTask.Status == ProgramImportFromDeviceTaskStatus.Success)
+            if (programModel.ImportTask != null && programModel.ImportTask.Status == ProgramImportFromDeviceTaskStatus.ImportSuccess)
             {
                 NormalSingleton<ProgramImportFromDeviceTaskManager>.Instance.RemoveTask(programModel.ImportTask);
                 programModel.ImportTask = null;
@@ -199,8 +170,8 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
                 // Failure with AppForceExit, since nothing is running it any more.
                 if (playListData.ImportTaskStatus == 1 || playListData.ImportTaskStatus == 2)
                 {
-                    importTask.Status = ProgramImportFromDeviceTaskStatus.Failure;
-                    importTask.FailCode = ProgramImportFromDeviceFailCode.AppForceExit;
+                    importTask.Status = ProgramImportFromDeviceTaskStatus.ImportFailed;
+                    importTask.FailCode = ProgramImportFromDeviceFailCode.TaskInterrupt;
                 }
 
                 NormalSingleton<ProgramImportFromDeviceTaskManager>.Instance.AddTaskRecord(importTask);

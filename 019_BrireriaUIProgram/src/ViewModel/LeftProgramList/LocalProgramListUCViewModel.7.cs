@@ -5,39 +5,27 @@ using System.Threading.Tasks;
 using System.Windows;
 using brireria.Core.Device.Model.Device;
 using Brireria.Base.Log;
-using Brireria.Base.MessageCenter.Messages;
 using Brireria.Base.TrackingPoint;
 using Brireria.Base.TrackingPoint.Helper;
 using Brireria.Base.TrackingPoint.Models.Enums;
-using Base.DB;
 using BLL.Program;
-using Brireria.Base.Uitls.Common;
-using Brireria.Base.Uitls.Helper;
 using Brireria.Base.Uitls.Models;
-using Brireria.Base.Utils.Common;
 using Brireria.Base.Utils.Helper;
 using Brireria.Base.Utils.Models;
 using Brireria.Bll;
 using Brireria.Bll.Interface;
 using Brireria.Bll.Interface.AiBeautify;
-using Brireria.Bll.ProgramImport.Interface;
 using Brireria.Bll.Impl.AiBeautify;
 using Brireria.Bll.ProgramScheduleCommon;
-using Brireria.Config.Enum;
 using Brireria.Core.Program.Model.Data;
 using Brireria.UI.Common.Enum;
 using Brireria.UI.Common.Helper;
-using Brireria.UI.Common.Utility;
 using Brireria.UI.Common.View;
 using Brireria.UI.Common.ViewModel;
 using Brireria.UI.Program.Models;
 using Brireria.UI.Program.View;
-using Brireria.UI.Program.ViewModel.PlayListSetProperty;
 using Brireria.UI.Program.ViewModel;
-using Brireria.UI.CLoud.Common.TaskCenter;
-using Brireria.UI.Device.Common.Message;
 using Brireria.UI.Device.ViewModel;
-using Brireria.UI.Program.Common;
 
 namespace Brireria.UI.Program.ViewModel.LeftProgramList
 {
@@ -181,7 +169,7 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
 
 					ApplyAiStatus(program, dto, names);
 				}
-			}, useDispatcher: false);
+			});
 		}
 
 		///<summary>
@@ -234,17 +222,6 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
 			// The link is saved even when nothing was pinned, whether isTop is false or the uuid
 			// is not in the list.
 			NormalSingleton<PlayListService>.Instance.UpdateDeviceRelatedProgram(sn, uuid, 0);
-		}
-
-		private sealed class PlayListImportJobResult
-		{
-			public bool IsEmpty { get; init; }
-
-			public bool IsBatch { get; init; }
-
-			public BatchPlayListImportOutcome BatchOutcome { get; init; }
-
-			public (bool, bool, PlayListData) SingleResult { get; init; }
 		}
 
 		private readonly record struct RelatedLoadPlan(bool PinRelatedToTop, string PinUuid, bool CreateDefaultProgram, bool CanParallelEdit);

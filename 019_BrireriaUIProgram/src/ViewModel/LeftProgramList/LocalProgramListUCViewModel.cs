@@ -1,6 +1,7 @@
 using BLL.Program;
 using Base.MessageCenter;
 using Config;
+using Config.Models;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -26,16 +27,13 @@ using Brireria.Base.TrackingPoint.Models.Properties;
 using Brireria.Base.Uitls.Models;
 using Brireria.Base.Utils.Helper;
 using Brireria.Base.Utils.Models;
-using Brireria.Base.Utils.Models.Exceptions;
 using Brireria.Bll.ProgramScheduleCommon;
-using Brireria.Core.Device.Servers;
 using Brireria.Core.Program.Model.Data;
 using Brireria.UI.Common.Component.Controls;
 using Brireria.UI.Common.Enum;
 using Brireria.UI.Common.Helper;
 using Brireria.UI.Common.View;
 using Brireria.UI.Device.ViewModel;
-using Brireria.UI.Program.Interface;
 using Brireria.UI.Program.Models;
 using MessageCenter = Base.MessageCenter;
 
@@ -475,7 +473,7 @@ public abstract partial class LocalProgramListUCViewModel : ViewModelBase
                         selectedPath,
                         allProgramNames,
                         onProgress: (completed, total, pct) => updater.ReportBatch(completed, total, pct),
-                        ct: cts.Token);
+                        cancellationToken: cts.Token);
 
                     return new PlayListImportJobResult
                     {
@@ -524,7 +522,7 @@ public abstract partial class LocalProgramListUCViewModel : ViewModelBase
                     };
                 },
                 null,
-                Closed: (job) =>
+                mainCallback: (job) =>
                 {
                     // Closing may already have happened through the cancel path. The IsVisible
                     // check makes a second close a no-op.
@@ -598,8 +596,7 @@ public abstract partial class LocalProgramListUCViewModel : ViewModelBase
                         MessageCenter.MessageCenter.Instance.Publish(this, new MessageEventArgs("RefreshMediaList"));
                         MessageCenter.MessageCenter.Instance.Publish(this, new MessageEventArgs("RefreshDocumentList"));
                     }
-                },
-                enableBusy: false);
+                });
 
         // 显示进度窗口
         progressWindow.ShowDialog();

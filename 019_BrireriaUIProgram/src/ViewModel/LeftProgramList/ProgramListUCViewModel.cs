@@ -40,8 +40,8 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
         public LocalProgramListUCViewModel? LocalProgramListUCDataContext
         {
             get => _localProgramListUCDataContext;
-            // raiseChanged notifies the view when the list view model is swapped.
-            set => SetProperty(ref _localProgramListUCDataContext, value, raiseChanged: true);
+            // SetProperty notifies the view when the list view model is swapped.
+            set => SetProperty(ref _localProgramListUCDataContext, value);
         }
 
         /// <summary> 预览Model</summary>
