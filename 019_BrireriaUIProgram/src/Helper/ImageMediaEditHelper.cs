@@ -6,7 +6,6 @@ using Brireria.UI.Program.qt;
 using Brireria.UI.Program.qt.widgets;
 using System;
 using System.IO;
-using Brireria.Config;
 
 namespace Brireria.UI.Program.Helper;
 

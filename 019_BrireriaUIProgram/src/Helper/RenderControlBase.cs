@@ -1,12 +1,8 @@
 using GongSolutions.Wpf.DragDrop;
 using Brireria.Base.Log;
 using Brireria.Base.Utils.Helper;
-using Brireria.UI.Common.Helper.Factory;
 using Brireria.UI.Program.qt;
-using Brireria.UI.Program.ViewModel.AiBeautify.Helper;
-using Brireria.UI.Program.ViewModel.AiBeautify.Services;
 using Brireria.UI.Program.ViewModel.AiBeautify;
-using Brireria.UI.Program.ViewModel.AiBeautify.DragHandlers;
 using System;
 using System.Collections.Generic;
 using System.Linq;

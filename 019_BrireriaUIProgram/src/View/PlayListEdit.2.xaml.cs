@@ -11,64 +11,26 @@ using GongSolutions.Wpf.DragDrop;
 using Vortice.Direct3D9;
 
 using Brireria.Core.Program.Model.Data;
-using Brireria.Core.Program.Model.Interface;
-using Brireria.Core.Program.Model.Ptl;
 using Brireria.UI.Common.Enum;
-using Brireria.UI.Program.Enum;
 using Brireria.UI.Program.Models;
 using Brireria.UI.Program.Helper;
-using Brireria.UI.Program.Helper.CpuRenderMode;
 using Brireria.UI.Program.ViewModel;
 using Base.MessageCenter;
-using Brireria.UI.Program.factory;
-using Brireria.UI.Program.ViewModel.Data;
-using Brireria.UI.Program.WebView;
-using Brireria.UI.Program.AiCreate.Pages.Actions;
-using Brireria.UI.Program.AiCreate.Pages.WebViews;
 using Brireria.UI.Program.AiBeautify.Editor;
 using Brireria.Base.Utils.Helper;
 using Brireria.Base.Utils.Models;
 using Brireria.Base.Uitls.Models;
-using Brireria.UI.Common.Component.Button;
 using Brireria.UI.Common.Component.Lifecycle;
 using Brireria.UI.Common.View;
 
-using Base.Threading;
 
 using Brireria.Base.Log;
 
 using Brireria.Bll.Interface.AiBeautify;
 
-using Brireria.UI.Cloud.WebView;
-using Brireria.UI.Common.Component.Input;
 using Brireria.UI.Program.View.BottomTab;
 using Brireria.UI.Program.qt;
-using Brireria.UI.Program.Components;
-using Brireria.UI.Program.Components.CloudResource;
-using Brireria.UI.Program.Models.ScreenModel;
-using Brireria.UI.Program.Models.Media;
-using Brireria.UI.Program.Models.CloudResource;
-using Brireria.UI.Program.Models.Components;
-using Brireria.UI.Program.Models.FeedbackModel;
-using Brireria.UI.Program.Models.Screen.Component;
-using Brireria.UI.Program.Models.TerminalWidget;
-using Brireria.UI.Program.NativeMethods;
-using Brireria.UI.Program.Sevice.Http.Dzb;
-using Brireria.UI.Program.View.Camera;
-using Brireria.UI.Program.View.CloudResource;
-using Brireria.UI.Program.View.Components;
-using Brireria.UI.Program.View.EditorTab;
-using Brireria.UI.Program.View.Feedback;
-using Brireria.UI.Program.View.Screen.Component;
-using Brireria.UI.Program.View.StatusBar;
-using Brireria.UI.Program.View.TerminalWidget;
-using Brireria.UI.Program.View.Themes;
-using Brireria.UI.Program.View.Themes.PublishPlay;
 using Brireria.UI.Program.ViewModel.BottomTab;
-using Brireria.UI.Program.ViewModel.CloudResource;
-using Brireria.UI.Program.ViewModel.Components;
-using Brireria.UI.Program.ViewModel.Screen.Component;
-using Brireria.UI.Program.ViewModel.TerminalWidget;
 using Control = System.Windows.Controls.Control;
 using SysPoint = System.Windows.Point;
 using Duration = System.Windows.Duration;
@@ -100,19 +62,12 @@ using Orientation_mt = System.Windows.Controls.Orientation;
 using Cursors_mt = System.Windows.Input.Cursors;
 using MediaPlayerStatus = Brireria.UI.Program.Enum.MediaPlayerStatus;
 using ProgramActioState = Brireria.Core.Program.Model.Notification.ProgramActioState;
-using Brireria.UI.Program.View.Progman;
-using Brireria.UI.Program.View.Program;
 using Brireria.UI.Common.Component.Menus;
-using Brireria.Base.Utils.Enum;
 
-using Brireria.UI.Common.Mapper;
-using Brireria.UI.Cloud.Models;
-using Brireria.UI.Program.ViewModel.TimerChange;
 using System.ComponentModel;
 using UserControl = System.Windows.Controls.UserControl;
 using Image_icon = System.Windows.Controls.Image;
 using Brireria.UI.Cloud;
-using Brireria.UI.Common.Component.Scroll;
 
 namespace Brireria.UI.Program.View
 {

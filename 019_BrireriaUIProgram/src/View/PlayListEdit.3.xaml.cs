@@ -1,38 +1,13 @@
 using AngleSharp.Common;
 using AngleSharp.Dom;
-using Base.Utils;
-using Base.Utils.Helper;
 using Config;
-using Core.FileFormat.Html;
-using Core.FileFormat.RichText.HTMLtoXAMLConvertor;
-using Core.Program;
-using Core.Program.Converter;
-using Core.Program.Global;
-using Core.Program.Model.Data;
-using Core.Program.Model.Init;
-using Core.Program.Model.Program;
-using Core.TaskCenter;
-using Microsoft.Xaml.Behaviors.Core;
-using Brireria.Base.Config;
 using Brireria.Base.Log;
-using Brireria.Base.MessageCenter;
-using Brireria.Base.MessageCenter.Global;
-using Brireria.Base.MessageCenter.Helper;
-using Brireria.Base.TrackingPoint.Collector;
 using Brireria.Base.Utils;
 using Brireria.Base.Utils.Helper;
-using Brireria.Core.Config.Cache;
 using Brireria.Core.Program;
 using Brireria.UI.Common.Component.Lifecycle;
-using Brireria.UI.Common.Component.Window;
-using Brireria.UI.Common.Message;
-using Brireria.UI.Common.Theme;
-using Brireria.UI.Program.Cache;
 using Brireria.UI.Program.Helper;
 using Brireria.UI.Program.View.BottomTab;
-using Brireria.UI.Program.View.Common;
-using Brireria.UI.Program.View.PreDisplayed;
-using Brireria.UI.Program.View.Prefix;
 using Brireria.UI.Program.ViewModel;
 using Brireria.UI.Program.qt;
 using System;
@@ -40,7 +15,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using Core.Program.Model.Base;
 
 namespace Brireria.UI.Program.View
 {

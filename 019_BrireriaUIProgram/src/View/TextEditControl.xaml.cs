@@ -4,7 +4,6 @@ using System.Text.RegularExpressions;
 using System.Windows.Markup;
 using Brireria.UI.Program.ViewModel.RightProperty.Text;
 using System.Windows.Controls;
-using Brireria.Core.Program.CommonDef;
 using Brireria.Core.Program.Models.JsonModel.RichText;
 using System.ComponentModel;
 using Microsoft.Win32;

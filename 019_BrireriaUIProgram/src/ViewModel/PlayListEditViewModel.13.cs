@@ -1,6 +1,5 @@
 using Base.MessageCenter;
 using BLL.Program;
-using Config.Messages;
 using Microsoft.Practices.Composite.Presentation.Commands;
 using Brireria.Base.Log;
 using Brireria.Base.TrackingPoint.Models.Enums;

@@ -6,8 +6,6 @@ using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models.Enums;
 using Brireria.Core.Program.Models.JsonModel;
 using Brireria.Core.Program.Models.JsonModel.RSS;
-using Brireria.Core.Program.Models.JsonModel.Shapes;
-using Brireria.UI.Program.ViewModel.RightProperty.Common;
 using Brireria.UI.Program.qt;
 using Brireria.UI.Program.qt.widgets;
 using Microsoft.Practices.Composite.Presentation.Commands;

@@ -2,7 +2,6 @@ using Microsoft.Practices.Composite.Presentation.Commands;
 using brireria.Core.Device.Model.Device;
 using Brireria.Base.Utils.Helper;
 using Brireria.Core.Program.Models.Enums;
-using Brireria.Core.Program.Models.JsonModel.GifMedia;
 using Brireria.Core.Program.Model.Data;
 using Brireria.UI.Common.Enum;
 using Brireria.UI.Common.View;

@@ -3,7 +3,6 @@ using Microsoft.Practices.Composite.Presentation.Commands;
 using Brireria.Base.Log;
 using Brireria.Base.Utils.Helper;
 using Brireria.Base.Utils.Models;
-using Brireria.Core.Program.Constants;
 using Brireria.Core.Program.MediaTransform;
 using Brireria.Core.Program.Models.Enums;
 using Brireria.Core.Program.Model.Data;

@@ -2,7 +2,6 @@ using Microsoft.Practices.Composite.Presentation.Commands;
 using Brireria.Base.Log;
 using Brireria.Base.Utils.Helper;
 using Brireria.Base.Utils.Models;
-using Brireria.Core.Program.Constants;
 using Brireria.Core.Program.Models.Enums;
 using Brireria.Core.Program.Model.Data;
 using Brireria.UI.Common.View;

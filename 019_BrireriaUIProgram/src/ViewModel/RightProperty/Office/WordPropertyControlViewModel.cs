@@ -7,18 +7,12 @@ using Microsoft.Practices.Composite.Presentation.Commands;
 using Brireria.Base.Log;
 using Brireria.Base.Utils.Helper.Office;
 using brireria.Core.Device.Model.Device;
-using Brireria.Core.Program.Helper.Util;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models.JsonModel.Office;
-using Brireria.Core.Program.ViewModel.Controls;
-using Brireria.Core.Utils;
 using Brireria.UI.Common.Helper;
-using Brireria.UI.Cwidget.ViewModels.Controls;
-using Brireria.UI.Program.Controls.Splash.LoadWindow;
 using Brireria.UI.Program.Helper;
 using Brireria.UI.Program.qt;
 using Brireria.UI.Program.qt.widgets;
-using Brireria.UI.Program.TipMessage;
 
 namespace Brireria.UI.Program.ViewModel.RightProperty.Office
 {

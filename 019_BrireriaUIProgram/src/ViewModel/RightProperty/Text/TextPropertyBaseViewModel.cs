@@ -16,7 +16,6 @@ using Brireria.Base.Utils.Helper;
 using Brireria.Core.Program.Helper;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models.JsonModel;
-using Brireria.Core.Program.Models.JsonModel.Interface;
 using Brireria.Core.Program.Models.JsonModel.RichText;
 using Brireria.UI.Common.Enum;
 using Brireria.UI.Common.View;

@@ -1,27 +1,17 @@
 using System.ComponentModel;
 using System.Net.Http.Json;
 using Microsoft.Practices.Composite.Presentation.Commands;
-using Brireria.Base.MessageCenter.Method;
 using Brireria.Base.Utils.Helper;
 using Brireria.Base.Utils.Models;
 using Brireria.Core.Program.Model.Data;
-using Brireria.Bll.Program.ProgramControlHandle.Abstraction;
-using Brireria.Core.Program.PlayListItem.Abstraction;
 using Brireria.Base.Log;
-using Brireria.UI.Program.Extensions;
 using Brireria.UI.Program.qt;
 using Brireria.UI.Program.qt.widgets;
 using Brireria.UI.Program.View;
 using brireria.Core.Device.Model.Device;
-using Brireria.Core.Program.Context;
-using Brireria.Core.Program.Model.EventBus;
 using Brireria.Core.Program.Models.JsonModel;
-using Brireria.Core.Program.Models.LiteDBModel;
-using Brireria.Core.Program.TemplateScene;
 using Brireria.UI.Common;
 using Brireria.UI.Common.View;
-using Brireria.UI.Program.Commands;
-using Brireria.UI.Program.Event;
 using Brireria.UI.Program.Models;
 using Brireria.Core.Program.Helper;
 
