@@ -642,7 +642,7 @@ public sealed class AiCommonOverlayViewModel : ViewModelBase, IDisposable
             ? AiOverlaySubtitleTokenizer.TrailingDotCountForTick(_subtitleDotsTick)
             : 0;
         var display = dots > 0 ? visibleBase + new string('.', dots) : visibleBase;
-        SetProperty(ref _subtitleStream, display, true, nameof(SubtitleStream));
+        SetProperty(ref _subtitleStream, display, nameof(SubtitleStream));
     }
 
     private void SyncSubtitleDotsAnimation()
@@ -680,7 +680,7 @@ public sealed class AiCommonOverlayViewModel : ViewModelBase, IDisposable
         // The finished form always ends in "..." whatever the original ending, so "Saving."
         // becomes "Saving...". An empty target stays empty.
         var display = string.IsNullOrEmpty(_subtitleTarget) ? string.Empty : visibleBase + "...";
-        SetProperty(ref _subtitleStream, display, true, nameof(SubtitleStream));
+        SetProperty(ref _subtitleStream, display, nameof(SubtitleStream));
     }
 
     private void StopSubtitleTypewriterTimer()
@@ -748,11 +748,11 @@ public static class AiOverlaySubtitleTokenizer
     public const int TokenIntervalMs = 55;
     public const int TrailingDotsCycleSeconds = 4;
 
-    public static bool IsCharacterByCharacterLocale(Config.LanguageType language) =>
-        language == Config.LanguageType.Chinese ||
-        language == Config.LanguageType.Japanese ||
-        language == Config.LanguageType.Korean ||
-        language == Config.LanguageType.KoreanNew;
+    public static bool IsCharacterByCharacterLocale(Config.Models.LanguageType language) =>
+        language == Config.Models.LanguageType.ZH ||
+        language == Config.Models.LanguageType.TW ||
+        language == Config.Models.LanguageType.JP ||
+        language == Config.Models.LanguageType.KR;
 
     public static string StripTrailingEllipsis(string? text)
     {

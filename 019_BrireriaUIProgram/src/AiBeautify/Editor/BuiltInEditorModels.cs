@@ -3,7 +3,6 @@ namespace Brireria.UI.Program.AiBeautify.Editor;
 using System;
 using System.Linq;
 using System.Text.Json;
-using Brireria.UI.Program.AiBeautify.Dialogs;
 
 public sealed record AiBeautifyTextComponent(
     AiBeautifyEditorElementType ElementType,
