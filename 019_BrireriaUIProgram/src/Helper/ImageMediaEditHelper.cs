@@ -1,6 +1,7 @@
 using Brireria.Base.Log;
 using Brireria.Base.Utils.Helper;
 using Brireria.Core.Program.Helper;
+using Config;
 using Brireria.Core.Program.Model.Data;
 using Brireria.UI.Program.qt;
 using Brireria.UI.Program.qt.widgets;
