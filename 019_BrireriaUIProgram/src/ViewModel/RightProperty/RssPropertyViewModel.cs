@@ -1,4 +1,5 @@
 using Config;
+using Config.Models;
 using Brireria.Base.Log;
 using Brireria.Base.Uitls.Models;
 using Brireria.Base.Utils.Helper;
