@@ -148,13 +148,13 @@ public class DialogBoxViewModel : ViewModelBase
         Title = dialogType switch
         {
             DialogType.Warning or DialogType.Delete => ResourceDictionaryManager.GetResource("DialogTitle_Warning"),
-            DialogType.Tips => ResourceDictionaryManager.GetResource("Common_Tips", "Tips"),
+            DialogType.Tips => ResourceDictionaryManager.GetResource("Common_Tips"),
             _ => string.Empty
         };
         RightButtomText = dialogType == DialogType.Delete
             ? ResourceDictionaryManager.GetResource("Default_Delete")
             : ResourceDictionaryManager.GetResource("Confirm");
-        LeftButtonText = ResourceDictionaryManager.GetResource("Common_Cancel", "Cancel");
+        LeftButtonText = ResourceDictionaryManager.GetResource("Common_Cancel");
         if (!string.IsNullOrEmpty(content))
         {
             Content = content;
