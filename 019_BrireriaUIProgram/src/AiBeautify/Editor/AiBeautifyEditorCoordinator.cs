@@ -146,7 +146,7 @@ namespace Brireria.UI.Program.AiBeautify.Editor
             CancelDebounce();
             // Posted rather than invoked, so the panel reset runs on the UI thread without
             // blocking the caller.
-            _ = _uiDispatcher.Post(() =>
+            _uiDispatcher.Post(() =>
             {
                 _properties.SetPageRoot(pageAssets.PageDirectory, pageAssets.ResourceRoot);
                 _properties.ApplyConfirmedSelection(AiBeautifyEditorSelection.None);
@@ -174,7 +174,7 @@ namespace Brireria.UI.Program.AiBeautify.Editor
             cancelled?.Cancel();
             cancelled?.Dispose();
             CancelDebounce();
-            _ = _uiDispatcher.Post(() =>
+            _uiDispatcher.Post(() =>
             {
                 _properties.SetPageRoot(null, null);
                 _properties.ApplyConfirmedSelection(AiBeautifyEditorSelection.None);
@@ -497,7 +497,7 @@ namespace Brireria.UI.Program.AiBeautify.Editor
             // Dropping the pending debounce keeps an edit meant for the previous selection from
             // being sent after the selection moved.
             CancelDebounce();
-            _ = _uiDispatcher.Post(() =>
+            _uiDispatcher.Post(() =>
             {
                 if (IsCurrent(context))
                 {
@@ -734,7 +734,7 @@ namespace Brireria.UI.Program.AiBeautify.Editor
             if (!result.Success &&
                 result.ErrorCode is not ("CANCELED" or "STALE_CONTEXT"))
             {
-                _ = _uiDispatcher.Post(() => CommandFailed?.Invoke(this,
+                _uiDispatcher.Post(() => CommandFailed?.Invoke(this,
                     new AiBeautifyEditorCommandFailedEventArgs(result)));
             }
             return result;
