@@ -87,7 +87,7 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
             if (!NormalSingleton<PlayListService>.Instance.AddPlayList(record))
             {
                 NLogHelper.LogError($"导入设备节目：建节目记录失败 sn={_deviceModel.Sn} programId={program.id}");
-                ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("Program_Import_Failed_Retry"), ResultType.Failed);
+                ShowImportFailed();
                 return;
             }
 
@@ -96,6 +96,11 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
             // 设备关联记录指向本地节目，与列表中的节目 Uuid 对应
             CreateNewProgramAction?.Invoke(record.Uuid, (int)task.Status, true, record.Uuid);
             CloseAction?.Invoke();
+        }
+
+        private static void ShowImportFailed()
+        {
+            ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("Program_Import_Failed_Retry"), ResultType.Failed);
         }
     }
 }

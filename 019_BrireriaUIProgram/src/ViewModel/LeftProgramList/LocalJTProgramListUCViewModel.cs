@@ -49,14 +49,6 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
             EnsurePlayListRefreshSubscription();
         }
 
-        /// <summary>
-        /// 节目号为从 1 开始的整数
-        /// </summary>
-        internal static bool TryParseJtProgramId(string text, out int jtProgramId)
-        {
-            return int.TryParse(text?.Trim(), out jtProgramId) && jtProgramId >= 1;
-        }
-
         private void EditJtProgramId(string uuid)
         {
             var programModel = PlayLists?.FirstOrDefault(x => x.Uuid == uuid);
@@ -79,12 +71,12 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
                 vm.TextBoxText = programModel.JTProgramId.ToString();
                 vm.TextBoxCustomVerification = text =>
                 {
-                    verificationResult.IsVerificationPassed = TryParseJtProgramId(text, out _);
+                    verificationResult.IsVerificationPassed = JtProgramIdRule.TryParse(text, out _);
                     return verificationResult;
                 };
                 vm.CallBack = result =>
                 {
-                    if (result == GeneralPromptBoxResultType.OK && TryParseJtProgramId(vm.TextBoxText, out var id))
+                    if (result == GeneralPromptBoxResultType.OK && JtProgramIdRule.TryParse(vm.TextBoxText, out var id))
                     {
                         SaveJtProgramId(programModel, id);
                     }
