@@ -18,7 +18,7 @@ public class NumericControl : Control
 {
     public static readonly DependencyProperty ValueProperty =
         DependencyProperty.Register(nameof(Value), typeof(double), typeof(NumericControl),
-            new FrameworkPropertyMetadata(0d, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnValueChanged, CoerceValue));
+            new FrameworkPropertyMetadata(0d, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault, OnValueChanged, CoerceToRange));
 
     public static readonly DependencyProperty MinValueProperty =
         DependencyProperty.Register(nameof(MinValue), typeof(double), typeof(NumericControl),
@@ -150,7 +150,7 @@ public class NumericControl : Control
         d.CoerceValue(ValueProperty);
     }
 
-    private static object CoerceValue(DependencyObject d, object baseValue)
+    private static object CoerceToRange(DependencyObject d, object baseValue)
     {
         var control = (NumericControl)d;
         return NumericValueRule.Coerce((double)baseValue, control.MinValue, control.MaxValue, control.DecimalPlaces);
