@@ -26,6 +26,21 @@ public class ViewModelBase : INotifyPropertyChanged
     }
 
     /// <summary>
+    /// 设置字段值；isCheckEquals 为 false 时值未变化也发通知
+    /// </summary>
+    protected bool SetProperty<T>(ref T field, T value, bool isCheckEquals, [CallerMemberName] string propertyName = null)
+    {
+        if (isCheckEquals)
+        {
+            return SetProperty(ref field, value, propertyName);
+        }
+
+        field = value;
+        RaisePropertyChanged(propertyName);
+        return true;
+    }
+
+    /// <summary>
     /// 通知属性变更
     /// </summary>
     public void RaisePropertyChanged([CallerMemberName] string propertyName = null)
