@@ -1,33 +1,19 @@
 using brireria.Core.Device.Control;
-using brireria.Core.Device.Control.NetWork;
 using Brireria.Core.Device.Control.Tools.Model;
-using Brireria.Core.Device.Log.Mode;
 using brireria.Core.Device.Model.Device;
 using Brireria.Core.Device.Model.JTTraffic;
 using brireria.Core.Device.Model.Protocol;
 using brireria.Core.Device.Protocol;
 using Brireria.Base.Log;
-using Brireria.Base.Mqtt.EnumOption;
 using Brireria.Base.Network;
 using Brireria.Base.Network.Http.Interface;
-using Brireria.Base.Network.Ssh;
 using Brireria.Base.TrackingPoint.Helper;
-using Brireria.Base.Utils.Framework.Extensions;
 using Brireria.Base.Utils.Helper;
 using Brireria.Bll.Device.Control;
-using Brireria.Bll.Device.Control.UART;
-using Brireria.Bll.Device.Control.UART.ESP;
-using Brireria.Bll.Device.Debug;
-using Brireria.Bll.Device.FourG;
 using Brireria.Bll.Device.Log;
-using Brireria.Bll.Device.MQTT;
 using Brireria.Bll.Device.RealTimeLog;
-using Brireria.UI.Common.Extensions;
-using Brireria.UI.Common.Utils;
 using Brireria.UI.Common.View;
 using Brireria.UI.Common.ViewModel;
-using brireria.UI.Toolsmenu.Control.UART.ESP.Model;
-using brireria.UI.Toolsmenu.Control.UART.KLD4G.Model;
 using brireria.UI.Toolsmenu.Properties;
 using System;
 using System.Collections.Concurrent;
@@ -222,7 +208,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
                                             3);
 
                                         // 卸载成功，重新获取软件列表
-                                        LoadInstalledSoftwareList(isReload: true);
+                                        LoadInstalledSoftwareList(hideOverlayAfterComplete: true);
                                     }
                                     else
                                     {
@@ -264,31 +250,6 @@ namespace Brireria.UI.Toolsmenu.ViewModel
         /// 4G日志持续时间选项值（分钟）
         /// </summary>
         private static readonly int[] FourGLogDurationValues = { 1, 3, 5 };
-
-        private void UpdataPorgramList(ResultData<JtFileInfo> result)
-        {
-            // Both the outer result and the inner file info must report success. A null Data fails
-            // the pattern and shows the read error.
-            if (result is { IsSuccess: true, Data: { IsSuccess: true } jtFile })
-            {
-                // An empty but successful list leaves PartialRefresh at its previous value.
-                if (jtFile.FileNames.Length > 0)
-                {
-                    // Names are sorted so the text is stable. For example, {"b.bin", "a.bin"}
-                    // becomes "a.bin、b.bin".
-                    var files = jtFile.FileNames.Order();
-                    PartialRefresh = string.Join("、", files);
-
-                    NLogHelper.LogDebug("获取到更新文件列表：" + (PartialRefresh));
-                }
-            }
-            else
-            {
-                ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource(nameof(brireria.UI.Toolsmenu.Properties.Resources.Control_ReadErrorState)), Brireria.UI.Common.Enum.ResultType.Failed, 3);
-
-                NLogHelper.LogDebug("回读失败：读取局部更新失败");
-            }
-        }
 
         private void RefreshProgramListView()
         {

@@ -561,7 +561,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
         /// <summary>
         /// The LogFile tab is never covered by the overlay, even when IsSupport is false.
         /// </summary>
-        public bool ShouldShowNotSupportOverlay => !IsSupport && ActiveTab != (int)DebugPage.LogFile;
+        public bool ShouldShowNotSupportOverlay => !IsSupport && ActiveTab != DebugToolsTab.LogFile;
 
         public bool IsRestrictedLogDevice
         {
@@ -616,7 +616,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
                 {
                     // A ViplexUnregistered device can use only the LogFile tab, so every other tab
                     // shows the prompt instead.
-                    return ActiveTab != (int)DebugPage.LogFile;
+                    return ActiveTab != DebugToolsTab.LogFile;
                 }
 
                 return !IsLogPageDeviceVisible;

@@ -2,8 +2,6 @@ using Base.MessageCenter;
 using Microsoft.Practices.Composite.Presentation.Commands;
 using Newtonsoft.Json.Linq;
 using Brireria.Base.Log;
-using Brireria.Base.Network.FtpClient;
-using Brireria.Base.Network.FrpClient.Models;
 using Brireria.Base.Threading;
 using Brireria.Base.TrackingPoint.Helper;
 using Brireria.Base.TrackingPoint.Models.Enums;
@@ -11,32 +9,15 @@ using Brireria.Base.Utils.Helper;
 using Brireria.Bll.Device;
 using Brireria.Bll.Device.Control;
 using Brireria.Bll.Device.Log;
-using Brireria.Bll.File;
 using Brireria.Bll.Model.Device;
 using Brireria.Bll.Device.Log.Model;
-using Brireria.Bll.Device.Model;
-using Brireria.Bll.Model.Device.FtpModel;
-using Brireria.Bll.Model.File;
-using Brireria.Bll.TaskCenter.Model;
-using Brireria.Bll.TaskCenter.Service;
-using Brireria.Config;
-using Brireria.Core.Device.Device;
-using Brireria.Core.Device.Enum;
-using Brireria.Core.Device.Log.Mode;
 using Brireria.Core.Device.Log.Model;
 using brireria.Core.Device.Model.Device;
-using Brireria.Core.Device.Model.File;
 using brireria.Core.Device.Model.Protocol;
-using Brireria.Core.Frp.Network;
-using Brireria.Core.TaskCenter.Enums;
-using Brireria.Core.TaskCenter.FrameWork.Task;
 using Brireria.UI.Common.Enum;
 using Brireria.UI.Common.View;
 using Brireria.UI.Common.ViewModel;
 using Brireria.UI.Toolsmenu.View;
-using Brireria.UI.Toolsmenu.View.UI;
-using Brireria.UI.Toolsmenu.ViewModel.Menu;
-using Querying.Log.UI;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -116,7 +97,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
                 // SSH is always allowed for 迅屏. For 鸿蒙前屏 it is allowed only when DevService
                 // reports IsSSH or IsSSH_SYS. The file manager is allowed only for 迅屏.
                 CanUseDeviceSSH = IsDeviceSupportDebugToolsSsh(treeDeviceItem.DeviceModel);
-                CanUseDeviceFileManager = treeDeviceItem.DeviceModel.DeviceType == DeviceType.迅屏;
+                CanUseDeviceFileManager = treeDeviceItem.DeviceModel.DeviceType == DeviceType.CommonDevice;
 
                 // The real-time log session is stopped and reset on every device switch, so output
                 // from the previous device never shows under the new one.
@@ -301,10 +282,10 @@ namespace Brireria.UI.Toolsmenu.ViewModel
 
         private static bool IsDeviceSupportDebugToolsSsh(brireria.Core.Device.Model.Device.DeviceModel deviceModel)
         {
-            if (deviceModel.DeviceType == brireria.Core.Device.Model.Device.DeviceType.迅屏)
+            if (deviceModel.DeviceType == brireria.Core.Device.Model.Device.DeviceType.CommonDevice)
                 return true;
 
-            if (deviceModel.DeviceType == brireria.Core.Device.Model.Device.DeviceType.鸿蒙前屏)
+            if (deviceModel.DeviceType == brireria.Core.Device.Model.Device.DeviceType.Terminal)
             {
                 var devService = deviceModel.SFConfig?.ConfigInfo?.DevService;
                 return devService != null && (devService.IsSSH || devService.IsSSH_SYS);
@@ -476,7 +457,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
                 ValidDevice = true;
                 RefreshLogAvailabilityBindings();
                 // 请求设备开启SSH服务
-                if (CurrentDeviceModel.DeviceType == DeviceType.鸿蒙前屏)
+                if (CurrentDeviceModel.DeviceType == DeviceType.Terminal)
                     return;
                 LogService.Instance.SetDeviceModel(CurrentDeviceModel);
                 ServiceStatusObj serviceStatus = new ServiceStatusObj();
@@ -622,7 +603,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
             }
             set
             {
-                this.SetProperty(ref this._isdownLoadingsoftLog, value, true, "IsDownLoadingSoftLog");
+                this.SetProperty(ref this._isdownLoadingsoftLog, value, "IsDownLoadingSoftLog");
             }
         }
         /// <summary>
@@ -636,7 +617,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
             }
             set
             {
-                this.SetProperty(ref this._downLoadingSoftPercent, value, true, "DownLoadingSoftPercent");
+                this.SetProperty(ref this._downLoadingSoftPercent, value, "DownLoadingSoftPercent");
             }
         }
         /// <summary>
@@ -650,7 +631,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
             }
             set
             {
-                this.SetProperty(ref this._softlogFullPath, value, true, "SoftLogFullPath");
+                this.SetProperty(ref this._softlogFullPath, value, "SoftLogFullPath");
             }
         }
 
@@ -665,7 +646,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
             }
             set
             {
-                this.SetProperty(ref this._isDebugADBChecked, value, true, "IsDebugADBChecked");
+                this.SetProperty(ref this._isDebugADBChecked, value, "IsDebugADBChecked");
             }
         }
 
@@ -680,7 +661,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
             }
             set
             {
-                this.SetProperty(ref this._isDebug485Checked, value, true, "IsDebug485Checked");
+                this.SetProperty(ref this._isDebug485Checked, value, "IsDebug485Checked");
             }
         }
 
@@ -695,7 +676,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
             }
             set
             {
-                this.SetProperty(ref this._isDebugPlayServiceChecked, value, true, "IsDebugPlayServiceChecked");
+                this.SetProperty(ref this._isDebugPlayServiceChecked, value, "IsDebugPlayServiceChecked");
             }
         }
 

@@ -1,7 +1,6 @@
 using Config;
 using Microsoft.Practices.Composite.Presentation.Commands;
 using Brireria.Base.Log;
-using Brireria.Base.Network.Model;
 using Brireria.Base.Uitls;
 using Brireria.Base.Utils;
 using Brireria.Base.Utils.Helper;
@@ -9,9 +8,7 @@ using Brireria.Bll.Device.Control;
 using Brireria.Bll.Device.Log;
 using Brireria.Core.CommonConfig.Config;
 using Brireria.Core.Device.Control.Tools.Model;
-using Brireria.Core.Device.Log.Mode;
 using brireria.Core.Device.Model.Device;
-using Brireria.Core.Device.Model.Entity;
 using brireria.Core.Device.Model.Protocol;
 using Brireria.UI.Common;
 using Brireria.UI.Common.Enum;
@@ -132,12 +129,36 @@ namespace Brireria.UI.Toolsmenu.ViewModel
                     CopyFile2Upan("logexport");
 
                     SysLogFullPath = path + "\\UTP584S.tar.gz"; //拷贝完后确认文件格式
-                    logpath = result.Data.LogPathModel;
+                    logpath = result.Data.ZipUrl;
                     NLogHelper.LogDebug($"SD卡拷贝日志成功:{logpath}");
                 }
                 else
                 {
                     IsDownLoadingSysLog = false;
+                    ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("Device_RightItemLogLoadFail"), ResultType.Fail);
+                }
+            });
+        }
+
+        /// <summary>
+        /// 设备把打包好的系统日志放在导出目录 folder 下（固定名 UTP584S.tar.gz），
+        /// 这里把它拷到本地日志目录 LogPath，进度写入 DownLoadingSysPercent，结束时清除下载中状态。
+        /// </summary>
+        private void CopyFile2Upan(string folder)
+        {
+            var localPath = Path.Combine(LogPath, "UTP584S.tar.gz");
+            var remote = ResultData<Brireria.Core.Device.Log.Model.LogZipPath>.Success(new Brireria.Core.Device.Log.Model.LogZipPath { ZipUrl = $"/{folder}/UTP584S.tar.gz" });
+            LogService.Instance.DownloadRemoteSoftLogFile(remote, localPath, percent => DownLoadingSysPercent = percent, result =>
+            {
+                IsDownLoadingSysLog = false;
+                DownLoadingSysPercent = 0;
+                if (result.IsSuccess)
+                {
+                    ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("Device_RightItemLogLoadSuccess"), ResultType.Success);
+                }
+                else
+                {
+                    NLogHelper.LogDebug("拷贝系统日志失败：" + result.Message);
                     ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("Device_RightItemLogLoadFail"), ResultType.Fail);
                 }
             });

@@ -1,7 +1,6 @@
 using Base.MessageCenter;
 using Microsoft.Practices.Composite.Presentation.Commands;
 using Brireria.Base.Log;
-using Brireria.Base.FrameRouter.Manager;
 using Brireria.Base.FrameRouter.Service;
 using Brireria.Base.Utils.Helper;
 using Brireria.Bll.Device.Control;
@@ -9,12 +8,10 @@ using Brireria.Bll.JTTraffic;
 using Brireria.Core.Device;
 using Brireria.Core.Device.Control.Tools.Model;
 using Brireria.Core.Device.DownLoadLog;
-using Brireria.Core.Device.Log.Trace;
 using brireria.Core.Device.Model.Device;
 using Brireria.Core.Device.Model.JTTraffic;
 using brireria.Core.Device.Model.Protocol;
 using Brireria.Core.TaskCenter;
-using Brireria.Core.TaskCenter.Common;
 using Brireria.UI.Common.Component;
 using Brireria.UI.Common.Enum;
 using Brireria.UI.Common.View;
@@ -180,7 +177,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
         public bool PlayServiceEnable
         {
             get { return _playServiceEnable; }
-            set { SetProperty(ref _playServiceEnable, value, true); }
+            set { SetProperty(ref _playServiceEnable, value); }
         }
 
         /// <summary>

@@ -2,7 +2,7 @@ using Microsoft.Practices.Composite.Presentation.Commands;
 using brireria.Core.Device;
 using Brireria.Base.Log;
 using Brireria.Base.Utils.Helper;
-using Brireria.Core.Device.DownLoadLog.DownLoadLog;
+using static Brireria.Core.Device.DownLoadLog.DownLoadLog;
 using Brireria.Core.TaskCenter;
 using Brireria.UI.Common.ViewModel;
 using Brireria.UI.Common.Enum;

@@ -1,15 +1,16 @@
 using Config;
+using Config.Models;
 using Microsoft.Practices.Composite.Presentation.Commands;
 using Brireria.Base.Log;
 using Brireria.Base.Utils.Helper;
 using Brireria.Bll.Device.Control;
 using Brireria.Bll.Program;
 using Brireria.Core.Device.Control.Tools.Model;
-using brireria.Core.Device.Control.NetWork;
 using brireria.Core.Device.Model.Device;
 using Brireria.UI.Common.Enum;
 using Brireria.UI.Common.View;
 using Brireria.UI.Common.ViewModel;
+using Brireria.UI.Toolsmenu.View;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

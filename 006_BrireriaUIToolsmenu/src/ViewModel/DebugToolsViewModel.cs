@@ -1,7 +1,6 @@
 using Base.MessageCenter;
 using Config;
 using Microsoft.Practices.Composite.Presentation.Commands;
-using brireria.Core.Device.Control.Tools.CmdDef;
 using Brireria.Base.Log;
 using Brireria.Base.TrackingPoint.Helper;
 using Brireria.Base.TrackingPoint.Models.Enums;
@@ -13,7 +12,6 @@ using Brireria.UI.Common.Helper;
 using Brireria.UI.Common.View;
 using Brireria.UI.Common.ViewModel;
 using Brireria.UI.Device.ViewModel;
-using brireria.UI.Toolsmenu.View;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -25,42 +23,17 @@ using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
-using Brireria.UI.Common.Model.Constants;
-using Base.Utils;
-using Base.Utils.Helper;
 using Brireria.Bll.Device;
-using Brireria.Base.Utils.UIUtil;
-using Brireria.UI.Toolsmenu.Toolsmenu.Model;
-using Brireria.Config;
-using brireria.Core.Device.Engine.Commands.Upgrade;
-using brireria.Core.Device.Models.Upgrade;
-using Core.TaskCenter.Enums;
-using Config.Log;
-using Core.CommonConfig.LogConfig;
-using brireria.Core.Device.Control.Tools.Model;
 using System.Linq;
-using Brireria.ProgramProtocol.Models;
 using Brireria.Bll.Device.Control;
-using static Brireria.Bll.Device.Control.DeviceCommandService;
-using Brireria.Configure;
 using System.Security.Policy;
-using Brireria.Core.Device.Control.Tools.Helper;
-using Brireria.UI.Common.Converters;
 using IODirectory = System.IO.Directory;
 using IOPath = System.IO.Path;
 using Brireria.Base.Network.Http;
-using Brireria.UI.Toolsmenu.Toolsmenu.ViewModel;
-using Core.TaskCenter;
-using Brireria.Core.Device.Model.SubTask;
 using Brireria.Core.Device.Control.Tools.Model;
-using Brireria.UI.Common.Model;
 using System.Net;
 using System.Threading;
-using Brireria.Base.Network.Constants;
 using brireria.Core.Device.Model.Device;
-using Brireria.UI.Device.Control;
-using QueryDeviceFeatureResult = brireria.Core.Device.Control.Tools.Model.DeviceFeaturesResult;
-using Base.Network.Model;
 using Brireria.Base.Network;
 
 namespace Brireria.UI.Toolsmenu.ViewModel
@@ -141,7 +114,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
             private set
             {
                 // Dependent names are raised only when the tab value actually changed.
-                if (SetProperty(ref _activeTab, value, true))
+                if (SetProperty(ref _activeTab, value))
                 {
                     RaisePropertyChanged("ShouldShowNotSupportOverlay");
                     RaisePropertyChanged("ShowPleaseSelectScreen");
@@ -207,6 +180,9 @@ namespace Brireria.UI.Toolsmenu.ViewModel
             MessageCenter.Instance.Subscribe("IsHighLevelLoginMessage", OnIsHighLevelLoginMessage, true, System.Windows.Threading.DispatcherPriority.DataBind, MessageDispatchMode.Default);
             global::Config.CommonAppConfig.AppLanguageChanged += OnLanguageChanged;
             RefreshFourGLogDurationList();
+            // The log download tasks queued from this page run through one executor for all Download kinds;
+            // a second registration is ignored by the task manager.
+            Brireria.Core.TaskCenter.DownloadTaskManager.GetInstance().AddTaskExecutor(Brireria.Core.TaskCenter.TaskType.Download, new Download.LogDownloadTaskExecutor());
         }
 
         private void RefreshFourGLogDurationList()

@@ -7,23 +7,12 @@ using System.Windows;
 using System.Windows.Controls;
 using brireria.Core.Device.Model.Device;
 using Brireria.UI.Common;
-using Brireria.UI.Common.Algorithm;
 using Brireria.UI.Common.View;
-using Brireria.Bll.MediaSource;
-using Brireria.Bll.Model.MediaSource;
-using Brireria.Bll.System;
-using Brireria.Log;
 using Brireria.UI.Common.Enum;
-using Model = Brireria.UI.Common.Model.Model;
-using Brireria.Network.SSHNet;
-using Microsoft.WindowsAPICodePack.Shell;
 using Brireria.Base.Utils.Helper;
 using Microsoft.Practices.Composite.Presentation.Commands;
 using Brireria.Bll;
-using Brireria.Core.Device.Comm.PJComm;
 using Brireria.Core.Device.Model;
-using Brireria.Core.Device.Model.PJComm;
-using Brireria.UI.MonitorControl.ViewModel.UserControlViewMode.NetWorkPageVM;
 using Brireria.Base.Log;
 using System.Windows.Input;
 using Brireria.UI.Common.ViewModel;
@@ -32,7 +21,6 @@ using Brireria.Bll.Model.Device;
 using brireria.Core.Device.Model.Protocol;
 using Brireria.Bll.JTTraffic;
 using Brireria.Core.Device.Model.JTTraffic;
-using Brireria.Bll.JTTraffic.Convert;
 
 namespace Brireria.UI.Toolsmenu.ViewModel
 {
@@ -182,7 +170,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
             }
             else if (screenProtoModel.SFConfig.ConfigInfo.ZipRunningLog.sysLog != null)
             {
-                isSupported = screenProtoModel.SFConfig.ConfigInfo.ZipRunningLog.sysLog;
+                isSupported = (bool)screenProtoModel.SFConfig.ConfigInfo.ZipRunningLog.sysLog;
             }
             return isSupported;
         }

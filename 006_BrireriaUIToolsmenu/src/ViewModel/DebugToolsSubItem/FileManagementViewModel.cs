@@ -21,6 +21,7 @@ using Brireria.UI.Common.ViewModel;
 using Brireria.UI.Device.ViewModel;
 using Brireria.UI.Toolsmenu.Models.DebugToolsSubItem;
 using Config;
+using Config.Models;
 using System.Windows.Forms;
 
 #endregion

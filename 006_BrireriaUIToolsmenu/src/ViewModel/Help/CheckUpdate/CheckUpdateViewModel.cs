@@ -5,17 +5,11 @@ using Brireria.Base.Utils.Helper;
 using Brireria.UI.Common.View;
 using Brireria.Base.Utils.Models;
 using brireria.Core.Device.Model.Protocol;
-using brireria.Core.Device.Network.Tcp.TTcp.Protocol;
 using Brireria.Bll.Model.CheckUpdate;
 
 using System.Windows;
 using System.Windows.Input;
 using Brireria.Bll.Software.CheckUpdate;
-using Brireria.Bll.TransferFile;
-using Brireria.Bll.TransferFile.Base.Events;
-using Brireria.Bll.TransferFile.HttpDownload;
-using Brireria.Bll.UpdateVersion;
-using Brireria.Core.Software.Download.Http.Model.Enums;
 using WindowState = System.Windows.WindowState;
 using Brireria.UI.Toolsmenu.View.Help.CheckUpdate;
 using CommunityToolkit.Mvvm.Input;
