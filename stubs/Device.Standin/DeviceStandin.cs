@@ -1,6 +1,7 @@
 // Plain stand-in for the LED controller (a device/host that is not rebuilt): the device's HTTP gateway
 // (/terminal/...), its WebSocket push and its UDP discovery reply, all on 127.0.0.1, so that device jobs
-// run from tests. No firmware logic beyond keeping what was set and answering it.
+// run from tests. No firmware logic beyond keeping what was set and answering it. The real-time log start
+// command makes it connect back to the PC's log server and send a few lines.
 using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Net;
@@ -86,8 +87,21 @@ public sealed class DeviceStandin : IDisposable
             Map("GET", $"/terminal/core/v1/log/{kind}/zip/status", _ => DeviceResponse.Ok(new { result = true }));
         }
 
+        Map("PUT", RealTimeLogStartPath, StartRealTimeLog);
+        Map("PUT", RealTimeLogStopPath, _ => StopRealTimeLog());
+        Map("PUT", FourGLogPath, FourGLog);
+
         _ = Task.Run(LoopAsync);
     }
+
+    public const string RealTimeLogStartPath = "/terminal/core/v1/log/socket/start";
+    public const string RealTimeLogStopPath = "/terminal/core/v1/log/socket/stop";
+    public const string FourGLogPath = "/terminal/core/v1/log/fourg";
+
+    /// <summary>Lines sent to the PC's real-time log server after the start command connects to it.</summary>
+    public List<string> RealTimeLogLines { get; } = new() { "I/standin: real-time log line 1", "E/standin: real-time log line 2" };
+
+    private TcpClient _realTimeLogClient;
 
     public string Sn { get; }
 
@@ -322,6 +336,34 @@ public sealed class DeviceStandin : IDisposable
     }
 
     /// <summary>Packs a small log archive on the "device" and answers its path.</summary>
+    /// <summary>Start log socket: connect to the PC's {ip, port} and send <see cref="RealTimeLogLines"/>, one a line;
+    /// the connection stays open until the stop command.</summary>
+    private DeviceResponse StartRealTimeLog(DeviceRequest request)
+    {
+        var body = JsonNode.Parse(request.Body);
+        StopRealTimeLog();
+        var client = new TcpClient();
+        client.Connect((string)body["ip"], (int)body["port"]);
+        var bytes = Encoding.UTF8.GetBytes(string.Concat(RealTimeLogLines.Select(line => line + "\n")));
+        client.GetStream().Write(bytes, 0, bytes.Length);
+        _realTimeLogClient = client;
+        return DeviceResponse.Ok(new { });
+    }
+
+    private DeviceResponse StopRealTimeLog()
+    {
+        _realTimeLogClient?.Dispose();
+        _realTimeLogClient = null;
+        return DeviceResponse.Ok(new { });
+    }
+
+    /// <summary>4G log: operation 0 starts recording, 1 ends it and answers the recorded log package's path.</summary>
+    private DeviceResponse FourGLog(DeviceRequest request)
+    {
+        var operation = (int)JsonNode.Parse(request.Body)["operation"];
+        return operation == 1 ? PackLog("fourg") : DeviceResponse.Ok(new { });
+    }
+
     private DeviceResponse PackLog(string kind)
     {
         var path = $"/sdcard/logs/{kind}.zip";
@@ -383,6 +425,7 @@ public sealed class DeviceStandin : IDisposable
 
     public void Dispose()
     {
+        StopRealTimeLog();
         foreach (var socket in _sockets.Keys)
         {
             socket.Abort();

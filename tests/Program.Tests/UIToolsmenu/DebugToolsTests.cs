@@ -1,0 +1,150 @@
+using System.IO.Compression;
+using System.Net;
+using System.Reflection;
+using Brireria.Bll.Device.Log;
+using Brireria.Bll.Device.Control;
+using Brireria.Bll.Model.Device;
+using brireria.Core.Device.Model.Device;
+using brireria.Core.Device.Model.Protocol;
+using Brireria.UI.Toolsmenu.SshShell.Models;
+using Brireria.UI.Toolsmenu.SshShell.Services;
+using Brireria.UI.Toolsmenu.ViewModel;
+using Device.Standin;
+using Program.Tests.Device;
+using Xunit;
+
+namespace Program.Tests.UIToolsmenu
+{
+    /// <summary>
+    /// The debug tools' device and local jobs below their view models: PC log zip, SSH switch-on, system log
+    /// settings, the signalling-protocol certificate upload and the SSH window's device selection.
+    /// The ADB/485/play-service switches and the user software list run only through WPF (dispatcher, result box).
+    /// </summary>
+    public class DebugToolsTests : IDisposable
+    {
+        private readonly DeviceStandin _device = new();
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "tools-" + Guid.NewGuid().ToString("N"));
+
+        public DebugToolsTests() => Directory.CreateDirectory(_folder);
+
+        public void Dispose()
+        {
+            _device.Dispose();
+            Directory.Delete(_folder, true);
+        }
+
+        private static Task<ResultData<T>> Call<T>(Action<Action<ResultData<T>>> request)
+        {
+            var done = new TaskCompletionSource<ResultData<T>>();
+            request(r => done.TrySetResult(r));
+            return done.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        }
+
+        [Fact]
+        public void ThePcLogFolderIsZippedWithAnEarlierExportKeptInside()
+        {
+            var logs = Path.Combine(_folder, "Logs");
+            Directory.CreateDirectory(Path.Combine(logs, "sub"));
+            File.WriteAllText(Path.Combine(logs, "a.log"), "a");
+            File.WriteAllText(Path.Combine(logs, "sub", "b.log"), "b");
+            var target = Path.Combine(_folder, "export.zip");
+            File.WriteAllText(target, "earlier export");
+
+            Assert.True(DebugToolsViewModel.CompressFilesAndCombine(logs, target));
+
+            using var zip = ZipFile.OpenRead(target);
+            Assert.Equal(new[] { "Logs/a.log", "Logs/sub/b.log", "export.zip" }, zip.Entries.Select(e => e.FullName.Replace('\\', '/')).OrderBy(n => n, StringComparer.Ordinal));
+            using var reader = new StreamReader(zip.GetEntry("export.zip")!.Open());
+            Assert.Equal("earlier export", reader.ReadToEnd());
+        }
+
+        [Fact]
+        public async Task SshIsSwitchedOnBeforeTheShellConnects()
+        {
+            var device = _device.Model("SN-SSH");
+            (device.DeviceType, device.Status) = (DeviceType.CommonDevice, DeviceStatus.Online);
+            var preparer = new SshShellDevicePreparer();
+
+            Assert.Equal(SshShellDevicePreparer.PrepareResult.Ready, await preparer.PrepareAsync(device, 5000, CancellationToken.None));
+            var sent = _device.RequestsTo("/terminal/core/v1/service/status").Single().Json()["serviceStatus"][0];
+            Assert.Equal(("SSH", 1, false), ((string)sent["type"], (int)sent["state"], (bool)sent["persisted"]));
+
+            // a refusal, a device not ready and a device without SSH
+            _device.Map("PUT", "/terminal/core/v1/service/status", _ => DeviceResponse.Json(500, new { }));
+            Assert.Equal(SshShellDevicePreparer.PrepareResult.PrepareFailed, await preparer.PrepareAsync(device, 5000, CancellationToken.None));
+            device.Status = DeviceStatus.OnlineNotLogged;
+            Assert.Equal(SshShellDevicePreparer.PrepareResult.NeedLogin, await preparer.PrepareAsync(device, 5000, CancellationToken.None));
+            device.DeviceType = DeviceType.Box;
+            Assert.Equal(SshShellDevicePreparer.PrepareResult.NotSupported, await preparer.PrepareAsync(device, 5000, CancellationToken.None));
+            device.DeviceType = DeviceType.VirtualDevice;
+            Assert.Equal(SshShellDevicePreparer.PrepareResult.DemoMode, await preparer.PrepareAsync(device, 5000, CancellationToken.None));
+        }
+
+        [Fact]
+        public async Task SystemLogSettingsAreWrittenToAndReadFromTheDevice()
+        {
+            LogService.Instance.SetDeviceModel(_device.Model("SN-SYSLOG"));
+            var set = await Call<object>(cb => LogService.Instance.SetSysLogConfig(
+                new SetSysLogConfigPara { BasePath = "/sdcard/log", Mode = "android,kernel", Level = "W", TotalLimitSize = 512, SingleLimitSize = 64 }, cb));
+            Assert.True(set.IsSuccess);
+
+            var read = await Call<SysLogConfigPara>(cb => LogService.Instance.GetSysLogConfig(cb));
+            Assert.Equal(("/sdcard/log", "android,kernel", "W", 512, 64),
+                (read.Data.BasePath, read.Data.Mode, read.Data.Level, read.Data.TotalLimitSize, read.Data.SingleLimitSize));
+        }
+
+        [Fact]
+        public async Task TheNationalStandardCertificateIsUploadedToItsDevicePath()
+        {
+            var pfx = Path.Combine(_folder, "server.pfx");
+            File.WriteAllBytes(pfx, new byte[] { 1, 2, 3 });
+            PlayControlService.Instance.SetDeviceModel(_device.Model("SN-JT"));
+
+            var result = await Call<brireria.Core.Device.Model.Publish.GatewayFilePath>(cb =>
+                PlayControlService.Instance.SetFile(pfx, "sdcard/nova/viplex_terminal/ca/sm2.server1.both.pfx", cb));
+
+            Assert.True(result.IsSuccess);
+            Assert.Equal("sm2.server1.both.pfx", _device.RequestsTo(DeviceStandin.UploadPath).Single().QueryValue("fileName"));
+        }
+
+        [Fact]
+        public void TheShellWindowFollowsOnlyASingleSelectedDevice()
+        {
+            var extract = typeof(SshShellWindowManager).GetMethod("TryExtractSelectedDevice", BindingFlags.NonPublic | BindingFlags.Static)!;
+            DeviceModel Extract(object selection) => (DeviceModel)extract.Invoke(null, new[] { selection });
+            var device = new DeviceModel { Sn = "SN-1" };
+            var item = new TreeDeviceItemModel(device, 1);
+
+            Assert.Same(device, Extract(device));
+            Assert.Same(device, Extract(item));
+            Assert.Same(device, Extract(new List<TreeItemModel> { item }));
+            Assert.Same(device, Extract(new List<TreeDeviceItemModel> { item }));
+            Assert.Null(Extract(new List<TreeDeviceItemModel> { item, new TreeDeviceItemModel(new DeviceModel { Sn = "SN-2" }, 1) }));
+            Assert.Null(Extract(new TreeGroupItemModel(new DeviceGroupModel())));
+            Assert.Null(Extract(null));
+        }
+
+        [Fact]
+        public void TheShellHistoryKeepsTheNewestItemsWhenFull()
+        {
+            var history = new BoundedObservableCollection<int>(5, 2);
+            foreach (var i in Enumerable.Range(1, 6))
+            {
+                history.Append(i);
+            }
+
+            Assert.Equal(new[] { 4, 5, 6 }, history.Items);
+        }
+
+        [Fact]
+        public void TheRealTimeLogPicksTheLocalAddressOnTheDevicesSubnet()
+        {
+            var same = typeof(DebugToolsViewModel).GetMethod("IsInSameSubnet", BindingFlags.NonPublic | BindingFlags.Static)!;
+            bool Same(string device, string nic, string mask) => (bool)same.Invoke(null, new object[] { IPAddress.Parse(device), IPAddress.Parse(nic), IPAddress.Parse(mask) });
+
+            Assert.True(Same("192.168.1.20", "192.168.1.5", "255.255.255.0"));
+            Assert.False(Same("192.168.2.20", "192.168.1.5", "255.255.255.0"));
+            Assert.True(Same("10.1.200.3", "10.1.0.9", "255.255.0.0"));
+        }
+    }
+}

@@ -1,0 +1,126 @@
+using Brireria.Bll.EvaluationFeedback;
+using Brireria.Bll.Software.CheckUpdate;
+using Brireria.Core.EvaluationFeedback;
+using Brireria.UI.Toolsmenu.ViewModel.Help.CheckUpdate;
+using Brireria.UI.Toolsmenu.ViewModel.Help.EvaluationFeedback;
+using CloudPlatform.Standin;
+using Config;
+using Program.Tests.Bll.Cloud;
+using Xunit;
+
+namespace Program.Tests.UIToolsmenu
+{
+    /// <summary>
+    /// Help menu: check for updates then download the package, and rating and feedback, against the cloud stand-in.
+    /// </summary>
+    [Collection("CommonAppConfig")]
+    public class HelpTests
+    {
+        [Fact]
+        public async Task ANewerReleaseFoundByTheCheckIsDownloaded()
+        {
+            using var session = new CloudSession();
+            var before = CommonUrl.DomainUrl;
+            try
+            {
+                CommonUrl.DomainUrl = session.Cloud.BaseUrl;
+                session.Cloud.Map("GET", "downloads/setup-9.exe", _ => new CloudResponse { Body = "installer bytes", ContentType = "application/octet-stream" });
+                session.Cloud.Release = new CloudRelease
+                {
+                    Version = "V9.0.0", VersionCode = (CommonAppConfig.VersionCode + 1).ToString(), Url = session.Cloud.BaseUrl + "downloads/setup-9.exe",
+                    Size = "15", Md5 = "abc", VersionDesc = "fixes", PackageName = "setup-9.exe",
+                };
+                Brireria.Bll.Model.CheckUpdate.CheckUpdateResult found = null;
+                await CheckUpdateService.Instance.CheckUpdate(r => found = r.Data);
+
+                // what CheckUpdateViewModel.UpdateVersion hands the download window
+                var download = new DownloadUpdateViewModel(found.DownloadAddress, found.ProductVersion, long.Parse(found.Size), null);
+                Assert.True(await download.DownloadFileAsync());
+
+                Assert.Equal("installer bytes", File.ReadAllText(download.LocalPath));
+                Assert.Equal((100, true, false), (download.Progress, download.IsDownloadCompleted, download.IsDownloadFailed));
+                File.Delete(download.LocalPath);
+
+                // a package that is gone fails and can be retried
+                session.Cloud.Map("GET", "downloads/setup-9.exe", _ => CloudResponse.Json(404, new { }));
+                Assert.False(await download.DownloadFileAsync());
+                Assert.True(download.IsDownloadFailed);
+            }
+            finally
+            {
+                CommonUrl.DomainUrl = before;
+            }
+        }
+
+        [Fact]
+        public async Task RatingsAndTextAreSubmittedAndBusyIsReported()
+        {
+            using var session = new CloudSession();
+            var before = CommonUrl.DomainUrl;
+            try
+            {
+                CommonUrl.DomainUrl = session.Cloud.BaseUrl;
+                var viewModel = new EvaluationFeedbackViewModel(EvaluationFeedbackService.CreateDefault());
+                var statuses = new List<FeedbackSubmitStatus>();
+                viewModel.SubmitCompleted += statuses.Add;
+                viewModel.DimFunction = 5;
+                viewModel.Content = "works";
+
+                await viewModel.SubmitCommand.ExecuteAsync(null);
+                session.Cloud.FeedbackBusy = true;
+                await viewModel.SubmitCommand.ExecuteAsync(null);
+
+                Assert.Equal(new[] { FeedbackSubmitStatus.Success, FeedbackSubmitStatus.Busy }, statuses);
+                Assert.Contains(session.Cloud.Requests, r => r.Path == CloudPlatformStandin.FeedbackPath && r.Body.Contains("works"));
+            }
+            finally
+            {
+                CommonUrl.DomainUrl = before;
+            }
+        }
+
+        private sealed class HeldFeedbackService : IEvaluationFeedbackService
+        {
+            public TaskCompletionSource<FeedbackSubmitStatus> Answer { get; } = new();
+
+            public EvaluationFeedbackModel Sent { get; private set; }
+
+            public async Task<FeedbackSubmitStatus> SubmitAsync(EvaluationFeedbackModel model, CancellationToken cancellationToken)
+            {
+                Sent = model;
+                return await Answer.Task.WaitAsync(cancellationToken);
+            }
+        }
+
+        [Fact]
+        public async Task FeedbackNeedsARatingOrTextWithinLimitsAndKeepsItsValuesWhileSending()
+        {
+            var service = new HeldFeedbackService();
+            var viewModel = new EvaluationFeedbackViewModel(service);
+            Assert.False(viewModel.CanSubmit);
+            viewModel.Content = "   ";
+            Assert.False(viewModel.CanSubmit);
+            viewModel.DimEasy = 6;
+            Assert.False(viewModel.CanSubmit);
+            viewModel.DimEasy = 3;
+            Assert.True(viewModel.CanSubmit);
+            viewModel.Content = new string('x', EvaluationFeedbackViewModel.MaxContentLength + 1);
+            Assert.False(viewModel.CanSubmit);
+            viewModel.Content = "ok";
+
+            var statuses = new List<FeedbackSubmitStatus>();
+            viewModel.SubmitCompleted += statuses.Add;
+            var sending = viewModel.SubmitCommand.ExecuteAsync(null);
+            viewModel.Content = "changed";
+            viewModel.DimEasy = 1;
+            await viewModel.SubmitCommand.ExecuteAsync(null);
+            Assert.Equal(("ok", 3, true), (viewModel.Content, viewModel.DimEasy, viewModel.IsSubmitting));
+
+            // cancelling drops the result
+            viewModel.CancelSubmit();
+            await sending;
+            Assert.Empty(statuses);
+            Assert.False(viewModel.IsSubmitting);
+        }
+    }
+}
