@@ -603,7 +603,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
             }
             set
             {
-                this.SetProperty(ref this._isdownLoadingsoftLog, value, "IsDownLoadingSoftLog");
+                this.SetProperty(ref this._isdownLoadingsoftLog, value, true, "IsDownLoadingSoftLog");
             }
         }
         /// <summary>
@@ -617,7 +617,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
             }
             set
             {
-                this.SetProperty(ref this._downLoadingSoftPercent, value, "DownLoadingSoftPercent");
+                this.SetProperty(ref this._downLoadingSoftPercent, value, true, "DownLoadingSoftPercent");
             }
         }
         /// <summary>
@@ -631,7 +631,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
             }
             set
             {
-                this.SetProperty(ref this._softlogFullPath, value, "SoftLogFullPath");
+                this.SetProperty(ref this._softlogFullPath, value, true, "SoftLogFullPath");
             }
         }
 
@@ -646,7 +646,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
             }
             set
             {
-                this.SetProperty(ref this._isDebugADBChecked, value, "IsDebugADBChecked");
+                this.SetProperty(ref this._isDebugADBChecked, value, true, "IsDebugADBChecked");
             }
         }
 
@@ -661,7 +661,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
             }
             set
             {
-                this.SetProperty(ref this._isDebug485Checked, value, "IsDebug485Checked");
+                this.SetProperty(ref this._isDebug485Checked, value, true, "IsDebug485Checked");
             }
         }
 
@@ -676,7 +676,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
             }
             set
             {
-                this.SetProperty(ref this._isDebugPlayServiceChecked, value, "IsDebugPlayServiceChecked");
+                this.SetProperty(ref this._isDebugPlayServiceChecked, value, true, "IsDebugPlayServiceChecked");
             }
         }
 

@@ -177,7 +177,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
         public bool PlayServiceEnable
         {
             get { return _playServiceEnable; }
-            set { SetProperty(ref _playServiceEnable, value); }
+            set { SetProperty(ref _playServiceEnable, value, true); }
         }
 
         /// <summary>

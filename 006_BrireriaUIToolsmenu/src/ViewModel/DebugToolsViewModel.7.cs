@@ -173,7 +173,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
             set
             {
                 // The dependent flag is re-notified only when the value actually changes.
-                if (SetProperty(ref _isDownLoadSysLog, value))
+                if (SetProperty(ref _isDownLoadSysLog, value, true))
                 {
                     RaisePropertyChanged(nameof(IsSystemLogDownloadEnabled));
                 }
@@ -188,7 +188,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
             get => _isDownLoadRunningLog;
             set
             {
-                if (SetProperty(ref _isDownLoadRunningLog, value))
+                if (SetProperty(ref _isDownLoadRunningLog, value, true))
                 {
                     RaisePropertyChanged(nameof(IsRunningLogDownloadEnabled));
                 }
@@ -203,7 +203,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
             get => _isDownLoadViplexLog;
             set
             {
-                if (SetProperty(ref _isDownLoadViplexLog, value))
+                if (SetProperty(ref _isDownLoadViplexLog, value, true))
                 {
                     RaisePropertyChanged(nameof(IsViplexLogDownloadEnabled));
                 }
@@ -218,7 +218,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
             get => _isDownLoadProgramProtocol;
             set
             {
-                if (SetProperty(ref _isDownLoadProgramProtocol, value))
+                if (SetProperty(ref _isDownLoadProgramProtocol, value, true))
                 {
                     RaisePropertyChanged(nameof(IsProgramProtocolDownloadEnabled));
                 }
@@ -233,7 +233,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
             get => _isSupportDownLoadProgramProtocol;
             set
             {
-                if (SetProperty(ref _isSupportDownLoadProgramProtocol, value))
+                if (SetProperty(ref _isSupportDownLoadProgramProtocol, value, true))
                 {
                     // Program protocol download depends on both the support flag and the
                     // no-running-task flag, so either one changing re-notifies it.
@@ -251,7 +251,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
             get => _isDownLoadFourGLog;
             set
             {
-                if (SetProperty(ref _isDownLoadFourGLog, value))
+                if (SetProperty(ref _isDownLoadFourGLog, value, true))
                 {
                     RaisePropertyChanged(nameof(IsToggleFourGLogRecordEnabled));
                 }
@@ -266,7 +266,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
             get => _isRecordingFourGLog;
             set
             {
-                if (SetProperty(ref _isRecordingFourGLog, value))
+                if (SetProperty(ref _isRecordingFourGLog, value, true))
                 {
                     // Both the button text and the enabled state depend on the recording flag.
                     RaisePropertyChanged(nameof(FourGLogRecordButtonContent));
@@ -278,22 +278,22 @@ namespace Brireria.UI.Toolsmenu.ViewModel
         /// <summary>
         /// 是否可以下载4G日志
         /// </summary>
-        public bool CanDownloadFourGLog { get => _canDownloadFourGLog; set => SetProperty(ref _canDownloadFourGLog, value); }
+        public bool CanDownloadFourGLog { get => _canDownloadFourGLog; set => SetProperty(ref _canDownloadFourGLog, value, true); }
 
         /// <summary>
         /// 是否显示4G日志下载命令
         /// </summary>
-        public bool IsFourGLogDownloadVisible { get => _isFourGLogDownloadVisible; set => SetProperty(ref _isFourGLogDownloadVisible, value); }
+        public bool IsFourGLogDownloadVisible { get => _isFourGLogDownloadVisible; set => SetProperty(ref _isFourGLogDownloadVisible, value, true); }
 
         /// <summary>
         /// 4G日志采集时长
         /// </summary>
-        public int FourGLogDuration { get => _fourGLogDuration; set => SetProperty(ref _fourGLogDuration, value); }
+        public int FourGLogDuration { get => _fourGLogDuration; set => SetProperty(ref _fourGLogDuration, value, true); }
 
         /// <summary>
         /// 4G日志时长选项列表（显示值）
         /// </summary>
-        public ObservableCollection<string> FourGLogDurationList { get => _fourGLogDurationList; set => SetProperty(ref _fourGLogDurationList, value); }
+        public ObservableCollection<string> FourGLogDurationList { get => _fourGLogDurationList; set => SetProperty(ref _fourGLogDurationList, value, true); }
 
         /// <summary>
         /// 选中的时长索引（绑定 ComboBox.SelectedIndex）
@@ -305,7 +305,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
             {
                 // An index outside the values array, such as -1 when the selection is cleared, is
                 // still stored, but FourGLogDuration keeps its previous value.
-                if (SetProperty(ref _fourGLogDurationIndex, value) && value >= 0 && value < FourGLogDurationValues.Length)
+                if (SetProperty(ref _fourGLogDurationIndex, value, true) && value >= 0 && value < FourGLogDurationValues.Length)
                 {
                     FourGLogDuration = FourGLogDurationValues[value];
                 }
@@ -320,7 +320,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
             get => _fourGLogCountdown;
             set
             {
-                if (SetProperty(ref _fourGLogCountdown, value))
+                if (SetProperty(ref _fourGLogCountdown, value, true))
                 {
                     RaisePropertyChanged(nameof(FourGLogRecordButtonContent));
                 }
@@ -357,7 +357,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
             get => _isSupportFourGLog;
             set
             {
-                if (SetProperty(ref _isSupportFourGLog, value))
+                if (SetProperty(ref _isSupportFourGLog, value, true))
                 {
                     RaisePropertyChanged(nameof(IsToggleFourGLogRecordEnabled));
                     RaisePropertyChanged(nameof(IsFourGLogCardVisible));

@@ -114,7 +114,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
             private set
             {
                 // Dependent names are raised only when the tab value actually changed.
-                if (SetProperty(ref _activeTab, value))
+                if (SetProperty(ref _activeTab, value, true))
                 {
                     RaisePropertyChanged("ShouldShowNotSupportOverlay");
                     RaisePropertyChanged("ShowPleaseSelectScreen");
