@@ -10,6 +10,9 @@ using Brireria.Base.Threading;
 using Brireria.Base.Utils.Helper;
 using Brireria.Base.Utils.Helper.Office;
 using Brireria.Base.Utils.Helper.Office.Excel;
+using Brireria.Base.Utils.Helper.Office.PPT;
+using Brireria.Base.Utils.Helper.Office.Word;
+using Brireria.Base.Utils.Helper.Office.Pdf;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models.Enums;
 using Brireria.Core.Program.Models.JsonModel.Office;
@@ -133,12 +136,12 @@ namespace Brireria.UI.Program.Helper
                     break;
                 case OfficeDataType.Excel:
                     ExcelToImageGroup(widgetData, (int)widgetData.Layout.widthNum, (int)widgetData.Layout.heightNum,
-                        officeData.Type == SwitchingType.ListRegion, officeData.FixedRows, resultCallback);
+                        officeData.Type == SwitchingType.SCROLL_TABLE, officeData.FixedRows, resultCallback);
                     break;
-                case OfficeDataType.PPT:
+                case OfficeDataType.Ppt:
                     PptToImageGroup(widgetData, resultCallback);
                     break;
-                case OfficeDataType.PDF:
+                case OfficeDataType.Pdf:
                     var ownedToken = new CancellationTokenSource();
                     // Register the new source before starting work, so even an immediate
                     // completion finds its own entry. The previous run for this widget is
@@ -165,11 +168,11 @@ namespace Brireria.UI.Program.Helper
             int fixedRows, Action<OfficeConvertImageGroupResult> convertCallback)
         {
             ExcelConversionParameters paramsObj = new ExcelConversionParameters(width, height, isScroll, fixedRows);
-            // A null parameter object yields GeneralConvertError instead of a conversion.
+            // A null parameter object yields OtherError instead of a conversion.
             TaskAsyncHelper.RunWithParam(
                 (ExcelConversionParameters param) => param != null
                     ? ExcelToImageGroupSync(widgetData, param)
-                    : new OfficeConvertImageGroupResult(OfficeHelperResultCode.GeneralConvertError, new List<string>(),
+                    : new OfficeConvertImageGroupResult(OfficeHelperResultCode.OtherError, new List<string>(),
                         ""), paramsObj, (result) => { convertCallback?.Invoke(result); });
         }
 
@@ -196,7 +199,7 @@ namespace Brireria.UI.Program.Helper
                 if (!GetCacheOfficeResult(outPath, out outputImages))
                 {
                     // 执行转换
-                    convertResultCode = helper.GetImages(widgetData.OriginalDataSource, outPath, ref outputImages,
+                    convertResultCode = helper.GetImages(widgetData.OriginalDataSource, outPath, out outputImages,
                         conversionParameters);
                 }
                 // 检查是否包含头部图片
@@ -227,7 +230,7 @@ namespace Brireria.UI.Program.Helper
             catch (Exception e)
             {
                 NLogHelper.LogError("ExcelToImageGroup error", e);
-                return new OfficeConvertImageGroupResult(OfficeHelperResultCode.NoSupportWord, new List<string>(), "");
+                return new OfficeConvertImageGroupResult(OfficeHelperResultCode.OfflineAndWpsNotInstalled, new List<string>(), "");
             }
         }
 
@@ -239,7 +242,7 @@ namespace Brireria.UI.Program.Helper
             TaskAsyncHelper.RunWithParam(
                 (WordConversionParameters param) => param != null
                     ? WordToImageGroupSync(widgetData, param)
-                    : new OfficeConvertImageGroupResult(OfficeHelperResultCode.GeneralConvertError, new List<string>(),
+                    : new OfficeConvertImageGroupResult(OfficeHelperResultCode.OtherError, new List<string>(),
                         ""), paramsObj, (result) => { convertCallback?.Invoke(result); });
         }
 
@@ -259,7 +262,7 @@ namespace Brireria.UI.Program.Helper
                 OfficeHelperResultCode convertResultCode = OfficeHelperResultCode.Success;
                 if (!GetCacheOfficeResult(outPath, out outputImages))
                 {
-                    convertResultCode = helper.GetImages(widgetData.OriginalDataSource, outPath, ref outputImages,
+                    convertResultCode = helper.GetImages(widgetData.OriginalDataSource, outPath, out outputImages,
                         conversionParameters);
                 }
 
@@ -284,7 +287,7 @@ namespace Brireria.UI.Program.Helper
                 OfficeHelperResultCode convertResultCode = OfficeHelperResultCode.Success;
                 if (!GetCacheOfficeResult(outPath, out outputImages))
                 {
-                    convertResultCode = helper.GetImages(widgetData.OriginalDataSource, outPath, ref outputImages,
+                    convertResultCode = helper.GetImages(widgetData.OriginalDataSource, outPath, out outputImages,
                         conversionParameters);
                 }
 
@@ -293,7 +296,7 @@ namespace Brireria.UI.Program.Helper
             catch (Exception e)
             {
                 NLogHelper.LogError("WordToImageGroup error", e);
-                return new OfficeConvertImageGroupResult(OfficeHelperResultCode.NoSupportWord, new List<string>(), "");
+                return new OfficeConvertImageGroupResult(OfficeHelperResultCode.OfflineAndWpsNotInstalled, new List<string>(), "");
             }
         }
 
@@ -317,7 +320,7 @@ namespace Brireria.UI.Program.Helper
                 OfficeHelperResultCode convertResultCode = OfficeHelperResultCode.Success;
                 if (!GetCacheOfficeResult(outPath, out outputImages))
                 {
-                    convertResultCode = helper.GetImages(widgetData.OriginalDataSource, outPath, ref outputImages,
+                    convertResultCode = helper.GetImages(widgetData.OriginalDataSource, outPath, out outputImages,
                         new PptConversionParameters());
                 }
                 if (convertResultCode == OfficeHelperResultCode.Success)
@@ -343,13 +346,13 @@ namespace Brireria.UI.Program.Helper
                     // from a null list.
                     List<string> outputImages = null;
                     OfficeHelperResultCode convertResultCode = helper.GetImages(widgetData.OriginalDataSource, outPath,
-                        ref outputImages, new PptConversionParameters());
+                        out outputImages, new PptConversionParameters());
                     return new OfficeConvertImageGroupResult(convertResultCode, outputImages, "");
                 }
                 catch (Exception e)
                 {
                     NLogHelper.LogError("Office PptToImageGroup error", e);
-                    return new OfficeConvertImageGroupResult(OfficeHelperResultCode.NoSupportWord,
+                    return new OfficeConvertImageGroupResult(OfficeHelperResultCode.OfflineAndWpsNotInstalled,
                         new List<string>(), "");
                 }
             }
@@ -385,7 +388,7 @@ namespace Brireria.UI.Program.Helper
             }
 
             // This also runs after an explicit CancelPdfConversion, because that leaves no entry.
-            // The callback then usually receives ConversionCanceled.
+            // The callback then usually receives Cancelled.
             resultCallback(result);
         }
 
@@ -397,7 +400,7 @@ namespace Brireria.UI.Program.Helper
             TaskAsyncHelper.RunWithParam(
                 (PdfConversionParameters param) => param != null
                     ? PdfToImageGroupSync(widgetData, param, cancellationToken)
-                    : new OfficeConvertImageGroupResult(OfficeHelperResultCode.GeneralConvertError,
+                    : new OfficeConvertImageGroupResult(OfficeHelperResultCode.OtherError,
                         new List<string>(), ""), paramsObj, (result) =>
                 {
                     convertCallback?.Invoke(result);
@@ -429,7 +432,7 @@ namespace Brireria.UI.Program.Helper
 
                 PdfHelper helper = new PdfHelper();
                 OfficeHelperResultCode convertResultCode = helper.GetImages(widgetData.OriginalDataSource,
-                    temporaryPath, ref outputImages, conversionParameters, cancellationToken);
+                    temporaryPath, out outputImages, conversionParameters, cancellationToken);
                 if (convertResultCode == OfficeHelperResultCode.Success)
                 {
                     // A run cancelled by this point leaves the existing cache folder untouched.
@@ -454,13 +457,13 @@ namespace Brireria.UI.Program.Helper
             }
             catch (OperationCanceledException)
             {
-                return new OfficeConvertImageGroupResult(OfficeHelperResultCode.ConversionCanceled, new List<string>(),
+                return new OfficeConvertImageGroupResult(OfficeHelperResultCode.Cancelled, new List<string>(),
                     "");
             }
             catch (Exception e)
             {
                 NLogHelper.LogError("PDF转图片失败，文件:" + widgetData.OriginalDataSource, e);
-                return new OfficeConvertImageGroupResult(OfficeHelperResultCode.GeneralConvertError, new List<string>(),
+                return new OfficeConvertImageGroupResult(OfficeHelperResultCode.OtherError, new List<string>(),
                     "");
             }
             finally

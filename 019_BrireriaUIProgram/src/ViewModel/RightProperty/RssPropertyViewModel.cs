@@ -172,7 +172,7 @@ public class RssPropertyViewModel : WidgetPropertyBaseViewModel
                 case nameof(IsScroll):
                     if (!IsScroll)
                         return;
-                    RssMediaInfoData.DisplayStyle.Type = SwitchingType.Scroll;
+                    RssMediaInfoData.DisplayStyle.Type = SwitchingType.SCROLL;
                     // When switching to scroll with nothing selected, the first scroll type is
                     // chosen. CONTINUOUS is used if the list is empty. Enum.Parse throws when
                     // Svalue is not a MoveType name; the catch below logs the error and the save
