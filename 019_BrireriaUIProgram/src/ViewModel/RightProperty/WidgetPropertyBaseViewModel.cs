@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using brireria.Core.Device.Model.Device;
 using Brireria.Base.Uitls.Models;
 using Brireria.Core.Program.Model.Data;
@@ -36,6 +37,47 @@ namespace Brireria.UI.Program.ViewModel.RightProperty
             set => SetProperty(ref _selectWidgetContainer, value);
         }
 
+        private string _widgetOrderName;
+        private bool _isSupportAspectRatioLock;
+        private bool _isDurationVisible = true;
+        private bool _isDurationEnabled = true;
+
+        /// <summary>
+        /// 面板标题：控件类型名加层序号
+        /// </summary>
+        public string WidgetOrderName
+        {
+            get => _widgetOrderName;
+            set => SetProperty(ref _widgetOrderName, value);
+        }
+
+        /// <summary>
+        /// 设备是否支持锁定宽高比
+        /// </summary>
+        public bool IsSupportAspectRatioLock
+        {
+            get => _isSupportAspectRatioLock;
+            set => SetProperty(ref _isSupportAspectRatioLock, value);
+        }
+
+        /// <summary>
+        /// 播放时长输入框是否显示
+        /// </summary>
+        public bool IsDurationVisible
+        {
+            get => _isDurationVisible;
+            set => SetProperty(ref _isDurationVisible, value);
+        }
+
+        /// <summary>
+        /// 播放时长输入框是否可用
+        /// </summary>
+        public bool IsDurationEnabled
+        {
+            get => _isDurationEnabled;
+            set => SetProperty(ref _isDurationEnabled, value);
+        }
+
         /// <summary>
         /// 是否 JT 节目
         /// </summary>
@@ -51,6 +93,23 @@ namespace Brireria.UI.Program.ViewModel.RightProperty
         /// </summary>
         public Action<bool> OnWidgetDurationChangedCallback { get; set; }
 
+        /// <summary>
+        /// 设置字段值；forceNotify 为 true 时值未变也发通知（如重新赋同一集合以刷新绑定）。返回值表示值是否变化
+        /// </summary>
+        protected bool SetProperty<T>(ref T field, T value, bool forceNotify, [CallerMemberName] string propertyName = null)
+        {
+            if (SetProperty(ref field, value, propertyName))
+            {
+                return true;
+            }
+
+            if (forceNotify)
+            {
+                RaisePropertyChanged(propertyName);
+            }
+            return false;
+        }
+
         public void ResisterSaveCallBack(Action saveCallBack)
         {
             _saveCallBack = saveCallBack;
@@ -65,12 +124,14 @@ namespace Brireria.UI.Program.ViewModel.RightProperty
         }
 
         /// <summary>
-        /// 保存并通知页面时长重算
+        /// 保存并通知页面时长变更；任一标志为 true 时要求重算页面时长
         /// </summary>
-        protected void SaveWidgetDataWithDurationRecalculate(bool recalculate)
+        /// <param name="isRefreshResourceSize">资源（文件大小等）有变化</param>
+        /// <param name="recalculateInactive">控件播放时长有变化</param>
+        protected void SaveWidgetDataWithDurationRecalculate(bool isRefreshResourceSize = false, bool recalculateInactive = false)
         {
             _saveCallBack?.Invoke();
-            OnWidgetDurationChangedCallback?.Invoke(recalculate);
+            OnWidgetDurationChangedCallback?.Invoke(isRefreshResourceSize || recalculateInactive);
         }
 
         public virtual void OnSetDeviceModel(DeviceModel deviceModel)

@@ -3,6 +3,7 @@ using Brireria.Base.Log;
 using Brireria.Base.Utils.Helper;
 using Brireria.Base.Utils.Models;
 using Brireria.Core.Program.Models.Enums;
+using Brireria.Core.Program.Models.JsonModel.HtmlMedia;
 using Brireria.Core.Program.Model.Data;
 using Brireria.UI.Common.View;
 using Brireria.UI.Program.qt;
@@ -25,14 +26,14 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.HTML
         public HtmlMediaInfo HtmlMediaInfoData
         {
             get => _htmlMediaInfo;
-            set => SetProperty(ref _htmlMediaInfo, value, true);
+            set => SetProperty(ref _htmlMediaInfo, value);
         }
 
         /// <summary>刷新周期（单位：分钟）</summary>
         public long RefreshPeriod
         {
             get => _refreshPeriod;
-            set => SetProperty(ref _refreshPeriod, value, true);
+            set => SetProperty(ref _refreshPeriod, value);
         }
 
         /// <summary>

@@ -105,7 +105,7 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Video
             if (SelectWidget == null) return;
 
             new ReplaceWindow(
-                    Core.Program.Models.Enums.MediaTypeEnum.Video,
+                    Core.Program.Models.Enums.MediaTypeEnum.VIDEO,
                     SelectWidget,
                     null,
                     () => ProgramCheckAction?.Invoke())
