@@ -5,9 +5,8 @@ using System.Windows.Controls;
 
 namespace Brireria.UI.Program.View
 {
-   public class PublishCheckError :System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector
+   public partial class PublishCheckError : System.Windows.Controls.UserControl
    {
-        private bool _contentLoaded;
         public PublishCheckError()
         {
             this.InitializeComponent();
@@ -31,39 +30,6 @@ namespace Brireria.UI.Program.View
             var error = btn.DataContext as ErrorContent;
             if (error == null) return;
             error.IngoreAction?.Invoke(error);
-        }
-        
-        [System.Diagnostics.DebuggerNonUserCode()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "8.0.11.0")]
-        public void InitializeComponent()
-        {
-            if (_contentLoaded)
-            {
-                return;
-            }
-            _contentLoaded = true;
-            System.Uri resourceLocater = new System.Uri("/UI.Program;component/view/publishcheckerror.xaml", System.UriKind.Relative);
-
-            System.Windows.Application.LoadComponent(this, resourceLocater);
-        }
-
-        [System.Diagnostics.DebuggerNonUserCode()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "8.0.11.0")]
-        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
-        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
-        {
-            switch (connectionId)
-            {
-                case 1:
-                    ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.DeleteButton_Click);
-                    return;
-                case 2:
-                    ((System.Windows.Controls.Button)(target)).Click += new System.Windows.RoutedEventHandler(this.IgnoreButton_Click);
-                    return;
-                default:
-                    this._contentLoaded = true;
-                    return;
-            }
         }
     }
 }

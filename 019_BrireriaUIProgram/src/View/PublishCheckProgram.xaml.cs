@@ -4,33 +4,11 @@ using System.Windows.Controls;
 
 namespace Brireria.UI.Program.View
 {
-   public class PublishCheckProgram : System.Windows.Controls.UserControl, System.Windows.Markup.IComponentConnector
+   public partial class PublishCheckProgram : System.Windows.Controls.UserControl
    {
-        private bool _contentLoaded;
         public PublishCheckProgram()
         {
             this.InitializeComponent();
-        }
-        [System.Diagnostics.DebuggerNonUserCode()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "8.0.11.0")]
-        public void InitializeComponent()
-        {
-            if (_contentLoaded)
-            {
-                return;
-            }
-            _contentLoaded = true;
-            System.Uri resourceLocater = new System.Uri("/UI.Program;component/view/publishcheckprogram.xaml", System.UriKind.Relative);
-
-            System.Windows.Application.LoadComponent(this, resourceLocater);
-        }
-
-        [System.Diagnostics.DebuggerNonUserCode()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "8.0.11.0")]
-        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
-        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
-        {
-             this._contentLoaded = true;
         }
     }
 }
