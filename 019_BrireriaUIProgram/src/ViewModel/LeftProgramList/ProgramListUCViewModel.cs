@@ -32,7 +32,23 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
         {
         }
 
-        public Action<int>? SelectJtProgramIdChangeAction { get; set; }
+        private Action<int>? _selectJtProgramIdChangeAction;
+
+        /// <summary>
+        /// Callers set this after construction, so it is handed on to the JT list here.
+        /// </summary>
+        public Action<int>? SelectJtProgramIdChangeAction
+        {
+            get => _selectJtProgramIdChangeAction;
+            set
+            {
+                _selectJtProgramIdChangeAction = value;
+                if (LocalProgramListUCDataContext is LocalJTProgramListUCViewModel jtList)
+                {
+                    jtList.SelectJtProgramIdChangeAction = value;
+                }
+            }
+        }
 
         private LocalProgramListUCViewModel? _localProgramListUCDataContext;
 
