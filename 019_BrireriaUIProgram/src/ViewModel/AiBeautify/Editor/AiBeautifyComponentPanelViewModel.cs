@@ -26,14 +26,17 @@ public sealed class AiBeautifyComponentPanelViewModel : Base.Uitls.Models.ViewMo
     private bool _disposed;
 
     /// <summary>初始化素材与文本组件面板。</summary>
-    /// <param name="mediaItems">媒体网格共享集合。</param>
+    /// <param name="mediaTools">媒体列表（共享其媒体集合与筛选视图）。</param>
     /// <param name="commands">编辑器组件操作适配器。</param>
     public AiBeautifyComponentPanelViewModel(
-        ObservableCollection<Models.DragWidgetItem<Brireria.UI.Program.Models.WidgetMediaStore>> mediaItems,
+        BottomTab.MediaListControlViewModel mediaTools,
         IAiBeautifyEditorComponentCommandService commands)
     {
-        _mediaItems = mediaItems ?? throw new ArgumentNullException(nameof(mediaItems));
+        _mediaTools = mediaTools ?? throw new ArgumentNullException(nameof(mediaTools));
+        _mediaItems = _mediaTools.MediaItems;
         _commands = commands ?? throw new ArgumentNullException(nameof(commands));
+        _mediaTools.PropertyChanged += OnMediaToolsPropertyChanged;
+        AttachMediaView(_mediaTools.MediaView);
         _imageMediaView = CreateImageView(_mediaItems);
         // Commands are fire-and-forget. The discarded task cannot fault unobserved, because
         // ExecuteSafeAsync catches every exception.
@@ -99,7 +102,7 @@ public sealed class AiBeautifyComponentPanelViewModel : Base.Uitls.Models.ViewMo
         // Only existing image files are added. Other media types, missing files and other
         // parameters are ignored without logging.
         if (parameter is not Models.DragWidgetItem<Brireria.UI.Program.Models.WidgetMediaStore> { ItemData: { } image } ||
-            image.FileExtendType != Base.Utils.Models.Enum.MediaStoreType.IMG || !image.IsExist)
+            image.FileExtendType != Base.Utils.Models.Enum.MediaStoreType.PICTURE || !image.IsExist)
         {
             return;
         }
@@ -157,7 +160,7 @@ public sealed class AiBeautifyComponentPanelViewModel : Base.Uitls.Models.ViewMo
         // present in that view, so this grid follows that view's filtering.
         e.Accepted = e.Item is Models.DragWidgetItem<Brireria.UI.Program.Models.WidgetMediaStore> item &&
                      item.ItemData is { } media &&
-                     media.FileExtendType == Base.Utils.Models.Enum.MediaStoreType.IMG &&
+                     media.FileExtendType == Base.Utils.Models.Enum.MediaStoreType.PICTURE &&
                      IsVisibleInMediaView(item);
     }
 
