@@ -642,7 +642,7 @@ public sealed class AiCommonOverlayViewModel : ViewModelBase, IDisposable
             ? AiOverlaySubtitleTokenizer.TrailingDotCountForTick(_subtitleDotsTick)
             : 0;
         var display = dots > 0 ? visibleBase + new string('.', dots) : visibleBase;
-        SetProperty(ref _subtitleStream, display, nameof(SubtitleStream));
+        SetProperty(ref _subtitleStream, display, true, nameof(SubtitleStream));
     }
 
     private void SyncSubtitleDotsAnimation()

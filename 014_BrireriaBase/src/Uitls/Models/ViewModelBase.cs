@@ -26,17 +26,21 @@ public class ViewModelBase : INotifyPropertyChanged
     }
 
     /// <summary>
-    /// 设置字段值；isCheckEquals 为 false 时值未变化也发通知
+    /// 设置字段值；值未变化时返回 false。raiseChanged 为 false 时只赋值，不发通知
     /// </summary>
-    protected bool SetProperty<T>(ref T field, T value, bool isCheckEquals, [CallerMemberName] string propertyName = null)
+    protected bool SetProperty<T>(ref T field, T value, bool raiseChanged, [CallerMemberName] string propertyName = null)
     {
-        if (isCheckEquals)
+        if (EqualityComparer<T>.Default.Equals(field, value))
         {
-            return SetProperty(ref field, value, propertyName);
+            return false;
         }
 
         field = value;
-        RaisePropertyChanged(propertyName);
+        if (raiseChanged)
+        {
+            RaisePropertyChanged(propertyName);
+        }
+
         return true;
     }
 

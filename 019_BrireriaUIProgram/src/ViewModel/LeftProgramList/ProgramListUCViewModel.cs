@@ -57,7 +57,7 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
         {
             get => _localProgramListUCDataContext;
             // SetProperty notifies the view when the list view model is swapped.
-            set => SetProperty(ref _localProgramListUCDataContext, value);
+            set => SetProperty(ref _localProgramListUCDataContext, value, raiseChanged: true);
         }
 
         /// <summary> 预览Model</summary>

@@ -26,14 +26,14 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.HTML
         public HtmlMediaInfo HtmlMediaInfoData
         {
             get => _htmlMediaInfo;
-            set => SetProperty(ref _htmlMediaInfo, value);
+            set => SetProperty(ref _htmlMediaInfo, value, true);
         }
 
         /// <summary>刷新周期（单位：分钟）</summary>
         public long RefreshPeriod
         {
             get => _refreshPeriod;
-            set => SetProperty(ref _refreshPeriod, value);
+            set => SetProperty(ref _refreshPeriod, value, true);
         }
 
         /// <summary>
