@@ -43,7 +43,6 @@ using Brireria.UI.Program.qt;
 using Button = System.Windows.Controls.Button;
 using Brireria.UI.Common.Component.Buttons;
 using GongSolutions.Wpf.DragDrop;
-using CacheManager = Brireria.Base.Utils.Helper.Cache.CacheManager;
 using IDragSource = GongSolutions.Wpf.DragDrop.IDragSource;
 using Forms = System.Windows.Forms;
 using Image = System.Windows.Controls.Image;
@@ -60,16 +59,7 @@ using Orientation = System.Windows.Controls.Orientation;
 using ScrollBar = System.Windows.Controls.Primitives.ScrollBar;
 using Thumb = System.Windows.Controls.Primitives.Thumb;
 using Brireria.Core.AiBeautify;
-using CacheCanvaztsUtil = Brireria.UI.Program.QuickEdit.CacheCanvaztsUtil;
-using LyricsEditPopup = Brireria.UI.Program.View.LyricsEditWindow.LyricsEditPopup;
-using PublishSchedule = Brireria.Core.Device.Common.Pojo.PublishSchedule;
-using MultiPlayControl = Brireria.UI.Program.View.MultiTimeline.MultiPlayControl;
-using attribute_distributed = Brireria.UI.Program.qt.RtPreviewDll.attribute_distributed;
-using attribute_center = Brireria.UI.Program.qt.RtPreviewDll.attribute_center;
-using page = Brireria.UI.Program.qt.RtPreviewDll.page;
-using stct_unit = Brireria.UI.Program.qt.RtPreviewDll.stct_unit;
 using GpuPreviewSessionV2 = Brireria.UI.Program.Helper.GpuPreviewSessionV2;
-using GpuPreviewFallbackException = Brireria.UI.Program.Helper.GpuPreviewFallbackException;
 namespace Brireria.UI.Program.View
 {
     /// <summary>

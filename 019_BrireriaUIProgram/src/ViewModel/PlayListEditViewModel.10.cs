@@ -25,9 +25,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using PageContent = Brireria.Core.Program.Model.Data.PageContent;
-using WidgetContainerContent = Brireria.Core.Program.Model.Data.WidgetContainerContent;
-using PptMediaInfo = Brireria.Core.Program.Models.JsonModel.Ppt.PptMediaInfo;
 using DeviceModel = brireria.Core.Device.Model.Device.DeviceModel;
 using Utils = Brireria.Core.Program.Utils;
 
@@ -35,90 +32,11 @@ namespace Brireria.UI.Program.ViewModel
 {
     public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayListCanvasHost, IAiOverlayHost, IAiBeautifyPageDurationSource
     {
-        private DeviceModel _deviceModel;
-        protected DeviceModel DeviceModel => _deviceModel;
-        
-        /// <summary>
-        /// Receives the selected page's container list, or null when no scene is selected.
-        /// </summary>
-        public Action<ObservableCollection<WidgetContainerData>> OnWidgetChangedCallback { get; set; }
-
-        /// <summary>
-        /// 清空是否是可用
-        /// </summary>
-        public bool ClearIsEnabled
-        {
-            get
-            {
-                // False with no selected page or no containers. Add and delete raise this property
-                // themselves after changing the containers.
-                if (SelectedSceneListItem?.Page == null)
-                    return false;
-                
-                var widgets = SelectedSceneListItem.Page.WidgetContainers;
-                return widgets != null && widgets.Count > 0;
-            }
-        }
-
-        /// <summary>
-        /// 是否JT板卡节目
-        /// </summary>
-        public bool IsJtProgram { get; set; } = false;
-
-        /// <summary>
-        /// 节目类型
-        /// </summary>
-        public ProgramType ProgramType { get; set; } = ProgramType.UEDP;
-        
-        /// <summary>
-        /// 是否支持页面按时长播放
-        /// </summary>
-        public bool IsSupportPageDuration { get; set; } = false;
-
         private PlayListData playListModel;
 
         private WidgetContainerData containerSelected;
 
         private SceneData _selectedSceneListItem;
-        
-        /// <summary>
-        /// 播放表数据模型
-        /// </summary>
-        public PlayListData PlayListModel
-        {
-            get { return playListModel; }
-            set { playListModel = value; }
-        }
-
-        /// <summary>
-        /// 选中的框
-        /// </summary>
-        public WidgetContainerData ContainerSelected
-        {
-            get { return containerSelected; }
-            set { containerSelected = value; }
-        }
-
-        /// <summary>
-        /// 场景播放表
-        /// </summary>
-        public SceneData SelectedSceneListItem
-        {
-            get { return _selectedSceneListItem; }
-            set { _selectedSceneListItem = value; }
-        }
-
-        /// <summary>
-        /// 当前选中的组件
-        /// </summary>
-        public WidgetData SelectedWidgetItem { get; set; }
-
-        /// <summary>
-        /// 当前控件
-        /// </summary>
-        public UserControl CurrentControl { get; set; }
-
-        public Action<WidgetData> OnSelectWidgetChanged { get; set; }
 
         /// <summary>
         /// 选择组件发生变化

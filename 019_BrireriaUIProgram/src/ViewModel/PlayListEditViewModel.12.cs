@@ -4,7 +4,6 @@ using Newtonsoft.Json;
 using Brireria.Base.Log;
 using Brireria.Base.TrackingPoint;
 using Brireria.Base.TrackingPoint.Models.Enums;
-using Brireria.Base.TrackingPoint.Papers. Widgets;
 using Brireria.Base.Utils;
 using Brireria.Base.Utils.Helper;
 using Brireria.Core.Device;
