@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using brireria.Core.Device.Model.Device;
 using Brireria.Base.Uitls.Models;
 using Brireria.Core.Program.Model.Data;
@@ -92,23 +91,6 @@ namespace Brireria.UI.Program.ViewModel.RightProperty
         /// 控件播放时长变更；参数表示是否需要重算页面时长
         /// </summary>
         public Action<bool> OnWidgetDurationChangedCallback { get; set; }
-
-        /// <summary>
-        /// 设置字段值；forceNotify 为 true 时值未变也发通知（如重新赋同一集合以刷新绑定）。返回值表示值是否变化
-        /// </summary>
-        protected bool SetProperty<T>(ref T field, T value, bool forceNotify, [CallerMemberName] string propertyName = null)
-        {
-            if (SetProperty(ref field, value, propertyName))
-            {
-                return true;
-            }
-
-            if (forceNotify)
-            {
-                RaisePropertyChanged(propertyName);
-            }
-            return false;
-        }
 
         public void ResisterSaveCallBack(Action saveCallBack)
         {
