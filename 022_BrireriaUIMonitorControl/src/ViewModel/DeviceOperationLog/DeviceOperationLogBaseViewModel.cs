@@ -32,6 +32,7 @@ using Brireria.UI.Device.ViewModel;
 using Brireria.UI.MonitorControl.Helper;
 using Brireria.UI.MonitorControl.Models;
 using Config;
+using Config.Models;
 
 namespace Brireria.UI.MonitorControl.ViewModel.DeviceOperationLog
 {

@@ -1,9 +1,11 @@
+using System.IO;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Base.MessageCenter;
 using Config;
+using Config.Models;
 using Microsoft.Practices.Composite.Presentation.Commands;
 using Microsoft.Win32;
 using Microsoft.WindowsAPICodePack.Dialogs;

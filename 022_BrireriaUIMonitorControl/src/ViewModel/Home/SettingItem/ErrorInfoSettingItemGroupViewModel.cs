@@ -1,5 +1,6 @@
 using BLL.Program;
 using Config;
+using Config.Models;
 using Microsoft.Practices.Composite;
 using brireria.Core.Device.Model.Device;
 using brireria.Core.Device.Model.Protocol;
@@ -13,7 +14,6 @@ using Brireria.Core.Device.WebSocketChannel.Model.Sending;
 using Brireria.Core.Program.Models.Enums;
 using Brireria.Base.FrameRouter.Service;
 using Brireria.Base.Log;
-using Brireria.Base.Network.WebSocket;
 using Brireria.Base.Utils.Helper;
 using Brireria.Base.Utils.Models;
 using Brireria.UI.Common.Component;
@@ -322,7 +322,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
                     if (tData != null)
                     {
                         MarkWebSocketSupportedByEvidence(deviceModel.Sn);
-                        NLogHelper.LogDebug("收到消息:monitor_cpu_temperature" + iJsonConvert.SerializeObject(tData, 1));
+                        NLogHelper.LogDebug("收到消息:monitor_cpu_temperature" + iJsonConvert.SerializeObject(tData, Newtonsoft.Json.Formatting.Indented));
                         MonitorInfo monitorInfo = new();
                         monitorInfo.Value = $"{tData.Value}";
                         monitorInfo.WarnInfoType = WarnInfoEnum.CPUChipTemp;
@@ -355,7 +355,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
                     if (tData != null)
                     {
                         MarkWebSocketSupportedByEvidence(deviceModel.Sn);
-                        NLogHelper.LogDebug("收到消息monitor_board_temperature:" + iJsonConvert.SerializeObject(tData, 1));
+                        NLogHelper.LogDebug("收到消息monitor_board_temperature:" + iJsonConvert.SerializeObject(tData, Newtonsoft.Json.Formatting.Indented));
                         MonitorInfo monitorInfo = new();
                         monitorInfo.Value = $"{tData.Value}";
                         monitorInfo.WarnInfoType = WarnInfoEnum.MainboardTemp;
@@ -385,7 +385,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
                     if (tData != null)
                     {
                         MarkWebSocketSupportedByEvidence(deviceModel.Sn);
-                        NLogHelper.LogDebug("收到消息devive_out_port_net:" + iJsonConvert.SerializeObject(tData, 1));
+                        NLogHelper.LogDebug("收到消息devive_out_port_net:" + iJsonConvert.SerializeObject(tData, Newtonsoft.Json.Formatting.Indented));
                         // An empty port list changes nothing, so a previously stored disconnect
                         // entry stays.
                         if (tData.Count > 0)
@@ -436,7 +436,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
                     if (tData != null)
                     {
                         MarkWebSocketSupportedByEvidence(deviceModel.Sn);
-                        NLogHelper.LogDebug("收到消息monitor_fan_speed:" + iJsonConvert.SerializeObject(tData, 1));
+                        NLogHelper.LogDebug("收到消息monitor_fan_speed:" + iJsonConvert.SerializeObject(tData, Newtonsoft.Json.Formatting.Indented));
                         MonitorInfo monitorInfo = new();
                         monitorInfo.Value = $"{tData.Value}";
                         monitorInfo.WarnInfoType = WarnInfoEnum.ChassisFan;
@@ -499,7 +499,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
                         // PlayType values other than 0, 1 and 2 are ignored.
                         if (tData.PlayType == 0 || tData.PlayType == 1)
                         {
-                            NLogHelper.LogDebug("收到消息play_event:" + iJsonConvert.SerializeObject(tData, 1));
+                            NLogHelper.LogDebug("收到消息play_event:" + iJsonConvert.SerializeObject(tData, Newtonsoft.Json.Formatting.Indented));
                             List<ProgramMode> programs;
                             // The list is fetched or created here so the lookup below works even
                             // before InitProgram has run for this sn.
@@ -671,7 +671,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
                     if (tData != null)
                     {
                         MarkWebSocketSupportedByEvidence(deviceModel.Sn);
-                        NLogHelper.LogDebug("收到消息media_success " + deviceModel.Sn + ":" + iJsonConvert.SerializeObject(tData, 1));
+                        NLogHelper.LogDebug("收到消息media_success " + deviceModel.Sn + ":" + iJsonConvert.SerializeObject(tData, Newtonsoft.Json.Formatting.Indented));
                         // An empty success report is logged and ignored.
                         if (tData.Count == 0)
                         {
@@ -743,7 +743,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
                     if (tData != null)
                     {
                         MarkWebSocketSupportedByEvidence(deviceModel.Sn);
-                        NLogHelper.LogDebug("收到消息media_error " + deviceModel.Sn + ":" + iJsonConvert.SerializeObject(tData, 1));
+                        NLogHelper.LogDebug("收到消息media_error " + deviceModel.Sn + ":" + iJsonConvert.SerializeObject(tData, Newtonsoft.Json.Formatting.Indented));
                         if (tData.Count == 0)
                         {
                             NLogHelper.LogInfo("websocket 节目异常上报数据长度为0");
@@ -819,92 +819,92 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
                                     {
                                         case 0:
                                             abnormal.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo0");
-                                            abnormal.MediaType = MediaTypeEnum.Switcher;
+                                            abnormal.MediaType = MediaTypeEnum.HDMI;
                                             abnormal.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_HDMIIN");
                                             break;
                                         case 1:
                                             abnormal.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo1");
-                                            abnormal.MediaType = MediaTypeEnum.DataBase;
+                                            abnormal.MediaType = MediaTypeEnum.DATABASE;
                                             abnormal.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_DataBase");
                                             break;
                                         case 2:
                                             abnormal.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo2");
-                                            abnormal.MediaType = MediaTypeEnum.DataBase;
+                                            abnormal.MediaType = MediaTypeEnum.DATABASE;
                                             abnormal.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_DataBase");
                                             break;
                                         case 3:
                                             abnormal.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo3");
-                                            abnormal.MediaType = MediaTypeEnum.StreamVideo;
+                                            abnormal.MediaType = MediaTypeEnum.STREAM_VIDEO;
                                             abnormal.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_STREAM_VIDEO");
                                             break;
                                         case 4:
                                             abnormal.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo4");
-                                            abnormal.MediaType = MediaTypeEnum.StreamVideo;
+                                            abnormal.MediaType = MediaTypeEnum.STREAM_VIDEO;
                                             abnormal.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_STREAM_VIDEO");
                                             break;
                                         case 5:
                                             abnormal.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo5");
-                                            abnormal.MediaType = MediaTypeEnum.StreamVideo;
+                                            abnormal.MediaType = MediaTypeEnum.STREAM_VIDEO;
                                             abnormal.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_STREAM_VIDEO");
                                             break;
                                         case 6:
                                             abnormal.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo6");
-                                            abnormal.MediaType = MediaTypeEnum.Html;
+                                            abnormal.MediaType = MediaTypeEnum.HTML;
                                             abnormal.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_Html");
                                             break;
                                         case 7:
                                             abnormal.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo7");
-                                            abnormal.MediaType = MediaTypeEnum.Html;
+                                            abnormal.MediaType = MediaTypeEnum.HTML;
                                             abnormal.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_Html");
                                             break;
                                         case 8:
                                             abnormal.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo8");
-                                            abnormal.MediaType = MediaTypeEnum.Html;
+                                            abnormal.MediaType = MediaTypeEnum.HTML;
                                             abnormal.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_Html");
                                             break;
                                         case 9:
                                             abnormal.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo9");
-                                            abnormal.MediaType = MediaTypeEnum.Weather;
+                                            abnormal.MediaType = MediaTypeEnum.SIMPLE_WEATHER;
                                             abnormal.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_weather");
                                             break;
                                         case 10:
                                             abnormal.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo10");
-                                            abnormal.MediaType = MediaTypeEnum.Weather;
+                                            abnormal.MediaType = MediaTypeEnum.SIMPLE_WEATHER;
                                             abnormal.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_weather");
                                             break;
                                         case 11:
                                             abnormal.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo11");
-                                            abnormal.MediaType = MediaTypeEnum.RealTime;
+                                            abnormal.MediaType = MediaTypeEnum.VIDEO;
                                             abnormal.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_RT_MEDIA");
                                             break;
                                         case 12:
                                             abnormal.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo12");
-                                            abnormal.MediaType = MediaTypeEnum.DataBase;
+                                            abnormal.MediaType = MediaTypeEnum.DATABASE;
                                             abnormal.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_DataBase");
                                             break;
                                         case 13:
                                             abnormal.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo13");
-                                            abnormal.MediaType = MediaTypeEnum.DataBase;
+                                            abnormal.MediaType = MediaTypeEnum.DATABASE;
                                             abnormal.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_DataBase");
                                             break;
                                         case 14:
                                             abnormal.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo14");
-                                            abnormal.MediaType = MediaTypeEnum.StreamVideo;
+                                            abnormal.MediaType = MediaTypeEnum.STREAM_VIDEO;
                                             abnormal.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_STREAM_VIDEO");
                                             break;
                                         case 15:
                                             abnormal.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo15");
-                                            abnormal.MediaType = MediaTypeEnum.Html;
+                                            abnormal.MediaType = MediaTypeEnum.HTML;
                                             abnormal.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_Html");
                                             break;
                                         case 16:
                                             abnormal.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo16");
-                                            abnormal.MediaType = MediaTypeEnum.Rss;
+                                            abnormal.MediaType = MediaTypeEnum.SIMPLE_RSS;
                                             abnormal.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_RSS");
                                             break;
                                         case 17:
                                             abnormal.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo17");
-                                            abnormal.MediaType = MediaTypeEnum.Rss;
+                                            abnormal.MediaType = MediaTypeEnum.SIMPLE_RSS;
                                             abnormal.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_RSS");
                                             break;
                                     }

@@ -2,7 +2,6 @@ using BLL.Program;
 using Newtonsoft.Json;
 using Brireria.Base.FrameRouter.Service;
 using Brireria.Base.Log;
-using Brireria.Base.Network.WebSocket;
 using Brireria.Base.TrackingPoint.Models.Enums;
 using Brireria.Base.Utils.Helper;
 using Brireria.Base.Utils.Models;
@@ -14,6 +13,7 @@ using Brireria.Core.Device.WebSocketChannel.Model.Network;
 using Brireria.Core.Device.WebSocketChannel.Model.Program;
 using Brireria.Core.Device.WebSocketChannel.Model.Sending;
 using Brireria.Core.Device.WebSocketChannel;
+using Brireria.Core.Device.WebSocketChannel.Model;
 using Brireria.Core.Program.Models.Enums;
 using Brireria.UI.Common.Component;
 using Brireria.UI.MonitorControl.Helper;
@@ -129,7 +129,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
             base.OnLoaded();
         }
 
-        private async void LanguageChanged(object sender, Config.LanguageType e)
+        private async void LanguageChanged(object sender, Config.Models.LanguageType e)
         {
             // The token is taken before any await so the check after InitProgram refers to this
             // load cycle.
@@ -836,24 +836,24 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
                                         // its media type and display strings are left unset.
                                         switch (item.ErrorCode)
                                         {
-                                            case 0: model.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo0"); model.MediaType = MediaTypeEnum.HDMI_IN; model.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_HDMIIN"); break;//hdmi输出分辨率低于6k/50或HDMI输出图片宽高小于屏幕宽高
-                                            case 1: model.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo1"); model.MediaType = MediaTypeEnum.BIG_DATA; model.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_DataBase"); break;//数字标牌节目内容已失效
-                                            case 2: model.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo2"); model.MediaType = MediaTypeEnum.BIG_DATA; model.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_DataBase"); break;//iLed节目内容已失效
+                                            case 0: model.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo0"); model.MediaType = MediaTypeEnum.HDMI; model.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_HDMIIN"); break;//hdmi输出分辨率低于6k/50或HDMI输出图片宽高小于屏幕宽高
+                                            case 1: model.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo1"); model.MediaType = MediaTypeEnum.DATABASE; model.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_DataBase"); break;//数字标牌节目内容已失效
+                                            case 2: model.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo2"); model.MediaType = MediaTypeEnum.DATABASE; model.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_DataBase"); break;//iLed节目内容已失效
                                             case 3: model.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo3"); model.MediaType = MediaTypeEnum.STREAM_VIDEO; model.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_STREAM_VIDEO"); break;//推流视频组件中的RTSP流地址不正确
                                             case 4: model.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo4"); model.MediaType = MediaTypeEnum.STREAM_VIDEO; model.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_STREAM_VIDEO"); break;//推流视频组件中无视频素材
                                             case 5: model.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo5"); model.MediaType = MediaTypeEnum.STREAM_VIDEO; model.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_STREAM_VIDEO"); break;//推流视频组件下载的视频文件已失效
                                             case 6: model.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo6"); model.MediaType = MediaTypeEnum.HTML; model.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_Html"); break;//网页组件中的关注网页地址已失效
                                             case 7: model.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo7"); model.MediaType = MediaTypeEnum.HTML; model.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_Html"); break;//网页组件文件下载的zip文件已失效
                                             case 8: model.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo8"); model.MediaType = MediaTypeEnum.HTML; model.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_Html"); break;//Web组件中的页面路径不存在资源
-                                            case 9: model.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo9"); model.MediaType = MediaTypeEnum.WEATHER; model.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_weather"); break;//天气组件中的天气源不正确或者与该设备适用的天气源不匹配
-                                            case 10: model.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo10"); model.MediaType = MediaTypeEnum.WEATHER; model.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_weather"); break;//天气组件没有选择正确城市
+                                            case 9: model.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo9"); model.MediaType = MediaTypeEnum.SIMPLE_WEATHER; model.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_weather"); break;//天气组件中的天气源不正确或者与该设备适用的天气源不匹配
+                                            case 10: model.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo10"); model.MediaType = MediaTypeEnum.SIMPLE_WEATHER; model.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_weather"); break;//天气组件没有选择正确城市
                                             case 11: model.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo11"); model.MediaType = MediaTypeEnum.VIDEO; model.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_RT_MEDIA"); break;//图片视频组件中的图片视频文件已失效
-                                            case 12: model.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo12"); model.MediaType = MediaTypeEnum.BIG_DATA; model.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_DataBase"); break;//表格数字标牌文件已失效
-                                            case 13: model.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo13"); model.MediaType = MediaTypeEnum.BIG_DATA; model.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_DataBase"); break;//表格iled文件已失效
+                                            case 12: model.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo12"); model.MediaType = MediaTypeEnum.DATABASE; model.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_DataBase"); break;//表格数字标牌文件已失效
+                                            case 13: model.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo13"); model.MediaType = MediaTypeEnum.DATABASE; model.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_DataBase"); break;//表格iled文件已失效
                                             case 14: model.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo14"); model.MediaType = MediaTypeEnum.STREAM_VIDEO; model.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_STREAM_VIDEO"); break;//推流rtmp视频问题，视频不可播放，解决办法，检查视频是否正常可以播放
                                             case 15: model.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo15"); model.MediaType = MediaTypeEnum.HTML; model.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_Html"); break;//网页打包服务器加载失败
-                                            case 16: model.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo16"); model.MediaType = MediaTypeEnum.RSS; model.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_RSS"); break;//资讯rss地址不可达
-                                            case 17: model.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo17"); model.MediaType = MediaTypeEnum.RSS; model.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_RSS"); break;//资讯rss内容为空
+                                            case 16: model.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo16"); model.MediaType = MediaTypeEnum.SIMPLE_RSS; model.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_RSS"); break;//资讯rss地址不可达
+                                            case 17: model.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo17"); model.MediaType = MediaTypeEnum.SIMPLE_RSS; model.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_RSS"); break;//资讯rss内容为空
                                         }
                                     }
                                     // The group is added only when it holds entries, so the card

@@ -1,8 +1,8 @@
-using Brireria.Base.Network.WebSocket;
 using Brireria.Base.Log;
 using Brireria.Base.TrackingPoint.Models.Enums;
 using Brireria.Base.Utils.Helper;
 using Brireria.Bll.Device;
+using Brireria.Bll.Model.Device;
 using brireria.Core.Device.Model.Device;
 using Brireria.Core.Device.WebSocketChannel;
 using Brireria.Core.Device.WebSocketChannel.Model;
@@ -85,12 +85,12 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
             RegisterThemeChangedHandler(UpdateNetImage);
         }
 
-        private void UpdateNetImage(object? sender, Config.AppThemeType e)
+        private void UpdateNetImage(object? sender, Config.Models.AppThemeType e)
         {
             NetImage = ResourceDictionaryManager.GetResourceObj<DrawingImage>(netImageKey);
         }
 
-        private void LanguageChanged(object? sender, Config.LanguageType e)
+        private void LanguageChanged(object? sender, Config.Models.LanguageType e)
         {
             State = ResourceDictionaryManager.GetResource(stateKey, DefaultState);
         }
@@ -162,7 +162,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
                     var netInfo= value?.data;
                     if (netInfo != null)
                     {
-                        NLogHelper.LogDebug($"收到消息device_net:{iJsonConvert.SerializeObject(netInfo, 1)}"); // 添加日志以查看接收到的消息
+                        NLogHelper.LogDebug($"收到消息device_net:{iJsonConvert.SerializeObject(netInfo, Newtonsoft.Json.Formatting.Indented)}"); // 添加日志以查看接收到的消息
 
                         // Unknown network types leave the text and icon as they were. The 4G case
                         // changes only the icon; its text comes from device_net_mobile_level.
@@ -215,7 +215,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
                     var netInfo= value?.data;
                     if (netInfo != null)
                     {
-                        NLogHelper.LogDebug($"收到消息:{iJsonConvert.SerializeObject(netInfo, 1)}"); // 添加日志以查看接收到的消息
+                        NLogHelper.LogDebug($"收到消息:{iJsonConvert.SerializeObject(netInfo, Newtonsoft.Json.Formatting.Indented)}"); // 添加日志以查看接收到的消息
                         // Signal1 to Signal3 share one text, Signal4 and Signal5 share another,
                         // and Sinagl6 has its own. Values outside these cases leave State
                         // unchanged.

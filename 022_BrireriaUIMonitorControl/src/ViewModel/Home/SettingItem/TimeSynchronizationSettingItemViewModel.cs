@@ -7,7 +7,6 @@ using Brireria.Base.Utils.Helper;
 using Brireria.Core.Device.Control.NetWork.model;
 using Brireria.Core.Device.Control.TimeManager.Model;
 using Brireria.Base.Log;
-using Brireria.Base.Network.WebSocket;
 using Brireria.Core.Device.WebSocketChannel;
 using Brireria.Core.Device.WebSocketChannel.Model;
 using Brireria.Bll.Device;
@@ -45,7 +44,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
             MessageCenter.Instance.Subscribe("QuickConfigImportResultChanged", OnQuickConfigImportResultChanged);
         }
 
-        void LanguageChanged(object sender, Config.LanguageType e)
+        void LanguageChanged(object sender, Config.Models.LanguageType e)
         {
             Title = ResourceDictionaryManager.GetResource(TitleResourceName);
             CurrentStatusDesc = ResourceDictionaryManager.GetResource(_currentStatusDescKey);
