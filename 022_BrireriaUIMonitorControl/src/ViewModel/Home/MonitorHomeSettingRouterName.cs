@@ -7,6 +7,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home
     {
         public const string MonitorHomeSetting = nameof(MonitorHomeSetting);
         public const string MonitorHomeSettingDetails = nameof(MonitorHomeSettingDetails);
+        public const string GroupMonitorHomeSetting = nameof(GroupMonitorHomeSetting);
 
         /// <summary>
         /// 详情页参数：MonitorHomeSettingDetailsViewType

@@ -1,0 +1,68 @@
+using System.Windows.Input;
+using Brireria.Base.FrameRouter.ViewModel;
+using Brireria.Base.Uitls.Models;
+using Brireria.UI.Common.Component;
+using Microsoft.Practices.Composite.Presentation.Commands;
+
+namespace Brireria.UI.MonitorControl.ViewModel.Group
+{
+    /// <summary>
+    /// 分组监控首页卡片的详情页：记下导航参数中的详情类型与页签（index），返回上一页
+    /// </summary>
+    public class GroupMonitorHomeSettingDetailsViewModel : LifecycleViewModelBase, IRouterViewModelLifecycle
+    {
+        private int _selectedIndex;
+        private GroupMonitorHomeSettingDetailsViewType _viewType;
+
+        public GroupMonitorHomeSettingDetailsViewModel()
+        {
+            BackCommand = new DelegateCommand<object>(_ => RouterManager.Instance.ScreenSelectedGroupRouter?.GoBack());
+        }
+
+        public ICommand BackCommand { get; }
+
+        public int SelectedIndex
+        {
+            get => _selectedIndex;
+            set => SetProperty(ref _selectedIndex, value);
+        }
+
+        public GroupMonitorHomeSettingDetailsViewType ViewType
+        {
+            get => _viewType;
+            set => SetProperty(ref _viewType, value);
+        }
+
+        public void OnNavigatedTo(Dictionary<string, object> parameter = null)
+        {
+            if (parameter == null)
+            {
+                return;
+            }
+
+            if (parameter.TryGetValue("index", out var index))
+            {
+                SelectedIndex = Convert.ToInt32(index);
+            }
+
+            if (parameter.TryGetValue(Home.MonitorHomeSettingRouterName.ViewTypeParameter, out var viewType) && viewType is GroupMonitorHomeSettingDetailsViewType type)
+            {
+                ViewType = type;
+            }
+        }
+
+        public void OnPageShow()
+        {
+        }
+
+        public void OnPageHide()
+        {
+        }
+
+        public bool CanNavigatedAway() => true;
+
+        public void OnNavigatedAway()
+        {
+        }
+    }
+}
