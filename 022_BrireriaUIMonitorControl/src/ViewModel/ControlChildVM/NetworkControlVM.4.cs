@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Input;
 using Microsoft.Practices.Composite.Presentation.Commands;
 using Brireria.Base.Log;
-using Brireria.Base.Network.Tcp;
 using Brireria.Base.Network.WebSocket;
 using Brireria.Base.Utils.Helper;
 using Brireria.Bll.Device;
@@ -19,13 +18,10 @@ using brireria.Core.Device.Model.Protocol;
 using Brireria.Core.Device.WebSocketChannel;
 using Brireria.Core.Device.WebSocketChannel.Model;
 using Brireria.Core.Device.WebSocketChannel.Model.Network;
-using Brireria.MonitorControl.Bll.DeviceWSControl;
-using Brireria.Monitoring.ToolKit.Utility;
 using Brireria.UI.Common.Enum;
 using Brireria.UI.Common.View;
 using Brireria.UI.MonitorControl.ViewModel.Home;
 using Brireria.UI.MonitorControl.ViewModel.UserControlViewMode;
-using static Brireria.Monitoring.ToolKit.Utility.AnalogMultiWindowProcess;
 
 namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
 {
@@ -450,7 +446,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
             {
                 // A warning is asked for only when IsSpecificConnection reports a Wi-Fi
                 // connection, since switching Wi-Fi may then affect the link in use.
-                if (IsSpecificConnection(ConnectionMode.Wifi))
+                if (IsSpecificConnection(2))
                 {
                     ShowDialogWindow(DialogType.Warning, ResourceDictionaryManager.GetResource("ScreenCtl_WIFIChangeWarning"), ResourceDictionaryManager.GetResource("ScreenCtl_WIFIChangeWarningmsg"), async () =>
                     {

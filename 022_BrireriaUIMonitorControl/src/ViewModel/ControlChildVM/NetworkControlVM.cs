@@ -1,6 +1,7 @@
 using Microsoft.Practices.Composite.Presentation.Commands;
 using Newtonsoft.Json;
 using brireria.Core.Device.Control.NetWork;
+using Brireria.Core.Device.Control.NetWork.model;
 using Brireria.Bll.Device;
 using Brireria.Bll.Model.Device;
 using Brireria.Core.Device.WebSocketChannel;
@@ -16,14 +17,14 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Brireria.Base.Log;
-using Brireria.Base.Network.Tcp;
 using Brireria.Base.Network.WebSocket;
 using Brireria.Base.Utils.Helper;
 using Brireria.UI.MonitorControl.ViewModel.Home;
-using Helper = Brireria.Base.Utils.Helper;
 
 namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
 {
+    using Helper = Brireria.Base.Utils.Helper;
+
     public partial class NetworkControlVM : AbsSettingControlViewModel
     {
         private const string WsHandlerTag = nameof(NetworkControlVM);
@@ -205,12 +206,12 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
             Config.CommonAppConfig.AppThemeTypeChanged += ThemeTypeChanged;
         }
 
-        private void ThemeTypeChanged(object sender, Config.AppThemeType e)
+        private void ThemeTypeChanged(object sender, Config.Models.AppThemeType e)
         {
             LoadOnLineInfo();
         }
 
-        private void LanguageChanged(object sender, Config.LanguageType e)
+        private void LanguageChanged(object sender, Config.Models.LanguageType e)
         {
             DHCPList = new ObservableCollection<MemberValue>(GetDHCPList());
             ChannelList = new ObservableCollection<MemberValue>(GetChannelList());

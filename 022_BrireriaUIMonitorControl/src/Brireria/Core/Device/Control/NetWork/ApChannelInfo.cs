@@ -1,0 +1,7 @@
+namespace brireria.Core.Device.Control.NetWork
+{
+	public class ApChannelInfo
+	{
+		public int ApChannel { get; set; }
+	}
+}

@@ -1,0 +1,6 @@
+namespace Brireria.Core.Device.WebSocketChannel.Model.Network
+{
+	public class WSGpsInfo
+	{
+	}
+}
