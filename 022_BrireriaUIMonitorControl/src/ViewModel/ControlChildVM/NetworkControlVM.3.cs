@@ -483,6 +483,75 @@ public partial class NetworkControlVM : AbsSettingControlViewModel
         }
     }
 
+    /// <summary>
+    /// 功率下发之后（不论其结果）下发账号与信道；全部成功时把已下发的值登记为新基准。
+    /// 回包时已切换设备则只结束提交状态。
+    /// </summary>
+    private void ExecuteApCommandsSequentially(WifiApDescription account, bool setAccount, MemberValue channel, bool setPower, MemberValue power, TreeItemModel target)
+    {
+        var service = NetWorkService.Instance;
+        var device = service.DeviceModel;
+        bool IsCurrentDevice() => ReferenceEquals(target, DeviceModel) && ReferenceEquals(device, service.DeviceModel);
+
+        if (!setAccount)
+        {
+            UpdateApUi(() =>
+            {
+                if (setPower && IsCurrentDevice())
+                {
+                    ApPowerModeBack = power;
+                }
+                OnApConfigCompleted(ResultData<object>.Success(), IsCurrentDevice());
+            });
+            return;
+        }
+
+        service.SetWifiApAccount(account, result => UpdateApUi(() =>
+        {
+            if (IsCurrentDevice() && result != null && result.IsSuccess)
+            {
+                NameBack = account.AliasName;
+                PassWordBack = account.Password;
+                ChannelBack = channel;
+                if (setPower)
+                {
+                    ApPowerModeBack = power;
+                }
+            }
+            OnApConfigCompleted(result, IsCurrentDevice());
+        }));
+    }
+
+    /// <summary>
+    /// AP 设置提交结束：清除提交状态并报告结果（-1004 超时，3 名称过长，72 纯符号名称）
+    /// </summary>
+    private void OnApConfigCompleted(ResultData<object> result, bool showResult = true)
+    {
+        IsAPBtnRotating = false;
+        RefreshApApplyState();
+        if (!showResult)
+        {
+            return;
+        }
+
+        if (result != null && result.IsSuccess)
+        {
+            NLogHelper.LogDebug("设置AP信息成功");
+            BatchOperationResultManager.Instance.ShowPopup(OperationStatus.Success, ResourceDictionaryManager.GetResource("Debug_SetSuccessTip"));
+            return;
+        }
+
+        NLogHelper.LogDebug("设置AP信息失败");
+        var errorKey = result?.Code switch
+        {
+            -1004 => "ScreenCtl_SetErrorTimeout",
+            3 => "ApNameLengthExceedsLimit",
+            72 => "PureSymbolsNotAllowed",
+            _ => "ScreenCtl_SetReturnErrorCode"
+        };
+        BatchOperationResultManager.Instance.ShowPopup(OperationStatus.Failed, ResourceDictionaryManager.GetResource(errorKey));
+    }
+
     public ObservableCollection<MemberValue> GetChannelList()
     {
         return new ObservableCollection<MemberValue>()

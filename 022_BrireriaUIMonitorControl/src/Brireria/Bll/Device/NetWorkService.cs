@@ -87,5 +87,9 @@ namespace Brireria.Bll.Device
 		public void GetNetDetectionInfo(Action<ResultData<NetworkDetection>> onResult) => _repository?.GetNetDetectionInfo(onResult);
 
 		public void SetNetDetectionInfo(NetworkDetection detection, Action<ResultData<NetworkDetection>> onResult) => _repository?.SetNetDetectionInfo(detection, onResult);
+
+		public void GetMobileInfo(Action<ResultData<MobileNetworkInfo>> onResult) => _repository?.GetMobileInfo(onResult);
+
+		public void SetMobileInfo(MobileNetworkInfo info, Action<ResultData<MobileNetworkInfo>> onResult) => _repository?.SetMobileInfo(info, onResult);
 	}
 }

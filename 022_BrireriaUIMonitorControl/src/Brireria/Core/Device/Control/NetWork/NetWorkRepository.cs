@@ -25,6 +25,7 @@ namespace brireria.Core.Device.Control.NetWork
 		private const string ApChannelPath = "/terminal/core/v1/network/ap/channel";
 		private const string GpsPath = "/terminal/core/v1/network/gps";
 		private const string DetectionPath = "/terminal/core/v1/network/detection";
+		private const string MobilePath = "/terminal/core/v1/network/mobile";
 
 		public NetWorkRepository(DeviceModel deviceModel) : base(deviceModel)
 		{
@@ -78,5 +79,9 @@ namespace brireria.Core.Device.Control.NetWork
 		public void GetNetDetectionInfo(Action<ResultData<NetworkDetection>> onResult) => SendGet(DetectionPath, onResult);
 
 		public void SetNetDetectionInfo(NetworkDetection detection, Action<ResultData<NetworkDetection>> onResult) => SendPut(DetectionPath, detection, onResult);
+
+		public void GetMobileInfo(Action<ResultData<MobileNetworkInfo>> onResult) => SendGet(MobilePath, onResult);
+
+		public void SetMobileInfo(MobileNetworkInfo info, Action<ResultData<MobileNetworkInfo>> onResult) => SendPut(MobilePath, info, onResult);
 	}
 }
