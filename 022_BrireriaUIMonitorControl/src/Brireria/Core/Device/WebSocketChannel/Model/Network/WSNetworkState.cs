@@ -1,8 +1,7 @@
 namespace Brireria.Core.Device.WebSocketChannel.Model.Network
 {
 	/// <summary>
-	/// 设备推送的当前联网方式（topic NetState / device_net_switch 的 data）。
-	/// NetworkType：0 无网络，1 有线，2 Wi-Fi，3 4G。
+	/// 设备网络主链路推送（device_net_switch / NetState 的 data），NetworkType 取 NetType 的值
 	/// </summary>
 	public class WSNetworkState
 	{
