@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using WPF.UI.Toolkit.Controls.Buttons;
 using System.Windows.Media.Animation;
-using WPF.UI.Toolkit.Controls.Contents;
 using Brireria.Base.FrameRouter.Attributes;
 using Brireria.Base.Uitls.Models;
 using Brireria.UI.Common.View;

@@ -119,7 +119,11 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home
         private void NavigateToDetails()
         {
             RouterManager.Instance.MonitorHomeSettingRouter?.NavigateTo(MonitorHomeSettingRouterName.MonitorHomeSettingDetails,
-                new Dictionary<string, object> { { MonitorHomeSettingRouterName.ViewTypeParameter, GetDetailsPageViewType() } });
+                new Dictionary<string, object>
+                {
+                    { MonitorHomeSettingRouterName.ViewTypeParameter, GetDetailsPageViewType() },
+                    { MonitorHomeSettingRouterName.TreeItemParameter, CurrentTreeItemModel },
+                });
         }
     }
 }

@@ -30,12 +30,18 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home
         }
 
         /// <summary>
+        /// 当前设备的树节点
+        /// </summary>
+        public TreeDeviceItemModel CurrentTreeItemModel { get; private set; }
+
+        /// <summary>
         /// 选中的树节点变化
         /// </summary>
         public virtual void OnTreeItemModelChanged(TreeItemModel model)
         {
             if (model is TreeDeviceItemModel treeDeviceItemModel)
             {
+                CurrentTreeItemModel = treeDeviceItemModel;
                 CurrentDeviceModel = treeDeviceItemModel.DeviceModel;
                 OnUpdateDeviceModel(treeDeviceItemModel.DeviceModel);
             }

@@ -13,5 +13,10 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home
         /// 详情页参数：MonitorHomeSettingDetailsViewType
         /// </summary>
         public const string ViewTypeParameter = "ViewType";
+
+        /// <summary>
+        /// 详情页参数：打开详情页的卡片当前的设备树节点
+        /// </summary>
+        public const string TreeItemParameter = "TreeItem";
     }
 }

@@ -1,0 +1,148 @@
+using System.Windows.Input;
+using Brireria.Base.FrameRouter.ViewModel;
+using Brireria.Bll.Model.Device;
+using Brireria.UI.Common.Component;
+using Brireria.UI.Common.ViewModel;
+using Brireria.UI.MonitorControl.ViewModel.ControlChildVM;
+using Brireria.UI.MonitorControl.ViewModel.ExternalDevice;
+using Brireria.UI.MonitorControl.ViewModel.UserControlViewMode;
+using Microsoft.Practices.Composite.Presentation.Commands;
+
+namespace Brireria.UI.MonitorControl.ViewModel.Home
+{
+    /// <summary>
+    /// 卡片的详情页：按导航参数中的详情类型创建对应的设置页，显示其标题，提供回读、应用、返回；
+    /// 设置页通过 MonitorHomeSettingUpdateInfo 控制按钮。没有设置页的类型只显示返回。
+    /// </summary>
+    public class MonitorHomeSettingDetailsViewModel : UiDeviceSelectedViewModel, IRouterViewModelLifecycle
+    {
+        private AbsSettingControlViewModel _settingControlViewModel;
+        private string _title;
+        private bool _isShowApplyBtn;
+        private bool _isShowReadBackBtn;
+        private bool _isMutiScreenError;
+        private bool _isMutiScreenLoading;
+
+        public MonitorHomeSettingDetailsViewModel() : base(false)
+        {
+            ApplyCommand = new DelegateCommand<object>(async _ => await (SettingControlViewModel?.OnApply() ?? Task.FromResult(false)));
+            ReadBackCommand = new DelegateCommand<object>(async _ => await (SettingControlViewModel?.OnReadBack() ?? Task.FromResult(false)));
+            BackCommand = new DelegateCommand<object>(_ => RouterManager.Instance.MonitorHomeSettingRouter?.GoBack());
+        }
+
+        public ICommand ApplyCommand { get; }
+
+        public ICommand ReadBackCommand { get; }
+
+        public ICommand BackCommand { get; }
+
+        public AbsSettingControlViewModel SettingControlViewModel
+        {
+            get => _settingControlViewModel;
+            private set => SetProperty(ref _settingControlViewModel, value);
+        }
+
+        public string Title
+        {
+            get => _title;
+            set => SetProperty(ref _title, value);
+        }
+
+        public bool IsShowApplyBtn
+        {
+            get => _isShowApplyBtn;
+            set => SetProperty(ref _isShowApplyBtn, value);
+        }
+
+        public bool IsShowReadBackBtn
+        {
+            get => _isShowReadBackBtn;
+            set => SetProperty(ref _isShowReadBackBtn, value);
+        }
+
+        public bool IsMutiScreenError
+        {
+            get => _isMutiScreenError;
+            set => SetProperty(ref _isMutiScreenError, value);
+        }
+
+        public bool IsMutiScreenLoading
+        {
+            get => _isMutiScreenLoading;
+            set => SetProperty(ref _isMutiScreenLoading, value);
+        }
+
+        /// <summary>
+        /// 详情类型对应的设置页
+        /// </summary>
+        private static AbsSettingControlViewModel CreateSettingControlViewModel(MonitorHomeSettingDetailsViewType viewType)
+        {
+            return viewType switch
+            {
+                MonitorHomeSettingDetailsViewType.ScreenState => new ControlPictureViewModel(),
+                MonitorHomeSettingDetailsViewType.Netwoek => new NetworkControlVM(),
+                MonitorHomeSettingDetailsViewType.MultiScreenSplice => new MultiScreenSpliceControlViewModel(),
+                MonitorHomeSettingDetailsViewType.Peripheral => new ExternalDeviceVM(),
+                _ => null,
+            };
+        }
+
+        public void OnNavigatedTo(Dictionary<string, object> parameter = null)
+        {
+            parameter ??= new Dictionary<string, object>();
+            SettingControlViewModel?.OnUnLoad();
+            SettingControlViewModel = parameter.TryGetValue(MonitorHomeSettingRouterName.ViewTypeParameter, out var viewType) && viewType is MonitorHomeSettingDetailsViewType type
+                ? CreateSettingControlViewModel(type)
+                : null;
+            IsShowApplyBtn = false;
+            IsShowReadBackBtn = false;
+            if (SettingControlViewModel == null)
+            {
+                Title = string.Empty;
+                return;
+            }
+
+            // 卡片带来的设备节点只给本页使用，不传给设置页
+            var treeItem = parameter.TryGetValue(MonitorHomeSettingRouterName.TreeItemParameter, out var item) ? item as TreeItemModel : null;
+            var attachParameter = parameter.Where(x => x.Key != MonitorHomeSettingRouterName.TreeItemParameter).ToDictionary(x => x.Key, x => x.Value);
+            Title = SettingControlViewModel.GetTitle();
+            SettingControlViewModel.SetOnUpdateParentHandle(OnUpdateParent);
+            SettingControlViewModel.OnLoaded();
+            SettingControlViewModel.OnAttached(treeItem ?? SelectedTreeItemModel, attachParameter);
+        }
+
+        private void OnUpdateParent(MonitorHomeSettingUpdateInfo info)
+        {
+            if (info == null)
+            {
+                return;
+            }
+
+            IsShowApplyBtn = info.IsShowApplyBtn ?? IsShowApplyBtn;
+            IsShowReadBackBtn = info.IsShowReadBackBtn ?? IsShowReadBackBtn;
+            IsMutiScreenError = info.IsMutiScreenError ?? IsMutiScreenError;
+            IsMutiScreenLoading = info.IsMutiScreenLoading ?? IsMutiScreenLoading;
+        }
+
+        protected override void OnTreeItemSelectChanged(TreeItemModel model)
+        {
+            SettingControlViewModel?.OnTreeItemModelChanged(model);
+        }
+
+        public void OnPageShow()
+        {
+        }
+
+        public void OnPageHide()
+        {
+        }
+
+        public bool CanNavigatedAway() => true;
+
+        public void OnNavigatedAway()
+        {
+            SettingControlViewModel?.OnUnLoad();
+            SettingControlViewModel = null;
+        }
+    }
+}
