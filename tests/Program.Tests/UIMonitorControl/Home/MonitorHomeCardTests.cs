@@ -1,0 +1,121 @@
+using Brireria.Bll.Device;
+using Brireria.Bll.Model.Device;
+using Brireria.Base.Utils.Helper;
+using brireria.Core.Device.Model.Device;
+using Brireria.Core.Device.Control.TimeManager.Model;
+using Brireria.Core.Device.Program.Model;
+using Brireria.Core.Program.Models.Enums;
+using Brireria.UI.MonitorControl.Models;
+using Brireria.UI.MonitorControl.ViewModel.Group;
+using Device.Standin;
+using Program.Tests.Device;
+using Xunit;
+
+namespace Program.Tests.UIMonitorControl.Home
+{
+    /// <summary>
+    /// What the monitor home's cards read from the device (stand-in) and the rules under them. The cards
+    /// themselves (screen state, network, time sync, error info) take their texts from the WPF resource
+    /// dictionary when created, so they are not built here.
+    /// </summary>
+    public class MonitorHomeCardTests : IDisposable
+    {
+        private readonly DeviceStandin _device = new("SN-HOME");
+        private readonly DeviceModel _model;
+
+        public MonitorHomeCardTests()
+        {
+            _model = _device.Model("SN-HOME");
+            _model.Status = DeviceStatus.Online;
+        }
+
+        public void Dispose() => _device.Dispose();
+
+        [Fact]
+        public async Task InputSourceCardReadsTheSourcesAndTheCurrentOne()
+        {
+            _device.Store("/terminal/core/v1/video/source/all",
+                "{\"currentSource\":1,\"videoSourceList\":[{\"sourceNum\":0,\"isInternalSource\":true,\"name\":\"Player\"},{\"sourceNum\":1,\"isInternalSource\":false,\"name\":\"HDMI1\"}]}");
+            var source = new InputSourceBase { TreeDeviceModel = new TreeDeviceItemModel(_model, 1) };
+            var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            source.ErrorUCViewMode.OnCompleteAction = ok => done.TrySetResult(ok);
+            source.ErrorUCViewMode.SetWorking();
+
+            source.GetInputSourceMode();
+
+            Assert.True(await done.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+            Assert.Equal(new[] { "Player", "HDMI1" }, source.InputSourceModels.Select(x => x.SourceName));
+            Assert.Equal("HDMI1", source.SelectSourceModel.SourceName);
+            Assert.False(source.SelectSourceModel.IsInside);
+            // two sources: switchable (not single screen); an external source shows its link state
+            Assert.False(source.HaveSourceConfig);
+            Assert.True(source.ShowSourceLinkState);
+            Assert.False(source.ErrorUCViewMode.IsWorking);
+        }
+
+        [Fact]
+        public async Task InputSourceReadFailureEndsTheLoadAsAnError()
+        {
+            var source = new InputSourceBase { TreeDeviceModel = new TreeDeviceItemModel(_model, 1) };
+            var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            source.SourceChanged = () => done.TrySetResult(true);
+
+            source.GetInputSourceMode();
+
+            await done.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.True(source.ErrorUCViewMode.IsError);
+            Assert.Empty(source.InputSourceModels);
+            Assert.True(source.HaveSourceConfig);
+        }
+
+        [Fact]
+        public async Task TimeSyncCardReadsTheTimeConfigAndReportsFailures()
+        {
+            _device.Store("/terminal/core/v1/time/correct", "{\"type\":\"NTP_TIMING\",\"enable\":true}");
+            var config = new TaskCompletionSource<CorrectTimeConfig>(TaskCreationOptions.RunContinuationsAsynchronously);
+            new TimeManagerService(_model).GetCorrectTimeInfo(c => config.TrySetResult(c), code => config.TrySetException(new Exception($"code {code}")));
+            Assert.True((await config.Task.WaitAsync(TimeSpan.FromSeconds(10))).Enabled);
+
+            // nothing kept on the device: the failure callback gets the gateway's code
+            var failed = new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);
+            new TimeManagerService(_model).GetNTPServiceInfo(_ => failed.TrySetResult(0), code => failed.TrySetResult(code));
+            Assert.Equal(404, await failed.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        }
+
+        [Fact]
+        public void ProgramCardPagingRequest()
+        {
+            var first = GetDeviceProgramRequest.ToDictionary(new GetDeviceProgramRequest());
+            Assert.Equal(("1", "20", "all"), (first["page"], first["pageSize"], first["programType"]));
+            Assert.False(first.ContainsKey("completeKeyword"));
+
+            var next = GetDeviceProgramRequest.ToDictionary(new GetDeviceProgramRequest { Page = 3, CompleteKeyword = "ad", ProgramType = DeviceProgramType.PartialUpdate });
+            Assert.Equal(("3", "ad", "partialUpdate"), (next["page"], next["completeKeyword"], next["programType"]));
+
+            // durations under an hour are mm:ss, longer ones hh:mm:ss; 0 is "00:00" (shown as "---")
+            Assert.Equal("01:05", 65L.FormatSecondsConvert());
+            Assert.Equal("02:00:01", 7201L.FormatSecondsConvert());
+            Assert.Equal("00:00", 0L.FormatSecondsConvert());
+        }
+
+        [Fact]
+        public void ErrorCardMediaTypesAndGroupDevices()
+        {
+            // the media_success errType maps to the media type the error code gave the entry
+            Assert.True(ProgramAbnormalMediaTypeMapper.TryMap("big_data", out var type));
+            Assert.Equal(MediaTypeEnum.DATABASE, type);
+            Assert.True(ProgramAbnormalMediaTypeMapper.TryMap("RSS", out type));
+            Assert.Equal(MediaTypeEnum.SIMPLE_RSS, type);
+            Assert.False(ProgramAbnormalMediaTypeMapper.TryMap("CLOCK", out _));
+            Assert.False(ProgramAbnormalMediaTypeMapper.TryMap(null, out _));
+
+            // a group's cards get every device under it, sub-groups included
+            var root = new TreeGroupItemModel(new DeviceGroupModel { Id = "Root", Name = "Root" });
+            var sub = new TreeGroupItemModel(new DeviceGroupModel { Id = "G1", Name = "G1" });
+            sub.Children.Add(new TreeDeviceItemModel(new DeviceModel { Sn = "S2" }, 2));
+            root.Children.Add(new TreeDeviceItemModel(new DeviceModel { Sn = "S1" }, 1));
+            root.Children.Add(sub);
+            Assert.Equal(new[] { "S1", "S2" }, GroupDeviceSelection.DevicesOf(root).Select(x => x.SN));
+        }
+    }
+}
