@@ -144,14 +144,13 @@ namespace Brireria.UI.Schedule.ViewModel
                         continue;
                     }
 
-                    // Only these four types mark rows. TransformError and ExtraInfoNull are
-                    // handled by the delete callback but never shown here.
+                    // Only these four types mark rows.
                     var errors = pageError.Errors.Where(x => x.PublishErrorType ==
-                                                             Core.Program.ProgramCheck.Models.PublishErrorType.ProgramNotExist ||
+                                                             Core.Program.ProgramCheck.Models.PublishErrorType.ScheduleProgramNotExist ||
                                                              x.PublishErrorType ==
-                                                             Core.Program.ProgramCheck.Models.PublishErrorType.PageEmpty ||
+                                                             Core.Program.ProgramCheck.Models.PublishErrorType.PageExistEmpty ||
                                                              x.PublishErrorType ==
-                                                             Core.Program.ProgramCheck.Models.PublishErrorType.WidgetEmpty ||
+                                                             Core.Program.ProgramCheck.Models.PublishErrorType.WidgetExistEmpty ||
                                                              x.PublishErrorType ==
                                                              Core.Program.ProgramCheck.Models.PublishErrorType.MediaNotExist);
                     foreach (var errorInfo in errors)
@@ -165,7 +164,7 @@ namespace Brireria.UI.Schedule.ViewModel
                             sp.IsCheckError = true;
                             string tipKey = string.Empty;
                             if (errorInfo.PublishErrorType ==
-                                Core.Program.ProgramCheck.Models.PublishErrorType.ProgramNotExist)
+                                Core.Program.ProgramCheck.Models.PublishErrorType.ScheduleProgramNotExist)
                             {
                                 // Only a missing program flags the link as deleted. The other
                                 // types only set the error mark and a tip.
@@ -173,12 +172,12 @@ namespace Brireria.UI.Schedule.ViewModel
                                 tipKey = "PublishCheck_ScheduleCheck_HoverTip_ProgramNotExist";
                             }
                             else if (errorInfo.PublishErrorType ==
-                                     Core.Program.ProgramCheck.Models.PublishErrorType.PageEmpty)
+                                     Core.Program.ProgramCheck.Models.PublishErrorType.PageExistEmpty)
                             {
                                 tipKey = "PublishCheck_ScheduleCheck_HoverTip_PageEmpty";
                             }
                             else if (errorInfo.PublishErrorType ==
-                                     Core.Program.ProgramCheck.Models.PublishErrorType.WidgetEmpty)
+                                     Core.Program.ProgramCheck.Models.PublishErrorType.WidgetExistEmpty)
                             {
                                 tipKey = "PublishCheck_ScheduleCheck_HoverTip_WidgetEmpty";
                             }
@@ -545,11 +544,11 @@ namespace Brireria.UI.Schedule.ViewModel
 
             // When the playlist no longer exists, only ProgramNotExist removes the link. Every
             // other error type is dropped.
-            var playListData = BLL.Program.PlayListService.Instance.GetPlayListDataByUuid(playListUuid);
+            var playListData = global::BLL.Program.PlayListService.Instance.GetPlayListDataByUuid(playListUuid);
             if (playListData == null)
             {
                 if (errorContent.PublishErrorType ==
-                    Core.Program.ProgramCheck.Models.PublishErrorType.ProgramNotExist)
+                    Core.Program.ProgramCheck.Models.PublishErrorType.ScheduleProgramNotExist)
                 {
                     ScheduleCheck_DeleteProgramRelation(scheduleUuid, playListUuid);
                 }
@@ -557,19 +556,17 @@ namespace Brireria.UI.Schedule.ViewModel
                 return;
             }
 
-            // TransformError, ExtraInfoNull and WidgetEmpty all remove the whole widget container.
+            // WidgetEmpty removes the whole widget container.
             // Other types do nothing.
             switch (errorContent.PublishErrorType)
             {
                 case Core.Program.ProgramCheck.Models.PublishErrorType.MediaNotExist:
                     ScheduleCheck_DeleteMedia(playListData, sceneUuid, errorContent);
                     break;
-                case Core.Program.ProgramCheck.Models.PublishErrorType.PageEmpty:
+                case Core.Program.ProgramCheck.Models.PublishErrorType.PageExistEmpty:
                     ScheduleCheck_DeletePage(playListData, sceneUuid, errorContent);
                     break;
-                case Core.Program.ProgramCheck.Models.PublishErrorType.TransformError:
-                case Core.Program.ProgramCheck.Models.PublishErrorType.ExtraInfoNull:
-                case Core.Program.ProgramCheck.Models.PublishErrorType.WidgetEmpty:
+                case Core.Program.ProgramCheck.Models.PublishErrorType.WidgetExistEmpty:
                     ScheduleCheck_DeleteWidgetContainer(playListData, sceneUuid, errorContent);
                     break;
             }
@@ -620,7 +617,7 @@ namespace Brireria.UI.Schedule.ViewModel
 
             // Saved once after all removals. A failed save is only logged, so the in-memory change
             // stays and the check still runs.
-            if (!BLL.Program.PlayListService.Instance.UpdatePlayList(playListData))
+            if (!global::BLL.Program.PlayListService.Instance.UpdatePlayList(playListData))
             {
                 Base.Log.NLogHelper.LogInfo(Base.Log.LogModuleType.Program, "实时更新排期节目数据失败");
             }
@@ -682,7 +679,7 @@ namespace Brireria.UI.Schedule.ViewModel
 
         private void ScheduleCheck_DeletePage(PlayListData playListData, Guid sceneUuid, Core.Program.ProgramCheck.Models.ErrorContent errorContent)
         {
-            if (errorContent.PublishErrorType != Core.Program.ProgramCheck.Models.PublishErrorType.PageEmpty)
+            if (errorContent.PublishErrorType != Core.Program.ProgramCheck.Models.PublishErrorType.PageExistEmpty)
             {
                 return;
             }
@@ -698,7 +695,7 @@ namespace Brireria.UI.Schedule.ViewModel
             {
                 playListData.SceneItems.Remove(sceneData);
             }
-            if (!BLL.Program.PlayListService.Instance.UpdatePlayList(playListData))
+            if (!global::BLL.Program.PlayListService.Instance.UpdatePlayList(playListData))
             {
                 Base.Log.NLogHelper.LogInfo(Base.Log.LogModuleType.Program, "实时更新排期节目数据失败");
             }
@@ -708,9 +705,7 @@ namespace Brireria.UI.Schedule.ViewModel
 
         private void ScheduleCheck_DeleteWidgetContainer(PlayListData playListData, Guid sceneUuid, Core.Program.ProgramCheck.Models.ErrorContent errorContent)
         {
-            if (errorContent.PublishErrorType != Core.Program.ProgramCheck.Models.PublishErrorType.WidgetEmpty &&
-                errorContent.PublishErrorType != Core.Program.ProgramCheck.Models.PublishErrorType.TransformError &&
-                errorContent.PublishErrorType != Core.Program.ProgramCheck.Models.PublishErrorType.ExtraInfoNull)
+            if (errorContent.PublishErrorType != Core.Program.ProgramCheck.Models.PublishErrorType.WidgetExistEmpty)
             {
                 return;
             }
@@ -722,7 +717,7 @@ namespace Brireria.UI.Schedule.ViewModel
                 DeleteAllWidgetContainerById(playListData, sceneUuid.ToString(), widgetContainerUuid.ToString());
             }
 
-            if (!BLL.Program.PlayListService.Instance.UpdatePlayList(playListData))
+            if (!global::BLL.Program.PlayListService.Instance.UpdatePlayList(playListData))
             {
                 Base.Log.NLogHelper.LogInfo(Base.Log.LogModuleType.Program, "实时更新排期节目数据失败");
             }

@@ -7,7 +7,6 @@ using Brireria.Base.Log;
 using Brireria.Base.TrackingPoint;
 using Brireria.Base.TrackingPoint.Helper;
 using Brireria.Base.TrackingPoint.Models.Enums;
-using Brireria.Base.TrackingPoint.Models.Inputs;
 using Brireria.Base.TrackingPoint.Models.Properties;
 using Brireria.Base.Utils.Models;
 using Brireria.Bll;
@@ -23,8 +22,6 @@ using Brireria.UI.Device.ViewModel;
 using Brireria.UI.Program;
 using Brireria.UI.Program.Helper;
 using Brireria.UI.Program.View;
-using Brireria.UI.Program.View.Component;
-using Brireria.UI.Program.ViewModel.Component;
 using Brireria.UI.TaskCenter.ViewModel;
 using Brireria.UI.Schedule.View.Component;
 using Brireria.UI.Schedule.ViewModel.Component;
@@ -602,7 +599,7 @@ namespace Brireria.UI.Schedule.ViewModel
             _heavyResourcesReleased = false;
 
             //仓库物料源
-            AllPlayListDatas = NormalSingleton<PlayListService>.Instance.GetPlayListDatasByProgramType(ProgramType.Program);
+            AllPlayListDatas = NormalSingleton<PlayListService>.Instance.GetPlayListDatasByProgramType(ProgramType.Common);
             // Check results are stored on each program before sorting. SelectProgram later uses
             // them to list passing programs first.
             ProgramCheckAll(AllPlayListDatas);
@@ -647,12 +644,12 @@ namespace Brireria.UI.Schedule.ViewModel
                 if (deviceModel != null && ((playListData.Width == deviceModel.Width
                     && playListData.Height == deviceModel.Height)))
                 {
-                    playListData.GroupType = ProgramGroupEnum.Recommended;
+                    playListData.GroupType = ProgramGroupEnum.Current;
                     list1.Add(playListData);
                 }
                 else
                 {
-                    playListData.GroupType = ProgramGroupEnum.Others;
+                    playListData.GroupType = ProgramGroupEnum.Other;
                     list2.Add(playListData);
                 }
             }

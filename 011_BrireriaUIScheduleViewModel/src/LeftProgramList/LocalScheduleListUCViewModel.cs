@@ -28,7 +28,6 @@ using System.Resources;
 using Brireria.Bll.Model.Device;
 using brireria.Core.Device.Model.Device;
 using Brireria.Base.Log;
-using Brireria.Base.MessageCenter;
 using Brireria.UI.Program.ViewModel;
 using Brireria.UI.Schedule.Models;
 using Brireria.Base.TrackingPoint;
@@ -741,7 +740,7 @@ namespace Brireria.UI.Schedule.ViewModel.LeftProgramList
                     dialog.ShowDialog();
                 }
             });
-            TaskAsyncHelper.RunWithParam(job =>
+            TaskAsyncHelper.RunWithParam<ScheduleImportJobResult, object>(job =>
             {
                 var importCount = GetScheduleImportItemCount(selectedPath);
                 // Zero items, including a missing or unreadable command.json, is reported in the
@@ -790,7 +789,7 @@ namespace Brireria.UI.Schedule.ViewModel.LeftProgramList
                     {
                         updater2.ReportSingle(taskStatus, progress, (status, prog) =>
                         {
-                            if (status == ProgressStatus.Fail)
+                            if (status == ProgressStatus.Failed)
                             {
                                 // Once cancel is confirmed, failure reports are not shown, so a
                                 // cancel does not also show an import failure.
@@ -878,7 +877,7 @@ namespace Brireria.UI.Schedule.ViewModel.LeftProgramList
                         ResourceDictionaryManager.GetResource("Program_Import_SuccessTip"),
                         ResultType.Success);
                 }
-            }, shouldProcessTaskIfCanceled: false);
+            }, false);
 
             progressWindow.ShowDialog();
         }
@@ -908,7 +907,7 @@ namespace Brireria.UI.Schedule.ViewModel.LeftProgramList
                 return;
             }
 
-            if (result.Outcome == BatchImportExportOutcome.Failure)
+            if (result.Outcome == BatchImportExportOutcome.Failed)
             {
                 var failedItem = result.FailedItem;
                 ResultBox.Instance.ShowResult(
@@ -1257,7 +1256,7 @@ namespace Brireria.UI.Schedule.ViewModel.LeftProgramList
                 }
             });
 
-            TaskAsyncHelper.RunWithParam(_ =>
+            TaskAsyncHelper.RunWithParam<BatchImportExportResult, object>(_ =>
             {
                 return BatchScheduleExportBLL.Export(scheduleDatas, DeviceModel, selectedPath,
                     (completed, batchTotal, pct) => { progressUpdater.ReportBatch(completed, batchTotal, pct); },
@@ -1280,7 +1279,7 @@ namespace Brireria.UI.Schedule.ViewModel.LeftProgramList
                     return;
                 }
 
-                if (result.Outcome == BatchImportExportOutcome.Failure)
+                if (result.Outcome == BatchImportExportOutcome.Failed)
                 {
                     var failedItem = result.FailedItem;
                     ResultBox.Instance.ShowResult(
@@ -1403,7 +1402,7 @@ namespace Brireria.UI.Schedule.ViewModel.LeftProgramList
             {
                 // A failure is recorded on the operation instead of being shown here. The message
                 // is shown once, after the run, from operation.Result.
-                if (taskStatus == ProgressStatus.Fail)
+                if (taskStatus == ProgressStatus.Failed)
                 {
                     operation.TryFail(errorMsg, exportErrorCode);
                     return;
@@ -1430,17 +1429,15 @@ namespace Brireria.UI.Schedule.ViewModel.LeftProgramList
                         try
                         {
                             token.ThrowIfCancellationRequested();
-                            // throwOnCancellation makes a cancel come back as
-                            // OperationCanceledException instead of a plain false.
                             var success = ScheduleExportBLL.ExportSchedule(scheduleData, exportDevice, selectedPath, false,
-                                updateProgress: UpdateProgress, cancellationToken: token, throwOnCancellation: true,
-                                exportErrorCodeCallback: code => exportErrorCode = code);
+                                updateProgress: UpdateProgress, cancellationToken: token,
+                                onFailure: code => exportErrorCode = code);
                             operation.TryComplete(success);
                             return success;
                         }
                         catch (Exception)
                         {
-                            operation.TryFail();
+                            operation.TryFail(null);
                             throw;
                         }
                     }, cts.Token);
@@ -1451,13 +1448,13 @@ namespace Brireria.UI.Schedule.ViewModel.LeftProgramList
                     // logged as a failure.
                     if (operation.Result.Status != SingleExportStatus.Canceled)
                     {
-                        operation.TryFail();
+                        operation.TryFail(null);
                         NLogHelper.LogError(LogModuleType.ImportExport, "Single export canceled unexpectedly", ex);
                     }
                 }
                 catch (Exception ex)
                 {
-                    operation.TryFail();
+                    operation.TryFail(null);
                     NLogHelper.LogError(LogModuleType.ImportExport, "Single export failed", ex);
                 }
                 finally
@@ -1658,7 +1655,7 @@ namespace Brireria.UI.Schedule.ViewModel.LeftProgramList
                 {
                     switch (taskStatus)
                     {
-                        case ProgressStatus.Fail:
+                        case ProgressStatus.Failed:
                             if (!string.IsNullOrEmpty(errorMsg))
                             {
                                 ResultBox.Instance.ShowResult(errorMsg, ResultType.Fail);
