@@ -90,6 +90,8 @@ namespace Brireria.UI.Schedule.ViewModel
             }
 
             Draw(schedule2Playlist);
+            // 新条目在加入排期时已被选中，画出后界面才能显示该选中
+            RaisePropertyChanged(nameof(SelectedSchedule2Playlist));
             OnScheduleChanged();
         }
 
