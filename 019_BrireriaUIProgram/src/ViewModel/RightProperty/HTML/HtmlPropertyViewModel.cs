@@ -3,6 +3,7 @@ using Brireria.Base.Log;
 using Brireria.Base.Utils.Helper;
 using Brireria.Base.Utils.Models;
 using Brireria.Core.Program.Models.Enums;
+using Brireria.Core.Program.Models.JsonModel.HtmlMedia;
 using Brireria.Core.Program.Model.Data;
 using Brireria.UI.Common.View;
 using Brireria.UI.Program.qt;
