@@ -1,12 +1,12 @@
 using Brireria.Base.Log;
 using Brireria.Base.Utils.Helper;
 using Brireria.Core.Program.Helper;
+using Config;
 using Brireria.Core.Program.Model.Data;
 using Brireria.UI.Program.qt;
 using Brireria.UI.Program.qt.widgets;
 using System;
 using System.IO;
-using Brireria.Config;
 
 namespace Brireria.UI.Program.Helper;
 

@@ -1,38 +1,14 @@
-using Base.Utils;
-using Bll.Ftp;
 using global::Base.MessageCenter;
 using Microsoft.Practices.Composite.Presentation.Commands;
 using Brireria.Base.Log;
 using Brireria.Base.Utils.Helper;
 using Brireria.Bll.Model.Device;
-using Brireria.Bll.Service;
-using Brireria.Bll.UI.Common.Enum;
-using Brireria.Core.Program.Data;
-using Brireria.Core.Program.Manager;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models.Enums;
 using Brireria.Core.Program.Models.JsonModel;
-using Brireria.Core.Program.Models.JsonModel.Audio;
-using Brireria.Core.Program.Models.JsonModel.ClockDate;
 using Brireria.Core.Program.Models.JsonModel.ColorfulText;
-using Brireria.Core.Program.Models.JsonModel.Counting;
-using Brireria.Core.Program.Models.JsonModel.Flash;
-using Brireria.Core.Program.Models.JsonModel.Gif;
-using Brireria.Core.Program.Models.JsonModel.Ktv;
-using Brireria.Core.Program.Models.JsonModel.Management;
-using Brireria.Core.Program.Models.JsonModel.Music;
 using Brireria.Core.Program.Models.JsonModel.Office;
-using Brireria.Core.Program.Models.JsonModel.Pic;
-using Brireria.Core.Program.Models.JsonModel.Ppt;
 using Brireria.Core.Program.Models.JsonModel.RichText;
-using Brireria.Core.Program.Models.JsonModel.Scrawl;
-using Brireria.Core.Program.Models.JsonModel.Video;
-using Brireria.Core.Program.Models.JsonModel.Weather;
-using Brireria.Core.Program.Models.JsonModel.WebPage;
-using Brireria.Core.Program.Models.Template;
-using Brireria.Core.Program.Properties;
-using Brireria.UI.Common.Model.Common;
-using Brireria.UI.Common.Util;
 using Brireria.UI.Common.View;
 using Brireria.UI.Common.ViewModel;
 using Brireria.UI.Program.AiBeautify.Editor;
@@ -40,10 +16,7 @@ using Brireria.UI.Program.Helper;
 using Brireria.UI.Program.Interfaces;
 using Brireria.UI.Program.qt;
 using Brireria.UI.Program.qt.widgets;
-using Brireria.UI.Program.View.NavigationView;
 using Brireria.UI.Program.View.RightProperty;
-using Brireria.UI.Program.View.sceneview;
-using Brireria.UI.Program.Widget.YearCalendar;
 using brireria.Core.Device.Model.Device;
 using System;
 using System.Collections.Generic;
@@ -52,9 +25,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using PageContent = Brireria.Core.Program.Model.Data.PageContent;
-using WidgetContainerContent = Brireria.Core.Program.Model.Data.WidgetContainerContent;
-using PptMediaInfo = Brireria.Core.Program.Models.JsonModel.Ppt.PptMediaInfo;
 using DeviceModel = brireria.Core.Device.Model.Device.DeviceModel;
 using Utils = Brireria.Core.Program.Utils;
 
@@ -62,90 +32,11 @@ namespace Brireria.UI.Program.ViewModel
 {
     public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayListCanvasHost, IAiOverlayHost, IAiBeautifyPageDurationSource
     {
-        private DeviceModel _deviceModel;
-        protected DeviceModel DeviceModel => _deviceModel;
-        
-        /// <summary>
-        /// Receives the selected page's container list, or null when no scene is selected.
-        /// </summary>
-        public Action<ObservableCollection<WidgetContainerData>> OnWidgetChangedCallback { get; set; }
-
-        /// <summary>
-        /// 清空是否是可用
-        /// </summary>
-        public bool ClearIsEnabled
-        {
-            get
-            {
-                // False with no selected page or no containers. Add and delete raise this property
-                // themselves after changing the containers.
-                if (SelectedSceneListItem?.Page == null)
-                    return false;
-                
-                var widgets = SelectedSceneListItem.Page.WidgetContainers;
-                return widgets != null && widgets.Count > 0;
-            }
-        }
-
-        /// <summary>
-        /// 是否JT板卡节目
-        /// </summary>
-        public bool IsJtProgram { get; set; } = false;
-
-        /// <summary>
-        /// 节目类型
-        /// </summary>
-        public ProgramType ProgramType { get; set; } = ProgramType.UEDP;
-        
-        /// <summary>
-        /// 是否支持页面按时长播放
-        /// </summary>
-        public bool IsSupportPageDuration { get; set; } = false;
-
         private PlayListData playListModel;
 
         private WidgetContainerData containerSelected;
 
         private SceneData _selectedSceneListItem;
-        
-        /// <summary>
-        /// 播放表数据模型
-        /// </summary>
-        public PlayListData PlayListModel
-        {
-            get { return playListModel; }
-            set { playListModel = value; }
-        }
-
-        /// <summary>
-        /// 选中的框
-        /// </summary>
-        public WidgetContainerData ContainerSelected
-        {
-            get { return containerSelected; }
-            set { containerSelected = value; }
-        }
-
-        /// <summary>
-        /// 场景播放表
-        /// </summary>
-        public SceneData SelectedSceneListItem
-        {
-            get { return _selectedSceneListItem; }
-            set { _selectedSceneListItem = value; }
-        }
-
-        /// <summary>
-        /// 当前选中的组件
-        /// </summary>
-        public WidgetData SelectedWidgetItem { get; set; }
-
-        /// <summary>
-        /// 当前控件
-        /// </summary>
-        public UserControl CurrentControl { get; set; }
-
-        public Action<WidgetData> OnSelectWidgetChanged { get; set; }
 
         /// <summary>
         /// 选择组件发生变化

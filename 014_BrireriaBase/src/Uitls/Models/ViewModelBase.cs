@@ -26,6 +26,25 @@ public class ViewModelBase : INotifyPropertyChanged
     }
 
     /// <summary>
+    /// 设置字段值；值未变化时返回 false。raiseChanged 为 false 时只赋值，不发通知
+    /// </summary>
+    protected bool SetProperty<T>(ref T field, T value, bool raiseChanged, [CallerMemberName] string propertyName = null)
+    {
+        if (EqualityComparer<T>.Default.Equals(field, value))
+        {
+            return false;
+        }
+
+        field = value;
+        if (raiseChanged)
+        {
+            RaisePropertyChanged(propertyName);
+        }
+
+        return true;
+    }
+
+    /// <summary>
     /// 通知属性变更
     /// </summary>
     public void RaisePropertyChanged([CallerMemberName] string propertyName = null)
