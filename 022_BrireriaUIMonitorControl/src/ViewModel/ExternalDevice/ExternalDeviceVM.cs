@@ -10,7 +10,6 @@ using Brireria.Base.Utils;
 using Brireria.Base.Utils.Helper;
 using Brireria.Bll.Device.Control;
 using Brireria.Bll.Model.Device;
-using Brireria.Core.Device.Command;
 using Brireria.Core.Device.Control.ExternalDevice.Model;
 using Brireria.Core.Device.Control.Power.Model;
 using Brireria.Core.Device.Control.TimeManager.Model;
@@ -21,14 +20,12 @@ using Brireria.Core.Device.WebSocketChannel.Model.Peripheral;
 using Brireria.Core.Program.Models.JsonModel;
 using Brireria.UI.Common.Component;
 using Brireria.UI.Common.Component.Controls;
-using Brireria.UI.Common.Converters;
 using Brireria.UI.Common.Enum;
 using Brireria.UI.Common.View;
 using Brireria.UI.Common.ViewModel;
 using Brireria.UI.Device.ViewModel;
 using Brireria.UI.MonitorControl.Helper;
 using Brireria.UI.MonitorControl.Models;
-using Brireria.UI.MonitorControl.Resources.GeneralSetting.Models;
 using Brireria.UI.MonitorControl.ViewModel.Home;
 using System;
 using System.Collections.Generic;
@@ -286,7 +283,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.ExternalDevice
         /// <summary>
         /// 语言切换后刷新文本并重新回读
         /// </summary>
-        private async void LanguageChanged(object sender, LanguageType e)
+        private async void LanguageChanged(object sender, Config.Models.LanguageType e)
         {
             RfExpandedString = _isRfExpandedRecord ? ResourceDictionaryManager.GetResource("External_RFConnect_Connected") : ResourceDictionaryManager.GetResource("External_RFConnect_DisConnected");
             ReceiveTypeList = new ObservableCollection<MemberValue>()
