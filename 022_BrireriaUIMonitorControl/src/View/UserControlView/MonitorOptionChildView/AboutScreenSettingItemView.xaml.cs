@@ -1,5 +1,4 @@
 using Brireria.Base.Utils.Helper;
-using Brireria.UI.ModelMapping.Manager;
 using Brireria.UI.MonitorControl.Helper;
 using Brireria.UI.MonitorControl.ViewModel.Home.SettingItem;
 using System.Windows;
