@@ -1,4 +1,5 @@
 using Config;
+using Config.Models;
 using Brireria.Base.Log;
 using Brireria.Base.Uitls.Models;
 using Brireria.Base.Utils.Helper;
@@ -6,8 +7,6 @@ using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models.Enums;
 using Brireria.Core.Program.Models.JsonModel;
 using Brireria.Core.Program.Models.JsonModel.RSS;
-using Brireria.Core.Program.Models.JsonModel.Shapes;
-using Brireria.UI.Program.ViewModel.RightProperty.Common;
 using Brireria.UI.Program.qt;
 using Brireria.UI.Program.qt.widgets;
 using Microsoft.Practices.Composite.Presentation.Commands;
@@ -173,7 +172,7 @@ public class RssPropertyViewModel : WidgetPropertyBaseViewModel
                 case nameof(IsScroll):
                     if (!IsScroll)
                         return;
-                    RssMediaInfoData.DisplayStyle.Type = SwitchingType.Scroll;
+                    RssMediaInfoData.DisplayStyle.Type = SwitchingType.SCROLL;
                     // When switching to scroll with nothing selected, the first scroll type is
                     // chosen. CONTINUOUS is used if the list is empty. Enum.Parse throws when
                     // Svalue is not a MoveType name; the catch below logs the error and the save

@@ -3,7 +3,6 @@ using Microsoft.Practices.Composite.Presentation.Commands;
 using Brireria.Base.Log;
 using Brireria.Base.Utils.Helper;
 using Brireria.Base.Utils.Models;
-using Brireria.Core.Program.Constants;
 using Brireria.Core.Program.MediaTransform;
 using Brireria.Core.Program.Models.Enums;
 using Brireria.Core.Program.Model.Data;
@@ -88,7 +87,7 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Image
                 return;
             }
 
-            var view = new ReplaceWindow(MediaTypeEnum.Picture, SelectWidget, null, () =>
+            var view = new ReplaceWindow(MediaTypeEnum.PICTURE, SelectWidget, null, () =>
             {
                 ProgramCheckAction?.Invoke();
             });
@@ -233,7 +232,7 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Image
             catch (Exception ex)
             {
                 ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("Program_MediaEdit_ApplyFailed"), ResultType.Error, 3);
-                NLogHelper.LogError($"[MediaTransform] fail op={op}", ex, "RunImageEditAsync");
+                NLogHelper.LogError(LogModuleType.Default, $"[MediaTransform] fail op={op}", ex, "RunImageEditAsync");
             }
             finally
             {

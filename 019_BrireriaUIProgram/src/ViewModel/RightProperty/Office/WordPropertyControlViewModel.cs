@@ -7,18 +7,12 @@ using Microsoft.Practices.Composite.Presentation.Commands;
 using Brireria.Base.Log;
 using Brireria.Base.Utils.Helper.Office;
 using brireria.Core.Device.Model.Device;
-using Brireria.Core.Program.Helper.Util;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models.JsonModel.Office;
-using Brireria.Core.Program.ViewModel.Controls;
-using Brireria.Core.Utils;
 using Brireria.UI.Common.Helper;
-using Brireria.UI.Cwidget.ViewModels.Controls;
-using Brireria.UI.Program.Controls.Splash.LoadWindow;
 using Brireria.UI.Program.Helper;
 using Brireria.UI.Program.qt;
 using Brireria.UI.Program.qt.widgets;
-using Brireria.UI.Program.TipMessage;
 
 namespace Brireria.UI.Program.ViewModel.RightProperty.Office
 {
@@ -244,7 +238,7 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Office
                 // This flag is cleared on every load and every speed change, so a stored Speed is
                 // always paired with SpeedByPixelEnable false.
                 OfficeData.ScrollAttributes.Effect.SpeedByPixelEnable = false;
-                IsCheckedPlayTypeScroll = OfficeData.Type == Brireria.Core.Program.Models.Enums.SwitchingType.Scroll;
+                IsCheckedPlayTypeScroll = OfficeData.Type == Brireria.Core.Program.Models.Enums.SwitchingType.SCROLL;
                 SpeedStep = OfficeData.ScrollAttributes.Effect.Speed;
             }
 
@@ -333,7 +327,7 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Office
                         // is left as it was.
                         UpdateWidgetDuration();
                         preview?.SetWidgetPageDuration((int)OfficeData.OnePageDuration);
-                        if (OfficeData.Type != Brireria.Core.Program.Models.Enums.SwitchingType.Scroll && preview != null)
+                        if (OfficeData.Type != Brireria.Core.Program.Models.Enums.SwitchingType.SCROLL && preview != null)
                         {
                             preview.SetWidgetDuration(SelectWidget.Duration);
                         }
@@ -343,7 +337,7 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Office
                 case nameof(IsCheckedPlayTypeScroll):
                     if (OfficeData != null && SelectWidget != null)
                     {
-                        OfficeData.Type = IsCheckedPlayTypeScroll ? Brireria.Core.Program.Models.Enums.SwitchingType.Scroll : Brireria.Core.Program.Models.Enums.SwitchingType.Page;
+                        OfficeData.Type = IsCheckedPlayTypeScroll ? Brireria.Core.Program.Models.Enums.SwitchingType.SCROLL : Brireria.Core.Program.Models.Enums.SwitchingType.PAGE_SWITCH;
                         preview?.SetDisplayType(OfficeData.Type);
 
                         // Both branches push Duration so the preview matches the new type; only
@@ -426,7 +420,7 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Office
             }
             // Scroll playback keeps the Duration already set, since its total time is not
             // page-based.
-            if (OfficeData.Type == Brireria.Core.Program.Models.Enums.SwitchingType.Scroll)
+            if (OfficeData.Type == Brireria.Core.Program.Models.Enums.SwitchingType.SCROLL)
             {
                 return;
             }
