@@ -1,5 +1,6 @@
 using Base.MessageCenter;
 using Config;
+using Config.Models;
 using Microsoft.Practices.Composite.Presentation.Commands;
 using brireria.Core.Device.Control.Auth;
 using brireria.Core.Device.Model.Device;
@@ -33,6 +34,7 @@ namespace Brireria.UI.Device.ViewModel
         /// </summary>
         private int _loginAttemptVersion;
         private bool _isAutoLogining;
+        private TreeItemModel _lastSelectedModel;
 
         public LoginPageViewModel() : base(false)
         {
@@ -68,6 +70,7 @@ namespace Brireria.UI.Device.ViewModel
         /// </summary>
         protected override void OnTreeItemSelectChanged(TreeItemModel model)
         {
+            _lastSelectedModel = model;
             // A selection that is not a device also counts as a change. The reset bumps the
             // attempt counter, so a login still running for the old device cannot update this
             // page.

@@ -1,4 +1,5 @@
 using Config;
+using Config.Models;
 using Brireria.Base.Log;
 using Brireria.Base.Utils.Helper;
 using Brireria.Bll.Model.Device;

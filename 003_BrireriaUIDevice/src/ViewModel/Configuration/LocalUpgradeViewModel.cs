@@ -1,8 +1,10 @@
 using System.Collections.Concurrent;
+using System.IO;
 using System.IO.Compression;
 using System.Windows;
 using Base.MessageCenter;
 using Config;
+using Config.Models;
 using Newtonsoft.Json;
 using Brireria.Base.FrameRouter.ViewModel;
 using Brireria.Base.Log;
@@ -41,7 +43,7 @@ public sealed class LocalUpgradeViewModel : ViewModelBase, IUpgradeListHost, IRo
 
     private readonly Dictionary<string, SettingsOperationType> _upgradeTrackingTypeBySn = new();
 
-    public LocalUpgradeViewModel(UpgradeMethodType mode = UpgradeMethodType.Upgrade)
+    public LocalUpgradeViewModel(UpgradeMethodType mode = UpgradeMethodType.LocalUpgrade)
     {
         Mode = mode;
         NLogHelper.LogInfo(LogModuleType.UI, $"LocalUpgradeViewModel 构造 mode={mode}");
@@ -50,17 +52,17 @@ public sealed class LocalUpgradeViewModel : ViewModelBase, IUpgradeListHost, IRo
         SyncListModeHints();
 
         PackagePanelVm = new UpgradePackagePanelViewModel(
-            onImport: ImportPackageAsync,
-            onSelectPackage: id =>
+            onUploadPath: ImportPackageAsync,
+            onPackageSelected: id =>
             {
                 UpgradeService.Instance.SelectPackage(id);
                 SyncPackageHeader();
                 // 点卡片切换包：只重算选中包
                 FireAndForgetRefresh();
             },
-            onDeleted: (packageId, deletedWasSelected) =>
+            onPackageDeleted: (packageId, deletedWasSelected) =>
             {
-                PackagePanelVm?.SyncFromService(Mode, forceLocal: true);
+                PackagePanelVm?.SyncFromService(Mode, autoSelect: true);
                 SyncPackageHeader();
                 // A rematch is needed only when the removed package was the selected one.
                 if (deletedWasSelected)
@@ -103,7 +105,7 @@ public sealed class LocalUpgradeViewModel : ViewModelBase, IUpgradeListHost, IRo
         SyncListModeHints();
         UpgradeService.Instance.RefreshUpgradeCount = _refreshCountsCallback;
 
-        PackagePanelVm.SyncFromService(Mode, forceLocal: true);
+        PackagePanelVm.SyncFromService(Mode, autoSelect: true);
         SyncPackageHeader();
 
         // Device snapshots of every local package are synced, not only the selected one's.
@@ -156,7 +158,7 @@ public sealed class LocalUpgradeViewModel : ViewModelBase, IUpgradeListHost, IRo
     public void ApplyMode(UpgradeMethodType mode)
     {
         // Only Upgrade and Degrade are accepted here.
-        if (mode is not (UpgradeMethodType.Upgrade or UpgradeMethodType.Degrade))
+        if (mode is not (UpgradeMethodType.LocalUpgrade or UpgradeMethodType.LocalDegrade))
             throw new ArgumentOutOfRangeException(nameof(mode));
         // Reapplying the current mode is a no-op, so the bound list and selection survive.
         if (Mode == mode) return;
@@ -169,7 +171,7 @@ public sealed class LocalUpgradeViewModel : ViewModelBase, IUpgradeListHost, IRo
         SyncListModeHints();
 
         // 包池与 service 按 mode 隔离：只展示当前 mode 的包，不去别的池子拽包
-        PackagePanelVm.SyncFromService(mode, forceLocal: false);
+        PackagePanelVm.SyncFromService(mode, autoSelect: false);
         SyncPackageHeader();
 
         ListVm.BindDevices([]);
@@ -180,7 +182,7 @@ public sealed class LocalUpgradeViewModel : ViewModelBase, IUpgradeListHost, IRo
     /// </summary>
     private void SyncListModeHints()
     {
-        var degrade = Mode == UpgradeMethodType.Degrade;
+        var degrade = Mode == UpgradeMethodType.LocalDegrade;
         ListVm.IsShowDegradeToolTip = degrade;
         ListVm.UpgradeSuccessText = Res.GetResource(degrade ? "Text_Degrade_Success" : "Upgrade_SuccessText");
     }
@@ -192,7 +194,7 @@ public sealed class LocalUpgradeViewModel : ViewModelBase, IUpgradeListHost, IRo
     {
         UpgradeService.Instance.ClearTabSelectionAndIdleLists(Mode);// 先清理当前选中包和非执行列表
 
-        PackagePanelVm.SyncFromService(Mode, forceLocal: false);//再把UI从service重新获取一次
+        PackagePanelVm.SyncFromService(Mode, autoSelect: false);//再把UI从service重新获取一次
         SyncPackageHeader();
 
         ListVm.BindDevices([]);
@@ -218,7 +220,7 @@ public sealed class LocalUpgradeViewModel : ViewModelBase, IUpgradeListHost, IRo
         var fileName = Path.GetFileName(path);
         var session = UpgradeService.Instance.AddLocalPackage(path, fileName, pkgInfo, Mode);
         // This counts devices already past NotStarted and is used only for the log line.
-        var keepInTask = session.Devices.Count(d => d.UpgradeState != UpgradeState.NotStarted);
+        var keepInTask = session.Devices.Count(d => d.UpgradeState != UpgradeState.NotStart);
 
         var packageId = session.PackageId;
         // The generation is bumped before waiting on cancellation and the gate, so any Import or
@@ -243,7 +245,7 @@ public sealed class LocalUpgradeViewModel : ViewModelBase, IUpgradeListHost, IRo
             _matchCts = new CancellationTokenSource();
             var matchCt = _matchCts.Token;
 
-            PackagePanelVm.SyncFromService(Mode, forceLocal: true);
+            PackagePanelVm.SyncFromService(Mode, autoSelect: true);
             SyncPackageHeader();
             ListVm.BindDevices(session.Devices);
             ListVm.ContentShowType = UpgradeContentShowType.Loading;
@@ -269,7 +271,7 @@ public sealed class LocalUpgradeViewModel : ViewModelBase, IUpgradeListHost, IRo
             session.Devices.Clear();
             session.Devices.AddRange(merged);
 
-            PackagePanelVm.SyncFromService(Mode, forceLocal: true);
+            PackagePanelVm.SyncFromService(Mode, autoSelect: true);
             SyncPackageHeader();
             ListVm.BindDevices(session.Devices);
             ListVm.ContentShowType = merged.Count > 0 ? UpgradeContentShowType.None : UpgradeContentShowType.NoDevice;
@@ -488,16 +490,12 @@ public sealed class LocalUpgradeViewModel : ViewModelBase, IUpgradeListHost, IRo
                 if (ct.IsCancellationRequested)
                     return;
 
-                // Any other result, including Inability, leaves the device out of the fresh list.
+                // Any other result, including None, leaves the device out of the fresh list.
                 switch (result)
                 {
-                    case CheckIsCanUpgradeResult.CanUpgrade:
-                    case CheckIsCanUpgradeResult.CanUpgradeWithTransition:
-                    case CheckIsCanUpgradeResult.Force:
-                    case CheckIsCanUpgradeResult.Testing:
+                    case CheckIsCanUpgradeResult.Can:
                         fresh.Add(new UpgradeDeviceModel(item, new UpgradePackageInfo(upgradePackage))
                         {
-                            IsNeedUpgradeTransitionalVersion = result == CheckIsCanUpgradeResult.CanUpgradeWithTransition,
                             CheckIsCanUpgradeResult = result
                         });
                         break;
@@ -522,7 +520,7 @@ public sealed class LocalUpgradeViewModel : ViewModelBase, IUpgradeListHost, IRo
     private Task<CheckIsCanUpgradeResult> CheckDeviceCanUsePackageAsync(
         DeviceModel item, PkgVersionInfoModel pkgInfo)
     {
-        if (Mode == UpgradeMethodType.Upgrade)
+        if (Mode == UpgradeMethodType.LocalUpgrade)
         {
             var upgradeExec = new UpgradeExecuter(item, null);
             return upgradeExec.CheckIsCanUpgrade(
@@ -532,15 +530,15 @@ public sealed class LocalUpgradeViewModel : ViewModelBase, IUpgradeListHost, IRo
                 pkgInfo.CommonSupportProducts);
         }
 
-        if (Mode == UpgradeMethodType.Degrade)
+        if (Mode == UpgradeMethodType.LocalDegrade)
         {
             var degradeExec = new DegradeExecuter(item, null);
             return degradeExec.CheckIsCanDegrade(pkgInfo.Content, pkgInfo.CommonSupportProducts);
         }
 
-        // Any other mode yields Inability, which matching drops.
+        // Any other mode yields None, which matching drops.
         NLogHelper.LogError(LogModuleType.UI, $"CheckDeviceCanUsePackage 错误 mode={Mode} sn={item.Sn}");
-        return Task.FromResult(CheckIsCanUpgradeResult.Inability);
+        return Task.FromResult(CheckIsCanUpgradeResult.None);
     }
 
     private void RecordTrackingAndUpgrade(string sn, string? pkgId)
@@ -550,8 +548,8 @@ public sealed class LocalUpgradeViewModel : ViewModelBase, IUpgradeListHost, IRo
         // is recorded as an upgrade.
         _upgradeTrackingTypeBySn[sn] = Mode switch
         {
-            UpgradeMethodType.Upgrade => SettingsOperationType.DeviceUpgrade,
-            UpgradeMethodType.Degrade => SettingsOperationType.DeviceDowngrade,
+            UpgradeMethodType.LocalUpgrade => SettingsOperationType.DeviceUpgrade,
+            UpgradeMethodType.LocalDegrade => SettingsOperationType.DeviceDowngrade,
             _ => SettingsOperationType.DeviceUpgrade
         };
 
@@ -658,7 +656,7 @@ public sealed class LocalUpgradeViewModel : ViewModelBase, IUpgradeListHost, IRo
             return;
 
         // 仅升级成功才发埋点
-        if (item.UpgradeState != UpgradeState.Success)
+        if (item.UpgradeState != UpgradeState.UpgradeSuccessed)
             return;
 
         // With no stored entry, the type falls back to DeviceUpgrade. The entry is removed after

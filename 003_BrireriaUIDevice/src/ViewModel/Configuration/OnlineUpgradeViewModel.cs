@@ -10,6 +10,7 @@ using Brireria.Base.TrackingPoint.Models.Enums;
 using Brireria.Base.Uitls.Models;
 using Brireria.Bll.Device.Maintenance;
 using Config;
+using Config.Models;
 using Brireria.Base.TrackingPoint.Helper;
 using Brireria.Base.Log;
 using Brireria.Base.Utils.Helper;
@@ -320,8 +321,8 @@ public sealed class OnlineUpgradeViewModel : ViewModelBase, IUpgradeListHost, IR
 
         // Confirm is enabled only for these two states and only while the device is online.
         dialog.ConfirmButton.IsEnabled =
-            (upgradeDevice.UpgradeState == UpgradeState.UpgradableNotQualified
-             || upgradeDevice.UpgradeState == UpgradeState.AfterTheDeviceStart)
+            (upgradeDevice.UpgradeState == UpgradeState.NotStart
+             || upgradeDevice.UpgradeState == UpgradeState.UpgradeFailed)
             && upgradeDevice.Status == DeviceStatus.Online;
 
         // Confirm goes through UpgradeOne so the tracking type is recorded as well.
@@ -440,7 +441,7 @@ public sealed class OnlineUpgradeViewModel : ViewModelBase, IUpgradeListHost, IR
 
         // Tracking fires only on install success. The entry is removed afterwards, so a later
         // success with no new upgrade request falls back to DeviceUpgrade.
-        if (d.UpgradeState is not (UpgradeState.TerminalUpgradePackageInstallSuccess /* 终端升级包安装成功 */))
+        if (d.UpgradeState is not (UpgradeState.UpgradeSuccessed /* 终端升级包安装成功 */))
             return;
 
         var type = _upgradeTrackingTypeBySn.TryGetValue(sn, out var t) ? t : SettingsOperationType.DeviceUpgrade;

@@ -4,8 +4,6 @@ using Brireria.Base.Utils.Helper;
 using Brireria.Bll.Model.Upgrade;
 using brireria.Core.Device.Model.Device;
 using Brireria.Base.Log;
-using Brireria.Base.Main;
-using Brireria.UI.Common.Command;
 using Brireria.UI.Common.View;
 using Brireria.UI.Common.Enum;
 using Brireria.UI.Device.Models.Upgrade;
@@ -228,7 +226,7 @@ namespace Brireria.UI.Device.ViewModel.Configuration
             // devices and 4 matching the search, UpgradeTotalCount is 4.
             var visible = Devices.Where(x => x.IsVisibility).ToList();
             UpgradeTotalCount = visible.Count;
-            UpgradeSuccessCount = visible.Count(x => x.UpgradeState == UpgradeState.UpgradeSuccess);
+            UpgradeSuccessCount = visible.Count(x => x.UpgradeState == UpgradeState.UpgradeSuccessed);
             UpgradeFailedCount = visible.Count(x => x.UpgradeState == UpgradeState.UpgradeFailed);
             UpgradingCount = visible.Count(x => x.UpgradeState.IsUpgrading());
             WaitingStartCount = visible.Count(x => x.UpgradeState == UpgradeState.NotStart);
@@ -242,7 +240,7 @@ namespace Brireria.UI.Device.ViewModel.Configuration
             // UpgradeSuccess, so a succeeded device cannot be upgraded again.
             if (d.Status != DeviceStatus.Online) return false;
             if (d.UpgradeState.IsUpgrading()) return false;
-            return d.UpgradeState != UpgradeState.UpgradeSuccess;
+            return d.UpgradeState != UpgradeState.UpgradeSuccessed;
         }
 
         /// <summary>应用搜索过滤</summary>

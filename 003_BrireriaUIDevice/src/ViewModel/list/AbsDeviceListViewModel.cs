@@ -1,5 +1,6 @@
 using Base.MessageCenter;
 using Config;
+using Config.Models;
 using GongSolutions.Wpf.DragDrop;
 using Microsoft.Practices.Composite.Presentation.Commands;
 using Brireria.Base.Log;
@@ -9,7 +10,6 @@ using Brireria.Base.TrackingPoint.Helper;
 using Brireria.Base.TrackingPoint.Models.Enums;
 using Brireria.Base.Utils.Helper;
 using Brireria.Bll.Device;
-using Brireria.Bll.Device.Extensions;
 using Brireria.Bll.Device.Log;
 using Brireria.Bll.Model.Device;
 using Brireria.UI.Common.Component.Menus;
@@ -31,7 +31,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
-using ControlFrameWork;
 using static Brireria.Base.Utils.Helper.ResourceDictionaryManager;
 
 namespace Brireria.UI.Device.ViewModel.List
@@ -895,24 +894,24 @@ namespace Brireria.UI.Device.ViewModel.List
             // The menu is rebuilt on every call. The literal strings are used when GetResource
             // returns null.
             ContextMenu helpItems = new ContextMenu { Style = ResourceDictionaryManager.GetResourceObj<Style>("DefaultContextMenu") };
-            helpItems.BorderBrush = GetResourceObj<Brush>("DefaultBorderBrush");
+            helpItems.BorderBrush = ResourceDictionaryManager.GetResourceObj<Brush>("DefaultBorderBrush");
             // 修改密码
-            TopMenuItem changePwdMenu = CreateTopMenuItem(GetResource("Text_Device_ChangePassword") ?? "修改密码", BatchChangePasswordCommand, null, "RightItemChangePwdDrawingImage", "TextColor1");
+            TopMenuItem changePwdMenu = CreateTopMenuItem(ResourceDictionaryManager.GetResource("Text_Device_ChangePassword") ?? "修改密码", BatchChangePasswordCommand, null, "RightItemChangePwdDrawingImage", "TextColor1");
             helpItems.Items.Add(changePwdMenu);
 
             // 退出登录
-            TopMenuItem logoutMenu = CreateTopMenuItem(GetResource("Device_RightItemLoginOut") ?? "退出登录", BatchLogoutCommand, null, "RightItemLoginOutDrawingImage", "TextColor1");
+            TopMenuItem logoutMenu = CreateTopMenuItem(ResourceDictionaryManager.GetResource("Device_RightItemLoginOut") ?? "退出登录", BatchLogoutCommand, null, "RightItemLoginOutDrawingImage", "TextColor1");
             helpItems.Items.Add(logoutMenu);
             Separator separator = new Separator
             {
                 Margin = new Thickness(-30, 4, 0, 4),
-                Background = GetResourceObj<Brush>("DefaultBorderBrush")
+                Background = ResourceDictionaryManager.GetResourceObj<Brush>("DefaultBorderBrush")
             };
             helpItems.Items.Add(separator);
 
             {
                 // 删除
-                TopMenuItem deleteMenu = CreateTopMenuItem(GetResource("Device_RightItemDelete") ?? "删除", BatchDeleteOfflineCommand, null, "RightItemDeleteDrawingImage", "TextColor1");
+                TopMenuItem deleteMenu = CreateTopMenuItem(ResourceDictionaryManager.GetResource("Device_RightItemDelete") ?? "删除", BatchDeleteOfflineCommand, null, "RightItemDeleteDrawingImage", "TextColor1");
                 helpItems.Items.Add(deleteMenu);
             }
 
@@ -937,7 +936,7 @@ namespace Brireria.UI.Device.ViewModel.List
             var _loginedDevices = selectedDevices.Where(d => d.DeviceModel?.Status == DeviceStatus.LoginOk).ToList();
             if (_loginedDevices.Count == 0)
             {
-                ResultBox.Instance.ShowResult(GetResource("Device_BatchNotHasLogined"), ResultType.Warning, 3, null);
+                ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("Device_BatchNotHasLogined"), ResultType.Warning, 3, null);
                 return;
             }
 
@@ -985,7 +984,7 @@ namespace Brireria.UI.Device.ViewModel.List
             var _loginedDevices = selectedDevices.Where(d => d.DeviceModel?.Status == DeviceStatus.LoginOk).ToList();
             if (_loginedDevices.Count == 0)
             {
-                ResultBox.Instance.ShowResult(GetResource("Device_BatchNotHasLogined"), ResultType.Warning, 3, null);
+                ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("Device_BatchNotHasLogined"), ResultType.Warning, 3, null);
                 return;
             }
             var dialog = new DialogWindow(true);
@@ -1555,7 +1554,7 @@ namespace Brireria.UI.Device.ViewModel.List
         protected override void OnTreeItemSelectChanged(TreeItemModel model)
         {
             // 当选中项发生变化时，更新设备日志的设备模型
-            LogService.Instance.SetDeviceModel(model);
+            LogService.Instance.SetDeviceModel((model as TreeDeviceItemModel)?.DeviceModel);
         }
 
         /// <summary>
