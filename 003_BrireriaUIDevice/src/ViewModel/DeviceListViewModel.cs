@@ -5,6 +5,7 @@ using Brireria.Base.Utils.Helper;
 using Brireria.Bll.Device;
 using Brireria.Bll.Model.Device;
 using Config;
+using Config.Models;
 using Microsoft.Practices.Composite.Presentation.Commands;
 using brireria.Core.Device;
 using brireria.Core.Device.Model.Device;
@@ -12,11 +13,9 @@ using Brireria.Base.FrameRouter.Service;
 using Brireria.UI.Common.Component;
 using Brireria.UI.Common.Component.Menus;
 using Brireria.UI.Common.Enum;
-using Brireria.UI.Common.Model;
 using Brireria.UI.Common.View;
 using Brireria.UI.Device.View;
 using Brireria.UI.Device.ViewModel.List;
-using Brireria.UI.RealTimeDebug.View.OnlineScreen;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -149,7 +148,7 @@ namespace Brireria.UI.Device.ViewModel
 
         private void NotifyUdpPortInUseAndTryRestore()
         {
-            var dialog = new DialogWindow(isDarkAdaptive: true);
+            var dialog = new DialogWindow(true);
             var vm = dialog.DataContext as DialogBoxViewModel;
             // If the dialog's DataContext is not a DialogBoxViewModel, no warning is shown, and
             // the caller still starts the search.
@@ -344,7 +343,7 @@ namespace Brireria.UI.Device.ViewModel
             NLogHelper.LogDebug("调试窗口,右键启动获取窗口");
             // When no main router exists, nothing happens. The flag asks the log view to open on
             // its log-file tab.
-            RouterManager.Instance.MainBasePageRouter?.NavigateTo(MainBasePageRouterName.LogFileView, new Dictionary<string, object>() { { "ResetToLogFileTab", true } }, null);
+            RouterManager.Instance.MainBasePageRouter?.NavigateTo(MainBasePageRouterName.LogFileView, new Dictionary<string, object>() { { "ResetToLogFileTab", true } });
         }
 
         /// <summary>
@@ -384,7 +383,7 @@ namespace Brireria.UI.Device.ViewModel
         /// <param name="device"></param>
         private void OnDeviceLoginOutCommand(DeviceModel device)
         {
-            var dialog = new DialogWindow(isDarkAdaptive: true);
+            var dialog = new DialogWindow(true);
             var viewModel = (DialogBoxViewModel)dialog.DataContext;
             viewModel.SetDialogType(DialogType.OkCancel);
             viewModel.Content = ResourceDictionaryManager.GetResource("Device_RightItemLoginOutTipTitle");

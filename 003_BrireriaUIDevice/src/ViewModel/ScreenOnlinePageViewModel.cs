@@ -9,16 +9,10 @@ using Microsoft.Practices.Composite.Presentation.Commands;
 using brireria.Core.Device;
 using brireria.Core.Device.Model.Device;
 using Brireria.Base.Log;
-using Brireria.Base.Ioc;
-using Brireria.Base.TaskCenter;
-using Brireria.Base.TaskCenter.TaskManage;
 using Brireria.Base.Threading;
 using Brireria.Base.TrackingPoint;
 using Brireria.Base.TrackingPoint.Helper;
-using Brireria.Base.Uitls.Enum;
 using Brireria.Base.Uitls.Models;
-using Brireria.Base.Uitls.Utils;
-using Brireria.Bll.Data.Device;
 using Brireria.Bll.Device;
 using Brireria.Bll.Model.Device;
 
@@ -30,7 +24,6 @@ using Brireria.UI.RealTimeDebug.ViewModel;
 using Brireria.UI.Program.View;
 using Brireria.UI.Program.ViewModel;
 using Brireria.UI.Schedule.View;
-using Brireria.UI.ScreenShot;
 using Brireria.UI.Schedule.ViewModel;
 using Brireria.Core.Device.Diagnostics;
 using TrackingPointDevicePageName = Brireria.Base.TrackingPoint.Models.Enums.DevicePageName;
@@ -861,7 +854,7 @@ namespace Brireria.UI.Device.ViewModel
             {
                 NLogHelper.LogInfo(LogModuleType.UI, $"[PerfTiming] ScreenOnline.DeferProgramPageLoad caller={caller} sn={treeDeviceItemModel.SN} clear={clear} action=ActivateDevice");
                 viewModel.ActivateDevice(treeDeviceItemModel, clear);
-            }, UiDispatchPriority.UiRealtimeHint);
+            }, UiDispatchPriority.Background);
         }
 
         /// <summary>
@@ -1064,9 +1057,6 @@ namespace Brireria.UI.Device.ViewModel
             // 当前设备登录完成时（包括自动登录成功）同步状态
             var deviceStatus = treeDeviceItemModel.DeviceModel.Status;
 
-            // The tree item's status is copied from its device model, so both agree after login.
-            treeDeviceItemModel.Status = deviceStatus; // 同步状态
-
             _lastDeviceStatus = deviceStatus;
 
             IsLogin = deviceStatus == DeviceStatus.Online;
@@ -1110,8 +1100,8 @@ namespace Brireria.UI.Device.ViewModel
                 return;
             }
 
-            if (treeDeviceItemModel.Status == CoreDeviceOnlineStatus.IpEmpty ||
-                    treeDeviceItemModel.Status == CoreDeviceOnlineStatus.IpError)
+            if (treeDeviceItemModel.Status == CoreDeviceOnlineStatus.IPNotSet ||
+                    treeDeviceItemModel.Status == CoreDeviceOnlineStatus.SetIpFailed)
             {
                 NLogHelper.LogInfo(LogModuleType.UI,
                     $"[PerfTiming] ScreenOnline OnTreeItemSelectChanged skip reason=ipGate status={treeDeviceItemModel.Status} sn={treeDeviceItemModel.SN}");

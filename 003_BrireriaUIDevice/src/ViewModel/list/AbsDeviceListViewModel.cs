@@ -493,7 +493,7 @@ namespace Brireria.UI.Device.ViewModel.List
         /// <param name="group">目标组</param>
         /// <param name="name">分组名称</param>
         /// <param name="groupType">分组类型</param>
-        protected void AddGroup(TreeGroupItemModel group, string name, GroupType groupType)
+        protected void AddGroup(TreeGroupItemModel group, string name, GroupType groupType = GroupType.Device)
         {
             // Any parent above level 0 makes this a subgroup for tracking.
             bool isSubGroup = group.Level > 0;
@@ -1521,7 +1521,7 @@ namespace Brireria.UI.Device.ViewModel.List
         /// 创建顶层菜单项
         /// </summary>
         protected TopMenuItem CreateTopMenuItem(string header, ICommand command, object commandParameter,
-            string iconSourceKey, string foregroundKey)
+            string iconSourceKey, string foregroundKey = null)
         {
             // A NaN width lets WPF size the item to its content.
             var menuItem = new TopMenuItem
