@@ -76,9 +76,9 @@ namespace Brireria.UI.Device.ViewModel
                 return;
             }
 
-            // The payload type is not fixed: any object with a string SN property can match, and
-            // anything else yields null and never matches. The comparison is case-sensitive.
-            var notificationSn = e.Data?.GetType().GetProperty("SN")?.GetValue(e.Data) as string;
+            // The payload is (sn, dhcp); anything else never matches. The comparison is
+            // case-sensitive.
+            var notificationSn = (e.Data as System.Tuple<string, int>)?.Item1;
             if (string.Equals(notificationSn, _noticeDeviceSn, System.StringComparison.Ordinal))
             {
                 RefreshNetworkConfiguration();

@@ -1418,10 +1418,6 @@ namespace Brireria.UI.Device.ViewModel.List
         public enum DeviceFilterType
         {
 
-            /// <summary>
-            /// The filter compares this member's underlying value (0) with DeviceStatus as an
-            /// integer, so the order of these members matters.
-            /// </summary>
             Offline,
             Other,
             All
@@ -1470,13 +1466,11 @@ namespace Brireria.UI.Device.ViewModel.List
                                      child.IpAddress.Contains(searchText, StringComparison.OrdinalIgnoreCase) ||
                                      child.SN.Contains(searchText, StringComparison.OrdinalIgnoreCase);
 
-                    // Offline is matched by casting both enums to int. It therefore keeps only
-                    // devices whose DeviceStatus has the same underlying value as
-                    // DeviceFilterType.Offline (0). Other keeps every device except LoginOut, and
-                    // All keeps everything. Reordering either enum changes which devices pass.
+                    // Offline keeps only LoginOut devices, Other keeps every device except LoginOut,
+                    // and All keeps everything.
                     bool isStateValid = deviceFilterType == DeviceFilterType.All ||
                                       deviceFilterType == DeviceFilterType.Other && child.Status != DeviceStatus.LoginOut ||
-                                      deviceFilterType != DeviceFilterType.Other && (int)child.Status == (int)deviceFilterType;
+                                      deviceFilterType == DeviceFilterType.Offline && child.Status == DeviceStatus.LoginOut;
 
                     child.IsVisible = isNameMatch && isStateValid;
                 }
