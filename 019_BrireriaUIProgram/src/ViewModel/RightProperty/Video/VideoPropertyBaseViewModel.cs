@@ -5,29 +5,19 @@ using System.Net.Http.Json;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
-using Brireria.Base.MessageCenter.Method;
 using Brireria.Base.Utils.Helper;
 using Brireria.Base.Utils.Models;
 using Brireria.Core.Program.Model.Data;
-using Brireria.Bll.Program.ProgramControlHandle.Abstraction;
 using Brireria.Core.Program.Models.Enums;
-using Brireria.Core.Program.PlayListItem.Abstraction;
 using Brireria.Base.Log;
-using Brireria.UI.Program.Extensions;
 using Brireria.UI.Program.qt;
 using Brireria.UI.Program.qt.widgets;
 using Brireria.UI.Program.View;
 using brireria.Core.Device.Model.Device;
-using Brireria.Core.Program.Context;
-using Brireria.Core.Program.Model.EventBus;
 using Brireria.Core.Program.MediaTransform;
 using Brireria.Core.Program.Models.JsonModel;
-using Brireria.Core.Program.Models.LiteDBModel;
-using Brireria.Core.Program.TemplateScene;
 using Brireria.UI.Common;
 using Brireria.UI.Common.View;
-using Brireria.UI.Program.Commands;
-using Brireria.UI.Program.Event;
 using Brireria.UI.Program.Models;
 using Brireria.Core.Program.Helper;
 using Microsoft.Practices.Composite.Presentation.Commands;
@@ -115,7 +105,7 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Video
             if (SelectWidget == null) return;
 
             new ReplaceWindow(
-                    Core.Program.Models.Enums.MediaTypeEnum.Video,
+                    Core.Program.Models.Enums.MediaTypeEnum.VIDEO,
                     SelectWidget,
                     null,
                     () => ProgramCheckAction?.Invoke())
