@@ -1,11 +1,9 @@
-using Brireria.UI.Device.Device;
 using Application = System.Windows.Application;
 using Config.Upgrade;
 using Brireria.Bll.Device;
 using Brireria.Core.CommonConfig.Config;
 using brireria.Core.Device;
 using brireria.Core.Device.Model.Device;
-using Brireria.Core.MonitorControl;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -20,7 +18,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Threading;
-using UMR;
 using Config;
 using Brireria.Base.DB;
 using Brireria.Base.DB.DAL.Upgrade;
@@ -31,14 +28,10 @@ using Brireria.Bll;
 using Brireria.Core.Program;
 using Brireria.UI.Common;
 using Brireria.UI.Common.Helper;
-using Brireria.UI.Device.Monitor;
-using Brireria.UI.Device.Monitor.Screen;
 using Brireria.UI.Program.Helper;
 using Brireria.UI.Program.qt;
-using Brireria.UI.Program.Windows;
 using Brireria.UI.ModelMapping.Mapping;
 using Brireria.Main.Generated;
-using Brireria.Bll.Device.Monitor;
 using Brireria.Base.TrackingPoint;
 using Brireria.Base.TrackingPoint.Helper;
 using Brireria.Base.TrackingPoint.Models.Enums;
@@ -237,32 +230,6 @@ namespace Main
             }
         }
 
-        /// <summary>
-        /// Takes digits up to the first non-digit, for example "123456789CTM42" gives "123456789".
-        /// Null or empty input gives "0". Input starting with a non-digit gives "", which fails
-        /// TryParse and leaves VersionCodeInt unset.
-        /// </summary>
-        private static string ExtractLeadingNumberString(string input)
-        {
-            if (string.IsNullOrEmpty(input))
-            {
-                return "0";
-            }
-
-            var sb = new StringBuilder();
-            foreach (var ch in input)
-            {
-                if (!char.IsDigit(ch))
-                {
-                    break;
-                }
-
-                sb.Append(ch);
-            }
-
-            return sb.ToString();
-        }
-
         private void ReadConfigInfo()
         {
             // Each file is read in its own try, so a broken version file still lets OEM settings
@@ -276,26 +243,7 @@ namespace Main
                     var versionPath = CommonFolderHelper.GetStartupPath("AboutConfig.ini", "Config");
                     NLogHelper.LogInfo("ReadVersionInfo " + versionPath);
                     softVersion = FileManager.ObjectFromFile<SoftVersion>(versionPath);
-                    var leadingNumber = ExtractLeadingNumberString(softVersion.VersionCode);
-                    // A code shorter than 9 leading digits is only logged. Startup continues with
-                    // whatever value parses.
-                    if (string.IsNullOrEmpty(softVersion.VersionCode) || leadingNumber.Length < 9)
-                    {
-                        NLogHelper.LogError("App Version Code is error " + softVersion.VersionCode);
-                    }
-
-                    if (long.TryParse(leadingNumber, out var versionCode))
-                    {
-                        softVersion.VersionCodeInt = versionCode;
-                    }
-
-                    // With "123456789CTM42" the second part is "42", so CTMCodeInt becomes 42. Any
-                    // trailing non-digit after CTM makes TryParse fail and leaves it unset.
-                    var codeParts = softVersion.VersionCode?.Split("CTM", StringSplitOptions.None) ?? Array.Empty<string>();
-                    if (codeParts.Length > 1 && long.TryParse(codeParts[1], out var ctmCode))
-                    {
-                        softVersion.CTMCodeInt = ctmCode;
-                    }
+                    VersionCodeParser.Parse(softVersion);
                 }
                 catch (Exception ex)
                 {

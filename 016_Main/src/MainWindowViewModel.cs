@@ -11,6 +11,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Config;
+using Config.Models;
 using Main.Startup;
 using Main.View;
 using Microsoft.Practices.Composite.Presentation.Commands;
@@ -18,7 +19,7 @@ using Microsoft.Win32;
 using brireria.Core.Device.Model.Device;
 using brireria.Core.Device.Model.Protocol;
 using brireria.Core.Device.Protocol;
-using MediaType = Brireria.Core.Program.Models.Enums.MediaTypeEnum;
+using MediaType = Main.OldDbMediaType;
 using NodeResult = brireria.Core.Program.Protocol.NodeResultData<brireria.Core.Program.Protocol.Data>;
 using Application = System.Windows.Application;
 using Base.MessageCenter;
@@ -70,7 +71,6 @@ using Brireria.UI.Resource.Theme;
 using Brireria.UI.Toolsmenu.View;
 using Brireria.UI.Toolsmenu.View.Help.CheckUpdate;
 using Brireria.UI.Toolsmenu.ViewModel;
-using SixLabors.ImageSharp.Formats.Gif;
 
 namespace Main
 {
@@ -404,20 +404,11 @@ namespace Main
                     return;
                 }
 
-                url = url.Replace("/?", "?");
-                // Only the part before '?' is logged, so the token and the key stay out of the
-                // log.
-                NLogHelper.LogInfo(LogModuleType.CloudPlatformLogin, "开始处理 URL: " + url.Split('?')[0]);
-                if (!Uri.TryCreate(url, UriKind.Absolute, out Uri uri))
+                if (!StartupUrlParser.TryParse(url, out string action, out NameValueCollection queryParams))
                 {
-                    NLogHelper.LogError(LogModuleType.CloudPlatformLogin, "无效的 URL 格式: " + url.Split('?')[0], null);
                     return;
                 }
 
-                // The host carries the action and is compared in lower case. Only "login" is
-                // handled, and anything else is logged as unknown.
-                string action = uri.Host.ToLowerInvariant();
-                NameValueCollection queryParams = HttpUtility.ParseQueryString(uri.Query);
                 if (action == "login")
                 {
                     await ProcessLoginAction(queryParams);
@@ -604,7 +595,7 @@ namespace Main
         {
             ToolBarIsEnabled = false;
             ClosebtnIsEnabled = false;
-            TaskAsyncHelper.RunWithParam(
+            TaskAsyncHelper.RunWithParam<object, object>(
                 _ =>
                 {
                     DataMigrationService.Instance.DbUpgrade(CheckIsNetworkPath, SetMetadata, ImportMedia);
