@@ -23,6 +23,19 @@ public abstract class UiDeviceSelectedViewModel : LifecycleViewModelBase
     private const string SelectDeviceTreeItemMessage = "SelectDeviceTreeItem";
     private const string DeviceStateChangedMessage = "DeviceStateChanged";
 
+    /// <summary>
+    /// 设备树最近一次发布的选择；视图模型在设备选中之后才加载时，由 OnLoaded 补发给它
+    /// </summary>
+    private static MessageEventArgs _lastSelectMessage;
+
+    /// <summary>
+    /// 首个实例（主窗口视图模型）创建时开始记录
+    /// </summary>
+    static UiDeviceSelectedViewModel()
+    {
+        MessageCenter.Instance.Subscribe(SelectDeviceTreeItemMessage, (_, e) => _lastSelectMessage = e);
+    }
+
     private readonly bool _isAlwaysSubscribe;
     private readonly List<EventHandler<LanguageType>> _languageHandlers = new();
     private readonly List<EventHandler<AppThemeType>> _themeHandlers = new();
@@ -64,6 +77,10 @@ public abstract class UiDeviceSelectedViewModel : LifecycleViewModelBase
         if (!_isAlwaysSubscribe)
         {
             SubscribeEvent();
+            if (_lastSelectMessage != null)
+            {
+                OnSelectDeviceTreeItemMessage(this, _lastSelectMessage);
+            }
         }
 
         AttachHandlers();
