@@ -94,6 +94,8 @@ public class ProgramCheckManager
         }
         NLogHelper.LogInfo(LogModuleType.Publish, $"排程检查 uuid={scheduleData?.Uuid} errorPrograms={scheduleErrors.Count}");
         MessageCenter.Instance.Publish(this, new MessageEventArgs("ScheduleCheckMessage", scheduleErrors));
+        MessageCenter.Instance.Publish(this, new MessageEventArgs("Schedule_PublishBtnIsEnableMessage", scheduleErrors.Count == 0));
+        MessageCenter.Instance.Publish(this, new MessageEventArgs("Schedule_BatchPublishBtnIsEnableMessage", scheduleErrors.Count == 0));
     }
 
     /// <summary>
