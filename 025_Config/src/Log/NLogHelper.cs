@@ -65,11 +65,9 @@ namespace Brireria.Base.Log
         public static void LogWarn(LogModuleType module, string msg, Exception ex) => Write(LogLevel.Warn, module, msg, ex, "", 0);
         public static void LogWarn(LogModuleType module, string msg, Exception ex, string memberName, string sourceFilePath = "", int sourceLineNumber = 0) => Write(LogLevel.Warn, module, msg, ex, memberName, sourceLineNumber);
 
-        public static void LogError(string msg, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0) => Write(LogLevel.Error, LogModuleType.Default, msg, null, memberName, sourceLineNumber);
-        public static void LogError(string msg, Exception ex) => Write(LogLevel.Error, LogModuleType.Default, msg, ex, "", 0);
-        public static void LogError(LogModuleType module, string msg, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0) => Write(LogLevel.Error, module, msg, null, memberName, sourceLineNumber);
-        public static void LogError(LogModuleType module, string msg, Exception ex) => Write(LogLevel.Error, module, msg, ex, "", 0);
-        public static void LogError(LogModuleType module, string msg, Exception ex, string memberName, string sourceFilePath = "", int sourceLineNumber = 0) => Write(LogLevel.Error, module, msg, ex, memberName, sourceLineNumber);
+
+        public static void LogError(string msg, Exception ex = null, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0) => Write(LogLevel.Error, LogModuleType.Default, msg, ex, memberName, sourceLineNumber);
+        public static void LogError(LogModuleType module, string msg, Exception ex = null, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0) => Write(LogLevel.Error, module, msg, ex, memberName, sourceLineNumber);
 
         private static void Write(LogLevel level, LogModuleType module, string msg, Exception ex, string memberName, int sourceLineNumber)
         {
