@@ -18,6 +18,7 @@ namespace Program.Tests.UIMonitorControl.Home
     /// themselves (screen state, network, time sync, error info) take their texts from the WPF resource
     /// dictionary when created, so they are not built here.
     /// </summary>
+    [Collection(MonitorHomeCollection.Name)]
     public class MonitorHomeCardTests : IDisposable
     {
         private readonly DeviceStandin _device = new("SN-HOME");
@@ -117,5 +118,12 @@ namespace Program.Tests.UIMonitorControl.Home
             root.Children.Add(sub);
             Assert.Equal(new[] { "S1", "S2" }, GroupDeviceSelection.DevicesOf(root).Select(x => x.SN));
         }
+    }
+
+    /// <summary>The cards go through the shared device services (VideoSourceService), so they run apart from other tests.</summary>
+    [CollectionDefinition(Name, DisableParallelization = true)]
+    public class MonitorHomeCollection
+    {
+        public const string Name = "MonitorHome";
     }
 }

@@ -11,7 +11,7 @@ using Xunit;
 namespace Program.Tests.UIMonitorControl.Home
 {
     /// <summary>Quick config: export of a device's settings to a .vnnoxbackup file and import of chosen items into devices (stand-ins).</summary>
-    [Collection("QuickConfig")]
+    [Collection(MonitorHomeCollection.Name)]
     public class QuickConfigTests : IDisposable
     {
         private const string ModePath = "/terminal/core/v1/screen/status/mode";
