@@ -1,0 +1,91 @@
+using Brireria.Bll.Device.Control;
+using Brireria.Core.Device.Control.Power.Model;
+using Brireria.Core.Device.Control.TimeManager.Model;
+using brireria.Core.Device.Model.Device;
+using brireria.Core.Device.Model.Protocol;
+using Device.Standin;
+using Program.Tests.Device;
+using Xunit;
+
+namespace Program.Tests.UIMonitorControl.Control
+{
+    /// <summary>The peripherals page's device calls (PowerService, ExternalDeviceService) against the device stand-in.</summary>
+    public class PeripheralControlTests : IDisposable
+    {
+        private readonly DeviceStandin _device = new("SN-PERI");
+        private readonly DeviceModel _model;
+
+        public PeripheralControlTests()
+        {
+            _model = _device.Model("SN-PERI");
+            PowerService.Instance.SetDeviceModel(_model);
+            ExternalDeviceService.Instance.SetDeviceModel(_model);
+        }
+
+        public void Dispose() => _device.Dispose();
+
+        private static Task<T> Call<T>(Action<Action<T>> request)
+        {
+            var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+            request(r => done.TrySetResult(r));
+            return done.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        }
+
+        [Fact]
+        public async Task ARelayIsSwitchedByItsIndexOnItsCard()
+        {
+            _device.Store("/terminal/core/v1/power/function",
+                "{\"funStatusInfos\":[{\"portIndex\":0,\"connectIndex\":1,\"powesrInfo\":[{\"powerIndex\":0,\"status\":1,\"type\":\"\"},{\"powerIndex\":1,\"status\":0,\"type\":\"Fan\"}]}]}");
+            var card = (await Call<ResultData<FunPowerInfo>>(PowerService.Instance.GetFunpowerInfo)).Data.FunStatusInfos.Single();
+            var relay = card.PowesrInfo[0];
+            var set = new FunPowerInfoSet { PortIndex = card.PortIndex, ConnectIndex = card.ConnectIndex };
+            set.Conditions.Add(new OnePowerInfo { PowerIndex = relay.PowerIndex, Status = 0 });
+
+            var result = await Call<ResultData<object>>(cb => PowerService.Instance.SetFunPowerInfoByPowerIndex(new List<FunPowerInfoSet> { set }, cb));
+
+            Assert.True(result.IsSuccess);
+            Assert.Equal(new[] { "", "Fan" }, card.PowesrInfo.Select(x => x.Type));
+            var sent = _device.RequestsTo("/terminal/core/v1/power/function/index").Single().Json().Single();
+            Assert.Equal((0, 1), ((int)sent["PortIndex"], (int)sent["ConnectIndex"]));
+            Assert.Equal((0, 0), ((int)sent["Conditions"][0]["PowerIndex"], (int)sent["Conditions"][0]["Status"]));
+        }
+
+        [Fact]
+        public async Task TheDelayIsWrittenAndReadAsSecondsAndMissingCapabilitiesReadAsNull()
+        {
+            await Call<ResultData<object>>(cb => PowerService.Instance.SetFunDelayTime(30, cb));
+
+            var delay = await Call<ResultData<int>>(PowerService.Instance.GetFunDelayTime);
+
+            Assert.Equal((true, 30), (delay.IsSuccess, delay.Data));
+            Assert.Null(PowerService.Instance.GetPowerConfig());
+            _device.Store("/terminal/core/v1/power/config", "{\"functionPower\":true,\"functionDelayTime\":true}");
+            var config = PowerService.Instance.GetPowerConfig();
+            Assert.Equal((true, true, false), (config.FunctionPower, config.FunctionDelayTime, config.FunctionSensorConfig));
+        }
+
+        [Fact]
+        public async Task LoraIsSupportedOnlyWhenTheDeviceReportsTheModule()
+        {
+            Assert.False(await Call<bool>(ExternalDeviceService.Instance.IsSupportLora));
+            _device.Store("/terminal/core/v1/external/lora", "{\"exist\":true}");
+            Assert.True(await Call<bool>(ExternalDeviceService.Instance.IsSupportLora));
+        }
+
+        [Fact]
+        public async Task RfSettingsRoundTripAndAFailedReadGivesTheCode()
+        {
+            var error = new TaskCompletionSource<int>();
+            ExternalDeviceService.Instance.GetRFInfo(_ => error.TrySetResult(0), code => error.TrySetResult(code));
+            Assert.Equal(404, await error.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+
+            var info = new RFManageInfo { Enable = true, Mode = RFModel.Master, GroupID = "Group01", RetryCount = 2, Interval = 500 };
+            info.SynchroEnable.TimeEnable = true;
+            await Call<RFManageInfo>(cb => ExternalDeviceService.Instance.SetRFInfo(info, cb, _ => { }));
+            var read = await Call<RFManageInfo>(cb => ExternalDeviceService.Instance.GetRFInfo(cb, _ => { }));
+
+            Assert.Equal((true, RFModel.Master, "Group01", 2, 500, true),
+                (read.Enable, read.Mode, read.GroupID, read.RetryCount, read.Interval, read.SynchroEnable.TimeEnable));
+        }
+    }
+}
