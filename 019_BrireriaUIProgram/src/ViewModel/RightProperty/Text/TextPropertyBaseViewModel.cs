@@ -16,7 +16,6 @@ using Brireria.Base.Utils.Helper;
 using Brireria.Core.Program.Helper;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models.JsonModel;
-using Brireria.Core.Program.Models.JsonModel.Interface;
 using Brireria.Core.Program.Models.JsonModel.RichText;
 using Brireria.UI.Common.Enum;
 using Brireria.UI.Common.View;
@@ -224,7 +223,7 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Text
             _selectedSpeaker = SpeakerList[0];
         }
 
-        private void LangChanged(object sender, Config.LanguageType e)
+        private void LangChanged(object sender, Config.Models.LanguageType e)
         {
             try
             {
