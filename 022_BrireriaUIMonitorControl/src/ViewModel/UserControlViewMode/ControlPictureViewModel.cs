@@ -30,10 +30,12 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
 {
     using global::Base.MessageCenter;
     using Brireria.Base.TrackingPoint.Models.Enums;
-    using brireria.Core.Device.Control.CommonModel;
+    using CommonEnum = brireria.Core.Device.Control.CommonModel.CommonEnum;
 
     public class ControlPictureViewModel : AbsSettingControlViewModel
     {
+        private DeviceModel CurrenModel { get => CurrentDeviceModel; set => CurrentDeviceModel = value; }
+
         private float _brightnessValue;
         /// <summary>
         /// Generation counter for brightness readbacks. Only
