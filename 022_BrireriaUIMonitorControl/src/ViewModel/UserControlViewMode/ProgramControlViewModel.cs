@@ -22,25 +22,21 @@ using Microsoft.Practices.Composite.Presentation.Commands;
 using Brireria.Base.TrackingPoint.Models.Enums;
 using Brireria.Base.Utils.Helper;
 using Brireria.Base.Utils.Models;
-using Brireria.Bll.Device.Identification;
-using Brireria.Core.Device.WebSocketChannel.Client.WSChannelHostSingleton;
 using Brireria.Core.Device.WebSocketChannel.Model.Program;
 using Brireria.UI.Common.Enum;
 using Brireria.UI.MonitorControl.Helper;
 using System.Windows.Threading;
 using Base.MessageCenter;
-using ChnCharInfo;
 using Config;
 using Brireria.Base.Log;
-using Brireria.Core.Program.Model.Enum;
-using Brireria.UI.Common.Help;
-using Brireria.UI.Device.Help;
 using Brireria.UI.MonitorControl.Models;
 
 namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode;
 
 public class ProgramControlViewModel : AbsSettingControlViewModel
 {
+    private DeviceModel DeviceModel => CurrentDeviceModel;
+
     /// <summary>
     /// This placeholder is shown when the device reports no size, duration or resolution. The
     /// duration checks compare against this same value.
@@ -55,14 +51,14 @@ public class ProgramControlViewModel : AbsSettingControlViewModel
         RegisterThemeChangedHandler(ThemeTypeChanged);
     }
 
-    private void ThemeTypeChanged(object? sender, AppThemeType e)
+    private void ThemeTypeChanged(object? sender, Config.Models.AppThemeType e)
     {
         // The capacity text and the fallback names of external storage come from the resource
         // dictionary, so storage info is fetched again to rebuild them.
         OnGetStoreSpace(new object());
     }
 
-    private void LanguageChanged(object? sender, LanguageType e)
+    private void LanguageChanged(object? sender, Config.Models.LanguageType e)
     {
         // The list title is built from localized type names, so it is regenerated for the new
         // language.
@@ -892,7 +888,7 @@ public class ProgramControlViewModel : AbsSettingControlViewModel
                 GetProgramCounts(keyword);
                 Application.Current.Dispatcher.Invoke(() =>
                 {
-                    RefreshDeviceProgramType(getDeviceProgramRequest.ProgramType);
+                    RefreshDeviceProgramType(getDeviceProgramRequest.ProgramType ?? DeviceProgramType.All);
                 });
             }
            
@@ -1462,7 +1458,7 @@ public class ProgramControlViewModel : AbsSettingControlViewModel
         var itemSources = new ObservableCollection<DialogSelectTypeViewModel.DialogSelectedItem>();
         // Option Index 0 clears only idle media and Index 1 clears everything. The wording depends
         // on whether the device supports monitoring control.
-        if (DeviceModelExtension.GetIsSupportMonitoringControl(CurrentDevice))
+        if (CurrentDevice.GetIsSupportMonitoringControl())
         {
             itemSources.Add(new DialogSelectTypeViewModel.DialogSelectedItem { Index = 0, Content = ResourceDictionaryManager.GetResource("Control_ClearPartialUpdateTips") });
             itemSources.Add(new DialogSelectTypeViewModel.DialogSelectedItem { Index = 1, Content = ResourceDictionaryManager.GetResource("Control_ClearAllPartialUpdateTips") });
@@ -1948,8 +1944,8 @@ public class ProgramControlViewModel : AbsSettingControlViewModel
         MessageCenter.Instance.Subscribe(
             "DEVICE_PLAY_STATUS_CHANGED",
             OnDevicePlayStatusChangedAction,
-            subscriberRequiresSTA: false,
-            dispatcherPriority: DispatcherPriority.DataBind);
+            deliverOnSubscriberThread: false,
+            priority: DispatcherPriority.DataBind);
     }
 
     public override void OnUnLoad()
