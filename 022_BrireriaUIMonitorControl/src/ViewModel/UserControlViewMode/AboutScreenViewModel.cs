@@ -10,7 +10,6 @@ using Base.MessageCenter;
 using Brireria.Base.Log;
 using Brireria.Base.TrackingPoint.Models.Enums;
 using Brireria.Base.Utils.Helper;
-using Brireria.Base.Utils.Mvvm;
 using Brireria.Bll.Device;
 using Brireria.Bll.Device.Control;
 using Brireria.Bll.JTTraffic;
@@ -33,7 +32,6 @@ using NodaTime.TimeZones;
 using Brireria.Base.Utils.Models;
 using Brireria.Base.Threading;
 using Brireria.UI.MonitorControl.Helper;
-using Brireria.UI.MonitorControl.UIExternalInterface;
 
 using Brireria.UI.ModelMapping.Mapping;
 
@@ -715,7 +713,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
                     }
                     NLogHelper.LogDebug("AboutScreenDetail 收到 monitor_udisk_mount, sn=" + topicSn);
                     RefreshStorageIfCurrentDevice(topicSn);
-                }, consumerTag: UdiskMountWsTag);
+                }, tag: UdiskMountWsTag);
 
             WebSocketManager.Instance.RegisterTopicHandler(
                 deviceSn,
@@ -729,7 +727,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
                     }
                     NLogHelper.LogDebug("AboutScreenDetail 收到 monitor_udisk_remount, sn=" + topicSn);
                     RefreshStorageIfCurrentDevice(topicSn);
-                }, consumerTag: UdiskRemountWsTag);
+                }, tag: UdiskRemountWsTag);
 
             // The SN is remembered so the next device switch or OnUnLoad unregisters exactly these
             // handlers.
