@@ -1,5 +1,4 @@
 using System.Windows.Controls;
-using Brireria.UI.MonitorControl.ViewModel.LEDScreen;
 namespace Brireria.UI.MonitorControl.View.LEDScreen
 {
     /// <summary>
