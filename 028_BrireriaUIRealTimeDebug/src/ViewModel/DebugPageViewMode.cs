@@ -13,11 +13,16 @@ namespace Brireria.UI.RealTimeDebug.ViewModel
         public DebugToolsViewModel DebugTools { get; } = new DebugToolsViewModel();
 
         /// <summary>
-        /// 再次进入缓存的调试页时调用：重新加载当前选项卡的数据
+        /// 终端控制页再次显示缓存的调试页时调用：页面仍在显示时重新加载当前选项卡的数据
         /// </summary>
         public void InitDebugPage()
         {
-            DebugTools.OnTabChanged(DebugTools.ActiveTab);
+            // A page coming back on screen picks up the current selection when it loads, which
+            // reloads the active tab; only a page that stayed loaded is refreshed here.
+            if (DebugTools.IsLoaded)
+            {
+                DebugTools.OnTabChanged(DebugTools.ActiveTab);
+            }
         }
     }
 }
