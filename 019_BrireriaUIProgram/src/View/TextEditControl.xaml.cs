@@ -162,7 +162,7 @@ namespace Brireria.UI.Program.View
             }
         }
 
-        private void LangChanged(object sender, LanguageType e)
+        private void LangChanged(object sender, Config.Models.LanguageType e)
         {
             try
             {
@@ -301,7 +301,7 @@ namespace Brireria.UI.Program.View
                 return;
             }
 
-            var format = RichTextPasteFormatHelper.Capture(RichTextBox.Selection, BuildToolbarFormat, useTypingWhenEmpty: true);
+            var format = RichTextPasteFormatHelper.Capture(RichTextBox.Selection, BuildToolbarFormat);
             RichTextPasteFormatHelper.InsertPlainText(RichTextBox, text, format, CurrentLineHeight);
         }
 

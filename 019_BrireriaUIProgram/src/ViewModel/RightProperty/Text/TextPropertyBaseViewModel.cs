@@ -29,7 +29,7 @@ using FontFamily = System.Drawing.FontFamily;
 
 namespace Brireria.UI.Program.ViewModel.RightProperty.Text
 {
-    public abstract class TextPropertyBaseViewModel : WidgetPropertyBaseViewModel
+    public abstract partial class TextPropertyBaseViewModel : WidgetPropertyBaseViewModel
     {
         /// <summary>
         /// 字体大小上限（防止过大导致渲染问题）
@@ -1672,11 +1672,11 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Text
                     {
                         if (playType == SwitchingType.SCROLL)
                         {
-                            // If there is no scroll effect, the preview receives level 3, LEFT and
+                            // If there is no scroll effect, the preview receives level 3, MARQUEE_LEFT and
                             // no head-to-tail.
                             textPreview?.setScrollSpeed(ScrollEffect?.SpeedByPixelEnable ?? false,
                                 ScrollEffect?.Speed ?? DefaultScrollSpeedLevel);
-                            textPreview?.setScrollDirection(ScrollEffect?.MoveType ?? MoveType.LEFT);
+                            textPreview?.setScrollDirection(ScrollEffect?.MoveType ?? MoveType.MARQUEE_LEFT);
                             textPreview?.setScrollIsEndToEnd(ScrollEffect?.IsHeadTail ?? false);
                         }
                     }

@@ -27,5 +27,13 @@ namespace Brireria.Base.Utils.Helper
 
             return Color.FromArgb((byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value);
         }
+
+        /// <summary>
+        /// 颜色转 "#AARRGGBB"
+        /// </summary>
+        public static string ColorToHex(Color color)
+        {
+            return $"#{color.A:X2}{color.R:X2}{color.G:X2}{color.B:X2}";
+        }
     }
 }
