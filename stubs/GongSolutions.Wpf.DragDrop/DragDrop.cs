@@ -161,7 +161,7 @@ public static class DragDrop
 
         DragInfo dragInfo = _pendingDragInfo;
         _pendingDragInfo = null;
-        IDragSource handler = GetDragHandler(element);
+        IDragSource handler = GetDragHandler(element) ?? DefaultDragHandler.Instance;
         if (handler == null || !handler.CanStartDrag(dragInfo))
         {
             return;
