@@ -1,5 +1,8 @@
+using System.Windows;
+using System.Windows.Controls;
 using Brireria.UI.Common.Component.Lifecycle;
 using Brireria.UI.Controls.ViewModel;
+using Brireria.UI.MonitorControl.ViewModel.Home;
 
 namespace Brireria.UI.Controls.View
 {
@@ -11,8 +14,12 @@ namespace Brireria.UI.Controls.View
         public Settings()
         {
             InitializeComponent();
-            // The work shell loads this page by URI and sets no DataContext.
-            DataContext = new SettingsViewModel();
+            // The work shell loads this page by URI and sets no DataContext. A tab whose content is not a
+            // setting page (restart) is passed as null.
+            var settings = SettingTabs.Items.OfType<TabItem>()
+                .Select(tab => (tab.Content as FrameworkElement)?.DataContext as AbsSettingControlViewModel)
+                .ToList();
+            DataContext = new SettingsViewModel(settings);
         }
     }
 }

@@ -1,10 +1,7 @@
 using System.Windows.Input;
 using Brireria.Bll.Model.Device;
 using Brireria.UI.Common.ViewModel;
-using Brireria.UI.MonitorControl.ViewModel.ControlChildVM;
-using Brireria.UI.MonitorControl.ViewModel.ExternalDevice;
 using Brireria.UI.MonitorControl.ViewModel.Home;
-using Brireria.UI.MonitorControl.ViewModel.UserControlViewMode;
 using Microsoft.Practices.Composite.Presentation.Commands;
 
 namespace Brireria.UI.Controls.ViewModel
@@ -15,7 +12,7 @@ namespace Brireria.UI.Controls.ViewModel
     /// </summary>
     public class SettingsViewModel : UiDeviceSelectedViewModel
     {
-        private readonly AbsSettingControlViewModel[] _settings;
+        private readonly IReadOnlyList<AbsSettingControlViewModel> _settings;
         private TreeItemModel _treeItemModel;
         private AbsSettingControlViewModel _currentSetting;
         private int _selectedIndex = -1;
@@ -23,26 +20,12 @@ namespace Brireria.UI.Controls.ViewModel
         private bool _isShowReadBackBtn = true;
         private bool _isBusy;
 
-        public SettingsViewModel() : base(false)
+        /// <param name="settings">各选项卡的设置页，按选项卡顺序；不是设置页的选项卡（重启）为 null</param>
+        public SettingsViewModel(IReadOnlyList<AbsSettingControlViewModel> settings) : base(false)
         {
-            // The order is the tab order of the page; the restart tab comes last and is not a setting page.
-            _settings = new AbsSettingControlViewModel[] { Picture, Programs, About, Network, Splice, Peripherals };
+            _settings = settings;
             SelectedIndex = 0;
         }
-
-        public ControlPictureViewModel Picture { get; } = new ControlPictureViewModel();
-
-        public ProgramControlViewModel Programs { get; } = new ProgramControlViewModel();
-
-        public AboutScreenViewModel About { get; } = new AboutScreenViewModel();
-
-        public NetworkControlVM Network { get; } = new NetworkControlVM();
-
-        public MultiScreenSpliceControlViewModel Splice { get; } = new MultiScreenSpliceControlViewModel();
-
-        public ExternalDeviceVM Peripherals { get; } = new ExternalDeviceVM();
-
-        public RestartViewVM Restart { get; } = new RestartViewVM();
 
         /// <summary>
         /// 当前选项卡
@@ -58,7 +41,7 @@ namespace Brireria.UI.Controls.ViewModel
                 }
 
                 _currentSetting?.SetOnUpdateParentHandle(null);
-                _currentSetting = value >= 0 && value < _settings.Length ? _settings[value] : null;
+                _currentSetting = value >= 0 && value < _settings.Count ? _settings[value] : null;
                 // Each page starts with both buttons shown; the page itself hides what it does not support.
                 IsShowApplyBtn = _currentSetting != null;
                 IsShowReadBackBtn = _currentSetting != null;
