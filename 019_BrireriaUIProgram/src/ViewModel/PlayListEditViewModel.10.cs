@@ -17,6 +17,7 @@ using Brireria.UI.Program.Interfaces;
 using Brireria.UI.Program.qt;
 using Brireria.UI.Program.qt.widgets;
 using Brireria.UI.Program.View.RightProperty;
+using Brireria.UI.Program.ViewModel.RightProperty;
 using brireria.Core.Device.Model.Device;
 using System;
 using System.Collections.Generic;
@@ -132,7 +133,7 @@ namespace Brireria.UI.Program.ViewModel
                         }
                         
                         // 更新节目总时长显示（触发 PlayListItem 的 PropertyChanged 事件）
-                        PlayListModel?.NotifyTotalDurationChanged();
+                        PlayListModel?.RaisePropertyChanged(nameof(PlayListData.TotalDuration));
                         
                         NLogHelper.LogDebug(LogModuleType.ProgramOther, $"播放时长：组件播放时长变更回调 - 已更新节目总时长显示，当前页面播放时长: {newDuration}ms，CalculatedDuration: {newCalculatedDuration}ms");
                     }
@@ -220,7 +221,7 @@ namespace Brireria.UI.Program.ViewModel
                     // not any value moved.
                     RaisePropertyChanged(nameof(SelectedSceneListItem));
 
-                    PlayListModel?.NotifyTotalDurationChanged();
+                    PlayListModel?.RaisePropertyChanged(nameof(PlayListData.TotalDuration));
                 }
                 else
                 {
@@ -378,12 +379,12 @@ namespace Brireria.UI.Program.ViewModel
         private static void UpdateSingleLineWidgetFontSize(WidgetData lastWidget, WidgetContainerData widgetContainerData)
         {
 
-            if (lastWidget.Type == MediaTypeEnum.Rich.ToString() || lastWidget.Type == MediaTypeEnum.TrueRich.ToString())
+            if (lastWidget.Type == MediaTypeEnum.ARCH_TEXT.ToString() || lastWidget.Type == MediaTypeEnum.COLORFUL_TEXT.ToString())
             {
                 if (lastWidget.singleLine)
                 {
                     var preview = PreviewManager.Instance.GetWidgetPreview(lastWidget?.Uuid.ToString());
-                    if (lastWidget?.Type == MediaTypeEnum.Rich.ToString())
+                    if (lastWidget?.Type == MediaTypeEnum.ARCH_TEXT.ToString())
                     {
                         var mediaInfo = lastWidget.GetMetadata<RichTextInfo>();
                         if (mediaInfo?.IsAutoFontSize == true)
@@ -402,7 +403,7 @@ namespace Brireria.UI.Program.ViewModel
                             }
                         }
                     }
-                    else if (lastWidget?.Type == MediaTypeEnum.TrueRich.ToString())
+                    else if (lastWidget?.Type == MediaTypeEnum.COLORFUL_TEXT.ToString())
                     {
                         var mediaInfo = lastWidget.GetMetadata<ColorfulTextMediaInfo>();
                         if (mediaInfo?.IsAutoFontSize == true)
@@ -446,7 +447,7 @@ namespace Brireria.UI.Program.ViewModel
             // A missing OfficeData or a null FixedRows counts as 0, meaning no row-by-row
             // playback.
             return widgetContainerData.Contents.Widgets.Any(n => 
-                n.Type == MediaTypeEnum.Excel.ToString() && (n.GetMetadata<OfficeData>()?.FixedRows ?? 0) > 0);
+                n.Type == MediaTypeEnum.OfficeControl.ToString() && (n.GetMetadata<OfficeData>()?.FixedRows ?? 0) > 0);
         }
 
         /// <summary>
@@ -520,7 +521,7 @@ namespace Brireria.UI.Program.ViewModel
             try
             {
                 // Only Table widgets own a source file that is removed together with the widget.
-                if (widgetData.Type == MediaTypeEnum.Table.ToString() && widgetData?.OriginalDataSource != null)
+                if (widgetData.Type == MediaTypeEnum.TABLE.ToString() && widgetData?.OriginalDataSource != null)
                 {
                     System.IO.File.Delete(widgetData.OriginalDataSource);
                 }

@@ -548,7 +548,7 @@ namespace Brireria.UI.Program.ViewModel
                 {
                     // Logged before the assignment so the message holds both the old and the new
                     // value.
-                    Log.NLogHelper.LogDebug(LogModuleType.Program,
+                    NLogHelper.LogDebug(LogModuleType.Program,
                         $"分辨率闪烁: IsShowResolutionTip 状态变化，从 {_isShowResolutionTip} 变为 {value}");
                 }
                 SetProperty(ref _isShowResolutionTip, value);

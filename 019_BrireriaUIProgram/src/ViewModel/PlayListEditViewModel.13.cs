@@ -15,6 +15,7 @@ using Brireria.UI.Program.AiBeautify.Editor;
 using Brireria.UI.Program.Helper;
 using Brireria.UI.Program.Interfaces;
 using Brireria.UI.Program.qt;
+using Config.Messages;
 using System;
 using System.Collections.ObjectModel;
 using System.Globalization;
@@ -364,7 +365,7 @@ namespace Brireria.UI.Program.ViewModel
                 var preview = PreviewManager.Instance.GetContainerPreview(ContainerSelected?.Uuid.ToString());
                 if (preview != null)
                 {
-                    ContainerSelected.Border.Effects.MoveType = param == "0" ? MoveType.RightToLeft : MoveType.LeftToRight;
+                    ContainerSelected.Border.Effects.MoveType = param == "0" ? MoveType.MARQUEE_LEFT : MoveType.MARQUEE_RIGHT;
                     preview?.SetWidgetBorderDirection(param == "0" ? 0 : 1);
                     this.SaveData(true);
                 }

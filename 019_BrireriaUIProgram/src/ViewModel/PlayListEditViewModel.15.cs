@@ -9,6 +9,7 @@ using Brireria.Base.Utils.Helper;
 using Brireria.Bll.Model.Device;
 using Brireria.Core.Program.Model.Data;
 using Brireria.UI.Cloud.AIAgent;
+using Brireria.UI.Cloud.Login;
 using Brireria.UI.Common.Enum;
 using Brireria.UI.Common.View;
 using Brireria.UI.Common.ViewModel;

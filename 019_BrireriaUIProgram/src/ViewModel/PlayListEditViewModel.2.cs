@@ -9,7 +9,6 @@ using Brireria.Core.Program.JtProgram;
 using Brireria.Core.Program.JtProgram.MediaWidget;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models;
-using Brireria.Core.Program.Utils;
 using Brireria.UI.Common.Component.Buttons;
 using Brireria.UI.Common.Component.Windows;
 using Brireria.UI.Common.Enum;
@@ -20,6 +19,7 @@ using Brireria.UI.Program.AiBeautify.Editor;
 using Brireria.UI.Program.AiCommon;
 using Brireria.UI.Program.Interfaces;
 using Brireria.UI.Program.Models;
+using Brireria.UI.Program.Resources.String;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -254,7 +254,7 @@ namespace Brireria.UI.Program.ViewModel
         private void OnAiResizePropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             // Only changes to the button's visibility matter here.
-            if (e.PropertyName != nameof(AiResizeCapsuleSubViewModel.IsButtonVisible))
+            if (e.PropertyName != nameof(AiResize.IsButtonVisible))
             {
                 return;
             }

@@ -1,4 +1,5 @@
 using Config;
+using Config.Models;
 using Brireria.Base.Log;
 using Brireria.Base.Threading;
 using Brireria.Base.TrackingPoint.Helper;
@@ -312,8 +313,6 @@ namespace Brireria.UI.Program.ViewModel
             }
             else if (e.Data is DragWidgetItem<DragItemData> item && item.ItemData != null)
             {
-                isJt437Protocol = item.ItemData.MediaType == MediaTypeEnum.JT437 ||
-                                  item.ItemData.MediaType == MediaTypeEnum.ModelJT437;
                 // Replaces the default half-program size with a size specific to the media type;
                 // the page extent passed on is the smaller program side.
                 widgetSize = WidgetDataManager.Instance.GetWidgetWidthAndHeight(item.ItemData.MediaType,
@@ -481,7 +480,7 @@ namespace Brireria.UI.Program.ViewModel
             {
                 // 普通节目：视频/图片/文本按锁定状态设置显示比例，其余类型保留工厂默认
                 if (Enum.TryParse(widgetData.Type, out MediaTypeEnum tp) &&
-                    (tp == MediaTypeEnum.Picture || tp == MediaTypeEnum.Video || tp == MediaTypeEnum.Text))
+                    (tp == MediaTypeEnum.PICTURE || tp == MediaTypeEnum.VIDEO || tp == MediaTypeEnum.ARCH_TEXT))
                 {
                     var isLocked = widgetData.Border?.AspectRatio?.IsLocked ?? false;
                     // A missing Border or AspectRatio counts as unlocked, so it gets FULL.
@@ -492,9 +491,9 @@ namespace Brireria.UI.Program.ViewModel
 
             // Types that do not parse, or are not video, picture or text, are left unchanged.
             if (!Enum.TryParse(widgetData.Type, out MediaTypeEnum mediaType) ||
-                (mediaType != MediaTypeEnum.Video &&
-                 mediaType != MediaTypeEnum.Picture &&
-                 mediaType != MediaTypeEnum.Text))
+                (mediaType != MediaTypeEnum.VIDEO &&
+                 mediaType != MediaTypeEnum.PICTURE &&
+                 mediaType != MediaTypeEnum.ARCH_TEXT))
             {
                 return;
             }
@@ -644,11 +643,9 @@ namespace Brireria.UI.Program.ViewModel
             }
 
             var tempTasks = PublichTaskManager.GetInstance().GetAllTasks();
-            // Any task with this program's name that is neither faulted nor canceled keeps the
-            // running view.
+            // Any task with this program's name that is not faulted keeps the running view.
             IsShowTaskRunning = tempTasks.Any(t => t.TaskName == PlayListModel?.Name &&
-                                                   t.TaskStatus != CustomTaskStatus.Faulted &&
-                                                   t.TaskStatus != CustomTaskStatus.Canceled);
+                                                   t.TaskStatus != CustomTaskStatus.Faulted);
 
             //运行中、有任务失败、全部成功
             if (IsShowTaskRunning)

@@ -23,7 +23,6 @@ using Brireria.Core.Program.Models.JsonModel;
 using Brireria.Core.ProgramImport;
 using Brireria.Core.ProgramImport.Model;
 using Brireria.Core.TaskCenter;
-using Brireria.Core.Program.Utils;
 using Brireria.UI.Common.Enum;
 using Brireria.UI.Common.ViewModel;
 using Brireria.UI.Common.View;
@@ -146,9 +145,9 @@ namespace Brireria.UI.Program.ViewModel
         {
             var tasks = PublichTaskManager.GetInstance().GetAllTasks();
             // Tasks are matched by name against the current program. Only tasks whose status is
-            // neither Started nor Waiting count as running. With no program loaded, the name is
+            // neither Pending nor Waiting count as running. With no program loaded, the name is
             // compared with null.
-            IsShowTaskRunning = tasks.Any(t => t.TaskName == PlayListModel?.Name && (t.TaskStatus != CustomTaskStatus.Started && t.TaskStatus != CustomTaskStatus.Waiting));
+            IsShowTaskRunning = tasks.Any(t => t.TaskName == PlayListModel?.Name && (t.TaskStatus != CustomTaskStatus.Pending && t.TaskStatus != CustomTaskStatus.Waiting));
 
             // 任务执行中
             if (IsShowTaskRunning)
@@ -443,9 +442,9 @@ namespace Brireria.UI.Program.ViewModel
                             _isRulesChanging = true;
                             try
                             {
-                                SelectedSceneListItem.RepeatCount = targetTimes;
+                                SelectedSceneListItem.RepeatCount = (int)targetTimes;
                                 SelectedSceneListItem.Rules = "TIMES";
-                                SaveData(atOnce: true);
+                                SaveData();
                             }
                             finally
                             {
@@ -463,7 +462,7 @@ namespace Brireria.UI.Program.ViewModel
                             {
                                 NLogHelper.LogInfo(LogModuleType.Program, $"播放规则：IsSupportPageDuration从 {oldValue} 变为 {value}，页面 {SelectedSceneListItem.Page?.Name} (UUID: {SelectedSceneListItem.Uuid}) 规则已转换: {currentRule} -> {newRule}");
                                 SelectedSceneListItem.Rules = newRule;
-                                SaveData(atOnce: true);
+                                SaveData();
                             }
                         }
                     }
@@ -564,7 +563,7 @@ namespace Brireria.UI.Program.ViewModel
                             continue;
                         }
 
-                        if (mediaType != MediaTypeEnum.Image && mediaType != MediaTypeEnum.Video && mediaType != MediaTypeEnum.H5)
+                        if (mediaType != MediaTypeEnum.PICTURE && mediaType != MediaTypeEnum.VIDEO && mediaType != MediaTypeEnum.HTML)
                         {
                             continue;
                         }
@@ -692,11 +691,11 @@ namespace Brireria.UI.Program.ViewModel
             var task = NormalSingleton<ProgramImportFromDeviceTaskManager>.Instance.FindTask(PlayListModel?.Uuid);
             // A task that already completed is consumed here. It is removed from the manager,
             // success is shown, and it is not kept as ImportTask.
-            if (task != null && task.Status == ProgramImportFromDeviceTaskStatus.Completed)
+            if (task != null && task.Status == ProgramImportFromDeviceTaskStatus.ImportSuccess)
             {
                 ImportTask = null;
                 NormalSingleton<ProgramImportFromDeviceTaskManager>.Instance.RemoveTask(task);
-                ResultBox.Instance.ShowResult(string.Format(ResourceDictionaryManager.GetResource("Program_Import_Success"), PlayListModel?.Name ?? ""));
+                ResultBox.Instance.ShowResult(string.Format(ResourceDictionaryManager.GetResource("Program_Import_Success"), PlayListModel?.Name ?? ""), ResultType.Success);
                 Importing = false;
                 return;
             }
@@ -709,15 +708,15 @@ namespace Brireria.UI.Program.ViewModel
                 NormalSingleton<ProgramImportFromDeviceTaskManager>.Instance.AddTaskEventHandler(task.TaskId, OnTaskChangedHandler);
             }
             // Importing is true only while the found task has not completed.
-            Importing = task != null && task.Status != ProgramImportFromDeviceTaskStatus.Completed;
+            Importing = task != null && task.Status != ProgramImportFromDeviceTaskStatus.ImportSuccess;
         }
         private void OnTaskChangedHandler(object sender, ProgramImportFromDeviceTask e)
         {
-            if (e.Status == ProgramImportFromDeviceTaskStatus.Completed)
+            if (e.Status == ProgramImportFromDeviceTaskStatus.ImportSuccess)
             {
                 ImportTask = null;
                 NormalSingleton<ProgramImportFromDeviceTaskManager>.Instance.RemoveTask(e);
-                ResultBox.Instance.ShowResult(string.Format(ResourceDictionaryManager.GetResource("Program_Import_Success"), PlayListModel?.Name ?? ""));
+                ResultBox.Instance.ShowResult(string.Format(ResourceDictionaryManager.GetResource("Program_Import_Success"), PlayListModel?.Name ?? ""), ResultType.Success);
                 Importing = false;
                 // Reloads only when the completed task belongs to the program on screen, and it
                 // reloads from the first page.
@@ -726,7 +725,7 @@ namespace Brireria.UI.Program.ViewModel
                     LoadParams(PlayListModel, 0, null, InitQtAction);
                 }
             }
-            else if (e.Status == ProgramImportFromDeviceTaskStatus.Fail)
+            else if (e.Status == ProgramImportFromDeviceTaskStatus.ImportFailed)
             {
                 // The failed task is kept, and ImportFailMessage is raised again so bindings
                 // re-read it.

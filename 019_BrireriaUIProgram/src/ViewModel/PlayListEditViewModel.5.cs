@@ -15,6 +15,7 @@ using Brireria.UI.Common;
 using Brireria.UI.Common.View;
 using Brireria.UI.Common.ViewModel;
 using Brireria.UI.Program.AiBeautify.Editor;
+using Brireria.UI.Program.Converters;
 using Brireria.UI.Program.Interfaces;
 using Brireria.UI.Program.Models;
 using Brireria.UI.Program.View;
@@ -138,15 +139,13 @@ namespace Brireria.UI.Program.ViewModel
             vm.GetDeviceModelAction = () => DeviceModel;
 
             // Runs before a page switch. It raises the flag, then bumps the sequence so any load
-            // already in flight compares as stale. It cancels pending file loads and always lets
-            // the switch go ahead.
+            // already in flight compares as stale. It always lets the switch go ahead.
             vm.BeforePageChangeAsync = async (pageInfo, ct) =>
             {
                 _programSwitchLoadInProgress = true;
                 Interlocked.Increment(ref _programLoadSequence);
-                // Yields so the caller resumes before the file loads are cancelled.
+                // Yields so the caller resumes before the switch goes on.
                 await Task.Yield();
-                await ProgramBll.Instance.CancelAllLoadingFilesAsync();
                 return true;
             };
 
@@ -156,36 +155,13 @@ namespace Brireria.UI.Program.ViewModel
                 ExportImageList = null;
             };
 
-            vm.OnPageAddedAction = (sceneUuid, index) =>
-            {
-                // Keeps the load controller's per-page entries in step with the page list before
-                // the index colors are redone.
-                LoadController.Instance.AddNullMulityLoadFile(IndexFrom.PlayList, PlayListModel.Uuid, sceneUuid, index);
-                UpdatePageIndexColorAsync();
-            };
-
-            vm.OnPageDeletedAction = (sceneUuid) =>
-            {
-                // The removed entry is discarded. Only the index colors are refreshed.
-                LoadController.Instance.RemoveMulityLoadFile(IndexFrom.PlayList, PlayListModel.Uuid, sceneUuid, out _);
-                UpdatePageIndexColorAsync();
-            };
-
-            vm.OnPageCopiedAction = (pageUuid) =>
-            {
-                LoadController.Instance.AddMulityLoadFile(IndexFrom.PlayList, PlayListModel.Uuid, pageUuid);
-                UpdatePageIndexColorAsync();
-            };
-
-            //设置当前节目的设备关联使用了什么类型的节目 
-            vm.UpdateDeviceRelatedProgramsAction = (oldType, newType) => UpdateDeviceRelatedProgramsType(oldType, newType);
+            //设置当前节目的设备关联（仅更新本地数据库）
+            vm.UpdateDeviceRelatedProgramsAction = (sn, playListUuid) => global::BLL.Program.PlayListService.Instance.UpdateDeviceRelatedProgram(sn, playListUuid);
 
             vm.OnPageOrderChangedAction = () =>
             {
-                // Page order changed, so the cached export list and the index colors no longer
-                // match.
+                // Page order changed, so the cached export list no longer matches.
                 ExportImageList = null;
-                UpdatePageIndexColorAsync();
             };
 
             // 插件修改了播放列表时同步回当前 ViewModel，避免 SaveData() 保存旧数据
@@ -530,7 +506,7 @@ namespace Brireria.UI.Program.ViewModel
             AddLayoutBorderAction?.Invoke(model, true);
             // The whole list is rewritten to the file after each add, so the file always mirrors
             // the collection.
-            File.WriteAllText(Config.CommonFolderHelper.LayoutBorderPath, iJsonConvert.SerializeObject(CustomLayoutBorders, JsonSerMode.Indented));
+            File.WriteAllText(Config.CommonFolderHelper.LayoutBorderPath, iJsonConvert.SerializeObject(CustomLayoutBorders, Formatting.Indented));
         }
 
         /// <summary>
@@ -618,7 +594,7 @@ namespace Brireria.UI.Program.ViewModel
                 return;
 
             AddLayoutBorderAction?.Invoke(deleteitem, false);
-            File.WriteAllText(Config.CommonFolderHelper.LayoutBorderPath, iJsonConvert.SerializeObject(CustomLayoutBorders, JsonSerMode.Indented));
+            File.WriteAllText(Config.CommonFolderHelper.LayoutBorderPath, iJsonConvert.SerializeObject(CustomLayoutBorders, Formatting.Indented));
         }
 
         /// <summary>
@@ -646,13 +622,13 @@ namespace Brireria.UI.Program.ViewModel
 
         private void OnCheckedWidgetContainerAction(object sender, MessageEventArgs message)
         {
-            // Other payload types are ignored. Only media-not-located errors change containers.
+            // Other payload types are ignored. Only media-not-exist errors change containers.
             if (message.Data is not ObservableCollection<PageErrorData> pageErrors)
                 return;
 
             foreach (var item in pageErrors)
             {
-                var widgetErrors = item.Errors.Where(x => x.PublishErrorType == PublishErrorType.MediaCannotLocated);
+                var widgetErrors = item.Errors.Where(x => x.PublishErrorType == PublishErrorType.MediaNotExist);
                 foreach (var widgetError in widgetErrors)
                 {
                     UpdateContainerErrorData(widgetError);

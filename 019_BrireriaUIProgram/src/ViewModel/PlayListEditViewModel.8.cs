@@ -12,6 +12,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using BLL.Program;
 using Config;
+using Brireria.Core.Program.Model.Data;
 using Brireria.Base.Log;
 using Brireria.Base.TrackingPoint.Models.Enums;
 using Brireria.Base.Utils.Helper;
@@ -335,19 +336,19 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayLis
             case MediaTypeEnum.PICTURE:
                 widgetPreview = new qt.widgets.PictureWidgetPreview(containerId, widget, isCreate);
                 break;
-            case MediaTypeEnum.VIDEOM:
+            case MediaTypeEnum.VIDEO:
                 widgetPreview = new qt.widgets.VideoThumbWidgetPreview(containerId, widget, isCreate);
                 break;
             case MediaTypeEnum.GIF:
                 widgetPreview = new qt.widgets.GifWidgetPreview(containerId, widget, isCreate);
                 break;
-            case MediaTypeEnum.WIDGET_REALTIME:
+            case MediaTypeEnum.RT_MEDIA:
                 widgetPreview = new qt.widgets.RealTimeWidgetPreview(containerId, widget, isCreate);
                 break;
-            case MediaTypeEnum.WIDGET_SIMPLEWEATHER:
+            case MediaTypeEnum.SIMPLE_WEATHER:
                 widgetPreview = new qt.widgets.SimpleWeatherWidgetPreview(containerId, widget, isCreate);
                 break;
-            case MediaTypeEnum.TEXT:
+            case MediaTypeEnum.ARCH_TEXT:
                 // Text widgets in a JT program get their own preview type.
                 if(IsJtProgram)
                 {
@@ -358,25 +359,25 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayLis
                     widgetPreview = new qt.widgets.TextWidgetPreview(containerId, widget, isCreate);
                 }
                 break;
-            case MediaTypeEnum.DOCUMENT:
+            case MediaTypeEnum.OfficeControl:
                 widgetPreview = new qt.widgets.DocumentWidgetPreview(containerId, widget, isCreate);
                 break;
-            case MediaTypeEnum.WIDGET_COLOR_TEXT:
+            case MediaTypeEnum.COLORFUL_TEXT:
                 widgetPreview = new qt.widgets.ColorTextWidgetPreview(containerId, widget, isCreate);
                 break;
             case MediaTypeEnum.HTML:
                 widgetPreview = new qt.widgets.HtmlWidgetPreview(containerId, widget, isCreate);
                 break;
-            case MediaTypeEnum.SCREENSHOT:
+            case MediaTypeEnum.HDMI:
                 widgetPreview = new qt.widgets.HdmiWidgetPreview(containerId, widget, isCreate);
                 break;
-            case MediaTypeEnum.SOURCE:
+            case MediaTypeEnum.STREAM_MEDIA:
                 widgetPreview = new qt.widgets.StreamMediaWidgetPreview(containerId, widget, isCreate);
                 break;
-            case MediaTypeEnum.WIDGET_RSS:
+            case MediaTypeEnum.SIMPLE_RSS:
                 widgetPreview = new qt.widgets.RssWidgetPreview(containerId, widget, isCreate);
                 break;
-            case MediaTypeEnum.WIDGET_COUNTDOWN:
+            case MediaTypeEnum.COUNT_DOWNER:
                 widgetPreview = new qt.widgets.CountdownWidgetPreview(containerId, widget, isCreate);
                 break;
             case MediaTypeEnum.TABLE:
@@ -385,13 +386,13 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayLis
             case MediaTypeEnum.DATABASE:
                 widgetPreview = new qt.widgets.DataBaseWidgetPreview(containerId, widget, isCreate);
                 break;
-            case MediaTypeEnum.CLOCK:
+            case MediaTypeEnum.ANALOG_CLOCK:
                 widgetPreview = new qt.widgets.AnalogClockWidgetPreview(containerId, widget, isCreate);
                 break;
             case MediaTypeEnum.DIGITAL_CLOCK:
                 widgetPreview = new qt.widgets.DigitalClockWidgetPreview(containerId, widget, isCreate);
                 break;
-            case MediaTypeEnum.TIMERMEDIA:
+            case MediaTypeEnum.COUNT_TIMER:
                 widgetPreview = new qt.widgets.TimerMediaWidgetPreview(containerId, widget, isCreate);
                 break;
         }

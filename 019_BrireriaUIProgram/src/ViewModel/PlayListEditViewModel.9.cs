@@ -149,7 +149,7 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel,
                 // second preview for the same uuid.
                 if (widgetPreview == null)
                 {
-                    AddWidgetPreview(containerPreview.GetId(), widgetData, isLoad: true);
+                    AddWidgetPreview(containerPreview.GetId(), widgetData);
                 }
                 else
                 {
@@ -599,7 +599,7 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel,
 
                     // The program total is raised after the page is recalculated, so it reflects
                     // the new page duration.
-                    PlayListModel?.NotifyTotalDurationChanged();
+                    PlayListModel?.RaisePropertyChanged(nameof(PlayListData.TotalDuration));
 
                     var newDurationAfter = SelectedSceneListItem?.Duration;
                     var newCalculatedDurationAfter = SelectedSceneListItem?.CalculatedDuration;

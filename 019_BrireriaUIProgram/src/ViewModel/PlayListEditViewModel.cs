@@ -121,18 +121,8 @@ namespace Brireria.UI.Program.ViewModel
                 // 设置终端类型（使用转换方法）
                 properties.TerminalType = terminalType;
 
-                // 设置节目ID：使用当前节目类型的节目ID
-                properties.ProgramId = this.ProgramType switch
-                {
-                    ProgramType.UserLocal => UserPlayList.Uuid,
-                    ProgramType.SystemDefault => DefaultPlayList.Uuid,
-                    ProgramType.SystemMonitor => ConstMonitorPlayList.Uuid,
-                    ProgramType.SystemVideo => ConstVideoPlayList.Uuid,
-                    ProgramType.SystemEnv => ConstEnvPlayList.Uuid,
-                    ProgramType.SystemLineItem => ConstLineItemPlayList.Uuid,
-                    ProgramType.ThirdParty => UserPlayList.Uuid,
-                    _ => string.Empty
-                };
+                // 设置节目ID：使用当前节目的节目ID
+                properties.ProgramId = PlayListModel?.Uuid ?? string.Empty;
 
                 // 设置节目名称
                 properties.ProgramName = programName;
@@ -745,7 +735,7 @@ namespace Brireria.UI.Program.ViewModel
             // playlist uuid or a selected page. Width and height are raised to at least 1, so a
             // width of 0 is passed as 1.
             return _aiBeautifyEntry ??= new AiBeautifyEntry(
-                getCurrentScene: () => SelectedSceneListItem,
+                getScene: () => SelectedSceneListItem,
                 getContext: () =>
                 {
                     var playListUuid = playListModel?.Uuid;
@@ -758,20 +748,20 @@ namespace Brireria.UI.Program.ViewModel
                         (int)Math.Max(1, playListModel.Width),
                         (int)Math.Max(1, playListModel.Height));
                 },
-                deleteWidgetByUuid: DeleteWidgetForAiBeautify,
-                reanchorContainers: DeleteEmptyContainersForAiBeautify,
-                saveCanvas: () => SaveData(),
-                updateCapsuleMode: RefreshAiCapsuleMode,
-                mountOverlay: () => AiOverlayMountRequested?.Invoke(),
-                overlayState: AiOverlayState,
+                deleteWidgetById: DeleteWidgetForAiBeautify,
+                deleteEmptyContainers: DeleteEmptyContainersForAiBeautify,
+                saveData: () => SaveData(),
+                refreshCapsule: RefreshAiCapsuleMode,
+                ensureOverlayMounted: () => AiOverlayMountRequested?.Invoke(),
+                overlay: AiOverlayState,
                 setOverlayBusy: SetAiOverlayBusy,
-                endOverlay: () => EndOverlay(AiOverlayOwner.Beautify),
-                ensureAiBeautifyReadyAsync: (progress, cancellationToken) =>
+                hideOverlay: () => EndOverlay(AiOverlayOwner.Beautify),
+                onReady: (progress, cancellationToken) =>
                     AiBeautifyReadyAsync?.Invoke(progress, cancellationToken) ?? Task.CompletedTask,
-                beginOverlayBeautify: () => TryBeginOverlay(AiOverlayOwner.Beautify),
+                tryBeginBeautifyOverlay: () => TryBeginOverlay(AiOverlayOwner.Beautify),
                 hideOverlayVisual: HideOverlayVisual,
-                captureCardStartRect: AiResize.OnBeautifyStarted,
-                preemptOverlayIfOwner: () => PreemptOverlay(AiOverlayOwner.Beautify));
+                onBeforeSubmit: AiResize.OnBeautifyStarted,
+                preemptBeautifyOverlay: () => PreemptOverlay(AiOverlayOwner.Beautify));
         }
 
         private void SyncAiBeautifyOverlayToCurrentPage()

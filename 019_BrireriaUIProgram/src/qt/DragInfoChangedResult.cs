@@ -14,5 +14,10 @@ namespace Brireria.UI.Program.qt
         /// 松开时窗口的位置大小
         /// </summary>
         public WidgetLayout Released { get; set; }
+
+        /// <summary>
+        /// 按下时窗口的位置大小
+        /// </summary>
+        public WidgetLayout Pressed { get; set; }
     }
 }
