@@ -180,7 +180,7 @@ public partial class WidContainerSettingControl : UserControl
 
                         if (_vm?.SelectedSceneListItem != null)
                         {
-                            Utils.RecalculatePageDurationCalcOnly(_vm.SelectedSceneListItem, _vm.ProgramType == ProgramType.Advertise);
+                            Utils.RecalculatePageDurationCalcOnly(_vm.SelectedSceneListItem, _vm.ProgramType == ProgramType.JtProgram);
                         }
                         _vm?.SaveData(true, false);
                     });
@@ -249,7 +249,7 @@ public partial class WidContainerSettingControl : UserControl
 
                     if (_vm?.SelectedSceneListItem != null)
                     {
-                        Utils.RecalculatePageDurationCalcOnly(_vm.SelectedSceneListItem, _vm.ProgramType == ProgramType.Advertise);
+                        Utils.RecalculatePageDurationCalcOnly(_vm.SelectedSceneListItem, _vm.ProgramType == ProgramType.JtProgram);
                     }
                     UpdateIndex();
                     _vm.SaveData(true,false);
@@ -281,7 +281,7 @@ public partial class WidContainerSettingControl : UserControl
             var newAudioData = _vm.SelectedSceneListItem.Page.Border.AudioListData;
             UpdateIndex();
             newAudioData.SetDurationTime();
-            Utils.RecalculatePageDurationCalcOnly(_vm.SelectedSceneListItem, _vm.ProgramType == ProgramType.Advertise);
+            Utils.RecalculatePageDurationCalcOnly(_vm.SelectedSceneListItem, _vm.ProgramType == ProgramType.JtProgram);
         }
 
         private void Order_Click(object sender, RoutedEventArgs e)
@@ -311,7 +311,7 @@ public partial class WidContainerSettingControl : UserControl
                 return;
             }
 
-            Utils.RecalculatePageDurationCalcOnly(_vm.SelectedSceneListItem, _vm.ProgramType == ProgramType.Advertise);
+            Utils.RecalculatePageDurationCalcOnly(_vm.SelectedSceneListItem, _vm.ProgramType == ProgramType.JtProgram);
             _vm.SaveData(true, false);
             
         }
@@ -324,7 +324,7 @@ public partial class WidContainerSettingControl : UserControl
         {
             try
             {
-                if ((sender as Border)?.DataContext is not PageInfo pageInfo || _vm is null)
+                if ((sender as System.Windows.Controls.Border)?.DataContext is not PageInfo pageInfo || _vm is null)
                 {
                     return;
                 }

@@ -1,0 +1,43 @@
+using System.Diagnostics;
+using System.Globalization;
+using System.Text.RegularExpressions;
+using Brireria.Base.Log;
+using Config;
+
+namespace Brireria.Base.Utils.Helper
+{
+    /// <summary>
+    /// 音频信息：由安装目录下的 ffmpeg.exe 读取
+    /// </summary>
+    public class AudioHelper
+    {
+        /// <summary>
+        /// MP3 时长：ffmpeg -i 输出的 "Duration: 00:03:25.37"；读取失败时为 0
+        /// </summary>
+        public TimeSpan GetMP3DurationByffmpeg(string filePath)
+        {
+            try
+            {
+                var startInfo = new ProcessStartInfo(CommonFolderHelper.GetStartupPath("ffmpeg.exe"))
+                {
+                    UseShellExecute = false,
+                    CreateNoWindow = true,
+                    RedirectStandardError = true
+                };
+                startInfo.ArgumentList.Add("-i");
+                startInfo.ArgumentList.Add(filePath);
+                using var process = Process.Start(startInfo);
+                // ffmpeg writes the stream information to standard error.
+                var output = process.StandardError.ReadToEnd();
+                process.WaitForExit();
+                var match = Regex.Match(output, @"Duration:\s*(\d+:\d{2}:\d{2}(?:\.\d+)?)");
+                return match.Success ? TimeSpan.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture) : TimeSpan.Zero;
+            }
+            catch (Exception ex)
+            {
+                NLogHelper.LogError("读取音频时长失败: " + filePath, ex);
+                return TimeSpan.Zero;
+            }
+        }
+    }
+}
