@@ -53,7 +53,7 @@ public sealed partial class CloudPlatformStandin : IDisposable
             }
             catch (HttpListenerException) when (attempt < 10)
             {
-                _listener.Close();
+                CloseQuietly();
             }
         }
 
@@ -178,9 +178,20 @@ public sealed partial class CloudPlatformStandin : IDisposable
         return result;
     }
 
+    /// <summary>Closing can fail when another listener took the port meanwhile; the listener is gone either way.</summary>
+    private void CloseQuietly()
+    {
+        try
+        {
+            _listener.Close();
+        }
+        catch (HttpListenerException)
+        {
+        }
+    }
+
     public void Dispose()
     {
-        _listener.Stop();
-        _listener.Close();
+        CloseQuietly();
     }
 }

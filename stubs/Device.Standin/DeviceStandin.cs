@@ -64,7 +64,7 @@ public sealed class DeviceStandin : IDisposable
             }
             catch (HttpListenerException) when (attempt < 10)
             {
-                _listener.Close();
+                CloseQuietly();
             }
         }
         Jt = new JtTraffic(Files);
@@ -423,6 +423,18 @@ public sealed class DeviceStandin : IDisposable
         }
     }
 
+    /// <summary>Closing can fail when another listener took the port meanwhile; the listener is gone either way.</summary>
+    private void CloseQuietly()
+    {
+        try
+        {
+            _listener.Close();
+        }
+        catch (HttpListenerException)
+        {
+        }
+    }
+
     public void Dispose()
     {
         StopRealTimeLog();
@@ -431,8 +443,7 @@ public sealed class DeviceStandin : IDisposable
             socket.Abort();
         }
 
-        _listener.Stop();
-        _listener.Close();
+        CloseQuietly();
         _discovery.Dispose();
     }
 }

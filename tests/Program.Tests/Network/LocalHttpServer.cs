@@ -28,7 +28,7 @@ namespace Program.Tests.Network
                 }
                 catch (HttpListenerException) when (attempt < 10)
                 {
-                    _listener.Close();
+                    CloseQuietly();
                 }
             }
             _ = Task.Run(LoopAsync);
@@ -83,10 +83,21 @@ namespace Program.Tests.Network
             await response.OutputStream.WriteAsync(body);
         }
 
+        /// <summary>Closing can fail when another listener took the port meanwhile; the listener is gone either way.</summary>
+        private void CloseQuietly()
+        {
+            try
+            {
+                _listener.Close();
+            }
+            catch (HttpListenerException)
+            {
+            }
+        }
+
         public void Dispose()
         {
-            _listener.Stop();
-            _listener.Close();
+            CloseQuietly();
         }
     }
 }

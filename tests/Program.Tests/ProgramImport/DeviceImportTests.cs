@@ -94,14 +94,22 @@ namespace Program.Tests.ProgramImport
         public async Task ProgramIsImportedFromTheDeviceIntoItsLocalRecord()
         {
             PutProgramOnDevice();
-            var refreshed = new List<object>();
-            EventHandler<MessageEventArgs> onRefresh = (_, e) => refreshed.Add(e.Data);
+            var refreshed = new TaskCompletionSource<object>(TaskCreationOptions.RunContinuationsAsynchronously);
+            EventHandler<MessageEventArgs> onRefresh = (_, e) =>
+            {
+                if ("local-1".Equals(e.Data))
+                {
+                    refreshed.TrySetResult(e.Data);
+                }
+            };
             MessageCenter.Instance.Subscribe("PlayListRefresh", onRefresh);
             var task = NewTask("local-1");
 
             try
             {
                 await Run(task);
+                // The refresh is published just after the task reports its end.
+                await refreshed.Task.WaitAsync(TimeSpan.FromSeconds(10));
             }
             finally
             {
@@ -122,7 +130,6 @@ namespace Program.Tests.ProgramImport
             Assert.Equal(("960", "1080"), (container.Layout.width, container.Layout.height));
             Assert.Equal((media, 5000L), (container.Contents.Widgets[0].OriginalDataSource, container.Contents.Widgets[0].Duration));
             Assert.Single(new MediaStoreDataAccess().Select(x => x.FilePath == media));
-            Assert.Contains("local-1", refreshed);
         }
 
         [Fact]
