@@ -13,6 +13,9 @@ namespace brireria.Core.Device.Model.Auth
 		[JsonProperty("systemVersionName")]
 		public string SystemVersionName { get; set; }
 
+		[JsonProperty("sn")]
+		public string Sn { get; set; }
+
 		[JsonProperty("terminalMainVersion")]
 		public string TerminalMainVersion { get; set; }
 

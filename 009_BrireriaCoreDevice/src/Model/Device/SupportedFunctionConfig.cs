@@ -99,18 +99,21 @@ namespace brireria.Core.Device.Model.Device
 			[JsonProperty("downLoadProgramProtocol")] public bool DownLoadProgramProtocol { get; set; }
 			[JsonProperty("programCompressPartialUpdate")] public bool ProgramCompressPartialUpdate { get; set; }
 			[JsonProperty("singleLinePageSwitch")] public bool SingleLinePageSwitch { get; set; }
+			[JsonProperty("getProgramCount")] public bool GetProgramCount { get; set; }
 		}
 
 		public class PowerManagerInfo
 		{
 			[JsonProperty("functionPowerManager")] public bool FunctionPowerManager { get; set; }
 			[JsonProperty("functionPower")] public bool FunctionPower { get; set; }
+			[JsonProperty("functionPowerConfig")] public bool FunctionPowerConfig { get; set; }
 		}
 
 		public class RadioFrequencyManageInfo
 		{
 			[JsonProperty("isSupport")] public bool IsSupport { get; set; }
 			[JsonProperty("isSupportLoraInfo")] public bool IsSupportLoraInfo { get; set; }
+			[JsonProperty("isSupportProduct")] public bool IsSupportProduct { get; set; }
 		}
 
 		public class ResolutionInfo

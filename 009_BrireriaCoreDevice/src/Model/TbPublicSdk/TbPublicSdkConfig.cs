@@ -1,3 +1,4 @@
+using Brireria.Base.Utils.Models;
 using Newtonsoft.Json;
 
 namespace Brireria.Core.Device.Model.TbPublicSdk
@@ -5,7 +6,7 @@ namespace Brireria.Core.Device.Model.TbPublicSdk
 	/// <summary>
 	/// 公版 SDK 反向服务器配置；Timeout 为毫秒
 	/// </summary>
-	public class TbPublicSdkConfig
+	public class TbPublicSdkConfig : IModel
 	{
 		public TbPublicSdkConfig()
 		{

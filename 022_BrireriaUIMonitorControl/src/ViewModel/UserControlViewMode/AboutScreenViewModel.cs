@@ -43,6 +43,8 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
         private const string DiskExternal = "EXTERNAL";
         private const int XinGuoBiaoProtocolValue = 71;
         private const string DisplayFallback = "--";
+        private const int GBToByteInt = 1073741824;
+        private const int MBToByteInt = 1048576;
         private const string UdiskMountWsTag = "AboutScreenDetail_udisk_mount";
         private const string UdiskRemountWsTag = "AboutScreenDetail_udisk_remount";
 
@@ -1077,9 +1079,8 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
 
             NLogHelper.LogInfo(LogModuleType.Normal, "GetTerminalTime 异步获取终端时区和时间");
 
-            // The zone is read for the SN returned by AppContext.RequestSn(), not for the
-            // deviceModel passed to GetInfo.
-            new TimeManagerService(AppContext.RequestSn()).GetZone(obj =>
+            // The zone is read for CurrentDevice, not for the deviceModel passed to GetInfo.
+            new TimeManagerService(CurrentDevice).GetZone(obj =>
             {
                 OnGetTerminalTimeSuccess(obj);
                 tcs.SetResult(true);

@@ -112,8 +112,24 @@ namespace Brireria.Core.Program.Model.Data
         public bool IsUsbPlugPlayProgram { get; set; }
 
         [JsonIgnore]
-        public bool IsSelected { get => _isSelected; set => SetProperty(ref _isSelected, value); }
+        public bool IsSelected { get => _isSelected; set { if (SetProperty(ref _isSelected, value)) SelectedAction?.Invoke(); } }
         private bool _isSelected;
+
+        /// <summary>
+        /// 勾选变化时调用（设备节目列表据此刷新全选与清除按钮）
+        /// </summary>
+        [JsonIgnore]
+        public Action SelectedAction { get; set; }
+
+        /// <summary>
+        /// 设备节目的类型与分辨率（“宽×高”），只用于设备节目列表
+        /// </summary>
+        [JsonIgnore]
+        public Brireria.Core.Device.Program.Model.DeviceProgramType DeviceProgramType { get; set; }
+
+        [JsonIgnore]
+        public string Resolution { get => _resolution; set => SetProperty(ref _resolution, value); }
+        private string _resolution;
 
         /// <summary>
         /// 列表中是否显示

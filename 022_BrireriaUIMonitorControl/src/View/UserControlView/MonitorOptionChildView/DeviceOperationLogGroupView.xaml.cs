@@ -1,5 +1,4 @@
 using Brireria.Base.FrameRouter.Attributes;
-using Brireria.UI.Common.Interface;
 using Brireria.UI.MonitorControl.ViewModel.UserControlViewMode;
 
 namespace Brireria.UI.MonitorControl.View.UserControlView.MonitorOptionChildView
