@@ -51,6 +51,13 @@ public sealed class RouterManager
 
     public void ResetMainRouter() => MainWindowRouter = Reset(MainWindowRouter);
 
+    /// <summary>
+    /// 设备“监控”页的 Frame（监控首页、设备日志等）
+    /// </summary>
+    public void InitMonitorRouter(Frame frame) => MonitorRouter = CreateRouter(frame);
+
+    public void ResetMonitorRouter() => MonitorRouter = Reset(MonitorRouter);
+
     public void InitUpgradeInnerRouter(Frame frame) => UpgradeInnerRouter = CreateRouter(frame);
 
     public void ResetUpgradeInnerRouter() => UpgradeInnerRouter = Reset(UpgradeInnerRouter);

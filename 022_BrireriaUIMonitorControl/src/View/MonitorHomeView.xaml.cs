@@ -25,12 +25,13 @@ namespace Brireria.UI.MonitorControl.View
             router.RegisterRoute(MonitorHomeSettingRouterName.MonitorHomeSettingDetails, typeof(MonitorHomeSettingDetailsView));
             router.SetHomeRoute(MonitorHomeSettingRouterName.MonitorHomeSetting, true);
 
-            base.OnPage_Loaded(sender, e);
-
+            // The program card is handed over first, so the selection the base replays on load reaches it.
             if (DataContext is MonitorHomeViewModel viewModel)
             {
                 viewModel.HomeProgramViewModel = HomeProgramView.DataContext as AbsSettingViewModel;
             }
+
+            base.OnPage_Loaded(sender, e);
         }
 
         protected override void OnPage_UnLoaded(object sender, RoutedEventArgs e)

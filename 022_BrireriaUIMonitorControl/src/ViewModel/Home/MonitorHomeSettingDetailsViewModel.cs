@@ -1,5 +1,6 @@
 using System.Windows.Input;
 using Brireria.Base.FrameRouter.ViewModel;
+using Brireria.Bll.Device.Control;
 using Brireria.Bll.Model.Device;
 using Brireria.UI.Common.Component;
 using Brireria.UI.Common.ViewModel;
@@ -108,6 +109,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home
             Title = SettingControlViewModel.GetTitle();
             SettingControlViewModel.SetOnUpdateParentHandle(OnUpdateParent);
             SettingControlViewModel.OnLoaded();
+            SetServicesDeviceModel(treeItem ?? SelectedTreeItemModel);
             SettingControlViewModel.OnAttached(treeItem ?? SelectedTreeItemModel, attachParameter);
         }
 
@@ -126,7 +128,28 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home
 
         protected override void OnTreeItemSelectChanged(TreeItemModel model)
         {
+            SetServicesDeviceModel(model);
             SettingControlViewModel?.OnTreeItemModelChanged(model);
+        }
+
+        /// <summary>
+        /// 设置页直接调用这些共用的设备服务而不指定设备（画面：亮度、色温、屏幕状态、音量、视频源；外设：电源、外接设备），
+        /// 所以设备交给设置页之前先交给它们；不是设备的树项不改变它们的设备
+        /// </summary>
+        private static void SetServicesDeviceModel(TreeItemModel model)
+        {
+            if (model is not TreeDeviceItemModel device)
+            {
+                return;
+            }
+
+            BrightnessService.Instance.SetDeviceModel(device.DeviceModel);
+            ColorTemperatureService.Instance.SetDeviceModel(device.DeviceModel);
+            ScreenStatusService.Instance.SetDeviceModel(device);
+            VideoSourceService.Instance.SetDeviceModel(device);
+            PlayControlService.Instance.SetDeviceModel(device.DeviceModel);
+            PowerService.Instance.SetDeviceModel(device.DeviceModel);
+            ExternalDeviceService.Instance.SetDeviceModel(device.DeviceModel);
         }
 
         public void OnPageShow()

@@ -1,0 +1,156 @@
+using Brireria.Bll.Device.Control;
+using brireria.Core.Device.Control.PlayControl.Model;
+using brireria.Core.Device.Model.Device;
+using brireria.Core.Device.Model.Protocol;
+using Brireria.Core.Device.Model.TbPublicSdk;
+using Brireria.UI.MonitorControl.ViewModel.UserControlViewMode;
+using Device.Standin;
+using Program.Tests.Device;
+using Program.Tests.UIMonitorControl.Home;
+using Xunit;
+
+namespace Program.Tests.UIMonitorControl.Control
+{
+    /// <summary>
+    /// The device calls behind the program card (play/pause/resume), the picture page's volume, the
+    /// multi-screen splice page and the about-screen page, all through PlayControlService against the
+    /// device stand-in. The view models themselves take their texts from the WPF resource dictionary and
+    /// post to the WPF dispatcher, so they are not built here.
+    /// </summary>
+    [Collection(MonitorHomeCollection.Name)]
+    public class PlayControlTests : IDisposable
+    {
+        private const string AutoSplicePath = "/terminal/core/v1/screen/autosplice";
+        private readonly DeviceStandin _device = new("SN-PLAY");
+        private readonly DeviceModel _model;
+
+        public PlayControlTests()
+        {
+            _model = _device.Model("SN-PLAY");
+            PlayControlService.Instance.SetDeviceModel(_model);
+        }
+
+        public void Dispose() => _device.Dispose();
+
+        private static Task<ResultData<T>> Call<T>(Action<Action<ResultData<T>>> request)
+        {
+            var done = new TaskCompletionSource<ResultData<T>>(TaskCreationOptions.RunContinuationsAsynchronously);
+            request(r => done.TrySetResult(r));
+            return done.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        }
+
+        [Fact]
+        public async Task ProgramCardPlayPauseAndResumeNameTheProgram()
+        {
+            var service = PlayControlService.Instance;
+            var play = await Call<object>(cb => service.StartPlay(cb, "P-1"));
+            var pause = await Call<object>(cb => service.PausePlay(cb, "P-1"));
+            var resume = await Call<object>(cb => service.ResumePlay(cb, "P-1"));
+
+            Assert.True(play.IsSuccess && pause.IsSuccess && resume.IsSuccess);
+            foreach (var action in new[] { "start", "pause", "resume" })
+            {
+                Assert.Equal("P-1", (string)_device.RequestsTo("/terminal/core/v1/play/" + action).Single().Json()["identifier"]);
+            }
+        }
+
+        [Fact]
+        public async Task VolumeSetOnThePicturePageIsReadBack()
+        {
+            var set = await Call<VolumeValue>(cb => PlayControlService.Instance.SetVolume(35, cb));
+            var read = await Call<VolumeValue>(PlayControlService.Instance.GetVolume);
+
+            Assert.True(set.IsSuccess);
+            Assert.Equal(35, (int)read.Data.Ratio);
+        }
+
+        [Fact]
+        public async Task SpliceSettingsAreSentFromThePageAndReadBack()
+        {
+            _device.Store(AutoSplicePath,
+                "{\"enable\":false,\"spliceMode\":0,\"isMasterDevice\":true,\"info\":{\"direction\":0,\"mode\":0,\"totalLength\":1920," +
+                "\"spliceHdmiConfig\":{\"autospliceHdmiConfig\":{\"maxNum\":4,\"minWidth\":64,\"maxWidth\":7680}}}}");
+            var service = PlayControlService.Instance;
+            var last = (await Call<AutoSpliceManageInfo>(service.GetAutoSpliceInfo)).Data;
+            var (min, max) = service.ResolveAutoSpliceWidthLimits(last);
+            // the page switches to auto, right to left, three screens of 1920
+            var state = new AutoSpliceUiState
+            {
+                IsLegacy = service.IsAutoSpliceLegacyProtocol(last), SelectedSpliceMode = 1, Direction = 1, Mode = 0,
+                Amount = 3, ScreenWidth = 1920, MaxAmount = 4, MinScreenWidth = min, MaxScreenWidth = max,
+            };
+
+            Assert.True(service.IsAutoSpliceDirty(last, state));
+            var set = await Call<AutoSpliceManageInfo>(cb => service.SetAutoSpliceInfo(service.BuildAutoSpliceSetRequest(last, state), cb));
+            var back = (await Call<AutoSpliceManageInfo>(cb => service.GetAutoSpliceInfo(_model, cb))).Data;
+
+            Assert.True(set.IsSuccess);
+            Assert.Equal((true, 1, 1, 5760, 4), (back.Enable, back.SpliceMode, back.Info.Direction, back.Info.TotalLength, back.Info.SpliceHdmiConfig.AutospliceHdmiConfig.MaxNum));
+            Assert.Equal(1, service.ResolveAutoSpliceDisplayMode(back));
+            Assert.False(service.IsAutoSpliceDirty(back, state));
+        }
+
+        [Fact]
+        public void SpliceRules()
+        {
+            var service = PlayControlService.Instance;
+            var legacy = new AutoSpliceManageInfo { Enable = true, Info = new AutoSpliceManageInfo.AutoSpliceInfo { TotalLength = 4000 } };
+            var slave = new AutoSpliceManageInfo { SpliceMode = 7, IsMasterDevice = false };
+
+            // an old device reports no mode: its switch is the mode; a new one reports the mode as is
+            Assert.True(service.IsAutoSpliceLegacyProtocol(legacy));
+            Assert.Equal(1, service.ResolveAutoSpliceDisplayMode(legacy));
+            Assert.Equal(7, service.ResolveAutoSpliceDisplayMode(slave));
+            Assert.Null(service.ResolveAutoSpliceDisplayMode(null));
+            Assert.True(service.IsAutoSpliceSlaveDevice(slave));
+            Assert.False(service.IsAutoSpliceSlaveDevice(legacy));
+            // unknown modes are closed; missing limits are 64..4096
+            Assert.Equal(new[] { 0, 1, 2, 0, 0 }, new int?[] { 0, 1, 2, 7, null }.Select(service.NormalizeAutoSpliceMode));
+            Assert.Equal((64, 4096), service.ResolveAutoSpliceWidthLimits(legacy));
+
+            // legacy sends the switch and no mode; the count is capped by MaxAmount, a width by the limits
+            var state = new AutoSpliceUiState { IsLegacy = true, Enable = true, Mode = 0, Amount = 9, ScreenWidth = 1920, MaxAmount = 2, MinScreenWidth = 64, MaxScreenWidth = 4096 };
+            var request = service.BuildAutoSpliceSetRequest(legacy, state);
+            Assert.Equal((true, (int?)null, 3840), (request.Enable, request.SpliceMode, request.Info.TotalLength));
+            state.Mode = 1;
+            state.Width = 5000;
+            Assert.Equal(4096, service.BuildAutoSpliceSetRequest(legacy, state).Info.TotalLength);
+            // a read-back length that is not whole screens still counts as the same number of screens
+            Assert.False(service.IsAutoSpliceDirty(legacy, new AutoSpliceUiState { IsLegacy = true, Enable = true, Amount = 2, ScreenWidth = 1920, MaxAmount = 2, MinScreenWidth = 64, MaxScreenWidth = 4096 }));
+            Assert.True(service.IsAutoSpliceDirty(null, state));
+        }
+
+        [Fact]
+        public async Task AboutScreenReadsVersionMemoryStorageAndReceiveCard()
+        {
+            _device.Store("/terminal/core/v1/memory/info", "{\"totalMemory\":4294967296,\"availableMemory\":1073741824}");
+            _device.Store("/terminal/core/v1/storage/info",
+                "{\"storageInfos\":[{\"type\":\"LOCAL\",\"diskTotalSize\":32212254720,\"diskAvailableSize\":10737418240},{\"name\":\"U1\",\"type\":\"EXTERNAL\",\"diskTotalSize\":8589934592,\"diskAvailableSize\":4294967296,\"isExtend\":true}]}");
+            var service = PlayControlService.Instance;
+            var request = new ReceiveCardGetInfo();
+            request.ReceiveCardList.Add(new ReceiveCardRegionModel { PortIndex = 255, ConnectedIndex = 65535 });
+
+            var version = await service.GetFirmwareVersionInfoAsync();
+            var memory = (await Call<MemoryInfo>(service.GetMemoryInfo)).Data;
+            var storage = (await Call<StorageJson>(service.GetStorageInfo)).Data;
+            var cards = await Call<ReceiveCardGetInfo>(cb => service.GetReceiveCardInfo(request, cb));
+
+            Assert.Equal(("SN-PLAY", "1.0.0"), (version.Sn, version.Data.TerminalMainVersion));
+            Assert.Equal((4294967296d, 1073741824d), (memory.TotalMemory, memory.AvailableMemory));
+            Assert.Equal(new[] { ("LOCAL", false), ("EXTERNAL", true) }, storage.StorageInfos.Select(x => (x.Type, x.IsExtend)));
+            Assert.True(cards.IsSuccess);
+            var asked = _device.RequestsTo("/terminal/core/v1/screen/receivecard/info").Single().Json()["ReceiveCardList"][0];
+            Assert.Equal((255, 65535), ((int)asked["PortIndex"], (int)asked["ConnectedIndex"]));
+        }
+
+        [Fact]
+        public void AboutScreenPublicSdkDisplay()
+        {
+            var adapter = new TbPublicSdkAboutAdapter();
+
+            Assert.Equal(new TbPublicSdkAboutModel("10.0.0.5", "8080", true, true), adapter.ToUi(new TbPublicSdkConfig("10.0.0.5", 8080, 3000, false)));
+            Assert.Equal(new TbPublicSdkAboutModel("sdk.example.org", "--", true, false), adapter.ToUi(new TbPublicSdkConfig("sdk.example.org", 0, 3000, true)));
+            Assert.Equal(new TbPublicSdkAboutModel("--", "--", false, true), adapter.ToUi(null));
+        }
+    }
+}
