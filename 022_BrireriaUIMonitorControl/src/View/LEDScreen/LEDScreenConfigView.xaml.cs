@@ -3,14 +3,12 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using Base.Utils;
 using Config;
 using Brireria.UI.Common.Component.Lifecycle;
 using Brireria.UI.Common.ViewModel;
 using Brireria.Base.FrameRouter.Attributes;
 using Brireria.UI.MonitorControl.Models;
 using Brireria.UI.MonitorControl.ViewModel.LEDScreen;
-using UI.Common.Resources;
 
 namespace Brireria.UI.MonitorControl.View.LEDScreen;
 
@@ -76,7 +74,7 @@ public partial class LEDScreenConfigView : LifecyclePage
 
         // Set before the selection update runs.
         vm.MainViewMode.IsClickPort = true;
-        vm.PortSelectedUpdate(item, master: true);
+        vm.PortSelectedUpdate(item, isMaster: true);
     }
 
     private void SlavePort_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
@@ -88,7 +86,7 @@ public partial class LEDScreenConfigView : LifecyclePage
             return;
         }
 
-        vm.PortSelectedUpdate(item, master: false);
+        vm.PortSelectedUpdate(item, isMaster: false);
     }
     
     private void ComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
