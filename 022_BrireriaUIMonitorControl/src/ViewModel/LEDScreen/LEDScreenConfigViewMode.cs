@@ -1604,15 +1604,16 @@ namespace Brireria.UI.MonitorControl.ViewModel.LEDScreen
         /// <summary>
         /// Queued work and its reply count only while all of these hold: requests are active, and
         /// the selected device and debouncer are the objects that were captured. Keyboard wiring
-        /// must also be off. Any ResetPortLoadRequests or device switch makes older work fail this
-        /// check.
+        /// must also be off, and PlayControlService must point at the same device. Any
+        /// ResetPortLoadRequests or device switch makes older work fail this check.
         /// </summary>
         private bool IsCurrentPortLoadSession(DeviceModel device, ActionDebouncer<List<CabnietData>> debouncer)
         {
             return _portLoadRequestsActive &&
                    ReferenceEquals(Device, device) &&
                    ReferenceEquals(_portLoadDebouncer, debouncer) &&
-                   !MainViewMode.IsKeyboardWiring;
+                   !MainViewMode.IsKeyboardWiring &&
+                   ReferenceEquals(PlayControlService.Instance.DeviceModel, device);
         }
 
         /// <summary>

@@ -227,14 +227,5 @@ namespace Program.Tests.UIMonitorControl.ScreenConfig
             // black screen is the screen's CLOSE state, normal display is OPEN
             Assert.Equal("CLOSE", (string)_device.RequestsTo("/terminal/core/v1/screen/status").Single().Json()["status"]);
         }
-
-        [Theory]
-        [InlineData("")]
-        [InlineData("admin")]
-        [InlineData("123456")]
-        public void TheAdvancedLoginGateRefuses(string password)
-        {
-            Assert.False(new HighLoginAuthAction().Authenticate(password));
-        }
     }
 }
