@@ -4,13 +4,13 @@ using Newtonsoft.Json;
 namespace Brireria.UI.Program.Models;
 
 /// <summary>
-/// Maps JSON shaped as {"info":[{"key":…,"errorDescription":…}]}. The members are required, so code
-/// that constructs it must set them.
+/// Maps JSON shaped as {"info":[{"key":…,"errorDescription":…}]}. The item members are required, so
+/// code that constructs an item must set them.
 /// </summary>
 public class QtStringDictionary
 {
     [JsonProperty("info")]
-    public required List<InfoItem> Info { get; set; }
+    public List<InfoItem> Info { get; set; }
 }
 
 public class InfoItem

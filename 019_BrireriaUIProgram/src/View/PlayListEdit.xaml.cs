@@ -14,6 +14,7 @@ using Brireria.UI.Common.Helper;
 using Brireria.UI.Program.AiBeautify;
 using Brireria.UI.Program.AiBeautify.Editor;
 using Brireria.UI.Program.AiCommon;
+using Brireria.UI.Cloud.Login;
 using Brireria.UI.Program.Controls;
 using Brireria.UI.Program.Helper;
 using Brireria.UI.Program.Models;
@@ -477,7 +478,7 @@ namespace Brireria.UI.Program.View
         {
             if (pLEditVM == null) return;
             // 胶囊关闭且按钮区不可见时无需挂载
-            if (pLEditVM.AiCapsuleMode == AiCapsuleDisplayMode.Off && !pLEditVM.AiResize.IsButtonVisible)
+            if (pLEditVM.AiCapsuleMode == AiCapsuleMode.Hidden && !pLEditVM.AiResize.IsButtonVisible)
                 return;
             // Mounted lazily. Once built, the bar is kept even if the mode later turns Off.
             EnsureAiCapsuleMounted();
@@ -545,7 +546,7 @@ namespace Brireria.UI.Program.View
             // Widgets throws, and the caller catches and logs that, leaving all items unchanged.
             return widgetContainer.Any(widgetContainerData =>
                 widgetContainerData.Contents.Widgets.Any(contentsWidget =>
-                    contentsWidget.Type == MediaTypeEnum.HDMIIN.ToString()
+                    contentsWidget.Type == MediaTypeEnum.HDMI.ToString()
                 ));
         }
 
@@ -557,7 +558,7 @@ namespace Brireria.UI.Program.View
             // Only the HDMI-in item is touched. It is disabled, with an explaining tooltip, as
             // soon as any window holds an HDMI-in widget, and re-enabled with its normal tooltip
             // when none does.
-            if (dragWidgetItem.ItemData != null && dragWidgetItem.ItemData.MediaType == MediaTypeEnum.HDMIIN)
+            if (dragWidgetItem.ItemData != null && dragWidgetItem.ItemData.MediaType == MediaTypeEnum.HDMI)
             {
                 dragWidgetItem.ItemData.IsEnable = !hasHDMI;
                 dragWidgetItem.ItemData.ToolTips = hasHDMI

@@ -4,6 +4,7 @@ using Brireria.Base.Utils.Helper;
 using Brireria.Core.Program.Helper;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models.Enums;
+using Brireria.UI.Program.Models;
 using Brireria.UI.Program.qt;
 using Brireria.UI.Program.qt.widgets;
 using Microsoft.Win32;
@@ -24,6 +25,7 @@ namespace Brireria.UI.Program.View
         private readonly WidgetData _widget;
         private readonly System.Windows.Window _owner;
         private readonly Action _replacedCallback;
+        private readonly Action<WidgetMediaStore> _pickedCallback;
 
         public ReplaceWindow(MediaTypeEnum mediaType, WidgetData widget, System.Windows.Window owner, Action replacedCallback)
         {
@@ -31,6 +33,22 @@ namespace Brireria.UI.Program.View
             _widget = widget;
             _owner = owner;
             _replacedCallback = replacedCallback;
+        }
+
+        /// <summary>
+        /// 不写回控件（widget 为 null）：选中的文件作为素材交给 pickedCallback
+        /// </summary>
+        public ReplaceWindow(MediaTypeEnum mediaType, WidgetData widget, Action<WidgetMediaStore> pickedCallback)
+            : this(mediaType, widget, null, null)
+        {
+            _pickedCallback = pickedCallback;
+        }
+
+        /// <summary>
+        /// 选择文件的对话框在 ShowDialog 返回时已关闭，无需再关闭
+        /// </summary>
+        public void Close()
+        {
         }
 
         /// <summary>
@@ -52,6 +70,12 @@ namespace Brireria.UI.Program.View
             }
 
             var filePath = dialog.FileName;
+            if (_widget == null)
+            {
+                _pickedCallback?.Invoke(WidgetMediaStore.CreateByFile(filePath, false));
+                return true;
+            }
+
             var md5 = FileManager.GetMD5WithFilePath(filePath);
             _widget.OriginalDataSource = filePath;
             _widget.DataSource = $"{md5}{Path.GetExtension(filePath)}";

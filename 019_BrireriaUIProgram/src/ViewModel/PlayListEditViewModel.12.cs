@@ -20,6 +20,8 @@ using Brireria.UI.Program.AiBeautify.Editor;
 using Brireria.UI.Program.Interfaces;
 using Brireria.UI.Program.qt;
 using Brireria.UI.Program.View;
+using Brireria.UI.Program.View.PartialUpdate;
+using Brireria.UI.Program.ViewModel.PartialUpdate;
 using Brireria.UI.Program.ViewModel.RightProperty.Text;
 using Brireria.UI.Program.ViewModel.RightProperty.Video;
 using brireria.Core.Device.Model.Device;

@@ -176,9 +176,9 @@ namespace Brireria.UI.Program.ViewModel
         /// 记录已订阅 ProgramChanged 的编辑 VM，避免重复订阅
         /// </summary>
         private PlayListEditViewModel? _programChangedSubscribedTarget;
-        public ProgramPageViewModel(bool isJT)
+        public ProgramPageViewModel(bool isJt = false)
         {
-            ProgramListUCDataContext = new ProgramListUCViewModel(isJT)
+            ProgramListUCDataContext = new ProgramListUCViewModel(isJt)
             {
                 SelectJtProgramIdChangeAction = SelectJtProgramIdChangeAction
             };

@@ -1,0 +1,33 @@
+using System.Collections.ObjectModel;
+using System.Linq;
+using Brireria.Base.Uitls.Models;
+using Brireria.UI.Program.Models;
+
+namespace Brireria.UI.Program.ViewModel.PartialUpdate
+{
+    /// <summary>
+    /// JT 局部更新：选一个局部更新编号（1 起），节目以该编号代替节目号下发
+    /// </summary>
+    public class PartialUpdateViewModel : ViewModelBase
+    {
+        /// <summary>可选的局部更新编号个数</summary>
+        private const int PartialUpdateCount = 9;
+
+        public PartialUpdateViewModel()
+        {
+            Items = new ObservableCollection<PartialItem>(
+                Enumerable.Range(1, PartialUpdateCount).Select(i => new PartialItem { Index = i, TextInfo = i.ToString() }));
+            Items[0].IsChecked = true;
+        }
+
+        public ObservableCollection<PartialItem> Items { get; }
+
+        /// <summary>
+        /// 勾选的局部更新编号；没有勾选时为 0
+        /// </summary>
+        public int GetCheckedCount()
+        {
+            return Items.FirstOrDefault(x => x.IsChecked)?.Index ?? 0;
+        }
+    }
+}
