@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using GongSolutions.Wpf.DragDrop;
 using Brireria.UI.Program.Helper;
+using Brireria.UI.Program.ViewModel.BottomTab;
 
 namespace Brireria.UI.Program.View.BottomTab
 {
@@ -64,6 +65,8 @@ namespace Brireria.UI.Program.View.BottomTab
         public TabWidgetListControl()
         {
             InitializeComponent();
+            // 与媒体库列表一致：每次显示（切到该页签）时重新加载列表
+            Loaded += (_, _) => (DataContext as AbsTabWidgetListControlViewModel)?.OnRefreshList();
         }
 
         /// <summary>
