@@ -79,11 +79,6 @@ namespace Brireria.UI.Program.View.BottomTab
                 tabItemDragHandler.ProgramWidth = (int)ProgramWidth;
                 tabItemDragHandler.ProgramHeight = (int)ProgramHeight;
             }
-            else if (DragHandler is MediumDragHandler mediumDragHandler)
-            {
-                mediumDragHandler.ProgramWidth = (int)ProgramWidth;
-                mediumDragHandler.ProgramHeight = (int)ProgramHeight;
-            }
         }
     }
 }
