@@ -20,6 +20,8 @@ using Brireria.UI.Program.AiBeautify.Editor;
 using Brireria.UI.Program.Interfaces;
 using Brireria.UI.Program.qt;
 using Brireria.UI.Program.View;
+using Brireria.UI.Program.View.PartialUpdate;
+using Brireria.UI.Program.ViewModel.PartialUpdate;
 using Brireria.UI.Program.ViewModel.RightProperty.Text;
 using Brireria.UI.Program.ViewModel.RightProperty.Video;
 using brireria.Core.Device.Model.Device;
@@ -548,7 +550,7 @@ namespace Brireria.UI.Program.ViewModel
                 {
                     // Logged before the assignment so the message holds both the old and the new
                     // value.
-                    Log.NLogHelper.LogDebug(LogModuleType.Program,
+                    NLogHelper.LogDebug(LogModuleType.Program,
                         $"分辨率闪烁: IsShowResolutionTip 状态变化，从 {_isShowResolutionTip} 变为 {value}");
                 }
                 SetProperty(ref _isShowResolutionTip, value);

@@ -9,7 +9,6 @@ using Brireria.Core.Program.JtProgram;
 using Brireria.Core.Program.JtProgram.MediaWidget;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models;
-using Brireria.Core.Program.Utils;
 using Brireria.UI.Common.Component.Buttons;
 using Brireria.UI.Common.Component.Windows;
 using Brireria.UI.Common.Enum;
@@ -20,6 +19,7 @@ using Brireria.UI.Program.AiBeautify.Editor;
 using Brireria.UI.Program.AiCommon;
 using Brireria.UI.Program.Interfaces;
 using Brireria.UI.Program.Models;
+using Brireria.UI.Program.Resources.String;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -254,7 +254,7 @@ namespace Brireria.UI.Program.ViewModel
         private void OnAiResizePropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             // Only changes to the button's visibility matter here.
-            if (e.PropertyName != nameof(AiResizeCapsuleSubViewModel.IsButtonVisible))
+            if (e.PropertyName != nameof(AiResize.IsButtonVisible))
             {
                 return;
             }
@@ -636,34 +636,13 @@ namespace Brireria.UI.Program.ViewModel
                 });
                 foreach (var widget in page.Widgets)
                 {
-                    if (widget is JtImageWidget)
+                    // Each widget becomes one row with the separator removed.
+                    models.Add(new JtProtocolModel
                     {
-                        // Each image widget becomes two rows split on the separator. The text
-                        // needs at least two parts, and any parts after the second are dropped.
-                        var len = widget.ToTrafficProtocol().Split(Jt_Protocol_Separator, StringSplitOptions.None);
-                        models.Add(new JtProtocolModel
-                        {
-                            Index = index++,
-                            Context = len[0] ?? "",
-                            IsSelected = widget.Uuid == selectedWId
-                        });
-                        models.Add(new JtProtocolModel
-                        {
-                            Index = index++,
-                            Context = len[1] ?? "",
-                            IsSelected = widget.Uuid == selectedWId
-                        });
-                    }
-                    else
-                    {
-                        // Other widgets become one row with the separator removed.
-                        models.Add(new JtProtocolModel
-                        {
-                            Index = index++,
-                            Context = widget.ToTrafficProtocol().Replace(Jt_Protocol_Separator, "") ?? "",
-                            IsSelected = widget.Uuid == selectedWId
-                        });
-                    }
+                        Index = index++,
+                        Context = widget.ToTrafficProtocol().Replace(Jt_Protocol_Separator, "") ?? "",
+                        IsSelected = widget.Uuid == selectedWId
+                    });
                 }
                 i++;
             }
