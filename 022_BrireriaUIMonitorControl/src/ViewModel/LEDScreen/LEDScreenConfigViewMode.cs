@@ -1,4 +1,5 @@
 using Config;
+using Config.Models;
 using Microsoft.Practices.Composite.Presentation.Commands;
 using Newtonsoft.Json;
 using Brireria.Base.FrameRouter.ViewModel;
@@ -2665,7 +2666,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.LEDScreen
 
                 var data = new ScreenStatusData()
                 {
-                    Status = StatusModel.NORMAL.ToString().ToUpper()
+                    Status = StatusModel.Normal.ToString().ToUpper()
                 };
                 screenStatusRepo.SetScreenState(data, (setResult) =>
                 {
