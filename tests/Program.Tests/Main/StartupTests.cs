@@ -1,3 +1,7 @@
+using Brireria.Core.Device.Model.TbPublicSdk;
+using Brireria.Main.Generated;
+using Brireria.UI.ModelMapping.Mapping;
+using Brireria.UI.MonitorControl.ViewModel.UserControlViewMode;
 using Config;
 using Main;
 using Main.Startup;
@@ -12,6 +16,16 @@ namespace Program.Tests.Main
     /// </summary>
     public class StartupTests
     {
+        [Fact]
+        public void ModelMapping_RegistersTheAdapters_SoTheScreenAboutCardMapsTheSdkConfig()
+        {
+            var registry = new ModelAdapterRegistry();
+            ModelMappingGenerated.Register(registry);
+
+            Assert.Equal(new TbPublicSdkAboutModel("10.0.0.5", "8080", true, true),
+                registry.Convert<TbPublicSdkAboutModel>(new TbPublicSdkConfig("10.0.0.5", 8080, 3000, false)));
+        }
+
         [Fact]
         public void UpgradeMode_ShowsPromptOnlyForLegacyMigration_AndNotifiesOnlyOnChange()
         {

@@ -1,4 +1,6 @@
+using Brireria.Core.Device.Model.TbPublicSdk;
 using Brireria.UI.ModelMapping.Mapping;
+using Brireria.UI.MonitorControl.ViewModel.UserControlViewMode;
 
 namespace Brireria.Main.Generated
 {
@@ -9,6 +11,7 @@ namespace Brireria.Main.Generated
     {
         public static void Register(ModelAdapterRegistry registry)
         {
+            registry.Register(typeof(TbPublicSdkAboutModel), typeof(TbPublicSdkConfig), new TbPublicSdkAboutAdapter());
         }
     }
 }
