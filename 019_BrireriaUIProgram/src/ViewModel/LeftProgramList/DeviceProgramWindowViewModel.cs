@@ -94,7 +94,7 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
             var task = new ProgramImportFromDeviceTask(_deviceModel.Sn, record.Uuid, record, program.id);
             NormalSingleton<ProgramImportFromDeviceTaskManager>.Instance.AddTask(task);
             // 设备关联记录指向本地节目，与列表中的节目 Uuid 对应
-            CreateNewProgramAction?.Invoke(record.Uuid, (int)task.Status, true, record.Uuid);
+            CreateNewProgramAction?.Invoke(record.Uuid, record.ImportTaskStatus, true, record.Uuid);
             CloseAction?.Invoke();
         }
 

@@ -60,7 +60,14 @@ namespace Program.Tests.UIProgram.ProgramList
             viewModel.CloseAction = () => closed = true;
 
             var refreshed = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-            EventHandler<MessageEventArgs> onRefresh = (_, e) => refreshed.TrySetResult(e.Data as string);
+            EventHandler<MessageEventArgs> onRefresh = (_, e) =>
+            {
+                // Other tests publish refreshes too: only this program's counts.
+                if (created.Count == 1 && Equals(e.Data, created[0].Uuid))
+                {
+                    refreshed.TrySetResult(e.Data as string);
+                }
+            };
             MessageCenter.Instance.Subscribe("PlayListRefresh", onRefresh);
             try
             {
