@@ -59,6 +59,31 @@ namespace Brireria.Bll.Device.Maintenance
             return await Verification(descriptionInfo);
         }
 
+        /// <summary>
+        /// 向云平台查询设备可用的升级包（node 为匿名网关域名）；无可用包或请求失败时回调错误
+        /// </summary>
+        public async Task GetUpgradePackafeInfo(string node, Action<brireria.Core.Device.Model.Protocol.ResultData<GetUpgradePackageResult>> action)
+        {
+            var context = new Brireria.Base.CloudPlatform.CloudRequestContextFactory().Create() with { IsAuthenticated = false, AnonymousDomain = node };
+            var request = new Brireria.Base.CloudPlatform.CloudApisRequest(Brireria.Base.CloudPlatform.HttpsProtocol.CreateDefault(), new Brireria.Base.CloudPlatform.FixedCloudRequestContextFactory(context));
+            var parameters = new System.Collections.Generic.Dictionary<string, object>
+            {
+                ["sn"] = _deviceModel.Sn,
+                ["productName"] = HttpUtility.UrlEncode(_deviceModel.ProductName ?? string.Empty),
+                ["systemVersion"] = _systemVersion,
+                ["mainVersion"] = _mainVersion,
+            };
+            var response = await request.GetAsync<GetUpgradePackageResult>("v1/web-backend-service/device/upgrade/package", parameters: parameters);
+            if (!response.IsSuccess || string.IsNullOrEmpty(response.Data?.Url))
+            {
+                NLogHelper.LogInfo(LogModuleType.Upgrade, $"{_deviceModel.Sn} 获取升级包失败 code={response.Code} message={response.Message}");
+                action?.Invoke(brireria.Core.Device.Model.Protocol.ResultData<GetUpgradePackageResult>.Error(response.Code, response.Message?.ToString()));
+                return;
+            }
+
+            action?.Invoke(brireria.Core.Device.Model.Protocol.ResultData<GetUpgradePackageResult>.Success(response.Data, _deviceModel.Sn));
+        }
+
         public override void OnUpgrade(BaseUpgradeRequest baseUpgradeRequest, UpgradeCallback upgradeCallback)
         {
             Upgrade(baseUpgradeRequest, upgradeCallback, false, false);

@@ -16,6 +16,8 @@ namespace Brireria.Bll.Model.Upgrade
         /// </summary>
         public List<string> CommonSupportProducts { get; set; } = new List<string>();
 
+        public string CommonSupportProductsStr => string.Join(", ", CommonSupportProducts ?? new List<string>());
+
         public string Content { get; set; } = string.Empty;
 
         public string Path { get; set; } = string.Empty;

@@ -32,6 +32,7 @@ namespace Brireria.Bll.Model.Upgrade
                     RaisePropertyChanged(nameof(AliasName));
                     RaisePropertyChanged(nameof(ProductName));
                     RaisePropertyChanged(nameof(TerminalMainVersion));
+                    RaisePropertyChanged(nameof(SystemVersion));
                 }
             }
         }
@@ -95,5 +96,7 @@ namespace Brireria.Bll.Model.Upgrade
         public string ProductName => DeviceModel?.ProductName ?? string.Empty;
 
         public string TerminalMainVersion => DeviceModel?.Version?.TerminalMainVersion ?? string.Empty;
+
+        public string SystemVersion => DeviceModel?.Version?.SystemVersion ?? string.Empty;
     }
 }

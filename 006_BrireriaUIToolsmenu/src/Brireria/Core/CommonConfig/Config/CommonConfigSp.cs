@@ -8,6 +8,7 @@ namespace Brireria.Core.CommonConfig.Config
     public class CommonConfigSp
     {
         private const string LogPathKey = "LogPath";
+        private const string UpgradePathKey = "UpgradePath";
 
         private static readonly CommonConfigSp _instance = new CommonConfigSp();
 
@@ -24,6 +25,19 @@ namespace Brireria.Core.CommonConfig.Config
         public void UpdateLogPath(string path)
         {
             SharePreference.GetInstance().SetValue(LogPathKey, path);
+        }
+
+        /// <summary>
+        /// 升级包选择目录；未保存过时为空
+        /// </summary>
+        public string GetUpgradePath()
+        {
+            return SharePreference.GetInstance().TryGetValue(UpgradePathKey, out var path) ? path : string.Empty;
+        }
+
+        public void UpdateUpgradePath(string path)
+        {
+            SharePreference.GetInstance().SetValue(UpgradePathKey, path);
         }
     }
 }
