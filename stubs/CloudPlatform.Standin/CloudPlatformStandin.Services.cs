@@ -1,6 +1,6 @@
 // Stand-in for the cloud platform (a host that is not rebuilt): the routes of the program's cloud
 // jobs (node list, sign-in, user, token refresh, credits, watermark, AIGC queue, desktop update
-// check, creator-hub templates and their JSON files, AI resize submit/SSE/status/delete; AI beautify in
+// check, device upgrade package lookup, creator-hub templates and their JSON files, AI resize submit/SSE/status/delete; AI beautify in
 // CloudPlatformStandin.AiBeautify.cs), answering from what was sent and from the state a test set. Sign-in is a plain comparison
 // with the account the test configured; there is no licence, purchase or expiry check.
 using System.Text.Json;
@@ -38,6 +38,9 @@ public sealed partial class CloudPlatformStandin
 
     /// <summary>The release the update check offers to any caller with a lower versionCode; null offers none.</summary>
     public CloudRelease Release { get; set; }
+
+    /// <summary>Firmware packages the device upgrade lookup offers, by device sn; a device not listed gets none.</summary>
+    public Dictionary<string, CloudDevicePackage> DevicePackages { get; } = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>The creator-hub templates the list, detail, similar and file routes serve.</summary>
     public List<CloudTemplate> Templates { get; } = new();
@@ -129,6 +132,19 @@ public sealed partial class CloudPlatformStandin
                 })
                 : CloudResponse.Ok(new { version = "", versionCode = sent, url = "" });
         });
+
+        Map("GET", Service + "device/upgrade/package", r =>
+            DevicePackages.TryGetValue(r.Query.GetValueOrDefault("sn", ""), out var p)
+                ? CloudResponse.Ok(new
+                {
+                    version = p.Version,
+                    size = p.Size,
+                    upgradePackageType = p.UpgradePackageType,
+                    url = p.Url,
+                    checksum = new { md5 = p.Md5 },
+                    versionDescription = new { zh = p.DescriptionZh },
+                })
+                : CloudResponse.Ok(new { version = "", url = "" }));
 
         MapTemplatesAndResize();
         MapAiBeautify();
@@ -273,4 +289,20 @@ public sealed class CloudRelease
     public string VersionDesc { get; init; } = "";
 
     public string PackageName { get; init; } = "";
+}
+
+/// <summary>A firmware package the device upgrade lookup offers ("3" = system package).</summary>
+public sealed class CloudDevicePackage
+{
+    public string Version { get; init; } = "";
+
+    public int Size { get; init; }
+
+    public string UpgradePackageType { get; init; } = "";
+
+    public string Url { get; init; } = "";
+
+    public string Md5 { get; init; } = "";
+
+    public string DescriptionZh { get; init; } = "";
 }
