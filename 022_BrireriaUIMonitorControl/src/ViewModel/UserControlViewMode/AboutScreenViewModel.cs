@@ -10,7 +10,6 @@ using Base.MessageCenter;
 using Brireria.Base.Log;
 using Brireria.Base.TrackingPoint.Models.Enums;
 using Brireria.Base.Utils.Helper;
-using Brireria.Base.Utils.Mvvm;
 using Brireria.Bll.Device;
 using Brireria.Bll.Device.Control;
 using Brireria.Bll.JTTraffic;
@@ -33,7 +32,6 @@ using NodaTime.TimeZones;
 using Brireria.Base.Utils.Models;
 using Brireria.Base.Threading;
 using Brireria.UI.MonitorControl.Helper;
-using Brireria.UI.MonitorControl.UIExternalInterface;
 
 using Brireria.UI.ModelMapping.Mapping;
 
@@ -45,6 +43,8 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
         private const string DiskExternal = "EXTERNAL";
         private const int XinGuoBiaoProtocolValue = 71;
         private const string DisplayFallback = "--";
+        private const int GBToByteInt = 1073741824;
+        private const int MBToByteInt = 1048576;
         private const string UdiskMountWsTag = "AboutScreenDetail_udisk_mount";
         private const string UdiskRemountWsTag = "AboutScreenDetail_udisk_remount";
 
@@ -715,7 +715,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
                     }
                     NLogHelper.LogDebug("AboutScreenDetail 收到 monitor_udisk_mount, sn=" + topicSn);
                     RefreshStorageIfCurrentDevice(topicSn);
-                }, consumerTag: UdiskMountWsTag);
+                }, tag: UdiskMountWsTag);
 
             WebSocketManager.Instance.RegisterTopicHandler(
                 deviceSn,
@@ -729,7 +729,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
                     }
                     NLogHelper.LogDebug("AboutScreenDetail 收到 monitor_udisk_remount, sn=" + topicSn);
                     RefreshStorageIfCurrentDevice(topicSn);
-                }, consumerTag: UdiskRemountWsTag);
+                }, tag: UdiskRemountWsTag);
 
             // The SN is remembered so the next device switch or OnUnLoad unregisters exactly these
             // handlers.
@@ -1079,9 +1079,8 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
 
             NLogHelper.LogInfo(LogModuleType.Normal, "GetTerminalTime 异步获取终端时区和时间");
 
-            // The zone is read for the SN returned by AppContext.RequestSn(), not for the
-            // deviceModel passed to GetInfo.
-            new TimeManagerService(AppContext.RequestSn()).GetZone(obj =>
+            // The zone is read for CurrentDevice, not for the deviceModel passed to GetInfo.
+            new TimeManagerService(CurrentDevice).GetZone(obj =>
             {
                 OnGetTerminalTimeSuccess(obj);
                 tcs.SetResult(true);
