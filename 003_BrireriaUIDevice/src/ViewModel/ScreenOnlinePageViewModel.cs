@@ -86,7 +86,7 @@ namespace Brireria.UI.Device.ViewModel
             if (_tbProgramPageViewModel != null) return _tbProgramPageViewModel;
             lock (_programPageViewModelLock)
             {
-                return _tbProgramPageViewModel ??= new ProgramPageViewModel(false);
+                return _tbProgramPageViewModel ??= new ProgramPageViewModel();
             }
         }
 
@@ -97,7 +97,7 @@ namespace Brireria.UI.Device.ViewModel
             if (_jtProgramPageViewModel != null) return _jtProgramPageViewModel;
             lock (_programPageViewModelLock)
             {
-                return _jtProgramPageViewModel ??= new ProgramPageViewModel(isJT: true);
+                return _jtProgramPageViewModel ??= new ProgramPageViewModel(isJt: true);
             }
         }
 
