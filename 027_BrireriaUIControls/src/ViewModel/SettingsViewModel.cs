@@ -103,11 +103,12 @@ namespace Brireria.UI.Controls.ViewModel
         });
 
         /// <summary>
-        /// 选中设备变化：交给当前选项卡的设置页（其余设置页在切换到时再拿到设备）
+        /// 选中设备变化：先交给共用的设备服务，再交给当前选项卡的设置页（其余设置页在切换到时再拿到设备）
         /// </summary>
         protected override void OnTreeItemSelectChanged(TreeItemModel model)
         {
             _treeItemModel = model;
+            MonitorHomeSettingDetailsViewModel.SetServicesDeviceModel(model);
             _currentSetting?.OnTreeItemModelChanged(model);
         }
 

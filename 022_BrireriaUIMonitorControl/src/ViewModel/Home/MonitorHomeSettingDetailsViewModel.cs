@@ -136,7 +136,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home
         /// 设置页直接调用这些共用的设备服务而不指定设备（画面：亮度、色温、屏幕状态、音量、视频源；外设：电源、外接设备），
         /// 所以设备交给设置页之前先交给它们；不是设备的树项不改变它们的设备
         /// </summary>
-        private static void SetServicesDeviceModel(TreeItemModel model)
+        public static void SetServicesDeviceModel(TreeItemModel model)
         {
             if (model is not TreeDeviceItemModel device)
             {
