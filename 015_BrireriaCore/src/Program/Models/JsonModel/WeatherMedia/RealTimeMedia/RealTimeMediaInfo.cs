@@ -16,6 +16,16 @@ namespace Brireria.Core.Program.Models.JsonModel.WeatherMedia.RealTimeMedia
 
         public TextInfo TextInfo { get; set; } = new TextInfo();
 
+        /// <summary>
+        /// JT 屏：数值文字
+        /// </summary>
+        public TextInfo ValueTextInfo { get; set; } = new TextInfo();
+
+        /// <summary>
+        /// JT 屏：单位文字
+        /// </summary>
+        public TextInfo UnitTextInfo { get; set; } = new TextInfo();
+
         public DisplayStyle DisplayStyle { get; set; }
 
         /// <summary>
