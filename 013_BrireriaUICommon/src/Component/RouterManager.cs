@@ -52,6 +52,11 @@ public sealed class RouterManager
     public void ResetMainRouter() => MainWindowRouter = Reset(MainWindowRouter);
 
     /// <summary>
+    /// 主页内容区的 Frame（设备工作区、开发者选项等）
+    /// </summary>
+    public void InitMainBasePageRouter(Frame frame) => MainBasePageRouter = CreateRouter(frame);
+
+    /// <summary>
     /// 设备“监控”页的 Frame（监控首页、设备日志等）
     /// </summary>
     public void InitMonitorRouter(Frame frame) => MonitorRouter = CreateRouter(frame);

@@ -1,10 +1,13 @@
 using System.Windows;
 using System.Windows.Controls;
+using Brireria.UI.Common.Component;
+using Brireria.UI.Device.View;
 using Brireria.UI.Device.ViewModel;
 using Brireria.UI.Device.ViewModel.List;
 using Brireria.UI.Device.ViewModel.list;
 using Config;
 using Config.Models;
+using Brireria.UI.Toolsmenu.View;
 
 namespace Main.View
 {
@@ -13,6 +16,8 @@ namespace Main.View
     /// </summary>
     public partial class MainPage : Page
     {
+        private bool _isWorkShellRouted;
+
         public MainPage()
         {
             InitializeComponent();
@@ -24,6 +29,21 @@ namespace Main.View
         {
             CommonAppConfig.AppWorkModelChanged -= OnAppWorkModelChanged;
             CommonAppConfig.AppWorkModelChanged += OnAppWorkModelChanged;
+            // The work shell frame is the main page's content area. Its router is set up once per
+            // page, so coming back from another main-window page keeps the shown work shell.
+            if (!_isWorkShellRouted)
+            {
+                _isWorkShellRouted = true;
+                RouterManager.Instance.InitMainBasePageRouter(WorkShellFrame);
+                var router = RouterManager.Instance.MainBasePageRouter;
+                // 设备工作区（调试工具页的 RevertMain 回到这里）
+                router.RegisterRoute(MainBasePageRouterName.SettingPage, typeof(ScreenControls));
+                // 开发者选项与日志入口都打开调试工具页（日志文件在其选项卡中）
+                router.RegisterRoute(MainBasePageRouterName.DeveloperOptionsPage, typeof(DebugToolsView));
+                router.RegisterRoute(MainBasePageRouterName.LogFileView, typeof(DebugToolsView));
+                router.RegisterRoute(MainBasePageRouterName.LogPage, typeof(DebugToolsView));
+                router.SetHomeRoute(MainBasePageRouterName.SettingPage, false);
+            }
         }
 
         private void Page_Unloaded(object sender, RoutedEventArgs e)
