@@ -20,42 +20,7 @@ namespace Brireria.Bll.Impl.AiBeautify
                 return Array.Empty<AiBeautifySubmitNode>();
 
             var layers = JsonSerializer.Deserialize<List<AiBeautifyLayer>>(File.ReadAllText(path)) ?? new List<AiBeautifyLayer>();
-            var nodes = new List<AiBeautifySubmitNode>();
-            foreach (var layer in layers)
-            {
-                if (string.Equals(layer.Type, "image", StringComparison.OrdinalIgnoreCase))
-                {
-                    var remote = layer.Src != null
-                                 && (layer.Src.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
-                                     || layer.Src.StartsWith("https://", StringComparison.OrdinalIgnoreCase));
-                    nodes.Add(new AiBeautifySubmitNode
-                    {
-                        Kind = "image",
-                        CloudUrl = remote ? layer.Src : null,
-                        LocalPath = remote ? null : layer.Src,
-                        X = layer.Left,
-                        Y = layer.Top,
-                        Width = layer.Width,
-                        Height = layer.Height
-                    });
-                }
-                else if (string.Equals(layer.Type, "text", StringComparison.OrdinalIgnoreCase))
-                {
-                    nodes.Add(new AiBeautifySubmitNode
-                    {
-                        Kind = "text",
-                        Text = layer.Text ?? string.Empty,
-                        FontFamily = layer.Font,
-                        FontSize = layer.FontSize,
-                        X = layer.Left,
-                        Y = layer.Top,
-                        Width = layer.Width,
-                        Height = layer.Height
-                    });
-                }
-            }
-
-            return nodes;
+            return Brireria.UI.Program.AiBeautify.AiBeautifyLayerNodeBuilder.BuildNodes(layers);
         }
     }
 }
