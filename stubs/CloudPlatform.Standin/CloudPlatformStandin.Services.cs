@@ -1,5 +1,5 @@
 // Stand-in for the cloud platform (a host that is not rebuilt): the routes of the program's cloud
-// jobs (node list, sign-in, user, token refresh, credits, watermark, AIGC queue, desktop update
+// jobs (OTA node, node list, sign-in, user, token refresh, credits, watermark, AIGC queue, desktop update
 // check, device upgrade package lookup, creator-hub templates and their JSON files, AI resize submit/SSE/status/delete; AI beautify in
 // CloudPlatformStandin.AiBeautify.cs), answering from what was sent and from the state a test set. Sign-in is a plain comparison
 // with the account the test configured; there is no licence, purchase or expiry check.
@@ -11,6 +11,8 @@ namespace CloudPlatform.Standin;
 public sealed partial class CloudPlatformStandin
 {
     public const string NodesPath = "api_host/nodes.json";
+    /// <summary>The OTA address the program's start reads its node from (MainWindowViewModel.GetNode).</summary>
+    public const string OtaPath = "api_host/ota.json";
     public const string LoginPath = "v1/web-backend-service/authenticate/password/puzzle";
     private const string Service = "v1/web-backend-service/";
 
@@ -58,6 +60,13 @@ public sealed partial class CloudPlatformStandin
             var node = new { key = NodeKey, node = "127.0.0.1", platformHost = BaseUrl };
             return CloudResponse.Ok(new { calranoConfig = new { zhAddress = new[] { node }, enAddress = new[] { node } } });
         });
+
+        // Every address of the node is this stand-in's own.
+        Map("GET", OtaPath, _ => CloudResponse.Ok(new
+        {
+            statusCode = 10000,
+            data = new { calrano = new { domain = BaseUrl, manager = BaseUrl, oss = BaseUrl, key = NodeKey } },
+        }));
 
         Map("POST", LoginPath, r =>
         {

@@ -11,7 +11,7 @@ namespace CloudPlatform.Standin;
 /// Two routes reach the same route table (method + logical path → handler):
 /// - authenticated: {BaseUrl}apis?calrano=Base64(UTF-8("path[?k=v&amp;…]")), with the authorization header;
 /// - anonymous gateway: {BaseUrl}path[?k=v&amp;…] (BaseUrl is what CommonUrl.DomainUrl points at).
-/// Usage: <c>using var cloud = new CloudPlatformStandin();</c>, point the code at <see cref="BaseUrl"/>,
+/// Usage: <c>using var cloud = new CloudPlatformStandin();</c> (a free port; Program.cs starts it on <see cref="DefaultPort"/>), point the code at <see cref="BaseUrl"/>,
 /// add routes with <see cref="Map"/>; every request is kept in <see cref="Requests"/>.
 /// </summary>
 public sealed partial class CloudPlatformStandin : IDisposable
@@ -33,12 +33,16 @@ public sealed partial class CloudPlatformStandin : IDisposable
 
     public IReadOnlyCollection<CloudRequest> Requests => _requests.ToArray();
 
-    public CloudPlatformStandin()
+    /// <summary>The port the program's start (016_Main/Config/OtaUrl.json, ServerNodesUrl.json) points at.</summary>
+    public const int DefaultPort = 17600;
+
+    /// <summary>A port of 0 (tests) takes a free one.</summary>
+    public CloudPlatformStandin(int listenPort = 0)
     {
         // A free port can be taken by another listener between the probe and Start: try again.
         for (var attempt = 1; ; attempt++)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
+            var probe = new TcpListener(IPAddress.Loopback, listenPort);
             probe.Start();
             var port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();

@@ -45,8 +45,9 @@ public sealed class DeviceStandin : IDisposable
     private readonly ConcurrentDictionary<WebSocket, SemaphoreSlim> _sockets = new();
     private readonly DiscoveryResponder _discovery;
 
-    /// <summary>Ports of 0 take free ones; the ports taken are in <see cref="HttpPort"/>, <see cref="WebSocketPort"/>, <see cref="DiscoveryPort"/>.</summary>
-    public DeviceStandin(string sn = "STANDIN0001", int httpPort = 0, int webSocketPort = 0, int discoveryPort = 0)
+    /// <summary>Ports of 0 take free ones; the ports taken are in <see cref="HttpPort"/>, <see cref="WebSocketPort"/>, <see cref="DiscoveryPort"/>.
+    /// The search is heard on 127.0.0.1 unless <paramref name="discoveryAddress"/> says otherwise (any address hears a broadcast).</summary>
+    public DeviceStandin(string sn = "STANDIN0001", int httpPort = 0, int webSocketPort = 0, int discoveryPort = 0, IPAddress discoveryAddress = null)
     {
         Sn = sn;
         // A free port can be taken by another listener between the probe and Start: try again.
@@ -68,7 +69,7 @@ public sealed class DeviceStandin : IDisposable
             }
         }
         Jt = new JtTraffic(Files);
-        _discovery = new DiscoveryResponder(discoveryPort, SearchInfo);
+        _discovery = new DiscoveryResponder(discoveryAddress ?? IPAddress.Loopback, discoveryPort, SearchInfo);
 
         Store(VersionPath, "{\"systemVersion\":\"V1.0.0\",\"systemVersionName\":\"standin\",\"terminalMainVersion\":\"1.0.0\",\"supportRegion\":[{\"region\":\"GLOBAL\"}]}");
         Store(FunctionConfigPath, "{\"configInfo\":{\"isSupportWebsocket\":true,\"screenPower\":true,\"tbPublicSdk\":true,\"traffic\":{}}}");

@@ -1,5 +1,5 @@
 // Plain stand-in for the LED controller (a device/host that is not rebuilt): the answer to the LAN search
-// packet, on a UDP port of 127.0.0.1.
+// packet, on a UDP port of 127.0.0.1 (or of any address, to hear the program's broadcast).
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -24,9 +24,9 @@ internal sealed class DiscoveryResponder : IDisposable
     private readonly Func<object> _info;
     private volatile bool _disposed;
 
-    public DiscoveryResponder(int port, Func<object> info)
+    public DiscoveryResponder(IPAddress address, int port, Func<object> info)
     {
-        _udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, port));
+        _udp = new UdpClient(new IPEndPoint(address, port));
         Port = ((IPEndPoint)_udp.Client.LocalEndPoint!).Port;
         _info = info;
         _ = Task.Run(LoopAsync);

@@ -1,0 +1,18 @@
+// Start code of the cloud platform stand-in (a host that is not rebuilt), for a run of the program against it:
+// `dotnet run --project stubs/CloudPlatform.Standin [port]` serves http://127.0.0.1:{port}/ (17600 by default: the
+// address 016_Main's Config/OtaUrl.json and Config/ServerNodesUrl.json point at) and prints the account it accepts.
+namespace CloudPlatform.Standin;
+
+internal static class Program
+{
+    private static void Main(string[] args)
+    {
+        using var cloud = new CloudPlatformStandin(args.Length > 0 ? int.Parse(args[0]) : CloudPlatformStandin.DefaultPort)
+        {
+            Account = new CloudAccount { Username = "demo", Password = "demo1234", Name = "Demo" },
+        };
+        Console.WriteLine($"Cloud platform stand-in on {cloud.BaseUrl}: node list {cloud.NodesUrl}, OTA {cloud.BaseUrl}{CloudPlatformStandin.OtaPath}");
+        Console.WriteLine($"Account: {cloud.Account.Username}, password {cloud.Account.Password}. Ctrl+C stops it.");
+        Thread.Sleep(Timeout.Infinite);
+    }
+}
