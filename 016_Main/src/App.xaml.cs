@@ -232,6 +232,11 @@ namespace Main
 
         private void ReadConfigInfo()
         {
+            // The node-list address, read like OtaUrl.json, before anything asks for the node list;
+            // with no file the built-in addresses stay.
+            var serverNodesUrl = FileManager.StringFromFile(CommonFolderHelper.GetStartupPath("ServerNodesUrl.json", "Config")).Trim();
+            CommonRequestUrl.ServerNodesUrlSetting = serverNodesUrl.Length > 0 ? serverNodesUrl : null;
+
             // Each file is read in its own try, so a broken version file still lets OEM settings
             // apply, and the reverse.
             TaskAsyncHelper.Run<Tuple<SoftVersion, OEMInfo>>(() =>
