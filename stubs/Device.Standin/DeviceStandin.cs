@@ -68,6 +68,7 @@ public sealed class DeviceStandin : IDisposable
             }
         }
         Jt = new JtTraffic(Files);
+        var programs = new DevicePrograms(Files);
         _discovery = new DiscoveryResponder(discoveryPort, SearchInfo);
 
         Store(VersionPath, "{\"systemVersion\":\"V1.0.0\",\"systemVersionName\":\"standin\",\"terminalMainVersion\":\"1.0.0\",\"supportRegion\":[{\"region\":\"GLOBAL\"}]}");
@@ -81,6 +82,9 @@ public sealed class DeviceStandin : IDisposable
         Map("POST", UploadPath, Upload);
         Map("POST", "/terminal/core/v1/traffic/tcp", Jt.Answer);
         Map("POST", "/terminal/core/v1/traffic/udp", Jt.Answer);
+        Map("POST", DevicePrograms.PublishPath, programs.Publish);
+        Map("GET", DevicePrograms.ListPath, programs.List);
+        Map("GET", DevicePrograms.ImportPath, programs.Import);
         foreach (var kind in new[] { "system", "running" })
         {
             Map("GET", $"/terminal/core/v1/log/{kind}/zip", _ => PackLog(kind));

@@ -152,10 +152,11 @@ namespace Program.Tests.Device
         [Fact]
         public async Task DeviceProgramsAreListedWithTheCallersQueryAndDeletedByIdentifier()
         {
-            _gateway.Store("/terminal/core/v1/program/list",
+            // a device's own programs of kinds a publish does not make
+            _gateway.Map("GET", "/terminal/core/v1/program/list", _ => DeviceResponse.Raw(200,
                 "{\"programInfos\":[{\"id\":\"p1\",\"identifier\":\"id-1\",\"name\":\"Menu\",\"statusCode\":1,\"source\":4,\"programType\":\"schedule\"," +
                 "\"thumbnailUrl\":\"/thumb/1.png\",\"programBaseInfo\":{\"uuid\":\"u1\",\"width\":1920,\"height\":1080,\"size\":2048,\"duration\":15000,\"isSchedule\":true}}," +
-                "{\"name\":\"7\",\"programType\":\"partialUpdate\"}]}");
+                "{\"name\":\"7\",\"programType\":\"partialUpdate\"}]}"));
             var programs = _repositories.DeviceProgramRepository;
 
             var list = await Call<DevicePlayListData>(cb => programs.GetDeviceProgramList(cb, new Dictionary<string, string> { ["page"] = "2", ["programType"] = "all" }));

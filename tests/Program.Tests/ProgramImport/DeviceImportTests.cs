@@ -57,7 +57,7 @@ namespace Program.Tests.ProgramImport
             {
                 _device.Files[Folder + "aa11.jpg"] = new byte[] { 1, 2, 3 };
             }
-            _device.Store(ProgramImportPath, "{\"filePath\":\"" + Folder + "playlist0.json\"}");
+            _device.Map("GET", ProgramImportPath, _ => DeviceResponse.Ok(new { filePath = Folder + "playlist0.json" }));
         }
 
         /// <summary>The local record the import fills, saved as waiting, and its task.</summary>
@@ -191,12 +191,11 @@ namespace Program.Tests.ProgramImport
             PutProgramOnDevice();
             using var gate = new ManualResetEventSlim();
             var asked = new ManualResetEventSlim();
-            var stored = _device.Stored(ProgramImportPath);
             _device.Map("GET", ProgramImportPath, _ =>
             {
                 asked.Set();
                 gate.Wait(TimeSpan.FromSeconds(30));
-                return DeviceResponse.Raw(200, stored);
+                return DeviceResponse.Ok(new { filePath = Folder + "playlist0.json" });
             });
             var running = NewTask("local-run");
             var waiting = NewTask("local-wait");

@@ -26,8 +26,8 @@ namespace Program.Tests.Bll.Device
         public async Task TheProgramListGetsFullThumbnailLinksAndDeletionNamesThePrograms()
         {
             var model = _device.Model("SN-PROG");
-            _device.Store("/terminal/core/v1/program/list",
-                "{\"programInfos\":[{\"id\":\"1\",\"name\":\"A\",\"thumbnailUrl\":\"/sdcard/thumb/a.png\"},{\"id\":\"2\",\"name\":\"B\",\"thumbnailUrl\":\"https://cdn/b.png\"},{\"id\":\"3\",\"name\":\"C\"}]}");
+            _device.Map("GET", "/terminal/core/v1/program/list", _ => DeviceResponse.Raw(200,
+                "{\"programInfos\":[{\"id\":\"1\",\"name\":\"A\",\"thumbnailUrl\":\"/sdcard/thumb/a.png\"},{\"id\":\"2\",\"name\":\"B\",\"thumbnailUrl\":\"https://cdn/b.png\"},{\"id\":\"3\",\"name\":\"C\"}]}"));
             var service = DeviceProgramService.Instance;
             service.SetDeviceModel(model);
 

@@ -1,27 +1,28 @@
-using System.Text;
 using Base.MessageCenter;
+using Brireria.Base.Utils.Helper;
 using brireria.Core.Device;
 using Brireria.Core.Device.Program.Model;
 using Brireria.Core.Program;
 using Brireria.Core.ProgramImport.Model;
 using Brireria.UI.Program.ViewModel.LeftProgramList;
+using Config;
 using Device.Standin;
-using Newtonsoft.Json;
 using Program.Tests.Device;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.PixelFormats;
 using Xunit;
-using static Program.Tests.ProgramImport.ImportSamples;
+using static Program.Tests.Core.Convert.ProgramSamples;
 
 namespace Program.Tests.UIProgram.ProgramList
 {
     /// <summary>
-    /// The device program window of the program list: the programs on the device (the stand-in on 127.0.0.1) and
-    /// one of them imported as a local program.
+    /// The device program window of the program list: the programs published to the device (the stand-in on
+    /// 127.0.0.1) and one of them imported back as a local program.
     /// </summary>
     [Collection(Program.Tests.DB.LocalDbCollection.Name)]
     public class DeviceProgramImportTests : IDisposable
     {
         private const string Sn = "SN-019A-IMPORT";
-        private const string Folder = "/sdcard/program/9/";
 
         private readonly DeviceDb _db = new();
         private readonly DeviceStandin _device = new(Sn);
@@ -33,6 +34,7 @@ namespace Program.Tests.UIProgram.ProgramList
             device.IpAddress = DeviceStandin.IpAddress;
             device.TerminalEntrancePortHttps = _device.HttpPort;
             device.Token = _device.Token;
+            (device.ScreenWidth, device.ScreenHeight, device.MaxWidth) = (1920, 1080, 4096);
         }
 
         public void Dispose()
@@ -42,15 +44,24 @@ namespace Program.Tests.UIProgram.ProgramList
         }
 
         [Fact]
-        public async Task AProgramPickedFromTheDeviceBecomesALocalProgramThatTheImportFills()
+        public async Task AProgramPublishedToTheDeviceIsListedThereAndImportedBackAsALocalProgram()
         {
-            _device.Store("/terminal/core/v1/program/list",
-                "{\"programInfos\":[{\"id\":\"9\",\"name\":\"Lobby\",\"programBaseInfo\":{\"width\":1920,\"height\":1080}}]}");
-            var program = Playlist("device-uuid", Scene("th9.jpg", Container("window", Layout("0%", "0%", "100%", "100%"), Widget("PICTURE", "bb22.jpg"))));
-            _device.Files[Folder + "playlist0.json"] = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(program));
-            _device.Files[Folder + "th9.jpg"] = new byte[] { 9 };
-            _device.Files[Folder + "bb22.jpg"] = new byte[] { 1, 2 };
-            _device.Store("/terminal/core/v1/program/import", "{\"filePath\":\"" + Folder + "playlist0.json\"}");
+            var picture = Path.Combine(CommonFolderHelper.TempFolder, "logo.png");
+            using (var image = new Image<Rgba32>(8, 8, new Rgba32(200, 10, 10)))
+            {
+                image.SaveAsPng(picture);
+            }
+            var md5Name = FileManager.GetMD5WithFilePath(picture) + ".png";
+            var scene = Scene("page1", 5000, Container(Layout("0", "0", "1920", "1080"), Picture(picture, md5Name)));
+            var program = PlayList("pl-lobby", "Lobby", scene);
+            // the page thumbnail the editor saves with a program
+            using (var thumbnail = new Image<Rgba32>(16, 9))
+            {
+                thumbnail.SaveAsJpeg(CommonFolderHelper.GetThumbnailPath($"{scene.Uuid}.jpg", program.Uuid));
+            }
+            var published = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            Assert.True(Brireria.Core.Program.Publish.Publish.PublishPlaylist(iJsonConvert.SerializeObject(program), Sn, new CancellationTokenSource(), null, r => published.TrySetResult(r.IsSuccess)));
+            Assert.True(await published.Task.WaitAsync(TimeSpan.FromSeconds(30)));
 
             DeviceManager.Instance.QueryDeviceModelsBySn(Sn, out var deviceModel);
             var viewModel = new DeviceProgramWindowViewModel(deviceModel);
@@ -74,7 +85,8 @@ namespace Program.Tests.UIProgram.ProgramList
                 viewModel.LoadPrograms();
                 await WaitUntil(() => viewModel.Programs.Count == 1);
                 var picked = viewModel.Programs.Single();
-                Assert.Equal(("9", "Lobby"), (picked.id, picked.name));
+                Assert.Equal(("pl-lobby", "Lobby", DeviceProgramType.Program, 1920, 1080),
+                    (picked.id, picked.name, picked.programType, picked.programBaseInfo.width, picked.programBaseInfo.height));
 
                 viewModel.ImportCommand.Execute(picked);
 
@@ -90,10 +102,10 @@ namespace Program.Tests.UIProgram.ProgramList
             }
 
             var saved = PlayListManager.Instance.QueryPlayList(created[0].Uuid);
-            Assert.Equal(("Lobby", Sn, "9", 1920.0, 1080.0, (int)ProgramImportFromDeviceTaskStatus.ImportSuccess),
+            Assert.Equal(("Lobby", Sn, "pl-lobby", 1920.0, 1080.0, (int)ProgramImportFromDeviceTaskStatus.ImportSuccess),
                 (saved.Name, saved.ImportBySn, saved.ProgramId, saved.Width, saved.Height, saved.ImportTaskStatus));
-            Assert.Single(Assert.Single(saved.SceneItems).Page.WidgetContainers);
-            Assert.Equal("9", _device.RequestsTo("/terminal/core/v1/program/import").Single().QueryValue("id"));
+            var widget = Assert.Single(Assert.Single(Assert.Single(saved.SceneItems).Page.WidgetContainers).Contents.Widgets);
+            Assert.Equal(File.ReadAllBytes(picture), File.ReadAllBytes(widget.OriginalDataSource));
         }
 
         private static async Task WaitUntil(Func<bool> condition)
