@@ -1237,10 +1237,10 @@ namespace Brireria.UI.Device.ViewModel
 
         private static bool IsOfflineToOnlineStatus(DeviceStatus oldStatus, DeviceStatus newStatus)
         {
-            // Only Offline to Login or Online counts. Login to Online does not trigger a page
-            // switch.
+            // Only Offline to OnlineNotLogged or Online counts. OnlineNotLogged to Online does
+            // not trigger a page switch.
             return oldStatus == DeviceStatus.Offline
-                   && (newStatus == DeviceStatus.Login || newStatus == DeviceStatus.Online);
+                   && (newStatus == DeviceStatus.OnlineNotLogged || newStatus == DeviceStatus.Online);
         }
         protected override void OnTreeDeviceItemStatusChanged(brireria.Core.Device.Model.Device.DeviceModel device)
         {
@@ -1289,7 +1289,7 @@ namespace Brireria.UI.Device.ViewModel
                         return;
                     }
                 }
-                // 设备从离线转为在线（Login 或 Online）且用户处于监控页或实时调试页
+                // 设备从离线转为在线（OnlineNotLogged 或 Online）且用户处于监控页或实时调试页
                 // 设备断开（设备突然断掉）再恢复（弹回来）后，自动切换到监控或实时调试页面
                 else if (IsOfflineToOnlineStatus(oldStatus, newStatus))
                 {
@@ -1327,7 +1327,8 @@ namespace Brireria.UI.Device.ViewModel
             {
                 return;
             }
-            // Only Offline and Login statuses open a dialog; other statuses return without one.
+            // Only Offline and OnlineNotLogged statuses open a dialog; other statuses return
+            // without one.
             // ShowDialog blocks until the dialog closes.
             if (_treeDeviceItemModel.DeviceModel.Status == DeviceStatus.Offline)
             {
@@ -1337,7 +1338,7 @@ namespace Brireria.UI.Device.ViewModel
                 };
                 page.ShowDialog();
             }
-            else if (_treeDeviceItemModel.DeviceModel.Status == DeviceStatus.Login)
+            else if (_treeDeviceItemModel.DeviceModel.Status == DeviceStatus.OnlineNotLogged)
             {
                 var page = new LoginPage(_treeDeviceItemModel.SN);
                 page.UpdateDeviceName(_treeDeviceItemModel.DeviceModel.AliasName);

@@ -97,7 +97,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
                 // SSH is always allowed for 迅屏. For 鸿蒙前屏 it is allowed only when DevService
                 // reports IsSSH or IsSSH_SYS. The file manager is allowed only for 迅屏.
                 CanUseDeviceSSH = IsDeviceSupportDebugToolsSsh(treeDeviceItem.DeviceModel);
-                CanUseDeviceFileManager = treeDeviceItem.DeviceModel.DeviceType == DeviceType.CommonDevice;
+                CanUseDeviceFileManager = treeDeviceItem.DeviceModel.DeviceType == DeviceType.迅屏;
 
                 // The real-time log session is stopped and reset on every device switch, so output
                 // from the previous device never shows under the new one.
@@ -282,10 +282,10 @@ namespace Brireria.UI.Toolsmenu.ViewModel
 
         private static bool IsDeviceSupportDebugToolsSsh(brireria.Core.Device.Model.Device.DeviceModel deviceModel)
         {
-            if (deviceModel.DeviceType == brireria.Core.Device.Model.Device.DeviceType.CommonDevice)
+            if (deviceModel.DeviceType == brireria.Core.Device.Model.Device.DeviceType.迅屏)
                 return true;
 
-            if (deviceModel.DeviceType == brireria.Core.Device.Model.Device.DeviceType.Terminal)
+            if (deviceModel.DeviceType == brireria.Core.Device.Model.Device.DeviceType.鸿蒙前屏)
             {
                 var devService = deviceModel.SFConfig?.ConfigInfo?.DevService;
                 return devService != null && (devService.IsSSH || devService.IsSSH_SYS);
@@ -457,7 +457,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
                 ValidDevice = true;
                 RefreshLogAvailabilityBindings();
                 // 请求设备开启SSH服务
-                if (CurrentDeviceModel.DeviceType == DeviceType.Terminal)
+                if (CurrentDeviceModel.DeviceType == DeviceType.鸿蒙前屏)
                     return;
                 LogService.Instance.SetDeviceModel(CurrentDeviceModel);
                 ServiceStatusObj serviceStatus = new ServiceStatusObj();

@@ -53,7 +53,7 @@ namespace Brireria.Bll.Device
         {
             if (res.DeviceType != DeviceType.Nvr)
                 return;
-            if (res.Status != DeviceStatus.Online)
+            if (res.Status != DeviceStatus.OnlineNotLogged)
                 return;
             //检测是否已经存在当前队列
             if (IsAutoLoginWaitingOrRunning(res.Sn, loginCallback, actionTag))
@@ -192,7 +192,7 @@ namespace Brireria.Bll.Device
             ;
             var deviceAutoLoginStatus = GetDeviceAutoLoginInfo(device.Sn)?.LoginStatus;
 
-            bool canAutoLogin = device.Status == DeviceStatus.Online && !string.IsNullOrEmpty(device.Password);
+            bool canAutoLogin = device.Status == DeviceStatus.OnlineNotLogged && !string.IsNullOrEmpty(device.Password);
             // A pending ConfigClient action forces the login past both the AutoLogin flag and the
             // existing status.
             var isForce = DeviceManager.Instance.GetDeviceAction(device.Sn) == DeviceAction.ConfigClient;
@@ -369,10 +369,10 @@ namespace Brireria.Bll.Device
                     deviceAutoLoginInfo.LoginCallbackDic.Clear();
                     if (status == DeviceAutoLoginStatus.LoginSuccess)
                     {
-                        // After a success, a device still reported as Online rather than Logged
-                        // goes through CheckAndAutoLogin again. Its entry now reads LoginSuccess,
-                        // which ShouldAutoLogin accepts.
-                        if (DeviceManager.Instance.QueryDeviceModelsBySn(sn, out var device) && device is { Status: DeviceStatus.Online })
+                        // After a success, a device still reported as OnlineNotLogged rather than
+                        // Logged goes through CheckAndAutoLogin again. Its entry now reads
+                        // LoginSuccess, which ShouldAutoLogin accepts.
+                        if (DeviceManager.Instance.QueryDeviceModelsBySn(sn, out var device) && device is { Status: DeviceStatus.OnlineNotLogged })
                         {
                             NLogHelper.LogInfo(sn + " 设备登录成功，但是状态为在线未登录，重新检测是否需要再次登录");
                             CheckAndAutoLogin(device);
@@ -513,11 +513,11 @@ namespace Brireria.Bll.Device
                 try
                 {
                     await Task.Delay(PostConflictAutoLoginRetryDelayMs, _autoLoginCts.Token).ConfigureAwait(false);
-                    // The retry is dropped if the device is gone, no longer Online, or back in
-                    // conflict. By then the grant has already been spent.
+                    // The retry is dropped if the device is gone, no longer OnlineNotLogged, or
+                    // back in conflict. By then the grant has already been spent.
                     if (!DeviceManager.Instance.QueryDeviceModelsBySn(sn, out var currentDevice)
                         || currentDevice == null
-                        || currentDevice.Status != DeviceStatus.Online
+                        || currentDevice.Status != DeviceStatus.OnlineNotLogged
                         || DeviceManager.Instance.HasIpConflictForDevice(sn))
                     {
                         return;

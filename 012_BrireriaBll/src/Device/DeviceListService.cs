@@ -376,7 +376,7 @@ namespace Brireria.Bll.Device
         }
 
         /// <summary>
-        /// 一个搜索回包：新设备加入列表，已知设备刷新地址与端口；离线等状态的设备置为在线
+        /// 一个搜索回包：新设备加入列表，已知设备刷新地址与端口；离线等状态的设备置为在线未登录
         /// </summary>
         private void OnDeviceFound(SearchResultDeviceModel result, IPEndPoint from)
         {
@@ -411,16 +411,22 @@ namespace Brireria.Bll.Device
             device.IsIpValid = IPAddress.IsLoopback(from.Address) || _subnetValidator.IsIpInLocalSubnet(ip);
             // UDP 回包时间（UTC），ARP 搜索据此判断设备是否刚有回包
             device.TimeOfDiscovery = DateTime.UtcNow;
+            device.DeviceType = DeviceType.CommonDevice;
 
-            if (device.Status is DeviceStatus.NotVisible or DeviceStatus.Offline or DeviceStatus.IPNotSet)
+            // 设备变为在线（未登录）时自动登录；已在线的设备（含退出登录后）不再自动登录
+            var cameOnline = device.Status is DeviceStatus.NotVisible or DeviceStatus.Offline or DeviceStatus.IPNotSet;
+            if (cameOnline)
             {
-                DeviceManager.Instance.UpdateDeviceStatusInfo(device.Sn, new DeviceUpdateModel(DeviceStatus.Online));
+                DeviceManager.Instance.UpdateDeviceStatusInfo(device.Sn, new DeviceUpdateModel(DeviceStatus.OnlineNotLogged));
             }
 
             var item = AddToTree(device);
             UiDispatcherProvider.Post(item.NotifyDevicePropertiesChanged);
             SchedulePersist(device.Sn);
-            AutoLoginHelper.Instance.CheckAndAutoLogin(device);
+            if (cameOnline)
+            {
+                AutoLoginHelper.Instance.CheckAndAutoLogin(device);
+            }
             _searchCallback?.Invoke(DeviceTreeModel);
         }
 
@@ -481,10 +487,6 @@ namespace Brireria.Bll.Device
                 return;
             }
             UiDispatcherProvider.Post(item.NotifyDevicePropertiesChanged);
-            if (device.Status == DeviceStatus.Online && e.OldData is DeviceModel old && old.Status != DeviceStatus.Online)
-            {
-                AutoLoginHelper.Instance.CheckAndAutoLogin(device);
-            }
         }
 
         /// <summary>

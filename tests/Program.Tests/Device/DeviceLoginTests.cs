@@ -45,7 +45,7 @@ namespace Program.Tests.Device
         [Fact]
         public async Task LoggingInStoresTheTokenAndReturnsVersionAndCapabilities()
         {
-            var device = ListedDevice("SN-LOGIN", DeviceStatus.Online);
+            var device = ListedDevice("SN-LOGIN", DeviceStatus.OnlineNotLogged);
             (_device.Password, _device.Token) = ("pw-1", "tok-1");
             DeviceAnswersVersionFor("GLOBAL");
 
@@ -69,7 +69,7 @@ namespace Program.Tests.Device
         [InlineData(500, "{}", typeof(OtherFail))]
         public async Task ARefusedLoginIsReportedByItsCause(int status, string answer, Type expected)
         {
-            var device = ListedDevice("SN-REFUSED", DeviceStatus.Online);
+            var device = ListedDevice("SN-REFUSED", DeviceStatus.OnlineNotLogged);
             if (answer != null)
             {
                 _device.Map("POST", Login, _ => DeviceResponse.Raw(status, answer));
@@ -90,7 +90,7 @@ namespace Program.Tests.Device
         [Fact]
         public async Task VersionRegionAndCapabilityChecksDecideTheResult()
         {
-            var device = ListedDevice("SN-CHECKS", DeviceStatus.Online);
+            var device = ListedDevice("SN-CHECKS", DeviceStatus.OnlineNotLogged);
             _device.Password = "pw";
             var auth = new DeviceControlRepositories(device).AuthRepository;
 
@@ -140,7 +140,7 @@ namespace Program.Tests.Device
             });
             try
             {
-                var online = ListedDevice("SN-RETRY", DeviceStatus.Online);
+                var online = ListedDevice("SN-RETRY", DeviceStatus.OnlineNotLogged);
                 online.TerminalEntrancePortHttps = ((IPEndPoint)dropper.LocalEndpoint).Port;
                 var result = await new DeviceControlRepositories(online).AuthRepository.ConnectAsync(true, "pw", isRetry: true);
                 Assert.Equal((int)ErrorCode.SDK_LOGIN_FAIL_NETWORK_ERROR, Assert.IsType<OtherFail>(result).ErrorCode);

@@ -98,7 +98,7 @@ namespace Program.Tests.Device
         public void SameIpConflictsCountOnlyActiveDevicesAndStatusChangesArePublished()
         {
             var manager = DeviceManager.Instance;
-            foreach (var (sn, status) in new[] { ("A", DeviceStatus.Online), ("B", DeviceStatus.OnlineLogged), ("C", DeviceStatus.Offline) })
+            foreach (var (sn, status) in new[] { ("A", DeviceStatus.OnlineNotLogged), ("B", DeviceStatus.OnlineLogged), ("C", DeviceStatus.Offline) })
             {
                 manager.TryMarkDeviceIpNotSet(sn, 1, sn);
                 manager.QueryDeviceModelsBySn(sn, out var d);
@@ -131,7 +131,7 @@ namespace Program.Tests.Device
                 MessageCenter.Instance.Unsubscribe("DeviceStatusChangedA", handler);
             }
             var change = Assert.Single(published);
-            Assert.Equal((DeviceStatus.SetIpFailed, DeviceStatus.Online), (((DeviceModel)change.Data).Status, ((DeviceModel)change.OldData).Status));
+            Assert.Equal((DeviceStatus.SetIpFailed, DeviceStatus.OnlineNotLogged), (((DeviceModel)change.Data).Status, ((DeviceModel)change.OldData).Status));
         }
     }
 }

@@ -1,6 +1,10 @@
+using Brireria.Bll.Device;
+using brireria.Core.Device;
+using brireria.Core.Device.Control.Auth;
 using brireria.Core.Device.Model.Device;
 using Device.Standin;
 using Newtonsoft.Json.Linq;
+using Xunit;
 
 namespace Program.Tests.Device
 {
@@ -16,6 +20,20 @@ namespace Program.Tests.Device
             TerminalEntrancePortWebSocket = device.WebSocketPort,
             Token = device.Token,
         };
+
+        /// <summary>
+        /// The device as the program holds it once the search has listed it (online, not logged in) and it is
+        /// logged in through DeviceListService, the service the login page calls. Needs a DeviceDb.
+        /// </summary>
+        public static DeviceModel LoggedIn(this DeviceStandin device, string sn)
+        {
+            DeviceManager.Instance.TryMarkDeviceIpNotSet(sn, 0, sn);
+            DeviceManager.Instance.UpdateDeviceStatusInfo(sn, new DeviceUpdateModel(DeviceStatus.OnlineNotLogged));
+            DeviceManager.Instance.QueryDeviceModelsBySn(sn, out var model);
+            (model.IpAddress, model.TerminalEntrancePortHttps, model.TerminalEntrancePortWebSocket) = (DeviceStandin.IpAddress, device.HttpPort, device.WebSocketPort);
+            Assert.IsType<ConnectSuccess>(DeviceListService.Instance.Connect(false, device.Password, model));
+            return model;
+        }
 
         public static JToken Json(this DeviceRequest request) => JToken.Parse(request.Body);
     }

@@ -83,11 +83,8 @@ namespace Program.Tests.UIDevice
         [Fact]
         public async Task ThePasswordIsChangedOnEachLoggedInDeviceAndKept()
         {
-            var logged = Listed("SN-JOB", DeviceStatus.LoginOk);
-            logged.Token = _device.Token;
-            logged.user = _device.User;
-            logged.Password = _device.Password;
-            var notLogged = Listed("SN-ONLINE", DeviceStatus.Online);
+            var logged = _device.LoggedIn("SN-JOB");
+            var notLogged = Listed("SN-ONLINE", DeviceStatus.OnlineNotLogged);
             var viewModel = new ChangePasswordViewModel(new List<DeviceModel> { logged, notLogged }) { NewPassword = "n3w-pass" };
 
             var results = await viewModel.ChangeAsync();

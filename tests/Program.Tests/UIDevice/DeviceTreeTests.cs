@@ -51,7 +51,7 @@ namespace Program.Tests.UIDevice
         {
             var lobby = Device("SN-1", "Lobby", "10.0.0.1", DeviceStatus.LoginOk);
             var hall = Device("SN-2", "Hall", "10.0.0.2", DeviceStatus.Offline);
-            var gate = Device("SN-3", "Gate", "10.0.0.3", DeviceStatus.Online);
+            var gate = Device("SN-3", "Gate", "10.0.0.3", DeviceStatus.OnlineNotLogged);
             var empty = Group("B", "Empty");
             var floor = Group("A", "Floor", 1, lobby, hall, empty);
             var root = Group("Root", "Root", 0, floor, gate);

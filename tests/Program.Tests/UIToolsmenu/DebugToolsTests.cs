@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using System.Net;
 using System.Reflection;
+using Brireria.Bll.Device;
 using Brireria.Bll.Device.Log;
 using Brireria.Bll.Device.Control;
 using Brireria.Bll.Model.Device;
@@ -20,6 +21,7 @@ namespace Program.Tests.UIToolsmenu
     /// settings, the signalling-protocol certificate upload and the SSH window's device selection.
     /// The ADB/485/play-service switches and the user software list run only through WPF (dispatcher, result box).
     /// </summary>
+    [Collection(Program.Tests.DB.LocalDbCollection.Name)]
     public class DebugToolsTests : IDisposable
     {
         private readonly DeviceStandin _device = new();
@@ -61,8 +63,8 @@ namespace Program.Tests.UIToolsmenu
         [Fact]
         public async Task SshIsSwitchedOnBeforeTheShellConnects()
         {
-            var device = _device.Model("SN-SSH");
-            (device.DeviceType, device.Status) = (DeviceType.CommonDevice, DeviceStatus.Online);
+            using var db = new DeviceDb();
+            var device = _device.LoggedIn("SN-SSH");
             var preparer = new SshShellDevicePreparer();
 
             Assert.Equal(SshShellDevicePreparer.PrepareResult.Ready, await preparer.PrepareAsync(device, 5000, CancellationToken.None));
@@ -72,7 +74,7 @@ namespace Program.Tests.UIToolsmenu
             // a refusal, a device not ready and a device without SSH
             _device.Map("PUT", "/terminal/core/v1/service/status", _ => DeviceResponse.Json(500, new { }));
             Assert.Equal(SshShellDevicePreparer.PrepareResult.PrepareFailed, await preparer.PrepareAsync(device, 5000, CancellationToken.None));
-            device.Status = DeviceStatus.OnlineNotLogged;
+            DeviceListService.Instance.LoginOut(device);
             Assert.Equal(SshShellDevicePreparer.PrepareResult.NeedLogin, await preparer.PrepareAsync(device, 5000, CancellationToken.None));
             device.DeviceType = DeviceType.Box;
             Assert.Equal(SshShellDevicePreparer.PrepareResult.NotSupported, await preparer.PrepareAsync(device, 5000, CancellationToken.None));

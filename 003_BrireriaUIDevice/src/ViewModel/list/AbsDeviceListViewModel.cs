@@ -1188,9 +1188,9 @@ namespace Brireria.UI.Device.ViewModel.List
         protected static (int AllDevice, int OnlineLoggedDevice, int OnlineNotLoggedDevice, int AllOffline)
             CalculateDeviceStats(TreeItemModel treeItem)
         {
-            // Counts device leaves under the node. A status other than LoginOut, LoginOk or Online
-            // counts only toward AllDevice. Example: leaves LoginOk, Online, LoginOut and one
-            // other status give (4, 1, 1, 1).
+            // Counts device leaves under the node. A status other than LoginOut, LoginOk or
+            // OnlineNotLogged counts only toward AllDevice. Example: leaves LoginOk,
+            // OnlineNotLogged, LoginOut and one other status give (4, 1, 1, 1).
             if (treeItem == null)
                 return (0, 0, 0, 0);
 
@@ -1212,7 +1212,7 @@ namespace Brireria.UI.Device.ViewModel.List
                 allDevice++;
                 allOffline = treeItem.Status == DeviceStatus.LoginOut ? 1 : 0;
                 onlineLoggedDevice = treeItem.Status == DeviceStatus.LoginOk ? 1 : 0;
-                onlineNotLoggedDevice = treeItem.Status == DeviceStatus.Online ? 1 : 0;
+                onlineNotLoggedDevice = treeItem.Status == DeviceStatus.OnlineNotLogged ? 1 : 0;
 
                 // 检查选中设备状态变化
                 if (treeItem is TreeDeviceItemModel device &&
@@ -1418,6 +1418,10 @@ namespace Brireria.UI.Device.ViewModel.List
         public enum DeviceFilterType
         {
 
+            /// <summary>
+            /// The filter compares this member's underlying value (0) with DeviceStatus as an
+            /// integer, so the order of these members matters.
+            /// </summary>
             Offline,
             Other,
             All
@@ -1466,11 +1470,13 @@ namespace Brireria.UI.Device.ViewModel.List
                                      child.IpAddress.Contains(searchText, StringComparison.OrdinalIgnoreCase) ||
                                      child.SN.Contains(searchText, StringComparison.OrdinalIgnoreCase);
 
-                    // Offline keeps only LoginOut devices, Other keeps every device except LoginOut,
-                    // and All keeps everything.
+                    // Offline is matched by casting both enums to int. It therefore keeps only
+                    // devices whose DeviceStatus has the same underlying value as
+                    // DeviceFilterType.Offline (0). Other keeps every device except LoginOut, and
+                    // All keeps everything. Reordering either enum changes which devices pass.
                     bool isStateValid = deviceFilterType == DeviceFilterType.All ||
                                       deviceFilterType == DeviceFilterType.Other && child.Status != DeviceStatus.LoginOut ||
-                                      deviceFilterType == DeviceFilterType.Offline && child.Status == DeviceStatus.LoginOut;
+                                      deviceFilterType != DeviceFilterType.Other && (int)child.Status == (int)deviceFilterType;
 
                     child.IsVisible = isNameMatch && isStateValid;
                 }
@@ -1620,10 +1626,10 @@ namespace Brireria.UI.Device.ViewModel.List
             // Depends on OnlineLoggedCount from the last stats pass. When it is zero, nothing is
             // searched and false is returned.
             if (OnlineLoggedCount <= 0) return false;
-            // LoginOk devices are preferred across the whole tree before any Online device is
-            // considered.
+            // LoginOk devices are preferred across the whole tree before any OnlineNotLogged
+            // device is considered.
             if (SelectFirstOnlineDevice(TreeViewItems, DeviceStatus.LoginOk)) return true;
-            return SelectFirstOnlineDevice(TreeViewItems, DeviceStatus.Online);
+            return SelectFirstOnlineDevice(TreeViewItems, DeviceStatus.OnlineNotLogged);
         }
         private bool SelectFirstOnlineDevice(TreeItemModel treeItemModel, DeviceStatus deviceState = DeviceStatus.LoginOk)
         {

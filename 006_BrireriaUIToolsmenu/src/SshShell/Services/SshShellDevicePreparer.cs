@@ -31,13 +31,13 @@ namespace Brireria.UI.Toolsmenu.SshShell.Services
                 return false;
             }
 
-            if (device.DeviceType == DeviceType.CommonDevice)
+            if (device.DeviceType == DeviceType.迅屏)
             {
                 return true;
             }
 
             var devService = device.SFConfig?.ConfigInfo?.DevService;
-            return device.DeviceType == DeviceType.Terminal && devService != null && (devService.IsSSH || devService.IsSSH_SYS);
+            return device.DeviceType == DeviceType.鸿蒙前屏 && devService != null && (devService.IsSSH || devService.IsSSH_SYS);
         }
 
         public async Task<PrepareResult> PrepareAsync(DeviceModel device, int timeoutMs, CancellationToken cancellationToken)
@@ -57,7 +57,7 @@ namespace Brireria.UI.Toolsmenu.SshShell.Services
                 return PrepareResult.NeedLogin;
             }
 
-            if (device.DeviceType == DeviceType.Terminal)
+            if (device.DeviceType == DeviceType.鸿蒙前屏)
             {
                 return PrepareResult.Ready;
             }

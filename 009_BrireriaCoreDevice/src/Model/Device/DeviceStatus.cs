@@ -2,30 +2,25 @@ namespace brireria.Core.Device.Model.Device
 {
 	/// <summary>
 	/// 设备状态。NotVisible 与 IPNotSet 之间为正常状态，IPNotSet 起为 IP 分配异常状态。
+	/// Offline 取 0：设备树的离线过滤按整数与 DeviceFilterType.Offline（0）比较。
 	/// 其余名称是同一状态在各处的别称，取相同的值。
 	/// </summary>
 	public enum DeviceStatus
 	{
-		/// <summary>未发现</summary>
-		NotVisible = 0,
+		/// <summary>未发现（不在设备列表中）</summary>
+		NotVisible = -1,
 		/// <summary>离线</summary>
-		Offline,
-		/// <summary>在线（已发现）</summary>
-		Online,
-		/// <summary>在线未登录</summary>
+		Offline = 0,
+		/// <summary>在线未登录：被搜索到、退出登录、断线后重新上线</summary>
 		OnlineNotLogged,
-		/// <summary>登录中</summary>
-		LoginIn,
 		/// <summary>在线已登录</summary>
-		OnlineLogged,
+		Online,
 		/// <summary>拒绝登录</summary>
 		RejectLogin,
 		/// <summary>密码错误</summary>
 		PasswordError,
 		/// <summary>签名错误</summary>
 		SignError,
-		/// <summary>重新连接</summary>
-		ReConnect,
 		/// <summary>超时</summary>
 		TimeOut,
 		/// <summary>启动中</summary>
@@ -42,8 +37,6 @@ namespace brireria.Core.Device.Model.Device
 		PlayerUnregistered,
 		/// <summary>上位机未注册</summary>
 		ViplexUnregistered,
-		/// <summary>未加载</summary>
-		NOT_LOAD,
 		/// <summary>错误</summary>
 		Error,
 		/// <summary>IP 未设置</summary>
@@ -60,18 +53,22 @@ namespace brireria.Core.Device.Model.Device
 		Disconnect = Offline,
 		NetDisConnect = Offline,
 		Lost = Offline,
-		IN_THE_LINE = Online,
-		Discovered = Online,
+		Discovered = OnlineNotLogged,
 		UnLogin = OnlineNotLogged,
 		UnLogined = OnlineNotLogged,
 		NotLogin = OnlineNotLogged,
 		LogOut = OnlineNotLogged,
-		Login = OnlineLogged,
-		LoginOk = OnlineLogged,
-		Logged = OnlineLogged,
-		Connected = OnlineLogged,
-		CONNECTED = OnlineLogged,
-		AuthenticationSuccess = OnlineLogged,
+		NOT_LOAD = OnlineNotLogged,
+		ReConnect = OnlineNotLogged,
+		OnlineLogged = Online,
+		IN_THE_LINE = Online,
+		Login = Online,
+		LoginIn = Online,
+		LoginOk = Online,
+		Logged = Online,
+		Connected = Online,
+		CONNECTED = Online,
+		AuthenticationSuccess = Online,
 		DeActivate = NotActivated,
 		IpConflict = IPConflict,
 	}

@@ -2,11 +2,14 @@ using System.Net;
 using Brireria.Base.DB.DAL.DapperData;
 using Brireria.Bll.Device;
 using Brireria.Bll.Model.Device;
+using Brireria.Bll.Model.Upgrade;
 using brireria.Core.Device;
 using brireria.Core.Device.Control.Auth;
 using brireria.Core.Device.DAL.DBModel;
 using brireria.Core.Device.Model.Device;
 using brireria.Core.Device.Model.Protocol;
+using Brireria.Core.Device.Control.TimeManager.Model;
+using Brireria.UI.Device.ViewModel.Configuration;
 using Device.Standin;
 using Program.Tests.DB;
 using Program.Tests.Device;
@@ -49,8 +52,12 @@ namespace Program.Tests.Bll.Device
         private static T Stored<T>(DeviceModel device, Func<DeviceModelEntity, T> read) =>
             read(new DataAccessBase<DeviceModelEntity>().SelectByPrimaryKey(device.Sn));
 
+        /// <summary>
+        /// The device job from the search on: the device found is offered the login; logged in through the
+        /// service the login page calls, it is offered for upgrade and its monitor cards read from it.
+        /// </summary>
         [Fact]
-        public async Task TheLanSearchListsTheDeviceThatAnswers()
+        public async Task AFoundDeviceIsOfferedTheLoginAndOnceLoggedInTheUpgradeAndItsCards()
         {
             Init();
             var previous = DeviceListService.SearchEndPoint;
@@ -74,12 +81,21 @@ namespace Program.Tests.Bll.Device
             }
 
             var item = _service.QueryTreeDevice(x => x.SN == "SN-LIST").Single();
-            Assert.Equal((DeviceStatus.Online, DeviceStandin.IpAddress, _device.HttpPort, 1920),
-                (item.Status, item.IpAddress, item.DeviceModel.TerminalEntrancePortHttps, item.DeviceModel.DisplayWidth));
+            Assert.Equal((DeviceStatus.UnLogin, DeviceType.Nvr, DeviceStandin.IpAddress, _device.HttpPort, 1920),
+                (item.Status, item.DeviceModel.DeviceType, item.IpAddress, item.DeviceModel.TerminalEntrancePortHttps, item.DeviceModel.DisplayWidth));
             Assert.True(DeviceManager.Instance.QueryDeviceModelsBySn("SN-LIST", out var listed));
             Assert.Same(listed, item.DeviceModel);
             await _service.FlushPendingDevicePersistAsync(TimeSpan.FromSeconds(5));
             Assert.Equal(_device.HttpPort, Stored(listed, x => x.TerminalEntrancePortHttps));
+            Assert.False(UpgradeDeviceListViewModel.IsRowCheckable(new UpgradeDeviceModel(listed, null)));
+
+            Assert.IsType<ConnectSuccess>(_service.Connect(false, _device.Password, listed));
+            Assert.Equal((DeviceStatus.Online, _device.Token), (item.Status, listed.Token));
+            Assert.True(UpgradeDeviceListViewModel.IsRowCheckable(new UpgradeDeviceModel(listed, null)));
+            _device.Store("/terminal/core/v1/time/correct", "{\"type\":\"NTP_TIMING\",\"enable\":true}");
+            var timeSync = new TaskCompletionSource<CorrectTimeConfig>(TaskCreationOptions.RunContinuationsAsynchronously);
+            new TimeManagerService(listed).GetCorrectTimeInfo(c => timeSync.TrySetResult(c), code => timeSync.TrySetException(new Exception($"code {code}")));
+            Assert.True((await timeSync.Task.WaitAsync(TimeSpan.FromSeconds(10))).Enabled);
         }
 
         [Fact]
@@ -99,7 +115,7 @@ namespace Program.Tests.Bll.Device
             Assert.False(DeviceListService.CheckGroupNameExists(new TreeGroupItemModel(new DeviceGroupModel { Id = "v", Name = "Group1", GroupType = GroupType.Virtual })));
 
             // a stored device of the group is read back under it, offline until found again
-            var device = Listed("SN-GROUPED", DeviceStatus.Online);
+            var device = Listed("SN-GROUPED", DeviceStatus.OnlineNotLogged);
             device.DeviceGroupId = group.Id;
             DeviceManager.Instance.SaveDeviceModelBySn(device.Sn);
             group.Name = "Hall";
@@ -124,10 +140,10 @@ namespace Program.Tests.Bll.Device
         public async Task LoginRenameResolutionAndLogoutGoThroughTheDevice()
         {
             Init();
-            var device = Listed("SN-LIST", DeviceStatus.Online);
+            var device = Listed("SN-LIST", DeviceStatus.OnlineNotLogged);
 
             Assert.IsType<PasswordFail>(await _service.ConnectAsync(true, "wrong", device));
-            Assert.Equal(DeviceStatus.Online, device.Status);
+            Assert.Equal(DeviceStatus.OnlineNotLogged, device.Status);
 
             var success = Assert.IsType<ConnectSuccess>(await _service.ConnectAsync(true, _device.Password, device));
             Assert.Equal((DeviceStatus.Logged, _device.Token, true), (device.Status, device.Token, device.IsLogin));
@@ -159,7 +175,7 @@ namespace Program.Tests.Bll.Device
         [Fact]
         public void BatchOperationsReportEachDevice()
         {
-            var online = Listed("SN-ONLINE", DeviceStatus.Logged);
+            var online = _device.LoggedIn("SN-ONLINE");
             var offline = Listed("SN-OFFLINE", DeviceStatus.Offline);
             var root = Init();
             var items = root.Children.OfType<TreeDeviceItemModel>().ToList();

@@ -21,16 +21,17 @@ namespace Program.Tests.UIMonitorControl.Home
     [Collection(MonitorHomeCollection.Name)]
     public class MonitorHomeCardTests : IDisposable
     {
+        private readonly DeviceDb _db = new();
         private readonly DeviceStandin _device = new("SN-HOME");
         private readonly DeviceModel _model;
 
-        public MonitorHomeCardTests()
-        {
-            _model = _device.Model("SN-HOME");
-            _model.Status = DeviceStatus.Online;
-        }
+        public MonitorHomeCardTests() => _model = _device.LoggedIn("SN-HOME");
 
-        public void Dispose() => _device.Dispose();
+        public void Dispose()
+        {
+            _device.Dispose();
+            _db.Dispose();
+        }
 
         [Fact]
         public async Task InputSourceCardReadsTheSourcesAndTheCurrentOne()
