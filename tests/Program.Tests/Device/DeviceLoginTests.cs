@@ -114,6 +114,23 @@ namespace Program.Tests.Device
         }
 
         [Fact]
+        public async Task CapabilitySectionsTheDeviceLeavesOutReadAsUnsupported()
+        {
+            var device = ListedDevice("SN-CAPS", DeviceStatus.Online);
+            _device.Store(SfConfig, "{\"configInfo\":{\"isSupportWebsocket\":true}}");
+
+            var result = await new DeviceControlRepositories(device).AuthRepository.ConnectAsync(false, _device.Password);
+
+            var info = Assert.IsType<ConnectSuccess>(result).SFConfig.ConfigInfo;
+            // what the picture, network, peripherals, about and error-info pages read on opening
+            Assert.False(info.BrightConfig.SupportPeriod || info.Network.IsSupportDetection || info.SensorBoard.IsSupportProduct
+                         || info.ScreenConfig.PortInfoConfiguration || info.Monitoring.HistoryRecord);
+            // no traffic block: not a JT device; no volume block: HDMI volume stays adjustable
+            Assert.Null(info.Traffic);
+            Assert.Null(info.Volume);
+        }
+
+        [Fact]
         public async Task ANetworkErrorIsRetriedThreeTimesUnlessTheDeviceIsOffline()
         {
             // a gateway port that accepts and drops every connection

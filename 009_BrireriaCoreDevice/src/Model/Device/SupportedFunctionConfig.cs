@@ -3,12 +3,13 @@ using Newtonsoft.Json;
 namespace brireria.Core.Device.Model.Device
 {
 	/// <summary>
-	/// 设备能力集（GET /terminal/core/v1/support/function/config）。缺省的能力读作不支持。
+	/// 设备能力集（GET /terminal/core/v1/support/function/config）。缺省的能力读作不支持：
+	/// 缺省的能力段为全不支持的空段；只有交通（有此段即 JT 设备）与音量（缺省时 HDMI 音量可调）缺省时为 null。
 	/// </summary>
 	public class SupportedFunctionConfig
 	{
 		[JsonProperty("configInfo")]
-		public FunctionConfigInfo ConfigInfo { get; set; }
+		public FunctionConfigInfo ConfigInfo { get; set; } = new FunctionConfigInfo();
 
 		public class FunctionConfigInfo
 		{
@@ -21,28 +22,28 @@ namespace brireria.Core.Device.Model.Device
 			[JsonProperty("syncPlay")] public bool SyncPlay { get; set; }
 			[JsonProperty("tbPublicSdk")] public bool TbPublicSdk { get; set; }
 			[JsonProperty("upgProgressForOffline")] public bool UpgProgressForOffline { get; set; }
-			[JsonProperty("brightConfig")] public BrightConfigInfo BrightConfig { get; set; }
-			[JsonProperty("cscParameters")] public CscParametersInfo CscParameters { get; set; }
-			[JsonProperty("devService")] public DevServiceInfo DevService { get; set; }
-			[JsonProperty("deviceInfo")] public DeviceInfoConfig DeviceInfo { get; set; }
-			[JsonProperty("monitoring")] public MonitoringInfo Monitoring { get; set; }
-			[JsonProperty("network")] public NetworkInfo Network { get; set; }
-			[JsonProperty("playManager")] public PlayManagerInfo PlayManager { get; set; }
-			[JsonProperty("playServiceEnable")] public SupportItem PlayServiceEnable { get; set; }
-			[JsonProperty("powerManager")] public PowerManagerInfo PowerManager { get; set; }
-			[JsonProperty("radioFrequencyManage")] public RadioFrequencyManageInfo RadioFrequencyManage { get; set; }
-			[JsonProperty("resolution")] public ResolutionInfo Resolution { get; set; }
-			[JsonProperty("screenConfig")] public ScreenConfigInfo ScreenConfig { get; set; }
-			[JsonProperty("screenshots")] public SupportItem Screenshots { get; set; }
-			[JsonProperty("sensorBoard")] public SensorBoardInfo SensorBoard { get; set; }
-			[JsonProperty("timeControl")] public TimeControlInfo TimeControl { get; set; }
+			[JsonProperty("brightConfig")] public BrightConfigInfo BrightConfig { get; set; } = new BrightConfigInfo();
+			[JsonProperty("cscParameters")] public CscParametersInfo CscParameters { get; set; } = new CscParametersInfo();
+			[JsonProperty("devService")] public DevServiceInfo DevService { get; set; } = new DevServiceInfo();
+			[JsonProperty("deviceInfo")] public DeviceInfoConfig DeviceInfo { get; set; } = new DeviceInfoConfig();
+			[JsonProperty("monitoring")] public MonitoringInfo Monitoring { get; set; } = new MonitoringInfo();
+			[JsonProperty("network")] public NetworkInfo Network { get; set; } = new NetworkInfo();
+			[JsonProperty("playManager")] public PlayManagerInfo PlayManager { get; set; } = new PlayManagerInfo();
+			[JsonProperty("playServiceEnable")] public SupportItem PlayServiceEnable { get; set; } = new SupportItem();
+			[JsonProperty("powerManager")] public PowerManagerInfo PowerManager { get; set; } = new PowerManagerInfo();
+			[JsonProperty("radioFrequencyManage")] public RadioFrequencyManageInfo RadioFrequencyManage { get; set; } = new RadioFrequencyManageInfo();
+			[JsonProperty("resolution")] public ResolutionInfo Resolution { get; set; } = new ResolutionInfo();
+			[JsonProperty("screenConfig")] public ScreenConfigInfo ScreenConfig { get; set; } = new ScreenConfigInfo();
+			[JsonProperty("screenshots")] public SupportItem Screenshots { get; set; } = new SupportItem();
+			[JsonProperty("sensorBoard")] public SensorBoardInfo SensorBoard { get; set; } = new SensorBoardInfo();
+			[JsonProperty("timeControl")] public TimeControlInfo TimeControl { get; set; } = new TimeControlInfo();
 			/// <summary>
 			/// 交通能力，交通（JT）设备才有
 			/// </summary>
 			[JsonProperty("traffic")] public TrafficInfo Traffic { get; set; }
-			[JsonProperty("videoSource")] public VideoSourceInfo VideoSource { get; set; }
+			[JsonProperty("videoSource")] public VideoSourceInfo VideoSource { get; set; } = new VideoSourceInfo();
 			[JsonProperty("volume")] public VolumeInfo Volume { get; set; }
-			[JsonProperty("zipRunningLog")] public ZipRunningLogInfo ZipRunningLog { get; set; }
+			[JsonProperty("zipRunningLog")] public ZipRunningLogInfo ZipRunningLog { get; set; } = new ZipRunningLogInfo();
 		}
 
 		public class SupportItem
@@ -154,7 +155,7 @@ namespace brireria.Core.Device.Model.Device
 		{
 			[JsonProperty("isSupport")] public bool IsSupport { get; set; }
 			[JsonProperty("videoVersion2")] public bool VideoVersion2 { get; set; }
-			[JsonProperty("inputSource")] public SupportItem InputSource { get; set; }
+			[JsonProperty("inputSource")] public SupportItem InputSource { get; set; } = new SupportItem();
 		}
 
 		public class VolumeInfo

@@ -2790,7 +2790,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.ExternalDevice
             if (aok?.SFConfig is { } sFConfig)
             {
                 // 关联属性 启用配置文件开关 的值。
-                return sFConfig.ConfigInfo.Traffic.Monitoring_Control;
+                return sFConfig.ConfigInfo.Traffic?.Monitoring_Control == true;
             }
             return false;
         }
