@@ -71,7 +71,7 @@ public sealed class DeviceStandin : IDisposable
         _discovery = new DiscoveryResponder(discoveryPort, SearchInfo);
 
         Store(VersionPath, "{\"systemVersion\":\"V1.0.0\",\"systemVersionName\":\"standin\",\"terminalMainVersion\":\"1.0.0\",\"supportRegion\":[{\"region\":\"GLOBAL\"}]}");
-        Store(FunctionConfigPath, "{\"configInfo\":{\"isSupportWebsocket\":true,\"screenPower\":true,\"tbPublicSdk\":true,\"traffic\":{}}}");
+        Store(FunctionConfigPath, "{\"configInfo\":{\"isSupportWebsocket\":true,\"screenPower\":true,\"tbPublicSdk\":true}}");
         Store(FontPath, "{\"fonts\":[],\"fontPath\":\"/sdcard/fonts\"}");
         Map("POST", LoginPath, Login);
         Map("PUT", "/terminal/core/v1/login/account/modify", ModifyAccount);
@@ -86,6 +86,9 @@ public sealed class DeviceStandin : IDisposable
             Map("GET", $"/terminal/core/v1/log/{kind}/zip", _ => PackLog(kind));
             Map("GET", $"/terminal/core/v1/log/{kind}/zip/status", _ => DeviceResponse.Ok(new { result = true }));
         }
+
+        Map("POST", "/terminal/core/v1/log/alert/list", r => LogPage(AlertLogs, r, "alterTimeSort"));
+        Map("POST", "/terminal/core/v1/log/run/list", r => LogPage(RunLogs, r, "timeSortOrder"));
 
         Map("PUT", RealTimeLogStartPath, StartRealTimeLog);
         Map("PUT", RealTimeLogStopPath, _ => StopRealTimeLog());
@@ -123,6 +126,20 @@ public sealed class DeviceStandin : IDisposable
 
     /// <summary>State behind the JT traffic frames.</summary>
     public JtTraffic Jt { get; }
+
+    /// <summary>Alarm records the alert list answers: { currentTime "yyyy-MM-dd HH:mm:ss", type, content, alarmRecoverTime }.</summary>
+    public List<JsonObject> AlertLogs { get; } = new();
+
+    /// <summary>Run (operation) records the run list answers: { currentTime, operateCategory, operatePlatform, value, operateResult }.</summary>
+    public List<JsonObject> RunLogs { get; } = new();
+
+    /// <summary>Makes the capability reply carry the traffic block, so the program takes this device for a JT (traffic) device.</summary>
+    public void AnswerAsJt()
+    {
+        var config = JsonNode.Parse(Stored(FunctionConfigPath) ?? "{\"configInfo\":{}}")!;
+        config["configInfo"]!["traffic"] = new JsonObject();
+        Store(FunctionConfigPath, config.ToJsonString());
+    }
 
     public IReadOnlyCollection<DeviceRequest> Requests => _requests.ToArray();
 
@@ -335,7 +352,35 @@ public sealed class DeviceStandin : IDisposable
         return DeviceResponse.Ok(new { filePath = path });
     }
 
-    /// <summary>Packs a small log archive on the "device" and answers its path.</summary>
+    /// <summary>One page of the kept records whose time lies in [startTime, endTime] (ms) and whose operateCategory
+    /// (alarms: type) matches when asked, in time order (DESC when the sort field says so): { totalCount, currentPage,
+    /// totalPages, records }.</summary>
+    private static DeviceResponse LogPage(List<JsonObject> logs, DeviceRequest request, string sortField)
+    {
+        var query = JsonNode.Parse(request.Body)!;
+        var start = (long?)query["startTime"] ?? long.MinValue;
+        var end = (long?)query["endTime"] ?? long.MaxValue;
+        var category = (int?)query["operateCategory"];
+        static long Time(JsonObject log) => new DateTimeOffset(DateTime.Parse((string)log["currentTime"]!)).ToUnixTimeMilliseconds();
+        var matching = logs.Where(log => Time(log) >= start && Time(log) <= end
+                                         && (category == null || (int?)(log["operateCategory"] ?? log["type"]) == category))
+            .OrderBy(Time).ToList();
+        if ((string)query[sortField] == "DESC")
+        {
+            matching.Reverse();
+        }
+
+        var page = Math.Max(1, (int?)query["page"] ?? 1);
+        var size = Math.Max(1, (int?)query["pageSize"] ?? 20);
+        return DeviceResponse.Ok(new
+        {
+            totalCount = matching.Count,
+            currentPage = page,
+            totalPages = (matching.Count + size - 1) / size,
+            records = matching.Skip((page - 1) * size).Take(size).Select(log => log.DeepClone()).ToArray(),
+        });
+    }
+
     /// <summary>Start log socket: connect to the PC's {ip, port} and send <see cref="RealTimeLogLines"/>, one a line;
     /// the connection stays open until the stop command.</summary>
     private DeviceResponse StartRealTimeLog(DeviceRequest request)
@@ -364,6 +409,7 @@ public sealed class DeviceStandin : IDisposable
         return operation == 1 ? PackLog("fourg") : DeviceResponse.Ok(new { });
     }
 
+    /// <summary>Packs a small log archive on the "device" and answers its path.</summary>
     private DeviceResponse PackLog(string kind)
     {
         var path = $"/sdcard/logs/{kind}.zip";
