@@ -1,4 +1,7 @@
+using brireria.Core.Device.Control.PlayControl.Model;
 using brireria.Core.Device.Model.Device;
+using brireria.Core.Device.Model.Protocol;
+using Brireria.Bll.Device.Control;
 using Brireria.Bll.Device.QuickConfig;
 using Brireria.Bll.Device.QuickConfig.Handlers;
 using Brireria.Bll.Device.QuickConfig.Models;
@@ -74,6 +77,28 @@ namespace Program.Tests.UIMonitorControl.Home
             Assert.Equal("TIMING", (string)_target.RequestsTo(ModePath).Single().Json()["mode"]);
             Assert.Equal("0 0 22 * * ?", (string)_target.RequestsTo(TimingPath).Single().Json()["conditions"][0]["cron"]);
             Assert.True((bool)_target.RequestsTo(TimePath).Single().Json()["enable"]);
+        }
+
+        [Fact]
+        public async Task AnImportedVolumeIsWhatTheVolumePageReads()
+        {
+            _service.Register("playConfig", new PlayConfigHandler(_sourceModel));
+            PlayControlService.Instance.SetDeviceModel(_sourceModel);
+            await Call<VolumeValue>(cb => PlayControlService.Instance.SetVolume(30, cb));
+            var file = await ExportAsync();
+
+            var result = (await _service.ImportAllAsync(_targetModel, file, new List<string> { "playConfig" }, null, null, CancellationToken.None)).Single();
+
+            Assert.True(result.IsSuccess);
+            PlayControlService.Instance.SetDeviceModel(_targetModel);
+            Assert.Equal(30, (int)(await Call<VolumeValue>(PlayControlService.Instance.GetVolume)).Data.Ratio);
+        }
+
+        private static Task<ResultData<T>> Call<T>(Action<Action<ResultData<T>>> request)
+        {
+            var done = new TaskCompletionSource<ResultData<T>>(TaskCreationOptions.RunContinuationsAsynchronously);
+            request(r => done.TrySetResult(r));
+            return done.Task.WaitAsync(TimeSpan.FromSeconds(10));
         }
 
         [Fact]

@@ -4,6 +4,7 @@ namespace Brireria.Bll.Device.QuickConfig
 {
     /// <summary>
     /// 快速配置的配置项定义：文件中的 jsonKey、显示名称，以及各子项对应的设备网关设置
+    /// （与设置页读写同一设置的路径相同，导入后设置页读到导入的值）
     /// </summary>
     public class ConfigDefinitionManager
     {
@@ -26,7 +27,7 @@ namespace Brireria.Bll.Device.QuickConfig
                 new SubItemDefinition("correct", Core + "/time/correct", "Control_TimeSynchronization")),
             new ConfigItemDefinition("playConfig", "Control_PlayManagement",
                 new SubItemDefinition("sync", Core + "/play/sync"),
-                new SubItemDefinition("volume", Core + "/play/volume", "PlayControl_BaseAudioValue")),
+                new SubItemDefinition("volume", Core + "/screen/volume", "PlayControl_BaseAudioValue")),
             new ConfigItemDefinition("network", "Control_Network",
                 new SubItemDefinition("ethernet", Core + "/network/ethernet", "Control_NetWire"),
                 new SubItemDefinition("detection", Core + "/network/detection", "ScreenCtl_Detection")),
@@ -34,11 +35,11 @@ namespace Brireria.Bll.Device.QuickConfig
                 new SubItemDefinition("calrano", Core + "/server/calrano"),
                 new SubItemDefinition("care", Core + "/server/care")),
             new ConfigItemDefinition("peripheral", "Control_Peripherals",
-                new SubItemDefinition("sensor", Core + "/peripheral/sensor"),
-                new SubItemDefinition("rf", Core + "/peripheral/rf")),
+                new SubItemDefinition("sensor", Core + "/external/sensor"),
+                new SubItemDefinition("rf", Core + "/external/rf")),
             new ConfigItemDefinition("powerManagement", "QuickConfig_Item_PowerManagement",
-                new SubItemDefinition("funPower", Core + "/power/fun"),
-                new SubItemDefinition("relay", Core + "/power/relay")),
+                new SubItemDefinition("funPower", Core + "/power/function"),
+                new SubItemDefinition("relay", Core + "/power/relay/label")),
             new ConfigItemDefinition("screenTopology", "QuickConfig_Item_ScreenTopology",
                 new SubItemDefinition("screenConfig", Core + "/screen/config")),
         };
