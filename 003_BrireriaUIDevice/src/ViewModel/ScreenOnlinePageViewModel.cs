@@ -40,6 +40,7 @@ namespace Brireria.UI.Device.ViewModel
         private const string SETTINGS_VIEW_PATH = "/UI.Controls;component/View/Settings.xaml";
         private const string PROGRAM_PAGE_VIEW_PATH = "/UI.Program;component/View/ProgramPage.xaml";
         private const string MONITORINGPAGE_VIEW_PATH = "/UI.MonitorControl;component/View/MainControlPage.xaml";
+        private const string GROUP_MONITORINGPAGE_VIEW_PATH = "/UI.MonitorControl;component/View/Group/GroupMainControlPage.xaml";
         private readonly Action<object> _refresh;
         private ProgramPageViewModel? _tbProgramPageViewModel;
         private ProgramPageViewModel? _jtProgramPageViewModel;
@@ -51,6 +52,10 @@ namespace Brireria.UI.Device.ViewModel
         private bool _runtimeMessageSubscribed;
         private Window page;
         private TreeDeviceItemModel? _treeDeviceItemModel;
+        /// <summary>
+        /// 选中的是分组：监控页显示分组监控
+        /// </summary>
+        private bool _isGroupSelected;
         private CoreDeviceOnlineStatus? _lastDeviceStatus;
         private string? _selectedDeviceStatusMessageType;
         private bool _programBtnCheck;
@@ -892,6 +897,24 @@ namespace Brireria.UI.Device.ViewModel
             RealTimeDebuggingCheck = false;
             IsShowProtocolDebugging = _treeDeviceItemModel?.DeviceModel.GetIsSupportProtocolDebugging() == true;
 
+            if (_isGroupSelected)
+            {
+                // 分组没有登录、离线与重启状态，也不跟随原来那台设备的状态
+                IsShowProtocolDebugging = false;
+                IsLogin = true;
+                IsDeviceOffline = false;
+                IsDeviceRestart = false;
+                UnsubscribeSelectedDeviceStatusMessage();
+                PagePath = GROUP_MONITORINGPAGE_VIEW_PATH;
+                var groupPage = _wpfPageHelper.GetPage(GROUP_MONITORINGPAGE_VIEW_PATH);
+                if (groupPage != null)
+                {
+                    UpdatePage(groupPage);
+                }
+
+                return;
+            }
+
             UpdateDeviceRestartStatus();
 
             // 检查设备是否正在自动登录
@@ -1086,8 +1109,16 @@ namespace Brireria.UI.Device.ViewModel
 
         protected override  void OnTreeItemSelectChanged(TreeItemModel? model)
         {
+            _isGroupSelected = model?.IsGroup == true;
             if (model is not TreeDeviceItemModel treeDeviceItemModel)
             {
+                // 监控页打开时选中分组：显示分组监控
+                if (_isGroupSelected && MonitoringBtnCheck)
+                {
+                    SetMonitoringPage(nameof(OnTreeItemSelectChanged));
+                    return;
+                }
+
                 NLogHelper.LogInfo(LogModuleType.UI,
                     $"[PerfTiming] ScreenOnline OnTreeItemSelectChanged skip reason=notTreeDevice type={model?.GetType().Name ?? "null"}");
                 return;

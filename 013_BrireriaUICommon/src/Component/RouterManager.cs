@@ -63,6 +63,13 @@ public sealed class RouterManager
 
     public void ResetMonitorRouter() => MonitorRouter = Reset(MonitorRouter);
 
+    /// <summary>
+    /// 选中分组时“监控”页的 Frame（分组监控首页、设备日志、分组卡片详情）
+    /// </summary>
+    public void InitScreenSelectedGroupRouter(Frame frame) => ScreenSelectedGroupRouter = CreateRouter(frame);
+
+    public void ResetScreenSelectedGroupRouter() => ScreenSelectedGroupRouter = Reset(ScreenSelectedGroupRouter);
+
     public void InitUpgradeInnerRouter(Frame frame) => UpgradeInnerRouter = CreateRouter(frame);
 
     public void ResetUpgradeInnerRouter() => UpgradeInnerRouter = Reset(UpgradeInnerRouter);
