@@ -7,4 +7,5 @@ public static class MonitorRouterName
 {
     public const string DeviceOperationLogGroup = nameof(DeviceOperationLogGroup);
     public const string MonitorLog = nameof(MonitorLog);
+    public const string LEDScreenConfig = nameof(LEDScreenConfig);
 }
