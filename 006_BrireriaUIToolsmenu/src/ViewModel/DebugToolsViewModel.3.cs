@@ -1,6 +1,7 @@
 using Base.MessageCenter;
 using Microsoft.Practices.Composite.Presentation.Commands;
 using Newtonsoft.Json.Linq;
+using Brireria.Base.FrameRouter.ViewModel;
 using Brireria.Base.Log;
 using Brireria.Base.Threading;
 using Brireria.Base.TrackingPoint.Helper;
@@ -33,7 +34,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
     /// <summary>
     /// 软件日志界面
     /// </summary>
-    public partial class DebugToolsViewModel : UiDeviceSelectedViewModel
+    public partial class DebugToolsViewModel : UiDeviceSelectedViewModel, IRouterViewModelLifecycle
     {
         /// <summary>
         /// 监听左侧的设备选择
@@ -305,6 +306,31 @@ namespace Brireria.UI.Toolsmenu.ViewModel
             IsSelectedLogfile = true;
             MessageCenter.Instance.Publish(this, new MessageEventArgs("DebugTools_SwitchToLogFileTab"), DispatcherPriority.DataBind);
             RefreshLogTabData();
+        }
+
+        /// <summary>
+        /// 路由导航到本页：设备树的日志下载入口带 ResetToLogFileTab 参数，切到日志文件页
+        /// </summary>
+        public void OnNavigatedTo(Dictionary<string, object> parameter = null)
+        {
+            if (parameter != null && parameter.TryGetValue(ResetToLogFileTabParameterKey, out var reset) && reset is true)
+            {
+                ResetToLogFileTab();
+            }
+        }
+
+        public void OnPageShow()
+        {
+        }
+
+        public void OnPageHide()
+        {
+        }
+
+        public bool CanNavigatedAway() => true;
+
+        public void OnNavigatedAway()
+        {
         }
 
         public void OnTabChanged(DebugToolsTab tab)
