@@ -13,13 +13,13 @@ namespace Brireria.UI.Toolsmenu.View
         public SwitchingProtocol()
         {
             InitializeComponent();
+            // 加载后读回设备当前协议（设备由 ApplySelectedDevice 或设备树选中给出）
+            Loaded += (_, _) => (DataContext as SwitchingProtocolViewModel)?.Loaded.Execute(this);
         }
 
         private void CloseWindow(object sender, RoutedEventArgs e)
         {
-            // Closing is ignored while the view model is busy. This window sets no DataContext of
-            // its own, so the check applies only when a SwitchingProtocolViewModel is assigned
-            // from outside.
+            // Closing is ignored while the view model is busy.
             if (DataContext is SwitchingProtocolViewModel viewModel && viewModel.IsBusy)
             {
                 return;

@@ -29,6 +29,8 @@ namespace Brireria.UI.Toolsmenu.View
             InitializeComponent();
             // The view model comes from the DataContext declared in the XAML.
             currentViewModel = DataContext as SysLogSettingViewModel;
+            // 打开时从设备读回日志配置
+            Loaded += (_, _) => currentViewModel.Loaded.Execute(this);
         }
 
         private void CloseWindow(object sender, RoutedEventArgs e)
