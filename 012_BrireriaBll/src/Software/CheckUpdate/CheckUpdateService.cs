@@ -48,7 +48,8 @@ public class CheckUpdateService : NormalSingleton<CheckUpdateService>
             return NextCheckMinutes;
         }
 
-        var result = CheckUpdateResponseAdapter.ToCheckUpdateResult(response.Data);
+        // 没有新版本（回复不带下载地址）时交出一个没有新版本的结果，界面据此显示“已是最新版本”
+        var result = CheckUpdateResponseAdapter.ToCheckUpdateResult(response.Data) ?? new CheckUpdateResult();
         callback?.Invoke(ResultData<CheckUpdateResult>.Success(result));
         // 检查到新版本后本次运行不再定时提示
         return result?.HasNewVersion(CommonAppConfig.VersionCode) == true ? 0 : NextCheckMinutes;

@@ -84,7 +84,7 @@ namespace Program.Tests.Bll.Cloud
         }
 
         [Fact]
-        public async Task CheckUpdate_OffersANewerRelease_ElseNone()
+        public async Task CheckUpdate_OffersANewerRelease_ElseUpToDate()
         {
             using var session = new CloudSession();
             var before = CommonUrl.DomainUrl;
@@ -105,10 +105,12 @@ namespace Program.Tests.Bll.Cloud
                 Assert.Equal(("http://127.0.0.1/pkg.exe", "1024", "V9.0.0", "fixes"),
                     (update.DownloadAddress, update.Size, update.ProductVersion, update.UpgradeDescription.GetDescriptionString()));
 
+                // no newer release: a result without a new version, which the dialog shows as up to date
                 session.Cloud.Release = null;
                 var none = await Check();
                 Assert.Equal(24 * 60, none.NextMinutes);
-                Assert.Null(none.Result.Data);
+                Assert.True(none.Result.IsSuccess);
+                Assert.False(none.Result.Data.HasNewVersion(CommonAppConfig.VersionCode));
             }
             finally
             {
