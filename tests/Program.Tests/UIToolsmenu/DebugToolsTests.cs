@@ -1,27 +1,32 @@
-using System.IO.Compression;
 using System.Net;
 using System.Reflection;
 using Brireria.Bll.Device.Log;
 using Brireria.Bll.Device.Control;
+using Brireria.Bll.JTTraffic;
 using Brireria.Bll.Model.Device;
 using brireria.Core.Device.Model.Device;
 using brireria.Core.Device.Model.Protocol;
 using Brireria.UI.Toolsmenu.SshShell.Models;
 using Brireria.UI.Toolsmenu.SshShell.Services;
+using Brireria.Core.Device.Model.JTTraffic;
 using Brireria.UI.Toolsmenu.ViewModel;
 using Device.Standin;
+using Program.Tests.DB;
 using Program.Tests.Device;
 using Xunit;
 
 namespace Program.Tests.UIToolsmenu
 {
     /// <summary>
-    /// The debug tools' device and local jobs below their view models: PC log zip, SSH switch-on, system log
-    /// settings, the signalling-protocol certificate upload and the SSH window's device selection.
-    /// The ADB/485/play-service switches and the user software list run only through WPF (dispatcher, result box).
+    /// The debug tools' device and local jobs below their view models: SSH switch-on, system log settings, the
+    /// signalling-protocol switch and certificate upload, and the SSH window's device selection.
+    /// The ADB/485/play-service switches and the user software list run only through WPF (dispatcher, result box);
+    /// the settings dialogs' view models read their texts from the WPF resources when they are made.
     /// </summary>
+    [Collection(LocalDbCollection.Name)]
     public class DebugToolsTests : IDisposable
     {
+        private readonly DeviceDb _db = new();
         private readonly DeviceStandin _device = new();
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "tools-" + Guid.NewGuid().ToString("N"));
 
@@ -30,6 +35,7 @@ namespace Program.Tests.UIToolsmenu
         public void Dispose()
         {
             _device.Dispose();
+            _db.Dispose();
             Directory.Delete(_folder, true);
         }
 
@@ -38,24 +44,6 @@ namespace Program.Tests.UIToolsmenu
             var done = new TaskCompletionSource<ResultData<T>>();
             request(r => done.TrySetResult(r));
             return done.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        }
-
-        [Fact]
-        public void ThePcLogFolderIsZippedWithAnEarlierExportKeptInside()
-        {
-            var logs = Path.Combine(_folder, "Logs");
-            Directory.CreateDirectory(Path.Combine(logs, "sub"));
-            File.WriteAllText(Path.Combine(logs, "a.log"), "a");
-            File.WriteAllText(Path.Combine(logs, "sub", "b.log"), "b");
-            var target = Path.Combine(_folder, "export.zip");
-            File.WriteAllText(target, "earlier export");
-
-            Assert.True(DebugToolsViewModel.CompressFilesAndCombine(logs, target));
-
-            using var zip = ZipFile.OpenRead(target);
-            Assert.Equal(new[] { "Logs/a.log", "Logs/sub/b.log", "export.zip" }, zip.Entries.Select(e => e.FullName.Replace('\\', '/')).OrderBy(n => n, StringComparer.Ordinal));
-            using var reader = new StreamReader(zip.GetEntry("export.zip")!.Open());
-            Assert.Equal("earlier export", reader.ReadToEnd());
         }
 
         [Fact]
@@ -91,6 +79,20 @@ namespace Program.Tests.UIToolsmenu
             var read = await Call<SysLogConfigPara>(cb => LogService.Instance.GetSysLogConfig(cb));
             Assert.Equal(("/sdcard/log", "android,kernel", "W", 512, 64),
                 (read.Data.BasePath, read.Data.Mode, read.Data.Level, read.Data.TotalLimitSize, read.Data.SingleLimitSize));
+        }
+
+        [Fact]
+        public async Task TheSignallingProtocolIsSwitchedOnTheSelectedDeviceAndReadBack()
+        {
+            // what SwitchingProtocolViewModel.ApplySelectedDevice binds, then its confirm and its readback
+            PartialUpdateService.Instance.SetDeviceModel(await _device.LogInAsync("SN-PROTOCOL"));
+
+            var set = await Call<SwitchingProtocol>(cb => PartialUpdateService.Instance.SetSwitchingProtocol(new SwitchingProtocol { Protocol = 8 }, cb));
+            var read = await Call<SwitchingProtocol>(PartialUpdateService.Instance.GetSwitchingProtocol);
+
+            Assert.True(set.IsSuccess);
+            Assert.Equal(new byte[] { 8 }, _device.Jt.Settings[0x06]);
+            Assert.Equal(8, read.Data.Protocol);
         }
 
         [Fact]

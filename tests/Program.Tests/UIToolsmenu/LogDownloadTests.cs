@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Reflection;
 using Brireria.Base.DB.DAL.DapperData;
 using Brireria.Base.Utils.Models;
@@ -7,6 +8,7 @@ using Brireria.Core.TaskCenter;
 using Brireria.Core.TaskCenter.Models.Entity;
 using Brireria.UI.Toolsmenu.Download;
 using Brireria.UI.Toolsmenu.ViewModel;
+using Config;
 using Device.Standin;
 using Newtonsoft.Json;
 using Program.Tests.DB;
@@ -86,6 +88,29 @@ namespace Program.Tests.UIToolsmenu
             Assert.Equal((TaskType.Download, "SN-LOG", "Screen"), (task.TaskType, task.DeviceSn, task.DeviceName));
             Assert.Equal(CustomTaskStatus.Completed, updates.Last().Status);
             Assert.Equal(_device.Files["/sdcard/logs/system.zip"], File.ReadAllBytes(Path.Combine(_folder, "system.zip")));
+        }
+
+        [Fact]
+        public async Task ThePcLogTaskZipsTheLocalLogFolderKeepingAnEarlierExportInside()
+        {
+            File.WriteAllText(Path.Combine(CommonFolderHelper.LogFilesFolder, "a.log"), "a");
+            // the task the PC-log button queues (DebugToolsViewModel.OnViplexLogDownLoadCommand)
+            var now = DateTime.Now;
+            var zipName = $"{CommonAppConfig.DefaultAppDataFolderName}_{now:yyyyMMddHHmmss}.zip";
+            File.WriteAllText(Path.Combine(_folder, zipName), "earlier export");
+            var task = new CustomTask
+            {
+                TaskId = Guid.NewGuid().ToString(), TaskType = TaskType.Single, TaskTime = now, DeviceSn = "SN-PC", TaskStatus = CustomTaskStatus.InitStatus,
+                TaskContent = JsonConvert.SerializeObject(new DownLoadLogTask.DownloadModel { DownloadType = DownLoadLogTask.DownloadType.ViplexLog, FileFolder = _folder, FileName = zipName }),
+            };
+
+            Assert.Equal(CustomTaskStatus.Completed, (await Run(task)).Last().Status);
+
+            using var zip = ZipFile.OpenRead(Path.Combine(_folder, zipName));
+            var names = zip.Entries.Select(e => e.FullName.Replace('\\', '/')).ToList();
+            Assert.Contains("LogFiles/a.log", names);
+            using var reader = new StreamReader(zip.GetEntry(zipName)!.Open());
+            Assert.Equal("earlier export", reader.ReadToEnd());
         }
 
         [Fact]
