@@ -85,6 +85,7 @@ namespace Program.Tests.UIToolsmenu
         public async Task TheSignallingProtocolIsSwitchedOnTheSelectedDeviceAndReadBack()
         {
             // what SwitchingProtocolViewModel.ApplySelectedDevice binds, then its confirm and its readback
+            _device.AnswerAsJt();
             PartialUpdateService.Instance.SetDeviceModel(_device.LoggedIn("SN-PROTOCOL"));
 
             var set = await Call<SwitchingProtocol>(cb => PartialUpdateService.Instance.SetSwitchingProtocol(new SwitchingProtocol { Protocol = 8 }, cb));
