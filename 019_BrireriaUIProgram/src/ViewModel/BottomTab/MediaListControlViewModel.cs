@@ -236,6 +236,15 @@ namespace Brireria.UI.Program.ViewModel.BottomTab
                 (store.Width, store.Height) = ImageHelper.GetIntResolution(path);
                 store.Resolution = store.Width + "*" + store.Height;
             }
+            else if (fileType == MediaStoreType.VIDEO)
+            {
+                // 视频导入时读取时长与尺寸，读完才可添加到屏幕；读不到时为异常视频
+                var (duration, width, height) = new VideoHelper().GetVideoInfoByffmpeg(path);
+                (store.Width, store.Height, store.DurationTimeNum) = (width, height, duration.ConverteToMillSecond());
+                store.Resolution = store.Width + "*" + store.Height;
+                store.IsProcessed = false;
+                store.IsLoadcompleted = true;
+            }
             EnsureThumbnail(store);
 
             if (!MediaStoreDB.Instance.AddMediaStore(store))
@@ -426,10 +435,11 @@ namespace Brireria.UI.Program.ViewModel.BottomTab
             }
         }
 
-        /// <summary>图片/GIF 缺少缩略图时生成（媒体登记时只记下路径）</summary>
+        /// <summary>图片/GIF/视频缺少缩略图时生成（媒体登记时只记下路径；视频取首帧）</summary>
         private static void EnsureThumbnail(WidgetMediaStore store)
         {
-            if ((store.FileExtendType != MediaStoreType.PICTURE && store.FileExtendType != MediaStoreType.GIF) ||
+            if ((store.FileExtendType != MediaStoreType.PICTURE && store.FileExtendType != MediaStoreType.GIF &&
+                 store.FileExtendType != MediaStoreType.VIDEO) ||
                 !store.IsExist || File.Exists(store.ThumbnailPath))
             {
                 return;
@@ -437,7 +447,9 @@ namespace Brireria.UI.Program.ViewModel.BottomTab
 
             try
             {
-                store.ThumbnailPath = ImageHelper.GetThumbnail(store.FilePath, TimeSpan.Zero, ThumbnailMaxSize, ThumbnailMaxSize);
+                store.ThumbnailPath = store.FileExtendType == MediaStoreType.VIDEO
+                    ? new VideoHelper().GetThumbnailByffmpeg(store.FilePath, ThumbnailMaxSize)
+                    : ImageHelper.GetThumbnail(store.FilePath, TimeSpan.Zero, ThumbnailMaxSize, ThumbnailMaxSize);
                 store.IsProcessed = false;
                 store.IsLoadcompleted = true;
             }
