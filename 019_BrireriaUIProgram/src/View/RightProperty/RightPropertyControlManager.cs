@@ -46,17 +46,17 @@ public class RightPropertyControlManager : NormalSingleton<RightPropertyControlM
 
         (WidgetPropertyBaseViewModel? Vm, UserControl? View) panel = type switch
         {
-            MediaTypeEnum.PICTURE => (isJt ? new JtImagePropertyViewModel() : new CommonImagePropertyViewModel(), null),
-            MediaTypeEnum.GIF => (isJt ? new JtGifPropertyViewModel() : new CommonGifPropertyViewModel(), null),
+            MediaTypeEnum.PICTURE => (isJt ? new JtImagePropertyViewModel() : new CommonImagePropertyViewModel(), new ImagePropertyControl()),
+            MediaTypeEnum.GIF => (isJt ? new JtGifPropertyViewModel() : new CommonGifPropertyViewModel(), new GifPropertyControl()),
             MediaTypeEnum.VIDEO => (isJt ? new JtVideoPropertyViewModel() : new CommonVideoPropertyViewModel(), new VideoPropertyControl()),
-            MediaTypeEnum.HTML => (isJt ? new JtHtmlPropertyViewModel() : new HtmlPropertyViewModel(), null),
+            MediaTypeEnum.HTML => (isJt ? new JtHtmlPropertyViewModel() : new HtmlPropertyViewModel(), new HtmlPropertyControl()),
             MediaTypeEnum.ARCH_TEXT => (new TextPropertyControlViewModel { IsJt = isJt }, new TextPropertyControl()),
-            MediaTypeEnum.COLORFUL_TEXT => (new ColorTextPropertyControlViewModel(), null),
-            MediaTypeEnum.SIMPLE_RSS => (new RssPropertyViewModel(), null),
+            MediaTypeEnum.COLORFUL_TEXT => (new ColorTextPropertyControlViewModel(), new ColorTextPropertyControl()),
+            MediaTypeEnum.SIMPLE_RSS => (new RssPropertyViewModel(), new RssPropertyControl()),
             MediaTypeEnum.SIMPLE_WEATHER => (isJt ? new WeatherJtPropertyControlViewModel() : new WeatherPropertyControlViewModel(), new WeatherPropertyControl()),
-            MediaTypeEnum.RT_MEDIA => (new RealTimePropertyControlViewModel(), null),
+            MediaTypeEnum.RT_MEDIA => (new RealTimePropertyControlViewModel(), new RealTimePropertyControl()),
             MediaTypeEnum.TABLE => (new TablePropertyControlViewModel(), new TablePropertyControl()),
-            MediaTypeEnum.DATABASE => (new DataBasePropertyControlViewModel(), null),
+            MediaTypeEnum.DATABASE => (new DataBasePropertyControlViewModel(), new DataBasePropertyControl()),
             MediaTypeEnum.OfficeControl => officeType switch
             {
                 OfficeDataType.Word => (new WordPropertyControlViewModel(), new WordPropertyControl()),
@@ -76,9 +76,6 @@ public class RightPropertyControlManager : NormalSingleton<RightPropertyControlM
         vm.ProgramCheckAction = programCheck;
         setTextAction?.Invoke(vm);
         (vm as RssPropertyViewModel)?.AttachLanguageListener();
-        // Panels without a view of their own are hosted in a plain control, so the view model
-        // still follows the selection and saves.
-        view ??= new UserControl();
         view.DataContext = vm;
         _controls[key] = view;
         return view;

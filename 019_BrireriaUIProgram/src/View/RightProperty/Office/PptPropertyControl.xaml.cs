@@ -7,7 +7,7 @@ namespace Brireria.UI.Program.View.RightProperty.Office;
 public partial class PptPropertyControl : UserControl
 {
     /// <summary>
-    /// The constructor only loads the layout, a single numeric double control.
+    /// The constructor only loads the layout; the controls bind to the view model.
     /// </summary>
     public PptPropertyControl()
     {

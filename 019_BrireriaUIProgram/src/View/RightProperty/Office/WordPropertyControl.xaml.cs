@@ -7,7 +7,7 @@ namespace Brireria.UI.Program.View.RightProperty.Office;
 public partial class WordPropertyControl : UserControl
 {
     /// <summary>
-    /// The constructor only loads the layout, which is an empty grid.
+    /// The constructor only loads the layout; the controls bind to the view model.
     /// </summary>
     public WordPropertyControl()
     {
