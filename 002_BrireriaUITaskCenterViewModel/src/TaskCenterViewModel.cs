@@ -106,7 +106,7 @@ namespace Brireria.UI.TaskCenter.ViewModel
             FailedTasksView.SortDescriptions.Add(new SortDescription("TaskTime", ListSortDirection.Descending));
 
             // Statuses outside this list and outside Complete/Error appear only on the All tab.
-            RunningTasksView.Filter = IsRunningTask;
+            RunningTasksView.Filter = item => item is TaskMetadata task && (task.TaskStatus == CustomTaskStatus.Ready || task.TaskStatus == CustomTaskStatus.Prepare || task.TaskStatus == CustomTaskStatus.Running || task.TaskStatus == CustomTaskStatus.Paused || task.TaskStatus == CustomTaskStatus.TModelMounting);
             CompletedTasksView.Filter = item => item is TaskMetadata task && task.TaskStatus == CustomTaskStatus.Complete;
             FailedTasksView.Filter = item => item is TaskMetadata task && task.TaskStatus == CustomTaskStatus.Error;
 
@@ -115,10 +115,6 @@ namespace Brireria.UI.TaskCenter.ViewModel
             //消息订阅
             MessageCenter.Instance.Subscribe("TaskCenterSwitchTabMessage", OnTaskCenterSwitchTabAction);
         }
-        /// <summary>
-        /// 进行中Tab的过滤：排队与执行中各阶段的任务
-        /// </summary>
-        internal static bool IsRunningTask(object item) => item is TaskMetadata task && (task.TaskStatus == CustomTaskStatus.Ready || task.TaskStatus == CustomTaskStatus.Running || task.TaskStatus == CustomTaskStatus.UploadFile || task.TaskStatus == CustomTaskStatus.WaitingConfirm || task.TaskStatus == CustomTaskStatus.TranscodingProgram || task.TaskStatus == CustomTaskStatus.TransferingFile || task.TaskStatus == CustomTaskStatus.Downloading || task.TaskStatus == CustomTaskStatus.CommandSent);
         /// <summary>
         /// Unsubscribing happens only when this object is finalized, on the finalizer thread.
         /// </summary>

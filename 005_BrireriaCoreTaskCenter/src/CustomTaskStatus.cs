@@ -3,7 +3,8 @@ namespace Brireria.Core.TaskCenter
     /// <summary>
     /// 任务状态。数据库按整数存储。
     /// Parts name the same states differently; those names are aliases of one value, so
-    /// Completed and Failed stay the only terminal states the task manager knows.
+    /// Completed and Failed stay the only terminal states the task manager knows. The states
+    /// from Started on are named by views but set by no executor.
     /// </summary>
     public enum CustomTaskStatus
     {
@@ -46,6 +47,21 @@ namespace Brireria.Core.TaskCenter
         Downloading = 8,
 
         /// <summary>命令已下发</summary>
-        CommandSent = 9
+        CommandSent = 9,
+
+        /// <summary>已开始</summary>
+        Started = 10,
+
+        /// <summary>已取消</summary>
+        Canceled = 11,
+
+        /// <summary>准备中</summary>
+        Prepare = 12,
+
+        /// <summary>已暂停</summary>
+        Paused = 13,
+
+        /// <summary>T 型号挂载中</summary>
+        TModelMounting = 14
     }
 }

@@ -643,9 +643,12 @@ namespace Brireria.UI.Program.ViewModel
             }
 
             var tempTasks = PublichTaskManager.GetInstance().GetAllTasks();
-            // Any task with this program's name that is not faulted keeps the running view.
+            // Any task with this program's name that is neither completed, faulted nor canceled
+            // keeps the running view.
             IsShowTaskRunning = tempTasks.Any(t => t.TaskName == PlayListModel?.Name &&
-                                                   t.TaskStatus != CustomTaskStatus.Faulted);
+                                                   t.TaskStatus != CustomTaskStatus.Completed &&
+                                                   t.TaskStatus != CustomTaskStatus.Faulted &&
+                                                   t.TaskStatus != CustomTaskStatus.Canceled);
 
             //运行中、有任务失败、全部成功
             if (IsShowTaskRunning)

@@ -145,9 +145,9 @@ namespace Brireria.UI.Program.ViewModel
         {
             var tasks = PublichTaskManager.GetInstance().GetAllTasks();
             // Tasks are matched by name against the current program. Only tasks whose status is
-            // neither Pending nor Waiting count as running. With no program loaded, the name is
-            // compared with null.
-            IsShowTaskRunning = tasks.Any(t => t.TaskName == PlayListModel?.Name && (t.TaskStatus != CustomTaskStatus.Pending && t.TaskStatus != CustomTaskStatus.Waiting));
+            // neither Started nor Waiting, and that have not ended, count as running. With no
+            // program loaded, the name is compared with null.
+            IsShowTaskRunning = tasks.Any(t => t.TaskName == PlayListModel?.Name && (t.TaskStatus != CustomTaskStatus.Started && t.TaskStatus != CustomTaskStatus.Waiting) && t.TaskStatus != CustomTaskStatus.Completed && t.TaskStatus != CustomTaskStatus.Failed);
 
             // 任务执行中
             if (IsShowTaskRunning)
