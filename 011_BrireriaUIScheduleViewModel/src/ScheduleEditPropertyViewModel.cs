@@ -144,13 +144,14 @@ namespace Brireria.UI.Schedule.ViewModel
                         continue;
                     }
 
-                    // Only these four types mark rows.
+                    // Only these four types mark rows. TransformError and ExtraInfoNull are
+                    // handled by the delete callback but never shown here.
                     var errors = pageError.Errors.Where(x => x.PublishErrorType ==
-                                                             Core.Program.ProgramCheck.Models.PublishErrorType.ScheduleProgramNotExist ||
+                                                             Core.Program.ProgramCheck.Models.PublishErrorType.ProgramNotExist ||
                                                              x.PublishErrorType ==
-                                                             Core.Program.ProgramCheck.Models.PublishErrorType.PageExistEmpty ||
+                                                             Core.Program.ProgramCheck.Models.PublishErrorType.PageEmpty ||
                                                              x.PublishErrorType ==
-                                                             Core.Program.ProgramCheck.Models.PublishErrorType.WidgetExistEmpty ||
+                                                             Core.Program.ProgramCheck.Models.PublishErrorType.WidgetEmpty ||
                                                              x.PublishErrorType ==
                                                              Core.Program.ProgramCheck.Models.PublishErrorType.MediaNotExist);
                     foreach (var errorInfo in errors)
@@ -164,7 +165,7 @@ namespace Brireria.UI.Schedule.ViewModel
                             sp.IsCheckError = true;
                             string tipKey = string.Empty;
                             if (errorInfo.PublishErrorType ==
-                                Core.Program.ProgramCheck.Models.PublishErrorType.ScheduleProgramNotExist)
+                                Core.Program.ProgramCheck.Models.PublishErrorType.ProgramNotExist)
                             {
                                 // Only a missing program flags the link as deleted. The other
                                 // types only set the error mark and a tip.
@@ -172,12 +173,12 @@ namespace Brireria.UI.Schedule.ViewModel
                                 tipKey = "PublishCheck_ScheduleCheck_HoverTip_ProgramNotExist";
                             }
                             else if (errorInfo.PublishErrorType ==
-                                     Core.Program.ProgramCheck.Models.PublishErrorType.PageExistEmpty)
+                                     Core.Program.ProgramCheck.Models.PublishErrorType.PageEmpty)
                             {
                                 tipKey = "PublishCheck_ScheduleCheck_HoverTip_PageEmpty";
                             }
                             else if (errorInfo.PublishErrorType ==
-                                     Core.Program.ProgramCheck.Models.PublishErrorType.WidgetExistEmpty)
+                                     Core.Program.ProgramCheck.Models.PublishErrorType.WidgetEmpty)
                             {
                                 tipKey = "PublishCheck_ScheduleCheck_HoverTip_WidgetEmpty";
                             }
@@ -548,7 +549,7 @@ namespace Brireria.UI.Schedule.ViewModel
             if (playListData == null)
             {
                 if (errorContent.PublishErrorType ==
-                    Core.Program.ProgramCheck.Models.PublishErrorType.ScheduleProgramNotExist)
+                    Core.Program.ProgramCheck.Models.PublishErrorType.ProgramNotExist)
                 {
                     ScheduleCheck_DeleteProgramRelation(scheduleUuid, playListUuid);
                 }
@@ -556,17 +557,19 @@ namespace Brireria.UI.Schedule.ViewModel
                 return;
             }
 
-            // WidgetEmpty removes the whole widget container.
+            // TransformError, ExtraInfoNull and WidgetEmpty all remove the whole widget container.
             // Other types do nothing.
             switch (errorContent.PublishErrorType)
             {
                 case Core.Program.ProgramCheck.Models.PublishErrorType.MediaNotExist:
                     ScheduleCheck_DeleteMedia(playListData, sceneUuid, errorContent);
                     break;
-                case Core.Program.ProgramCheck.Models.PublishErrorType.PageExistEmpty:
+                case Core.Program.ProgramCheck.Models.PublishErrorType.PageEmpty:
                     ScheduleCheck_DeletePage(playListData, sceneUuid, errorContent);
                     break;
-                case Core.Program.ProgramCheck.Models.PublishErrorType.WidgetExistEmpty:
+                case Core.Program.ProgramCheck.Models.PublishErrorType.TransformError:
+                case Core.Program.ProgramCheck.Models.PublishErrorType.ExtraInfoNull:
+                case Core.Program.ProgramCheck.Models.PublishErrorType.WidgetEmpty:
                     ScheduleCheck_DeleteWidgetContainer(playListData, sceneUuid, errorContent);
                     break;
             }
@@ -679,7 +682,7 @@ namespace Brireria.UI.Schedule.ViewModel
 
         private void ScheduleCheck_DeletePage(PlayListData playListData, Guid sceneUuid, Core.Program.ProgramCheck.Models.ErrorContent errorContent)
         {
-            if (errorContent.PublishErrorType != Core.Program.ProgramCheck.Models.PublishErrorType.PageExistEmpty)
+            if (errorContent.PublishErrorType != Core.Program.ProgramCheck.Models.PublishErrorType.PageEmpty)
             {
                 return;
             }
@@ -705,7 +708,9 @@ namespace Brireria.UI.Schedule.ViewModel
 
         private void ScheduleCheck_DeleteWidgetContainer(PlayListData playListData, Guid sceneUuid, Core.Program.ProgramCheck.Models.ErrorContent errorContent)
         {
-            if (errorContent.PublishErrorType != Core.Program.ProgramCheck.Models.PublishErrorType.WidgetExistEmpty)
+            if (errorContent.PublishErrorType != Core.Program.ProgramCheck.Models.PublishErrorType.WidgetEmpty &&
+                errorContent.PublishErrorType != Core.Program.ProgramCheck.Models.PublishErrorType.TransformError &&
+                errorContent.PublishErrorType != Core.Program.ProgramCheck.Models.PublishErrorType.ExtraInfoNull)
             {
                 return;
             }

@@ -34,11 +34,48 @@ namespace Brireria.UI.Program.ViewModel;
 public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayListCanvasHost, IAiOverlayHost, IAiBeautifyPageDurationSource
 {
     /// <summary>
-    /// No publish error type of the program check maps to a deletion scope here, so every type
-    /// does nothing.
+    /// Each publish error type maps to a deletion scope: single widgets, the whole page, or whole
+    /// areas. Undefined, VerticalHorizontal, ChangeTheme and any type not listed do nothing.
     /// </summary>
     public void OnProgramCheckDeleteAction(ErrorContent errorContent)
     {
+        // The page uuid is the scope for every deletion below.
+        Guid uuid = errorContent.PageErrorData.SceneUuid;
+        switch (errorContent.PublishErrorType)
+        {
+            case PublishErrorType.Undefined:
+                break;
+            case PublishErrorType.TextAreaChange_VerticalHorizontal:
+                break;
+            case PublishErrorType.TextAreaChange_DistanceUndefined:
+                PublishCheck_DeleteWidget(uuid, errorContent);
+                break;
+            case PublishErrorType.TextAreaChange_ContentDataError:
+                PublishCheck_DeleteWidget(uuid, errorContent);
+                break;
+            case PublishErrorType.TextAreaChange_NoSpecificData:
+                PublishCheck_DeleteWidget(uuid, errorContent);
+                break;
+            case PublishErrorType.TextAreaChange_TimeMismatch:
+                PublishCheck_DeleteWidget(uuid, errorContent);
+                break;
+            case PublishErrorType.TextAreaChange_BroadcastMissing:
+                PublishCheck_DeleteWidget(uuid, errorContent);
+                break;
+            case PublishErrorType.EffectiveTimeRange:
+                PublishCheck_DeletePage(uuid, errorContent);
+                break;
+            case PublishErrorType.TodayBroadcastMissing:
+                PublishCheck_DeleteWidgetContainer(uuid, errorContent);
+                break;
+            case PublishErrorType.TodayIsAHoliday:
+            case PublishErrorType.TodayIsADate:
+                PublishCheck_DeleteWidgetContainer(uuid, errorContent);
+                break;
+            case PublishErrorType.ChangeTheme:
+                break;
+
+        }
     }
 
     private void PublishCheck_DeleteWidget(
@@ -59,6 +96,12 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayLis
         Guid sceneUuid,
         ErrorContent errorContent)
     {
+        // The type is checked again, so calls with other error types do nothing.
+        if (errorContent.PublishErrorType != PublishErrorType.EffectiveTimeRange)
+        {
+            return;
+        }
+
         // Whether the flagged page is the selected one decides the branch. The two branches pass
         // different first arguments to SaveData.
         bool script = SelectedSceneListItem?.Uuid == sceneUuid;
@@ -121,6 +164,15 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayLis
         Guid sceneUuid,
         ErrorContent errorContent)
     {
+        // Only the three date and broadcast types remove whole areas; any other type returns
+        // without deleting.
+        if (errorContent.PublishErrorType != PublishErrorType.TodayBroadcastMissing
+            && errorContent.PublishErrorType != PublishErrorType.TodayIsAHoliday
+            && errorContent.PublishErrorType != PublishErrorType.TodayIsADate)
+        {
+            return;
+        }
+
         // The container ids are copied into a list first, so the loop does not depend on
         // ErrorDataLists while containers are being deleted.
         foreach (var widgetContainerId in errorContent.ErrorDataLists.Select(x => x.WidgetContainerUuid).ToList())

@@ -628,7 +628,7 @@ namespace Brireria.UI.Program.ViewModel
 
             foreach (var item in pageErrors)
             {
-                var widgetErrors = item.Errors.Where(x => x.PublishErrorType == PublishErrorType.MediaNotExist);
+                var widgetErrors = item.Errors.Where(x => x.PublishErrorType == PublishErrorType.MediaCannotLocated);
                 foreach (var widgetError in widgetErrors)
                 {
                     UpdateContainerErrorData(widgetError);

@@ -216,6 +216,21 @@ public class ProgramCheckManager
     }
 
     /// <summary>
+    /// 忽略一条错误：从其页移除；节目检查中页已无错误时移除该页，全部忽略后发布按钮可用。
+    /// </summary>
+    private void IgnoreError(ErrorContent error)
+    {
+        var page = error.PageErrorData;
+        page?.Errors.Remove(error);
+        if (page == null || page.Errors.Count > 0 || !_programErrorData.Remove(page) || _programErrorData.Count > 0)
+        {
+            return;
+        }
+        MessageCenter.Instance.Publish(this, new MessageEventArgs("Program_PublishBtnIsEnableMessage", true));
+        MessageCenter.Instance.Publish(this, new MessageEventArgs("Program_BatchPublishBtnIsEnableMessage", true));
+    }
+
+    /// <summary>
     /// 同一页同一类型的错误合并为一条，出错的组件记入其 ErrorDataLists。
     /// </summary>
     private static void AddError(PageErrorData page, PublishErrorType errorType, Action<ErrorContent> deleteAction,
@@ -224,7 +239,7 @@ public class ProgramCheckManager
         var error = page.Errors.FirstOrDefault(e => e.PublishErrorType == errorType);
         if (error == null)
         {
-            error = new ErrorContent(errorType, page) { DeleteAction = deleteAction };
+            error = new ErrorContent(errorType, page) { DeleteAction = deleteAction, IngoreAction = GetInstance().IgnoreError };
             page.Errors.Add(error);
         }
         if (containerUuid != Guid.Empty || widget != null)

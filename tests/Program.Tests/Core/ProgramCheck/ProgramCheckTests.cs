@@ -1,3 +1,4 @@
+using Base.MessageCenter;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.ProgramCheck;
 using Xunit;
@@ -41,6 +42,38 @@ namespace Program.Tests.Core.ProgramCheck
             })
             {
                 Assert.False(checker.ProgramCheckTask_ScheduleProgram(PlayList("pl-bad", "Bad", bad)));
+            }
+        }
+
+        [Fact]
+        public void IgnoringEveryErrorOfTheCheckClearsItAndEnablesPublishing()
+        {
+            var checker = ProgramCheckManager.GetInstance();
+            var web = new WidgetData { Type = "HTML", Duration = 5000, DataSource = " " };
+            var program = PlayList("pl-ignore", "Ignore", Scene("empty", 5000), Scene("web", 5000, Container(Layout("0", "0", "1", "1"), web)));
+            var enabled = new List<object>();
+            EventHandler<MessageEventArgs> onEnable = (_, e) => enabled.Add(e.Data);
+            MessageCenter.Instance.Subscribe("Program_PublishBtnIsEnableMessage", onEnable);
+            try
+            {
+                checker.ProgramCheck(program, null);
+                var pages = checker.GetProgramErrorData();
+                Assert.Equal(new object[] { false }, enabled);
+
+                // The check popup's Ignore hands each entry to its ignore action.
+                var emptyPage = pages[0].Errors.Single();
+                emptyPage.IngoreAction(emptyPage);
+                Assert.Equal("web", Assert.Single(pages).PageName);
+                Assert.Equal(new object[] { false }, enabled);
+
+                var webError = pages[0].Errors.Single();
+                webError.IngoreAction(webError);
+                Assert.Empty(pages);
+                Assert.Equal(new object[] { false, true }, enabled);
+            }
+            finally
+            {
+                MessageCenter.Instance.Unsubscribe("Program_PublishBtnIsEnableMessage", onEnable);
             }
         }
     }
