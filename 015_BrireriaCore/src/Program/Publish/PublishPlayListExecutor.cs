@@ -119,8 +119,8 @@ public class PublishPlayListExecutor : ITaskExecutor
                     if (!string.IsNullOrEmpty(task.BatchId) &&
                         TaskCenterDB.Instance.CountTasks(
                             r => r.BatchId == task.BatchId &&
-                                 (r.TaskType == TaskCenter.TaskType.Program ||
-                                  r.TaskType == TaskCenter.TaskType.Schedule)) > 1)
+                                 (r.TaskType == TaskCenter.TaskCenterType.UploadPublishTask ||
+                                  r.TaskType == TaskCenter.TaskCenterType.UploadPublishMultipleTask)) > 1)
                     {
                         operationType = PublishOperationType.BatchPublishProgram;
                     }
