@@ -48,7 +48,17 @@ public sealed class AiBeautifyPublishExecutor : ITaskExecutor
                 return;
             }
 
-            _inner.ExecuteWithContent(task, playListJson, onUpdateStatusProgress);
+            // Nothing awaits this pool task, so a throw inside the publish (a cancel during text
+            // render, for example) ends the task with RunError here, as a rasterize failure does.
+            try
+            {
+                _inner.ExecuteWithContent(task, playListJson, onUpdateStatusProgress);
+            }
+            catch (Exception ex)
+            {
+                NLogHelper.LogError(LogModuleType.AiBeautify, $"【AiBeautify】Publish failed TaskId={task.TaskId}", ex);
+                onUpdateStatusProgress?.Invoke((CustomTaskStatus.RunError, 0, ex.Message));
+            }
         });
     }
 }

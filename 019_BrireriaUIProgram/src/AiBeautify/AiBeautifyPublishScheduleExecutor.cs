@@ -49,7 +49,17 @@ public sealed class AiBeautifyPublishScheduleExecutor : ITaskExecutor
                 return;
             }
 
-            _inner.ExecuteWithPlayLists(task, scheduleJson, onUpdateStatusProgress, playLists.Count > 0 ? playLists : null);
+            // Nothing awaits this pool task, so a throw inside the publish (a cancel during text
+            // render, for example) ends the task with RunError here, as a rasterize failure does.
+            try
+            {
+                _inner.ExecuteWithPlayLists(task, scheduleJson, onUpdateStatusProgress, playLists.Count > 0 ? playLists : null);
+            }
+            catch (Exception ex)
+            {
+                NLogHelper.LogError(LogModuleType.AiBeautify, $"【AiBeautify】Publish schedule failed TaskId={task.TaskId}", ex);
+                onUpdateStatusProgress?.Invoke((CustomTaskStatus.RunError, 0, ex.Message));
+            }
         });
     }
 }

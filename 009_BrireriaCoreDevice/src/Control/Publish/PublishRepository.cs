@@ -44,11 +44,11 @@ namespace brireria.Core.Device.Control.Publish
 			{
 				transferred += added;
 				var current = allFileSize > 0 ? (int)(transferred * 100 / allFileSize) : 0;
-				// 每增加 1% 报告一次
+				// 每增加 1% 报告一次；以文件传输阶段报告，任务把它放在传输所占的进度区间内
 				if (current - progress >= 1)
 				{
 					progress = current;
-					progressCallback?.Invoke(CustomTaskStatus.Running, progress);
+					progressCallback?.Invoke(CustomTaskStatus.TransferingFile, progress);
 				}
 			}
 

@@ -1,6 +1,7 @@
 using System.Reflection;
 using Brireria.Base.DB.DAL.DapperData;
 using Brireria.Base.Utils.Helper;
+using Brireria.Bll.Impl.AiBeautify;
 using Brireria.Core.Program;
 using Brireria.Core.Program.DbAccess.DataAccess;
 using Brireria.Core.Program.Model.Data;
@@ -9,6 +10,7 @@ using Brireria.Core.Program.Overspec;
 using Brireria.Core.Program.Publish;
 using Brireria.Core.TaskCenter;
 using Brireria.Core.TaskCenter.Models.Entity;
+using Brireria.UI.Program.AiBeautify;
 using brireria.Core.Device;
 using brireria.Core.Device.Model.Device;
 using Device.Standin;
@@ -85,9 +87,26 @@ namespace Program.Tests.Core.Publish
             return playList;
         }
 
-        /// <summary>Stores the task as Publish.StartPublish builds it, then runs it; returns every report.</summary>
-        private static async Task<List<(CustomTaskStatus Status, int Progress, string FailedMessage)>> Run(
-            ITaskExecutor executor, TaskType type, object model)
+        /// <summary>A program as the editor's CreateDefaultPlayList and AddNewPage make it: no page carries a play window.</summary>
+        private static PlayListData MadeInTheEditor(string uuid, string name, params WidgetContainerData[] firstPage)
+        {
+            var playList = new PlayListData { ProgramType = ProgramType.Playlist, Uuid = uuid, Name = name, Width = 1920, Height = 1080 };
+            foreach (var page in new[] { "Page1", "Page2" })
+            {
+                playList.SceneItems.Add(new SceneData
+                {
+                    Name = "Scene", RepeatCount = 1, Page = new PageData { Name = page }, Duration = 10000, Uuid = Guid.NewGuid(), OrderNumber = playList.SceneItems.Count
+                });
+            }
+            foreach (var container in firstPage)
+            {
+                playList.SceneItems[0].Page.WidgetContainers.Add(container);
+            }
+            return playList;
+        }
+
+        /// <summary>Stores the task row as Publish.StartPublish builds it.</summary>
+        private static CustomTask Stored(TaskType type, object model)
         {
             var task = new CustomTask(null)
             {
@@ -95,10 +114,19 @@ namespace Program.Tests.Core.Publish
                 TaskName = "publish", TaskContent = iJsonConvert.SerializeObject(model)
             };
             Assert.True(TaskCenterDB.Instance.AddTask(task));
+            return task;
+        }
+
+        private static Task<List<(CustomTaskStatus Status, int Progress, string FailedMessage)>> Run(ITaskExecutor executor, TaskType type, object model) =>
+            Execute(executor, new TaskMetadata(Stored(type, model)));
+
+        /// <summary>Runs a stored task as the task manager hands it to its executor; returns every report.</summary>
+        private static async Task<List<(CustomTaskStatus Status, int Progress, string FailedMessage)>> Execute(ITaskExecutor executor, TaskMetadata task)
+        {
             var reports = new List<(CustomTaskStatus, int, string)>();
             var done = new TaskCompletionSource();
 
-            executor.ExecuteAsync(new TaskMetadata(task), report =>
+            executor.ExecuteAsync(task, report =>
             {
                 lock (reports) reports.Add(report);
                 if (report.Status is CustomTaskStatus.Completed or CustomTaskStatus.Failed)
@@ -123,7 +151,7 @@ namespace Program.Tests.Core.Publish
             var reports = await Run(new PublishPlayListExecutor(), TaskType.Program, playList);
 
             Assert.Equal((CustomTaskStatus.Completed, ""), (reports[^1].Status, reports[^1].FailedMessage));
-            Assert.Equal(100, reports.Where(r => r.Status == CustomTaskStatus.Running).Max(r => r.Progress));
+            Assert.Equal(100, reports.Where(r => r.Status == CustomTaskStatus.TransferingFile).Max(r => r.Progress));
             // the device holds the planlist set, each unit as written, and the picture under its md5 name
             var md5Name = FileManager.GetMD5WithFilePath(picture) + ".png";
             Assert.Equal(File.ReadAllBytes(picture), _device.Files[ProgramDir + md5Name]);
@@ -137,6 +165,46 @@ namespace Program.Tests.Core.Publish
                 (bool)command["programInfo"]["isSchedule"], (string)command["solutionType"]));
             Assert.Equal(new[] { "JSON", "CONFIG", "CONFIG", "CONFIG", "CONFIG", "THUMBNAIL", "MEDIA" }, command["files"].Select(f => (string)f["type"]));
             Assert.Equal(md5Name, (string)command["files"].Last()["name"]);
+        }
+
+        [Fact]
+        public async Task AProgramMadeInTheEditorIsPreviewedAndPublished_ACancelledRunEndsFailedAndIsRetried()
+        {
+            var device = ListedDevice();
+            var playList = Saved(MadeInTheEditor("pl-new", "New1", Container(Layout("0", "0", "1920", "1080"), Picture(Png("new.png", 8, 8)))));
+
+            // the preview hands the player a plan list of it
+            Assert.True(File.Exists(Brireria.Core.Program.Publish.Publish.PublishPlaylist(playList, device, new PriviewFonts(), true)));
+
+            // The editor runs program tasks through its AI-beautify executor. A cancel that comes while it
+            // looks up the last page stops the publish inside, and the run ends failed instead of running on.
+            TaskMetadata toCancel = null;
+            var lastPage = playList.SceneItems[^1].Uuid.ToString();
+            var executor = new AiBeautifyPublishExecutor(new PublishPlayListExecutor(), new AiBeautifyRasterizer((_, page) =>
+            {
+                if (page == lastPage)
+                {
+                    Interlocked.Exchange(ref toCancel, null)?.CtsCancel();
+                }
+                return null;
+            }, (_, _, _) => false, md5 => md5));
+            var task = Stored(TaskType.Program, playList);
+            var first = toCancel = new TaskMetadata(task);
+
+            var cancelled = await Execute(executor, first);
+
+            Assert.Equal(CustomTaskStatus.Failed, cancelled[^1].Status);
+            Assert.Empty(_device.RequestsTo(PublishCommand));
+
+            // a retry runs the stored task again with a fresh token, and the program reaches the device
+            var retried = await Execute(executor, new TaskMetadata(TaskCenterDB.Instance.QueryTaskByGuid(task.TaskId)));
+
+            Assert.Equal((CustomTaskStatus.Completed, ""), (retried[^1].Status, retried[^1].FailedMessage));
+            Assert.Equal("New1", (string)_device.RequestsTo(PublishCommand).Single().Json()["programInfo"]["programName"]);
+            // the upload fills the task's transfer band, after the 30 of preprocessing
+            var transfer = retried.Where(r => r.Status == CustomTaskStatus.TransferingFile).Select(r => r.Progress).ToList();
+            Assert.All(transfer, progress => Assert.InRange(progress, 30, 100));
+            Assert.Equal(100, transfer.Max());
         }
 
         [Fact]

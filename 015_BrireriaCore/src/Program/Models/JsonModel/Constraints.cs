@@ -29,8 +29,8 @@ namespace Brireria.Core.Program.Models.JsonModel
         public bool? isAllDay { get; set; }
 
         /// <summary>
-        /// 非永久（有日期范围）；下发前清为 null，不写入协议
+        /// 非永久（有日期范围）；未设置时为永久。下发前清为 null，不写入协议
         /// </summary>
-        public bool? isNotForever { get; set; }
+        public bool? isNotForever { get; set; } = false;
     }
 }
