@@ -13,7 +13,7 @@ using Brireria.UI.Common.View;
 namespace Brireria.UI.Program.View
 {
     /// <summary>
-    /// 批量发布：列出与当前设备同类型、已在线的设备（当前设备默认勾选），把节目或排程发布到勾选的每台设备。
+    /// 批量发布：列出与当前设备同类型、单设备发布可发的设备（当前设备默认勾选），把节目或排程发布到勾选的每台设备。
     /// 节目发布前先更新每台设备的关联节目，所有设备的发布任务共用一个批次号。
     /// </summary>
     public partial class BatchPublishWindow : Window
@@ -25,8 +25,9 @@ namespace Brireria.UI.Program.View
             InitializeComponent();
             _dataModel = dataModel;
 
+            // 与单设备发布（PlayListEditViewModel.OnPublishCommand）相同：离线或未登录的设备不发布
             var devices = DeviceManager.Instance.QueryDeviceModels(d => d.DeviceType == currentDevice.DeviceType
-                && (d.Status == DeviceStatus.Online || d.Status == DeviceStatus.OnlineLogged));
+                && d.Status != DeviceStatus.Offline && d.Status != DeviceStatus.UnLogin);
             DeviceList.ItemsSource = devices;
             var current = devices?.FirstOrDefault(d => d.Sn == currentDevice.Sn);
             if (current != null)
