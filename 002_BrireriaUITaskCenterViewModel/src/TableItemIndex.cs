@@ -6,9 +6,10 @@ namespace Brireria.UI.TaskCenter.ViewModel
     /// </summary>
     public enum TableItemIndex
     {
-        /// <summary>全部</summary>
+        /// <summary>全部（新下载任务入队后同样打开此项，有进行中任务时转到进行中）</summary>
         All = 0,
         WaitingForYouToTakeAction = All,
+        ItemLogSaveDlg = All,
 
         /// <summary>进行中</summary>
         Running = 1,
@@ -22,9 +23,6 @@ namespace Brireria.UI.TaskCenter.ViewModel
         Failed = 3,
         PublishRecord = Failed,
         DeviceFailed = Failed,
-        Exception = Failed,
-
-        /// <summary>日志下载保存（下载任务中心）</summary>
-        ItemLogSaveDlg = 4
+        Exception = Failed
     }
 }

@@ -79,12 +79,28 @@ namespace Brireria.UI.TaskCenter.ViewModel
             Base.Log.NLogHelper.LogInfo($"{PopupTracePrefix} publishVM {context} | IsOpen={_popup.IsOpen} StaysOpen={_popup.StaysOpen}");
         }
         /// <summary>
+        /// 任务来源：发布任务中心，或下载中心（日志等下载任务）
+        /// </summary>
+        private readonly AbstractTaskManager _taskManager;
+
+        /// <summary>
+        /// 切换Tab的消息键；下载中心与其任务管理器的消息一样加 "DownLoad" 前缀
+        /// </summary>
+        private readonly string _switchTabMessage;
+
+        /// <summary>
         /// 构造函数
         /// </summary>
-        public TaskCenterViewModel()
+        public TaskCenterViewModel() : this(PublichTaskManager.GetInstance(), "")
         {
+        }
+
+        public TaskCenterViewModel(AbstractTaskManager taskManager, string messagePrefix)
+        {
+            _taskManager = taskManager;
+            _switchTabMessage = messagePrefix + "TaskCenterSwitchTabMessage";
             //内部实际任务基础数据栈，负责维护底层数据源
-            AllTasks = PublichTaskManager.GetInstance().GetAllTasks();
+            AllTasks = _taskManager.GetAllTasks();
             AllTasks.CollectionChanged += AllTasks_CollectionChanged;
 
             //以下各视图对象为顶层视图，可根据需求设置大量过滤与排序
@@ -113,14 +129,14 @@ namespace Brireria.UI.TaskCenter.ViewModel
             OnAllTasksCollectionBind();
 
             //消息订阅
-            MessageCenter.Instance.Subscribe("TaskCenterSwitchTabMessage", OnTaskCenterSwitchTabAction);
+            MessageCenter.Instance.Subscribe(_switchTabMessage, OnTaskCenterSwitchTabAction);
         }
         /// <summary>
         /// Unsubscribing happens only when this object is finalized, on the finalizer thread.
         /// </summary>
         ~TaskCenterViewModel()
         {
-            MessageCenter.Instance.Unsubscribe("TaskCenterSwitchTabMessage", OnTaskCenterSwitchTabAction);
+            MessageCenter.Instance.Unsubscribe(_switchTabMessage, OnTaskCenterSwitchTabAction);
         }
         private void OnTaskCenterSwitchTabAction(object sender, MessageEventArgs message)
         {
@@ -397,7 +413,7 @@ namespace Brireria.UI.TaskCenter.ViewModel
                 return;
             }
             TrackTaskCentre(TaskCentreOperationType.TaskCentreDeleteSingleButtonClick);
-            PublichTaskManager.GetInstance().RemoveTask(task);
+            _taskManager.RemoveTask(task);
         }
         /// <summary>
         /// 取消单个任务执行逻辑
@@ -426,7 +442,7 @@ namespace Brireria.UI.TaskCenter.ViewModel
                 Base.Log.NLogHelper.LogInfo(
                     $"{CancelTracePrefix} OnCancelTaskCommand confirmed, taskId={task.TaskId} status={task.TaskStatus} " +
                     $"progress={task.Progress} isExecuting={task.IsExecuting}");
-                PublichTaskManager.GetInstance().CancelTask(task);
+                _taskManager.CancelTask(task);
             });
         }
         /// <summary>
@@ -436,7 +452,7 @@ namespace Brireria.UI.TaskCenter.ViewModel
         private void OnRetryTaskCommand(object parameter)
         {
             if (parameter is not TaskMetadata task) { return; }
-            PublichTaskManager.GetInstance().RetryTask(task);
+            _taskManager.RetryTask(task);
         }
         private void OnClearAllCompleteCommand(object parameter)
         {
@@ -524,7 +540,7 @@ namespace Brireria.UI.TaskCenter.ViewModel
             }
             foreach (var task in needClearTask)
             {
-                PublichTaskManager.GetInstance().RemoveTask(task);
+                _taskManager.RemoveTask(task);
             }
         }
         /// <summary>
@@ -536,7 +552,7 @@ namespace Brireria.UI.TaskCenter.ViewModel
             // ToList fixes the set of failed tasks before any RetryTask call can change statuses.
             colView.OfType<TaskMetadata>().Where(x => x.TaskStatus == CustomTaskStatus.Error).ToList().ForEach(x =>
             {
-                PublichTaskManager.GetInstance().RetryTask(x);
+                _taskManager.RetryTask(x);
             });
         }
         /// <summary>
@@ -554,7 +570,7 @@ namespace Brireria.UI.TaskCenter.ViewModel
                 $"ids=[{string.Join(",", runningTasks.Select(t => $"{t.TaskId}:{t.TaskStatus}:exec={t.IsExecuting}"))}]");
             runningTasks.ForEach(x =>
             {
-                PublichTaskManager.GetInstance().CancelTask(x);
+                _taskManager.CancelTask(x);
             });
         }
 

@@ -17,11 +17,17 @@ namespace Brireria.Core.TaskCenter
         public static DownloadTaskManager GetInstance() => _instance.Value;
 
         /// <summary>
-        /// Download tasks are not reloaded, so the download list starts empty. Rows left
-        /// unfinished by a previous run are marked failed when the publish task center loads.
+        /// Loads as the publish task center does (rows left unfinished by a previous run are
+        /// marked failed first), then lists the download rows in place of the publish rows.
         /// </summary>
         protected override void LoadTasksFromDatabase()
         {
+            base.LoadTasksFromDatabase();
+            lock (lockObj)
+            {
+                _allTasks.Clear();
+                _taskCenterDB.QueryTaskMetas(r => r.TaskType == TaskType.Download)?.ForEach(_allTasks.Add);
+            }
         }
 
         protected override void PublishMessage(string argsKey, object isSuccess)

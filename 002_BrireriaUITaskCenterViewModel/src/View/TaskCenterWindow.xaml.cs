@@ -14,10 +14,17 @@ namespace Brireria.UI.TaskCenter.View
         /// </summary>
         public event EventHandler CloseRequested;
 
-        public TaskCenterWindow()
+        public TaskCenterWindow() : this(new TaskCenterViewModel())
+        {
+        }
+
+        /// <summary>
+        /// 以给定的任务中心视图模型显示（如下载中心的任务）
+        /// </summary>
+        public TaskCenterWindow(TaskCenterViewModel viewModel)
         {
             InitializeComponent();
-            DataContext = new TaskCenterViewModel();
+            DataContext = viewModel;
         }
 
         private void CloseButton_Click(object sender, RoutedEventArgs e)

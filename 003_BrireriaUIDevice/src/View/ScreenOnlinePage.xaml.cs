@@ -49,6 +49,10 @@ namespace Brireria.UI.Device.View
         private readonly Action _navigateToProgramHandler;
         private bool _disposed;
         private TaskCenterWindow? _taskCenterWindow;
+        /// <summary>
+        /// 下载中心的任务（日志等），在同一弹窗中替换发布任务显示
+        /// </summary>
+        private TaskCenterWindow? _downloadTaskCenterWindow;
 
         /// <summary>
         /// 构造函数
@@ -74,6 +78,7 @@ namespace Brireria.UI.Device.View
                 NavigateAndClearControlTabFrameJournal(page);
             });
             MessageCenter.Instance.Subscribe("TaskCenterShowMessage", OnTaskCenterShowAction);
+            MessageCenter.Instance.Subscribe("DownLoadTaskCenterShowMessage", OnDownLoadTaskCenterShowAction);
             MessageCenter.Instance.Subscribe("TaskCenterTipMessage", OnTaskCenterTipAction);
             InitTaskTip();
 
@@ -139,7 +144,10 @@ namespace Brireria.UI.Device.View
             _disposed = true;
             Brireria.Base.Utils.Models.NormalSingleton<PlayListService>.Instance.NavigateToProgram -= _navigateToProgramHandler;
             MessageCenter.Instance.Unsubscribe("TaskCenterShowMessage", OnTaskCenterShowAction);
+            MessageCenter.Instance.Unsubscribe("DownLoadTaskCenterShowMessage", OnDownLoadTaskCenterShowAction);
             MessageCenter.Instance.Unsubscribe("TaskCenterTipMessage", OnTaskCenterTipAction);
+            if (_downloadTaskCenterWindow != null)
+                _downloadTaskCenterWindow.CloseRequested -= CloseButton_Click;
 
             // Unhooks while the child window is still reachable through Child.
             if (PopupWindow?.Child is TaskCenterWindow taskCenterHost)
@@ -167,12 +175,45 @@ namespace Brireria.UI.Device.View
                     $"[TaskCenterPopupTrace] screenControls Message TaskCenterShowMessage tab={index}");
                 TaskCenterViewModel.TrackViewPublishCenter();
                 EnsureTaskCenterPopupCreated();
+                ShowPublishTasks();
                 MessageCenter.Instance.Publish(this, new MessageEventArgs("TaskCenterSwitchTabMessage", index));
                 // Forces a toggle, so a show message that arrives while the popup is open closes
                 // it.
                 _shouldTogglePopup = true;
                 ShowTaskCenter();
             }
+        }
+
+        /// <summary>
+        /// 下载任务（日志等）入队后打开任务中心弹窗，显示下载中心的任务；弹窗已打开时保持打开。
+        /// </summary>
+        private void OnDownLoadTaskCenterShowAction(object sender, MessageEventArgs message)
+        {
+            if (message.Data is not TableItemIndex index)
+                return;
+            EnsureTaskCenterPopupCreated();
+            if (PopupWindow == null)
+                return;
+            if (_downloadTaskCenterWindow == null)
+            {
+                var downloadViewModel = new TaskCenterViewModel(DownloadTaskManager.GetInstance(), "DownLoad");
+                downloadViewModel.SetPop(PopupWindow);
+                _downloadTaskCenterWindow = new TaskCenterWindow(downloadViewModel);
+                _downloadTaskCenterWindow.CloseRequested += CloseButton_Click;
+            }
+            PopupWindow.Child = _downloadTaskCenterWindow;
+            MessageCenter.Instance.Publish(this, new MessageEventArgs("DownLoadTaskCenterSwitchTabMessage", index));
+            _shouldTogglePopup = !PopupWindow.IsOpen;
+            ShowTaskCenter();
+        }
+
+        /// <summary>
+        /// 任务中心按钮与发布的显示消息显示发布任务
+        /// </summary>
+        private void ShowPublishTasks()
+        {
+            if (PopupWindow != null)
+                PopupWindow.Child = _taskCenterWindow;
         }
 
         private void OnTaskCenterTipAction(object sender, MessageEventArgs message)
@@ -244,6 +285,7 @@ namespace Brireria.UI.Device.View
             bool wasClosed = PopupWindow == null || !PopupWindow.IsOpen;
 
             EnsureTaskCenterPopupCreated();
+            ShowPublishTasks();
 
             // The tab chosen follows the tip shown before ShowTaskCenter resets it to GrayNone.
             if (TipType == TaskCenterTipType.GreenComplete)

@@ -66,6 +66,21 @@ namespace Program.Tests.TaskCenter
         }
 
         [Fact]
+        public void TheDownloadCenterListsTheStoredDownloadsOnly()
+        {
+            var db = new TaskCenterDB();
+            db.AddTask(TaskCenterDBTests.NewTask("program", TaskType.Program, CustomTaskStatus.Completed));
+            db.AddTask(TaskCenterDBTests.NewTask("log", TaskType.SysLog, CustomTaskStatus.Failed));
+            db.AddTask(TaskCenterDBTests.NewTask("4g", TaskType.DynamicTime, CustomTaskStatus.Completed));
+
+            // a download center of its own, as GetInstance builds it, on this test's database
+            var downloads = (DownloadTaskManager)Activator.CreateInstance(typeof(DownloadTaskManager), nonPublic: true)!;
+            _managers.Add(downloads);
+
+            Assert.Equal(new[] { "4g", "log" }, downloads.GetAllTasks().Select(t => t.TaskId).OrderBy(id => id));
+        }
+
+        [Fact]
         public void RemoveTaskDropsItFromTheListAndTheDatabase()
         {
             var db = new TaskCenterDB();
