@@ -31,6 +31,7 @@ public sealed class DeviceStandin : IDisposable
     public const string UploadPath = "/terminal/tools/v1/file/uploadUseBinary";
     private const string LoginPath = "/terminal/core/v1/login";
     private const string FontPath = "/terminal/core/v1/update/font";
+    private const string PublishPath = "/terminal/core/v1/program/publish";
 
     /// <summary>The login's errorCode for a wrong user or password (the code reads 10–12 as a password error).</summary>
     public const int PasswordErrorCode = 10;
@@ -79,6 +80,7 @@ public sealed class DeviceStandin : IDisposable
         Map("PUT", FontPath, UpdateFont);
         Map("PUT", UploadPath, Upload);
         Map("POST", UploadPath, Upload);
+        Map("POST", PublishPath, PublishProgram);
         Map("POST", "/terminal/core/v1/traffic/tcp", Jt.Answer);
         Map("POST", "/terminal/core/v1/traffic/udp", Jt.Answer);
         foreach (var kind in new[] { "system", "running" })
@@ -335,7 +337,25 @@ public sealed class DeviceStandin : IDisposable
         return DeviceResponse.Ok(new { filePath = path });
     }
 
-    /// <summary>Packs a small log archive on the "device" and answers its path.</summary>
+    /// <summary>
+    /// Publish: { programInfo, solutionType, files: [{ type, name, md5, size }] }. The plan list (the file of
+    /// type JSON) must have been uploaded, and so must every file it names (the fileName of each unit in its
+    /// lists) beside it; else 400 naming the missing file. The command is kept as the program's resource.
+    /// </summary>
+    private DeviceResponse PublishProgram(DeviceRequest request)
+    {
+        var body = JsonNode.Parse(request.Body);
+        var planName = (string)body?["files"]?.AsArray().FirstOrDefault(f => (string)f?["type"] == "JSON")?["name"];
+        var planPath = planName == null ? null : Files.Keys.FirstOrDefault(p => p.EndsWith("/" + planName, StringComparison.Ordinal));
+        var missing = planPath == null ? planName ?? "planlist" : JsonNode.Parse(Files[planPath])!.AsObject()
+            .Where(list => list.Value is JsonArray).SelectMany(list => list.Value!.AsArray())
+            .Select(unit => (string)unit?["fileName"]).Where(name => !string.IsNullOrEmpty(name))
+            .FirstOrDefault(name => !Files.ContainsKey(planPath[..(planPath.LastIndexOf('/') + 1)] + name));
+        return missing == null
+            ? StoreAndAnswer(request.Path, request.Body)
+            : DeviceResponse.Json(400, new { errorCode = 1, message = "file not uploaded: " + missing });
+    }
+
     /// <summary>Start log socket: connect to the PC's {ip, port} and send <see cref="RealTimeLogLines"/>, one a line;
     /// the connection stays open until the stop command.</summary>
     private DeviceResponse StartRealTimeLog(DeviceRequest request)
@@ -364,6 +384,7 @@ public sealed class DeviceStandin : IDisposable
         return operation == 1 ? PackLog("fourg") : DeviceResponse.Ok(new { });
     }
 
+    /// <summary>Packs a small log archive on the "device" and answers its path.</summary>
     private DeviceResponse PackLog(string kind)
     {
         var path = $"/sdcard/logs/{kind}.zip";
