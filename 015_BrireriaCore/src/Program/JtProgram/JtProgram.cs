@@ -23,7 +23,7 @@ public class JtProgram : IJtTranslator
     }
 
     /// <summary>
-    /// 从节目模型转成页与组件；首个错误即返回，Pages 只保留已转换的部分
+    /// 从节目模型转成页与组件；首个错误（含没有交通协议转换的组件类型）即返回，Pages 只保留已转换的部分
     /// </summary>
     public JtTranslatorCode ToTrafficModel<T>(T translateData)
     {
@@ -67,8 +67,8 @@ public class JtProgram : IJtTranslator
                     JtWidgetContainer jtWidget = CreateWidget(widget?.Type);
                     if (jtWidget == null)
                     {
-                        NLogHelper.LogInfo($"JtProgram skip widget type {widget?.Type}");
-                        continue;
+                        NLogHelper.LogError($"JtProgram widget type {widget?.Type} has no traffic translation");
+                        return JtTranslatorCode.WidgetTypeNotSupported;
                     }
                     jtWidget.Uuid = widget.Uuid;
                     jtWidget.X = x;

@@ -46,5 +46,9 @@ public enum JtTranslatorCode
     /// <summary>
     /// 数据源是空
     /// </summary>
-    DataSourceIsNull
+    DataSourceIsNull,
+    /// <summary>
+    /// 组件类型没有交通协议转换
+    /// </summary>
+    WidgetTypeNotSupported
 }

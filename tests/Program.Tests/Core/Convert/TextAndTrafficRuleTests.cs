@@ -58,7 +58,7 @@ namespace Program.Tests.Core.Convert
         [Fact]
         public void TrafficItemsNumberEveryPageAndWindowsArePlacedInPixelsOfTheSign()
         {
-            var pictures = Scene("pictures only", 5000, Container(Layout("0", "0", "100%", "100%"), Picture(MediaFile(_dir, "p.png", "p"), "11111111111111111111111111111111.png")));
+            var empty = Scene("empty", 5000);
             var weather = Scene("weather", 12000,
                 // Wind shown as scale by the display item, whatever the stored type says.
                 Weather(1, "10", "20", "100", "30", i =>
@@ -70,13 +70,13 @@ namespace Program.Tests.Core.Convert
                 Weather(2, "50%", "50%", "50%", "50%", i => { i.WindType = " WIND_SPD "; i.WindSpeedUnit = " KM/H "; }),
                 Weather(3, "0", "0", "10", "10", i => { i.WindType = "gusts"; i.WindSpeedUnit = "km/h"; }));
             var program = new JtPlayListData { Uuid = "jt-2", Name = "Sign", Width = 320, Height = 160, ProgramType = ProgramType.JtProgram };
-            program.SceneItems.Add(pictures);
+            program.SceneItems.Add(empty);
             program.SceneItems.Add(weather);
             var media = new List<DesUnit>();
 
             var text = ConvertProtocolFactory.CreateProtocolConvert(ProtocolType.JT).ToJson(program, Screen(320, 160), ref media).Playlists[0].Protocol;
 
-            // The picture page has no traffic item, yet it is counted and keeps its number.
+            // The empty page has no traffic item, yet it is counted and keeps its number.
             var lines = text.Split("\r\n", StringSplitOptions.RemoveEmptyEntries);
             Assert.Equal(new[] { "[all]", "items=2", "[item2]", "param=120,1,1,1,0,5,1" }, lines.Take(4));
             Assert.Equal(new[] { "weather1", "weather2", "weather3" }, lines.Skip(4).Take(3).Select(l => l.Split('=')[0]));
@@ -86,6 +86,10 @@ namespace Program.Tests.Core.Convert
             Assert.Equal(new[] { ("wind_sc", "m"), ("wind_spd", "i"), ("wind_sc", "m") },
                 items.Select(j => ((string)j["metaDataWeather"]["windType"], (string)j["metaDataWeather"]["windSpeedUnit"])));
             Assert.Equal("info=320,160", lines[^1]);
+
+            // A widget kind without a traffic translation fails the conversion instead of being left out.
+            program.SceneItems.Add(Scene("pictures", 5000, Container(Layout("0", "0", "100%", "100%"), Picture(MediaFile(_dir, "p.png", "p"), "11111111111111111111111111111111.png"))));
+            Assert.Null(ConvertProtocolFactory.CreateProtocolConvert(ProtocolType.JT).ToJson(program, Screen(320, 160), ref media));
         }
     }
 }
