@@ -79,12 +79,28 @@ namespace Brireria.UI.TaskCenter.ViewModel
             Base.Log.NLogHelper.LogInfo($"{PopupTracePrefix} publishVM {context} | IsOpen={_popup.IsOpen} StaysOpen={_popup.StaysOpen}");
         }
         /// <summary>
+        /// 任务来源：发布任务中心，或下载中心（日志等下载任务）
+        /// </summary>
+        private readonly AbstractTaskManager _taskManager;
+
+        /// <summary>
+        /// 切换Tab的消息键；下载中心与其任务管理器的消息一样加 "DownLoad" 前缀
+        /// </summary>
+        private readonly string _switchTabMessage;
+
+        /// <summary>
         /// 构造函数
         /// </summary>
-        public TaskCenterViewModel()
+        public TaskCenterViewModel() : this(PublichTaskManager.GetInstance(), "")
         {
+        }
+
+        public TaskCenterViewModel(AbstractTaskManager taskManager, string messagePrefix)
+        {
+            _taskManager = taskManager;
+            _switchTabMessage = messagePrefix + "TaskCenterSwitchTabMessage";
             //内部实际任务基础数据栈，负责维护底层数据源
-            AllTasks = PublichTaskManager.GetInstance().GetAllTasks();
+            AllTasks = _taskManager.GetAllTasks();
             AllTasks.CollectionChanged += AllTasks_CollectionChanged;
 
             //以下各视图对象为顶层视图，可根据需求设置大量过滤与排序
@@ -106,25 +122,21 @@ namespace Brireria.UI.TaskCenter.ViewModel
             FailedTasksView.SortDescriptions.Add(new SortDescription("TaskTime", ListSortDirection.Descending));
 
             // Statuses outside this list and outside Complete/Error appear only on the All tab.
-            RunningTasksView.Filter = IsRunningTask;
+            RunningTasksView.Filter = item => item is TaskMetadata task && (task.TaskStatus == CustomTaskStatus.Ready || task.TaskStatus == CustomTaskStatus.Prepare || task.TaskStatus == CustomTaskStatus.Running || task.TaskStatus == CustomTaskStatus.Paused || task.TaskStatus == CustomTaskStatus.TModelMounting);
             CompletedTasksView.Filter = item => item is TaskMetadata task && task.TaskStatus == CustomTaskStatus.Complete;
             FailedTasksView.Filter = item => item is TaskMetadata task && task.TaskStatus == CustomTaskStatus.Error;
 
             OnAllTasksCollectionBind();
 
             //消息订阅
-            MessageCenter.Instance.Subscribe("TaskCenterSwitchTabMessage", OnTaskCenterSwitchTabAction);
+            MessageCenter.Instance.Subscribe(_switchTabMessage, OnTaskCenterSwitchTabAction);
         }
-        /// <summary>
-        /// 进行中Tab的过滤：排队与执行中各阶段的任务
-        /// </summary>
-        internal static bool IsRunningTask(object item) => item is TaskMetadata task && (task.TaskStatus == CustomTaskStatus.Ready || task.TaskStatus == CustomTaskStatus.Running || task.TaskStatus == CustomTaskStatus.UploadFile || task.TaskStatus == CustomTaskStatus.WaitingConfirm || task.TaskStatus == CustomTaskStatus.TranscodingProgram || task.TaskStatus == CustomTaskStatus.TransferingFile || task.TaskStatus == CustomTaskStatus.Downloading || task.TaskStatus == CustomTaskStatus.CommandSent);
         /// <summary>
         /// Unsubscribing happens only when this object is finalized, on the finalizer thread.
         /// </summary>
         ~TaskCenterViewModel()
         {
-            MessageCenter.Instance.Unsubscribe("TaskCenterSwitchTabMessage", OnTaskCenterSwitchTabAction);
+            MessageCenter.Instance.Unsubscribe(_switchTabMessage, OnTaskCenterSwitchTabAction);
         }
         private void OnTaskCenterSwitchTabAction(object sender, MessageEventArgs message)
         {
@@ -401,7 +413,7 @@ namespace Brireria.UI.TaskCenter.ViewModel
                 return;
             }
             TrackTaskCentre(TaskCentreOperationType.TaskCentreDeleteSingleButtonClick);
-            PublichTaskManager.GetInstance().RemoveTask(task);
+            _taskManager.RemoveTask(task);
         }
         /// <summary>
         /// 取消单个任务执行逻辑
@@ -430,7 +442,7 @@ namespace Brireria.UI.TaskCenter.ViewModel
                 Base.Log.NLogHelper.LogInfo(
                     $"{CancelTracePrefix} OnCancelTaskCommand confirmed, taskId={task.TaskId} status={task.TaskStatus} " +
                     $"progress={task.Progress} isExecuting={task.IsExecuting}");
-                PublichTaskManager.GetInstance().CancelTask(task);
+                _taskManager.CancelTask(task);
             });
         }
         /// <summary>
@@ -440,7 +452,7 @@ namespace Brireria.UI.TaskCenter.ViewModel
         private void OnRetryTaskCommand(object parameter)
         {
             if (parameter is not TaskMetadata task) { return; }
-            PublichTaskManager.GetInstance().RetryTask(task);
+            _taskManager.RetryTask(task);
         }
         private void OnClearAllCompleteCommand(object parameter)
         {
@@ -528,7 +540,7 @@ namespace Brireria.UI.TaskCenter.ViewModel
             }
             foreach (var task in needClearTask)
             {
-                PublichTaskManager.GetInstance().RemoveTask(task);
+                _taskManager.RemoveTask(task);
             }
         }
         /// <summary>
@@ -540,7 +552,7 @@ namespace Brireria.UI.TaskCenter.ViewModel
             // ToList fixes the set of failed tasks before any RetryTask call can change statuses.
             colView.OfType<TaskMetadata>().Where(x => x.TaskStatus == CustomTaskStatus.Error).ToList().ForEach(x =>
             {
-                PublichTaskManager.GetInstance().RetryTask(x);
+                _taskManager.RetryTask(x);
             });
         }
         /// <summary>
@@ -558,7 +570,7 @@ namespace Brireria.UI.TaskCenter.ViewModel
                 $"ids=[{string.Join(",", runningTasks.Select(t => $"{t.TaskId}:{t.TaskStatus}:exec={t.IsExecuting}"))}]");
             runningTasks.ForEach(x =>
             {
-                PublichTaskManager.GetInstance().CancelTask(x);
+                _taskManager.CancelTask(x);
             });
         }
 

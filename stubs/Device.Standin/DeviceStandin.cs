@@ -44,6 +44,7 @@ public sealed class DeviceStandin : IDisposable
     private readonly ConcurrentQueue<DeviceRequest> _requests = new();
     private readonly ConcurrentDictionary<WebSocket, SemaphoreSlim> _sockets = new();
     private readonly DiscoveryResponder _discovery;
+    private readonly DevicePrograms _programs;
 
     /// <summary>Ports of 0 take free ones; the ports taken are in <see cref="HttpPort"/>, <see cref="WebSocketPort"/>, <see cref="DiscoveryPort"/>.
     /// The search is heard on 127.0.0.1 unless <paramref name="discoveryAddress"/> says otherwise (any address hears a broadcast).</summary>
@@ -69,7 +70,7 @@ public sealed class DeviceStandin : IDisposable
             }
         }
         Jt = new JtTraffic(Files);
-        var programs = new DevicePrograms(Files);
+        _programs = new DevicePrograms(Files);
         _discovery = new DiscoveryResponder(discoveryAddress ?? IPAddress.Loopback, discoveryPort, SearchInfo);
 
         Store(VersionPath, "{\"systemVersion\":\"V1.0.0\",\"systemVersionName\":\"standin\",\"terminalMainVersion\":\"1.0.0\",\"supportRegion\":[{\"region\":\"GLOBAL\"}]}");
@@ -81,11 +82,11 @@ public sealed class DeviceStandin : IDisposable
         Map("PUT", FontPath, UpdateFont);
         Map("PUT", UploadPath, Upload);
         Map("POST", UploadPath, Upload);
+        Map("POST", DevicePrograms.PublishPath, PublishProgram);
         Map("POST", "/terminal/core/v1/traffic/tcp", Jt.Answer);
         Map("POST", "/terminal/core/v1/traffic/udp", Jt.Answer);
-        Map("POST", DevicePrograms.PublishPath, programs.Publish);
-        Map("GET", DevicePrograms.ListPath, programs.List);
-        Map("GET", DevicePrograms.ImportPath, programs.Import);
+        Map("GET", DevicePrograms.ListPath, _programs.List);
+        Map("GET", DevicePrograms.ImportPath, _programs.Import);
         foreach (var kind in new[] { "system", "running" })
         {
             Map("GET", $"/terminal/core/v1/log/{kind}/zip", _ => PackLog(kind));
@@ -384,6 +385,25 @@ public sealed class DeviceStandin : IDisposable
             totalPages = (matching.Count + size - 1) / size,
             records = matching.Skip((page - 1) * size).Take(size).Select(log => log.DeepClone()).ToArray(),
         });
+    }
+
+    /// <summary>
+    /// Publish: { programInfo, solutionType, files: [{ type, name, md5, size }] }. The plan list (the file of
+    /// type JSON) must have been uploaded, and so must every file it names (the fileName of each unit in its
+    /// lists) beside it; else 400 naming the missing file. A program that passes is kept by <see cref="DevicePrograms"/>.
+    /// </summary>
+    private DeviceResponse PublishProgram(DeviceRequest request)
+    {
+        var body = JsonNode.Parse(request.Body);
+        var planName = (string)body?["files"]?.AsArray().FirstOrDefault(f => (string)f?["type"] == "JSON")?["name"];
+        var planPath = planName == null ? null : Files.Keys.FirstOrDefault(p => p.EndsWith("/" + planName, StringComparison.Ordinal));
+        var missing = planPath == null ? planName ?? "planlist" : JsonNode.Parse(Files[planPath])!.AsObject()
+            .Where(list => list.Value is JsonArray).SelectMany(list => list.Value!.AsArray())
+            .Select(unit => (string)unit?["fileName"]).Where(name => !string.IsNullOrEmpty(name))
+            .FirstOrDefault(name => !Files.ContainsKey(planPath[..(planPath.LastIndexOf('/') + 1)] + name));
+        return missing == null
+            ? _programs.Publish(request)
+            : DeviceResponse.Json(400, new { errorCode = 1, message = "file not uploaded: " + missing });
     }
 
     /// <summary>Start log socket: connect to the PC's {ip, port} and send <see cref="RealTimeLogLines"/>, one a line;
