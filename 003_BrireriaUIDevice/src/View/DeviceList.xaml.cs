@@ -24,6 +24,7 @@ namespace Brireria.UI.Device.View
 
     using ViewModel;
     using ViewModel.List;
+    using ViewModel.list;
 
     /// <summary>
     /// DeviceList.xaml 的交互逻辑
@@ -250,6 +251,13 @@ namespace Brireria.UI.Device.View
                 ScreenGroupOperationType.AddHost, () =>
                     TrackingPointBuilder.BuildScreenGroupProperties(ScreenGroupOperationType.AddHost));
 
+            // 演示模式的设备列表添加的是虚拟设备
+            if (this.DataContext is DemoDeviceListViewModel demoList)
+            {
+                demoList.AddDeviceAction();
+                return;
+            }
+
             SearchDeviceByIp window = new SearchDeviceByIp();
             if (window.DataContext
                 is SearchDeviceByIpViewModel addSearchDeviceIpViewModel)
@@ -276,6 +284,19 @@ namespace Brireria.UI.Device.View
 
         private void CloseButton_Click(object sender, RoutedEventArgs e)
         {
+        }
+
+        /// <summary>
+        /// 添加分组
+        /// </summary>
+        /// <param name="sender"><see cref="object"/></param>
+        /// <param name="e"><see cref="RoutedEventArgs"/></param>
+        private void AddGroupButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (this.DataContext is AbsDeviceListViewModel viewModel)
+            {
+                viewModel.AddGroup();
+            }
         }
 
         /// <summary>

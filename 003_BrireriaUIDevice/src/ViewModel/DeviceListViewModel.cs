@@ -33,6 +33,7 @@ namespace Brireria.UI.Device.ViewModel
     public class DeviceListViewModel : AbsDeviceListViewModel
     {
         private LoginPage _win;
+        private IMessageSubscription _showLoginWindowSubscription;
         /// <summary>
         /// 开始搜索设备
         /// </summary>
@@ -76,6 +77,28 @@ namespace Brireria.UI.Device.ViewModel
         private void AppLanguageChanged(object sender, LanguageType e)
         {
             DeviceListService.Instance.UpdateLoginStateFromLanguage();
+        }
+
+        /// <summary>
+        /// 列表加载期间，其他页面（调试工具）请求登录某台设备时弹出登录窗口
+        /// </summary>
+        protected override void SubscribeEvent()
+        {
+            base.SubscribeEvent();
+            _showLoginWindowSubscription ??= MessageCenter.Instance.Subscribe("ShowLoginWindow", (_, e) =>
+            {
+                if (e.Data is DeviceModel device)
+                {
+                    OnDeviceLoginInCommand(device);
+                }
+            }, DispatcherPriority.DataBind);
+        }
+
+        public override void OnUnLoad()
+        {
+            _showLoginWindowSubscription?.Dispose();
+            _showLoginWindowSubscription = null;
+            base.OnUnLoad();
         }
 
         /// <summary>切回终端控制时重新加载左侧树数据</summary>

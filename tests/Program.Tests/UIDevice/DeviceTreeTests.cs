@@ -1,3 +1,4 @@
+using System.Net;
 using Brireria.Base.DB.DAL.DapperData;
 using Brireria.Bll.Device;
 using Brireria.Bll.Model.Device;
@@ -6,6 +7,7 @@ using Brireria.UI.Device.ViewModel.list;
 using brireria.Core.Device;
 using brireria.Core.Device.DAL.DBModel;
 using brireria.Core.Device.Model.Device;
+using Device.Standin;
 using Program.Tests.DB;
 using Program.Tests.Device;
 using Xunit;
@@ -74,15 +76,36 @@ namespace Program.Tests.UIDevice
             Assert.Equal((0, 0, 0, 0), DeviceTree.Count(null));
         }
 
+        /// <summary>The tree job: a device the search finds, a group added, the device dropped on it.</summary>
         [Fact]
-        public void DroppingDevicesOrAGroupOnAGroupMovesThemThereAndKeepsTheMove()
+        public async Task ADeviceTheSearchFindsOrAGroupDroppedOnAGroupMovesThereAndKeepsTheMove()
         {
-            DeviceManager.Instance.TryMarkDeviceIpNotSet("SN-DRAG", 1, "Drag");
-            DeviceManager.Instance.QueryDeviceModelsBySn("SN-DRAG", out var model);
-            DeviceManager.Instance.SaveDeviceModelBySn("SN-DRAG");
+            using var standin = new DeviceStandin("SN-DRAG");
             var done = new TaskCompletionSource<TreeGroupItemModel>(TaskCreationOptions.RunContinuationsAsynchronously);
             DeviceListService.Instance.Init(false, tree => done.TrySetResult(tree));
-            var root = done.Task.WaitAsync(TimeSpan.FromSeconds(10)).GetAwaiter().GetResult();
+            var root = await done.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            var previous = DeviceListService.SearchEndPoint;
+            DeviceListService.SearchEndPoint = new IPEndPoint(IPAddress.Loopback, standin.DiscoveryPort);
+            var found = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            try
+            {
+                DeviceListService.Instance.SearchDevices(tree =>
+                {
+                    if (tree.Children.OfType<TreeDeviceItemModel>().Any(x => x.SN == "SN-DRAG"))
+                    {
+                        found.TrySetResult();
+                    }
+                });
+                await found.Task.WaitAsync(TimeSpan.FromSeconds(15));
+            }
+            finally
+            {
+                DeviceListService.StopSearchDevices();
+                DeviceListService.SearchEndPoint = previous;
+            }
+
+            await DeviceListService.Instance.FlushPendingDevicePersistAsync(TimeSpan.FromSeconds(5));
+            DeviceManager.Instance.QueryDeviceModelsBySn("SN-DRAG", out var model);
             DeviceListService.Instance.AddDeviceGroupModel(root, "Hall", GroupType.Device, _ => { });
             DeviceListService.Instance.AddDeviceGroupModel(root, "Stage", GroupType.Device, _ => { });
             var hall = root.Children.OfType<TreeGroupItemModel>().Single(g => g.Name == "Hall");
@@ -106,7 +129,7 @@ namespace Program.Tests.UIDevice
             DeviceDb.ResetSingletons();
             var reread = new TaskCompletionSource<TreeGroupItemModel>(TaskCreationOptions.RunContinuationsAsynchronously);
             DeviceListService.Instance.Init(false, tree => reread.TrySetResult(tree));
-            var stored = reread.Task.WaitAsync(TimeSpan.FromSeconds(10)).GetAwaiter().GetResult();
+            var stored = await reread.Task.WaitAsync(TimeSpan.FromSeconds(10));
             var storedHall = stored.Children.OfType<TreeGroupItemModel>().Single().Children.OfType<TreeGroupItemModel>().Single();
             Assert.Equal(("Hall", "SN-DRAG"), (storedHall.Name, storedHall.Children.OfType<TreeDeviceItemModel>().Single().SN));
         }

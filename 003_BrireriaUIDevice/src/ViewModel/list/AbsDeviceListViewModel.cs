@@ -814,7 +814,7 @@ namespace Brireria.UI.Device.ViewModel.List
                 if (IsMultiSelectMode && SelectedDeviceCount > 1)
                 {
                     // With more than one device selected, the batch menu appears even when the
-                    // clicked device is outside the selection. Groups get no menu here.
+                    // clicked device is outside the selection.
                     CreateBatchContextMenu();
                 }
                 else
@@ -822,6 +822,24 @@ namespace Brireria.UI.Device.ViewModel.List
                     CreateDeviceContextMenu(itemModel);
                 }
             }
+            else if (obj is TreeGroupItemModel group)
+            {
+                CreateGroupContextMenu(group);
+            }
+        }
+
+        /// <summary>
+        /// 创建分组右键菜单：添加子组 / 重命名 / 解散分组
+        /// </summary>
+        /// <param name="group">分组</param>
+        protected void CreateGroupContextMenu(TreeGroupItemModel group)
+        {
+            ContextMenu groupItems = new ContextMenu { Style = ResourceDictionaryManager.GetResourceObj<Style>("DefaultContextMenu") };
+            groupItems.BorderBrush = ResourceDictionaryManager.GetResourceObj<Brush>("DefaultBorderBrush");
+            groupItems.Items.Add(CreateTopMenuItem(ResourceDictionaryManager.GetResource("Device_AddSubGroup"), AddSubGroupCommand, group, null, "TextColor1"));
+            groupItems.Items.Add(CreateTopMenuItem(ResourceDictionaryManager.GetResource("Device_Rename"), RenameCommand, group, "RightItemEditDrawingImage", "TextColor1"));
+            groupItems.Items.Add(CreateTopMenuItem(ResourceDictionaryManager.GetResource("Device_UninstallGroup"), UninstallGroupCommand, group, "RightItemDeleteDrawingImage", "TextColor1"));
+            DeviceContextItems = groupItems;
         }
 
         /// <summary>
