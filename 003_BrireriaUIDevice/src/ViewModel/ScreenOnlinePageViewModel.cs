@@ -18,6 +18,7 @@ using Brireria.Bll.Model.Device;
 
 using Brireria.UI.Common.Helper;
 using Brireria.UI.Common.ViewModel;
+using Brireria.UI.Device.Service;
 using Brireria.UI.Device.View;
 using Brireria.UI.RealTimeDebug.View;
 using Brireria.UI.RealTimeDebug.ViewModel;
@@ -1136,6 +1137,7 @@ namespace Brireria.UI.Device.ViewModel
             {
                 NLogHelper.LogInfo(LogModuleType.UI,
                     $"[PerfTiming] ScreenOnline OnTreeItemSelectChanged skip reason=ipGate status={treeDeviceItemModel.Status} sn={treeDeviceItemModel.SN}");
+                ShowStaticIpPage(treeDeviceItemModel.Status);
                 return;
             }
 
@@ -1222,6 +1224,22 @@ namespace Brireria.UI.Device.ViewModel
             IsAutoLogining = DeviceListService.Instance.IsDeviceAutoLogining(_treeDeviceItemModel.SN);
             NLogHelper.LogInfo(LogModuleType.UI,
                 $"[PerfTiming] ScreenOnline postSetup branch={landingPage} sn={treeDeviceItemModel.SN}");
+        }
+
+        /// <summary>
+        /// 没有可用 IP 的设备不进入工作页：IP 未设置（设备原为静态 IP，等待自动分配）显示静态 IP 提示页，
+        /// 设置 IP 失败显示设备原来的 IP 获取方式（IP 地址确认页）
+        /// </summary>
+        private void ShowStaticIpPage(CoreDeviceOnlineStatus status)
+        {
+            PagePath = status == CoreDeviceOnlineStatus.IPNotSet
+                ? StaticIPPageService.Instance.GetStaticIPNoticePagePath()
+                : StaticIPPageService.Instance.GetIPAddressConfirmPagePath();
+            var page = _wpfPageHelper.GetPage(PagePath);
+            if (page != null)
+            {
+                UpdatePage(page);
+            }
         }
 
         /// <summary>
