@@ -1,7 +1,8 @@
 // Plain stand-in for the LED controller (a device/host that is not rebuilt): the device's HTTP gateway
 // (/terminal/...), its WebSocket push and its UDP discovery reply, all on 127.0.0.1, so that device jobs
 // run from tests. No firmware logic beyond keeping what was set and answering it. The real-time log start
-// command makes it connect back to the PC's log server and send a few lines.
+// command makes it connect back to the PC's log server and send a few lines. A reboot leaves the search
+// unanswered for a while.
 using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Net;
@@ -29,6 +30,7 @@ public sealed class DeviceStandin : IDisposable
     public const string VersionPath = "/terminal/core/v1/version";
     public const string FunctionConfigPath = "/terminal/core/v1/support/function/config";
     public const string UploadPath = "/terminal/tools/v1/file/uploadUseBinary";
+    public const string RebootPath = "/terminal/core/v1/reboot";
     private const string LoginPath = "/terminal/core/v1/login";
     private const string FontPath = "/terminal/core/v1/update/font";
 
@@ -99,6 +101,7 @@ public sealed class DeviceStandin : IDisposable
         Map("PUT", RealTimeLogStartPath, StartRealTimeLog);
         Map("PUT", RealTimeLogStopPath, _ => StopRealTimeLog());
         Map("PUT", FourGLogPath, FourGLog);
+        Map("PUT", RebootPath, _ => Reboot());
 
         _ = Task.Run(LoopAsync);
     }
@@ -113,6 +116,15 @@ public sealed class DeviceStandin : IDisposable
     private TcpClient _realTimeLogClient;
 
     public string Sn { get; }
+
+    /// <summary>Reboots gone through.</summary>
+    public int Reboots => _reboots;
+
+    private int _reboots;
+
+    /// <summary>How long a reboot leaves the search unanswered: longer than the program waits before it takes the
+    /// device for offline, so that it sees the device go and come back.</summary>
+    public TimeSpan RebootTime { get; set; } = TimeSpan.FromSeconds(20);
 
     public int HttpPort { get; }
 
@@ -432,6 +444,13 @@ public sealed class DeviceStandin : IDisposable
     {
         var operation = (int)JsonNode.Parse(request.Body)["operation"];
         return operation == 1 ? PackLog("fourg") : DeviceResponse.Ok(new { });
+    }
+
+    private DeviceResponse Reboot()
+    {
+        Interlocked.Increment(ref _reboots);
+        _discovery.SilentUntil = DateTime.UtcNow + RebootTime;
+        return DeviceResponse.Ok(new { });
     }
 
     /// <summary>Packs a small log archive on the "device" and answers its path.</summary>

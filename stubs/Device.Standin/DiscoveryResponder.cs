@@ -34,6 +34,9 @@ internal sealed class DiscoveryResponder : IDisposable
 
     public int Port { get; }
 
+    /// <summary>Until then (UTC) a search goes unanswered, as while the device reboots.</summary>
+    public DateTime SilentUntil { get; set; }
+
     private async Task LoopAsync()
     {
         while (!_disposed)
@@ -41,7 +44,7 @@ internal sealed class DiscoveryResponder : IDisposable
             try
             {
                 var received = await _udp.ReceiveAsync().ConfigureAwait(false);
-                if (IsSearch(received.Buffer))
+                if (IsSearch(received.Buffer) && DateTime.UtcNow >= SilentUntil)
                 {
                     var reply = Packet(BitConverter.ToInt32(received.Buffer, 4), Encoding.UTF8.GetBytes(JsonSerializer.Serialize(_info())));
                     await _udp.SendAsync(reply, reply.Length, received.RemoteEndPoint).ConfigureAwait(false);

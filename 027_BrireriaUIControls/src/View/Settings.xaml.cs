@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using Brireria.UI.Common.Component.Lifecycle;
 using Brireria.UI.Controls.ViewModel;
 using Brireria.UI.MonitorControl.ViewModel.Home;
+using Brireria.UI.MonitorControl.ViewModel.UserControlViewMode;
 
 namespace Brireria.UI.Controls.View
 {
@@ -19,7 +20,14 @@ namespace Brireria.UI.Controls.View
             var settings = SettingTabs.Items.OfType<TabItem>()
                 .Select(tab => (tab.Content as FrameworkElement)?.DataContext as AbsSettingControlViewModel)
                 .ToList();
-            DataContext = new SettingsViewModel(settings);
+            var viewModel = new SettingsViewModel(settings);
+            // The restart tab's button reboots the selected device.
+            foreach (var restart in SettingTabs.Items.OfType<TabItem>().Select(tab => (tab.Content as FrameworkElement)?.DataContext).OfType<RestartViewVM>())
+            {
+                restart.RestartAction = viewModel.Restart;
+            }
+
+            DataContext = viewModel;
         }
     }
 }

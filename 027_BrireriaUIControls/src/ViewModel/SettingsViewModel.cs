@@ -1,5 +1,11 @@
 using System.Windows.Input;
+using brireria.Core.Device;
+using brireria.Core.Device.Model.Device;
+using Brireria.Base.Utils.Helper;
+using Brireria.Bll.Device.Control;
 using Brireria.Bll.Model.Device;
+using Brireria.UI.Common.Enum;
+using Brireria.UI.Common.View;
 using Brireria.UI.Common.ViewModel;
 using Brireria.UI.MonitorControl.ViewModel.Home;
 using Microsoft.Practices.Composite.Presentation.Commands;
@@ -110,6 +116,29 @@ namespace Brireria.UI.Controls.ViewModel
             _treeItemModel = model;
             MonitorHomeSettingDetailsViewModel.SetServicesDeviceModel(model);
             _currentSetting?.OnTreeItemModelChanged(model);
+        }
+
+        /// <summary>
+        /// 重启选项卡：经设置页共用的设备服务重启选中的设备；设备接受后记为重启中（自动登录回来后清除）
+        /// </summary>
+        public void Restart()
+        {
+            var device = PlayControlService.Instance.DeviceModel;
+            PlayControlService.Instance.Reboot(result =>
+            {
+                if (result.IsSuccess)
+                {
+                    DeviceManager.Instance.UpdateDeviceAction(device.Sn, DeviceAction.Reboot);
+                    return;
+                }
+
+                ShowRestartFailed();
+            });
+        }
+
+        private static void ShowRestartFailed()
+        {
+            ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("Device_Operation_Failed"), ResultType.Warn);
         }
 
         private void OnUpdateSetting(MonitorHomeSettingUpdateInfo info)

@@ -1,8 +1,12 @@
 using Brireria.Bll.Device.Control;
+using Brireria.Bll.Model.Device;
+using brireria.Core.Device;
 using brireria.Core.Device.Control.PlayControl.Model;
 using brireria.Core.Device.Model.Device;
 using brireria.Core.Device.Model.Protocol;
 using Brireria.Core.Device.Model.TbPublicSdk;
+using Brireria.UI.Controls.ViewModel;
+using Brireria.UI.MonitorControl.ViewModel.Home;
 using Brireria.UI.MonitorControl.ViewModel.UserControlViewMode;
 using Device.Standin;
 using Program.Tests.Device;
@@ -141,6 +145,27 @@ namespace Program.Tests.UIMonitorControl.Control
             Assert.True(cards.IsSuccess);
             var asked = _device.RequestsTo("/terminal/core/v1/screen/receivecard/info").Single().Json()["ReceiveCardList"][0];
             Assert.Equal((255, 65535), ((int)asked["PortIndex"], (int)asked["ConnectedIndex"]));
+        }
+
+        /// <summary>
+        /// The restart tab's button (RestartViewVM.RestartAction, assigned by the settings page to the settings
+        /// view model's Restart): the selected device, handed to the settings' shared device services, is asked
+        /// to reboot and is then marked as restarting.
+        /// </summary>
+        [Fact]
+        public async Task TheRestartTabRebootsTheSelectedDevice()
+        {
+            using var db = new DeviceDb();
+            var model = _device.LoggedIn("SN-PLAY");
+            MonitorHomeSettingDetailsViewModel.SetServicesDeviceModel(new TreeDeviceItemModel(model, 1));
+
+            new SettingsViewModel(Array.Empty<AbsSettingControlViewModel>()).Restart();
+
+            for (var waited = 0; DeviceManager.Instance.GetDeviceAction("SN-PLAY") != DeviceAction.Reboot && waited < 100; waited++)
+            {
+                await Task.Delay(100);
+            }
+            Assert.Equal((1, DeviceAction.Reboot), (_device.Reboots, DeviceManager.Instance.GetDeviceAction("SN-PLAY")));
         }
 
         [Fact]

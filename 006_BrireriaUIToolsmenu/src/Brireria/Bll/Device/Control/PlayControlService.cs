@@ -45,6 +45,11 @@ namespace Brireria.Bll.Device.Control
 
         public void GetStorageInfo(Action<ResultData<StorageJson>> onResult) => Repository?.GetStorageInfo(onResult);
 
+        /// <summary>
+        /// 重启设备
+        /// </summary>
+        public void Reboot(Action<ResultData<object>> onResult) => Repository?.Reboot(onResult);
+
         public void GetMemoryInfo(Action<ResultData<MemoryInfo>> onResult) => Repository?.GetMemoryInfo(onResult);
 
         public void GetReceiveCardInfo(ReceiveCardGetInfo info, Action<ResultData<ReceiveCardGetInfo>> onResult) => Repository?.GetReceiveCardInfo(info, onResult);

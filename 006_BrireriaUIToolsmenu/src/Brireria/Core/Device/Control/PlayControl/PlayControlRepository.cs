@@ -7,7 +7,7 @@ using brireria.Core.Device.Protocol;
 namespace brireria.Core.Device.Control.PlayControl
 {
 	/// <summary>
-	/// 播放控制：节目播放/暂停/恢复、音量、多屏拼接，以及存储、内存、接收卡、版本信息
+	/// 播放控制：节目播放/暂停/恢复、音量、多屏拼接，以及存储、内存、接收卡、版本信息，设备重启
 	/// </summary>
 	public class PlayControlRepository : BaseRepository
 	{
@@ -18,6 +18,7 @@ namespace brireria.Core.Device.Control.PlayControl
 		private const string StoragePath = "/terminal/core/v1/storage/info";
 		private const string MemoryPath = "/terminal/core/v1/memory/info";
 		private const string VersionPath = "/terminal/core/v1/version";
+		private const string RebootPath = "/terminal/core/v1/reboot";
 
 		public PlayControlRepository(DeviceModel deviceModel) : base(deviceModel)
 		{
@@ -41,6 +42,11 @@ namespace brireria.Core.Device.Control.PlayControl
 		public void GetStorageInfo(Action<ResultData<StorageJson>> onResult) => SendGet(StoragePath, onResult);
 
 		public void GetMemoryInfo(Action<ResultData<MemoryInfo>> onResult) => SendGet(MemoryPath, onResult);
+
+		/// <summary>
+		/// 重启设备
+		/// </summary>
+		public void Reboot(Action<ResultData<object>> onResult) => SendPut(RebootPath, new { }, onResult);
 
 		public Task<ResultData<FirmwareVersionInfo>> GetFirmwareVersionInfoAsync() => GatewayProtocol.Instance.GetTask<FirmwareVersionInfo>(DeviceModel, VersionPath);
 	}
