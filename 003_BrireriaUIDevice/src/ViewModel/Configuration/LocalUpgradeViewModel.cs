@@ -43,7 +43,7 @@ public sealed class LocalUpgradeViewModel : ViewModelBase, IUpgradeListHost, IRo
 
     private readonly Dictionary<string, SettingsOperationType> _upgradeTrackingTypeBySn = new();
 
-    public LocalUpgradeViewModel(UpgradeMethodType mode = UpgradeMethodType.LocalUpgrade)
+    public LocalUpgradeViewModel(UpgradeMethodType mode = UpgradeMethodType.Upgrade)
     {
         Mode = mode;
         NLogHelper.LogInfo(LogModuleType.UI, $"LocalUpgradeViewModel 构造 mode={mode}");
@@ -158,7 +158,7 @@ public sealed class LocalUpgradeViewModel : ViewModelBase, IUpgradeListHost, IRo
     public void ApplyMode(UpgradeMethodType mode)
     {
         // Only Upgrade and Degrade are accepted here.
-        if (mode is not (UpgradeMethodType.LocalUpgrade or UpgradeMethodType.LocalDegrade))
+        if (mode is not (UpgradeMethodType.Upgrade or UpgradeMethodType.Degrade))
             throw new ArgumentOutOfRangeException(nameof(mode));
         // Reapplying the current mode is a no-op, so the bound list and selection survive.
         if (Mode == mode) return;
@@ -182,7 +182,7 @@ public sealed class LocalUpgradeViewModel : ViewModelBase, IUpgradeListHost, IRo
     /// </summary>
     private void SyncListModeHints()
     {
-        var degrade = Mode == UpgradeMethodType.LocalDegrade;
+        var degrade = Mode == UpgradeMethodType.Degrade;
         ListVm.IsShowDegradeToolTip = degrade;
         ListVm.UpgradeSuccessText = Res.GetResource(degrade ? "Text_Degrade_Success" : "Upgrade_SuccessText");
     }
@@ -220,7 +220,7 @@ public sealed class LocalUpgradeViewModel : ViewModelBase, IUpgradeListHost, IRo
         var fileName = Path.GetFileName(path);
         var session = UpgradeService.Instance.AddLocalPackage(path, fileName, pkgInfo, Mode);
         // This counts devices already past NotStarted and is used only for the log line.
-        var keepInTask = session.Devices.Count(d => d.UpgradeState != UpgradeState.NotStart);
+        var keepInTask = session.Devices.Count(d => d.UpgradeState != UpgradeState.NotStarted);
 
         var packageId = session.PackageId;
         // The generation is bumped before waiting on cancellation and the gate, so any Import or
@@ -490,12 +490,16 @@ public sealed class LocalUpgradeViewModel : ViewModelBase, IUpgradeListHost, IRo
                 if (ct.IsCancellationRequested)
                     return;
 
-                // Any other result, including None, leaves the device out of the fresh list.
+                // Any other result, including Inability, leaves the device out of the fresh list.
                 switch (result)
                 {
-                    case CheckIsCanUpgradeResult.Can:
+                    case CheckIsCanUpgradeResult.CanUpgrade:
+                    case CheckIsCanUpgradeResult.CanUpgradeWithTransition:
+                    case CheckIsCanUpgradeResult.Force:
+                    case CheckIsCanUpgradeResult.Testing:
                         fresh.Add(new UpgradeDeviceModel(item, new UpgradePackageInfo(upgradePackage))
                         {
+                            IsNeedUpgradeTransitionalVersion = result == CheckIsCanUpgradeResult.CanUpgradeWithTransition,
                             CheckIsCanUpgradeResult = result
                         });
                         break;
@@ -520,7 +524,7 @@ public sealed class LocalUpgradeViewModel : ViewModelBase, IUpgradeListHost, IRo
     private Task<CheckIsCanUpgradeResult> CheckDeviceCanUsePackageAsync(
         DeviceModel item, PkgVersionInfoModel pkgInfo)
     {
-        if (Mode == UpgradeMethodType.LocalUpgrade)
+        if (Mode == UpgradeMethodType.Upgrade)
         {
             var upgradeExec = new UpgradeExecuter(item, null);
             return upgradeExec.CheckIsCanUpgrade(
@@ -530,15 +534,15 @@ public sealed class LocalUpgradeViewModel : ViewModelBase, IUpgradeListHost, IRo
                 pkgInfo.CommonSupportProducts);
         }
 
-        if (Mode == UpgradeMethodType.LocalDegrade)
+        if (Mode == UpgradeMethodType.Degrade)
         {
             var degradeExec = new DegradeExecuter(item, null);
             return degradeExec.CheckIsCanDegrade(pkgInfo.Content, pkgInfo.CommonSupportProducts);
         }
 
-        // Any other mode yields None, which matching drops.
+        // Any other mode yields Inability, which matching drops.
         NLogHelper.LogError(LogModuleType.UI, $"CheckDeviceCanUsePackage 错误 mode={Mode} sn={item.Sn}");
-        return Task.FromResult(CheckIsCanUpgradeResult.None);
+        return Task.FromResult(CheckIsCanUpgradeResult.Inability);
     }
 
     private void RecordTrackingAndUpgrade(string sn, string? pkgId)
@@ -548,8 +552,8 @@ public sealed class LocalUpgradeViewModel : ViewModelBase, IUpgradeListHost, IRo
         // is recorded as an upgrade.
         _upgradeTrackingTypeBySn[sn] = Mode switch
         {
-            UpgradeMethodType.LocalUpgrade => SettingsOperationType.DeviceUpgrade,
-            UpgradeMethodType.LocalDegrade => SettingsOperationType.DeviceDowngrade,
+            UpgradeMethodType.Upgrade => SettingsOperationType.DeviceUpgrade,
+            UpgradeMethodType.Degrade => SettingsOperationType.DeviceDowngrade,
             _ => SettingsOperationType.DeviceUpgrade
         };
 
@@ -656,7 +660,7 @@ public sealed class LocalUpgradeViewModel : ViewModelBase, IUpgradeListHost, IRo
             return;
 
         // 仅升级成功才发埋点
-        if (item.UpgradeState != UpgradeState.UpgradeSuccessed)
+        if (item.UpgradeState != UpgradeState.Success)
             return;
 
         // With no stored entry, the type falls back to DeviceUpgrade. The entry is removed after

@@ -321,8 +321,8 @@ public sealed class OnlineUpgradeViewModel : ViewModelBase, IUpgradeListHost, IR
 
         // Confirm is enabled only for these two states and only while the device is online.
         dialog.ConfirmButton.IsEnabled =
-            (upgradeDevice.UpgradeState == UpgradeState.NotStart
-             || upgradeDevice.UpgradeState == UpgradeState.UpgradeFailed)
+            (upgradeDevice.UpgradeState == UpgradeState.UpgradableNotQualified
+             || upgradeDevice.UpgradeState == UpgradeState.AfterTheDeviceStart)
             && upgradeDevice.Status == DeviceStatus.Online;
 
         // Confirm goes through UpgradeOne so the tracking type is recorded as well.
@@ -441,7 +441,7 @@ public sealed class OnlineUpgradeViewModel : ViewModelBase, IUpgradeListHost, IR
 
         // Tracking fires only on install success. The entry is removed afterwards, so a later
         // success with no new upgrade request falls back to DeviceUpgrade.
-        if (d.UpgradeState is not (UpgradeState.UpgradeSuccessed /* 终端升级包安装成功 */))
+        if (d.UpgradeState is not (UpgradeState.TerminalUpgradePackageInstallSuccess /* 终端升级包安装成功 */))
             return;
 
         var type = _upgradeTrackingTypeBySn.TryGetValue(sn, out var t) ? t : SettingsOperationType.DeviceUpgrade;

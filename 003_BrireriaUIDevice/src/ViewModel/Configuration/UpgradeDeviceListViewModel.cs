@@ -226,7 +226,7 @@ namespace Brireria.UI.Device.ViewModel.Configuration
             // devices and 4 matching the search, UpgradeTotalCount is 4.
             var visible = Devices.Where(x => x.IsVisibility).ToList();
             UpgradeTotalCount = visible.Count;
-            UpgradeSuccessCount = visible.Count(x => x.UpgradeState == UpgradeState.UpgradeSuccessed);
+            UpgradeSuccessCount = visible.Count(x => x.UpgradeState == UpgradeState.UpgradeSuccess);
             UpgradeFailedCount = visible.Count(x => x.UpgradeState == UpgradeState.UpgradeFailed);
             UpgradingCount = visible.Count(x => x.UpgradeState.IsUpgrading());
             WaitingStartCount = visible.Count(x => x.UpgradeState == UpgradeState.NotStart);
@@ -240,7 +240,7 @@ namespace Brireria.UI.Device.ViewModel.Configuration
             // UpgradeSuccess, so a succeeded device cannot be upgraded again.
             if (d.Status != DeviceStatus.Online) return false;
             if (d.UpgradeState.IsUpgrading()) return false;
-            return d.UpgradeState != UpgradeState.UpgradeSuccessed;
+            return d.UpgradeState != UpgradeState.UpgradeSuccess;
         }
 
         /// <summary>应用搜索过滤</summary>

@@ -33,6 +33,24 @@ namespace Brireria.Bll.Model.Upgrade
         /// <summary>
         /// 储存目录权限校验失败
         /// </summary>
-        StorageDirectoryAccessCheckFailed
+        StorageDirectoryAccessCheckFailed,
+        /// <summary>
+        /// 可以升级，设备需先升级过渡版本
+        /// </summary>
+        CanUpgradeWithTransition,
+        /// <summary>
+        /// 强制升级
+        /// </summary>
+        Force,
+        /// <summary>
+        /// 测试版本，可以升级
+        /// </summary>
+        Testing,
+        /// <summary>
+        /// 不能升级
+        /// </summary>
+        Inability,
+
+        CanUpgrade = Can,
     }
 }

@@ -11,5 +11,9 @@ namespace Brireria.Bll.Model.Upgrade
         LocalUpgrade,       // 本地升级
         OnLine,             // 在线升级
         LocalDegrade, // 本地降级
+
+        // 本地升级页面的两种模式
+        Upgrade = LocalUpgrade,
+        Degrade = LocalDegrade,
     }
 }

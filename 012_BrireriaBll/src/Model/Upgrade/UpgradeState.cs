@@ -54,5 +54,16 @@ namespace Brireria.Bll.Model.Upgrade
         /// 升级出错
         /// </summary>
         FailUpgrading,
+
+        // 以下是同一状态在升级页面中的别称
+        NotStarted = NotStart,
+        /// <summary>在线升级列表中可升级、尚未升级的设备：可确认升级</summary>
+        UpgradableNotQualified = NotStart,
+        /// <summary>设备升级后重新启动而未升级成功（其他失败同样归为此状态）：可再次确认升级</summary>
+        AfterTheDeviceStart = UpgradeFailed,
+        Success = UpgradeSuccessed,
+        UpgradeSuccess = UpgradeSuccessed,
+        /// <summary>终端升级包安装成功</summary>
+        TerminalUpgradePackageInstallSuccess = UpgradeSuccessed,
     }
 }
