@@ -1,8 +1,8 @@
 // Plain stand-in for the LED controller (a device/host that is not rebuilt): the device's HTTP gateway
 // (/terminal/...), its WebSocket push and its UDP discovery reply, all on 127.0.0.1, so that device jobs
 // run from tests. No firmware logic beyond keeping what was set and answering it. The real-time log start
-// command makes it connect back to the PC's log server and send a few lines. A reboot leaves the search
-// unanswered for a while.
+// command makes it connect back to the PC's log server and send a few lines. A reboot (the reboot command, an
+// installed upgrade) leaves the search unanswered for a while.
 using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Net;
@@ -31,6 +31,7 @@ public sealed class DeviceStandin : IDisposable
     public const string FunctionConfigPath = "/terminal/core/v1/support/function/config";
     public const string UploadPath = "/terminal/tools/v1/file/uploadUseBinary";
     public const string RebootPath = "/terminal/core/v1/reboot";
+    public const string UpgradeCommandPath = "/terminal/core/v1/upgrade/local";
     private const string LoginPath = "/terminal/core/v1/login";
     private const string FontPath = "/terminal/core/v1/update/font";
 
@@ -102,6 +103,7 @@ public sealed class DeviceStandin : IDisposable
         Map("PUT", RealTimeLogStopPath, _ => StopRealTimeLog());
         Map("PUT", FourGLogPath, FourGLog);
         Map("PUT", RebootPath, _ => Reboot());
+        Map("PUT", UpgradeCommandPath, InstallUpgrade);
 
         _ = Task.Run(LoopAsync);
     }
@@ -117,7 +119,7 @@ public sealed class DeviceStandin : IDisposable
 
     public string Sn { get; }
 
-    /// <summary>Reboots gone through.</summary>
+    /// <summary>Reboots gone through (the reboot command, an installed upgrade).</summary>
     public int Reboots => _reboots;
 
     private int _reboots;
@@ -451,6 +453,31 @@ public sealed class DeviceStandin : IDisposable
         Interlocked.Increment(ref _reboots);
         _discovery.SilentUntil = DateTime.UtcNow + RebootTime;
         return DeviceResponse.Ok(new { });
+    }
+
+    /// <summary>
+    /// Upgrade command { filePath, version, isSystemPackage, packageType }: the package must have been uploaded
+    /// (else 400). An app is installed as it is; a firmware package's version becomes the device's system version
+    /// (a system package) or main program version, and the device reboots.
+    /// </summary>
+    private DeviceResponse InstallUpgrade(DeviceRequest request)
+    {
+        var body = JsonNode.Parse(request.Body);
+        var filePath = (string)body?["filePath"];
+        if (filePath == null || !Files.ContainsKey(filePath))
+        {
+            return DeviceResponse.Json(400, new { errorCode = 1, message = "package not uploaded: " + filePath });
+        }
+
+        if ((string)body["packageType"] == "App")
+        {
+            return DeviceResponse.Ok(new { });
+        }
+
+        var version = JsonNode.Parse(Stored(VersionPath))!;
+        version[(bool?)body["isSystemPackage"] == true ? "systemVersion" : "terminalMainVersion"] = (string)body["version"];
+        Store(VersionPath, version.ToJsonString());
+        return Reboot();
     }
 
     /// <summary>Packs a small log archive on the "device" and answers its path.</summary>

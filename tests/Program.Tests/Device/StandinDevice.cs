@@ -23,15 +23,16 @@ namespace Program.Tests.Device
 
         /// <summary>
         /// The device as the program holds it once the search has listed it (online, not logged in) and it is
-        /// logged in through DeviceListService, the service the login page calls. Needs a DeviceDb.
+        /// logged in through DeviceListService, the service the login page calls (with or without auto-login
+        /// from then on). Needs a DeviceDb.
         /// </summary>
-        public static DeviceModel LoggedIn(this DeviceStandin device, string sn)
+        public static DeviceModel LoggedIn(this DeviceStandin device, string sn, bool autoLogin = false)
         {
             DeviceManager.Instance.TryMarkDeviceIpNotSet(sn, 0, sn);
             DeviceManager.Instance.UpdateDeviceStatusInfo(sn, new DeviceUpdateModel(DeviceStatus.OnlineNotLogged));
             DeviceManager.Instance.QueryDeviceModelsBySn(sn, out var model);
             (model.IpAddress, model.TerminalEntrancePortHttps, model.TerminalEntrancePortWebSocket) = (DeviceStandin.IpAddress, device.HttpPort, device.WebSocketPort);
-            Assert.IsType<ConnectSuccess>(DeviceListService.Instance.Connect(false, device.Password, model));
+            Assert.IsType<ConnectSuccess>(DeviceListService.Instance.Connect(autoLogin, device.Password, model));
             return model;
         }
 

@@ -67,6 +67,8 @@ namespace Brireria.UI.Device.ViewModel.Configuration
         {
             NLogHelper.LogInfo(LogModuleType.UPGRADE, $"UpgradeShell 切换标签 {CurrentMethod} -> {method}");
             CurrentMethod = method;
+            // 升级服务按这里的方式选择执行器（本地升级、本地降级或在线升级）
+            UpgradeService.Instance.UpgradeMethodType = method;
             var router = RouterManager.Instance.UpgradeInnerRouter;
             if (method == UpgradeMethodType.OnLine)
             {

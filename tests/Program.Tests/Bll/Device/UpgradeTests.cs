@@ -1,15 +1,21 @@
 using System.Collections.Concurrent;
+using System.Net;
+using Base.MessageCenter;
+using Brireria.Bll.Device;
 using Brireria.Bll.Device.Maintenance;
 using Brireria.Bll.Model.Upgrade;
 using brireria.Core.Device.Model.Auth;
 using brireria.Core.Device.Model.Device;
 using Brireria.Core.Device.Model.Upgrade;
+using Brireria.UI.Device.ViewModel.Configuration;
 using Device.Standin;
+using Program.Tests.DB;
 using Program.Tests.Device;
 using Xunit;
 
 namespace Program.Tests.Bll.Device
 {
+    [Collection(LocalDbCollection.Name)]
     public class UpgradeTests : IDisposable
     {
         private const string OtaState = "/terminal/core/v1/upgrade/ota/state";
@@ -73,6 +79,68 @@ namespace Program.Tests.Bll.Device
             Assert.Equal(new[] { UpgradeState.Transferring, UpgradeState.TransferCompleted, UpgradeState.Upgrading, UpgradeState.OtaUpgrading, UpgradeState.FailUpgrading }, order);
             Assert.Equal(40, states.Where(x => x.Item1 == UpgradeState.OtaUpgrading).Select(x => ((UpgradeProgress)x.Item2).Progress).Single());
             Assert.Equal(1005, ((UpgradeFailedResult)states.Last().Item2).ErrorCode);
+        }
+
+        /// <summary>
+        /// The local upgrade as the upgrade page runs it: the shell's tab sets the method UpgradeService picks its
+        /// executor by; the logged-in device takes the package and the command, installs it and restarts; the
+        /// search sees it go and come back, and auto-login brings it back logged in at the package's version, the
+        /// state the executor's success check waits for. (That check, and UpgradeService's own state updates, go
+        /// through the WPF dispatcher, so they do not run here.)
+        /// </summary>
+        [Fact]
+        public async Task ALocalUpgradeChosenOnItsTabReachesTheDeviceWhichComesBackLoggedInAtTheNewVersion()
+        {
+            using var db = new DeviceDb();
+            var shell = new UpgradeShellViewModel();
+            shell.OnlineUpgradeCommand.Execute(null);
+            Assert.Equal(UpgradeMethodType.OnLine, UpgradeService.Instance.UpgradeMethodType);
+            shell.LocalUpgradeCommand.Execute(null);
+            Assert.Equal(UpgradeMethodType.LocalUpgrade, UpgradeService.Instance.UpgradeMethodType);
+
+            _device.RebootTime = TimeSpan.FromSeconds(3);
+            var device = _device.LoggedIn("SN-UPG", autoLogin: true);
+            var previous = (DeviceListService.SearchEndPoint, DeviceListService.SearchInterval, DeviceListService.OfflineTimeout);
+            DeviceListService.SearchEndPoint = new IPEndPoint(IPAddress.Loopback, _device.DiscoveryPort);
+            DeviceListService.SearchInterval = TimeSpan.FromMilliseconds(200);
+            DeviceListService.OfflineTimeout = TimeSpan.FromSeconds(1.5);
+            var statuses = new ConcurrentQueue<DeviceStatus>();
+            var back = new TaskCompletionSource<DeviceModel>(TaskCreationOptions.RunContinuationsAsynchronously);
+            using var watch = MessageCenter.Instance.Subscribe("DeviceStatusChangedSN-UPG", (_, e) =>
+            {
+                var changed = (DeviceModel)e.Data;
+                statuses.Enqueue(changed.Status);
+                if (changed.Status == DeviceStatus.OnlineLogged && statuses.Contains(DeviceStatus.Offline))
+                {
+                    back.TrySetResult(changed);
+                }
+            });
+            try
+            {
+                DeviceListService.Instance.SearchDevices(_ => { });
+                Assert.Equal(CheckIsCanUpgradeResult.CanUpgrade, await new UpgradeExecuter(device).CheckIsCanUpgrade("3.2.0", "{}", false, null));
+                var sent = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+                new UpgradeExecuter(device, Task.FromResult("md5")).OnUpgrade(
+                    new LocalUpgradeRequest { LocalPath = _package, UpgradeFileName = "update.nuzip", Version = "3.2.0", Size = 4096 },
+                    (state, _) =>
+                    {
+                        if (state == UpgradeState.Upgrading)
+                        {
+                            sent.TrySetResult();
+                        }
+                    });
+                await sent.Task.WaitAsync(TimeSpan.FromSeconds(20));
+
+                var returned = await back.Task.WaitAsync(TimeSpan.FromSeconds(30));
+                Assert.Equal(File.ReadAllBytes(_package), _device.Files["/sdcard/upgrade/update.nuzip"]);
+                Assert.Equal(("3.2.0", 1), (returned.Version.TerminalMainVersion, _device.Reboots));
+                Assert.Equal(new[] { DeviceStatus.Offline, DeviceStatus.OnlineNotLogged, DeviceStatus.OnlineLogged }, statuses.Distinct());
+            }
+            finally
+            {
+                DeviceListService.StopSearchDevices();
+                (DeviceListService.SearchEndPoint, DeviceListService.SearchInterval, DeviceListService.OfflineTimeout) = previous;
+            }
         }
 
         [Fact]
