@@ -793,8 +793,10 @@ namespace Brireria.Bll.Device
         /// </summary>
         public ConnectResult Connect(bool autoLogin, string password, DeviceModel deviceModel)
         {
-            var result = new DeviceControlRepositories(deviceModel).AuthRepository.Connect(autoLogin, password);
-            return OnConnectResult(deviceModel, result, autoLogin, password);
+            var result = OnConnectResult(deviceModel, new DeviceControlRepositories(deviceModel).AuthRepository.Connect(autoLogin, password), autoLogin, password);
+            // A login by hand is recorded like an automatic one, so the device logs in again by itself after a restart.
+            AutoLoginHelper.Instance.HandleLoginResult(deviceModel.Sn, result, false);
+            return result;
         }
 
         public async Task<ConnectResult> ConnectAsync(bool autoLogin, string password, DeviceModel deviceModel)
