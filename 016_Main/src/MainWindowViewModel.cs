@@ -404,11 +404,20 @@ namespace Main
                     return;
                 }
 
-                if (!StartupUrlParser.TryParse(url, out string action, out NameValueCollection queryParams))
+                url = url.Replace("/?", "?");
+                // Only the part before '?' is logged, so the token and the key stay out of the
+                // log.
+                NLogHelper.LogInfo(LogModuleType.CloudPlatformLogin, "开始处理 URL: " + url.Split('?')[0]);
+                if (!Uri.TryCreate(url, UriKind.Absolute, out Uri uri))
                 {
+                    NLogHelper.LogError(LogModuleType.CloudPlatformLogin, "无效的 URL 格式: " + url.Split('?')[0], null);
                     return;
                 }
 
+                // The host carries the action and is compared in lower case. Only "login" is
+                // handled, and anything else is logged as unknown.
+                string action = uri.Host.ToLowerInvariant();
+                NameValueCollection queryParams = HttpUtility.ParseQueryString(uri.Query);
                 if (action == "login")
                 {
                     await ProcessLoginAction(queryParams);
