@@ -1,6 +1,6 @@
 using System.Globalization;
 using Brireria.Base.Utils.Helper;
-using Config.Models;
+using Config;
 using Microsoft.Win32;
 
 namespace Brireria.UI.Common.Helper;

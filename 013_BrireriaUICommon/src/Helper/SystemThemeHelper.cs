@@ -1,6 +1,6 @@
 using System.Runtime.InteropServices;
 using Brireria.Base.Log;
-using Config.Models;
+using Config;
 using Microsoft.Win32;
 
 namespace Brireria.UI.Common.Helper;

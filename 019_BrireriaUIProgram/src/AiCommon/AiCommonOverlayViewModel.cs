@@ -748,11 +748,11 @@ public static class AiOverlaySubtitleTokenizer
     public const int TokenIntervalMs = 55;
     public const int TrailingDotsCycleSeconds = 4;
 
-    public static bool IsCharacterByCharacterLocale(Config.Models.LanguageType language) =>
-        language == Config.Models.LanguageType.ZH ||
-        language == Config.Models.LanguageType.TW ||
-        language == Config.Models.LanguageType.JP ||
-        language == Config.Models.LanguageType.KR;
+    public static bool IsCharacterByCharacterLocale(Config.LanguageType language) =>
+        language == Config.LanguageType.Chinese ||
+        language == Config.LanguageType.Japanese ||
+        language == Config.LanguageType.Korean ||
+        language == Config.LanguageType.KoreanNew;
 
     public static string StripTrailingEllipsis(string? text)
     {

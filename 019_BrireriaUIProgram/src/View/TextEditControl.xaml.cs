@@ -162,7 +162,7 @@ namespace Brireria.UI.Program.View
             }
         }
 
-        private void LangChanged(object sender, Config.Models.LanguageType e)
+        private void LangChanged(object sender, LanguageType e)
         {
             try
             {

@@ -1,5 +1,5 @@
 using System.Windows;
-using Config.Models;
+using Config;
 
 namespace Brireria.UI.Resource.Theme
 {

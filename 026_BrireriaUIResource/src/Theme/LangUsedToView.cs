@@ -1,5 +1,5 @@
 using Brireria.Base.Uitls.Models;
-using Config.Models;
+using Config;
 
 namespace Brireria.UI.Resource.Theme
 {

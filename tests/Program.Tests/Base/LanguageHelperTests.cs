@@ -1,7 +1,6 @@
 using System.Globalization;
 using Brireria.Base.Utils.Helper;
 using Config;
-using Config.Models;
 using Xunit;
 
 namespace Program.Tests.Base
@@ -42,6 +41,19 @@ namespace Program.Tests.Base
             Assert.Equal("zh-cn", LanguageHelper.GetLanguageConversion((LanguageType)99));
             Assert.Equal("en-US", LanguageHelper.GetIetfLanguageTag((LanguageType)99));
             Assert.Equal("en-us", LanguageHelper.GetCloudLanguageTag((LanguageType)99));
+        }
+
+        [Fact]
+        public void AliasNames_KeepTheCanonicalNameForStorageAndRegion()
+        {
+            // The member name is the stored language, the language file name and the region.
+            foreach (var (alias, name) in new[] { (LanguageType.Chinese, "ZH"), (LanguageType.zh_hk, "TW"),
+                         (LanguageType.ENGLISH, "EN"), (LanguageType.KoreanNew, "KR"), (LanguageType.Turkish, "TR") })
+            {
+                Assert.Equal(name, alias.ToString());
+            }
+            Assert.Equal("FR", LanguageType.Frech.GetRegion());
+            Assert.Equal("fr-fr", LanguageHelper.GetLanguageConversion(CommonAppConfig.GetLanguageByStr("FR")));
         }
 
         [Fact]

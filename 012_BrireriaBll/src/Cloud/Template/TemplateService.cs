@@ -531,8 +531,8 @@ namespace Brireria.BLL.Cloud.Template
                 var vn = node.CalranoConfig;
                 // Languages other than zh_cn and zh_hk look in EnAddress first; those two look in
                 // ZhAddress first.
-                if (appLang != Config.Models.LanguageType.ZH &&
-                    appLang != Config.Models.LanguageType.TW)
+                if (appLang != Config.LanguageType.zh_cn &&
+                    appLang != Config.LanguageType.zh_hk)
                 {
                     resolved = vn?.EnAddress?.FirstOrDefault(n => !string.IsNullOrWhiteSpace(n.PlatformHost));
                 }

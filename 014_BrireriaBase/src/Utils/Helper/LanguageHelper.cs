@@ -19,18 +19,18 @@ namespace Brireria.Base.Utils.Helper
             // unlike the rest.
             return lanuage switch
             {
-                LanguageType.ZH => "zh-cn",
-                LanguageType.TW => "zh-tw",
-                LanguageType.EN => "en-us",
-                LanguageType.JP => "ja-jp",
-                LanguageType.ES => "es-es",
-                LanguageType.FR => "fr-fr",
-                LanguageType.KR => "ko-kr",
-                LanguageType.IT => "it-it",
-                LanguageType.AR => "ar-sa",
-                LanguageType.PT => "pt-pt",
-                LanguageType.DE => "de",
-                LanguageType.TR => "tr",
+                LanguageType.Chinese => "zh-cn",
+                LanguageType.Chinese_tw => "zh-tw",
+                LanguageType.English => "en-us",
+                LanguageType.Japanese => "ja-jp",
+                LanguageType.Spainish => "es-es",
+                LanguageType.Frech => "fr-fr",
+                LanguageType.Korean => "ko-kr",
+                LanguageType.Italian => "it-it",
+                LanguageType.Arabic => "ar-sa",
+                LanguageType.Portuguese => "pt-pt",
+                LanguageType.German => "de",
+                LanguageType.Turkish => "tr",
                 _ => "zh-cn",
             };
         }
@@ -44,18 +44,18 @@ namespace Brireria.Base.Utils.Helper
             // map to the bare language subtag.
             return lanuage switch
             {
-                LanguageType.ZH => "zh-CN",
-                LanguageType.TW => "zh-TW",
-                LanguageType.EN => "en-US",
-                LanguageType.JP => "ja",
-                LanguageType.ES => "es",
-                LanguageType.FR => "fr",
-                LanguageType.KR => "ko",
-                LanguageType.IT => "it",
-                LanguageType.AR => "ar",
-                LanguageType.PT => "pt",
-                LanguageType.DE => "de",
-                LanguageType.TR => "tr",
+                LanguageType.Chinese => "zh-CN",
+                LanguageType.Chinese_tw => "zh-TW",
+                LanguageType.English => "en-US",
+                LanguageType.Japanese => "ja",
+                LanguageType.Spainish => "es",
+                LanguageType.Frech => "fr",
+                LanguageType.Korean => "ko",
+                LanguageType.Italian => "it",
+                LanguageType.Arabic => "ar",
+                LanguageType.Portuguese => "pt",
+                LanguageType.German => "de",
+                LanguageType.Turkish => "tr",
                 _ => "en-US",
             };
         }
@@ -69,7 +69,7 @@ namespace Brireria.Base.Utils.Helper
         public static string GetOtaUpgradeLanguage()
         {
             // Only Chinese gets "zh-CN". Chinese_tw and every other language get "en".
-            if (CommonAppConfig.AppCurrentLanguage == LanguageType.ZH)
+            if (CommonAppConfig.AppCurrentLanguage == LanguageType.Chinese)
             {
                 return "zh-CN";
             }
@@ -85,18 +85,18 @@ namespace Brireria.Base.Utils.Helper
             // "pt-br", and Arabic and Italian drop the region. The fallback is "en-us".
             return lanuage switch
             {
-                LanguageType.ZH => "zh-cn",
-                LanguageType.TW => "zh-hk",
-                LanguageType.EN => "en-us",
-                LanguageType.JP => "ja-jp",
-                LanguageType.ES => "es-es",
-                LanguageType.FR => "fr-fr",
-                LanguageType.KR => "ko-kr",
-                LanguageType.AR => "ar",
-                LanguageType.IT => "it",
-                LanguageType.PT => "pt-br",
-                LanguageType.DE => "de",
-                LanguageType.TR => "tr",
+                LanguageType.Chinese => "zh-cn",
+                LanguageType.Chinese_tw => "zh-hk",
+                LanguageType.English => "en-us",
+                LanguageType.Japanese => "ja-jp",
+                LanguageType.Spainish => "es-es",
+                LanguageType.Frech => "fr-fr",
+                LanguageType.Korean => "ko-kr",
+                LanguageType.Arabic => "ar",
+                LanguageType.Italian => "it",
+                LanguageType.Portuguese => "pt-br",
+                LanguageType.German => "de",
+                LanguageType.Turkish => "tr",
                 _ => "en-us",
             };
         }
@@ -108,29 +108,29 @@ namespace Brireria.Base.Utils.Helper
             // interchangeable.
             switch (CommonAppConfig.AppCurrentLanguage)
             {
-                case LanguageType.ZH:
+                case LanguageType.Chinese:
                     return "zh-cn";
-                case LanguageType.TW:
+                case LanguageType.Chinese_tw:
                     return "zh-hk";
-                case LanguageType.EN:
+                case LanguageType.English:
                     return "en-us";
-                case LanguageType.AR:
+                case LanguageType.Arabic:
                     return "ar";
-                case LanguageType.FR:
+                case LanguageType.Frech:
                     return "fr-FR";
-                case LanguageType.ES:
+                case LanguageType.Spainish:
                     return "es-ES";
-                case LanguageType.JP:
+                case LanguageType.Japanese:
                     return "ja-JP";
-                case LanguageType.KR:
+                case LanguageType.Korean:
                     return "ko";
-                case LanguageType.IT:
+                case LanguageType.Italian:
                     return "it";
-                case LanguageType.PT:
+                case LanguageType.Portuguese:
                     return "pt";
-                case LanguageType.DE:
+                case LanguageType.German:
                     return "de";
-                case LanguageType.TR:
+                case LanguageType.Turkish:
                     return "tr";
                 default:
                     return "zh-cn";
@@ -147,8 +147,8 @@ namespace Brireria.Base.Utils.Helper
             // included, sends 0.
             return languageType switch
             {
-                LanguageType.ZH => 1,
-                LanguageType.EN => 2,
+                LanguageType.Chinese => 1,
+                LanguageType.English => 2,
                 _ => 0,
             };
         }

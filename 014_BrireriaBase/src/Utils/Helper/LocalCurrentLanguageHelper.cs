@@ -1,4 +1,4 @@
-using Config.Models;
+using Config;
 using System;
 using System.Globalization;
 
@@ -30,32 +30,32 @@ namespace Brireria.Base.Utils.Helper
                     || langAndLocal.Contains("HK", StringComparison.Ordinal)
                     || langAndLocal.Contains("MO", StringComparison.Ordinal)
                     || langAndLocal.Contains("HANT", StringComparison.Ordinal))
-                    return LanguageType.TW;
-                return LanguageType.ZH;
+                    return LanguageType.Chinese_tw;
+                return LanguageType.Chinese;
             }
 
             switch (lang)
             {
                 case "EN":
-                    return LanguageType.EN;
+                    return LanguageType.English;
                 case "FR":
-                    return LanguageType.FR;
+                    return LanguageType.Frech;
                 case "ES":
-                    return LanguageType.ES;
+                    return LanguageType.Spainish;
                 case "JA":
-                    return LanguageType.JP;
+                    return LanguageType.Japanese;
                 case "KO":
-                    return LanguageType.KR;
+                    return LanguageType.Korean;
                 case "AR":
-                    return LanguageType.AR;
+                    return LanguageType.Arabic;
                 case "IT":
-                    return LanguageType.IT;
+                    return LanguageType.Italian;
                 case "PT":
-                    return LanguageType.PT;
+                    return LanguageType.Portuguese;
                 case "DE":
-                    return LanguageType.DE;
+                    return LanguageType.German;
                 case "TR":
-                    return LanguageType.TR;
+                    return LanguageType.Turkish;
             }
 
             // Falls back on the three-letter code, accepting both ISO 639-2 forms where they
@@ -64,27 +64,27 @@ namespace Brireria.Base.Utils.Helper
             switch (local)
             {
                 case "ENG":
-                    return LanguageType.EN;
+                    return LanguageType.English;
                 case "FRA":
                 case "FRE":
-                    return LanguageType.FR;
+                    return LanguageType.Frech;
                 case "SPA":
-                    return LanguageType.ES;
+                    return LanguageType.Spainish;
                 case "JPN":
-                    return LanguageType.JP;
+                    return LanguageType.Japanese;
                 case "KOR":
-                    return LanguageType.KR;
+                    return LanguageType.Korean;
                 case "ARA":
-                    return LanguageType.AR;
+                    return LanguageType.Arabic;
                 case "ITA":
-                    return LanguageType.IT;
+                    return LanguageType.Italian;
                 case "POR":
-                    return LanguageType.PT;
+                    return LanguageType.Portuguese;
                 case "DEU":
                 case "GER":
-                    return LanguageType.DE;
+                    return LanguageType.German;
                 case "TUR":
-                    return LanguageType.TR;
+                    return LanguageType.Turkish;
                 default:
                     return null;
             }

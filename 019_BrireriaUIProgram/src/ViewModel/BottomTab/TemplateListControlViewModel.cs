@@ -660,14 +660,14 @@ namespace Brireria.UI.Program.ViewModel.BottomTab
             Config.CommonAppConfig.AppLanguageChanged += OnAppLanguageChanged;
         }
 
-        private void OnAppLanguageChanged(object? sender, Config.Models.LanguageType e)
+        private void OnAppLanguageChanged(object? sender, Config.LanguageType e)
         {
             if (!HasListQueryKeyChanged())
             {
                 return;
             }
 
-            InvalidateListByQueryFactor($"language→{LanguageHelper.GetCurrentCloudLanguageTag()}");
+            InvalidateListByQueryFactor($"language→{Helper.LanguageHelper.GetCurrentCloudLanguageTag()}");
         }
 
         /// <summary>
@@ -706,7 +706,7 @@ namespace Brireria.UI.Program.ViewModel.BottomTab
             var width = _canvasHost?.CanvasWidth ?? 0;
             var height = _canvasHost?.CanvasHeight ?? 0;
             orientation = TemplateOrientationResolver.Resolve(width, height);
-            language = LanguageHelper.GetCurrentCloudLanguageTag();
+            language = Helper.LanguageHelper.GetCurrentCloudLanguageTag();
         }
 
         /// <summary>
@@ -740,7 +740,7 @@ namespace Brireria.UI.Program.ViewModel.BottomTab
             _deferredLoadPending = false;
             NLogHelper.LogInfo(
                 LogModuleType.CommonLog,
-                $"模版列表：画布尺寸已就绪（{reason}），开始首次加载 orientation={_layoutOrientation} language={LanguageHelper.GetCurrentCloudLanguageTag()}");
+                $"模版列表：画布尺寸已就绪（{reason}），开始首次加载 orientation={_layoutOrientation} language={Helper.LanguageHelper.GetCurrentCloudLanguageTag()}");
             ScheduleReload();
             return true;
         }
@@ -1015,7 +1015,7 @@ namespace Brireria.UI.Program.ViewModel.BottomTab
                 Page = _page,
                 PageSize = 20,
                 Orientation = orientation,
-                Language = LanguageHelper.GetCurrentCloudLanguageTag(),
+                Language = Helper.LanguageHelper.GetCurrentCloudLanguageTag(),
                 RegionCode = ResolveRegionCodeSnapshot(),
                 Status = "published"
             };

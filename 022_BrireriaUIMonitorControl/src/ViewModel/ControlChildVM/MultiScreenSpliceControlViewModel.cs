@@ -403,7 +403,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
             RegisterLanguageChangedHandler(LanguageChanged);
         }
 
-        private void LanguageChanged(object sender, Config.Models.LanguageType e)
+        private void LanguageChanged(object sender, Config.LanguageType e)
         {
             WidthStringTips = string.Format(ResourceDictionaryManager.GetResource("PlayControl_MutiScreenCountFormat"), MaxAmount);
             // Labels come from resources, so the list is rebuilt. The new list holds new items, so

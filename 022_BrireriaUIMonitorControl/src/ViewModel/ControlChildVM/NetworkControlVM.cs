@@ -206,12 +206,12 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
             Config.CommonAppConfig.AppThemeTypeChanged += ThemeTypeChanged;
         }
 
-        private void ThemeTypeChanged(object sender, Config.Models.AppThemeType e)
+        private void ThemeTypeChanged(object sender, Config.AppThemeType e)
         {
             LoadOnLineInfo();
         }
 
-        private void LanguageChanged(object sender, Config.Models.LanguageType e)
+        private void LanguageChanged(object sender, Config.LanguageType e)
         {
             DHCPList = new ObservableCollection<MemberValue>(GetDHCPList());
             ChannelList = new ObservableCollection<MemberValue>(GetChannelList());

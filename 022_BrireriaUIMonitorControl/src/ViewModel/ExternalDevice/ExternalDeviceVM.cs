@@ -283,7 +283,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.ExternalDevice
         /// <summary>
         /// 语言切换后刷新文本并重新回读
         /// </summary>
-        private async void LanguageChanged(object sender, Config.Models.LanguageType e)
+        private async void LanguageChanged(object sender, LanguageType e)
         {
             RfExpandedString = _isRfExpandedRecord ? ResourceDictionaryManager.GetResource("External_RFConnect_Connected") : ResourceDictionaryManager.GetResource("External_RFConnect_DisConnected");
             ReceiveTypeList = new ObservableCollection<MemberValue>()

@@ -51,14 +51,14 @@ public class ProgramControlViewModel : AbsSettingControlViewModel
         RegisterThemeChangedHandler(ThemeTypeChanged);
     }
 
-    private void ThemeTypeChanged(object? sender, Config.Models.AppThemeType e)
+    private void ThemeTypeChanged(object? sender, AppThemeType e)
     {
         // The capacity text and the fallback names of external storage come from the resource
         // dictionary, so storage info is fetched again to rebuild them.
         OnGetStoreSpace(new object());
     }
 
-    private void LanguageChanged(object? sender, Config.Models.LanguageType e)
+    private void LanguageChanged(object? sender, LanguageType e)
     {
         // The list title is built from localized type names, so it is regenerated for the new
         // language.

@@ -1,5 +1,5 @@
 using Brireria.UI.Program.AiCommon;
-using Config.Models;
+using Config;
 using Xunit;
 
 namespace Program.Tests.UIProgram.Ai

@@ -18,11 +18,11 @@ namespace Brireria.BLL.Cloud.Login.Services
             string nodeName,
             LanguageType currentLanguage)
         {
-            IReadOnlyList<ServerNode>? primaryNodes = currentLanguage == LanguageType.EN
+            IReadOnlyList<ServerNode>? primaryNodes = currentLanguage == LanguageType.ENGLISH || currentLanguage == LanguageType.VIETNAMESE
                 ? serverNodes.CalranoConfig?.ZhAddress
                 : serverNodes.CalranoConfig?.EnAddress;
 
-            IReadOnlyList<ServerNode>? fallbackNodes = currentLanguage == LanguageType.EN
+            IReadOnlyList<ServerNode>? fallbackNodes = currentLanguage == LanguageType.ENGLISH || currentLanguage == LanguageType.VIETNAMESE
                 ? serverNodes.CalranoConfig?.EnAddress
                 : serverNodes.CalranoConfig?.ZhAddress;
 

@@ -97,7 +97,7 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Image
             PropertyChanged += ModelPropertyChanged;
         }
 
-        private void LangChanged(object sender, Config.Models.LanguageType e)
+        private void LangChanged(object sender, Config.LanguageType e)
         {
             try
             {

@@ -223,7 +223,7 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Text
             _selectedSpeaker = SpeakerList[0];
         }
 
-        private void LangChanged(object sender, Config.Models.LanguageType e)
+        private void LangChanged(object sender, Config.LanguageType e)
         {
             try
             {

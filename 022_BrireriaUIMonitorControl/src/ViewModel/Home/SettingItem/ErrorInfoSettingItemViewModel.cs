@@ -129,7 +129,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
             base.OnLoaded();
         }
 
-        private async void LanguageChanged(object sender, Config.Models.LanguageType e)
+        private async void LanguageChanged(object sender, Config.LanguageType e)
         {
             // The token is taken before any await so the check after InitProgram refers to this
             // load cycle.

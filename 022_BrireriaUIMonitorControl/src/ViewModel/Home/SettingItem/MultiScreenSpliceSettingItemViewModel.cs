@@ -40,7 +40,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
             RegisterLanguageChangedHandler(LanguageChanged);
         }
 
-        private void LanguageChanged(object? sender, Config.Models.LanguageType e)
+        private void LanguageChanged(object? sender, Config.LanguageType e)
         {
             Title = ResourceDictionaryManager.GetResource(TitleResourceName);
             SetStatusDescKey(_currentStatusDescKey);

@@ -85,12 +85,12 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
             RegisterThemeChangedHandler(UpdateNetImage);
         }
 
-        private void UpdateNetImage(object? sender, Config.Models.AppThemeType e)
+        private void UpdateNetImage(object? sender, Config.AppThemeType e)
         {
             NetImage = ResourceDictionaryManager.GetResourceObj<DrawingImage>(netImageKey);
         }
 
-        private void LanguageChanged(object? sender, Config.Models.LanguageType e)
+        private void LanguageChanged(object? sender, Config.LanguageType e)
         {
             State = ResourceDictionaryManager.GetResource(stateKey, DefaultState);
         }

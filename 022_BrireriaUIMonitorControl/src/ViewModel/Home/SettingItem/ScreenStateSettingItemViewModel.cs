@@ -231,7 +231,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
             }
         }
 
-        void RefreshText(object sender, Config.Models.LanguageType e)
+        void RefreshText(object sender, Config.LanguageType e)
         {
             if (currentStatusDescResourceStr != null)
             {

@@ -44,7 +44,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
             MessageCenter.Instance.Subscribe("QuickConfigImportResultChanged", OnQuickConfigImportResultChanged);
         }
 
-        void LanguageChanged(object sender, Config.Models.LanguageType e)
+        void LanguageChanged(object sender, Config.LanguageType e)
         {
             Title = ResourceDictionaryManager.GetResource(TitleResourceName);
             CurrentStatusDesc = ResourceDictionaryManager.GetResource(_currentStatusDescKey);

@@ -73,7 +73,7 @@ namespace Brireria.UI.Program.Models
                     {
                         // The default font shows a fixed localized label even when a display name
                         // was set.
-                        return CommonAppConfig.AppCurrentLanguage == LanguageType.ZH ? "默认字体" : "Default Font";
+                        return CommonAppConfig.AppCurrentLanguage == LanguageType.CHINESE_SIMPLIFIED ? "默认字体" : "Default Font";
                     }
 
                     // A non-empty set name wins over any FamilyNames lookup.
@@ -91,7 +91,7 @@ namespace Brireria.UI.Program.Models
                         // 对于材质编辑里的默认字体，使用友好名称
                         if (FontFamilyName == CustomFontManager.DefaultFontName)
                         {
-                            result = CommonAppConfig.AppCurrentLanguage == LanguageType.ZH ? "默认字体" : "Default Font";
+                            result = CommonAppConfig.AppCurrentLanguage == LanguageType.CHINESE_SIMPLIFIED ? "默认字体" : "Default Font";
                         }
                         else
                         {
@@ -143,7 +143,7 @@ namespace Brireria.UI.Program.Models
                                     if (isValidName)
                                     {
                                         // 当前语言为英文时，不使用包含中文字符的名称
-                                        bool isEnglishNeeded = CommonAppConfig.AppCurrentLanguage == LanguageType.EN;
+                                        bool isEnglishNeeded = CommonAppConfig.AppCurrentLanguage == LanguageType.ENGLISH;
                                         bool isChineseName = ContainsChineseCharacters(languageName);
 
                                         // An English UI rejects a name containing CJK ideographs
@@ -155,7 +155,7 @@ namespace Brireria.UI.Program.Models
                                         }
                                     }
                                 }
-                                else if (CommonAppConfig.AppCurrentLanguage == LanguageType.ZH && FontFamily.FamilyNames.Count > 0)
+                                else if (CommonAppConfig.AppCurrentLanguage == LanguageType.CHINESE_SIMPLIFIED && FontFamily.FamilyNames.Count > 0)
                                 {
                                     // 回退到简体中文名称，优先 zh-cn，然后 zh-hans / zh-sg
                                     string fallbackChineseName = null;

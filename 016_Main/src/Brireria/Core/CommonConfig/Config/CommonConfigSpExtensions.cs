@@ -1,5 +1,5 @@
 using Brireria.Base.Utils.Helper;
-using Config.Models;
+using Config;
 
 namespace Brireria.Core.CommonConfig.Config
 {

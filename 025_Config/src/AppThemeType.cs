@@ -1,4 +1,4 @@
-namespace Config.Models
+namespace Config
 {
     /// <summary>
     /// 软件主题
