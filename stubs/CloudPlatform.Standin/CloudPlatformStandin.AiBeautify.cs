@@ -17,7 +17,7 @@ public sealed partial class CloudPlatformStandin
     /// <summary>The style / composition list the styles route serves.</summary>
     public List<CloudBeautifyStyle> BeautifyStyles { get; } = new();
 
-    /// <summary>Objects put on {BaseUrl}oss/{name}, by name.</summary>
+    /// <summary>Objects put on {BaseUrl}oss/{name} (what CommonUrl.OssUrl points at), by name.</summary>
     public Dictionary<string, string> OssObjects { get; } = new();
 
     private void MapAiBeautify()

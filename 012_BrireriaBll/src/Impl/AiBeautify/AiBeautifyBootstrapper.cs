@@ -26,7 +26,6 @@ namespace Brireria.Bll.Impl.AiBeautify
     public static class AiBeautifyBootstrapper
     {
         private const string SsePathFormat = "v1/web-backend-service/aigc/beautify/{0}/sse";
-        private const string OssPathPrefix = "oss/";
 
         private static readonly HttpClient OssHttpClient = new();
         private static readonly object Gate = new();
@@ -106,17 +105,17 @@ namespace Brireria.Bll.Impl.AiBeautify
             }
         }
 
-        /// <summary>本地素材上传到节点对象存储（{平台}/oss/{随机名}），成功返回可访问地址，失败为 null。</summary>
+        /// <summary>本地素材上传到对象存储（{CommonUrl.OssUrl}/{随机名}），成功返回可访问地址，失败或未取到存储地址时为 null。</summary>
         private static async Task<string> UploadToObjectStoreAsync(string localFilePath, CancellationToken cancellationToken)
         {
-            var node = await GetCurrentNodeAsync().ConfigureAwait(false);
-            if (string.IsNullOrWhiteSpace(node?.PlatformHost))
+            // The object store address comes with the node answer at start (CommonUrl.OssUrl).
+            var ossUrl = CommonUrl.OssUrl;
+            if (string.IsNullOrWhiteSpace(ossUrl))
             {
                 return null;
             }
 
-            var url = node.PlatformHost.Trim().TrimEnd('/') + "/" + OssPathPrefix
-                      + Guid.NewGuid().ToString("N") + Path.GetExtension(localFilePath);
+            var url = ossUrl.Trim().TrimEnd('/') + "/" + Guid.NewGuid().ToString("N") + Path.GetExtension(localFilePath);
             using var content = new ByteArrayContent(await File.ReadAllBytesAsync(localFilePath, cancellationToken).ConfigureAwait(false));
             using var request = new HttpRequestMessage(HttpMethod.Put, url) { Content = content };
             request.Headers.TryAddWithoutValidation("authorization", CommonAppConfig.CloudUserInfo?.UserToken?.AccessToken ?? string.Empty);

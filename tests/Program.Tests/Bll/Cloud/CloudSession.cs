@@ -7,8 +7,9 @@ using Config.Models;
 namespace Program.Tests.Bll.Cloud
 {
     /// <summary>
-    /// A cloud stand-in with a test account, the node-list setting pointed at it, no cached node
-    /// list and nobody signed in. Dispose puts the setting back.
+    /// A cloud stand-in with a test account, the node-list setting and the object store address
+    /// (as the start's node answer sets it) pointed at it, no cached node list and nobody signed in.
+    /// Dispose puts both back.
     /// </summary>
     internal sealed class CloudSession : IDisposable
     {
@@ -23,6 +24,7 @@ namespace Program.Tests.Bll.Cloud
         public CloudSession()
         {
             CommonRequestUrl.ServerNodesUrlSetting = Cloud.NodesUrl;
+            CommonUrl.OssUrl = Cloud.BaseUrl + "oss";
             CommonAppConfig.SetIsShowTestNode(false);
             File.Delete(CommonFolderHelper.GetConfigPath("CloudServerNode.cfg"));
             CommonAppConfig.UpdateCurrentUserInfo(new CloudUserInfo(), false);
@@ -47,6 +49,7 @@ namespace Program.Tests.Bll.Cloud
         {
             CommonAppConfig.UpdateCurrentUserInfo(new CloudUserInfo(), false);
             CommonRequestUrl.ServerNodesUrlSetting = null;
+            CommonUrl.OssUrl = null;
             Cloud.Dispose();
         }
     }
