@@ -1,7 +1,8 @@
 // Plain stand-in for the LED controller (a device/host that is not rebuilt): the device's HTTP gateway
 // (/terminal/...), its WebSocket push and its UDP discovery reply, all on 127.0.0.1, so that device jobs
 // run from tests. No firmware logic beyond keeping what was set and answering it. The real-time log start
-// command makes it connect back to the PC's log server and send a few lines.
+// command (on the gateway, or the JT 0x22 datagram on its UDP port) makes it connect back to the PC's log
+// server and send a few lines.
 using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Net;
@@ -68,7 +69,7 @@ public sealed class DeviceStandin : IDisposable
             }
         }
         Jt = new JtTraffic(Files);
-        _discovery = new DiscoveryResponder(discoveryPort, SearchInfo);
+        _discovery = new DiscoveryResponder(discoveryPort, SearchInfo, JtDirectCommand);
 
         Store(VersionPath, "{\"systemVersion\":\"V1.0.0\",\"systemVersionName\":\"standin\",\"terminalMainVersion\":\"1.0.0\",\"supportRegion\":[{\"region\":\"GLOBAL\"}]}");
         Store(FunctionConfigPath, "{\"configInfo\":{\"isSupportWebsocket\":true,\"screenPower\":true,\"tbPublicSdk\":true,\"traffic\":{}}}");
@@ -341,9 +342,28 @@ public sealed class DeviceStandin : IDisposable
     private DeviceResponse StartRealTimeLog(DeviceRequest request)
     {
         var body = JsonNode.Parse(request.Body);
+        return StartRealTimeLog((string)body["ip"], (int)body["port"]);
+    }
+
+    /// <summary>JT commands sent straight to the UDP port: 0x22 + server IPv4 + port (little-endian) starts the
+    /// log socket as above, 0x23 stops it; other datagrams are ignored.</summary>
+    private void JtDirectCommand(byte[] command)
+    {
+        if (command.Length == 7 && command[0] == 0x22)
+        {
+            StartRealTimeLog(new System.Net.IPAddress(command[1..5]).ToString(), command[5] | (command[6] << 8));
+        }
+        else if (command.Length == 1 && command[0] == 0x23)
+        {
+            StopRealTimeLog();
+        }
+    }
+
+    private DeviceResponse StartRealTimeLog(string ip, int port)
+    {
         StopRealTimeLog();
         var client = new TcpClient();
-        client.Connect((string)body["ip"], (int)body["port"]);
+        client.Connect(ip, port);
         var bytes = Encoding.UTF8.GetBytes(string.Concat(RealTimeLogLines.Select(line => line + "\n")));
         client.GetStream().Write(bytes, 0, bytes.Length);
         _realTimeLogClient = client;

@@ -1,5 +1,5 @@
 // Plain stand-in for the LED controller (a device/host that is not rebuilt): the answer to the LAN search
-// packet, on a UDP port of 127.0.0.1.
+// packet, on a UDP port of 127.0.0.1; other datagrams on that port are the JT direct commands.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -10,7 +10,8 @@ namespace Device.Standin;
 /// <summary>
 /// Packet: 24-byte header (flag, sequence, matching code 0x8855, what, arg2, payload length, payload checksum,
 /// header checksum; checksums are sums of signed bytes), then the payload. A search (what 0x81) is answered to
-/// its sender with a search-info packet (what 0x01) carrying the device's JSON.
+/// its sender with a search-info packet (what 0x01) carrying the device's JSON. Any other datagram goes to the
+/// command handler.
 /// </summary>
 internal sealed class DiscoveryResponder : IDisposable
 {
@@ -22,13 +23,15 @@ internal sealed class DiscoveryResponder : IDisposable
 
     private readonly UdpClient _udp;
     private readonly Func<object> _info;
+    private readonly Action<byte[]> _command;
     private volatile bool _disposed;
 
-    public DiscoveryResponder(int port, Func<object> info)
+    public DiscoveryResponder(int port, Func<object> info, Action<byte[]> command)
     {
         _udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, port));
         Port = ((IPEndPoint)_udp.Client.LocalEndPoint!).Port;
         _info = info;
+        _command = command;
         _ = Task.Run(LoopAsync);
     }
 
@@ -45,6 +48,10 @@ internal sealed class DiscoveryResponder : IDisposable
                 {
                     var reply = Packet(BitConverter.ToInt32(received.Buffer, 4), Encoding.UTF8.GetBytes(JsonSerializer.Serialize(_info())));
                     await _udp.SendAsync(reply, reply.Length, received.RemoteEndPoint).ConfigureAwait(false);
+                }
+                else
+                {
+                    _command(received.Buffer);
                 }
             }
             catch

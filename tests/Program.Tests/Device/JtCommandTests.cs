@@ -107,6 +107,35 @@ namespace Program.Tests.Device
         }
 
         [Fact]
+        public async Task LogSocketCommandsGoStraightToTheDevicesUdpPort()
+        {
+            var server = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            server.Start();
+            var before = JtUdpProtocolUtils.DeviceUdpPort;
+            JtUdpProtocolUtils.DeviceUdpPort = _device.DiscoveryPort;
+            try
+            {
+                var jt = Jt("SN-JT4");
+                var port = ((System.Net.IPEndPoint)server.LocalEndpoint).Port;
+                Assert.True((await Call<brireria.Core.Device.Model.Protocol.ResultData<bool>>(cb => jt.SendStartLogSocketCommand("127.0.0.1", port, cb))).IsSuccess);
+                using var client = await server.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(10));
+                using var reader = new StreamReader(client.GetStream());
+                Assert.Equal(_device.RealTimeLogLines[0], await reader.ReadLineAsync());
+
+                Assert.True((await Call<brireria.Core.Device.Model.Protocol.ResultData<bool>>(cb => jt.SendStopLogSocketCommand(cb))).IsSuccess);
+                Assert.Equal(_device.RealTimeLogLines[1], await reader.ReadLineAsync());
+                // The stop closes the device's connection.
+                Assert.Null(await reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10)));
+                Assert.Empty(_device.RequestsTo(Udp));
+            }
+            finally
+            {
+                JtUdpProtocolUtils.DeviceUdpPort = before;
+                server.Stop();
+            }
+        }
+
+        [Fact]
         public async Task AnAcceptedEncryptionChangeIsKeptPerDevice()
         {
             var jt = Jt("SN-JT3");
