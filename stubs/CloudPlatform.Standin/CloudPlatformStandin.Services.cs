@@ -49,6 +49,8 @@ public sealed partial class CloudPlatformStandin
     public Dictionary<long, string> ResizeResults { get; } = new();
 
     private int _tokenCount;
+    private readonly object _tokenGate = new();
+    private string _previousAccessToken;
     private long _resizeCount;
 
     private void MapServices()
@@ -83,11 +85,16 @@ public sealed partial class CloudPlatformStandin
             authList = Account?.AuthList,
         }));
 
-        // The token sent was checked against AccessToken above; a new one replaces it.
+        // The token sent was checked above; a new one replaces it, and the old one stays valid until
+        // the new one is first used.
         Map("POST", Service + "authorize/refresh", _ =>
         {
-            AccessToken = "standin-access-token-" + Interlocked.Increment(ref _tokenCount);
-            return CloudResponse.Ok(new { accessToken = AccessToken, expiresIn = 86400 });
+            lock (_tokenGate)
+            {
+                _previousAccessToken = AccessToken;
+                AccessToken = "standin-access-token-" + Interlocked.Increment(ref _tokenCount);
+                return CloudResponse.Ok(new { accessToken = AccessToken, expiresIn = 86400 });
+            }
         });
 
         Map("GET", Service + "aigc/credit/balance", _ => CloudResponse.Ok(new { balance = Credits }));

@@ -25,7 +25,8 @@ public sealed partial class CloudPlatformStandin : IDisposable
     /// <summary>"http://127.0.0.1:{port}/"</summary>
     public string BaseUrl { get; }
 
-    /// <summary>The token the authenticated route accepts in the authorization header.</summary>
+    /// <summary>The token the authenticated route accepts in the authorization header (after a refresh, the one it
+    /// replaced too, until this one is first used).</summary>
     public string AccessToken { get; set; } = "standin-access-token";
 
     /// <summary>When true the feedback route answers 429.</summary>
@@ -146,7 +147,7 @@ public sealed partial class CloudPlatformStandin : IDisposable
         };
         _requests.Enqueue(request);
 
-        if (authenticated && request.Header("authorization") != AccessToken && !OpenPaths.Contains(path))
+        if (authenticated && !OpenPaths.Contains(path) && !IsValidToken(request.Header("authorization")))
         {
             return CloudResponse.Json(401, new { message = "unauthorized" });
         }
@@ -163,6 +164,24 @@ public sealed partial class CloudPlatformStandin : IDisposable
         return _routes.TryGetValue(key, out var handler)
             ? handler(request)
             : CloudResponse.Json(404, new { message = "not found" });
+    }
+
+    /// <summary>
+    /// The current token is valid; so is the one it replaced, until the current one is first used (a
+    /// request already on its way with the old token still goes through after a refresh).
+    /// </summary>
+    private bool IsValidToken(string token)
+    {
+        lock (_tokenGate)
+        {
+            if (token == AccessToken)
+            {
+                _previousAccessToken = null;
+                return true;
+            }
+
+            return token != null && token == _previousAccessToken;
+        }
     }
 
     private static Dictionary<string, string> ParseQuery(string query)
