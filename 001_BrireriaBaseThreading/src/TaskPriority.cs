@@ -14,11 +14,13 @@ public enum TaskPriority
     /// 普通优先级
     /// </summary>
     Normal = 1,
+    Medium = Normal,
     
     /// <summary>
     /// 高优先级
     /// </summary>
     High = 2,
+    UserAction = High,
 
     /// <summary>
     /// 默认通道（即普通优先级）

@@ -24,6 +24,7 @@ public enum UiDispatchPriority
     /// 用户输入相关 - 高优先级
     /// </summary>
     High = 3,
+    UserInteraction = High,
     
     /// <summary>
     /// 立即执行 - 最高优先级
@@ -39,6 +40,8 @@ public enum UiDispatchPriority
     /// 后台 - 其他非空闲操作完成后执行
     /// </summary>
     Background = 6,
+    Background1 = Background,
+    UiRealtimeHint = Background,
 
     /// <summary>
     /// 渲染相关

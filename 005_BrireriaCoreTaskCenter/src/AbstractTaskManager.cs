@@ -292,7 +292,7 @@ namespace Brireria.Core.TaskCenter
             }
 
             bool dbPersisted = _taskCenterDB.AddTask(task);
-            // With async false, AddTask returns only after the task is in _allTasks or was
+            // With waitToComplete true, AddTask returns only after the task is in _allTasks or was
             // removed in the meantime.
             TaskAsyncHelper.ToUiDispatcher(() =>
             {
@@ -302,7 +302,7 @@ namespace Brireria.Core.TaskCenter
                         return;
                     _allTasks.Add(taskMetadata);
                 }
-            }, async: false, DispatcherPriority.Normal);
+            }, waitToComplete: true, DispatcherPriority.Normal);
             if (task.TaskType == TaskType.Download)
             {
                 NLogHelper.LogInfo($"[LogDownloadTrace] AddTask taskId={task.TaskId} deviceSn={task.DeviceSn} taskName={task.TaskName} dbPersisted={dbPersisted} memoryCount={_allTasks.Count}");
@@ -426,7 +426,7 @@ namespace Brireria.Core.TaskCenter
                 task.UpdateStatusProgress(taskStatus, progress, failedReason);
                 PublishMessage("TaskCenter_TaskStatusChanged", task);
                 CalculateAndPublishTaskGroupProgress(task.TaskName);
-            }, async: true, DispatcherPriority.Normal);
+            }, waitToComplete: false, DispatcherPriority.Normal);
 
             lock (lockObj)
             {
@@ -485,7 +485,7 @@ namespace Brireria.Core.TaskCenter
             TaskAsyncHelper.ToUiDispatcher(() =>
             {
                 PublishMessage("TaskCenter_TaskGroupProgressChanged", progressInfo);
-            }, async: true, DispatcherPriority.Normal);
+            }, waitToComplete: false, DispatcherPriority.Normal);
         }
 
         private List<TaskMetadata> GetRecentBatchTasks(List<TaskMetadata> allTasks)

@@ -644,12 +644,12 @@ namespace Brireria.UI.Schedule.ViewModel
                 if (deviceModel != null && ((playListData.Width == deviceModel.Width
                     && playListData.Height == deviceModel.Height)))
                 {
-                    playListData.GroupType = ProgramGroupEnum.Current;
+                    playListData.GroupType = ProgramGroupEnum.Recommended;
                     list1.Add(playListData);
                 }
                 else
                 {
-                    playListData.GroupType = ProgramGroupEnum.Other;
+                    playListData.GroupType = ProgramGroupEnum.Others;
                     list2.Add(playListData);
                 }
             }

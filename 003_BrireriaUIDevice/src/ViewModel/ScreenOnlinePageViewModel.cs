@@ -854,7 +854,7 @@ namespace Brireria.UI.Device.ViewModel
             {
                 NLogHelper.LogInfo(LogModuleType.UI, $"[PerfTiming] ScreenOnline.DeferProgramPageLoad caller={caller} sn={treeDeviceItemModel.SN} clear={clear} action=ActivateDevice");
                 viewModel.ActivateDevice(treeDeviceItemModel, clear);
-            }, UiDispatchPriority.Background);
+            }, UiDispatchPriority.UiRealtimeHint);
         }
 
         /// <summary>

@@ -10,5 +10,7 @@ namespace brireria.UI.Toolsmenu.Properties
         internal static string Debug_SetSuccessTip => ResourceDictionaryManager.GetResource(nameof(Debug_SetSuccessTip));
 
         internal static string Debug_SetFailedTip => ResourceDictionaryManager.GetResource(nameof(Debug_SetFailedTip));
+
+        internal static string Control_ReadErrorState => ResourceDictionaryManager.GetResource(nameof(Control_ReadErrorState));
     }
 }

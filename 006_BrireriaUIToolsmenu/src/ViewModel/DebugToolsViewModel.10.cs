@@ -208,7 +208,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
                                             3);
 
                                         // 卸载成功，重新获取软件列表
-                                        LoadInstalledSoftwareList(hideOverlayAfterComplete: true);
+                                        LoadInstalledSoftwareList(isReload: true);
                                     }
                                     else
                                     {
@@ -250,6 +250,31 @@ namespace Brireria.UI.Toolsmenu.ViewModel
         /// 4G日志持续时间选项值（分钟）
         /// </summary>
         private static readonly int[] FourGLogDurationValues = { 1, 3, 5 };
+
+        private void UpdataPorgramList(ResultData<JtFileInfo> result)
+        {
+            // Both the outer result and the inner file info must report success. A null Data fails
+            // the pattern and shows the read error.
+            if (result is { IsSuccess: true, Data: { IsSuccess: true } jtFile })
+            {
+                // An empty but successful list leaves PartialRefresh at its previous value.
+                if (jtFile.FileNames.Length > 0)
+                {
+                    // Names are sorted so the text is stable. For example, {"b.bin", "a.bin"}
+                    // becomes "a.bin、b.bin".
+                    var files = jtFile.FileNames.Order();
+                    PartialRefresh = string.Join("、", files);
+
+                    NLogHelper.LogDebug("获取到更新文件列表：" + (PartialRefresh));
+                }
+            }
+            else
+            {
+                ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource(nameof(brireria.UI.Toolsmenu.Properties.Resources.Control_ReadErrorState)), Brireria.UI.Common.Enum.ResultType.Failed, 3);
+
+                NLogHelper.LogDebug("回读失败：读取局部更新失败");
+            }
+        }
 
         private void RefreshProgramListView()
         {

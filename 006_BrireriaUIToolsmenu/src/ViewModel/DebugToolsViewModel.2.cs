@@ -19,6 +19,7 @@ using Brireria.UI.Common.View;
 using System.Windows.Controls;
 using Brireria.Core.CommonConfig.Config;
 using String = System.String;
+using DebugPage = Brireria.UI.Toolsmenu.ViewModel.DebugToolsTab;
 
 namespace Brireria.UI.Toolsmenu.ViewModel
 {
@@ -561,7 +562,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
         /// <summary>
         /// The LogFile tab is never covered by the overlay, even when IsSupport is false.
         /// </summary>
-        public bool ShouldShowNotSupportOverlay => !IsSupport && ActiveTab != DebugToolsTab.LogFile;
+        public bool ShouldShowNotSupportOverlay => !IsSupport && ActiveTab != (int)DebugPage.LogFile;
 
         public bool IsRestrictedLogDevice
         {
@@ -616,7 +617,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
                 {
                     // A ViplexUnregistered device can use only the LogFile tab, so every other tab
                     // shows the prompt instead.
-                    return ActiveTab != DebugToolsTab.LogFile;
+                    return ActiveTab != (int)DebugPage.LogFile;
                 }
 
                 return !IsLogPageDeviceVisible;

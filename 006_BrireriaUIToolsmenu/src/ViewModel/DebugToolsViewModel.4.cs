@@ -129,7 +129,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
                     CopyFile2Upan("logexport");
 
                     SysLogFullPath = path + "\\UTP584S.tar.gz"; //拷贝完后确认文件格式
-                    logpath = result.Data.ZipUrl;
+                    logpath = result.Data.LogPathModel;
                     NLogHelper.LogDebug($"SD卡拷贝日志成功:{logpath}");
                 }
                 else

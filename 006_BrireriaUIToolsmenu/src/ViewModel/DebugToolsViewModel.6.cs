@@ -39,7 +39,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
                 (path, sn, alias) => BuildLogDownloadTask(
                     clickDevice,
                     path,
-                    DownLoadLog.DownloadType.SystemLog,
+                    DownLoadLog.DownloadType.应用日志,
                     taskName),
                 clickDevice);
         }
@@ -68,7 +68,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
                 (path, sn, alias) => BuildLogDownloadTask(
                     clickDevice,
                     path,
-                    DownLoadLog.DownloadType.RunningLog,
+                    DownLoadLog.DownloadType.Ilo日志,
                     taskName),
                 clickDevice);
         }
@@ -109,7 +109,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
                         TaskStatus = CustomTaskStatus.InitStatus,
                         TaskContent = iJsonConvert.SerializeObject(new DownLoadLog.DownloadModel
                         {
-                            DownloadType = DownLoadLog.DownloadType.ViplexLog,
+                            DownloadType = DownLoadLog.DownloadType.上位机日志,
                             FileFolder = path,
                             FileName = folderName,
                         })
@@ -201,7 +201,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
                             TaskStatus = CustomTaskStatus.InitStatus,
                             TaskContent = iJsonConvert.SerializeObject(new DownLoadLog.DownloadModel
                             {
-                                DownloadType = DownLoadLog.DownloadType.ProgramProtocol,
+                                DownloadType = DownLoadLog.DownloadType.节目协议,
                                 FileFolder = path,
                                 FileName = "",
                                 Identifier = programIdentifier,
@@ -279,7 +279,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
                             TaskStatus = CustomTaskStatus.InitStatus,
                             TaskContent = iJsonConvert.SerializeObject(new DownLoadLog.DownloadModel
                             {
-                                DownloadType = DownLoadLog.DownloadType.PlayLog,
+                                DownloadType = DownLoadLog.DownloadType.播放日志,
                                 FileFolder = path,
                                 FileName = zipName,
                                 PlayLogStartDate = startDate,
@@ -371,7 +371,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
                             TaskStatus = CustomTaskStatus.InitStatus,
                             TaskContent = iJsonConvert.SerializeObject(new DownLoadLog.DownloadModel
                             {
-                                DownloadType = DownLoadLog.DownloadType.SelfCheckReport,
+                                DownloadType = DownLoadLog.DownloadType.自检报告,
                                 FileFolder = path,
                                 FileName = ""
                             })

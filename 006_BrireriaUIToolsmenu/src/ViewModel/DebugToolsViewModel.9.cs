@@ -427,6 +427,14 @@ namespace Brireria.UI.Toolsmenu.ViewModel
         }
 
         /// <summary>
+        /// 卸载后重新加载已安装的软件列表（isReload 为 true 时加载完隐藏遮罩）
+        /// </summary>
+        private void LoadInstalledSoftwareList(bool? isReload)
+        {
+            LoadInstalledSoftwareList(hideOverlayAfterComplete: isReload == true);
+        }
+
+        /// <summary>
         /// 加载已安装的软件列表
         /// </summary>
         private void LoadInstalledSoftwareList(bool hideOverlayAfterComplete = false)

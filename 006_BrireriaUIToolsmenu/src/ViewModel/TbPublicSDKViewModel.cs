@@ -83,11 +83,11 @@ namespace Brireria.UI.Toolsmenu.ViewModel
             var validationError = TbPublicSdkValidationError.None;
             if (_currentDevice is null || !IsTbSupported || !_adapter.TryCreateBusinessConfig(Model, out var config, out validationError))
             {
-                if (validationError == TbPublicSdkValidationError.IpFormat)
+                if (validationError == TbPublicSdkValidationError.IpInvalid)
                 {
                     Show("TbPublicSdk_IpInvalid", ResultType.Failure);
                 }
-                else if (validationError == TbPublicSdkValidationError.DomainFormat)
+                else if (validationError == TbPublicSdkValidationError.DomainInvalid)
                 {
                     Show("TbPublicSdk_DomainInvalid", ResultType.Failure);
                 }

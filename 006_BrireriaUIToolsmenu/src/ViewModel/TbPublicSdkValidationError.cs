@@ -7,7 +7,9 @@ namespace Brireria.UI.Toolsmenu.ViewModel
     {
         None,
         IpFormat,
+        IpInvalid = IpFormat,
         DomainFormat,
+        DomainInvalid = DomainFormat,
         PortRange
     }
 }

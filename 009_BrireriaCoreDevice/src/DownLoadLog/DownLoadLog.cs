@@ -927,12 +927,18 @@ namespace Brireria.Core.Device.DownLoadLog
         public enum DownloadType
         {
             SystemLog = 0,
+            应用日志 = SystemLog,
             RunningLog = 1,
+            Ilo日志 = RunningLog,
             ViplexLog = 2,
+            上位机日志 = ViplexLog,
             ProgramProtocol = 3,
+            节目协议 = ProgramProtocol,
             SelfCheckReport = 4,
+            自检报告 = SelfCheckReport,
             FourGLog = 5,
             PlayLog = 6,
+            播放日志 = PlayLog,
         }
 
     }

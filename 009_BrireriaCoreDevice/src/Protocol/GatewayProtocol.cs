@@ -83,9 +83,10 @@ namespace brireria.Core.Device.Protocol
 			Callback(PostTask<T>(deviceModel, path, parameters, content, timeout), callBack);
 		}
 
-		public void PutAsync<T>(GatewayProtocolCallBack<T> callBack, DeviceModel deviceModel, string path, Dictionary<string, string> parameters = null, object content = null, TimeSpan? timeout = null)
+		/// <summary>The request body is content; callers that name it body pass it there instead.</summary>
+		public void PutAsync<T>(GatewayProtocolCallBack<T> callBack, DeviceModel deviceModel, string path, Dictionary<string, string> parameters = null, object content = null, TimeSpan? timeout = null, object body = null)
 		{
-			Callback(PutTask<T>(deviceModel, path, parameters, content, timeout), callBack);
+			Callback(PutTask<T>(deviceModel, path, parameters, content ?? body, timeout), callBack);
 		}
 
 		/// <summary>

@@ -740,7 +740,7 @@ namespace Brireria.UI.Schedule.ViewModel.LeftProgramList
                     dialog.ShowDialog();
                 }
             });
-            TaskAsyncHelper.RunWithParam<ScheduleImportJobResult, object>(job =>
+            TaskAsyncHelper.RunWithParam(job =>
             {
                 var importCount = GetScheduleImportItemCount(selectedPath);
                 // Zero items, including a missing or unreadable command.json, is reported in the
@@ -789,7 +789,7 @@ namespace Brireria.UI.Schedule.ViewModel.LeftProgramList
                     {
                         updater2.ReportSingle(taskStatus, progress, (status, prog) =>
                         {
-                            if (status == ProgressStatus.Failed)
+                            if (status == ProgressStatus.Fail)
                             {
                                 // Once cancel is confirmed, failure reports are not shown, so a
                                 // cancel does not also show an import failure.
@@ -877,7 +877,7 @@ namespace Brireria.UI.Schedule.ViewModel.LeftProgramList
                         ResourceDictionaryManager.GetResource("Program_Import_SuccessTip"),
                         ResultType.Success);
                 }
-            }, false);
+            }, shouldProcessTaskIfCanceled: false);
 
             progressWindow.ShowDialog();
         }
@@ -907,7 +907,7 @@ namespace Brireria.UI.Schedule.ViewModel.LeftProgramList
                 return;
             }
 
-            if (result.Outcome == BatchImportExportOutcome.Failed)
+            if (result.Outcome == BatchImportExportOutcome.Failure)
             {
                 var failedItem = result.FailedItem;
                 ResultBox.Instance.ShowResult(
@@ -1256,7 +1256,7 @@ namespace Brireria.UI.Schedule.ViewModel.LeftProgramList
                 }
             });
 
-            TaskAsyncHelper.RunWithParam<BatchImportExportResult, object>(_ =>
+            TaskAsyncHelper.RunWithParam(_ =>
             {
                 return BatchScheduleExportBLL.Export(scheduleDatas, DeviceModel, selectedPath,
                     (completed, batchTotal, pct) => { progressUpdater.ReportBatch(completed, batchTotal, pct); },
@@ -1279,7 +1279,7 @@ namespace Brireria.UI.Schedule.ViewModel.LeftProgramList
                     return;
                 }
 
-                if (result.Outcome == BatchImportExportOutcome.Failed)
+                if (result.Outcome == BatchImportExportOutcome.Failure)
                 {
                     var failedItem = result.FailedItem;
                     ResultBox.Instance.ShowResult(
@@ -1402,7 +1402,7 @@ namespace Brireria.UI.Schedule.ViewModel.LeftProgramList
             {
                 // A failure is recorded on the operation instead of being shown here. The message
                 // is shown once, after the run, from operation.Result.
-                if (taskStatus == ProgressStatus.Failed)
+                if (taskStatus == ProgressStatus.Fail)
                 {
                     operation.TryFail(errorMsg, exportErrorCode);
                     return;
@@ -1429,15 +1429,17 @@ namespace Brireria.UI.Schedule.ViewModel.LeftProgramList
                         try
                         {
                             token.ThrowIfCancellationRequested();
+                            // throwOnCancellation makes a cancel come back as
+                            // OperationCanceledException instead of a plain false.
                             var success = ScheduleExportBLL.ExportSchedule(scheduleData, exportDevice, selectedPath, false,
-                                updateProgress: UpdateProgress, cancellationToken: token,
-                                onFailure: code => exportErrorCode = code);
+                                updateProgress: UpdateProgress, cancellationToken: token, throwOnCancellation: true,
+                                exportErrorCodeCallback: code => exportErrorCode = code);
                             operation.TryComplete(success);
                             return success;
                         }
                         catch (Exception)
                         {
-                            operation.TryFail(null);
+                            operation.TryFail();
                             throw;
                         }
                     }, cts.Token);
@@ -1448,13 +1450,13 @@ namespace Brireria.UI.Schedule.ViewModel.LeftProgramList
                     // logged as a failure.
                     if (operation.Result.Status != SingleExportStatus.Canceled)
                     {
-                        operation.TryFail(null);
+                        operation.TryFail();
                         NLogHelper.LogError(LogModuleType.ImportExport, "Single export canceled unexpectedly", ex);
                     }
                 }
                 catch (Exception ex)
                 {
-                    operation.TryFail(null);
+                    operation.TryFail();
                     NLogHelper.LogError(LogModuleType.ImportExport, "Single export failed", ex);
                 }
                 finally
@@ -1655,7 +1657,7 @@ namespace Brireria.UI.Schedule.ViewModel.LeftProgramList
                 {
                     switch (taskStatus)
                     {
-                        case ProgressStatus.Failed:
+                        case ProgressStatus.Fail:
                             if (!string.IsNullOrEmpty(errorMsg))
                             {
                                 ResultBox.Instance.ShowResult(errorMsg, ResultType.Fail);

@@ -62,27 +62,10 @@ public sealed class BatchGetScreenShotService : IDisposable
 
     public static BatchGetScreenShotService Instance => _instance.Value;
 
-    /// <summary>
-    /// 按比例缩小到不超过 maxWidth×maxHeight；已在范围内的不变，宽或高不为正时返回 (0, 0)
-    /// </summary>
-    private static (int Width, int Height) GetPicSize(int width, int height, int maxWidth, int maxHeight)
-    {
-        if (width <= 0 || height <= 0)
-        {
-            return (0, 0);
-        }
-        if (width <= maxWidth && height <= maxHeight)
-        {
-            return (width, height);
-        }
-        var scale = Math.Min((double)maxWidth / width, (double)maxHeight / height);
-        return ((int)(width * scale), (int)(height * scale));
-    }
-
     private ScreenShotRequestData GetScreenShotRequestData(DeviceModel deviceModel)
     {
         // The device size is bounded by 1920×1080 for the request.
-        var (width, height) = GetPicSize(deviceModel.Width, deviceModel.Height, MAX_SCREENSHOT_WIDTH,
+        var (width, height) = ImageHelper.GetPicSize(deviceModel.Width, deviceModel.Height, MAX_SCREENSHOT_WIDTH,
             MAX_SCREENSHOT_HEIGHT);
 
         // A non-positive result falls back to that dimension of the device's own size.

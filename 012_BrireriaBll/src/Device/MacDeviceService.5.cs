@@ -302,7 +302,7 @@ namespace Brireria.Bll.Device
                 NLogHelper.LogDebug(LogModuleType.Bll, $"[Perf][OnPacketArrival] 入队DeviceSearch处理（无SN无法合并），senderMac={senderMac}, senderIP={senderIP}");
                 // Without an SN nothing can be merged, so each packet runs on its own. The
                 // first-packet discard still applies, keyed by the SN inside the reply.
-                _taskSerachProcessor.Enqueue(() => SetDeviceSerchResponse(senderMac, senderIP, novaFrame, liveDevice, arpPacket, deviceSearchSn), TaskPriority.Normal);
+                _taskSerachProcessor.Enqueue(() => SetDeviceSerchResponse(senderMac, senderIP, novaFrame, liveDevice, arpPacket, deviceSearchSn), TaskPriority.Medium);
                 return;
             }
 
@@ -325,7 +325,7 @@ namespace Brireria.Bll.Device
                         coalesceState.FirstTaskQueued = true;
                         _taskSerachProcessor.Enqueue(
                             () => RunFirstDeviceSearchTask(deviceSearchSn, snapshot),
-                            TaskPriority.Normal);
+                            TaskPriority.Medium);
                         return;
                     }
 
@@ -380,7 +380,7 @@ namespace Brireria.Bll.Device
 
             _taskSerachProcessor.Enqueue(
                 () => RunProcessableDeviceSearchTask(deviceSearchSn),
-                TaskPriority.Normal);
+                TaskPriority.Medium);
         }
 
         private async Task RunFirstDeviceSearchTask(string sn, DeviceSearchPacketSnapshot snapshot)

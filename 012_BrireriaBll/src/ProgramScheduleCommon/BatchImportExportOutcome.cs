@@ -13,8 +13,11 @@ public enum BatchImportExportOutcome
     /// 执行失败了
     /// </summary>
     Failed,
+    Failure = Failed,
+    Error = Failed,
     /// <summary>
     /// 用户取消
     /// </summary>
-    Canceled
+    Canceled,
+    Cancelled = Canceled
 }

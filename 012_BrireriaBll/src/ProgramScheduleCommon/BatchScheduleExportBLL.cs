@@ -80,7 +80,7 @@ namespace Brireria.Bll.ProgramScheduleCommon
                         double scheduleProgress = ImportExportShared.CalculateOverallProgress(status, innerPct);
                         int totalDisplayPercent = BatchImportExportProgress.CalculateDisplayPercent(total, scheduleProgress, i);
                         onProgress?.Invoke(i, total, totalDisplayPercent);
-                    }, cancellationToken, false, onFailure: code => failCode = code);
+                    }, cancellationToken, false, onFailCode: code => failCode = code);
 
                 // This is checked even when ExportSchedule returned true. Whether the current item
                 // counts as completed depends on exportOk.

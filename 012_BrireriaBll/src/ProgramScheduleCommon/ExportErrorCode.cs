@@ -18,6 +18,7 @@ public enum ExportErrorCode
     /// 成功
     /// </summary>
     Success,
+    OK = Success,
     /// <summary>
     /// 空间不足
     /// </summary>
@@ -30,6 +31,10 @@ public enum ExportErrorCode
     /// 不知道的错误
     /// </summary>
     Unknown,
+    /// <summary>
+    /// 导出没有走到完成（即 Unknown）
+    /// </summary>
+    DataFailed = Unknown,
     /// <summary>
     /// 素材丢失
     /// </summary>

@@ -5,6 +5,7 @@ using System.Threading;
 using Brireria.Base.Log;
 using Brireria.Base.Uitls;
 using Brireria.Base.Utils.Helper;
+using Brireria.Bll.Base.Threading;
 
 namespace Brireria.Bll.ProgramScheduleCommon
 {

@@ -75,14 +75,14 @@ namespace Brireria.Bll.ProgramScheduleCommon
                         var videoTranscodingError = string.Empty;
                         if (overspecMgr.VideoTranscodingProtocolConversion(
                                 new List<PlayListData> { playlistData }, deviceModel,
-                                transcodeCts, publishPreprocess, ref videoTranscodingError) != OverspecManager.OverSpecCode.Success)
+                                transcodeCts, publishPreprocess, ref videoTranscodingError) != OverspecManager.OverSpecCode.SUCCESS)
                         {
                             NLogHelper.LogError($"ExportPlayList VideoTranscodingProtocolConversion failed: {videoTranscodingError}", null);
                             return Fail(ExportErrorCode.TranscodeFailed, videoTranscodingError);
                         }
                         // overspec 转码可能替换媒体/缩略图并更新 OwnFileSize；双机协议也可能替换路径。
                         OverspecManager.RefreshPlayListFileSizesAfterTranscoding(new List<PlayListData> { playlistData });
-                        ConvertProtocolFactory.CreateProtocolConvert(ProtocolType.Normal)
+                        ConvertProtocolFactory.CreateProtocolConvert(ProtocolType.TCP)
                             .PointToPointConverter(playlistData, deviceModel, transcodeCts.Token);
                     }
                     catch (Exception ex)
@@ -158,7 +158,7 @@ namespace Brireria.Bll.ProgramScheduleCommon
         {
             var programPath = Path.Combine(exportRootPath, "program",playlistData.Name);
             ConvertToJsonFile jsonFile = new ConvertToJsonFile();
-            var convert = ConvertProtocolFactory.CreateProtocolConvert(ProtocolType.Normal);
+            var convert = ConvertProtocolFactory.CreateProtocolConvert(ProtocolType.TCP);
             // 画廊也会创建 ffmpeg 生成对应图片
             List<brireria.Core.Device.Model.Publish.FileInfo> fileInfosR = new List<brireria.Core.Device.Model.Publish.FileInfo>();
 
@@ -228,7 +228,7 @@ namespace Brireria.Bll.ProgramScheduleCommon
                 }
                 // For Bin entries the destination name always comes from the source path, and the
                 // list item itself is changed.
-                if (desUnit.Type == "Bin")
+                if (desUnit.Type == MediaTypeEnum.Bin.ToString())
                     desUnit.FileName = Path.GetFileName(desUnit.Url); 
                 var sourceMediaName = desUnit.Url;
 
@@ -269,14 +269,14 @@ namespace Brireria.Bll.ProgramScheduleCommon
                     updateProgress?.Invoke(ProgressStatus.MediaCopy, totalProgress, "");
                 }, cancellationToken);
 
-                if (copyResult == ResultStatus.Failed)
+                if (copyResult == Base.Threading.ResultStatus.Failed)
                 {
                     NLogHelper.LogError("CopyFileToDesPath failed", null);
                     errorCode = ExportErrorCode.CopyFailed;
                     return false;
                 }
                 
-                if (copyResult == ResultStatus.Canceled)
+                if (copyResult == Base.Threading.ResultStatus.Canceled)
                 {
                     NLogHelper.LogInfo($"CopyFileToDesPath Canceled");
                     errorCode = ExportErrorCode.Cancel;

@@ -10,6 +10,7 @@ using BLL.Program;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Collections.ObjectModel;
+using Brireria.Bll.Base.Threading;
 
 namespace Brireria.Bll.ProgramScheduleCommon
 {

@@ -26,6 +26,8 @@ public enum ProgressStatus
     /// 出现了问题
     /// </summary>
     Failed,
+    Fail = Failed,
+    taskFail = Failed,
 
     /// <summary>
     /// 成功完成（即 Finish）

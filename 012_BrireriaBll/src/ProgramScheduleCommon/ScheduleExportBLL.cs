@@ -17,6 +17,7 @@ using USBProgram = Brireria.Core.Program.Models.JsonModel.USBProgram;
 using Brireria.Bll.Schedule;
 using System.Linq;
 using System.Threading;
+using Brireria.Bll.Base.Threading;
 
 namespace Brireria.Bll.ProgramScheduleCommon
 {
@@ -29,13 +30,22 @@ namespace Brireria.Bll.ProgramScheduleCommon
     {
         public static bool ExportSchedule(ScheduleData scheduleModel, DeviceModel deviceModel, string selectPath, 
             bool isPlay, Action<ProgressStatus, int, string> updateProgress, CancellationToken cancellationToken, 
-            bool resetCommandFile = false, Action<ExportErrorCode> onFailure = null)
+            bool resetCommandFile = false, Action<ExportErrorCode> onFailure = null,
+            bool throwOnCancellation = false, Action<ExportErrorCode> exportErrorCodeCallback = null,
+            Action<ExportErrorCode> onFailCode = null)
         {
+            // The failure callback goes by three names among the callers.
+            onFailure ??= exportErrorCodeCallback ?? onFailCode;
             // Every failure path passes its code to onFailure, then reports Failed at progress 0,
-            // and returns false.
+            // and returns false; with throwOnCancellation a cancel throws OperationCanceledException
+            // instead.
             bool ReportFailure(ExportErrorCode code, string message)
             {
                 onFailure?.Invoke(code);
+                if (throwOnCancellation && code == ExportErrorCode.Cancel)
+                {
+                    cancellationToken.ThrowIfCancellationRequested();
+                }
                 updateProgress?.Invoke(ProgressStatus.Failed, 0, message);
                 return false;
             }
@@ -105,9 +115,9 @@ namespace Brireria.Bll.ProgramScheduleCommon
                 var overspecCode = overspecManager.VideoTranscodingProtocolConversion(playListDatas, deviceModel,
                     transcodeLinkedCts, publishPreprocessCallback,
                     ref overSpecMessage);
-                // Any code other than Success stops the export before anything is written to the
+                // Any code other than NONE stops the export before anything is written to the
                 // drive.
-                if (overspecCode != OverspecManager.OverSpecCode.Success)
+                if (overspecCode != OverspecManager.OverSpecCode.NONE)
                 {
                     NLogHelper.LogError($"ExportSchedule VideoTranscodingProtocolConversion failed: {overSpecMessage}");
                     return ReportFailure(ExportErrorCode.TranscodeFailed, overSpecMessage);
@@ -119,7 +129,7 @@ namespace Brireria.Bll.ProgramScheduleCommon
                 OverspecManager.RefreshPlayListFileSizesAfterTranscoding(playListDatas);
                 scheduleModel.FileSize = playListDatas.Sum(p => p.GetOwnFileSize(p));
 
-                var pointPointCovert = ConvertProtocolFactory.CreateProtocolConvert(ProtocolType.Normal);
+                var pointPointCovert = ConvertProtocolFactory.CreateProtocolConvert(ProtocolType.NormalProtocol);
                 foreach (var item in playListDatas)
                 {
                     pointPointCovert.PointToPointConverter(item, deviceModel, transcodeLinkedCts.Token);
@@ -203,7 +213,7 @@ namespace Brireria.Bll.ProgramScheduleCommon
             string programPath = Path.Combine(exportRootPath, "program", scheduleModel.Name);
 
             // 通过协议转换工厂获取普通协议转换器
-            var protocolConvertNormal = ConvertProtocolFactory.CreateProtocolConvert(ProtocolType.Normal);
+            var protocolConvertNormal = ConvertProtocolFactory.CreateProtocolConvert(ProtocolType.NormalProtocol);
             var convertToJsonFile = new ConvertToJsonFile();
 
             // 将播放单数据转换为协议格式

@@ -13,6 +13,7 @@ using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models.JsonModel;
 using Brireria.Core.Program.Models.JsonModel.USBProgram;
 using Brireria.Core.ProgramImport.Common;
+using Brireria.Bll.Base.Threading;
 
 namespace Brireria.Bll.ProgramScheduleCommon
 {

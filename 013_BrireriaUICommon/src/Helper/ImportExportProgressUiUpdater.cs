@@ -25,6 +25,7 @@ public sealed class ImportExportProgressUiUpdater : IDisposable
     private readonly ProgressWindow _window;
     private readonly bool _isBatch;
     private readonly bool _isExport;
+    private readonly bool _autoCloseOnFinish;
     private readonly object _sync = new();
 
     private int _completed;
@@ -45,11 +46,73 @@ public sealed class ImportExportProgressUiUpdater : IDisposable
     private int _scheduled;
     private bool _disposed;
 
-    public ImportExportProgressUiUpdater(ProgressWindow window, bool isBatch, bool isExport = false)
+    public ImportExportProgressUiUpdater(ProgressWindow window, bool isBatch, bool isExport)
     {
         _window = window;
         _isBatch = isBatch;
         _isExport = isExport;
+    }
+
+    /// <summary>An import (isExport false).</summary>
+    public ImportExportProgressUiUpdater(ProgressWindow window, bool isBatch)
+        : this(window, isBatch, false)
+    {
+    }
+
+    /// <summary>
+    /// The single-program export form: singleSnMode true shows the batch count line, and with
+    /// autoCloseOnFinish the window closes once the export ends (finished or failed).
+    /// </summary>
+    public ImportExportProgressUiUpdater(ProgressWindow window, bool? singleSnMode, bool? autoCloseOnFinish)
+        : this(window, singleSnMode == true, isExport: true)
+    {
+        _autoCloseOnFinish = autoCloseOnFinish == true;
+    }
+
+    /// <summary>
+    /// Single-export progress: the phase and its percent make the overall value. A failure closes
+    /// the window when it closes on finish.
+    /// </summary>
+    public void UpdateProgress(ProgressStatus status, int progress, string message)
+    {
+        ReportSingle(status, progress, (s, p) => _window.ProgressValue = (int)ImportExportShared.CalculateOverallProgress(s, p));
+        if (status == ProgressStatus.Failed)
+        {
+            CloseOnFinish();
+        }
+    }
+
+    /// <summary>Holds the bar at progressValue while the export winds up.</summary>
+    public void ShowWait(int progressValue)
+    {
+        UiDispatcherProvider.Post(() =>
+        {
+            if (!_disposed)
+                _window.ProgressValue = progressValue;
+        });
+    }
+
+    /// <summary>Sets the bar back to 0 after a finished export, closing the window when it closes on finish.</summary>
+    public void ResetProgress()
+    {
+        UiDispatcherProvider.Post(() =>
+        {
+            if (!_disposed)
+                _window.ProgressValue = 0;
+        });
+        CloseOnFinish();
+    }
+
+    private void CloseOnFinish()
+    {
+        if (!_autoCloseOnFinish)
+            return;
+
+        UiDispatcherProvider.Post(() =>
+        {
+            if (_window.IsVisible)
+                _window.Close();
+        });
     }
 
     /// <summary>

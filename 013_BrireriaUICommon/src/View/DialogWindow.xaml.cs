@@ -23,7 +23,12 @@ namespace Brireria.UI.Common.View
         private const int WM_NCHITTEST = 0x0084;
         private const int HTCLIENT = 1;
 
-        public DialogWindow(bool isFirstClose = true)
+        /// <summary>
+        /// hasTitle, isDarkAdaptive, isDataContext and needTiming are the names other callers give the
+        /// same flag; they only ever pass true, which is how the dialog always is.
+        /// </summary>
+        public DialogWindow(bool isFirstClose = true, bool hasTitle = true, bool isDarkAdaptive = true,
+            bool isDataContext = true, bool needTiming = true)
         {
             InitializeComponent();
 

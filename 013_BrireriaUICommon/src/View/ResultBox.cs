@@ -29,10 +29,18 @@ public sealed class ResultBox
     public static ResultBox Instance => LazyInstance.Value;
 
     /// <summary>
-    /// 显示提示。owner 为提示居中的目标，为空时用主窗口；没有主窗口时在屏幕中央显示。
-    /// callBack 在点击提示条时执行（执行后提示关闭）。
+    /// 以 seconds 指定显示秒数的写法，同 <see cref="ShowResult(string, ResultType, int, Action, UIElement)"/>。
     /// </summary>
-    public void ShowResult(string message, ResultType resultType, int delaySeconds = DefaultSeconds, Action callBack = null, UIElement owner = null)
+    public void ShowResult(string message, ResultType resultType, int? seconds, Action callBack = null, UIElement owner = null)
+    {
+        ShowResult(message, resultType, seconds ?? DefaultSeconds, callBack, owner);
+    }
+
+    /// <summary>
+    /// 显示提示。owner 为提示居中的目标，为空时用主窗口；没有主窗口时在屏幕中央显示。
+    /// callBack 在点击提示条时执行（执行后提示关闭）。未给出类型时为成功提示。
+    /// </summary>
+    public void ShowResult(string message, ResultType resultType = ResultType.Success, int delaySeconds = DefaultSeconds, Action callBack = null, UIElement owner = null)
     {
         var dispatcher = Application.Current?.Dispatcher;
         if (dispatcher == null)

@@ -56,6 +56,68 @@ namespace Base.MessageCenter
         }
 
         /// <summary>
+        /// 另一种写法的订阅：sync 即 deliverOnSubscriberThread，dispatcherPriority 即 priority（为空时 Normal）。
+        /// Both are required, so a two-argument call never has to resolve WPF types.
+        /// </summary>
+        public IMessageSubscription Subscribe(string message, EventHandler<MessageEventArgs> handler,
+            bool? sync, DispatcherPriority? dispatcherPriority, MessageDispatchMode dispatchMode = MessageDispatchMode.Default)
+        {
+            return Add(message, handler, sync == true,
+                dispatcherPriority.HasValue ? (int)dispatcherPriority.Value : DispatcherPriorityNormal, dispatchMode);
+        }
+
+        /// <summary>
+        /// 同上，subscriberRequiresSTA 为真时在订阅方线程上收到。
+        /// </summary>
+        public IMessageSubscription Subscribe(string message, EventHandler<MessageEventArgs> handler,
+            bool? subscriberRequiresSTA, DispatcherPriority dispatcherPriority)
+        {
+            return Subscribe(message, handler, sync: subscriberRequiresSTA, dispatcherPriority: dispatcherPriority);
+        }
+
+        /// <summary>
+        /// 订阅消息，处理方法只取消息参数（在发布方线程上收到）
+        /// </summary>
+        public IMessageSubscription Subscribe(string message, Action<MessageEventArgs> handler)
+        {
+            ArgumentNullException.ThrowIfNull(handler);
+            return Add(message, new ArgsOnlyHandler(handler).Invoke, false, DispatcherPriorityNormal, MessageDispatchMode.Default);
+        }
+
+        /// <summary>
+        /// 取消该键下这个只取消息参数的处理方法的全部订阅
+        /// </summary>
+        public void Unsubscribe(string message, Action<MessageEventArgs> handler)
+        {
+            if (message == null || handler == null)
+            {
+                return;
+            }
+
+            lock (_lock)
+            {
+                if (_subscriptions.TryGetValue(message, out var list))
+                {
+                    list.RemoveAll(s => s.Handler.Target is ArgsOnlyHandler wrapped && wrapped.Handler == handler);
+                    if (list.Count == 0)
+                    {
+                        _subscriptions.Remove(message);
+                    }
+                }
+            }
+        }
+
+        /// <summary>Delivers to a handler that takes only the message arguments.</summary>
+        private sealed class ArgsOnlyHandler
+        {
+            public ArgsOnlyHandler(Action<MessageEventArgs> handler) => Handler = handler;
+
+            public Action<MessageEventArgs> Handler { get; }
+
+            public void Invoke(object sender, MessageEventArgs e) => Handler(e);
+        }
+
+        /// <summary>
         /// 取消该键下这个处理方法的全部订阅
         /// </summary>
         public void Unsubscribe(string message, EventHandler<MessageEventArgs> handler)

@@ -5,10 +5,11 @@ namespace Base.MessageCenter
     /// </summary>
     public class MessageEventArgs : EventArgs
     {
-        public MessageEventArgs(string message, object data = null, object oldData = null, object tag = null, object extra = null)
+        /// <param name="arg">另一种写法的 data（两者都给出时取 data）</param>
+        public MessageEventArgs(string message, object data = null, object oldData = null, object tag = null, object extra = null, object arg = null)
         {
             Message = message;
-            Data = data;
+            Data = data ?? arg;
             OldData = oldData;
             Tag = tag;
             Extra = extra;

@@ -62,6 +62,32 @@ namespace Brireria.UI.Program.AiBeautify
         /// <summary>统一错误弹窗（复用 AICommon）；宿主在回调等场景可调 PresentBusinessCode。</summary>
         public AiCommonErrorPresenter ErrorPresenter => _errorPresenter;
 
+        /// <summary>
+        /// The same entry under the names the editor gives its callbacks (the overlay comes first only
+        /// to tell the two constructors apart).
+        /// </summary>
+        public AiBeautifyEntry(
+            AiCommonOverlayViewModel overlayState,
+            Func<SceneData> getCurrentScene,
+            Func<(string playListUuid, string pageUuid, int canvasWidth, int canvasHeight)?> getContext,
+            Action<string> deleteWidgetByUuid,
+            Action reanchorContainers,
+            Action saveCanvas,
+            Action updateCapsuleMode,
+            Action mountOverlay,
+            Action<bool> setOverlayBusy,
+            Action endOverlay,
+            Func<AiBeautifyTaskProgressEvent, CancellationToken, Task>? ensureAiBeautifyReadyAsync = null,
+            Func<bool>? beginOverlayBeautify = null,
+            Action? hideOverlayVisual = null,
+            Action? captureCardStartRect = null,
+            Func<bool>? preemptOverlayIfOwner = null)
+            : this(getCurrentScene, getContext, deleteWidgetByUuid, reanchorContainers, saveCanvas, updateCapsuleMode,
+                mountOverlay, overlayState, setOverlayBusy, endOverlay, ensureAiBeautifyReadyAsync, beginOverlayBeautify,
+                hideOverlayVisual, captureCardStartRect, preemptOverlayIfOwner)
+        {
+        }
+
         public AiBeautifyEntry(
             Func<SceneData> getScene,
             Func<(string playListUuid, string pageUuid, int canvasWidth, int canvasHeight)?> getContext,

@@ -131,6 +131,9 @@ public class MediaStoreDB : NormalSingleton<MediaStoreDB>
     {
         return dataAccess.Update(ConvertMediaModel.ToMediaStoreEntity(data));
     }
+
+    /// <summary>同 ModifyMediaStore（经 MediaStoreManager 调用时的名称）</summary>
+    public bool UpdateMediaStore(WidgetMediaStore? data) => ModifyMediaStore(data);
     public List<WidgetMediaStore>? QueryMediaStoreListsByType(List<MediaStoreType> types)
     {
         // Null means the store is unavailable. No matches give an empty list.

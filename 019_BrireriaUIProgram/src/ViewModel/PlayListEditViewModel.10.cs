@@ -133,7 +133,7 @@ namespace Brireria.UI.Program.ViewModel
                         }
                         
                         // 更新节目总时长显示（触发 PlayListItem 的 PropertyChanged 事件）
-                        PlayListModel?.RaisePropertyChanged(nameof(PlayListData.TotalDuration));
+                        PlayListModel?.NotifyTotalDurationChanged();
                         
                         NLogHelper.LogDebug(LogModuleType.ProgramOther, $"播放时长：组件播放时长变更回调 - 已更新节目总时长显示，当前页面播放时长: {newDuration}ms，CalculatedDuration: {newCalculatedDuration}ms");
                     }
@@ -221,7 +221,7 @@ namespace Brireria.UI.Program.ViewModel
                     // not any value moved.
                     RaisePropertyChanged(nameof(SelectedSceneListItem));
 
-                    PlayListModel?.RaisePropertyChanged(nameof(PlayListData.TotalDuration));
+                    PlayListModel?.NotifyTotalDurationChanged();
                 }
                 else
                 {
@@ -379,12 +379,12 @@ namespace Brireria.UI.Program.ViewModel
         private static void UpdateSingleLineWidgetFontSize(WidgetData lastWidget, WidgetContainerData widgetContainerData)
         {
 
-            if (lastWidget.Type == MediaTypeEnum.ARCH_TEXT.ToString() || lastWidget.Type == MediaTypeEnum.COLORFUL_TEXT.ToString())
+            if (lastWidget.Type == MediaTypeEnum.Rich.ToString() || lastWidget.Type == MediaTypeEnum.TrueRich.ToString())
             {
                 if (lastWidget.singleLine)
                 {
                     var preview = PreviewManager.Instance.GetWidgetPreview(lastWidget?.Uuid.ToString());
-                    if (lastWidget?.Type == MediaTypeEnum.ARCH_TEXT.ToString())
+                    if (lastWidget?.Type == MediaTypeEnum.Rich.ToString())
                     {
                         var mediaInfo = lastWidget.GetMetadata<RichTextInfo>();
                         if (mediaInfo?.IsAutoFontSize == true)
@@ -403,7 +403,7 @@ namespace Brireria.UI.Program.ViewModel
                             }
                         }
                     }
-                    else if (lastWidget?.Type == MediaTypeEnum.COLORFUL_TEXT.ToString())
+                    else if (lastWidget?.Type == MediaTypeEnum.TrueRich.ToString())
                     {
                         var mediaInfo = lastWidget.GetMetadata<ColorfulTextMediaInfo>();
                         if (mediaInfo?.IsAutoFontSize == true)
@@ -447,7 +447,7 @@ namespace Brireria.UI.Program.ViewModel
             // A missing OfficeData or a null FixedRows counts as 0, meaning no row-by-row
             // playback.
             return widgetContainerData.Contents.Widgets.Any(n => 
-                n.Type == MediaTypeEnum.OfficeControl.ToString() && (n.GetMetadata<OfficeData>()?.FixedRows ?? 0) > 0);
+                n.Type == MediaTypeEnum.Excel.ToString() && (n.GetMetadata<OfficeData>()?.FixedRows ?? 0) > 0);
         }
 
         /// <summary>
@@ -521,7 +521,7 @@ namespace Brireria.UI.Program.ViewModel
             try
             {
                 // Only Table widgets own a source file that is removed together with the widget.
-                if (widgetData.Type == MediaTypeEnum.TABLE.ToString() && widgetData?.OriginalDataSource != null)
+                if (widgetData.Type == MediaTypeEnum.Table.ToString() && widgetData?.OriginalDataSource != null)
                 {
                     System.IO.File.Delete(widgetData.OriginalDataSource);
                 }

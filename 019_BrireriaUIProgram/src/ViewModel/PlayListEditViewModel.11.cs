@@ -152,7 +152,7 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayLis
         }
         foreach (WidgetData widget in currentContainer.Contents.Widgets)
         {
-            if (widget.Type != MediaTypeEnum.OfficeControl.ToString())
+            if (widget.Type != MediaTypeEnum.OFFICETEXT.ToString())
             {
                 continue;
             }
@@ -178,7 +178,8 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayLis
                 result.Released.Width.ToString(),
                 result.Released.Height.ToString());
             OfficeData? metadata = widget.GetMetadata<OfficeData>();
-            if (metadata != null)
+            // Hyperlink-text office widgets are left out of the picture reload.
+            if (metadata != null && metadata.OfficeType != OfficeDataType.HyperlinkText)
             {
                 // The property control may be created here if none exists. Its DataContext type
                 // picks which viewmodel reloads its office pictures. The continue statements make

@@ -365,7 +365,7 @@ namespace Brireria.UI.Program.ViewModel
                 var preview = PreviewManager.Instance.GetContainerPreview(ContainerSelected?.Uuid.ToString());
                 if (preview != null)
                 {
-                    ContainerSelected.Border.Effects.MoveType = param == "0" ? MoveType.MARQUEE_LEFT : MoveType.MARQUEE_RIGHT;
+                    ContainerSelected.Border.Effects.MoveType = param == "0" ? MoveType.RightToLeft : MoveType.LeftToRight;
                     preview?.SetWidgetBorderDirection(param == "0" ? 0 : 1);
                     this.SaveData(true);
                 }

@@ -91,14 +91,14 @@ namespace Brireria.UI.Program.ViewModel
         {
             // Defaults go to the container model, the preview and the bound backing fields, so all
             // three agree. This assumes ContainerSelected is set whenever a preview is given.
-            // Direction 0 is sent together with MoveType.CLOCK_WISE.
+            // Direction 0 is sent together with MoveType.Clockwise.
             if (containerPreview != null)
             {
                 ContainerSelected.Border.Width = 1;
                 ContainerSelected.Border.BackgroundColor = "#FF0000";
                 ContainerSelected.Border.ForegroundColor = "#00FF00";
                 ContainerSelected.Border.Effects.Speed = 2;
-                ContainerSelected.Border.Effects.MoveType = Core.Program.Models.Enums.MoveType.CLOCK_WISE;
+                ContainerSelected.Border.Effects.MoveType = Core.Program.Models.Enums.MoveType.Clockwise;
                 containerPreview?.SetWidgetBorderWidth(1);
                 containerPreview?.SetWidgetBorderBackColor("#FF0000");
                 containerPreview?.SetWidgetBorderGraColor("#00FF00");
@@ -123,7 +123,7 @@ namespace Brireria.UI.Program.ViewModel
             {
                 // Only speed and direction are reset; width and colours are kept.
                 ContainerSelected.Border.Effects.Speed = 2;
-                ContainerSelected.Border.Effects.MoveType = Core.Program.Models.Enums.MoveType.CLOCK_WISE;
+                ContainerSelected.Border.Effects.MoveType = Core.Program.Models.Enums.MoveType.Clockwise;
                 containerPreview?.SetWidgetBorderScrollSpeed(2);
                 containerPreview?.SetWidgetBorderDirection(0);
 
@@ -190,7 +190,7 @@ namespace Brireria.UI.Program.ViewModel
             { 
                 // Any move type other than Clockwise shows as anticlockwise, including when
                 // Effects is missing.
-                if (ContainerSelected.Border.Effects?.MoveType == MoveType.CLOCK_WISE)
+                if (ContainerSelected.Border.Effects?.MoveType == MoveType.Clockwise)
                 {
                     _isClockWise = true;
                     _isAntiClockWise = false;
@@ -257,7 +257,7 @@ namespace Brireria.UI.Program.ViewModel
             if (isAiGenerated)
             {
                 data.IsAiGenerated = true;
-                UI.Program.DataAccess.MediaStoreDB.Instance.ModifyMediaStore(data);
+                UI.Program.DataAccess.MediaStoreManager.GetInstance().UpdateMediaStore(data);
                 Base.Log.NLogHelper.LogDebug(
                     Base.Log.LogModuleType.Program,
                     $"【AI水印】AI编辑添加到画布 type={mediaType} aiGenerated=true");
@@ -325,7 +325,7 @@ namespace Brireria.UI.Program.ViewModel
                     // Any non-image replacement turns the widget into a video. The old preview is
                     // therefore disposed and a new one is built for the same Uuid.
                     widgetItem.RealType = "video";
-                    widgetItem.Type = WidgetType.VIDEO.ToString();
+                    widgetItem.Type = WidgetType.video.ToString();
 
                     // 释放旧预览并重新创建
                     var previewWidget = PreviewManager.Instance.GetWidgetPreview(widgetItem.Uuid.ToString());

@@ -176,9 +176,19 @@ namespace Brireria.UI.Program.ViewModel
         /// 记录已订阅 ProgramChanged 的编辑 VM，避免重复订阅
         /// </summary>
         private PlayListEditViewModel? _programChangedSubscribedTarget;
-        public ProgramPageViewModel(bool isJt = false)
+        /// <summary>普通节目页</summary>
+        public ProgramPageViewModel() : this(false)
         {
-            ProgramListUCDataContext = new ProgramListUCViewModel(isJt)
+        }
+
+        /// <summary>isJt 为 true 时为 JT 节目页</summary>
+        public ProgramPageViewModel(bool? isJt) : this(isJt == true)
+        {
+        }
+
+        public ProgramPageViewModel(bool isJT)
+        {
+            ProgramListUCDataContext = new ProgramListUCViewModel(isJT)
             {
                 SelectJtProgramIdChangeAction = SelectJtProgramIdChangeAction
             };

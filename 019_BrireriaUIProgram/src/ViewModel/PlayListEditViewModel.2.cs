@@ -636,13 +636,34 @@ namespace Brireria.UI.Program.ViewModel
                 });
                 foreach (var widget in page.Widgets)
                 {
-                    // Each widget becomes one row with the separator removed.
-                    models.Add(new JtProtocolModel
+                    if (widget is JtImageWidget)
                     {
-                        Index = index++,
-                        Context = widget.ToTrafficProtocol().Replace(Jt_Protocol_Separator, "") ?? "",
-                        IsSelected = widget.Uuid == selectedWId
-                    });
+                        // Each image widget becomes two rows split on the separator. The text
+                        // needs at least two parts, and any parts after the second are dropped.
+                        var len = widget.ToTrafficProtocol().Split(Jt_Protocol_Separator, StringSplitOptions.None);
+                        models.Add(new JtProtocolModel
+                        {
+                            Index = index++,
+                            Context = len[0] ?? "",
+                            IsSelected = widget.Uuid == selectedWId
+                        });
+                        models.Add(new JtProtocolModel
+                        {
+                            Index = index++,
+                            Context = len[1] ?? "",
+                            IsSelected = widget.Uuid == selectedWId
+                        });
+                    }
+                    else
+                    {
+                        // Other widgets become one row with the separator removed.
+                        models.Add(new JtProtocolModel
+                        {
+                            Index = index++,
+                            Context = widget.ToTrafficProtocol().Replace(Jt_Protocol_Separator, "") ?? "",
+                            IsSelected = widget.Uuid == selectedWId
+                        });
+                    }
                 }
                 i++;
             }

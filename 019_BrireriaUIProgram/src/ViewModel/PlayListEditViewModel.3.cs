@@ -313,6 +313,8 @@ namespace Brireria.UI.Program.ViewModel
             }
             else if (e.Data is DragWidgetItem<DragItemData> item && item.ItemData != null)
             {
+                isJt437Protocol = item.ItemData.MediaType == MediaTypeEnum.JT437 ||
+                                  item.ItemData.MediaType == MediaTypeEnum.ModelJT437;
                 // Replaces the default half-program size with a size specific to the media type;
                 // the page extent passed on is the smaller program side.
                 widgetSize = WidgetDataManager.Instance.GetWidgetWidthAndHeight(item.ItemData.MediaType,
@@ -480,7 +482,7 @@ namespace Brireria.UI.Program.ViewModel
             {
                 // 普通节目：视频/图片/文本按锁定状态设置显示比例，其余类型保留工厂默认
                 if (Enum.TryParse(widgetData.Type, out MediaTypeEnum tp) &&
-                    (tp == MediaTypeEnum.PICTURE || tp == MediaTypeEnum.VIDEO || tp == MediaTypeEnum.ARCH_TEXT))
+                    (tp == MediaTypeEnum.Picture || tp == MediaTypeEnum.Video || tp == MediaTypeEnum.Text))
                 {
                     var isLocked = widgetData.Border?.AspectRatio?.IsLocked ?? false;
                     // A missing Border or AspectRatio counts as unlocked, so it gets FULL.
@@ -491,9 +493,9 @@ namespace Brireria.UI.Program.ViewModel
 
             // Types that do not parse, or are not video, picture or text, are left unchanged.
             if (!Enum.TryParse(widgetData.Type, out MediaTypeEnum mediaType) ||
-                (mediaType != MediaTypeEnum.VIDEO &&
-                 mediaType != MediaTypeEnum.PICTURE &&
-                 mediaType != MediaTypeEnum.ARCH_TEXT))
+                (mediaType != MediaTypeEnum.Video &&
+                 mediaType != MediaTypeEnum.Picture &&
+                 mediaType != MediaTypeEnum.Text))
             {
                 return;
             }

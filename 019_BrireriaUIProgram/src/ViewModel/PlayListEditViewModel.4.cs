@@ -444,7 +444,7 @@ namespace Brireria.UI.Program.ViewModel
                             {
                                 SelectedSceneListItem.RepeatCount = (int)targetTimes;
                                 SelectedSceneListItem.Rules = "TIMES";
-                                SaveData();
+                                SaveData(atOnce: true);
                             }
                             finally
                             {
@@ -462,7 +462,7 @@ namespace Brireria.UI.Program.ViewModel
                             {
                                 NLogHelper.LogInfo(LogModuleType.Program, $"播放规则：IsSupportPageDuration从 {oldValue} 变为 {value}，页面 {SelectedSceneListItem.Page?.Name} (UUID: {SelectedSceneListItem.Uuid}) 规则已转换: {currentRule} -> {newRule}");
                                 SelectedSceneListItem.Rules = newRule;
-                                SaveData();
+                                SaveData(atOnce: true);
                             }
                         }
                     }
@@ -563,7 +563,7 @@ namespace Brireria.UI.Program.ViewModel
                             continue;
                         }
 
-                        if (mediaType != MediaTypeEnum.PICTURE && mediaType != MediaTypeEnum.VIDEO && mediaType != MediaTypeEnum.HTML)
+                        if (mediaType != MediaTypeEnum.Image && mediaType != MediaTypeEnum.Video && mediaType != MediaTypeEnum.H5)
                         {
                             continue;
                         }
@@ -691,11 +691,11 @@ namespace Brireria.UI.Program.ViewModel
             var task = NormalSingleton<ProgramImportFromDeviceTaskManager>.Instance.FindTask(PlayListModel?.Uuid);
             // A task that already completed is consumed here. It is removed from the manager,
             // success is shown, and it is not kept as ImportTask.
-            if (task != null && task.Status == ProgramImportFromDeviceTaskStatus.ImportSuccess)
+            if (task != null && task.Status == ProgramImportFromDeviceTaskStatus.Completed)
             {
                 ImportTask = null;
                 NormalSingleton<ProgramImportFromDeviceTaskManager>.Instance.RemoveTask(task);
-                ResultBox.Instance.ShowResult(string.Format(ResourceDictionaryManager.GetResource("Program_Import_Success"), PlayListModel?.Name ?? ""), ResultType.Success);
+                ResultBox.Instance.ShowResult(string.Format(ResourceDictionaryManager.GetResource("Program_Import_Success"), PlayListModel?.Name ?? ""));
                 Importing = false;
                 return;
             }
@@ -708,15 +708,15 @@ namespace Brireria.UI.Program.ViewModel
                 NormalSingleton<ProgramImportFromDeviceTaskManager>.Instance.AddTaskEventHandler(task.TaskId, OnTaskChangedHandler);
             }
             // Importing is true only while the found task has not completed.
-            Importing = task != null && task.Status != ProgramImportFromDeviceTaskStatus.ImportSuccess;
+            Importing = task != null && task.Status != ProgramImportFromDeviceTaskStatus.Completed;
         }
         private void OnTaskChangedHandler(object sender, ProgramImportFromDeviceTask e)
         {
-            if (e.Status == ProgramImportFromDeviceTaskStatus.ImportSuccess)
+            if (e.Status == ProgramImportFromDeviceTaskStatus.Completed)
             {
                 ImportTask = null;
                 NormalSingleton<ProgramImportFromDeviceTaskManager>.Instance.RemoveTask(e);
-                ResultBox.Instance.ShowResult(string.Format(ResourceDictionaryManager.GetResource("Program_Import_Success"), PlayListModel?.Name ?? ""), ResultType.Success);
+                ResultBox.Instance.ShowResult(string.Format(ResourceDictionaryManager.GetResource("Program_Import_Success"), PlayListModel?.Name ?? ""));
                 Importing = false;
                 // Reloads only when the completed task belongs to the program on screen, and it
                 // reloads from the first page.
@@ -725,7 +725,7 @@ namespace Brireria.UI.Program.ViewModel
                     LoadParams(PlayListModel, 0, null, InitQtAction);
                 }
             }
-            else if (e.Status == ProgramImportFromDeviceTaskStatus.ImportFailed)
+            else if (e.Status == ProgramImportFromDeviceTaskStatus.Fail)
             {
                 // The failed task is kept, and ImportFailMessage is raised again so bindings
                 // re-read it.

@@ -33,6 +33,9 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using Brireria.Base.Utils.Serialization;
+using Brireria.Base.ComBLL.File;
+using Brireria.Base.Const;
 
 namespace Brireria.UI.Program.ViewModel
 {
@@ -139,13 +142,15 @@ namespace Brireria.UI.Program.ViewModel
             vm.GetDeviceModelAction = () => DeviceModel;
 
             // Runs before a page switch. It raises the flag, then bumps the sequence so any load
-            // already in flight compares as stale. It always lets the switch go ahead.
+            // already in flight compares as stale. It cancels pending file loads and always lets
+            // the switch go ahead.
             vm.BeforePageChangeAsync = async (pageInfo, ct) =>
             {
                 _programSwitchLoadInProgress = true;
                 Interlocked.Increment(ref _programLoadSequence);
-                // Yields so the caller resumes before the switch goes on.
+                // Yields so the caller resumes before the file loads are cancelled.
                 await Task.Yield();
+                await ProgramBll.Instance.CancelAllLoadingFilesAsync();
                 return true;
             };
 
@@ -155,17 +160,68 @@ namespace Brireria.UI.Program.ViewModel
                 ExportImageList = null;
             };
 
-            //设置当前节目的设备关联（仅更新本地数据库）
-            vm.UpdateDeviceRelatedProgramsAction = (sn, playListUuid) => global::BLL.Program.PlayListService.Instance.UpdateDeviceRelatedProgram(sn, playListUuid);
+            vm.OnPageAddedAction = (sceneUuid, index) =>
+            {
+                // Keeps the load controller's per-page entries in step with the page list before
+                // the index colors are redone.
+                LoadController.Instance.AddNullMulityLoadFile(IndexFrom.PlayList, PlayListModel.Uuid, sceneUuid, index);
+                UpdatePageIndexColorAsync();
+            };
+
+            vm.OnPageDeletedAction = (sceneUuid) =>
+            {
+                // The removed entry is discarded. Only the index colors are refreshed.
+                LoadController.Instance.RemoveMulityLoadFile(IndexFrom.PlayList, PlayListModel.Uuid, sceneUuid, out _);
+                UpdatePageIndexColorAsync();
+            };
+
+            vm.OnPageCopiedAction = (pageUuid) =>
+            {
+                LoadController.Instance.AddMulityLoadFile(IndexFrom.PlayList, PlayListModel.Uuid, pageUuid);
+                UpdatePageIndexColorAsync();
+            };
+
+            //设置当前节目的设备关联使用了什么类型的节目 
+            vm.UpdateDeviceRelatedProgramsAction = (oldType, newType) => UpdateDeviceRelatedProgramsType(oldType, newType);
 
             vm.OnPageOrderChangedAction = () =>
             {
-                // Page order changed, so the cached export list no longer matches.
+                // Page order changed, so the cached export list and the index colors no longer
+                // match.
                 ExportImageList = null;
+                UpdatePageIndexColorAsync();
             };
 
             // 插件修改了播放列表时同步回当前 ViewModel，避免 SaveData() 保存旧数据
             vm.OnPlayListModelUpdatedAction = (updatedModel) => PlayListModel = updatedModel;
+        }
+
+        /// <summary>
+        /// 页增删、复制或调序后，按页列表的当前顺序重排页序号（页标号的显示），在 UI 线程上执行
+        /// </summary>
+        private Task UpdatePageIndexColorAsync()
+        {
+            var pages = WidContainerSettingControlViewModel?.CurrentPages;
+            if (pages == null)
+            {
+                return Task.CompletedTask;
+            }
+
+            return Brireria.Base.Threading.UiDispatcherProvider.InvokeAsync(() =>
+            {
+                for (int i = 0; i < pages.Count; i++)
+                {
+                    pages[i].SerialNumber = i + 1;
+                }
+            });
+        }
+
+        /// <summary>
+        /// 页改动后更新设备的关联节目（仅写本地数据库）：sn 为当前设备，playListUuid 为当前节目
+        /// </summary>
+        private void UpdateDeviceRelatedProgramsType(string sn, string playListUuid)
+        {
+            global::BLL.Program.PlayListService.Instance.UpdateDeviceRelatedProgram(sn, playListUuid);
         }
 
         /// <summary>
@@ -506,7 +562,7 @@ namespace Brireria.UI.Program.ViewModel
             AddLayoutBorderAction?.Invoke(model, true);
             // The whole list is rewritten to the file after each add, so the file always mirrors
             // the collection.
-            File.WriteAllText(Config.CommonFolderHelper.LayoutBorderPath, iJsonConvert.SerializeObject(CustomLayoutBorders, Formatting.Indented));
+            File.WriteAllText(Config.CommonFolderHelper.LayoutBorderPath, iJsonConvert.SerializeObject(CustomLayoutBorders, JsonSerMode.Indented));
         }
 
         /// <summary>
@@ -594,7 +650,7 @@ namespace Brireria.UI.Program.ViewModel
                 return;
 
             AddLayoutBorderAction?.Invoke(deleteitem, false);
-            File.WriteAllText(Config.CommonFolderHelper.LayoutBorderPath, iJsonConvert.SerializeObject(CustomLayoutBorders, Formatting.Indented));
+            File.WriteAllText(Config.CommonFolderHelper.LayoutBorderPath, iJsonConvert.SerializeObject(CustomLayoutBorders, JsonSerMode.Indented));
         }
 
         /// <summary>

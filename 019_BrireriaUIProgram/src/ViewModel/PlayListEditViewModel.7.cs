@@ -62,9 +62,9 @@ namespace Brireria.UI.Program.ViewModel
                         RaisePropertyChanged(nameof(SelectedSceneListItem));
 
                         // 通知总时长变化
-                        PlayListModel?.RaisePropertyChanged(nameof(PlayListData.TotalDuration));
+                        PlayListModel?.NotifyTotalDurationChanged();
                         AiBeautifyDurationChanged?.Invoke(this, EventArgs.Empty);
-                        NLogHelper.LogInfo(LogModuleType.Program, $"播放时长：用户手动修改Duration完成 - 页面: {pageName} (UUID: {pageUuid}), Duration已保存: {currentDuration}ms");
+                        NLogHelper.LogInfo(LogModuleType.播放节目, $"播放时长：用户手动修改Duration完成 - 页面: {pageName} (UUID: {pageUuid}), Duration已保存: {currentDuration}ms");
                     }
                     finally
                     {
@@ -88,7 +88,7 @@ namespace Brireria.UI.Program.ViewModel
                     }
 
                     var repeatCount = SelectedSceneListItem.RepeatCount;
-                    NLogHelper.LogDebug(LogModuleType.Program, $"播放时长：页面次数变更 - 页面 {SelectedSceneListItem.Page?.Name} (UUID: {SelectedSceneListItem.Uuid}) 页面次数已修改为: {repeatCount}，保持 CalculatedDuration 不变（不重新计算）");
+                    NLogHelper.LogDebug(LogModuleType.播放节目, $"播放时长：页面次数变更 - 页面 {SelectedSceneListItem.Page?.Name} (UUID: {SelectedSceneListItem.Uuid}) 页面次数已修改为: {repeatCount}，保持 CalculatedDuration 不变（不重新计算）");
 
                     // RepeatCount is only saved. CalculatedDuration is left as it is, and the
                     // total is refreshed after the flag is cleared.
@@ -104,7 +104,7 @@ namespace Brireria.UI.Program.ViewModel
                         _isRepeatCountChanging = false;
                     }
 
-                    PlayListModel?.RaisePropertyChanged(nameof(PlayListData.TotalDuration));
+                    PlayListModel?.NotifyTotalDurationChanged();
                     return;
                 }
 
@@ -127,7 +127,7 @@ namespace Brireria.UI.Program.ViewModel
                         var convertedRule = Brireria.Core.Program.Utils.ConvertRuleForDevice(currentRule, IsSupportPageDuration);
                         if (convertedRule != currentRule)
                         {
-                            NLogHelper.LogDebug(LogModuleType.Program, $"播放规则：用户选择按时长播放，根据IsSupportPageDuration({IsSupportPageDuration})转换规则: {currentRule} -> {convertedRule}");
+                            NLogHelper.LogDebug(LogModuleType.播放节目, $"播放规则：用户选择按时长播放，根据IsSupportPageDuration({IsSupportPageDuration})转换规则: {currentRule} -> {convertedRule}");
                             currentRule = convertedRule;
                             SelectedSceneListItem.Rules = convertedRule;
                         }
@@ -139,14 +139,14 @@ namespace Brireria.UI.Program.ViewModel
                     _isRulesChanging = true;
                     try
                     {
-                        NLogHelper.LogDebug(LogModuleType.Program, $"播放时长：保存前检查 - SelectedSceneListItem.Rules = {SelectedSceneListItem.Rules}");
+                        NLogHelper.LogDebug(LogModuleType.播放节目, $"播放时长：保存前检查 - SelectedSceneListItem.Rules = {SelectedSceneListItem.Rules}");
                         SaveData();
-                        NLogHelper.LogDebug(LogModuleType.Program, $"播放时长：保存后检查 - SelectedSceneListItem.Rules = {SelectedSceneListItem.Rules}");
+                        NLogHelper.LogDebug(LogModuleType.播放节目, $"播放时长：保存后检查 - SelectedSceneListItem.Rules = {SelectedSceneListItem.Rules}");
                         
                         // 检查保存后的Rules是否被意外改变
                         if (SelectedSceneListItem.Rules != currentRule && !string.IsNullOrEmpty(currentRule))
                         {
-                            NLogHelper.LogWarn(LogModuleType.Program, $"播放时长：检测到 Rules 被错误覆盖，从 {SelectedSceneListItem.Rules} 恢复为 {currentRule}");
+                            NLogHelper.LogWarn(LogModuleType.播放节目, $"播放时长：检测到 Rules 被错误覆盖，从 {SelectedSceneListItem.Rules} 恢复为 {currentRule}");
                             SelectedSceneListItem.Rules = currentRule;
                         }
                     }
@@ -155,14 +155,14 @@ namespace Brireria.UI.Program.ViewModel
                         // The flag is cleared even if SaveData throws.
                         _isRulesChanging = false;
                     }
-                    PlayListModel?.RaisePropertyChanged(nameof(PlayListData.TotalDuration));
+                    PlayListModel?.NotifyTotalDurationChanged();
                 }
             }
             catch (Exception exception)
             {
                 // Exceptions are logged and not rethrown, so a failure here never reaches the code
                 // that set the property.
-                NLogHelper.LogError(LogModuleType.Program, nameof(SelectedSceneListItemPropertyChanged), exception);
+                NLogHelper.LogError(LogModuleType.播放节目, nameof(SelectedSceneListItemPropertyChanged), exception);
             }
         }
 
@@ -192,7 +192,7 @@ namespace Brireria.UI.Program.ViewModel
         private void SetJtTextDuration(WidgetData widget, WidgetPreviewBase widgetPreviewBase, long duration)
         {
             // When an rich text has sound and the type is JtProgram, the text is played twice. (JTTV-5188)
-            if (widget.Type == MediaTypeEnum.ARCH_TEXT.ToString())
+            if (widget.Type == MediaTypeEnum.RICHTEXT.ToString())
             {
                 var jObject = widget.GetMetadata<RichTextInfo>();
                 if (jObject is not null && jObject.Content.AudioAttribute != null && jObject.Content.AudioAttribute.Enable)
@@ -212,8 +212,8 @@ namespace Brireria.UI.Program.ViewModel
             var previewPath = "normal";
             var widgetCount = scData?.Page?.WidgetContainers?.Count ?? 0;
             var uuidText = scData?.Uuid.ToString() ?? "-";
-            NLogHelper.LogInfo(LogModuleType.PerfTiming, $"[PerfTiming] PlayListEditVM InitSceneDataImpl begin uuid={uuidText} addPreview={addPreview} widgetCount={widgetCount}");
-            NLogHelper.LogInfo(LogModuleType.Program, $"切换场景InitSceneDataImpl {scData?.Uuid} - {scData?.Page?.Name}");
+            NLogHelper.LogInfo(LogModuleType.性能打点, $"[PerfTiming] PlayListEditVM InitSceneDataImpl begin uuid={uuidText} addPreview={addPreview} widgetCount={widgetCount}");
+            NLogHelper.LogInfo(LogModuleType.播放节目, $"切换场景InitSceneDataImpl {scData?.Uuid} - {scData?.Page?.Name}");
             SelectedSceneListItem = scData;
             if (SelectedSceneListItem != null)
             {
@@ -227,7 +227,7 @@ namespace Brireria.UI.Program.ViewModel
                 {
                     addPreview = false;
                     previewPath = "aiReadySkipWidgetPreview";
-                    NLogHelper.LogInfo(LogModuleType.PerfTiming,
+                    NLogHelper.LogInfo(LogModuleType.性能打点,
                         $"【AiBeautify】InitSceneData skip widget preview (Ready page) uuid={uuidText}");
                 }
 
@@ -237,7 +237,7 @@ namespace Brireria.UI.Program.ViewModel
                      !Brireria.Core.Program.Utils.IsDurationRule(SelectedSceneListItem.Rules)))
                 {
                     var defaultRule = "TIMES";
-                    NLogHelper.LogInfo(LogModuleType.Program, $"播放规则：页面 {SelectedSceneListItem.Page?.Name} (UUID: {SelectedSceneListItem.Uuid}) Rules 为空或无效，设置默认值: {defaultRule}");
+                    NLogHelper.LogInfo(LogModuleType.播放节目, $"播放规则：页面 {SelectedSceneListItem.Page?.Name} (UUID: {SelectedSceneListItem.Uuid}) Rules 为空或无效，设置默认值: {defaultRule}");
                     SelectedSceneListItem.Rules = defaultRule;
                 }
             }
@@ -253,7 +253,7 @@ namespace Brireria.UI.Program.ViewModel
             {
                 ProgramRealTimeCheck();
                 previewPath = "scDataNull";
-                NLogHelper.LogInfo(LogModuleType.PerfTiming,
+                NLogHelper.LogInfo(LogModuleType.性能打点,
                     $"[PerfTiming] PlayListEditVM InitSceneDataImpl end branch={previewPath} uuid={uuidText} addPreview={addPreview} widgetCount={widgetCount}");
                 return;
             }
@@ -271,7 +271,7 @@ namespace Brireria.UI.Program.ViewModel
                 }
                 catch (IOException e)
                 {
-                    NLogHelper.LogError(LogModuleType.ImportExport, "初始化节目失败!", e);
+                    NLogHelper.LogError(LogModuleType.文件导入, "初始化节目失败!", e);
                 }
             }
 
@@ -303,7 +303,7 @@ namespace Brireria.UI.Program.ViewModel
                 SelectedWidgetItem = containerSelected?.Contents.Widgets.FirstOrDefault();
                 ProgramRealTimeCheck();
                 previewPath = "emptyOrDefaultFirstWidget";
-                NLogHelper.LogInfo(LogModuleType.PerfTiming,
+                NLogHelper.LogInfo(LogModuleType.性能打点,
                     $"[PerfTiming] PlayListEditVM InitSceneDataImpl end branch={previewPath} uuid={uuidText} addPreview={addPreview} widgetCount={widgetCount}");
                 return;
             }
@@ -312,7 +312,7 @@ namespace Brireria.UI.Program.ViewModel
             SelectedWidgetItem = containerSelected?.Contents?.Widgets?.FirstOrDefault();
             ProgramRealTimeCheck();
             previewPath = "normal";
-            NLogHelper.LogInfo(LogModuleType.PerfTiming,
+            NLogHelper.LogInfo(LogModuleType.性能打点,
                 $"[PerfTiming] PlayListEditVM InitSceneDataImpl end branch={previewPath} uuid={uuidText} addPreview={addPreview} widgetCount={widgetCount}");
 
         }
@@ -367,7 +367,7 @@ namespace Brireria.UI.Program.ViewModel
                 {
                     foreach (LayoutBorder layoutBorder in selectedLayout.LayoutBorders)
                     {
-                        AddWidgetConToEditArea(SelectedSceneListItem!, MediaTypeEnum.WidgetContainer, border: layoutBorder);
+                        AddWidgetConToEditArea(SelectedSceneListItem!, MediaTypeEnum.DEFAULT, useLayout: layoutBorder);
                     }
                 }
                 SetFirstConSelected();
@@ -442,7 +442,7 @@ namespace Brireria.UI.Program.ViewModel
         /// <returns>是否替换分辨率</returns>
         private static bool ShowReplaceLayoutDialog()
         {
-            var dialog = new Brireria.UI.Common.View.DialogWindow(true);
+            var dialog = new Brireria.UI.Common.View.DialogWindow(needTiming: true);
             // The result stays true unless CancelCallback runs. If the DataContext is not a
             // DialogBoxViewModel, no dialog is shown and the layout is replaced.
             var replace = true;
@@ -514,7 +514,7 @@ namespace Brireria.UI.Program.ViewModel
                         var pageName = SelectedSceneListItem?.Page?.Name ?? "未知页面";
                         var pageUuid = SelectedSceneListItem?.Uuid ?? Guid.Empty;
                         var currentDuration = SelectedSceneListItem?.Duration;
-                        NLogHelper.LogInfo(LogModuleType.Program, $"播放时长：选中第一个窗口 - 页面: {pageName} (UUID: {pageUuid}), 当前Duration: {currentDuration}ms");
+                        NLogHelper.LogInfo(LogModuleType.播放节目, $"播放时长：选中第一个窗口 - 页面: {pageName} (UUID: {pageUuid}), 当前Duration: {currentDuration}ms");
                         // 用 CalcOnly 而非 Recalculate：本次只是缓存 CalculatedDuration 供 total 累加/绑定 RefreshDuration 用，不改动 Duration/Rules。
                         // 原 Recalculate 会按规则覆盖 Duration/Rules，打开节目时广告类被压成 10min（Duration 被压成 60 片 × 10s）。
                         Brireria.Core.Program.Utils.RecalculatePageDurationCalcOnly(SelectedSceneListItem, ProgramType.IsJtProgram());

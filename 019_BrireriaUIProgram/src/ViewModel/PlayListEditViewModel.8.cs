@@ -57,6 +57,12 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayLis
     /// With layout null, border supplies the position as percentages of the program size. A zOrder
     /// of -1 puts the new container above all others.
     /// </summary>
+    /// <summary>Adds a window laid out by the given layout border.</summary>
+    private void AddWidgetConToEditArea(SceneData sceneData, MediaTypeEnum obj, LayoutBorder useLayout)
+    {
+        AddWidgetConToEditArea(sceneData, obj, border: useLayout);
+    }
+
     private void AddWidgetConToEditArea(SceneData sceneData, MediaTypeEnum obj, Layout layout = null,
         int zOrder = -1, bool addPreview = true, LayoutBorder border = null)
     {
@@ -325,6 +331,15 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayLis
         this.AiResize.OnCanvasEdited(true);
     }
 
+    /// <summary>
+    /// Adds the preview of a widget loaded with its page: the renderer has not made the control yet,
+    /// so it is created, and it is not selected.
+    /// </summary>
+    private void AddWidgetPreview(nint containerId, WidgetData widget, bool? isLoad)
+    {
+        AddWidgetPreview(containerId, widget, isSelect: false, isCreate: true);
+    }
+
     private void AddWidgetPreview(nint containerId, WidgetData widget, bool isSelect = false, bool isCreate = true)
     {
         qt.WidgetPreviewBase? widgetPreview = null;
@@ -336,19 +351,19 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayLis
             case MediaTypeEnum.PICTURE:
                 widgetPreview = new qt.widgets.PictureWidgetPreview(containerId, widget, isCreate);
                 break;
-            case MediaTypeEnum.VIDEO:
+            case MediaTypeEnum.VIDEOM:
                 widgetPreview = new qt.widgets.VideoThumbWidgetPreview(containerId, widget, isCreate);
                 break;
             case MediaTypeEnum.GIF:
                 widgetPreview = new qt.widgets.GifWidgetPreview(containerId, widget, isCreate);
                 break;
-            case MediaTypeEnum.RT_MEDIA:
+            case MediaTypeEnum.WIDGET_REALTIME:
                 widgetPreview = new qt.widgets.RealTimeWidgetPreview(containerId, widget, isCreate);
                 break;
-            case MediaTypeEnum.SIMPLE_WEATHER:
+            case MediaTypeEnum.WIDGET_SIMPLEWEATHER:
                 widgetPreview = new qt.widgets.SimpleWeatherWidgetPreview(containerId, widget, isCreate);
                 break;
-            case MediaTypeEnum.ARCH_TEXT:
+            case MediaTypeEnum.TEXT:
                 // Text widgets in a JT program get their own preview type.
                 if(IsJtProgram)
                 {
@@ -359,25 +374,25 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayLis
                     widgetPreview = new qt.widgets.TextWidgetPreview(containerId, widget, isCreate);
                 }
                 break;
-            case MediaTypeEnum.OfficeControl:
+            case MediaTypeEnum.DOCUMENT:
                 widgetPreview = new qt.widgets.DocumentWidgetPreview(containerId, widget, isCreate);
                 break;
-            case MediaTypeEnum.COLORFUL_TEXT:
+            case MediaTypeEnum.WIDGET_COLOR_TEXT:
                 widgetPreview = new qt.widgets.ColorTextWidgetPreview(containerId, widget, isCreate);
                 break;
             case MediaTypeEnum.HTML:
                 widgetPreview = new qt.widgets.HtmlWidgetPreview(containerId, widget, isCreate);
                 break;
-            case MediaTypeEnum.HDMI:
+            case MediaTypeEnum.SCREENSHOT:
                 widgetPreview = new qt.widgets.HdmiWidgetPreview(containerId, widget, isCreate);
                 break;
-            case MediaTypeEnum.STREAM_MEDIA:
+            case MediaTypeEnum.SOURCE:
                 widgetPreview = new qt.widgets.StreamMediaWidgetPreview(containerId, widget, isCreate);
                 break;
-            case MediaTypeEnum.SIMPLE_RSS:
+            case MediaTypeEnum.WIDGET_RSS:
                 widgetPreview = new qt.widgets.RssWidgetPreview(containerId, widget, isCreate);
                 break;
-            case MediaTypeEnum.COUNT_DOWNER:
+            case MediaTypeEnum.WIDGET_COUNTDOWN:
                 widgetPreview = new qt.widgets.CountdownWidgetPreview(containerId, widget, isCreate);
                 break;
             case MediaTypeEnum.TABLE:
@@ -386,13 +401,13 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayLis
             case MediaTypeEnum.DATABASE:
                 widgetPreview = new qt.widgets.DataBaseWidgetPreview(containerId, widget, isCreate);
                 break;
-            case MediaTypeEnum.ANALOG_CLOCK:
+            case MediaTypeEnum.CLOCK:
                 widgetPreview = new qt.widgets.AnalogClockWidgetPreview(containerId, widget, isCreate);
                 break;
             case MediaTypeEnum.DIGITAL_CLOCK:
                 widgetPreview = new qt.widgets.DigitalClockWidgetPreview(containerId, widget, isCreate);
                 break;
-            case MediaTypeEnum.COUNT_TIMER:
+            case MediaTypeEnum.TIMERMEDIA:
                 widgetPreview = new qt.widgets.TimerMediaWidgetPreview(containerId, widget, isCreate);
                 break;
         }

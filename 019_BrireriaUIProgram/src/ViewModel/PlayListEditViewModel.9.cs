@@ -149,7 +149,7 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel,
                 // second preview for the same uuid.
                 if (widgetPreview == null)
                 {
-                    AddWidgetPreview(containerPreview.GetId(), widgetData);
+                    AddWidgetPreview(containerPreview.GetId(), widgetData, isLoad: true);
                 }
                 else
                 {
@@ -496,6 +496,12 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel,
         /// 保存节目数据
         /// </summary>
         /// <param name="checkCurrentPage">是否检查并保存当前页面数据。设为true时，会将containerSelected同步到SelectedSceneListItem并保存场景数据</param>
+        /// <summary>Saves now (saving is never deferred), with the defaults of the method below.</summary>
+        public void SaveData(bool? atOnce)
+        {
+            SaveData();
+        }
+
         public void SaveData(bool checkCurrentPage = true, bool recalculatePageDuration = false)
         {
             SaveDataCore(checkCurrentPage, recalculatePageDuration);
@@ -599,7 +605,7 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel,
 
                     // The program total is raised after the page is recalculated, so it reflects
                     // the new page duration.
-                    PlayListModel?.RaisePropertyChanged(nameof(PlayListData.TotalDuration));
+                    PlayListModel?.NotifyTotalDurationChanged();
 
                     var newDurationAfter = SelectedSceneListItem?.Duration;
                     var newCalculatedDurationAfter = SelectedSceneListItem?.CalculatedDuration;

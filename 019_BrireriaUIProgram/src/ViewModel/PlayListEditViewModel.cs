@@ -95,6 +95,14 @@ namespace Brireria.UI.Program.ViewModel
         protected DeviceModel DeviceModel => _deviceModel;
         private DeviceModel _deviceModel;
 
+        // 节目管理点位按节目类型取节目ID：编辑器里打开的总是当前节目，无论它属于哪类节目。
+        private PlayListData UserPlayList => PlayListModel;
+        private PlayListData DefaultPlayList => PlayListModel;
+        private PlayListData ConstMonitorPlayList => PlayListModel;
+        private PlayListData ConstVideoPlayList => PlayListModel;
+        private PlayListData ConstEnvPlayList => PlayListModel;
+        private PlayListData ConstLineItemPlayList => PlayListModel;
+
         /// <summary>
         /// 记录操作点位：节目管理
         /// </summary>
@@ -121,8 +129,18 @@ namespace Brireria.UI.Program.ViewModel
                 // 设置终端类型（使用转换方法）
                 properties.TerminalType = terminalType;
 
-                // 设置节目ID：使用当前节目的节目ID
-                properties.ProgramId = PlayListModel?.Uuid ?? string.Empty;
+                // 设置节目ID：使用当前节目类型的节目ID
+                properties.ProgramId = this.ProgramType switch
+                {
+                    ProgramType.UserLocal => UserPlayList.Uuid,
+                    ProgramType.SystemDefault => DefaultPlayList.Uuid,
+                    ProgramType.SystemMonitor => ConstMonitorPlayList.Uuid,
+                    ProgramType.SystemVideo => ConstVideoPlayList.Uuid,
+                    ProgramType.SystemEnv => ConstEnvPlayList.Uuid,
+                    ProgramType.SystemLineItem => ConstLineItemPlayList.Uuid,
+                    ProgramType.ThirdParty => UserPlayList.Uuid,
+                    _ => string.Empty
+                };
 
                 // 设置节目名称
                 properties.ProgramName = programName;
@@ -735,7 +753,7 @@ namespace Brireria.UI.Program.ViewModel
             // playlist uuid or a selected page. Width and height are raised to at least 1, so a
             // width of 0 is passed as 1.
             return _aiBeautifyEntry ??= new AiBeautifyEntry(
-                getScene: () => SelectedSceneListItem,
+                getCurrentScene: () => SelectedSceneListItem,
                 getContext: () =>
                 {
                     var playListUuid = playListModel?.Uuid;
@@ -748,20 +766,20 @@ namespace Brireria.UI.Program.ViewModel
                         (int)Math.Max(1, playListModel.Width),
                         (int)Math.Max(1, playListModel.Height));
                 },
-                deleteWidgetById: DeleteWidgetForAiBeautify,
-                deleteEmptyContainers: DeleteEmptyContainersForAiBeautify,
-                saveData: () => SaveData(),
-                refreshCapsule: RefreshAiCapsuleMode,
-                ensureOverlayMounted: () => AiOverlayMountRequested?.Invoke(),
-                overlay: AiOverlayState,
+                deleteWidgetByUuid: DeleteWidgetForAiBeautify,
+                reanchorContainers: DeleteEmptyContainersForAiBeautify,
+                saveCanvas: () => SaveData(),
+                updateCapsuleMode: RefreshAiCapsuleMode,
+                mountOverlay: () => AiOverlayMountRequested?.Invoke(),
+                overlayState: AiOverlayState,
                 setOverlayBusy: SetAiOverlayBusy,
-                hideOverlay: () => EndOverlay(AiOverlayOwner.Beautify),
-                onReady: (progress, cancellationToken) =>
+                endOverlay: () => EndOverlay(AiOverlayOwner.Beautify),
+                ensureAiBeautifyReadyAsync: (progress, cancellationToken) =>
                     AiBeautifyReadyAsync?.Invoke(progress, cancellationToken) ?? Task.CompletedTask,
-                tryBeginBeautifyOverlay: () => TryBeginOverlay(AiOverlayOwner.Beautify),
+                beginOverlayBeautify: () => TryBeginOverlay(AiOverlayOwner.Beautify),
                 hideOverlayVisual: HideOverlayVisual,
-                onBeforeSubmit: AiResize.OnBeautifyStarted,
-                preemptBeautifyOverlay: () => PreemptOverlay(AiOverlayOwner.Beautify));
+                captureCardStartRect: AiResize.OnBeautifyStarted,
+                preemptOverlayIfOwner: () => PreemptOverlay(AiOverlayOwner.Beautify));
         }
 
         private void SyncAiBeautifyOverlayToCurrentPage()

@@ -33,6 +33,7 @@ namespace Brireria.Core.ProgramImport.Model
         /// 任务被中断。
         /// </summary>
         TaskInterrupt = 6,
+        AppForceExit = TaskInterrupt,
         /// <summary>
         /// 其他失败。
         /// </summary>
@@ -48,6 +49,8 @@ namespace Brireria.Core.ProgramImport.Model
         /// assigned reads as success; a task shows as waiting only once Wait is set explicitly.
         /// </summary>
         ImportSuccess = 0,
+        Success = ImportSuccess,
+        Completed = ImportSuccess,
         /// <summary>
         /// 等待导入。
         /// </summary>
@@ -60,6 +63,8 @@ namespace Brireria.Core.ProgramImport.Model
         /// 该任务导入时失败。
         /// </summary>
         ImportFailed = 3,
+        Fail = ImportFailed,
+        Failure = ImportFailed,
         /// <summary>
         /// 该任务被取消
         /// </summary>

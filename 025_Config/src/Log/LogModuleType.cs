@@ -147,6 +147,11 @@ namespace Brireria.Base.Log
         Editor,
         Page,
         Terminal,
-        Tip
+        Tip,
+
+        // 节目编辑的中文模块名（播放节目、性能打点、文件导入）
+        播放节目,
+        性能打点,
+        文件导入
     }
 }

@@ -55,6 +55,7 @@ namespace Brireria.Base.Log
 
         public static void LogInfo(string msg, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0) => Write(LogLevel.Info, LogModuleType.Default, msg, null, memberName, sourceLineNumber);
         public static void LogInfo(string msg, Exception ex) => Write(LogLevel.Info, LogModuleType.Default, msg, ex, "", 0);
+        public static void LogInfo(string msg, LogModuleType moduleType, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0) => Write(LogLevel.Info, moduleType, msg, null, memberName, sourceLineNumber);
         public static void LogInfo(LogModuleType module, string msg, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0) => Write(LogLevel.Info, module, msg, null, memberName, sourceLineNumber);
         public static void LogInfo(LogModuleType module, string msg, Exception ex) => Write(LogLevel.Info, module, msg, ex, "", 0);
         public static void LogInfo(LogModuleType module, string msg, Exception ex, string memberName, string sourceFilePath = "", int sourceLineNumber = 0) => Write(LogLevel.Info, module, msg, ex, memberName, sourceLineNumber);
@@ -67,7 +68,9 @@ namespace Brireria.Base.Log
 
 
         public static void LogError(string msg, Exception ex = null, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0) => Write(LogLevel.Error, LogModuleType.Default, msg, ex, memberName, sourceLineNumber);
-        public static void LogError(LogModuleType module, string msg, Exception ex = null, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0) => Write(LogLevel.Error, module, msg, ex, memberName, sourceLineNumber);
+        public static void LogError(string msg, LogModuleType moduleType, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0) => Write(LogLevel.Error, moduleType, msg, null, memberName, sourceLineNumber);
+        /// <summary>exceptionMessage, when given, is appended to the message (for callers that hold only the text).</summary>
+        public static void LogError(LogModuleType module, string msg, Exception ex = null, [CallerMemberName] string memberName = "", [CallerFilePath] string sourceFilePath = "", [CallerLineNumber] int sourceLineNumber = 0, string exceptionMessage = null) => Write(LogLevel.Error, module, exceptionMessage == null ? msg : msg + " " + exceptionMessage, ex, memberName, sourceLineNumber);
 
         private static void Write(LogLevel level, LogModuleType module, string msg, Exception ex, string memberName, int sourceLineNumber)
         {

@@ -1,5 +1,6 @@
 using Brireria.Base.Utils.Helper;
 using Brireria.Core.Program.Model.Data;
+using Brireria.Core.Program.Models.Enums;
 using Brireria.Core.Program.Models.JsonModel;
 using Brireria.Core.Program.Models.JsonModel.RichText;
 using Newtonsoft.Json.Linq;
@@ -21,6 +22,20 @@ namespace Program.Tests.Core
 
             Assert.Equal(80, (int)saved["Volume"]);
             Assert.True((bool)saved["loop"]);
+        }
+
+        [Fact]
+        public void WidgetTypesKeepTheirStoredNameUnderTheOtherNamesCallersUse()
+        {
+            // The widget type is stored as the member's name; the other names share the value.
+            foreach (var name in new[] { "PICTURE", "VIDEO", "GIF", "HTML", "RICH_TEXT", "ARCH_TEXT", "ANALOG_CLOCK",
+                         "SIMPLE_RSS", "SIMPLE_WEATHER", "STREAM_VIDEO", "PICTURE_GROUP", "RT_MEDIA", "COLORFUL_TEXT",
+                         "COUNT_TIMER", "AUDIO", "STREAM_MEDIA", "HDMI", "COUNT_DOWNER", "WidgetContainer", "OfficeControl",
+                         "TABLE", "DATABASE", "None" })
+            {
+                Assert.Equal(name, Enum.Parse<MediaTypeEnum>(name).ToString());
+            }
+            Assert.Equal("ARCH_TEXT", MediaTypeEnum.Rich.ToString());
         }
 
         [Fact]

@@ -238,8 +238,8 @@ namespace Brireria.UI.Toolsmenu.SshShell.Services
             MessageCenter.Instance.Subscribe(
                 "SelectDeviceTreeItem",
                 OnSelectDeviceTreeItemChanged,
-                deliverOnSubscriberThread: true,
-                priority: System.Windows.Threading.DispatcherPriority.ContextIdle,
+                sync: true,
+                dispatcherPriority: System.Windows.Threading.DispatcherPriority.ContextIdle,
                 dispatchMode: MessageDispatchMode.Dispatcher);
             _selectionSubscribed = true;
         }
@@ -440,8 +440,8 @@ namespace Brireria.UI.Toolsmenu.SshShell.Services
             MessageCenter.Instance.Subscribe(
                 _currentDeviceStatusSubscriptionKey,
                 OnCurrentDeviceStatusChanged,
-                deliverOnSubscriberThread: false,
-                priority: System.Windows.Threading.DispatcherPriority.DataBind,
+                sync: false,
+                dispatcherPriority: System.Windows.Threading.DispatcherPriority.DataBind,
                 dispatchMode: MessageDispatchMode.Dispatcher);
         }
 

@@ -310,7 +310,7 @@ namespace brireria.Core.Device.Control.Auth
 			string req = $"/terminal/core/v1/version/userinfo/modify";
 			GatewayProtocol.Instance.PutAsync(callback, this.DeviceModel,
 					req,
-					content: screenInfo);
+					body: screenInfo);
 		}
 
 		public void ChangePwd(GatewayProtocolCallBack<object> callBack, ChangePwdReqData reqData)

@@ -24,7 +24,7 @@ public abstract class JtBaseRepository : BaseRepository
         return result != null && result.IsSuccess && recvData.TrafficData != null && recvData.TrafficData.Length > lenth;
     }
 
-    protected static void SetResultInvoke<T>(ResultData<JTData> result, Action<ResultData<T>>? onResult, T? res = default)
+    protected static void SetResultInvoke<T>(ResultData<JTData> result, Action<ResultData<T>>? onResult, T? res)
     {
         // Code, Sn and the original message are carried over from the traffic reply.
         var resultData = new ResultData<T>(result.Code, default)
@@ -34,6 +34,12 @@ public abstract class JtBaseRepository : BaseRepository
             Data = res
         };
         onResult?.Invoke(resultData);
+    }
+
+    /// <summary>Hands on the reply's code with no data.</summary>
+    protected static void SetResultInvoke<T>(ResultData<JTData> result, Action<ResultData<T>>? onResult)
+    {
+        SetResultInvoke(result, onResult, default(T));
     }
 
     protected void GetJTData(JTData data, Action<ResultData<JTData>> onResult)

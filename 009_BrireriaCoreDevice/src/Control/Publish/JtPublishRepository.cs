@@ -84,12 +84,12 @@ namespace brireria.Core.Device.Control.Publish
             _curFileIndex = _curFontFileIndex = 0;
             foreach (var fileDetail in fileDetailInfos)
             {
-                if (fileDetail.FileType == FileType.MEDIA)
+                if (fileDetail.FileType == FileType.Media)
                 {
                     _filePaths.Add(fileDetail.FileInfo.Path);
                     _allFileSize += fileDetail.FileInfo.FileSize;
                 }
-                else if (fileDetail.FileType == FileType.FONT)
+                else if (fileDetail.FileType == FileType.Font)
                 {
                     _fontFilePaths.Add(fileDetail);
                     _allFileSize += fileDetail.FileInfo.FileSize;
@@ -189,7 +189,7 @@ namespace brireria.Core.Device.Control.Publish
                     NLogHelper.LogError(LogModuleType.ViplexManager,
                         $"{DeviceModel.Sn} JT UpdateFontInfo failed, fail publish. font={curFile?.FileInfo?.Name} " +
                         $"code={result.Code} message={result.Message} original={result.OriginalMessage}",
-                        memberName: nameof(UpdateFontInfo));
+                        exceptionMessage: null, memberName: nameof(UpdateFontInfo));
                     if (CheckIsCancel()) return;
                     // Failing to register a font that did upload ends the publish with code 6, and
                     // no later fonts or media are sent.

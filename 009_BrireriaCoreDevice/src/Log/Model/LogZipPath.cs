@@ -9,5 +9,9 @@ namespace Brireria.Core.Device.Log.Model
 	{
 		[JsonProperty("zipUrl")]
 		public string ZipUrl { get; set; }
+
+		/// <summary>同 ZipUrl（系统日志下载处的读法）</summary>
+		[JsonIgnore]
+		public string LogPathModel => ZipUrl;
 	}
 }

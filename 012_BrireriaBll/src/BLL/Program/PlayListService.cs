@@ -404,7 +404,7 @@ namespace BLL.Program
                     {
                         w.Uuid = Guid.NewGuid();
                         //重名视频会出问题
-                        if (w.Type == "MedialistMedia" && File.Exists(w.OriginalDataSource))
+                        if (w.Type == MediaTypeEnum.MedialistMedia.ToString() && File.Exists(w.OriginalDataSource))
                         {
                             string? directoryName = Path.GetDirectoryName(w.OriginalDataSource);
                             string extension = Path.GetExtension(w.OriginalDataSource);

@@ -695,7 +695,7 @@ namespace Brireria.BLL.Cloud.AiResize
                 var deletePath = $"v1/web-backend-service/aigc/history/{id}";
                 var response = await CloudPlatformClient.ForNode(serverNode).DeleteAsync<object>(
                     deletePath,
-                    content: new { id }).ConfigureAwait(false);
+                    body: new { id }).ConfigureAwait(false);
                 // Either the success flag or a 2xx code is accepted as deleted.
                 if (response.IsSuccess || (response.Code >= 200 && response.Code < 300))
                 {
@@ -1006,7 +1006,7 @@ namespace Brireria.BLL.Cloud.AiResize
 
             var response = await CloudPlatformClient.ForNode(serverNode).PostAsync<AigcHistoryRecordDto>(
                 "v1/web-backend-service/aigc/resize",
-                content: body).ConfigureAwait(false);
+                body: body).ConfigureAwait(false);
 
             // PostAsync takes no token, so cancellation is observed only after the response is
             // back.

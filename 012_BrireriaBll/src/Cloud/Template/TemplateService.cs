@@ -96,7 +96,7 @@ namespace Brireria.BLL.Cloud.Template
                 var result = await CloudPlatformClient.ForNode(node)
                     .GetAsync<CreatorHubTemplateListData>(
                         "v1/web-backend-service/creatorhub/templates",
-                        parameters: queryParams);
+                        queryParam: queryParams);
 
                 // 401 starts a logout and returns at once with IsUnauthorized set; the logout is
                 // not awaited here.
@@ -196,7 +196,7 @@ namespace Brireria.BLL.Cloud.Template
                 var result = await CloudPlatformClient.ForNode(node)
                     .GetAsync<CreatorHubTemplateDetailData>(
                         path,
-                        parameters: query);
+                        queryParam: query);
 
                 if (result.Code == 401)
                 {
@@ -301,7 +301,7 @@ namespace Brireria.BLL.Cloud.Template
                 var result = await CloudPlatformClient.ForNode(node)
                     .GetAsync<CreatorHubTemplateListData>(
                         path,
-                        parameters: query);
+                        queryParam: query);
 
                 if (result.Code == 401)
                 {
@@ -480,7 +480,7 @@ namespace Brireria.BLL.Cloud.Template
                 progress?.Report(new TemplateApplyProgress(90, string.Empty));
                 // playList is changed in memory here, before the save. If UpdatePlayList fails,
                 // this method returns save_failed without restoring the page.
-                if (!_sceneCore.ReplacePageContent(playList, sceneIndex, importResult.Value!.Scene, regenerateWidgetUuids: true))
+                if (!_sceneCore.ReplacePageContent(playList, sceneIndex, importResult.Value!.Scene, convertChildTemplates: true))
                 {
                     return TemplateApplyResult.Fail("replace_failed");
                 }

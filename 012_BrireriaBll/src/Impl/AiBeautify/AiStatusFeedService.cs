@@ -303,7 +303,7 @@ public sealed class AiStatusFeedService : IAiStatusFeedService
         // the aggregate. The message is published at DataBind dispatcher priority.
         _messageCenter.Publish(
             sender: this,
-            e: new MessageEventArgs(StatusChangedTopic, data: playListUuid),
+            e: new MessageEventArgs(StatusChangedTopic, arg: playListUuid),
             dispatcherPriority: DispatcherPriority.DataBind);
     }
 }

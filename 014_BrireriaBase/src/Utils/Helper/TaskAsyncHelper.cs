@@ -24,6 +24,15 @@ public static class TaskAsyncHelper
     }
 
     /// <summary>
+    /// The form the task manager calls: waitToComplete true blocks until the UI thread has run the
+    /// action, false posts it (the opposite sense of async above).
+    /// </summary>
+    public static void ToUiDispatcher(Action action, bool? waitToComplete, DispatcherPriority priority)
+    {
+        ToUiDispatcher(action, waitToComplete != true, priority);
+    }
+
+    /// <summary>
     /// Priorities other than ApplicationIdle, Background and Send all map to Normal.
     /// </summary>
     private static UiDispatchPriority ToUiDispatchPriority(DispatcherPriority priority)
@@ -126,6 +135,20 @@ public static class TaskAsyncHelper
         }
     }
 
+
+    /// <summary>
+    /// The form with an object parameter (it may be null), the result type taken from the function.
+    /// Closed is the same as mainCallback. A cancelled task never reaches the callback, which is what
+    /// shouldProcessTaskIfCanceled false asks for; enableBusy changes nothing (there is no busy mask).
+    /// </summary>
+    public static void RunWithParam<TResult>(AsyncFunctionWithParam<TResult, object> asyncFunction,
+        object param = null, Action<TResult>? mainCallback = null, bool async = false,
+        DispatcherPriority priority = DispatcherPriority.Normal,
+        CancellationTokenSource? cancellationTokenSource = null,
+        bool shouldProcessTaskIfCanceled = false, Action<TResult>? Closed = null, bool enableBusy = true)
+    {
+        RunWithParam<TResult, object>(asyncFunction, param, mainCallback ?? Closed, async, priority, cancellationTokenSource);
+    }
 
     /// <summary>
     /// RunWithParamSync

@@ -20,6 +20,18 @@ public static class iJsonConvert
         return JsonConvert.SerializeObject(value, formatting);
     }
 
+    /// <summary>格式以 JsonSerMode 给出</summary>
+    public static string SerializeObject(object value, Brireria.Base.Utils.Serialization.JsonSerMode mode)
+    {
+        return JsonConvert.SerializeObject(value, (Formatting)(int)mode);
+    }
+
+    /// <summary>格式以数值给出（0 不缩进，1 缩进，同 Formatting）</summary>
+    public static string SerializeObject(object value, int formatting)
+    {
+        return JsonConvert.SerializeObject(value, (Formatting)formatting);
+    }
+
     public static string SerializeObject(object value, SerializationTypeEnum serializationType)
     {
         var settings = new JsonSerializerSettings

@@ -9,6 +9,8 @@ namespace Brireria.Core.Program.Convert
         /// 普通协议
         /// </summary>
         Normal,
+        TCP = Normal,
+        NormalProtocol = Normal,
         /// <summary>
         /// 交通协议转换
         /// </summary>

@@ -11,6 +11,7 @@ public enum JtTranslatorCode
     /// shifts every code after it.
     /// </summary>
     Success,
+    SUCCESS = Success,
     /// <summary>
     /// 播放时间是空
     /// </summary>

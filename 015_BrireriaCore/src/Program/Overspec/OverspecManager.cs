@@ -38,6 +38,8 @@ namespace Brireria.Core.Program.Overspec
         public enum OverSpecCode
         {
             Success = 0,
+            SUCCESS = Success,
+            NONE = Success,
             Error_RuleFailed = 1,
             Error_RuleFailed_OverWidget = 2,
             Error_TransCodeFailed = 3,

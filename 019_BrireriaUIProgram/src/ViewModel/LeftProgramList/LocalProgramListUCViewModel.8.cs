@@ -8,11 +8,11 @@ using Base.MessageCenter;
 using BLL.Program;
 using Newtonsoft.Json;
 using Brireria.Base.Log;
-using Brireria.Base.Threading;
 using Brireria.Base.Uitls.Models;
 using Brireria.Base.Utils.Helper;
 using Brireria.Base.Utils.Models;
 using Brireria.Bll.ProgramScheduleCommon;
+using Brireria.Bll.Terminal;
 using Brireria.Core.Device.DAL.DBModel;
 using Brireria.Core.Program.Model.Data;
 using Brireria.UI.Common.Component.Controls;
@@ -20,6 +20,7 @@ using Brireria.UI.Common.Enum;
 using Brireria.UI.Common.Helper;
 using Brireria.UI.Common.View;
 using Brireria.UI.Program.Models;
+using Brireria.Base.Uitls;
 
 namespace Brireria.UI.Program.ViewModel.LeftProgramList
 {
@@ -137,11 +138,11 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
             progressWindow.IsCancelButtonVisible = true;
             var cts = new CancellationTokenSource();
 
-            var progressUpdater = new ImportExportProgressUiUpdater(progressWindow, false, isExport: true);
+            var progressUpdater = new ImportExportProgressUiUpdater(progressWindow, singleSnMode: false, autoCloseOnFinish: true);
             var operation = new SingleExportOperation();
-            // Stays Unknown unless the export reports its failure code through the callback. The
-            // failure message is then built from it.
-            var exportErrorCode = ExportErrorCode.Unknown;
+            // Stays DataFailed unless the operation calls CloseWindowAction. Notify2 and the state
+            // popup then report a failure.
+            var exportErrorCode = ExportErrorCode.DataFailed;
 
             var itemName = playlistData.Name;
             // Device details are captured once, so logs and notifications name the device chosen
@@ -149,31 +150,19 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
             var exportDevice = DeviceModel;
             var exportDeviceSn = exportDevice?.Sn ?? string.Empty;
             var exportDeviceModelId = exportDevice?.ModelId.ToString() ?? string.Empty;
+            var exportTerminalType = GetTerminalType();
 
             progressWindow.CancelCommand = new RelayCommand(obj =>
             {
-                // A cancel after the export finished is ignored.
-                if (!operation.TryCancel())
-                {
-                    return;
-                }
                 cts.Cancel();
                 progressWindow.Close();
+                // Removes the partial package that a cancelled export leaves at TempZip.
+                FileHelper.DeleteDirectory(operation.TempZip);
             });
 
             // 进度内容：仅委托 Updater，不直接碰 progressWindow UI。
             Action<ProgressStatus, int, string> updateProgress = (status, progress, message) =>
-            {
-                // A failure is kept on the operation and shown once, after the run.
-                if (status == ProgressStatus.Failed)
-                {
-                    operation.TryFail(message, exportErrorCode);
-                    return;
-                }
-
-                progressUpdater.ReportSingle(status, progress, (s, p) =>
-                    progressWindow.ProgressValue = (int)ImportExportShared.CalculateOverallProgress(s, p));
-            };
+                progressUpdater.UpdateProgress(status, progress, message);
 
             // Started before ShowDialog so the export runs while the modal dialog pumps messages.
             // The finally block awaits it after the dialog closes.
@@ -191,54 +180,49 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
             {
                 // 导出日志头（节目名 + 导出到哪个机器-型号-SN）
                 var notify3Info = $"设备-{exportDeviceModelId}-{exportDeviceSn}";
-                NLogHelper.LogInfo(Base.Log.LogModuleType.Program, $"导出节目: {itemName} ----> {notify3Info}");
-                // Yields first, so the caller reaches ShowDialog before the export can close the
-                // window.
-                await Task.Yield();
+                NLogHelper.LogInfo($"导出节目: {itemName} ----> {notify3Info}", moduleType: Base.Log.LogModuleType.Program);
+                var terminalHandle = new LocalTerminals();
+                _ = terminalHandle.SendAnalystNotify3($"导出节目ProgramName={itemName} {notify3Info} SN: {exportDeviceSn}");
 
                 try
                 {
-                    await SingleExportQueueRunner.RunAsync(BackgroundTaskQueue.Instance, token =>
-                    {
-                        var success = PlayListExportBLL.ExportPlayList(playlistData, exportDevice, selectedPath, false,
-                            updateProgress, token, false, code => exportErrorCode = code);
-                        operation.TryComplete(success);
-                        return success;
-                    }, cts.Token);
+                    await operation.Instance(
+                        playlistData,
+                        selectedPath,
+                        updateProgress,
+                        CloseWindowAction,
+                        exportDevice,
+                        exportDevice?.ModelId ?? 0,
+                        Bll.ProgramScheduleCommon.File.ProgramPackingStrategy.ToBeCompleted,
+                        true,
+                        cts.Token,
+                        terminalType: exportTerminalType);
                 }
                 catch (Exception ex)
                 {
-                    // Exceptions are only logged. A cancel the user confirmed stays a cancel; any
-                    // other end counts as a failure.
-                    operation.TryFail(null, exportErrorCode);
-                    NLogHelper.LogError(Base.Log.LogModuleType.Program, $"导出节目异常: {ex.Message}");
+                    // Exceptions are only logged. The finally block still sends the failure code,
+                    // because exportErrorCode was never set to OK.
+                    NLogHelper.LogError($"导出节目异常: {ex.Message}", moduleType: Base.Log.LogModuleType.Program);
                 }
                 finally
                 {
-                    CloseWindowAction();
-                }
-
-                var result = operation.Result;
-                if (result.Status == SingleExportStatus.Succeeded)
-                {
-                    ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("Program_Export_SuccessTip"), ResultType.Success);
-                }
-                else if (result.Status == SingleExportStatus.Failed)
-                {
-                    ResultBox.Instance.ShowResult(
-                        ExportFailureMessageHelper.Build(itemName, false, result.ErrorCode, result.Error,
-                            key => ResourceDictionaryManager.GetResource(key)),
-                        ResultType.Failed);
+                    operation.Notify2(exportDeviceSn, exportErrorCode);
+                    _ = Bll.ProgramScheduleCommon.ExceptionStateControl.Instance.Show(
+                        null, exportDeviceSn, null, Bll.ProgramScheduleCommon.ProgressHelper.Export, exportErrorCode);
                 }
             }
 
-            // Closes the progress window once the run has ended, whatever the outcome.
-            void CloseWindowAction()
+            // Completion callback for the operation. It marks success by setting exportErrorCode
+            // to OK before the finally block in RunExportAsync reports it.
+            async Task CloseWindowAction()
             {
                 try
                 {
-                    progressWindow.CancelCommand = null;
-                    CloseImportExportProgressWindow(progressUpdater, progressWindow);
+                    progressUpdater.ShowWait(99);
+                    operation.IsOprationFinish = false;
+                    cts.Cancel();
+                    exportErrorCode = ExportErrorCode.OK;
+                    progressUpdater.ResetProgress();
                 }
                 finally
                 {
@@ -248,7 +232,7 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
         }
 
         /// <summary>节目列表刷新消息处理</summary>
-        private async void OnPlayListRefreshMessage(object sender, MessageEventArgs message)
+        private async void OnPlayListRefreshMessage(MessageEventArgs message)
         {
             // A true OldData reloads the list from the database first, so the uuid lookup below
             // sees the reloaded list.

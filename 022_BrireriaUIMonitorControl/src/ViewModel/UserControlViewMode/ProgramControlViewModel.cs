@@ -888,7 +888,7 @@ public class ProgramControlViewModel : AbsSettingControlViewModel
                 GetProgramCounts(keyword);
                 Application.Current.Dispatcher.Invoke(() =>
                 {
-                    RefreshDeviceProgramType(getDeviceProgramRequest.ProgramType ?? DeviceProgramType.All);
+                    RefreshDeviceProgramType(getDeviceProgramRequest.ProgramType);
                 });
             }
            
@@ -1458,7 +1458,7 @@ public class ProgramControlViewModel : AbsSettingControlViewModel
         var itemSources = new ObservableCollection<DialogSelectTypeViewModel.DialogSelectedItem>();
         // Option Index 0 clears only idle media and Index 1 clears everything. The wording depends
         // on whether the device supports monitoring control.
-        if (CurrentDevice.GetIsSupportMonitoringControl())
+        if (DeviceModelExtension.GetIsSupportMonitoringControl(CurrentDevice))
         {
             itemSources.Add(new DialogSelectTypeViewModel.DialogSelectedItem { Index = 0, Content = ResourceDictionaryManager.GetResource("Control_ClearPartialUpdateTips") });
             itemSources.Add(new DialogSelectTypeViewModel.DialogSelectedItem { Index = 1, Content = ResourceDictionaryManager.GetResource("Control_ClearAllPartialUpdateTips") });
@@ -1944,8 +1944,8 @@ public class ProgramControlViewModel : AbsSettingControlViewModel
         MessageCenter.Instance.Subscribe(
             "DEVICE_PLAY_STATUS_CHANGED",
             OnDevicePlayStatusChangedAction,
-            deliverOnSubscriberThread: false,
-            priority: DispatcherPriority.DataBind);
+            subscriberRequiresSTA: false,
+            dispatcherPriority: DispatcherPriority.DataBind);
     }
 
     public override void OnUnLoad()

@@ -3,6 +3,7 @@ using Brireria.Bll.ProgramScheduleCommon;
 using Brireria.Core.Program.Models.JsonModel;
 using Brireria.Core.Program.Models.JsonModel.USBProgram;
 using Xunit;
+using Brireria.Bll.Base.Threading;
 
 namespace Program.Tests.Bll.Program
 {

@@ -29,7 +29,7 @@ namespace Program.Tests.UIProgram.Ai
         [Fact]
         public void Subtitles_TypeByCharacterInCjkLanguages_ByWordElsewhere_WithTheirEllipsisAnimatedSeparately()
         {
-            Assert.True(AiOverlaySubtitleTokenizer.IsCharacterByCharacterLocale(LanguageType.TW));
+            Assert.True(AiOverlaySubtitleTokenizer.IsCharacterByCharacterLocale(LanguageType.ZH));
             Assert.True(AiOverlaySubtitleTokenizer.IsCharacterByCharacterLocale(LanguageType.KR));
             Assert.False(AiOverlaySubtitleTokenizer.IsCharacterByCharacterLocale(LanguageType.EN));
             Assert.Equal("Uploading", AiOverlaySubtitleTokenizer.StripTrailingEllipsis("Uploading..…。"));

@@ -66,7 +66,7 @@ namespace Program.Tests.UIProgram.ProgramList
             Assert.Equal(("VIDEO", file, 3000L), (ConvertMediaModel.ToMediaStoreEntity(item).MediaType, ConvertMediaModel.ToMediaStoreEntity(item).FilePath, ConvertMediaModel.ToMediaStoreEntity(item).Duraion));
 
             // a type name the library does not have gives no item
-            row.MediaType = "Image";
+            row.MediaType = "Sticker";
             Assert.Null(ConvertMediaModel.ToMediaStoreModel(row));
 
             Assert.Equal(new[] { MediaTypeEnum.PICTURE, MediaTypeEnum.VIDEO, MediaTypeEnum.OfficeControl, MediaTypeEnum.OfficeControl, MediaTypeEnum.None },

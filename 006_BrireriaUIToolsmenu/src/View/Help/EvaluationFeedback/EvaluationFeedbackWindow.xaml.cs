@@ -74,7 +74,7 @@ public partial class EvaluationFeedbackWindow : LifecycleWindow
         };
         string message = ResourceDictionaryManager.GetResource(resourceKey);
         ResultType resultType = status == FeedbackSubmitStatus.Success ? ResultType.Correct : ResultType.Error;
-        ResultBox.Instance.ShowResult(message, resultType, delaySeconds: 3);
+        ResultBox.Instance.ShowResult(message, resultType, seconds: 3);
 
         // Only success closes the window. Busy or failed keeps it open.
         if (status == FeedbackSubmitStatus.Success)

@@ -9,6 +9,8 @@ namespace brireria.Core.Device.Model.Publish.Enum
 		CONFIG,
 		THUMBNAIL,
 		MEDIA,
+		Media = MEDIA,
 		FONT,
+		Font = FONT,
 	}
 }

@@ -6,6 +6,8 @@ namespace Brireria.BLL.Cloud.AiResize.Models
     public enum AiResizeUiPhase
     {
         Running,
-        Downloading
+        Cloud = Running,
+        Downloading,
+        Download = Downloading
     }
 }

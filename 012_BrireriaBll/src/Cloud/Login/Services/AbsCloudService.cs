@@ -119,6 +119,14 @@ namespace Brireria.BLL.Cloud.Login.Services
         }
 
         /// <summary>
+        /// The same update under the names the login service gives its arguments.
+        /// </summary>
+        protected static void UpdateUserInfo(string? token = null, int? expires = null, DateTime? lastRefreshTime = null, CloudUserInfo? userInfo = null)
+        {
+            UpdateUserInfo(newToken: token, tokenExpiresIn: expires, newLastRefreshDate: lastRefreshTime, newCloudUserInfo: userInfo);
+        }
+
+        /// <summary>
         /// Applies only the arguments that are given and saves only if at least one was. Calling
         /// with no arguments leaves stored settings untouched. Starts from a new CloudUserInfo when
         /// none is stored.

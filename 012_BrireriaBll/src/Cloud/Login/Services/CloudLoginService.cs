@@ -58,7 +58,7 @@ namespace Brireria.BLL.Cloud.Login.Services
             {
                 var result = await CloudPlatformClient.ForNode(_selectServerNode).PostAsync<UserInfo>(
                     "v1/web-backend-service/authenticate/password/puzzle",
-                    content: request);
+                    data: request);
 
 
                 if (result.IsSuccess && result.Data != null)
@@ -135,10 +135,10 @@ namespace Brireria.BLL.Cloud.Login.Services
             var udpateToCacheInfo = getUserInfoResult.Data.ToCloudUserInfo(_selectServerNode);
             if (userToken is not null)
             {
-                UpdateUserInfo( newToken:  userToken.AccessToken, tokenExpiresIn: userToken.ExpiresIn,newCloudUserInfo:udpateToCacheInfo);  
+                UpdateUserInfo( token:  userToken.AccessToken, expires: userToken.ExpiresIn,userInfo:udpateToCacheInfo);  
             }else
             {
-                UpdateUserInfo( newCloudUserInfo:udpateToCacheInfo);  
+                UpdateUserInfo( userInfo:udpateToCacheInfo);  
             }
 
             return udpateToCacheInfo;
@@ -412,7 +412,7 @@ namespace Brireria.BLL.Cloud.Login.Services
                 {
                     // Only the token, expiry and refresh date change; lastRefreshTime only has to
                     // be non-null for the date to be stamped.
-                    UpdateUserInfo(newToken: result.Data.AccessToken,tokenExpiresIn: result.Data.ExpiresIn,newLastRefreshDate: DateTime.Today);
+                    UpdateUserInfo(token: result.Data.AccessToken,expires: result.Data.ExpiresIn,lastRefreshTime: DateTime.Today);
                     NLogHelper.LogInfo(LogModuleType.User, "Token刷新成功");
                     return true;
                 }else if (result.Code == 401)

@@ -44,7 +44,7 @@ public class PointsService : AbsCloudService, IPointsService
         var query = new Dictionary<string, object> { ["timezone"] = timezone };
 
         var result = await CloudPlatformClient.ForNode(serverNode)
-            .GetAsync<CreditBalanceResponse>(BalanceEndpoint, parameters: query);
+            .GetAsync<CreditBalanceResponse>(BalanceEndpoint, query: query);
 
         if (result.IsSuccess && result.Data != null)
         {
@@ -98,7 +98,7 @@ public class PointsService : AbsCloudService, IPointsService
         };
 
         var result = await CloudPlatformClient.ForNode(serverNode)
-            .GetAsync<CreditDetailResponse>(DetailEndpoint, parameters: query);
+            .GetAsync<CreditDetailResponse>(DetailEndpoint, query: query);
 
         if (result.IsSuccess && result.Data != null)
         {
@@ -154,7 +154,7 @@ public class PointsService : AbsCloudService, IPointsService
         };
 
         var result = await CloudPlatformClient.ForNode(serverNode)
-            .PutAsync<object>("v1/web-backend-service/aigc/watermark", content: body);
+            .PutAsync<object>("v1/web-backend-service/aigc/watermark", data: body);
 
         return result.IsSuccess;
     }

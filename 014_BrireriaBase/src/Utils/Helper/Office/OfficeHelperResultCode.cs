@@ -19,9 +19,11 @@ public enum OfficeHelperResultCode
 
     /// <summary>离线且未安装 WPS</summary>
     OfflineAndWpsNotInstalled = 4,
+    NoSupportWord = OfflineAndWpsNotInstalled,
 
     /// <summary>其他未指定异常</summary>
     OtherError = 5,
+    GeneralConvertError = OtherError,
 
     /// <summary>源文件不存在</summary>
     SourceFileNotFound = 6,
@@ -34,4 +36,5 @@ public enum OfficeHelperResultCode
 
     /// <summary>调用方取消操作</summary>
     Cancelled = 9,
+    ConversionCanceled = Cancelled,
 }

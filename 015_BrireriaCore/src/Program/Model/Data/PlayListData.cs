@@ -56,6 +56,11 @@ namespace Brireria.Core.Program.Model.Data
         /// 节目总时长（毫秒），与库中 TotalDuration 列一致
         /// </summary>
         public long TotalDuration { get => _totalDuration; set => SetProperty(ref _totalDuration, value); }
+
+        /// <summary>
+        /// 通知界面节目总时长已变（页面时长或次数改动后）
+        /// </summary>
+        public void NotifyTotalDurationChanged() => RaisePropertyChanged(nameof(TotalDuration));
         private long _totalDuration;
 
         /// <summary>

@@ -5,15 +5,20 @@ using Newtonsoft.Json.Converters;
 namespace Brireria.Core.Program.Models.Enums
 {
     /// <summary>
-    /// NONE sits fifth, so CLOCK_WISE is 5 here but 4 in CopyOfMoveType. JSON uses names.
+    /// NONE sits fifth, so CLOCK_WISE is 5 here but 4 in CopyOfMoveType. JSON uses names; other names
+    /// follow the member they stand for, so JSON keeps the first name.
     /// </summary>
     [JsonConverter(typeof(StringEnumConverter))]
     public enum MoveType
     {
         [EnumMember]
         MARQUEE_LEFT,
+        RightToLeft = MARQUEE_LEFT,
+        LEFT = MARQUEE_LEFT,
+        CONTINUOUS = MARQUEE_LEFT,
         [EnumMember]
         MARQUEE_RIGHT,
+        LeftToRight = MARQUEE_RIGHT,
         [EnumMember]
         MARQUEE_DOWN,
         [EnumMember]
@@ -22,6 +27,7 @@ namespace Brireria.Core.Program.Models.Enums
         NONE,
         [EnumMember]
         CLOCK_WISE,
+        Clockwise = CLOCK_WISE,
         [EnumMember]
         ANTI_CLOCK_WISE,
         [EnumMember]

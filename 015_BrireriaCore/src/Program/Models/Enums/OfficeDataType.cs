@@ -8,6 +8,10 @@ namespace Brireria.Core.Program.Models.Enums
         Word,
         Excel,
         Ppt,
+        PPT = Ppt,
         Pdf,
+        PDF = Pdf,
+        /// <summary>超链接文本</summary>
+        HyperlinkText,
     }
 }

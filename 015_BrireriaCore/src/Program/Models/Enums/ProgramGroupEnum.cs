@@ -9,9 +9,12 @@ namespace Brireria.Core.Program.Models.Enums
         /// 播放节目
         /// </summary>
         Current,
+        Recommended = Current,
+        programGroup = Current,
         /// <summary>
         /// 未播放节目
         /// </summary>
         Other,
+        Others = Other,
     }
 }

@@ -5,13 +5,15 @@ using Newtonsoft.Json.Converters;
 namespace Brireria.Core.Program.Models.Enums
 {
     /// <summary>
-    /// There is no NONE member, so a default field is VIDEO. JSON uses names, not numbers.
+    /// There is no NONE member, so a default field is VIDEO. JSON uses names, not numbers; video
+    /// follows VIDEO, so JSON keeps VIDEO.
     /// </summary>
     [JsonConverter(typeof(StringEnumConverter))]
     public enum WidgetType
     {
         [EnumMember]
         VIDEO,
+        video = VIDEO,
         [EnumMember]
         PICTURE,
         [EnumMember]

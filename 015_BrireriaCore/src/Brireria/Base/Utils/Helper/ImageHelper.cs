@@ -12,6 +12,23 @@ namespace Brireria.Base.Utils.Helper
     public static class ImageHelper
     {
         /// <summary>
+        /// 按比例缩小到不超过 maxWidth×maxHeight；已在范围内的不变，宽或高不为正时返回 (0, 0)
+        /// </summary>
+        public static (int Width, int Height) GetPicSize(int width, int height, int maxWidth, int maxHeight)
+        {
+            if (width <= 0 || height <= 0)
+            {
+                return (0, 0);
+            }
+            if (width <= maxWidth && height <= maxHeight)
+            {
+                return (width, height);
+            }
+            var scale = Math.Min((double)maxWidth / width, (double)maxHeight / height);
+            return ((int)(width * scale), (int)(height * scale));
+        }
+
+        /// <summary>
         /// 生成不超过 maxWidth × maxHeight 的等比 JPG 缩略图，写入 Medias/Thumbnail/&lt;md5&gt;.jpg 并返回其路径；
         /// 同一内容已有缩略图时直接复用。position 为视频取帧位置，静态图片（GIF 取首帧）不使用。
         /// </summary>

@@ -11,6 +11,14 @@ namespace brireria.Core.Device.Model.Device
         private const string MobileNetworkPath = "/terminal/core/v1/network/mobile";
 
         /// <summary>
+        /// 设备是否支持监控控制（交通能力集的 Monitoring_Control）；设备为空时 false
+        /// </summary>
+        public static bool GetIsSupportMonitoringControl(this DeviceModel device)
+        {
+            return device?.GetIsSupportMonitoringControl() == true;
+        }
+
+        /// <summary>
         /// 设备 FTP（admin 账户）的密码，即设备的登录密码
         /// </summary>
         public static string GetFtpPassword(this DeviceModel device)

@@ -9,7 +9,7 @@ namespace Brireria.Core.Device.Program.Model
 
 		public int? PageSize { get; set; }
 
-		public DeviceProgramType? ProgramType { get; set; }
+		public DeviceProgramType ProgramType { get; set; } = DeviceProgramType.All;
 
 		/// <summary>
 		/// 节目名称关键字；为空时不带此条件

@@ -1,4 +1,4 @@
-namespace Brireria.Bll.ProgramScheduleCommon;
+namespace Brireria.Bll.Base.Threading;
 
 /// <summary>
 /// The order matches BatchImportExportOutcome: Success 0, Failed 1, Canceled 2.
