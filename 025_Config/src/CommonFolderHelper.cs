@@ -548,6 +548,11 @@ namespace Config
         /// <param name="fileName"></param>
         /// <param name="isTemp"></param>
         /// <returns></returns>
+        public static string GetVideoSplitPath(string fileName)
+        {
+            return GetVideoSplitPath(fileName, false);
+        }
+
         public static string GetVideoSplitPath(string fileName, bool isTemp)
         {
             // Temp and final split outputs use separate sibling folders under Cache.

@@ -159,15 +159,15 @@ namespace Brireria.Core.ProgramImport.Common
                                 {
                                     widgetData.Duration = widgetData.Duration * 1000;
                                 }
-                                if (widgetData.Type == MediaTypeEnum.PICTURE.ToString() || widgetData.Type == MediaTypeEnum.VIDEO.ToString() || widgetData.Type == MediaTypeEnum.AUDIO.ToString())
+                                if (widgetData.Type == MediaTypeEnum.IMAGE.ToString() || widgetData.Type == MediaTypeEnum.VIDEO.ToString() || widgetData.Type == MediaTypeEnum.AUDIO.ToString())
                                 {
                                     MediaWidgetRecover(widgetData, mediaStoreDataAccess, mediaList);
                                 }
                                 else
                                 {
-                                    if (widgetData.Type == MediaTypeEnum.PICTURE_GROUP.ToString())
+                                    if (widgetData.Type == MediaTypeEnum.PIC_GROUP.ToString())
                                     {
-                                        if (widgetData.OriginalType == MediaTypeEnum.ARCH_TEXT.ToString())
+                                        if (widgetData.OriginalType == MediaTypeEnum.Image_Text.ToString())
                                         {
                                             //处理由图文转换的图片组
                                             ArchTextWidgetRecover(widgetData, mediaList);
@@ -181,13 +181,13 @@ namespace Brireria.Core.ProgramImport.Common
                                     // picture groups. In a local import only Office widgets take
                                     // the branch below, and plain picture groups still fall
                                     // through to conversion.
-                                    if (widgetData.Type == MediaTypeEnum.OfficeControl.ToString() || widgetData.Type == (MediaTypeEnum.PICTURE_GROUP).ToString())
+                                    if (widgetData.Type == MediaTypeEnum.Office.ToString() || widgetData.Type == (MediaTypeEnum.PIC_GROUP).ToString())
                                     {
                                         //是图片组
                                         if (isLocalImport)
                                         {
                                             //本地excel表头只保留固定区域，首次导入时按原始 excel 路径提取表头图片，避免使用被截断后的原始excel内容。
-                                            if (widgetData.Type == MediaTypeEnum.OfficeControl.ToString())
+                                            if (widgetData.Type == MediaTypeEnum.Office.ToString())
                                             {
                                                 var officeData = widgetData.GetMetadata<OfficeData>();
                                                 if (officeData?.OfficeType == OfficeDataType.Excel)
@@ -256,7 +256,7 @@ namespace Brireria.Core.ProgramImport.Common
                                         }
 
                                     }
-                                    else if (widgetData.Type == MediaTypeEnum.COUNT_TIMER.ToString())
+                                    else if (widgetData.Type == MediaTypeEnum.TimerMedia.ToString())
                                     {
                                         var timerMedia = widgetData.GetMetadata<TimerMedia>();
                                         if (timerMedia != null)
@@ -399,7 +399,7 @@ namespace Brireria.Core.ProgramImport.Common
                     Name = resource.FileName,
                     FileName = resource.FileName,
                     Url = newHeader,
-                    Type = MediaTypeEnum.PICTURE_GROUP.ToString(),
+                    Type = MediaTypeEnum.PIC_GROUP.ToString(),
                     DesType = DesUnitType.FileMedia
                 });
                 officeData.HeadImagePath = newHeader;
@@ -442,7 +442,7 @@ namespace Brireria.Core.ProgramImport.Common
                     originalImgItem.FileName = originalImgItem.Name;
                     originalImgItem.Url = Path.Combine(CommonFolderHelper.OfficeImagesFolder, completeName, originalImgItem.Name);
                     originalImgItem.DesType = DesUnitType.FileMedia;
-                    originalImgItem.Type = MediaTypeEnum.PICTURE_GROUP.ToString();
+                    originalImgItem.Type = MediaTypeEnum.PIC_GROUP.ToString();
                     mediaList.Add(originalImgItem);
                     imageNewPath.Add(originalImgItem.Url);
                 }
@@ -611,7 +611,7 @@ namespace Brireria.Core.ProgramImport.Common
                             Name = picItem.DataSource,
                             FileName = picItem.DataSource,
                             Url = CommonFolderHelper.GetMediaPath(Path.GetFileName(picItem.DataSource)),
-                            Type = MediaTypeEnum.PICTURE.ToString(),
+                            Type = MediaTypeEnum.IMAGE.ToString(),
                             Size = widgetData.FileSize,
                         });
                         picItem.OriginalDataSource = mediaList[mediaList.Count - 1].Url;
@@ -628,7 +628,7 @@ namespace Brireria.Core.ProgramImport.Common
         /// <summary> 图片组转换为布局图片组合</summary>
         private static WidgetContainerData PictureGroupToPictureContainer(PlayListData playList, WidgetContainerData widgetContainerData, int zOrder, WidgetData widgetData, List<DesUnit> mediaList)
         {
-            // Builds a container with the source container's layout and border, holding one PICTURE
+            // Builds a container with the source container's layout and border, holding one IMAGE
             // widget per picture. Returns null when the metadata or its picture list is missing.
             var officeData = widgetData.GetMetadata<PictureList>();
             if (officeData == null)
@@ -648,9 +648,9 @@ namespace Brireria.Core.ProgramImport.Common
                 foreach (var picItem in officeData.PictureListSource)
                 {
                     string dataSource = Path.GetFileName(picItem.DataSource);
-                    // Pictures are cached per programme under PICTURE_GROUP\<programme uuid>. A null
-                    // uuid leaves just PICTURE_GROUP.
-                    var cachePath = CommonFolderHelper.GetCachePath(dataSource, Path.Combine(MediaTypeEnum.PICTURE_GROUP.ToString(), playList.Uuid?.ToString() ?? ""));
+                    // Pictures are cached per programme under PIC_GROUP\<programme uuid>. A null
+                    // uuid leaves just PIC_GROUP.
+                    var cachePath = CommonFolderHelper.GetCachePath(dataSource, Path.Combine(MediaTypeEnum.PIC_GROUP.ToString(), playList.Uuid?.ToString() ?? ""));
                     // A picture is queued only when neither its original path nor the cache copy
                     // exists. A cache-only copy replaces the original path.
                     if (!File.Exists(picItem.OriginalDataSource) && !File.Exists(cachePath))
@@ -660,7 +660,7 @@ namespace Brireria.Core.ProgramImport.Common
                             Name = picItem.DataSource,
                             FileName = picItem.DataSource,
                             Url = cachePath,
-                            Type = MediaTypeEnum.PICTURE_GROUP.ToString(),
+                            Type = MediaTypeEnum.PIC_GROUP.ToString(),
                             Size = widgetData.FileSize,
                         });
                         picItem.OriginalDataSource = mediaList[mediaList.Count - 1].Url;
@@ -677,7 +677,7 @@ namespace Brireria.Core.ProgramImport.Common
                     newWidget.Uuid = Guid.NewGuid();
                     // Names follow the group name plus an index, e.g. "Banner0", "Banner1".
                     newWidget.Name = $"{widgetData.Name}{index++}";
-                    newWidget.Type = MediaTypeEnum.PICTURE.ToString();
+                    newWidget.Type = MediaTypeEnum.IMAGE.ToString();
                     newWidget.DataSource = picItem.DataSource;
                     newWidget.OriginalDataSource = picItem.OriginalDataSource;
                     // These widgets are created after the duration loop has run, so picture

@@ -57,6 +57,18 @@ namespace Brireria.Base.Utils.Helper
             return FileManager.GetMD5WithFilePath(currentFilePath, useCache);
         }
 
+        /// <summary>
+        /// 同下：restoreDatabaseMd5 即 useCache（取库中记下的 MD5）
+        /// </summary>
+        public static Task<string?> ResolveAsync(
+            string? currentFilePath,
+            string? dataSource,
+            bool? restoreDatabaseMd5,
+            CancellationToken cancellationToken)
+        {
+            return ResolveAsync(currentFilePath, dataSource, restoreDatabaseMd5 != false, cancellationToken);
+        }
+
         public static async Task<string?> ResolveAsync(
             string? currentFilePath,
             string? dataSource = null,

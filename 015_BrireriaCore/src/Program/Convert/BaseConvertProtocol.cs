@@ -510,7 +510,7 @@ namespace Brireria.Core.Program.Convert
                 var list = ConvertPlaylist(playListData, deviceModel);
                 if (list == null)
                 {
-                    NLogHelper.LogError(LogModuleType.Publish, "ScheduleData ConvertPlaylist playListData == null");
+                    NLogHelper.LogError(LogModuleType.Publish, "ScheduleData ConvertPlaylist playListData == null", null);
                     // Stops at the first failure. Later playlists are left out of the result and
                     // so get no relation and no file.
                     break;
@@ -1404,7 +1404,7 @@ namespace Brireria.Core.Program.Convert
                 // Unnamed segments are skipped.
                 if (string.IsNullOrWhiteSpace(segment.Name)) continue;
                 
-                string splitPath = CommonFolderHelper.GetVideoSplitPath(segment.Name, false);
+                string splitPath = CommonFolderHelper.GetVideoSplitPath(segment.Name);
                 // A segment whose file is missing is still listed, with size 0.
                 long fileSize = File.Exists(splitPath) ? FileManager.GetFileSizeByFilePath(splitPath) : 0L;
                 
@@ -1481,7 +1481,7 @@ namespace Brireria.Core.Program.Convert
                         OfficeData? officeData = wm.GetMetadata<OfficeData>();
                         if (officeData == null)
                         {
-                            NLogHelper.LogError(LogModuleType.Publish, "GetMetadata == null");
+                            NLogHelper.LogError(LogModuleType.Publish, "GetMetadata == null", null);
                             continue;
                         }
                         // Export also ships the Office source file, with Md5 taken from
@@ -2821,7 +2821,7 @@ namespace Brireria.Core.Program.Convert
                 OfficeData? officeData = wm.GetMetadata<OfficeData>();
                 if (officeData == null)
                 {
-                    NLogHelper.LogError(LogModuleType.Publish, "GetMetadata == null");
+                    NLogHelper.LogError(LogModuleType.Publish, "GetMetadata == null", null);
                     return null;
                 }
                 PictureList pictureListData = new PictureList()

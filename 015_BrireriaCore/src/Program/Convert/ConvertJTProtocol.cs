@@ -18,7 +18,7 @@ public class ConvertJTProtocol : BaseConvertProtocol
     }
 
     /// <summary>
-    /// Returns null when the traffic translation does not report Success. Otherwise the result's
+    /// Returns null when the traffic translation does not report SUCCESS. Otherwise the result's
     /// Playlists holds exactly one unit carrying the whole traffic protocol.
     /// </summary>
     public override Planlist? ToJson(PlayListData PlayListModel, DeviceModel? deviceModel, ref List<DesUnit> mediaList,
@@ -31,7 +31,7 @@ public class ConvertJTProtocol : BaseConvertProtocol
         // The casts truncate any fractional width or height.
         var jtProgram = new JtProgram.JtProgram((int)PlayListModel.Width, (int)PlayListModel.Height);
         var jtRet = jtProgram.ToTrafficModel(PlayListModel);
-        if (jtRet != JtTranslatorCode.Success)
+        if (jtRet != JtTranslatorCode.SUCCESS)
         {
             NLogHelper.LogError($"JtProgram.ToTrafficModel error:{jtRet}");
             return null;

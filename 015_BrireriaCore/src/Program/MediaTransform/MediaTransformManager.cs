@@ -34,7 +34,7 @@ public static class MediaTransformManager
                 // An MD5 on the request wins. The resolver is only asked when it is null or empty.
                 string sourceMd5 = string.IsNullOrEmpty(request.SourceMediaMd5)
                     ? await MediaTransformSourceMd5Resolver
-                        .ResolveAsync(currentFilePath, request.DataSource, useCache: true, ct)
+                        .ResolveAsync(currentFilePath, request.DataSource, restoreDatabaseMd5: true, ct)
                         .ConfigureAwait(false)
                     : request.SourceMediaMd5;
                 identity = sourceMd5;
@@ -148,7 +148,7 @@ public static class MediaTransformManager
             {
                 string sourceMd5 = string.IsNullOrEmpty(request.SourceMediaMd5)
                     ? await MediaTransformSourceMd5Resolver
-                        .ResolveAsync(currentFilePath, request.DataSource, useCache: true, ct)
+                        .ResolveAsync(currentFilePath, request.DataSource, restoreDatabaseMd5: true, ct)
                         .ConfigureAwait(false)
                     : request.SourceMediaMd5;
                 identity = sourceMd5;

@@ -1159,7 +1159,7 @@ namespace Brireria.Core.Program.Overspec
 
         private static void ReportRotateProgress(PublishPreprocessCallback? progressCallback, int completed, int total)
         {
-            var schedule = VideoRotationCbbCallback.ComputeSchedule(completed, total, 0);
+            var schedule = VideoRotationCbbCallback.ComputeSchedule(completed, total);
             progressCallback?.Invoke(PublishMediaProgress.Rotating(schedule));
         }
 
@@ -1636,7 +1636,7 @@ namespace Brireria.Core.Program.Overspec
             // on an unparsable progress string, or on any non-zero code. Cancellation does not set
             // Flag by itself, so the wait ends only when a later callback reports completion or an
             // error.
-            WaitForFlag.WaitForSomeFlag(1, ref Flag);
+            Helper.WaitForFlag.WaitForSomeFlag(1, ref Flag);
 
             return overSpecCode;
         }
@@ -1759,6 +1759,11 @@ namespace Brireria.Core.Program.Overspec
         /// Widget sizes are refreshed as each file changes. This rolls them up per playlist, so it
         /// belongs after all transcoding and resizing.
         /// </summary>
+        public static void RefreshPlayListFileSizesAfterTranscoding(List<PlayListData> playListDatas)
+        {
+            RefreshPlayListFileSizesAfterTranscoding((IEnumerable<PlayListData>)playListDatas);
+        }
+
         public static void RefreshPlayListFileSizesAfterTranscoding(IEnumerable<PlayListData> playListDatas)
         {
             foreach (var playListData in playListDatas)

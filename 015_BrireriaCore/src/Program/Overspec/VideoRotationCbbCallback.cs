@@ -21,6 +21,14 @@ namespace Brireria.Core.Program.Overspec
         /// <summary>
         /// 总进度 = 已完成文件数 × 100 + 当前文件进度，除以总数 × 100。
         /// </summary>
+        /// <summary>
+        /// 只按已完成的文件数算总进度（当前文件按 0 计）。
+        /// </summary>
+        public static double ComputeSchedule(int completedCount, int totalCount)
+        {
+            return ComputeSchedule(completedCount, totalCount, 0);
+        }
+
         public static double ComputeSchedule(int completedCount, int totalCount, int itemPercent)
         {
             // No files counts as finished, which also avoids dividing by zero.

@@ -293,8 +293,8 @@ public class Publish
 
                 // A scene with no rule is treated as TIMES.
                 string originalRule = scene.Rules ?? "TIMES";
-                string convertedRule = Utils.ConvertRuleForDevice(originalRule, isSupportPageDuration);
-                bool isDurationRule = Utils.IsDurationRule(convertedRule);
+                string convertedRule = DevicePlayRuleUtils.ConvertRuleForDevice(originalRule, isSupportPageDuration);
+                bool isDurationRule = DevicePlayRuleUtils.IsDurationRule(convertedRule);
 
                 NLogHelper.LogDebug(LogModuleType.Common, $"{deviceModel?.Sn} 预览 页面 {scene.Page.Name} (UUID: {scene.Uuid}) 播放规则: {originalRule} -> {convertedRule} (按时长播放: {isDurationRule})");
 
@@ -444,8 +444,8 @@ public class Publish
                 // A scene with no rule is treated as TIMES, so it never enters the duration
                 // branch.
                 string originalRule = scene.Rules ?? "TIMES";
-                string convertedRule = Utils.ConvertRuleForDevice(originalRule, isSupportPageDuration);
-                bool isDurationRule = Utils.IsDurationRule(convertedRule);
+                string convertedRule = DevicePlayRuleUtils.ConvertRuleForDevice(originalRule, isSupportPageDuration);
+                bool isDurationRule = DevicePlayRuleUtils.IsDurationRule(convertedRule);
 
                 NLogHelper.LogDebug(LogModuleType.Common, $"{deviceSn} 页面 {scene.Page.Name} (UUID: {scene.Uuid}) 播放规则: {originalRule} -> {convertedRule} (按时长播放: {isDurationRule})");
 
@@ -561,7 +561,7 @@ public class Publish
             progressCallback.Invoke(CustomTaskStatus.Running, 0);
         }
 
-        OverspecManager.RefreshPlayListFileSizesAfterTranscoding(new List<PlayListData> { playListModel });
+        OverspecManager.RefreshPlayListFileSizesAfterTranscoding(new() { playListModel });
         
         
         NLogHelper.LogDebug(LogModuleType.Common, $"{deviceSn} 节目发布,视频超规格转码协议转换");

@@ -80,12 +80,12 @@ WHERE Uuid = @Uuid AND TotalDuration = -1;";
 
     public int CountPendingJtProgramIdBackfill()
     {
-        // Only JT programs take part in the JTProgramId backfill, and -1 marks a pending row.
+        // Only LIST programs take part in the JTProgramId backfill, and -1 marks a pending row.
         const string sql = @"
 SELECT COUNT(1)
 FROM Playlist
 WHERE ProgramType = @ProgramType AND JTProgramId = -1;";
-        return QueryBySql<int>(sql, new { ProgramType = (int)ProgramType.JtProgram }).FirstOrDefault();
+        return QueryBySql<int>(sql, new { ProgramType = (int)ProgramType.LIST }).FirstOrDefault();
     }
 
     public List<PlaylistDurationBackfillRow> FetchPendingJtProgramIdBatch(int limit)
@@ -96,7 +96,7 @@ FROM Playlist
 WHERE ProgramType = @ProgramType AND JTProgramId = -1
 LIMIT @Limit;";
         // This reuses the duration row shape, since the same three columns are needed.
-        return QueryBySql<PlaylistDurationBackfillRow>(sql, new { ProgramType = (int)ProgramType.JtProgram, Limit = limit }).ToList();
+        return QueryBySql<PlaylistDurationBackfillRow>(sql, new { ProgramType = (int)ProgramType.LIST, Limit = limit }).ToList();
     }
 
     public int UpdateJtProgramId(string uuid, int jtProgramId)

@@ -1,4 +1,4 @@
-namespace Brireria.Core.Program.Helper;
+namespace Brireria.Base.Utils.Helper;
 
 /// <summary>
 /// 等待异步回调置位标志（0 为未完成，回调置 1 成功、2 失败等）。
