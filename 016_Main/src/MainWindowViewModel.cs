@@ -19,7 +19,7 @@ using Microsoft.Win32;
 using brireria.Core.Device.Model.Device;
 using brireria.Core.Device.Model.Protocol;
 using brireria.Core.Device.Protocol;
-using MediaType = Main.OldDbMediaType;
+using MediaType = Brireria.Core.Program.Models.Enums.MediaTypeEnum;
 using NodeResult = brireria.Core.Program.Protocol.NodeResultData<brireria.Core.Program.Protocol.Data>;
 using Application = System.Windows.Application;
 using Base.MessageCenter;
@@ -71,6 +71,8 @@ using Brireria.UI.Resource.Theme;
 using Brireria.UI.Toolsmenu.View;
 using Brireria.UI.Toolsmenu.View.Help.CheckUpdate;
 using Brireria.UI.Toolsmenu.ViewModel;
+using SixLabors.ImageSharp.Formats.Gif;
+using GifMetadata = Brireria.Core.Program.Models.JsonModel.GifMetadata;
 
 namespace Main
 {

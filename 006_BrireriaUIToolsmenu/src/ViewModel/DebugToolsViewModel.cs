@@ -35,6 +35,7 @@ using System.Net;
 using System.Threading;
 using brireria.Core.Device.Model.Device;
 using Brireria.Base.Network;
+using Brireria.UI.Common.Converters;
 
 namespace Brireria.UI.Toolsmenu.ViewModel
 {

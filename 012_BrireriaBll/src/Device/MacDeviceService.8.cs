@@ -23,6 +23,9 @@ using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Windows.Threading;
 using LogHelper = Brireria.Base.Log.NLogHelper;
+using Brireria.Core.Device.Model.Device;
+using Brireria.Core.ProgramImport;
+using Brireria.Core.ProgramImport.Model;
 
 namespace Brireria.Bll.Device
 {

@@ -32,10 +32,6 @@ public enum ExportErrorCode
     /// </summary>
     Unknown,
     /// <summary>
-    /// 导出没有走到完成（即 Unknown）
-    /// </summary>
-    DataFailed = Unknown,
-    /// <summary>
     /// 素材丢失
     /// </summary>
     MediaMissing,
@@ -63,6 +59,10 @@ public enum ExportErrorCode
     /// 视频转码失败
     /// </summary>
     TranscodeFailed = PlanningFailed,
+    /// <summary>
+    /// 导出没有走到完成（即 Unknown）
+    /// </summary>
+    DataFailed = Unknown,
     /// <summary>
     /// 图片无法获取到
     /// </summary>

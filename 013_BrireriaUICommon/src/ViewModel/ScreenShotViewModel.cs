@@ -27,6 +27,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using Brireria.UI.Common.ViewModel;
 using System.Windows.Media.Imaging;
+using Brireria.Base.Network.WebSocket;
 
 namespace Brireria.UI.Common.ViewModel
 {

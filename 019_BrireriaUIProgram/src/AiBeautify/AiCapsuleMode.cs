@@ -13,5 +13,8 @@ public enum AiCapsuleMode
     RevertAndRebeautify,
 
     /// <summary>同 <see cref="Hidden"/>：无美化按钮。</summary>
-    None = Hidden
+    None = Hidden,
+
+    /// <summary>同 <see cref="Hidden"/>：胶囊关闭（PlayListEdit 以 AiCapsuleDisplayMode.Off 称之）。</summary>
+    Off = Hidden
 }

@@ -680,7 +680,7 @@ public sealed class AiCommonOverlayViewModel : ViewModelBase, IDisposable
         // The finished form always ends in "..." whatever the original ending, so "Saving."
         // becomes "Saving...". An empty target stays empty.
         var display = string.IsNullOrEmpty(_subtitleTarget) ? string.Empty : visibleBase + "...";
-        SetProperty(ref _subtitleStream, display, nameof(SubtitleStream));
+        SetProperty(ref _subtitleStream, display, true, nameof(SubtitleStream));
     }
 
     private void StopSubtitleTypewriterTimer()

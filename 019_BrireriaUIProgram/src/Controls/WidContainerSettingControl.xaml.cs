@@ -22,6 +22,7 @@ using PageInfo = Brireria.UI.Program.Models.PageInfo;
 using System.IO;
 using System.Windows.Threading;
 using Config;
+using Border = System.Windows.Controls.Border;
 
 namespace Brireria.UI.Program.Controls;
 
@@ -180,7 +181,7 @@ public partial class WidContainerSettingControl : UserControl
 
                         if (_vm?.SelectedSceneListItem != null)
                         {
-                            Utils.RecalculatePageDurationCalcOnly(_vm.SelectedSceneListItem, _vm.ProgramType == ProgramType.JtProgram);
+                            Utils.RecalculatePageDurationCalcOnly(_vm.SelectedSceneListItem, _vm.ProgramType == ProgramType.Advertise);
                         }
                         _vm?.SaveData(true, false);
                     });
@@ -249,7 +250,7 @@ public partial class WidContainerSettingControl : UserControl
 
                     if (_vm?.SelectedSceneListItem != null)
                     {
-                        Utils.RecalculatePageDurationCalcOnly(_vm.SelectedSceneListItem, _vm.ProgramType == ProgramType.JtProgram);
+                        Utils.RecalculatePageDurationCalcOnly(_vm.SelectedSceneListItem, _vm.ProgramType == ProgramType.Advertise);
                     }
                     UpdateIndex();
                     _vm.SaveData(true,false);
@@ -281,7 +282,7 @@ public partial class WidContainerSettingControl : UserControl
             var newAudioData = _vm.SelectedSceneListItem.Page.Border.AudioListData;
             UpdateIndex();
             newAudioData.SetDurationTime();
-            Utils.RecalculatePageDurationCalcOnly(_vm.SelectedSceneListItem, _vm.ProgramType == ProgramType.JtProgram);
+            Utils.RecalculatePageDurationCalcOnly(_vm.SelectedSceneListItem, _vm.ProgramType == ProgramType.Advertise);
         }
 
         private void Order_Click(object sender, RoutedEventArgs e)
@@ -311,7 +312,7 @@ public partial class WidContainerSettingControl : UserControl
                 return;
             }
 
-            Utils.RecalculatePageDurationCalcOnly(_vm.SelectedSceneListItem, _vm.ProgramType == ProgramType.JtProgram);
+            Utils.RecalculatePageDurationCalcOnly(_vm.SelectedSceneListItem, _vm.ProgramType == ProgramType.Advertise);
             _vm.SaveData(true, false);
             
         }
@@ -324,7 +325,7 @@ public partial class WidContainerSettingControl : UserControl
         {
             try
             {
-                if ((sender as System.Windows.Controls.Border)?.DataContext is not PageInfo pageInfo || _vm is null)
+                if ((sender as Border)?.DataContext is not PageInfo pageInfo || _vm is null)
                 {
                     return;
                 }

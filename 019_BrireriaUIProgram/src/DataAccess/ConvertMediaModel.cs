@@ -46,7 +46,7 @@ public static class ConvertMediaModel
             // Reflects the disk only at conversion time.
             mediaStore.IsExist  = File.Exists(model.FilePath);
             // Duration is shown only for videos.
-            mediaStore.IsVisDurationTime = model.MediaType == MediaStoreType.VIDEO.ToString();
+            mediaStore.IsVisDurationTime = model.MediaType == MediaStoreType.Video.ToString();
 
             // Loading counts as complete only when the thumbnail file already exists.
             if (File.Exists(model.ThumbPath))

@@ -43,7 +43,7 @@ namespace Brireria.UI.Program.Helper
         public AiBeautifyEditorDragPayload? CreatePayload(object? sourceItem)
         {
             if (sourceItem is DragWidgetItem<WidgetMediaStore> mediaItem
-                && mediaItem.ItemData is { FileExtendType: MediaStoreType.PICTURE } mediaStore)
+                && mediaItem.ItemData is { FileExtendType: MediaStoreType.PhotoSource } mediaStore)
             {
                 return new AiBeautifyEditorDragPayload(
                     AiBeautifyEditorElementType.Image,
@@ -71,7 +71,7 @@ namespace Brireria.UI.Program.Helper
             // A library text item has no content of its own, so it takes the multiline default
             // component.
             if (sourceItem is DragWidgetItem<DragItemData> textItem
-                && textItem.ItemData is { MediaType: MediaTypeEnum.ARCH_TEXT })
+                && textItem.ItemData is { MediaType: MediaTypeEnum.TextProperty })
             {
                 return new AiBeautifyEditorDragPayload(
                     AiBeautifyEditorElementType.Text,
@@ -229,7 +229,7 @@ namespace Brireria.UI.Program.Helper
         public string? CreateDemoWidgetListJson(object? sourceItem)
         {
             if (sourceItem is DragWidgetItem<WidgetMediaStore> mediaItem
-                && mediaItem.ItemData is { FileExtendType: MediaStoreType.PICTURE } mediaStore)
+                && mediaItem.ItemData is { FileExtendType: MediaStoreType.PhotoSource } mediaStore)
             {
                 // Images are limited to half the canvas in each direction.
                 if (!TryGetDragBounds(out var maxWidth, out var maxHeight))
@@ -273,7 +273,7 @@ namespace Brireria.UI.Program.Helper
                 textComponent = component;
             }
             else if (sourceItem is DragWidgetItem<DragItemData> textItem
-                && textItem.ItemData is { MediaType: MediaTypeEnum.ARCH_TEXT })
+                && textItem.ItemData is { MediaType: MediaTypeEnum.TextProperty })
             {
                 textComponent = AiBeautifyTextComponent.MultilineDefault;
             }
@@ -423,9 +423,9 @@ namespace Brireria.UI.Program.Helper
         /// </summary>
         public bool CanStartDrag(IDragInfo dragInfo) =>
             dragInfo.SourceItem is DragWidgetItem<WidgetMediaStore> mediaItem
-                && mediaItem.ItemData is { FileExtendType: MediaStoreType.PICTURE, IsExist: true }
+                && mediaItem.ItemData is { FileExtendType: MediaStoreType.PhotoSource, IsExist: true }
             || dragInfo.SourceItem is DragWidgetItem<DragItemData> textItem
-                && textItem.ItemData is { MediaType: MediaTypeEnum.ARCH_TEXT, IsEnable: true }
+                && textItem.ItemData is { MediaType: MediaTypeEnum.TextProperty, IsEnable: true }
             || dragInfo.SourceItem is AiBeautifyTextComponent textComponent
                 && textComponent.ElementType == AiBeautifyEditorElementType.Text;
 

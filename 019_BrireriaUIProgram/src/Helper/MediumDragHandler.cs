@@ -41,11 +41,11 @@ public class MediumDragHandler : IDragSource
             if (people.Count == 0) return;
             // Only images, GIFs and videos drag together with other checked items; any other type
             // drags alone.
-            if (item is { FileExtendType: not MediaStoreType.PICTURE })
+            if (item is { FileExtendType: not MediaStoreType.Image })
             {
-                if (item is not { FileExtendType: MediaStoreType.GIF })
+                if (item is not { FileExtendType: MediaStoreType.Gif })
                 {
-                    if (item is not { FileExtendType: MediaStoreType.VIDEO })
+                    if (item is not { FileExtendType: MediaStoreType.Video })
                     {
                         people = new List<WidgetMediaStore> { item };
                     }

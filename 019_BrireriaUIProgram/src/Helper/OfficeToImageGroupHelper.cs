@@ -136,12 +136,12 @@ namespace Brireria.UI.Program.Helper
                     break;
                 case OfficeDataType.Excel:
                     ExcelToImageGroup(widgetData, (int)widgetData.Layout.widthNum, (int)widgetData.Layout.heightNum,
-                        officeData.Type == SwitchingType.SCROLL_TABLE, officeData.FixedRows, resultCallback);
+                        officeData.Type == SwitchingType.ListRegion, officeData.FixedRows, resultCallback);
                     break;
-                case OfficeDataType.Ppt:
+                case OfficeDataType.PPT:
                     PptToImageGroup(widgetData, resultCallback);
                     break;
-                case OfficeDataType.Pdf:
+                case OfficeDataType.PDF:
                     var ownedToken = new CancellationTokenSource();
                     // Register the new source before starting work, so even an immediate
                     // completion finds its own entry. The previous run for this widget is
@@ -168,11 +168,11 @@ namespace Brireria.UI.Program.Helper
             int fixedRows, Action<OfficeConvertImageGroupResult> convertCallback)
         {
             ExcelConversionParameters paramsObj = new ExcelConversionParameters(width, height, isScroll, fixedRows);
-            // A null parameter object yields OtherError instead of a conversion.
+            // A null parameter object yields GeneralConvertError instead of a conversion.
             TaskAsyncHelper.RunWithParam(
                 (ExcelConversionParameters param) => param != null
                     ? ExcelToImageGroupSync(widgetData, param)
-                    : new OfficeConvertImageGroupResult(OfficeHelperResultCode.OtherError, new List<string>(),
+                    : new OfficeConvertImageGroupResult(OfficeHelperResultCode.GeneralConvertError, new List<string>(),
                         ""), paramsObj, (result) => { convertCallback?.Invoke(result); });
         }
 
@@ -199,7 +199,7 @@ namespace Brireria.UI.Program.Helper
                 if (!GetCacheOfficeResult(outPath, out outputImages))
                 {
                     // 执行转换
-                    convertResultCode = helper.GetImages(widgetData.OriginalDataSource, outPath, out outputImages,
+                    convertResultCode = helper.GetImages(widgetData.OriginalDataSource, outPath, ref outputImages,
                         conversionParameters);
                 }
                 // 检查是否包含头部图片
@@ -230,7 +230,7 @@ namespace Brireria.UI.Program.Helper
             catch (Exception e)
             {
                 NLogHelper.LogError("ExcelToImageGroup error", e);
-                return new OfficeConvertImageGroupResult(OfficeHelperResultCode.OfflineAndWpsNotInstalled, new List<string>(), "");
+                return new OfficeConvertImageGroupResult(OfficeHelperResultCode.NoSupportWord, new List<string>(), "");
             }
         }
 
@@ -242,7 +242,7 @@ namespace Brireria.UI.Program.Helper
             TaskAsyncHelper.RunWithParam(
                 (WordConversionParameters param) => param != null
                     ? WordToImageGroupSync(widgetData, param)
-                    : new OfficeConvertImageGroupResult(OfficeHelperResultCode.OtherError, new List<string>(),
+                    : new OfficeConvertImageGroupResult(OfficeHelperResultCode.GeneralConvertError, new List<string>(),
                         ""), paramsObj, (result) => { convertCallback?.Invoke(result); });
         }
 
@@ -262,7 +262,7 @@ namespace Brireria.UI.Program.Helper
                 OfficeHelperResultCode convertResultCode = OfficeHelperResultCode.Success;
                 if (!GetCacheOfficeResult(outPath, out outputImages))
                 {
-                    convertResultCode = helper.GetImages(widgetData.OriginalDataSource, outPath, out outputImages,
+                    convertResultCode = helper.GetImages(widgetData.OriginalDataSource, outPath, ref outputImages,
                         conversionParameters);
                 }
 
@@ -287,7 +287,7 @@ namespace Brireria.UI.Program.Helper
                 OfficeHelperResultCode convertResultCode = OfficeHelperResultCode.Success;
                 if (!GetCacheOfficeResult(outPath, out outputImages))
                 {
-                    convertResultCode = helper.GetImages(widgetData.OriginalDataSource, outPath, out outputImages,
+                    convertResultCode = helper.GetImages(widgetData.OriginalDataSource, outPath, ref outputImages,
                         conversionParameters);
                 }
 
@@ -296,7 +296,7 @@ namespace Brireria.UI.Program.Helper
             catch (Exception e)
             {
                 NLogHelper.LogError("WordToImageGroup error", e);
-                return new OfficeConvertImageGroupResult(OfficeHelperResultCode.OfflineAndWpsNotInstalled, new List<string>(), "");
+                return new OfficeConvertImageGroupResult(OfficeHelperResultCode.NoSupportWord, new List<string>(), "");
             }
         }
 
@@ -320,7 +320,7 @@ namespace Brireria.UI.Program.Helper
                 OfficeHelperResultCode convertResultCode = OfficeHelperResultCode.Success;
                 if (!GetCacheOfficeResult(outPath, out outputImages))
                 {
-                    convertResultCode = helper.GetImages(widgetData.OriginalDataSource, outPath, out outputImages,
+                    convertResultCode = helper.GetImages(widgetData.OriginalDataSource, outPath, ref outputImages,
                         new PptConversionParameters());
                 }
                 if (convertResultCode == OfficeHelperResultCode.Success)
@@ -346,13 +346,13 @@ namespace Brireria.UI.Program.Helper
                     // from a null list.
                     List<string> outputImages = null;
                     OfficeHelperResultCode convertResultCode = helper.GetImages(widgetData.OriginalDataSource, outPath,
-                        out outputImages, new PptConversionParameters());
+                        ref outputImages, new PptConversionParameters());
                     return new OfficeConvertImageGroupResult(convertResultCode, outputImages, "");
                 }
                 catch (Exception e)
                 {
                     NLogHelper.LogError("Office PptToImageGroup error", e);
-                    return new OfficeConvertImageGroupResult(OfficeHelperResultCode.OfflineAndWpsNotInstalled,
+                    return new OfficeConvertImageGroupResult(OfficeHelperResultCode.NoSupportWord,
                         new List<string>(), "");
                 }
             }
@@ -388,7 +388,7 @@ namespace Brireria.UI.Program.Helper
             }
 
             // This also runs after an explicit CancelPdfConversion, because that leaves no entry.
-            // The callback then usually receives Cancelled.
+            // The callback then usually receives ConversionCanceled.
             resultCallback(result);
         }
 
@@ -400,7 +400,7 @@ namespace Brireria.UI.Program.Helper
             TaskAsyncHelper.RunWithParam(
                 (PdfConversionParameters param) => param != null
                     ? PdfToImageGroupSync(widgetData, param, cancellationToken)
-                    : new OfficeConvertImageGroupResult(OfficeHelperResultCode.OtherError,
+                    : new OfficeConvertImageGroupResult(OfficeHelperResultCode.GeneralConvertError,
                         new List<string>(), ""), paramsObj, (result) =>
                 {
                     convertCallback?.Invoke(result);
@@ -432,7 +432,7 @@ namespace Brireria.UI.Program.Helper
 
                 PdfHelper helper = new PdfHelper();
                 OfficeHelperResultCode convertResultCode = helper.GetImages(widgetData.OriginalDataSource,
-                    temporaryPath, out outputImages, conversionParameters, cancellationToken);
+                    temporaryPath, ref outputImages, conversionParameters, cancellationToken);
                 if (convertResultCode == OfficeHelperResultCode.Success)
                 {
                     // A run cancelled by this point leaves the existing cache folder untouched.
@@ -457,13 +457,13 @@ namespace Brireria.UI.Program.Helper
             }
             catch (OperationCanceledException)
             {
-                return new OfficeConvertImageGroupResult(OfficeHelperResultCode.Cancelled, new List<string>(),
+                return new OfficeConvertImageGroupResult(OfficeHelperResultCode.ConversionCanceled, new List<string>(),
                     "");
             }
             catch (Exception e)
             {
                 NLogHelper.LogError("PDF转图片失败，文件:" + widgetData.OriginalDataSource, e);
-                return new OfficeConvertImageGroupResult(OfficeHelperResultCode.OtherError, new List<string>(),
+                return new OfficeConvertImageGroupResult(OfficeHelperResultCode.GeneralConvertError, new List<string>(),
                     "");
             }
             finally

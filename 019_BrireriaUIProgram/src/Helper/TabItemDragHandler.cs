@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Windows;
+using WidgetMediaType = Brireria.UI.Program.Models.WidgetTabType;
 
 namespace Brireria.UI.Program.Helper
 {
@@ -102,7 +103,7 @@ namespace Brireria.UI.Program.Helper
 			}
 			// The image paths are prefixed on the value from CopyObject rather than on widgetData.
 			// If the copy or its clock metadata is null, the unprefixed widgetData is used.
-			if (ProgramType.IsJtProgram() && dragItem.ItemData.MediaType == Core.Program.Models.Enums.MediaTypeEnum.ANALOG_CLOCK)
+			if (ProgramType.IsJtProgram() && dragItem.ItemData.MediaType == Core.Program.Models.Enums.MediaTypeEnum.AnalogClock)
 			{
 				WidgetData? newWidgetData = iJsonConvert.CopyObject(widgetData);
 				AnalogClock? analogClock = newWidgetData?.GetMetadata<AnalogClock>();
@@ -162,7 +163,7 @@ namespace Brireria.UI.Program.Helper
 			WidgetList dragItemList = new WidgetList(new List<WidgetData>());
 			// A Media item drags every checked item at once. Any other type drags only the first
 			// checked one.
-			List<DragWidgetItem<WidgetMediaStore>> toAdd = ((mediaItem.Type == WidgetTabType.Media) ? checkedMediaItems : new List<DragWidgetItem<WidgetMediaStore>>
+			List<DragWidgetItem<WidgetMediaStore>> toAdd = ((mediaItem.Type == WidgetMediaType.Media) ? checkedMediaItems : new List<DragWidgetItem<WidgetMediaStore>>
 			{
 				checkedMediaItems.FirstOrDefault()
 			}.Where((DragWidgetItem<WidgetMediaStore> x) => x != null).ToList());
@@ -202,7 +203,7 @@ namespace Brireria.UI.Program.Helper
 			}
 			// Only Media entries are gated on load state and CanAddToScreen. Every other
 			// AbsDragWidgetItem may start.
-			if (dragInfo.SourceItem is DragWidgetItem<WidgetMediaStore> dragItem && dragItem.Type == WidgetTabType.Media)
+			if (dragInfo.SourceItem is DragWidgetItem<WidgetMediaStore> dragItem && dragItem.Type == WidgetMediaType.Media)
 			{
 				if (dragItem.ItemData == null || !((WidgetMediaStore)dragItem.ItemData).IsLoadcompleted)
 				{

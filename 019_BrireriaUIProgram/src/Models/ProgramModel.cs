@@ -141,7 +141,7 @@ public class ProgramModel : Brireria.Base.Uitls.Models.ViewModelBase
             SetProperty(ref _importTask, value);
             // Recomputed on every assignment. A null task counts as success, and any status other
             // than Success shows as failed.
-            IsImportSuccess = ImportTask == null || ImportTask.Status == ProgramImportFromDeviceTaskStatus.ImportSuccess;
+            IsImportSuccess = ImportTask == null || ImportTask.Status == ProgramImportFromDeviceTaskStatus.Success;
         }
     }
 

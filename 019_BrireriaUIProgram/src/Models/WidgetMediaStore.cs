@@ -66,7 +66,7 @@ public class WidgetMediaStore : DragItemData
             IsProcessed = needLoading,
             IsLoadcompleted = !needLoading,
             IsExist = File.Exists(filePath),
-            IsVisDurationTime = fileType == MediaStoreType.VIDEO
+            IsVisDurationTime = fileType == MediaStoreType.VIDEO_TYPE
         };
         // Must run after the initializer, because the hash reads FilePath, LastUpdateTime and
         // FileSize.
@@ -135,7 +135,7 @@ public class WidgetMediaStore : DragItemData
     /// <summary>视频解码/元数据读取失败判定：文件类型为视频、已加载完成、未在转码中、且（时长≤0 或 宽/高 ≤ 0）。</summary>
     [JsonIgnore]
     public bool IsVideoAbnormal =>
-        FileExtendType == MediaStoreType.VIDEO
+        FileExtendType == MediaStoreType.VIDEO_TYPE
         && IsLoadcompleted
         && !IsProcessed
         && (DurationTimeNum <= 0 || Width <= 0 || Height <= 0);
@@ -150,7 +150,7 @@ public class WidgetMediaStore : DragItemData
     [JsonIgnore]
     public bool CanAddToScreen =>
         IsAvailable
-        && (FileExtendType != MediaStoreType.VIDEO || (IsLoadcompleted && !IsProcessed));
+        && (FileExtendType != MediaStoreType.VIDEO_TYPE || (IsLoadcompleted && !IsProcessed));
 
     /// <summary>状态变化后同步通知可用性相关属性 + 强制刷新"拖入屏幕"按钮的 CanExecute，让 UI 即时反映。</summary>
     private void NotifyAvailabilityChanged()
@@ -206,25 +206,27 @@ public class WidgetMediaStore : DragItemData
     {
         get
         {
-            // Image and video use ThumbnailPath, which is an empty string until it is set.
-            if (FileExtendType == MediaStoreType.PICTURE ||
-                FileExtendType == MediaStoreType.VIDEO)
+            // Audio, image and video use ThumbnailPath, which is an empty string until it is set.
+            if (FileExtendType == MediaStoreType.AUDIO_TYPE ||
+                FileExtendType == MediaStoreType.IMG_TYPE ||
+                FileExtendType == MediaStoreType.VIDEO_TYPE)
             {
                 return ThumbnailPath;
             }
-            else if (FileExtendType == MediaStoreType.WORD)
+            else if (FileExtendType == MediaStoreType.WORD_TYPE)
             {
                 return "pack://application:,,,/UI.Resource;component/Image/Common/widget_icon_word.png";
             }
-            else if (FileExtendType == MediaStoreType.EXCEL)
+            else if (FileExtendType == MediaStoreType.XLS_EXTEND_TYPE ||
+                     FileExtendType == MediaStoreType.XLSX_EXTEND_TYPE)
             {
                 return "pack://application:,,,/UI.Resource;component/Image/Common/widget_icon_excel.png";
             }
-            else if (FileExtendType == MediaStoreType.PPT)
+            else if (FileExtendType == MediaStoreType.PPT_TYPE)
             {
                 return "pack://application:,,,/UI.Resource;component/Image/Common/widget_icon_ppt.png";
             }
-            else if (FileExtendType == MediaStoreType.PDF)
+            else if (FileExtendType == MediaStoreType.PDF_TYPE)
             {
                 return "pack://application:,,,/UI.Resource;component/Image/Common/widget_icon_pdf.png";
             }

@@ -33,6 +33,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
+using Brireria.UI.Program.View.AiBeautify.Editor;
 
 namespace Brireria.UI.Program.View
 {

@@ -61,6 +61,9 @@ using ScrollBar = System.Windows.Controls.Primitives.ScrollBar;
 using Thumb = System.Windows.Controls.Primitives.Thumb;
 using Brireria.Core.AiBeautify;
 using GpuPreviewSessionV2 = Brireria.UI.Program.Helper.GpuPreviewSessionV2;
+using AiCapsuleDisplayMode = Brireria.UI.Program.AiBeautify.AiCapsuleMode;
+using Brireria.UI.Program.View.AiBeautify.Editor;
+using Brireria.UI.Program.View.Dialog;
 namespace Brireria.UI.Program.View
 {
     /// <summary>
@@ -478,7 +481,7 @@ namespace Brireria.UI.Program.View
         {
             if (pLEditVM == null) return;
             // 胶囊关闭且按钮区不可见时无需挂载
-            if (pLEditVM.AiCapsuleMode == AiCapsuleMode.Hidden && !pLEditVM.AiResize.IsButtonVisible)
+            if (pLEditVM.AiCapsuleMode == AiCapsuleDisplayMode.Off && !pLEditVM.AiResize.IsButtonVisible)
                 return;
             // Mounted lazily. Once built, the bar is kept even if the mode later turns Off.
             EnsureAiCapsuleMounted();
@@ -546,7 +549,7 @@ namespace Brireria.UI.Program.View
             // Widgets throws, and the caller catches and logs that, leaving all items unchanged.
             return widgetContainer.Any(widgetContainerData =>
                 widgetContainerData.Contents.Widgets.Any(contentsWidget =>
-                    contentsWidget.Type == MediaTypeEnum.HDMI.ToString()
+                    contentsWidget.Type == MediaTypeEnum.HDMIIN.ToString()
                 ));
         }
 
@@ -558,7 +561,7 @@ namespace Brireria.UI.Program.View
             // Only the HDMI-in item is touched. It is disabled, with an explaining tooltip, as
             // soon as any window holds an HDMI-in widget, and re-enabled with its normal tooltip
             // when none does.
-            if (dragWidgetItem.ItemData != null && dragWidgetItem.ItemData.MediaType == MediaTypeEnum.HDMI)
+            if (dragWidgetItem.ItemData != null && dragWidgetItem.ItemData.MediaType == MediaTypeEnum.HDMIIN)
             {
                 dragWidgetItem.ItemData.IsEnable = !hasHDMI;
                 dragWidgetItem.ItemData.ToolTips = hasHDMI

@@ -36,6 +36,7 @@ using System.Windows.Input;
 using Brireria.Base.Utils.Serialization;
 using Brireria.Base.ComBLL.File;
 using Brireria.Base.Const;
+using Brireria.UI.Common.Converters;
 
 namespace Brireria.UI.Program.ViewModel
 {

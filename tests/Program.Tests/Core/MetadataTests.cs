@@ -31,7 +31,11 @@ namespace Program.Tests.Core
             foreach (var name in new[] { "PICTURE", "VIDEO", "GIF", "HTML", "RICH_TEXT", "ARCH_TEXT", "ANALOG_CLOCK",
                          "SIMPLE_RSS", "SIMPLE_WEATHER", "STREAM_VIDEO", "PICTURE_GROUP", "RT_MEDIA", "COLORFUL_TEXT",
                          "COUNT_TIMER", "AUDIO", "STREAM_MEDIA", "HDMI", "COUNT_DOWNER", "WidgetContainer", "OfficeControl",
-                         "TABLE", "DATABASE", "None" })
+                         "TABLE", "DATABASE", "None", "DIGITAL_CLOCK", "BORDER", "Bin", "MedialistMedia", "JT437",
+                         "ModelJT437", "SPLIT_SYNC_PICTURE", "All", "WidgetContainerFold", "CrossLineWidgetContainer",
+                         "SingleLineText", "SingleLineColorfulText", "TimerCountDown", "TimerCountUp", "FONT", "Page",
+                         "图片", "视频", "动图", "实时媒体", "天气", "富文本", "多彩文本", "指针时钟", "翻页时钟", "表格", "数据表",
+                         "石英时钟", "电子时钟", "倒计时" })
             {
                 Assert.Equal(name, Enum.Parse<MediaTypeEnum>(name).ToString());
             }

@@ -244,7 +244,7 @@ namespace Brireria.UI.Program.AiBeautify.Editor
             // Default placement is the canvas center. With an unknown canvas this is (960, 540) on
             // 1920x1080. Explicit placements send viewport coordinates together with the viewport
             // size.
-            if (placement.Kind == HtmlEditorPlacementKind.Center)
+            if (placement.Kind == HtmlEditorPlacementKind.Default)
             {
                 var width = _canvasWidth > 0 ? _canvasWidth : 1920;
                 var height = _canvasHeight > 0 ? _canvasHeight : 1080;

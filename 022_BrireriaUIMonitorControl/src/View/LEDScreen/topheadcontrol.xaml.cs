@@ -1,4 +1,5 @@
 using System.Windows.Controls;
+using Brireria.UI.MonitorControl.ViewModel.LEDScreen;
 namespace Brireria.UI.MonitorControl.View.LEDScreen
 {
     /// <summary>

@@ -49,6 +49,7 @@ using Application = System.Windows.Application;
 using Clipboard = System.Windows.Clipboard;
 using Color = System.Drawing.Color;
 using FolderBrowserDialog = System.Windows.Forms.FolderBrowserDialog;
+using Brireria.UI.Common.Converters;
 
 namespace Brireria.UI.MonitorControl.ViewModel.ExternalDevice
 {

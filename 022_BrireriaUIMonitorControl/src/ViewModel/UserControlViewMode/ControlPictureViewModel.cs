@@ -31,6 +31,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
     using global::Base.MessageCenter;
     using Brireria.Base.TrackingPoint.Models.Enums;
     using CommonEnum = brireria.Core.Device.Control.CommonModel.CommonEnum;
+using brireria.Core.Device.Control.CommonModel;
 
     public class ControlPictureViewModel : AbsSettingControlViewModel
     {

@@ -8,6 +8,7 @@ using Brireria.Core.Program.Models.JsonModel;
 using Brireria.Core.Program.Models.JsonModel.ColorfulText;
 using Brireria.Core.Program.Models.JsonModel.RichText;
 using Brireria.Core.Program.PolotnoImport.Model;
+using Brireria.Core.Program.Helper;
 
 namespace Brireria.Core.Program.PolotnoImport.Scale;
 

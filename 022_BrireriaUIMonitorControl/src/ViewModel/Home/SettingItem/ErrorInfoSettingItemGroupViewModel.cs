@@ -28,6 +28,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Threading;
+using Brireria.Base.Network.WebSocket;
 
 namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
 {

@@ -26,6 +26,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Brireria.Base.Network.WebSocket;
 
 namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
 {

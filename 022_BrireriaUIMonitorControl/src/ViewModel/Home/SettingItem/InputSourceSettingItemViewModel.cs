@@ -12,6 +12,7 @@ using Brireria.UI.Common.Component;
 using Brireria.UI.MonitorControl.Models;
 using System.Linq;
 using System.Text;
+using Brireria.Base.Network.WebSocket;
 
 namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
 {

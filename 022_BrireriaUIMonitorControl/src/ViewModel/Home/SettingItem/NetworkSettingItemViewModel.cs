@@ -10,6 +10,7 @@ using Brireria.Core.Device.WebSocketChannel.Model.Network;
 using Brireria.UI.Common.Component;
 using System.Text;
 using System.Windows.Media;
+using Brireria.Base.Network.WebSocket;
 
 namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
 {

@@ -12,6 +12,7 @@ using Brireria.Core.Device.WebSocketChannel.Model;
 using Brireria.Bll.Device;
 using brireria.Core.Device.Model.Device;
 using Base.MessageCenter;
+using Brireria.Base.Network.WebSocket;
 
 namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
 {
