@@ -33,6 +33,11 @@ namespace Brireria.Bll.ProgramScheduleCommon
     /// </summary>
     public static class BatchPlayListImportBLL
     {
+        /// <summary>同下，取消令牌以 ct 给出（null 为不可取消）</summary>
+        public static BatchPlayListImportOutcome Import(string selectPath, List<string> programNames,
+            System.Action<int, int, int> onProgress, CancellationToken? ct) =>
+            Import(selectPath, programNames, onProgress, ct ?? CancellationToken.None);
+
         /// <summary>
         /// 批量导入
         /// </summary>

@@ -30,6 +30,12 @@ public static class AiBeautifyListLockHelper
     public static bool HasSessionLock(string playListUuid) =>
         !string.IsNullOrWhiteSpace(playListUuid) && _sessionLocks.ContainsKey(playListUuid);
 
+    /// <summary>
+    /// 节目是否处于锁定：有会话锁，或 lockSource（另一处业务锁的查询，可为 null）对该节目答是
+    /// </summary>
+    public static bool TryQueryHasLocking(string playListUuid, Func<string, bool>? lockSource) =>
+        HasSessionLock(playListUuid) || (lockSource?.Invoke(playListUuid) ?? false);
+
     public static void ClearAllSessionLocksForTests() => _sessionLocks.Clear();
 
     public static void ClearAllStaleSessionLocks() => _sessionLocks.Clear();

@@ -446,6 +446,12 @@ public sealed class AiCommonOverlayViewModel : ViewModelBase, IDisposable
     }
 
     /// <summary>
+    /// 同上，以 countFromOpen 称呼 overwrite：true 从给定时刻起算（覆盖已有锚点），false 保留已有锚点
+    /// </summary>
+    public void SetElapsedAnchorUtc(DateTime startedAtUtc, bool? countFromOpen) =>
+        SetElapsedAnchorUtc(startedAtUtc, countFromOpen ?? true);
+
+    /// <summary>
     /// With overwrite false, an existing anchor is kept and only the text is refreshed, so a later
     /// start time cannot reset a running clock.
     /// </summary>

@@ -40,6 +40,13 @@ public static class RichTextPasteFormatHelper
         return result;
     }
 
+    /// <summary>
+    /// useTypingWhenEmpty 为 true（或未给）时同上：空选区读光标处的输入格式；为 false 时空选区直接取 fallbackFactory 的格式
+    /// </summary>
+    public static TextFormatSnapshot Capture(TextRange range, Func<TextFormatSnapshot> fallbackFactory,
+        bool? useTypingWhenEmpty)
+        => useTypingWhenEmpty == false && range.IsEmpty ? fallbackFactory() : Capture(range, fallbackFactory);
+
     public static TextFormatSnapshot Capture(
         TextRange range,
         Func<TextFormatSnapshot> fallbackFactory,

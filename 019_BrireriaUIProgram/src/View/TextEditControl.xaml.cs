@@ -301,7 +301,7 @@ namespace Brireria.UI.Program.View
                 return;
             }
 
-            var format = RichTextPasteFormatHelper.Capture(RichTextBox.Selection, BuildToolbarFormat);
+            var format = RichTextPasteFormatHelper.Capture(RichTextBox.Selection, BuildToolbarFormat, useTypingWhenEmpty: true);
             RichTextPasteFormatHelper.InsertPlainText(RichTextBox, text, format, CurrentLineHeight);
         }
 

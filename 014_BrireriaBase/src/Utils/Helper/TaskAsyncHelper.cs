@@ -79,6 +79,27 @@ public static class TaskAsyncHelper
         RunWithParam((_) => asyncFunction.Invoke(), true, mainCallback, async, priority, cancellationTokenSource);
 
     /// <summary>
+    /// useDispatcher 为 false 时回调直接在执行任务的后台线程上调用（不经 UI 线程，回调的异常同样记录）；
+    /// 为 true 或 null 时同上一形式
+    /// </summary>
+    public static void Run<TResult>(AsyncFunction<TResult> asyncFunction, Action<TResult>? mainCallback,
+        bool? useDispatcher)
+    {
+        if (useDispatcher != false)
+        {
+            Run(asyncFunction, mainCallback);
+            return;
+        }
+
+        Run<bool>(() =>
+        {
+            var result = asyncFunction.Invoke();
+            mainCallback?.Invoke(result);
+            return true;
+        });
+    }
+
+    /// <summary>
     /// 带参数异步执行（有参数无返回值，带回调）
     /// 
     /// ✅ 自动调用至少能保证在子线程执行；
@@ -135,6 +156,14 @@ public static class TaskAsyncHelper
         }
     }
 
+
+    /// <summary>
+    /// 以 Closed 给出回调的形式（同 mainCallback；任务取消时不回调）。enableBusy 不改变什么（没有忙碌遮罩）
+    /// </summary>
+    public static void RunWithParam<TResult, TParam>(AsyncFunctionWithParam<TResult, TParam> asyncFunction,
+        TParam param, bool? enableBusy, Action<TResult>? Closed,
+        CancellationTokenSource? cancellationTokenSource = null) =>
+        RunWithParam(asyncFunction, param, mainCallback: Closed, cancellationTokenSource: cancellationTokenSource);
 
     /// <summary>
     /// The form with an object parameter (it may be null), the result type taken from the function.

@@ -281,8 +281,8 @@ public sealed class AiResizeViewModel : ViewModelBase
         // suppressed for good.
         UiDispatcherProvider.Post(() =>
             UiDispatcherProvider.Post(EndSuppressCanvasEditHide,
-                UiDispatchPriority.Background),
-            UiDispatchPriority.Background);
+                UiDispatchPriority.Background1),
+            UiDispatchPriority.Background1);
     }
 
     /// <summary>元素被摘除/页签隐藏：清引用，不 cancel（设计文档 §3.5）。</summary>
@@ -426,11 +426,11 @@ public sealed class AiResizeViewModel : ViewModelBase
             IsButtonVisible = false;
             _runningPlaylistUuid = uuid;
             _runningSceneIndex = sceneIndex;
-            if (session.Phase == AiResizeUiPhase.Downloading)
+            if (session.Phase == AiResizeUiPhase.Download)
             {
                 if (session.StartedAtUtc != default)
                 {
-                    _overlayHost?.AiOverlayState.SetElapsedAnchorUtc(session.StartedAtUtc, overwrite: true);
+                    _overlayHost?.AiOverlayState.SetElapsedAnchorUtc(session.StartedAtUtc, countFromOpen: true);
                 }
 
                 ShowDownloadingOverlay(session.Percent);
@@ -1284,7 +1284,7 @@ public sealed class AiResizeViewModel : ViewModelBase
         ov.Mode = AiOverlayMode.Running;
         // Seeds the overlay at step 0 with the "submit" message, the same label the probe treats
         // as not yet accepted.
-        ApplyProgressToOverlay(new AiResizeUiProgress(0, 0, "submit", AiResizeUiPhase.Running));
+        ApplyProgressToOverlay(new AiResizeUiProgress(0, 0, "submit", AiResizeUiPhase.Cloud));
         _overlayHost.SetOverlayBusy(true);
         // Takes the session lock on the running playlist. EndResizeOverlay or
         // ReleaseResizeSessionLockAfterDetach releases it.
@@ -1335,11 +1335,11 @@ public sealed class AiResizeViewModel : ViewModelBase
         // 续跑/回页：从云上 startedAt 恢复计时（cloud.task）；创建为本地 now
         if (session.StartedAtUtc != default)
         {
-            ov.SetElapsedAnchorUtc(session.StartedAtUtc, overwrite: true);
+            ov.SetElapsedAnchorUtc(session.StartedAtUtc, countFromOpen: true);
         }
         else
         {
-            ov.SetElapsedAnchorUtc(DateTime.UtcNow, overwrite: false);
+            ov.SetElapsedAnchorUtc(DateTime.UtcNow, countFromOpen: false);
         }
 
         ov.Mode = AiOverlayMode.Running;
@@ -1405,7 +1405,7 @@ public sealed class AiResizeViewModel : ViewModelBase
         {
             Apply();
         }
-        else if (progress.Phase == AiResizeUiPhase.Downloading)
+        else if (progress.Phase == AiResizeUiPhase.Download)
         {
             // 下载：关窗体等我们，Invoke
             dispatcher.Invoke(Apply);
@@ -1446,7 +1446,7 @@ public sealed class AiResizeViewModel : ViewModelBase
             _runningTaskId = _service.TryGetSession(_runningPlaylistUuid!, _runningSceneIndex)?.TaskId;
         }
 
-        if (progress.Phase == AiResizeUiPhase.Downloading)
+        if (progress.Phase == AiResizeUiPhase.Download)
         {
             ShowDownloadingOverlay(progress.Percent);
             return;

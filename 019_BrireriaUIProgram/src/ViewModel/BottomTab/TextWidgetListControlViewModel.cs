@@ -124,9 +124,9 @@ namespace Brireria.UI.Program.ViewModel.BottomTab
             WidgetItems = new ObservableCollection<DragWidgetItem<DragItemData>>()
             {
                  new DragWidgetItem<DragItemData>(WidgetTabType.Text, new DragItemData(MediaTypeEnum.SingleLineText,ResourceDictionaryManager.GetResource("Program_MediaType_SingleLineText"),true,langKey: "Program_MediaType_SingleLineText")),
-                 new DragWidgetItem<DragItemData>(WidgetTabType.Text, new DragItemData(MediaTypeEnum.ARCH_TEXT,ResourceDictionaryManager.GetResource("Program_MediaType_MultilineText"), true,langKey: "Program_MediaType_MultilineText")),
+                 new DragWidgetItem<DragItemData>(WidgetTabType.Text, new DragItemData(MediaTypeEnum.MultilineText,ResourceDictionaryManager.GetResource("Program_MediaType_MultilineText"), true,langKey: "Program_MediaType_MultilineText")),
                  new DragWidgetItem<DragItemData>(WidgetTabType.Text, new DragItemData(MediaTypeEnum.SingleLineColorfulText,ResourceDictionaryManager.GetResource("Program_MediaType_SingleLineColorfulText"), true,langKey: "Program_MediaType_SingleLineColorfulText")),
-                 new DragWidgetItem<DragItemData>(WidgetTabType.Text, new DragItemData(MediaTypeEnum.COLORFUL_TEXT,ResourceDictionaryManager.GetResource("Program_MediaType_MultilineColorfulText"), true,langKey: "Program_MediaType_MultilineColorfulText"))
+                 new DragWidgetItem<DragItemData>(WidgetTabType.Text, new DragItemData(MediaTypeEnum.MultilineColorfulText,ResourceDictionaryManager.GetResource("Program_MediaType_MultilineColorfulText"), true,langKey: "Program_MediaType_MultilineColorfulText"))
             };
             // Removing the handler before adding it keeps this instance subscribed at most once.
             // The static event keeps this view model reachable while it is subscribed.
@@ -139,6 +139,19 @@ namespace Brireria.UI.Program.ViewModel.BottomTab
         /// </summary>
         private void UpdateFilteredWidgetItems()
         {
+            // 如果是AI图文节目类型
+            if (ProgramType == ProgramType.AiImageText)
+            {
+                FilteredWidgetItems = new ObservableCollection<DragWidgetItem<DragItemData>>
+                {
+                    // 仅保留多行文本一个组件
+                    new DragWidgetItem<DragItemData>(WidgetTabType.Text, new DragItemData(MediaTypeEnum.MultilineText, ResourceDictionaryManager.GetResource("Default_Tips"), true, langKey: "Default_Tips"))
+                };
+                // Returning here means AI image-text ignores the beautify and super-wide flags and
+                // a null WidgetItems. A fresh single entry replaces the list on every call.
+                return;
+            }
+
             // 如果没有WidgetItems，直接返回
             if (WidgetItems == null)
             {
@@ -157,7 +170,7 @@ namespace Brireria.UI.Program.ViewModel.BottomTab
                         // Beautify mode is checked before super-wide, so with both set only
                         // multi-line text remains. Items with null ItemData compare unequal and
                         // are dropped.
-                        return itemData?.MediaType == MediaTypeEnum.ARCH_TEXT;
+                        return itemData?.MediaType == MediaTypeEnum.MultilineText;
                     }));
             }
             // 如果是超宽屏节目（子列表）
@@ -170,7 +183,7 @@ namespace Brireria.UI.Program.ViewModel.BottomTab
                         var itemData = item.ItemData;
                         return itemData != null &&
                                (itemData.MediaType == MediaTypeEnum.SingleLineText || 
-                                itemData.MediaType == MediaTypeEnum.ARCH_TEXT);
+                                itemData.MediaType == MediaTypeEnum.MultilineText);
                     }));
             }
             else
@@ -189,7 +202,8 @@ namespace Brireria.UI.Program.ViewModel.BottomTab
             try
             {
                 // Filtered lists hold the same item objects as WidgetItems, so renaming here also
-                // renames those shared entries.
+                // renames those shared entries. The AI image-text entry is a separate object with
+                // its own key.
                 foreach (var item in FilteredWidgetItems)
                 {
                     item.ItemData.WidgetName = ResourceDictionaryManager.GetResource(item.ItemData.LangKey, item.ItemData.WidgetName);

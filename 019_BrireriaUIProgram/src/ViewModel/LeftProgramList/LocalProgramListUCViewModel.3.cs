@@ -115,7 +115,7 @@ public abstract partial class LocalProgramListUCViewModel : ViewModelBase
         // therefore marshalled through UiDispatcherProvider.InvokeAsync.
         PlayListData? playListData = await BackgroundTaskQueue.Instance.RunAsync(
             _ => NormalSingleton<PlayListService>.Instance.GetPlayListDataByUuid(uuid),
-            TaskPriority.High).ConfigureAwait(false);
+            TaskPriority.UserAction).ConfigureAwait(false);
         NLogHelper.LogInfo(LogModuleType.EditPage, $"[PerfTiming] LocalProgramList StartEditLoad phase=dbLoad hasData={playListData != null} sn={snTag} progUuid={uuid} gen={generation}");
         // The generation is checked again after the read, because the user may have picked another
         // program while the query ran on the background queue.

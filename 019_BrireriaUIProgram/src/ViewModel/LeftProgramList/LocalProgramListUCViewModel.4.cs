@@ -211,7 +211,7 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
                 return;
             foreach (var item in PlayLists)
             {
-                bool locked = AiBeautifyListLockHelper.HasSessionLock(item.Uuid);
+                bool locked = AiBeautifyListLockHelper.TryQueryHasLocking(item.Uuid, null);
                 item.AreContextMenuActionsEnabled = AiBeautifyListLockHelper.ComputeEnabled(locked);
             }
         }
@@ -336,7 +336,7 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
                             existingModel.Uuid, existingModel.Name))
                 {
                     RenamePlayListNameAction?.Invoke(existingModel.Uuid, existingModel.Name);
-                    ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("Device_RenameSuccess"), ResultType.Success);
+                    ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("Device_RenameSuccess"));
                 }
                 else
                 {
@@ -458,7 +458,7 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
 
                     // The token is checked too, so a cancel confirmed just as the export ends is
                     // still reported as interrupted.
-                    if (result.Outcome == BatchImportExportOutcome.Canceled || cts.IsCancellationRequested)
+                    if (result.Outcome == BatchImportExportOutcome.Cancelled || cts.IsCancellationRequested)
                     {
                         ResultBox.Instance.ShowResult(
                             ResourceDictionaryManager.GetResource("Program_Export_Failed_Cancel"),
@@ -466,7 +466,7 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
                         return;
                     }
 
-                    if (result.Outcome == BatchImportExportOutcome.Failed)
+                    if (result.Outcome == BatchImportExportOutcome.Error)
                     {
                         // Only the one failed item is reported. A missing item falls back to an
                         // empty name and the Unknown code.
@@ -481,7 +481,7 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
                         return;
                     }
 
-                    ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("Program_Export_SuccessTip"), ResultType.Success);
+                    ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("Program_Export_SuccessTip"));
                 });
 
             // The modal window blocks this method until the result callback closes it.

@@ -233,7 +233,7 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
             // callback.
             progressWindow.CancelCommand = new RelayCommand(_ =>
             {
-                var dlg = new DialogWindow(true);
+                var dlg = new DialogWindow(hasTitle: true);
                 if (dlg.DataContext is DialogBoxViewModel ctx)
                 {
                     ctx.SetDialogType(DialogType.OkCancelType);
@@ -250,7 +250,7 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
                 // 进度条更新需回到 UI 线程
                 progressWindow.Dispatcher.Invoke(() =>
                 {
-                    if (taskStatus == ProgressStatus.Failed)
+                    if (taskStatus == ProgressStatus.taskFail)
                     {
                         if (!string.IsNullOrEmpty(errorMsg))
                         {
@@ -373,7 +373,7 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
                 return;
             }
 
-            var dialog = new DialogWindow(true);
+            var dialog = new DialogWindow(hasTitle: true);
             var vm = dialog.DataContext as DialogBoxViewModel;
             if (vm != null)
             {
@@ -452,7 +452,7 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
             // selection as it was when the dialog was shown.
             var uuids = list.Select(r => r.Uuid).ToList();
 
-            var dialog = new DialogWindow(true);
+            var dialog = new DialogWindow(hasTitle: true);
             if (dialog.DataContext is DialogBoxViewModel ctx)
             {
                 ctx.SetDialogType(DialogType.YesNoType);
@@ -598,7 +598,7 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
                 ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("Device_RenameFailed"), ResultType.Error);
                 return false;
             }
-            playListData.GroupType = ProgramGroupEnum.Current;
+            playListData.GroupType = ProgramGroupEnum.programGroup;
 
             #region 添加节目到节目列表: 构造节目对象
             var programModel = new ProgramModel(playListData.Name, playListData.DesktopUpdatetime, (int)playListData.Width, (int)playListData.Height, playListData.Uuid, playListData.DesktopCreatetime, playListData.OwnFileSize)

@@ -46,7 +46,7 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
         {
             // A successful import task is removed from the manager and from the model the first
             // time its program is selected. Tasks in any other status stay attached to the model.
-            if (programModel.ImportTask != null && programModel.ImportTask.Status == ProgramImportFromDeviceTaskStatus.ImportSuccess)
+            if (programModel.ImportTask != null && programModel.ImportTask.Status == ProgramImportFromDeviceTaskStatus.Success)
             {
                 NormalSingleton<ProgramImportFromDeviceTaskManager>.Instance.RemoveTask(programModel.ImportTask);
                 programModel.ImportTask = null;
@@ -170,8 +170,8 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
                 // Failure with AppForceExit, since nothing is running it any more.
                 if (playListData.ImportTaskStatus == 1 || playListData.ImportTaskStatus == 2)
                 {
-                    importTask.Status = ProgramImportFromDeviceTaskStatus.ImportFailed;
-                    importTask.FailCode = ProgramImportFromDeviceFailCode.TaskInterrupt;
+                    importTask.Status = ProgramImportFromDeviceTaskStatus.Failure;
+                    importTask.FailCode = ProgramImportFromDeviceFailCode.AppForceExit;
                 }
 
                 NormalSingleton<ProgramImportFromDeviceTaskManager>.Instance.AddTaskRecord(importTask);

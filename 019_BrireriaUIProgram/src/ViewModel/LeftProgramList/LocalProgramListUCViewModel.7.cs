@@ -169,7 +169,7 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
 
 					ApplyAiStatus(program, dto, names);
 				}
-			});
+			}, useDispatcher: false);
 		}
 
 		///<summary>

@@ -473,7 +473,7 @@ public abstract partial class LocalProgramListUCViewModel : ViewModelBase
                         selectedPath,
                         allProgramNames,
                         onProgress: (completed, total, pct) => updater.ReportBatch(completed, total, pct),
-                        cancellationToken: cts.Token);
+                        ct: cts.Token);
 
                     return new PlayListImportJobResult
                     {
@@ -522,7 +522,7 @@ public abstract partial class LocalProgramListUCViewModel : ViewModelBase
                     };
                 },
                 null,
-                mainCallback: (job) =>
+                Closed: (job) =>
                 {
                     // Closing may already have happened through the cancel path. The IsVisible
                     // check makes a second close a no-op.
@@ -596,7 +596,8 @@ public abstract partial class LocalProgramListUCViewModel : ViewModelBase
                         MessageCenter.MessageCenter.Instance.Publish(this, new MessageEventArgs("RefreshMediaList"));
                         MessageCenter.MessageCenter.Instance.Publish(this, new MessageEventArgs("RefreshDocumentList"));
                     }
-                });
+                },
+                enableBusy: false);
 
         // 显示进度窗口
         progressWindow.ShowDialog();

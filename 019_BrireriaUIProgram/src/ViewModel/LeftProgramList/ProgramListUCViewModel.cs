@@ -56,7 +56,7 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
         public LocalProgramListUCViewModel? LocalProgramListUCDataContext
         {
             get => _localProgramListUCDataContext;
-            // SetProperty notifies the view when the list view model is swapped.
+            // raiseChanged notifies the view when the list view model is swapped.
             set => SetProperty(ref _localProgramListUCDataContext, value, raiseChanged: true);
         }
 

@@ -158,7 +158,7 @@ public class RssPropertyViewModel : WidgetPropertyBaseViewModel
                     // turning false returns without saving, so a single toggle saves once.
                     if (!IsPageSwitch)
                         return;
-                    RssMediaInfoData.DisplayStyle.Type = SwitchingType.PAGE_SWITCH;
+                    RssMediaInfoData.DisplayStyle.Type = SwitchingType.Switch;
                     break;
                 case nameof(RemainDuration):
                     RssMediaInfoData.DisplayStyle.PageSwitchAttributes.RemainDuration = RemainDuration;
@@ -172,20 +172,20 @@ public class RssPropertyViewModel : WidgetPropertyBaseViewModel
                 case nameof(IsScroll):
                     if (!IsScroll)
                         return;
-                    RssMediaInfoData.DisplayStyle.Type = SwitchingType.SCROLL;
+                    RssMediaInfoData.DisplayStyle.Type = SwitchingType.Scroll;
                     // When switching to scroll with nothing selected, the first scroll type is
-                    // chosen. MARQUEE_LEFT is used if the list is empty. Enum.Parse throws when
+                    // chosen. CONTINUOUS is used if the list is empty. Enum.Parse throws when
                     // Svalue is not a MoveType name; the catch below logs the error and the save
                     // is skipped.
                     if (SelectedScrollType == null)
                     {
                         SelectedScrollType = ScrollTypeList.FirstOrDefault();
-                        RssMediaInfoData.DisplayStyle.ScrollAttributes.Effect.MoveType = (MoveType)Enum.Parse(typeof(MoveType),SelectedScrollType?.Svalue ?? MoveType.MARQUEE_LEFT.ToString());
+                        RssMediaInfoData.DisplayStyle.ScrollAttributes.Effect.MoveType = (MoveType)Enum.Parse(typeof(MoveType),SelectedScrollType?.Svalue ?? MoveType.CONTINUOUS.ToString());
                         RssMediaInfoData.DisplayStyle.ScrollAttributes.Effect.SpeedByPixelEnable = false;
                     }
                     break;
                 case nameof(SelectedScrollType):
-                    RssMediaInfoData.DisplayStyle.ScrollAttributes.Effect.MoveType = (MoveType)Enum.Parse(typeof(MoveType), SelectedScrollType?.Svalue ?? MoveType.MARQUEE_LEFT.ToString());
+                    RssMediaInfoData.DisplayStyle.ScrollAttributes.Effect.MoveType = (MoveType)Enum.Parse(typeof(MoveType), SelectedScrollType?.Svalue ?? MoveType.CONTINUOUS.ToString());
                     break;
                 case nameof(SpeedStep):
                     RssMediaInfoData.DisplayStyle.ScrollAttributes.Effect.Speed = SpeedStep;
@@ -245,7 +245,7 @@ public class RssPropertyViewModel : WidgetPropertyBaseViewModel
     private void initAnimation()
     {
         // Exactly one of IsPageSwitch and IsScroll is true after loading.
-        IsPageSwitch = RssMediaInfoData.DisplayStyle.Type == SwitchingType.PAGE_SWITCH;
+        IsPageSwitch = RssMediaInfoData.DisplayStyle.Type == SwitchingType.Switch;
         IsScroll = !IsPageSwitch;
         // If several items match, the last one wins. AnimationName is only set when a match
         // exists.

@@ -18,7 +18,7 @@ namespace Brireria.UI.Program.ViewModel.AiBeautify.Editor;
 public sealed class AiBeautifyComponentPanelViewModel : Base.Uitls.Models.ViewModelBase, IDisposable
 {
     private readonly IAiBeautifyEditorComponentCommandService _commands;
-    private readonly BottomTab.MediaListControlViewModel _mediaTools;
+    private readonly BottomTab.MediaListControlViewModel? _mediaTools;
     private System.Collections.ObjectModel.ObservableCollection<Models.DragWidgetItem<Brireria.UI.Program.Models.WidgetMediaStore>> _mediaItems = null!;
     private ICollectionView _imageMediaView = null!;
     private ICollectionView? _observedMediaView;
@@ -26,17 +26,14 @@ public sealed class AiBeautifyComponentPanelViewModel : Base.Uitls.Models.ViewMo
     private bool _disposed;
 
     /// <summary>初始化素材与文本组件面板。</summary>
-    /// <param name="mediaTools">媒体列表（共享其媒体集合与筛选视图）。</param>
+    /// <param name="mediaItems">媒体网格共享集合。</param>
     /// <param name="commands">编辑器组件操作适配器。</param>
     public AiBeautifyComponentPanelViewModel(
-        BottomTab.MediaListControlViewModel mediaTools,
+        ObservableCollection<Models.DragWidgetItem<Brireria.UI.Program.Models.WidgetMediaStore>> mediaItems,
         IAiBeautifyEditorComponentCommandService commands)
     {
-        _mediaTools = mediaTools ?? throw new ArgumentNullException(nameof(mediaTools));
-        _mediaItems = _mediaTools.MediaItems;
+        _mediaItems = mediaItems ?? throw new ArgumentNullException(nameof(mediaItems));
         _commands = commands ?? throw new ArgumentNullException(nameof(commands));
-        _mediaTools.PropertyChanged += OnMediaToolsPropertyChanged;
-        AttachMediaView(_mediaTools.MediaView);
         _imageMediaView = CreateImageView(_mediaItems);
         // Commands are fire-and-forget. The discarded task cannot fault unobserved, because
         // ExecuteSafeAsync catches every exception.
@@ -44,8 +41,23 @@ public sealed class AiBeautifyComponentPanelViewModel : Base.Uitls.Models.ViewMo
         AddTextToCenterCommand = new DelegateCommand<object?>(item => { _ = AddTextToCenterSafeAsync(item); });
     }
 
+    /// <summary>以媒体列表初始化：共享其媒体集合，并跟随其筛选视图与集合的替换。</summary>
+    /// <param name="mediaTools">媒体列表（共享其媒体集合与筛选视图）。</param>
+    /// <param name="commands">编辑器组件操作适配器。</param>
+    public AiBeautifyComponentPanelViewModel(
+        BottomTab.MediaListControlViewModel mediaTools,
+        IAiBeautifyEditorComponentCommandService commands)
+        : this((mediaTools ?? throw new ArgumentNullException(nameof(mediaTools))).MediaItems, commands)
+    {
+        _mediaTools = mediaTools;
+        _mediaTools.PropertyChanged += OnMediaToolsPropertyChanged;
+        AttachMediaView(_mediaTools.MediaView);
+        // The image view is rebuilt now that it can follow the media list's filtered view.
+        _imageMediaView = CreateImageView(_mediaItems);
+    }
+
     /// <summary>旧面板共享的媒体工具。</summary>
-    public BottomTab.MediaListControlViewModel MediaTools => _mediaTools;
+    public BottomTab.MediaListControlViewModel? MediaTools => _mediaTools;
 
     /// <summary>图片网格视图。</summary>
     public ICollectionView ImageMediaView
@@ -102,7 +114,7 @@ public sealed class AiBeautifyComponentPanelViewModel : Base.Uitls.Models.ViewMo
         // Only existing image files are added. Other media types, missing files and other
         // parameters are ignored without logging.
         if (parameter is not Models.DragWidgetItem<Brireria.UI.Program.Models.WidgetMediaStore> { ItemData: { } image } ||
-            image.FileExtendType != Base.Utils.Models.Enum.MediaStoreType.PICTURE || !image.IsExist)
+            image.FileExtendType != Base.Utils.Models.Enum.MediaStoreType.IMG || !image.IsExist)
         {
             return;
         }
@@ -160,7 +172,7 @@ public sealed class AiBeautifyComponentPanelViewModel : Base.Uitls.Models.ViewMo
         // present in that view, so this grid follows that view's filtering.
         e.Accepted = e.Item is Models.DragWidgetItem<Brireria.UI.Program.Models.WidgetMediaStore> item &&
                      item.ItemData is { } media &&
-                     media.FileExtendType == Base.Utils.Models.Enum.MediaStoreType.PICTURE &&
+                     media.FileExtendType == Base.Utils.Models.Enum.MediaStoreType.IMG &&
                      IsVisibleInMediaView(item);
     }
 

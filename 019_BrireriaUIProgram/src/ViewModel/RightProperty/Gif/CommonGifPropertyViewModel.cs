@@ -122,7 +122,7 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Gif
         /// </summary>
         private static bool IsPictureLikeMedia(MediaTypeEnum mediaTypeEnum)
         {
-            return mediaTypeEnum == MediaTypeEnum.PICTURE || mediaTypeEnum == MediaTypeEnum.OfficeControl;
+            return mediaTypeEnum == MediaTypeEnum.Picture || mediaTypeEnum == MediaTypeEnum.PPT;
         }
 
         private void ApplyToPictureLike(WidgetData item)

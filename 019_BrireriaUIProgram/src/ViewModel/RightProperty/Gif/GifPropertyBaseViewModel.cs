@@ -64,7 +64,7 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Gif
 
             // After a replacement the callback runs ProgramCheckAction so the program gets
             // re-checked.
-            var replaceWindow = new ReplaceWindow(MediaTypeEnum.GIF, SelectWidget, null, () =>
+            var replaceWindow = new ReplaceWindow(MediaTypeEnum.GIFANDPIC, SelectWidget, null, () =>
             {
                 ProgramCheckAction?.Invoke();
             });

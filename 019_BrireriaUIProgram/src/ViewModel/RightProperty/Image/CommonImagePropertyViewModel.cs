@@ -227,7 +227,7 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Image
         public ICommand ApplyAllPicture { get; set; }
         /// <summary>
         /// Copies the selected widget's duration, repeat count and entry animation to every PICTURE
-        /// widget in the same container, including the selected one itself.
+        /// and SPLIT_SYNC_PICTURE widget in the same container, including the selected one itself.
         /// </summary>
         public void OnApplyAllPicture(object obj)
         {
@@ -258,7 +258,8 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Image
 
         private static bool IsPictureLikeMedia(MediaTypeEnum mediaTypeEnum)
         {
-            return mediaTypeEnum == MediaTypeEnum.PICTURE;
+            return mediaTypeEnum == MediaTypeEnum.PICTURE
+                || mediaTypeEnum == MediaTypeEnum.SPLIT_SYNC_PICTURE;
         }
 
         // 图片数据

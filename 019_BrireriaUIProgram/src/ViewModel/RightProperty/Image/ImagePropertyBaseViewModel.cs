@@ -87,7 +87,7 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Image
                 return;
             }
 
-            var view = new ReplaceWindow(MediaTypeEnum.PICTURE, SelectWidget, null, () =>
+            var view = new ReplaceWindow(MediaTypeEnum.Picture, SelectWidget, null, () =>
             {
                 ProgramCheckAction?.Invoke();
             });
@@ -232,7 +232,7 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Image
             catch (Exception ex)
             {
                 ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("Program_MediaEdit_ApplyFailed"), ResultType.Error, 3);
-                NLogHelper.LogError(LogModuleType.Default, $"[MediaTransform] fail op={op}", ex, "RunImageEditAsync");
+                NLogHelper.LogError($"[MediaTransform] fail op={op}", ex, "RunImageEditAsync");
             }
             finally
             {

@@ -42,7 +42,7 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Office
             // This flag is cleared on every load and every speed change, so a stored Speed is
             // always paired with SpeedByPixelEnable false.
             OfficeData.ScrollAttributes.Effect.SpeedByPixelEnable = false;
-            IsCheckedPlayTypeScroll = OfficeData.Type == SwitchingType.SCROLL;
+            IsCheckedPlayTypeScroll = OfficeData.Type == SwitchingType.Scroll;
             SpeedStep = OfficeData.ScrollAttributes.Effect.Speed;
         }
 
@@ -58,7 +58,7 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Office
                     MaxAnimation = OnePageDuration;
                     var previewDocument = PreviewManager.Instance.GetWidgetPreview(SelectWidget.Uuid.ToString()) as Brireria.UI.Program.qt.widgets.DocumentWidgetPreview;
                     previewDocument?.SetWidgetPageDuration((int)OfficeData.OnePageDuration);
-                    if (OfficeData.Type != SwitchingType.SCROLL)
+                    if (OfficeData.Type != SwitchingType.Scroll)
                     {
                         // Page mode total time is per-page time times page count, e.g. 1000 × 5 =
                         // 5000. Scroll mode leaves Duration as it was.
@@ -79,7 +79,7 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Office
             switch (e.PropertyName)
             {
                 case nameof(IsCheckedPlayTypeScroll):
-                    OfficeData.Type = IsCheckedPlayTypeScroll ? SwitchingType.SCROLL : SwitchingType.PAGE_SWITCH;
+                    OfficeData.Type = IsCheckedPlayTypeScroll ? SwitchingType.Scroll : SwitchingType.Page;
                     previewPdf?.SetDisplayType(OfficeData.Type);
                     if (!IsCheckedPlayTypeScroll && SelectWidget != null)
                     {

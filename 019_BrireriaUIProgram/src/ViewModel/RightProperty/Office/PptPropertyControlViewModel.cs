@@ -272,7 +272,7 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Office
                     {
                         OfficeData.OnePageDuration = OnePageDuration;
                         MaxAnimation = OnePageDuration;
-                        if (OfficeData.Type != Brireria.Core.Program.Models.Enums.SwitchingType.SCROLL)
+                        if (OfficeData.Type != Brireria.Core.Program.Models.Enums.SwitchingType.Scroll)
                         {
                             // Page mode total is per-page time times page count, e.g. 2000 × 10 =
                             // 20000. Scroll mode keeps Duration unchanged.

@@ -238,7 +238,7 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Office
                 // This flag is cleared on every load and every speed change, so a stored Speed is
                 // always paired with SpeedByPixelEnable false.
                 OfficeData.ScrollAttributes.Effect.SpeedByPixelEnable = false;
-                IsCheckedPlayTypeScroll = OfficeData.Type == Brireria.Core.Program.Models.Enums.SwitchingType.SCROLL;
+                IsCheckedPlayTypeScroll = OfficeData.Type == Brireria.Core.Program.Models.Enums.SwitchingType.Scroll;
                 SpeedStep = OfficeData.ScrollAttributes.Effect.Speed;
             }
 
@@ -327,7 +327,7 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Office
                         // is left as it was.
                         UpdateWidgetDuration();
                         preview?.SetWidgetPageDuration((int)OfficeData.OnePageDuration);
-                        if (OfficeData.Type != Brireria.Core.Program.Models.Enums.SwitchingType.SCROLL && preview != null)
+                        if (OfficeData.Type != Brireria.Core.Program.Models.Enums.SwitchingType.Scroll && preview != null)
                         {
                             preview.SetWidgetDuration(SelectWidget.Duration);
                         }
@@ -337,7 +337,7 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Office
                 case nameof(IsCheckedPlayTypeScroll):
                     if (OfficeData != null && SelectWidget != null)
                     {
-                        OfficeData.Type = IsCheckedPlayTypeScroll ? Brireria.Core.Program.Models.Enums.SwitchingType.SCROLL : Brireria.Core.Program.Models.Enums.SwitchingType.PAGE_SWITCH;
+                        OfficeData.Type = IsCheckedPlayTypeScroll ? Brireria.Core.Program.Models.Enums.SwitchingType.Scroll : Brireria.Core.Program.Models.Enums.SwitchingType.Page;
                         preview?.SetDisplayType(OfficeData.Type);
 
                         // Both branches push Duration so the preview matches the new type; only
@@ -420,7 +420,7 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Office
             }
             // Scroll playback keeps the Duration already set, since its total time is not
             // page-based.
-            if (OfficeData.Type == Brireria.Core.Program.Models.Enums.SwitchingType.SCROLL)
+            if (OfficeData.Type == Brireria.Core.Program.Models.Enums.SwitchingType.Scroll)
             {
                 return;
             }

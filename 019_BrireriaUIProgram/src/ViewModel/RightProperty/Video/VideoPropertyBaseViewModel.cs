@@ -105,7 +105,7 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Video
             if (SelectWidget == null) return;
 
             new ReplaceWindow(
-                    Core.Program.Models.Enums.MediaTypeEnum.VIDEO,
+                    Core.Program.Models.Enums.MediaTypeEnum.Video,
                     SelectWidget,
                     null,
                     () => ProgramCheckAction?.Invoke())
