@@ -190,7 +190,7 @@ namespace Brireria.UI.Program.View
 				PlayListEditViewModel.MarkAiBeautifyPageViewed(progress.PlayListUuid, progress.PageUuid);
 				// CancellationToken.None lets this check run even after the caller's token is
 				// cancelled.
-				await MarkSessionDirtyIfPageImageMissingAsync(progress.PlayListUuid, progress.PageUuid, host, CancellationToken.None).ConfigureAwait(true);
+				await MarkSessionDirtyIfPageImageMissingAsync(host, progress.PlayListUuid, progress.PageUuid, CancellationToken.None).ConfigureAwait(true);
 
 				pLEditVM.SelectedPropertySettingIndex = 0;
 				RefreshAiWatermark();

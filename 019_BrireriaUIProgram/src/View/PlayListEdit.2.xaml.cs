@@ -465,7 +465,7 @@ namespace Brireria.UI.Program.View
                 AiBeautifyHtmlEditorHost host = _htmlEditorHost;
                 return host != null && host.HasActiveEditor && host.IsDirty;
             };
-            pLEditVM.AiBeautifyPageActivatedAsync = RefreshCanvasForPageAsync;
+            pLEditVM.AiBeautifyPageActivatedAsync = ActivateAiBeautifyPageAsync;
             pLEditVM.DiscardHtmlEditorAsync = DiscardHtmlEditorForRevertAsync;
             pLEditVM.AiBeautifyComponentAddAsync = OnAiBeautifyComponentAddAsync;
             pLEditVM.AiBeautifyEditorPanelModeChanged = ApplyAiBeautifyEditorComponentMode;

@@ -147,7 +147,7 @@ namespace Brireria.UI.Program.View
             {
                 // Step 1: 清空输出窗口,避免 non-blocking D3D11ShmSurface::Present
                 // 用已失效的 HWND/共享句柄反复触发 WGC UCEERR 级联。
-                TeardownPreviewSurface($"uceRecover:burst{burst}", destroyQtWindow: false);
+                TeardownPreviewSurface($"uceRecover:burst{burst}");
 
                 // Step 2: 锁定 CPU 模式(不再尝试 GPU 重建)。
                 SwitchPreviewToCpuForCurrentResume($"uceRecover:burst{burst}");

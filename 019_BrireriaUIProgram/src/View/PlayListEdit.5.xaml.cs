@@ -214,7 +214,7 @@ namespace Brireria.UI.Program.View
                 }
                 Application.Current.Dispatcher.InvokeAsync(() =>
                 {
-                    pLEditVM?.OnAiEditAction(jsonStr);
+                    pLEditVM?.OnAiEditAction(ptr, jsonStr);
                 });
             };
             // Exceptions are caught here so they are logged rather than allowed to escape into the
@@ -302,7 +302,7 @@ namespace Brireria.UI.Program.View
                     NLogHelper.LogInfo("【AiBeautify】AI 编辑器模式，忽略 OnAddWidgetCallback");
                     return;
                 }
-                var addWidgetResult = iJsonConvert.DeserializeObject<AddWidgetResult>(json);
+                var addWidgetResult = XBitConverter.DataContractJsonDeserialize<AddWidgetResult>(json);
                 Application.Current.Dispatcher.InvokeAsync(() =>
                 {
                     pLEditVM.OnAddWidgetToArea(addWidgetResult);
@@ -658,11 +658,23 @@ namespace Brireria.UI.Program.View
             pLEditVM.DeleteFromLayoutBorders(modelName);
         }
         /// <summary>
+        /// 同下；desiredPhysicalWidth 为兜底宽度，不给时为 0（即 800）
+        /// </summary>
+        private double ResolvePreviewLayoutWidth(double? desiredPhysicalWidth = null) =>
+            ResolvePreviewLayoutWidth(desiredPhysicalWidth ?? 0);
+
+        /// <summary>
+        /// 同下；desiredPhysicalHeight 为兜底高度，不给时为 0（即 600）
+        /// </summary>
+        private double ResolvePreviewLayoutHeight(double? desiredPhysicalHeight = null) =>
+            ResolvePreviewLayoutHeight(desiredPhysicalHeight ?? 0);
+
+        /// <summary>
         /// 优先使用最近一次真实截图渲染区尺寸，避免隐藏页瞬间 ActualWidth 变 0 时把布局掉到兜底尺寸。
         /// </summary>
         /// <param name="fallbackWidth">兜底宽度</param>
         /// <returns>可用宽度</returns>
-        private double ResolvePreviewLayoutWidth(double desiredPhysicalWidth = 0)
+        private double ResolvePreviewLayoutWidth(double fallbackWidth)
         {
             // The render container is tried first, then the render control, and then the caller's
             // fallback. 800 is used only when the fallback is not positive.
@@ -674,15 +686,15 @@ namespace Brireria.UI.Program.View
             {
                 return _renderControl.ActualWidth;
             }
-            return desiredPhysicalWidth > 0 ? desiredPhysicalWidth : 800;
+            return fallbackWidth > 0 ? fallbackWidth : 800;
         }
 
         /// <summary>
         /// 优先使用最近一次真实截图渲染区尺寸，隐藏页瞬间 ActualHeight 变 0 时不再把布局按兜底高度重算。
         /// </summary>
-        /// <param name="desiredPhysicalHeight">兜底高度</param>
+        /// <param name="fallbackHeight">兜底高度</param>
         /// <returns>可用高度</returns>
-        private double ResolvePreviewLayoutHeight(double desiredPhysicalHeight = 0)
+        private double ResolvePreviewLayoutHeight(double fallbackHeight)
         {
             // The lookup order matches the width lookup, with 600 as the final default height.
             if (RenderContainer.ActualHeight > 0)
@@ -693,7 +705,7 @@ namespace Brireria.UI.Program.View
             {
                 return _renderControl.ActualHeight;
             }
-            return desiredPhysicalHeight > 0 ? desiredPhysicalHeight : 600;
+            return fallbackHeight > 0 ? fallbackHeight : 600;
         }
 
         /// <summary>

@@ -98,6 +98,11 @@ namespace Brireria.UI.Program.View
                 $"[RenderDiag] preview.surface.reactivate reason={reason} winId={_winIdString} epoch={_previewTeardownEpoch}");
         }
 
+        /// <summary>
+        /// 拆除预览表面但保留 Qt 窗口（同 destroyQtWindow: false）
+        /// </summary>
+        private void TeardownPreviewSurface(string reason) => TeardownPreviewSurface(reason, destroyQtWindow: false);
+
         private void TeardownPreviewSurface(string reason, bool destroyQtWindow)
         {
             // Nothing to tear down: no active surface, no init, no window and no control. Repeated

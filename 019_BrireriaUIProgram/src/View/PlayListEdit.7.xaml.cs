@@ -112,7 +112,7 @@ namespace Brireria.UI.Program.View
             if (!isDirty) return;
             try
             {
-                pLEditVM.SyncDeviceRelatedProgramAfterContentChange("美化编辑");
+                pLEditVM.SyncDeviceRelatedProgramAfterContentChange("美化编辑", persistArtwork: false);
             }
             catch (Exception ex)
             {
@@ -422,14 +422,14 @@ namespace Brireria.UI.Program.View
             // Only image stores whose file exists, and only enabled text items, add an element.
             // Anything else is ignored silently.
             if (data is WidgetMediaStore store
-                && store.FileExtendType == Base.Utils.Models.Enum.MediaStoreType.PICTURE
+                && store.FileExtendType == Base.Utils.Models.Enum.MediaStoreType.Image
                 && store.IsExist)
             {
                 result = await coordinator.AddImageAsync(
                     store.FilePath, store.FileName, store.Width, store.Height,
                     HtmlEditorPlacement.Center, _htmlEditorLifecycle.Token).ConfigureAwait(true);
             }
-            else if (data is DragWidgetItem<DragItemData> { ItemData: { MediaType: MediaTypeEnum.ARCH_TEXT, IsEnable: true } })
+            else if (data is DragWidgetItem<DragItemData> { ItemData: { MediaType: MediaTypeEnum.Text, IsEnable: true } })
             {
                 var template = AiBeautifyTextComponent.MultilineDefault;
                 result = await coordinator.AddTextAsync(

@@ -82,7 +82,7 @@ public partial class PlayListEdit : LifecycleUserControl
             WidgetMediaStore? picked = null;
             ReplaceWindow? replaceWindow = null;
             replaceWindow = new ReplaceWindow(
-                MediaTypeEnum.PICTURE,
+                MediaTypeEnum.Image,
                 null,
                 item => {
                     picked = item;
@@ -510,7 +510,7 @@ public partial class PlayListEdit : LifecycleUserControl
          }  
 
     private void OnAiCreationBtnClick(object sender, RoutedEventArgs e) {
-        pLEditVM?.OnAiEditAction(string.Empty);
+        pLEditVM?.OnAiEditAction();
     }
 
     #endregion

@@ -20,6 +20,12 @@ namespace Brireria.UI.Program.View
             TimeSpan.FromMilliseconds(500);
 
         /// <summary>
+        /// 同下，宿主在前的参数顺序
+        /// </summary>
+        private static Task MarkSessionDirtyIfPageImageMissingAsync(AiBeautifyHtmlEditorHost host, string playListUuid, string pageUuid, CancellationToken cancellationToken)
+            => MarkSessionDirtyIfPageImageMissingAsync(playListUuid, pageUuid, host, cancellationToken);
+
+        /// <summary>
         /// PageImageMd5 为空或文件不存在 → 标脏触发 Persist 现场产图。
         /// </summary>
         private static async Task MarkSessionDirtyIfPageImageMissingAsync(string playListUuid, string pageUuid, AiBeautifyHtmlEditorHost host, CancellationToken cancellationToken)
@@ -69,6 +75,12 @@ namespace Brireria.UI.Program.View
                     $"【AiBeautify】【HtmlEditor】检查 PageImageMd5 失败（跳过置 dirty）pl={playListUuid} page={pageUuid} err={ex.Message}");
             }
         }
+
+        /// <summary>
+        /// AI 美化页被激活（切到该页）时：按该页刷新画布
+        /// </summary>
+        private Task ActivateAiBeautifyPageAsync(PageInfo pageInfo, CancellationToken cancellationToken)
+            => RefreshCanvasForPageAsync(pageInfo, cancellationToken);
 
         private async Task RefreshCanvasForPageAsync(PageInfo pageInfo, CancellationToken cancellationToken)
         {

@@ -33,6 +33,16 @@ namespace Brireria.UI.Program.ViewModel
 
         #region AI功能
         /// <summary>
+        /// 新建 AI 图像（不针对某个组件）
+        /// </summary>
+        public Task OnAiEditAction() => OnAiEditAction(string.Empty);
+
+        /// <summary>
+        /// 渲染窗口的 AI 编辑回调：json 为回调带来的组件标识（ptr 为其原始指针，已读出，不再使用）
+        /// </summary>
+        public Task OnAiEditAction(IntPtr ptr, string json) => OnAiEditAction(json);
+
+        /// <summary>
         /// 打开AI图像生成窗口（传入当前画布尺寸、节目名称及Widget的UUID）
         /// </summary>
         public async Task OnAiEditAction(string id)

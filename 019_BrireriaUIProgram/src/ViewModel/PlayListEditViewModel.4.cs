@@ -362,6 +362,13 @@ namespace Brireria.UI.Program.ViewModel
             SyncDeviceRelatedProgramAfterContentChange("模版应用", ignoreLoadGuards: true);
         }
 
+        /// <summary>
+        /// 同下（不跳过加载判断）。persistArtwork 表示调用方是否要求同时保存封面图：
+        /// 这里只更新设备关联记录，从不写封面，封面由各自的保存流程负责
+        /// </summary>
+        public void SyncDeviceRelatedProgramAfterContentChange(string reason, bool? persistArtwork) =>
+            SyncDeviceRelatedProgramAfterContentChange(reason);
+
         public void SyncDeviceRelatedProgramAfterContentChange(string reason, bool ignoreLoadGuards = false)
         {
             if (_suppressDeviceRelatedProgramOnSave || DeviceModel == null || PlayListModel == null)

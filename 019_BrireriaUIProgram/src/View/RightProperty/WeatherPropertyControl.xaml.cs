@@ -48,7 +48,7 @@ public partial class WeatherPropertyControl : UserControl
         if (vm.MediaInfo != null && vm.DisplayItems== null)
         {
             vm.DisplayItems = null;
-            vm.DisplayItems = EnviromentDataViewModel.SetDefault(MediaTypeEnum.SIMPLE_WEATHER, vm.IsJt);
+            vm.DisplayItems = EnviromentDataViewModel.SetDefault(MediaTypeEnum.Environmental, vm.IsJt);
         }
 
     }

@@ -157,7 +157,7 @@ public abstract partial class LocalProgramListUCViewModel : ViewModelBase
             }
             LoadEditPageAsync(playListData!, SceneDataChanged, pageIndex, pageUuid);
             NLogHelper.LogInfo(LogModuleType.EditPage, $"[PerfTiming] LocalProgramList StartEditLoad end sn={snTag} progUuid={uuid} gen={generation}");
-        }, UiDispatchPriority.High).ConfigureAwait(false);
+        }, UiDispatchPriority.UserInteraction).ConfigureAwait(false);
     }
 
     /// <summary>
