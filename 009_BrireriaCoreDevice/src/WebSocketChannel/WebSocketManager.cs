@@ -51,6 +51,14 @@ namespace Brireria.Core.Device.WebSocketChannel
 			Connect(sn);
 		}
 
+		/// <summary>
+		/// 同上，注册者标识以 consumerTag 给出（取其字符串形式作 tag）
+		/// </summary>
+		public void RegisterTopicHandler(string sn, string topic, bool isAsync, Action<string, string, ReadOnlyMemory<byte>> handler, object consumerTag)
+		{
+			RegisterTopicHandler(sn, topic, isAsync, handler, consumerTag?.ToString());
+		}
+
 		public void UnregisterTopicHandler(string sn, string topic, string tag = null)
 		{
 			ClientWebSocket socket = null;

@@ -42,6 +42,7 @@ using Directory = System.IO.Directory;
 using Path = System.IO.Path;
 using System.Threading;
 using Brireria.Bll.Impl.AiBeautify;
+using Log = Brireria.Base.Log;
 
 namespace Brireria.UI.Program.ViewModel
 {
@@ -550,7 +551,7 @@ namespace Brireria.UI.Program.ViewModel
                 {
                     // Logged before the assignment so the message holds both the old and the new
                     // value.
-                    NLogHelper.LogDebug(LogModuleType.Program,
+                    Log.NLogHelper.LogDebug(LogModuleType.Program,
                         $"分辨率闪烁: IsShowResolutionTip 状态变化，从 {_isShowResolutionTip} 变为 {value}");
                 }
                 SetProperty(ref _isShowResolutionTip, value);

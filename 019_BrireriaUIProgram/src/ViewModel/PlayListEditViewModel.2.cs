@@ -31,6 +31,7 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Input;
 using System.Windows.Threading;
+using AiResizeCapsuleSubViewModel = Brireria.UI.Program.ViewModel.AiResize.AiResizeViewModel;
 
 namespace Brireria.UI.Program.ViewModel
 {
@@ -254,7 +255,7 @@ namespace Brireria.UI.Program.ViewModel
         private void OnAiResizePropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             // Only changes to the button's visibility matter here.
-            if (e.PropertyName != nameof(AiResize.IsButtonVisible))
+            if (e.PropertyName != nameof(AiResizeCapsuleSubViewModel.IsButtonVisible))
             {
                 return;
             }

@@ -74,7 +74,7 @@ public partial class LEDScreenConfigView : LifecyclePage
 
         // Set before the selection update runs.
         vm.MainViewMode.IsClickPort = true;
-        vm.PortSelectedUpdate(item, isMaster: true);
+        vm.PortSelectedUpdate(item, master: true);
     }
 
     private void SlavePort_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
@@ -86,7 +86,7 @@ public partial class LEDScreenConfigView : LifecyclePage
             return;
         }
 
-        vm.PortSelectedUpdate(item, isMaster: false);
+        vm.PortSelectedUpdate(item, master: false);
     }
     
     private void ComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)

@@ -793,7 +793,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
                             manageInfo.IsMasterDevice = LastAutoSpliceManageInfo?.IsMasterDevice;
                             LastAutoSpliceManageInfo = manageInfo;
                             NLogHelper.LogDebug("设置多屏拼接成功");
-                            ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("Debug_MutiScreenSetSuccessTip"), ResultType.Success);
+                            ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("Debug_MutiScreenSetSuccessTip"));
                         }
                         else
                         {

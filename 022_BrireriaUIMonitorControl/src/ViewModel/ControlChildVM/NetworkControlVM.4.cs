@@ -446,7 +446,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
             {
                 // A warning is asked for only when IsSpecificConnection reports a Wi-Fi
                 // connection, since switching Wi-Fi may then affect the link in use.
-                if (IsSpecificConnection(2))
+                if (IsSpecificConnection(ConnectionMode.Wifi))
                 {
                     ShowDialogWindow(DialogType.Warning, ResourceDictionaryManager.GetResource("ScreenCtl_WIFIChangeWarning"), ResourceDictionaryManager.GetResource("ScreenCtl_WIFIChangeWarningmsg"), async () =>
                     {

@@ -189,6 +189,11 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
             }
         }
 
+        /// <summary>
+        /// 同下，以连接方式给出
+        /// </summary>
+        private bool IsSpecificConnection(ConnectionMode connectionMode) => IsSpecificConnection((int)connectionMode);
+
         //慧教通根据连接方式连接成功会显示下方的界面对框 弹窗判断的
         private bool IsSpecificConnection(int connectionType)
         {

@@ -1996,7 +1996,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.DeviceOperationLog
         /// </summary>
         private void ShowExportErrorDialog(Exception ex)
         {
-            var dialog = new DialogWindow(true);
+            var dialog = new DialogWindow(isDataContext: true);
             if (dialog.DataContext is DialogBoxViewModel ExportDialogViewModel)
             {
                 ExportDialogViewModel.SetDialogType(DialogType.Standard, "");
@@ -2009,7 +2009,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.DeviceOperationLog
 
         private void ShowOpenFileFailedDialog()
         {
-            var dialog = new DialogWindow(true);
+            var dialog = new DialogWindow(isDataContext: true);
             if (dialog.DataContext is DialogBoxViewModel ExportDialogViewModel)
             {
                 ExportDialogViewModel.SetDialogType(DialogType.Standard, "");

@@ -698,6 +698,11 @@ namespace Brireria.UI.MonitorControl.ViewModel.LEDScreen
             NLogHelper.LogInfo($"[LEDScreenConfigTrace] Init leave sn={Device?.Sn}");
         }
         /// <summary>
+        /// 同下，master 即 isMaster（null 按主端口）
+        /// </summary>
+        public void PortSelectedUpdate(PortUIMode item, bool? master) => PortSelectedUpdate(item, master ?? true);
+
+        /// <summary>
         /// 端口选中状态变化
         /// </summary>
         /// <param name="item">处理的端口</param>
@@ -2666,7 +2671,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.LEDScreen
 
                 var data = new ScreenStatusData()
                 {
-                    Status = StatusModel.Normal.ToString().ToUpper()
+                    Status = StatusModel.NORMAL.ToString().ToUpper()
                 };
                 screenStatusRepo.SetScreenState(data, (setResult) =>
                 {

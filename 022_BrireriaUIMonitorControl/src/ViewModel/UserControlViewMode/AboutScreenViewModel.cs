@@ -715,7 +715,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
                     }
                     NLogHelper.LogDebug("AboutScreenDetail 收到 monitor_udisk_mount, sn=" + topicSn);
                     RefreshStorageIfCurrentDevice(topicSn);
-                }, tag: UdiskMountWsTag);
+                }, consumerTag: UdiskMountWsTag);
 
             WebSocketManager.Instance.RegisterTopicHandler(
                 deviceSn,
@@ -729,7 +729,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
                     }
                     NLogHelper.LogDebug("AboutScreenDetail 收到 monitor_udisk_remount, sn=" + topicSn);
                     RefreshStorageIfCurrentDevice(topicSn);
-                }, tag: UdiskRemountWsTag);
+                }, consumerTag: UdiskRemountWsTag);
 
             // The SN is remembered so the next device switch or OnUnLoad unregisters exactly these
             // handlers.

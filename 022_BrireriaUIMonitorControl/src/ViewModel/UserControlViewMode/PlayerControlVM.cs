@@ -13,7 +13,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
             get { return this._titleInfo; }
             set
             {
-                this.SetProperty(ref _titleInfo, value);
+                this.SetProperty(ref _titleInfo, value, true);
             }
         }
 

@@ -323,7 +323,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
                     if (tData != null)
                     {
                         MarkWebSocketSupportedByEvidence(deviceModel.Sn);
-                        NLogHelper.LogDebug("收到消息:monitor_cpu_temperature" + iJsonConvert.SerializeObject(tData, Newtonsoft.Json.Formatting.Indented));
+                        NLogHelper.LogDebug("收到消息:monitor_cpu_temperature" + iJsonConvert.SerializeObject(tData, 1));
                         MonitorInfo monitorInfo = new();
                         monitorInfo.Value = $"{tData.Value}";
                         monitorInfo.WarnInfoType = WarnInfoEnum.CPUChipTemp;
@@ -356,7 +356,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
                     if (tData != null)
                     {
                         MarkWebSocketSupportedByEvidence(deviceModel.Sn);
-                        NLogHelper.LogDebug("收到消息monitor_board_temperature:" + iJsonConvert.SerializeObject(tData, Newtonsoft.Json.Formatting.Indented));
+                        NLogHelper.LogDebug("收到消息monitor_board_temperature:" + iJsonConvert.SerializeObject(tData, 1));
                         MonitorInfo monitorInfo = new();
                         monitorInfo.Value = $"{tData.Value}";
                         monitorInfo.WarnInfoType = WarnInfoEnum.MainboardTemp;
@@ -386,7 +386,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
                     if (tData != null)
                     {
                         MarkWebSocketSupportedByEvidence(deviceModel.Sn);
-                        NLogHelper.LogDebug("收到消息devive_out_port_net:" + iJsonConvert.SerializeObject(tData, Newtonsoft.Json.Formatting.Indented));
+                        NLogHelper.LogDebug("收到消息devive_out_port_net:" + iJsonConvert.SerializeObject(tData, 1));
                         // An empty port list changes nothing, so a previously stored disconnect
                         // entry stays.
                         if (tData.Count > 0)
@@ -437,7 +437,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
                     if (tData != null)
                     {
                         MarkWebSocketSupportedByEvidence(deviceModel.Sn);
-                        NLogHelper.LogDebug("收到消息monitor_fan_speed:" + iJsonConvert.SerializeObject(tData, Newtonsoft.Json.Formatting.Indented));
+                        NLogHelper.LogDebug("收到消息monitor_fan_speed:" + iJsonConvert.SerializeObject(tData, 1));
                         MonitorInfo monitorInfo = new();
                         monitorInfo.Value = $"{tData.Value}";
                         monitorInfo.WarnInfoType = WarnInfoEnum.ChassisFan;
@@ -500,7 +500,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
                         // PlayType values other than 0, 1 and 2 are ignored.
                         if (tData.PlayType == 0 || tData.PlayType == 1)
                         {
-                            NLogHelper.LogDebug("收到消息play_event:" + iJsonConvert.SerializeObject(tData, Newtonsoft.Json.Formatting.Indented));
+                            NLogHelper.LogDebug("收到消息play_event:" + iJsonConvert.SerializeObject(tData, 1));
                             List<ProgramMode> programs;
                             // The list is fetched or created here so the lookup below works even
                             // before InitProgram has run for this sn.
@@ -672,7 +672,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
                     if (tData != null)
                     {
                         MarkWebSocketSupportedByEvidence(deviceModel.Sn);
-                        NLogHelper.LogDebug("收到消息media_success " + deviceModel.Sn + ":" + iJsonConvert.SerializeObject(tData, Newtonsoft.Json.Formatting.Indented));
+                        NLogHelper.LogDebug("收到消息media_success " + deviceModel.Sn + ":" + iJsonConvert.SerializeObject(tData, 1));
                         // An empty success report is logged and ignored.
                         if (tData.Count == 0)
                         {
@@ -744,7 +744,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
                     if (tData != null)
                     {
                         MarkWebSocketSupportedByEvidence(deviceModel.Sn);
-                        NLogHelper.LogDebug("收到消息media_error " + deviceModel.Sn + ":" + iJsonConvert.SerializeObject(tData, Newtonsoft.Json.Formatting.Indented));
+                        NLogHelper.LogDebug("收到消息media_error " + deviceModel.Sn + ":" + iJsonConvert.SerializeObject(tData, 1));
                         if (tData.Count == 0)
                         {
                             NLogHelper.LogInfo("websocket 节目异常上报数据长度为0");
@@ -820,92 +820,92 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
                                     {
                                         case 0:
                                             abnormal.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo0");
-                                            abnormal.MediaType = MediaTypeEnum.HDMI;
+                                            abnormal.MediaType = MediaTypeEnum.Switcher;
                                             abnormal.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_HDMIIN");
                                             break;
                                         case 1:
                                             abnormal.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo1");
-                                            abnormal.MediaType = MediaTypeEnum.DATABASE;
+                                            abnormal.MediaType = MediaTypeEnum.DataBase;
                                             abnormal.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_DataBase");
                                             break;
                                         case 2:
                                             abnormal.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo2");
-                                            abnormal.MediaType = MediaTypeEnum.DATABASE;
+                                            abnormal.MediaType = MediaTypeEnum.DataBase;
                                             abnormal.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_DataBase");
                                             break;
                                         case 3:
                                             abnormal.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo3");
-                                            abnormal.MediaType = MediaTypeEnum.STREAM_VIDEO;
+                                            abnormal.MediaType = MediaTypeEnum.StreamVideo;
                                             abnormal.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_STREAM_VIDEO");
                                             break;
                                         case 4:
                                             abnormal.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo4");
-                                            abnormal.MediaType = MediaTypeEnum.STREAM_VIDEO;
+                                            abnormal.MediaType = MediaTypeEnum.StreamVideo;
                                             abnormal.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_STREAM_VIDEO");
                                             break;
                                         case 5:
                                             abnormal.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo5");
-                                            abnormal.MediaType = MediaTypeEnum.STREAM_VIDEO;
+                                            abnormal.MediaType = MediaTypeEnum.StreamVideo;
                                             abnormal.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_STREAM_VIDEO");
                                             break;
                                         case 6:
                                             abnormal.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo6");
-                                            abnormal.MediaType = MediaTypeEnum.HTML;
+                                            abnormal.MediaType = MediaTypeEnum.Html;
                                             abnormal.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_Html");
                                             break;
                                         case 7:
                                             abnormal.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo7");
-                                            abnormal.MediaType = MediaTypeEnum.HTML;
+                                            abnormal.MediaType = MediaTypeEnum.Html;
                                             abnormal.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_Html");
                                             break;
                                         case 8:
                                             abnormal.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo8");
-                                            abnormal.MediaType = MediaTypeEnum.HTML;
+                                            abnormal.MediaType = MediaTypeEnum.Html;
                                             abnormal.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_Html");
                                             break;
                                         case 9:
                                             abnormal.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo9");
-                                            abnormal.MediaType = MediaTypeEnum.SIMPLE_WEATHER;
+                                            abnormal.MediaType = MediaTypeEnum.Weather;
                                             abnormal.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_weather");
                                             break;
                                         case 10:
                                             abnormal.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo10");
-                                            abnormal.MediaType = MediaTypeEnum.SIMPLE_WEATHER;
+                                            abnormal.MediaType = MediaTypeEnum.Weather;
                                             abnormal.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_weather");
                                             break;
                                         case 11:
                                             abnormal.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo11");
-                                            abnormal.MediaType = MediaTypeEnum.VIDEO;
+                                            abnormal.MediaType = MediaTypeEnum.RealTime;
                                             abnormal.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_RT_MEDIA");
                                             break;
                                         case 12:
                                             abnormal.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo12");
-                                            abnormal.MediaType = MediaTypeEnum.DATABASE;
+                                            abnormal.MediaType = MediaTypeEnum.DataBase;
                                             abnormal.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_DataBase");
                                             break;
                                         case 13:
                                             abnormal.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo13");
-                                            abnormal.MediaType = MediaTypeEnum.DATABASE;
+                                            abnormal.MediaType = MediaTypeEnum.DataBase;
                                             abnormal.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_DataBase");
                                             break;
                                         case 14:
                                             abnormal.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo14");
-                                            abnormal.MediaType = MediaTypeEnum.STREAM_VIDEO;
+                                            abnormal.MediaType = MediaTypeEnum.StreamVideo;
                                             abnormal.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_STREAM_VIDEO");
                                             break;
                                         case 15:
                                             abnormal.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo15");
-                                            abnormal.MediaType = MediaTypeEnum.HTML;
+                                            abnormal.MediaType = MediaTypeEnum.Html;
                                             abnormal.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_Html");
                                             break;
                                         case 16:
                                             abnormal.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo16");
-                                            abnormal.MediaType = MediaTypeEnum.SIMPLE_RSS;
+                                            abnormal.MediaType = MediaTypeEnum.Rss;
                                             abnormal.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_RSS");
                                             break;
                                         case 17:
                                             abnormal.AbnormalDetailStr = ResourceDictionaryManager.GetResource("Monitor_Widget_ErrorInfo17");
-                                            abnormal.MediaType = MediaTypeEnum.SIMPLE_RSS;
+                                            abnormal.MediaType = MediaTypeEnum.Rss;
                                             abnormal.AbnormalTypeStr = ResourceDictionaryManager.GetResource("PlayList_Edit_RSS");
                                             break;
                                     }

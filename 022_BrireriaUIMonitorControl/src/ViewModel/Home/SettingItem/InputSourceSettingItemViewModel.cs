@@ -162,7 +162,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
                             if (screenSourceStateChange != null)
                             {
                                 // 判断当前选中是否连接，当数据变更为外联模组断开时才变更成断开状态 
-                                NLogHelper.LogInfo($"InputSourceCard收到消息screen_source_change:" + iJsonConvert.SerializeObject(screenSourceStateChange, Newtonsoft.Json.Formatting.Indented)); // 添加日志以查看接收到的消息
+                                NLogHelper.LogInfo($"InputSourceCard收到消息screen_source_change:" + iJsonConvert.SerializeObject(screenSourceStateChange, 1)); // 添加日志以查看接收到的消息
                                 // Here the payload decides: the card shows disconnected only for
                                 // an external source reported as SourceOff.
                                 IsOuterDisconnecte = InputSourceInfo.ShowSourceLinkState && !screenSourceStateChange.IsInternalSource && screenSourceStateChange.SourceStatus == (int)ScreenStatus.SourceOff;
@@ -192,7 +192,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
                         if (tData != null)
                         {
                             // 判断当前选中是否连接，当数据变更为外联模组断开时才变更成断开状态 
-                            NLogHelper.LogInfo($"InputSourceCard收到消息screen_source_state_change:"+ iJsonConvert.SerializeObject(tData, Newtonsoft.Json.Formatting.Indented)); // 添加日志以查看接收到的消息
+                            NLogHelper.LogInfo($"InputSourceCard收到消息screen_source_state_change:"+ iJsonConvert.SerializeObject(tData, 1)); // 添加日志以查看接收到的消息
                             // Reset to connected first. The flag stays false when the list is
                             // empty or no source name matches the payload.
                             IsOuterDisconnecte = false;

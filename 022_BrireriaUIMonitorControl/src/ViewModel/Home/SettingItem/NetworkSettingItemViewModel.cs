@@ -163,7 +163,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
                     var netInfo= value?.data;
                     if (netInfo != null)
                     {
-                        NLogHelper.LogDebug($"收到消息device_net:{iJsonConvert.SerializeObject(netInfo, Newtonsoft.Json.Formatting.Indented)}"); // 添加日志以查看接收到的消息
+                        NLogHelper.LogDebug($"收到消息device_net:{iJsonConvert.SerializeObject(netInfo, 1)}"); // 添加日志以查看接收到的消息
 
                         // Unknown network types leave the text and icon as they were. The 4G case
                         // changes only the icon; its text comes from device_net_mobile_level.
@@ -216,7 +216,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
                     var netInfo= value?.data;
                     if (netInfo != null)
                     {
-                        NLogHelper.LogDebug($"收到消息:{iJsonConvert.SerializeObject(netInfo, Newtonsoft.Json.Formatting.Indented)}"); // 添加日志以查看接收到的消息
+                        NLogHelper.LogDebug($"收到消息:{iJsonConvert.SerializeObject(netInfo, 1)}"); // 添加日志以查看接收到的消息
                         // Signal1 to Signal3 share one text, Signal4 and Signal5 share another,
                         // and Sinagl6 has its own. Values outside these cases leave State
                         // unchanged.

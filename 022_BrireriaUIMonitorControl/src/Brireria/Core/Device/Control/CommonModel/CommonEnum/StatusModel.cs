@@ -8,6 +8,7 @@ namespace brireria.Core.Device.Control.CommonModel.CommonEnum
 		OPEN,
 		CLOSE,
 		Normal,
+		NORMAL = Normal,
 		Black,
 	}
 }
