@@ -3,9 +3,10 @@ namespace Brireria.Core.Program.Models.Enums
     /// <summary>
     /// Byte-backed, so every value must fit 0–255, and None uses 255. Gaps such as 13–19, 22–24 and
     /// 35–99 are unassigned. A new member needs an unused explicit number.
-    /// Other names for a type share its value. ToString() (the stored widget type) finds a value by
-    /// binary search over more than 32 names, so each run of names is ordered to put the type's own
-    /// name where that search lands.
+    /// Other names for a type share its value. ToString() (the stored widget type) sorts the names by
+    /// value (an unstable sort, as the declarations are not in value order) and then finds a value by
+    /// binary search over more than 32 names, so each run of names is placed to put the type's own
+    /// name where that search lands (checked by a test). 120–133 are the old database's type names.
     /// </summary>
     public enum MediaTypeEnum : byte
     {
