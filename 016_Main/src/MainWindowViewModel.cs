@@ -19,7 +19,7 @@ using Microsoft.Win32;
 using brireria.Core.Device.Model.Device;
 using brireria.Core.Device.Model.Protocol;
 using brireria.Core.Device.Protocol;
-using MediaType = Main.OldDbMediaType;
+using MediaType = Brireria.Core.Program.Models.Enums.MediaTypeEnum;
 using NodeResult = brireria.Core.Program.Protocol.NodeResultData<brireria.Core.Program.Protocol.Data>;
 using Application = System.Windows.Application;
 using Base.MessageCenter;
@@ -71,6 +71,8 @@ using Brireria.UI.Resource.Theme;
 using Brireria.UI.Toolsmenu.View;
 using Brireria.UI.Toolsmenu.View.Help.CheckUpdate;
 using Brireria.UI.Toolsmenu.ViewModel;
+using SixLabors.ImageSharp.Formats.Gif;
+using GifMetadata = Brireria.Core.Program.Models.JsonModel.GifMetadata;
 
 namespace Main
 {
@@ -404,11 +406,20 @@ namespace Main
                     return;
                 }
 
-                if (!StartupUrlParser.TryParse(url, out string action, out NameValueCollection queryParams))
+                url = url.Replace("/?", "?");
+                // Only the part before '?' is logged, so the token and the key stay out of the
+                // log.
+                NLogHelper.LogInfo(LogModuleType.CloudPlatformLogin, "开始处理 URL: " + url.Split('?')[0]);
+                if (!Uri.TryCreate(url, UriKind.Absolute, out Uri uri))
                 {
+                    NLogHelper.LogError(LogModuleType.CloudPlatformLogin, "无效的 URL 格式: " + url.Split('?')[0], null);
                     return;
                 }
 
+                // The host carries the action and is compared in lower case. Only "login" is
+                // handled, and anything else is logged as unknown.
+                string action = uri.Host.ToLowerInvariant();
+                NameValueCollection queryParams = HttpUtility.ParseQueryString(uri.Query);
                 if (action == "login")
                 {
                     await ProcessLoginAction(queryParams);

@@ -18,6 +18,7 @@ public enum ExportErrorCode
     /// 成功
     /// </summary>
     Success,
+    OK = Success,
     /// <summary>
     /// 空间不足
     /// </summary>
@@ -58,6 +59,10 @@ public enum ExportErrorCode
     /// 视频转码失败
     /// </summary>
     TranscodeFailed = PlanningFailed,
+    /// <summary>
+    /// 导出没有走到完成（即 Unknown）
+    /// </summary>
+    DataFailed = Unknown,
     /// <summary>
     /// 图片无法获取到
     /// </summary>

@@ -446,6 +446,12 @@ public sealed class AiCommonOverlayViewModel : ViewModelBase, IDisposable
     }
 
     /// <summary>
+    /// 同上，以 countFromOpen 称呼 overwrite：true 从给定时刻起算（覆盖已有锚点），false 保留已有锚点
+    /// </summary>
+    public void SetElapsedAnchorUtc(DateTime startedAtUtc, bool? countFromOpen) =>
+        SetElapsedAnchorUtc(startedAtUtc, countFromOpen ?? true);
+
+    /// <summary>
     /// With overwrite false, an existing anchor is kept and only the text is refreshed, so a later
     /// start time cannot reset a running clock.
     /// </summary>
@@ -680,7 +686,7 @@ public sealed class AiCommonOverlayViewModel : ViewModelBase, IDisposable
         // The finished form always ends in "..." whatever the original ending, so "Saving."
         // becomes "Saving...". An empty target stays empty.
         var display = string.IsNullOrEmpty(_subtitleTarget) ? string.Empty : visibleBase + "...";
-        SetProperty(ref _subtitleStream, display, nameof(SubtitleStream));
+        SetProperty(ref _subtitleStream, display, true, nameof(SubtitleStream));
     }
 
     private void StopSubtitleTypewriterTimer()
@@ -748,11 +754,11 @@ public static class AiOverlaySubtitleTokenizer
     public const int TokenIntervalMs = 55;
     public const int TrailingDotsCycleSeconds = 4;
 
-    public static bool IsCharacterByCharacterLocale(Config.Models.LanguageType language) =>
-        language == Config.Models.LanguageType.ZH ||
-        language == Config.Models.LanguageType.TW ||
-        language == Config.Models.LanguageType.JP ||
-        language == Config.Models.LanguageType.KR;
+    public static bool IsCharacterByCharacterLocale(Config.LanguageType language) =>
+        language == Config.LanguageType.Chinese ||
+        language == Config.LanguageType.Japanese ||
+        language == Config.LanguageType.Korean ||
+        language == Config.LanguageType.KoreanNew;
 
     public static string StripTrailingEllipsis(string? text)
     {

@@ -46,7 +46,7 @@ public static class ConvertMediaModel
             // Reflects the disk only at conversion time.
             mediaStore.IsExist  = File.Exists(model.FilePath);
             // Duration is shown only for videos.
-            mediaStore.IsVisDurationTime = model.MediaType == MediaStoreType.VIDEO.ToString();
+            mediaStore.IsVisDurationTime = model.MediaType == MediaStoreType.Video.ToString();
 
             // Loading counts as complete only when the thumbnail file already exists.
             if (File.Exists(model.ThumbPath))
@@ -131,6 +131,9 @@ public class MediaStoreDB : NormalSingleton<MediaStoreDB>
     {
         return dataAccess.Update(ConvertMediaModel.ToMediaStoreEntity(data));
     }
+
+    /// <summary>同 ModifyMediaStore（经 MediaStoreManager 调用时的名称）</summary>
+    public bool UpdateMediaStore(WidgetMediaStore? data) => ModifyMediaStore(data);
     public List<WidgetMediaStore>? QueryMediaStoreListsByType(List<MediaStoreType> types)
     {
         // Null means the store is unavailable. No matches give an empty list.

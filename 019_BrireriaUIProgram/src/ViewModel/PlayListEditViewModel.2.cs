@@ -31,6 +31,7 @@ using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Input;
 using System.Windows.Threading;
+using AiResizeCapsuleSubViewModel = Brireria.UI.Program.ViewModel.AiResize.AiResizeViewModel;
 
 namespace Brireria.UI.Program.ViewModel
 {
@@ -254,7 +255,7 @@ namespace Brireria.UI.Program.ViewModel
         private void OnAiResizePropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
             // Only changes to the button's visibility matter here.
-            if (e.PropertyName != nameof(AiResize.IsButtonVisible))
+            if (e.PropertyName != nameof(AiResizeCapsuleSubViewModel.IsButtonVisible))
             {
                 return;
             }
@@ -636,13 +637,34 @@ namespace Brireria.UI.Program.ViewModel
                 });
                 foreach (var widget in page.Widgets)
                 {
-                    // Each widget becomes one row with the separator removed.
-                    models.Add(new JtProtocolModel
+                    if (widget is JtImageWidget)
                     {
-                        Index = index++,
-                        Context = widget.ToTrafficProtocol().Replace(Jt_Protocol_Separator, "") ?? "",
-                        IsSelected = widget.Uuid == selectedWId
-                    });
+                        // Each image widget becomes two rows split on the separator. The text
+                        // needs at least two parts, and any parts after the second are dropped.
+                        var len = widget.ToTrafficProtocol().Split(Jt_Protocol_Separator, StringSplitOptions.None);
+                        models.Add(new JtProtocolModel
+                        {
+                            Index = index++,
+                            Context = len[0] ?? "",
+                            IsSelected = widget.Uuid == selectedWId
+                        });
+                        models.Add(new JtProtocolModel
+                        {
+                            Index = index++,
+                            Context = len[1] ?? "",
+                            IsSelected = widget.Uuid == selectedWId
+                        });
+                    }
+                    else
+                    {
+                        // Other widgets become one row with the separator removed.
+                        models.Add(new JtProtocolModel
+                        {
+                            Index = index++,
+                            Context = widget.ToTrafficProtocol().Replace(Jt_Protocol_Separator, "") ?? "",
+                            IsSelected = widget.Uuid == selectedWId
+                        });
+                    }
                 }
                 i++;
             }

@@ -24,6 +24,15 @@ public static class TaskAsyncHelper
     }
 
     /// <summary>
+    /// The form the task manager calls: waitToComplete true blocks until the UI thread has run the
+    /// action, false posts it (the opposite sense of async above).
+    /// </summary>
+    public static void ToUiDispatcher(Action action, bool? waitToComplete, DispatcherPriority priority)
+    {
+        ToUiDispatcher(action, waitToComplete != true, priority);
+    }
+
+    /// <summary>
     /// Priorities other than ApplicationIdle, Background and Send all map to Normal.
     /// </summary>
     private static UiDispatchPriority ToUiDispatchPriority(DispatcherPriority priority)
@@ -68,6 +77,27 @@ public static class TaskAsyncHelper
         bool async = false, DispatcherPriority priority = DispatcherPriority.Normal,
         CancellationTokenSource? cancellationTokenSource = null) =>
         RunWithParam((_) => asyncFunction.Invoke(), true, mainCallback, async, priority, cancellationTokenSource);
+
+    /// <summary>
+    /// useDispatcher 为 false 时回调直接在执行任务的后台线程上调用（不经 UI 线程，回调的异常同样记录）；
+    /// 为 true 或 null 时同上一形式
+    /// </summary>
+    public static void Run<TResult>(AsyncFunction<TResult> asyncFunction, Action<TResult>? mainCallback,
+        bool? useDispatcher)
+    {
+        if (useDispatcher != false)
+        {
+            Run(asyncFunction, mainCallback);
+            return;
+        }
+
+        Run<bool>(() =>
+        {
+            var result = asyncFunction.Invoke();
+            mainCallback?.Invoke(result);
+            return true;
+        });
+    }
 
     /// <summary>
     /// 带参数异步执行（有参数无返回值，带回调）
@@ -126,6 +156,28 @@ public static class TaskAsyncHelper
         }
     }
 
+
+    /// <summary>
+    /// 以 Closed 给出回调的形式（同 mainCallback；任务取消时不回调）。enableBusy 不改变什么（没有忙碌遮罩）
+    /// </summary>
+    public static void RunWithParam<TResult, TParam>(AsyncFunctionWithParam<TResult, TParam> asyncFunction,
+        TParam param, bool? enableBusy, Action<TResult>? Closed,
+        CancellationTokenSource? cancellationTokenSource = null) =>
+        RunWithParam(asyncFunction, param, mainCallback: Closed, cancellationTokenSource: cancellationTokenSource);
+
+    /// <summary>
+    /// The form with an object parameter (it may be null), the result type taken from the function.
+    /// Closed is the same as mainCallback. A cancelled task never reaches the callback, which is what
+    /// shouldProcessTaskIfCanceled false asks for; enableBusy changes nothing (there is no busy mask).
+    /// </summary>
+    public static void RunWithParam<TResult>(AsyncFunctionWithParam<TResult, object> asyncFunction,
+        object param = null, Action<TResult>? mainCallback = null, bool async = false,
+        DispatcherPriority priority = DispatcherPriority.Normal,
+        CancellationTokenSource? cancellationTokenSource = null,
+        bool shouldProcessTaskIfCanceled = false, Action<TResult>? Closed = null, bool enableBusy = true)
+    {
+        RunWithParam<TResult, object>(asyncFunction, param, mainCallback ?? Closed, async, priority, cancellationTokenSource);
+    }
 
     /// <summary>
     /// RunWithParamSync

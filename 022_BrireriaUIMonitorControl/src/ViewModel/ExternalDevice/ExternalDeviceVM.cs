@@ -49,6 +49,7 @@ using Application = System.Windows.Application;
 using Clipboard = System.Windows.Clipboard;
 using Color = System.Drawing.Color;
 using FolderBrowserDialog = System.Windows.Forms.FolderBrowserDialog;
+using Brireria.UI.Common.Converters;
 
 namespace Brireria.UI.MonitorControl.ViewModel.ExternalDevice
 {
@@ -283,7 +284,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.ExternalDevice
         /// <summary>
         /// 语言切换后刷新文本并重新回读
         /// </summary>
-        private async void LanguageChanged(object sender, Config.Models.LanguageType e)
+        private async void LanguageChanged(object sender, LanguageType e)
         {
             RfExpandedString = _isRfExpandedRecord ? ResourceDictionaryManager.GetResource("External_RFConnect_Connected") : ResourceDictionaryManager.GetResource("External_RFConnect_DisConnected");
             ReceiveTypeList = new ObservableCollection<MemberValue>()

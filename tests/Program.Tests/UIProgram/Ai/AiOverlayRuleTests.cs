@@ -1,5 +1,5 @@
 using Brireria.UI.Program.AiCommon;
-using Config.Models;
+using Config;
 using Xunit;
 
 namespace Program.Tests.UIProgram.Ai
@@ -29,7 +29,7 @@ namespace Program.Tests.UIProgram.Ai
         [Fact]
         public void Subtitles_TypeByCharacterInCjkLanguages_ByWordElsewhere_WithTheirEllipsisAnimatedSeparately()
         {
-            Assert.True(AiOverlaySubtitleTokenizer.IsCharacterByCharacterLocale(LanguageType.TW));
+            Assert.True(AiOverlaySubtitleTokenizer.IsCharacterByCharacterLocale(LanguageType.ZH));
             Assert.True(AiOverlaySubtitleTokenizer.IsCharacterByCharacterLocale(LanguageType.KR));
             Assert.False(AiOverlaySubtitleTokenizer.IsCharacterByCharacterLocale(LanguageType.EN));
             Assert.Equal("Uploading", AiOverlaySubtitleTokenizer.StripTrailingEllipsis("Uploading..…。"));

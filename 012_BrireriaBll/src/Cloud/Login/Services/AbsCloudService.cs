@@ -18,11 +18,11 @@ namespace Brireria.BLL.Cloud.Login.Services
             string nodeName,
             LanguageType currentLanguage)
         {
-            IReadOnlyList<ServerNode>? primaryNodes = currentLanguage == LanguageType.EN
+            IReadOnlyList<ServerNode>? primaryNodes = currentLanguage == LanguageType.ENGLISH || currentLanguage == LanguageType.VIETNAMESE
                 ? serverNodes.CalranoConfig?.ZhAddress
                 : serverNodes.CalranoConfig?.EnAddress;
 
-            IReadOnlyList<ServerNode>? fallbackNodes = currentLanguage == LanguageType.EN
+            IReadOnlyList<ServerNode>? fallbackNodes = currentLanguage == LanguageType.ENGLISH || currentLanguage == LanguageType.VIETNAMESE
                 ? serverNodes.CalranoConfig?.EnAddress
                 : serverNodes.CalranoConfig?.ZhAddress;
 
@@ -116,6 +116,14 @@ namespace Brireria.BLL.Cloud.Login.Services
             NLogHelper.LogError(LogModuleType.CommonLog, "GetCloudNTPServerList error");
 
             return new ServerNodeCollection(); // 返回空集合而非 null
+        }
+
+        /// <summary>
+        /// The same update under the names the login service gives its arguments.
+        /// </summary>
+        protected static void UpdateUserInfo(string? token = null, int? expires = null, DateTime? lastRefreshTime = null, CloudUserInfo? userInfo = null)
+        {
+            UpdateUserInfo(newToken: token, tokenExpiresIn: expires, newLastRefreshDate: lastRefreshTime, newCloudUserInfo: userInfo);
         }
 
         /// <summary>

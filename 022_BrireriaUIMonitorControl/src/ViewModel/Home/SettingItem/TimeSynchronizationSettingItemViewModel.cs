@@ -12,6 +12,7 @@ using Brireria.Core.Device.WebSocketChannel.Model;
 using Brireria.Bll.Device;
 using brireria.Core.Device.Model.Device;
 using Base.MessageCenter;
+using Brireria.Base.Network.WebSocket;
 
 namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
 {
@@ -44,7 +45,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
             MessageCenter.Instance.Subscribe("QuickConfigImportResultChanged", OnQuickConfigImportResultChanged);
         }
 
-        void LanguageChanged(object sender, Config.Models.LanguageType e)
+        void LanguageChanged(object sender, Config.LanguageType e)
         {
             Title = ResourceDictionaryManager.GetResource(TitleResourceName);
             CurrentStatusDesc = ResourceDictionaryManager.GetResource(_currentStatusDescKey);
