@@ -63,11 +63,11 @@ public sealed partial class CloudPlatformStandin
             return CloudResponse.Ok(new { calranoConfig = new { zhAddress = new[] { node }, enAddress = new[] { node } } });
         });
 
-        // Every address of the node is this stand-in's own.
+        // Every address of the node is this stand-in's own (the object store under oss/).
         Map("GET", OtaPath, _ => CloudResponse.Ok(new
         {
             statusCode = 10000,
-            data = new { calrano = new { domain = BaseUrl, manager = BaseUrl, oss = BaseUrl, key = NodeKey } },
+            data = new { calrano = new { domain = BaseUrl, manager = BaseUrl, oss = BaseUrl + "oss", key = NodeKey } },
         }));
 
         Map("POST", LoginPath, r =>

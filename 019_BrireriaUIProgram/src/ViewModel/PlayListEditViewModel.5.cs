@@ -159,6 +159,12 @@ namespace Brireria.UI.Program.ViewModel
             {
                 // Drops the cached export image list so it is not reused for another page.
                 ExportImageList = null;
+                // The chosen page is loaded onto the canvas, as when the program is opened at that page.
+                var index = pageInfo == null || PlayListModel == null ? -1 : PlayListModel.SceneItems.IndexOf(PlayListModel.SceneItems.FirstOrDefault(s => s.Uuid == pageInfo.Uuid));
+                if (index >= 0)
+                {
+                    LoadParams(PlayListModel, index);
+                }
             };
 
             vm.OnPageAddedAction = (sceneUuid, index) =>
