@@ -15,6 +15,7 @@ using Brireria.Core.Device.Program.Model;
 using CloudPlatform.Standin;
 using Device.Standin;
 using Xunit;
+using static Program.Tests.Device.StandinDevice;
 using FileInfo = brireria.Core.Device.Model.Publish.FileInfo;
 
 namespace Program.Tests.Device
@@ -35,13 +36,6 @@ namespace Program.Tests.Device
         {
             _gateway.Dispose();
             Directory.Delete(_folder, true);
-        }
-
-        private static Task<ResultData<T>> Call<T>(Action<Action<ResultData<T>>> request)
-        {
-            var done = new TaskCompletionSource<ResultData<T>>(TaskCreationOptions.RunContinuationsAsynchronously);
-            request(r => done.TrySetResult(r));
-            return done.Task.WaitAsync(TimeSpan.FromSeconds(10));
         }
 
         [Fact]

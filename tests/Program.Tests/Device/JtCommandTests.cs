@@ -9,6 +9,7 @@ using Device.Standin;
 using Newtonsoft.Json;
 using Program.Tests.DB;
 using Xunit;
+using static Program.Tests.Device.StandinDevice;
 
 namespace Program.Tests.Device
 {
@@ -44,13 +45,6 @@ namespace Program.Tests.Device
             });
 
         private byte[][] Sent(string path) => _device.RequestsTo(path).Select(r => JsonConvert.DeserializeObject<JTData>(r.Body)!.TrafficData).ToArray();
-
-        private static Task<T> Call<T>(Action<Action<T>> command)
-        {
-            var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
-            command(r => done.TrySetResult(r));
-            return done.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        }
 
         private static byte[] Bytes(params byte[] bytes) => bytes;
 

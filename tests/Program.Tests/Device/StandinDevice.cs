@@ -1,7 +1,10 @@
+using System.Net;
 using Brireria.Bll.Device;
+using Brireria.Bll.Model.Device;
 using brireria.Core.Device;
 using brireria.Core.Device.Control.Auth;
 using brireria.Core.Device.Model.Device;
+using brireria.Core.Device.Model.Protocol;
 using Device.Standin;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -36,6 +39,44 @@ namespace Program.Tests.Device
             return model;
         }
 
+        /// <summary>
+        /// Searches (DeviceListService.SearchDevices) with the search packet sent to the given address until the
+        /// tree lists the device; the tree it was listed in.
+        /// </summary>
+        public static async Task<TreeGroupItemModel> SearchUntilFound(IPEndPoint searchEndPoint, string sn)
+        {
+            var previous = DeviceListService.SearchEndPoint;
+            DeviceListService.SearchEndPoint = searchEndPoint;
+            var found = new TaskCompletionSource<TreeGroupItemModel>(TaskCreationOptions.RunContinuationsAsynchronously);
+            try
+            {
+                DeviceListService.Instance.SearchDevices(tree =>
+                {
+                    if (tree.Children.OfType<TreeDeviceItemModel>().Any(x => x.SN == sn))
+                    {
+                        found.TrySetResult(tree);
+                    }
+                });
+                return await found.Task.WaitAsync(TimeSpan.FromSeconds(15));
+            }
+            finally
+            {
+                DeviceListService.StopSearchDevices();
+                DeviceListService.SearchEndPoint = previous;
+            }
+        }
+
         public static JToken Json(this DeviceRequest request) => JToken.Parse(request.Body);
+
+        /// <summary>Waits (up to 10 s) for the answer a repository or service hands its callback.</summary>
+        public static Task<ResultData<T>> Call<T>(Action<Action<ResultData<T>>> request) => Call<ResultData<T>>(request);
+
+        /// <summary>Waits (up to 10 s) for the value a command hands its callback.</summary>
+        public static Task<T> Call<T>(Action<Action<T>> request)
+        {
+            var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+            request(r => done.TrySetResult(r));
+            return done.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        }
     }
 }

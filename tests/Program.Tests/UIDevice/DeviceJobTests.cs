@@ -11,6 +11,7 @@ using Device.Standin;
 using Program.Tests.DB;
 using Program.Tests.Device;
 using Xunit;
+using static Program.Tests.Device.StandinDevice;
 
 namespace Program.Tests.UIDevice
 {
@@ -59,25 +60,7 @@ namespace Program.Tests.UIDevice
             Assert.Contains(DeviceStandin.IpAddress, DeviceManager.Instance.SearchIps);
 
             // the search address answers nobody; only the added IP reaches the stand-in
-            var previous = DeviceListService.SearchEndPoint;
-            DeviceListService.SearchEndPoint = new IPEndPoint(IPAddress.Parse("127.0.0.2"), _device.DiscoveryPort);
-            var found = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-            try
-            {
-                DeviceListService.Instance.SearchDevices(tree =>
-                {
-                    if (tree.Children.OfType<TreeDeviceItemModel>().Any(x => x.SN == "SN-JOB"))
-                    {
-                        found.TrySetResult(true);
-                    }
-                });
-                await found.Task.WaitAsync(TimeSpan.FromSeconds(15));
-            }
-            finally
-            {
-                DeviceListService.StopSearchDevices();
-                DeviceListService.SearchEndPoint = previous;
-            }
+            await SearchUntilFound(new IPEndPoint(IPAddress.Parse("127.0.0.2"), _device.DiscoveryPort), "SN-JOB");
         }
 
         [Fact]

@@ -11,6 +11,7 @@ using Device.Standin;
 using Program.Tests.DB;
 using Program.Tests.Device;
 using Xunit;
+using static Program.Tests.Device.StandinDevice;
 using static Brireria.UI.Device.ViewModel.List.AbsDeviceListViewModel;
 
 namespace Program.Tests.UIDevice
@@ -84,25 +85,7 @@ namespace Program.Tests.UIDevice
             var done = new TaskCompletionSource<TreeGroupItemModel>(TaskCreationOptions.RunContinuationsAsynchronously);
             DeviceListService.Instance.Init(false, tree => done.TrySetResult(tree));
             var root = await done.Task.WaitAsync(TimeSpan.FromSeconds(10));
-            var previous = DeviceListService.SearchEndPoint;
-            DeviceListService.SearchEndPoint = new IPEndPoint(IPAddress.Loopback, standin.DiscoveryPort);
-            var found = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-            try
-            {
-                DeviceListService.Instance.SearchDevices(tree =>
-                {
-                    if (tree.Children.OfType<TreeDeviceItemModel>().Any(x => x.SN == "SN-DRAG"))
-                    {
-                        found.TrySetResult();
-                    }
-                });
-                await found.Task.WaitAsync(TimeSpan.FromSeconds(15));
-            }
-            finally
-            {
-                DeviceListService.StopSearchDevices();
-                DeviceListService.SearchEndPoint = previous;
-            }
+            await SearchUntilFound(new IPEndPoint(IPAddress.Loopback, standin.DiscoveryPort), "SN-DRAG");
 
             await DeviceListService.Instance.FlushPendingDevicePersistAsync(TimeSpan.FromSeconds(5));
             DeviceManager.Instance.QueryDeviceModelsBySn("SN-DRAG", out var model);

@@ -15,6 +15,7 @@ using Device.Standin;
 using Program.Tests.DB;
 using Program.Tests.Device;
 using Xunit;
+using static Program.Tests.Device.StandinDevice;
 
 namespace Program.Tests.UIToolsmenu
 {
@@ -38,13 +39,6 @@ namespace Program.Tests.UIToolsmenu
             _device.Dispose();
             _db.Dispose();
             Directory.Delete(_folder, true);
-        }
-
-        private static Task<ResultData<T>> Call<T>(Action<Action<ResultData<T>>> request)
-        {
-            var done = new TaskCompletionSource<ResultData<T>>();
-            request(r => done.TrySetResult(r));
-            return done.Task.WaitAsync(TimeSpan.FromSeconds(10));
         }
 
         [Fact]

@@ -14,6 +14,7 @@ using Device.Standin;
 using Program.Tests.DB;
 using Program.Tests.Device;
 using Xunit;
+using static Program.Tests.Device.StandinDevice;
 
 namespace Program.Tests.Bll.Device
 {
@@ -60,25 +61,7 @@ namespace Program.Tests.Bll.Device
         public async Task AFoundDeviceIsOfferedTheLoginAndOnceLoggedInTheUpgradeAndItsCards()
         {
             Init();
-            var previous = DeviceListService.SearchEndPoint;
-            DeviceListService.SearchEndPoint = new IPEndPoint(IPAddress.Loopback, _device.DiscoveryPort);
-            var found = new TaskCompletionSource<TreeGroupItemModel>(TaskCreationOptions.RunContinuationsAsynchronously);
-            try
-            {
-                _service.SearchDevices(tree =>
-                {
-                    if (tree.Children.OfType<TreeDeviceItemModel>().Any(x => x.SN == "SN-LIST"))
-                    {
-                        found.TrySetResult(tree);
-                    }
-                });
-                await found.Task.WaitAsync(TimeSpan.FromSeconds(15));
-            }
-            finally
-            {
-                DeviceListService.StopSearchDevices();
-                DeviceListService.SearchEndPoint = previous;
-            }
+            await SearchUntilFound(new IPEndPoint(IPAddress.Loopback, _device.DiscoveryPort), "SN-LIST");
 
             var item = _service.QueryTreeDevice(x => x.SN == "SN-LIST").Single();
             Assert.Equal((DeviceStatus.UnLogin, DeviceType.Nvr, DeviceStandin.IpAddress, _device.HttpPort, 1920),

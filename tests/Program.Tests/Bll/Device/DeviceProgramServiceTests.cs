@@ -6,6 +6,7 @@ using Brireria.Core.Device.Program.Model;
 using Device.Standin;
 using Program.Tests.Device;
 using Xunit;
+using static Program.Tests.Device.StandinDevice;
 
 namespace Program.Tests.Bll.Device
 {
@@ -14,13 +15,6 @@ namespace Program.Tests.Bll.Device
         private readonly DeviceStandin _device = new("SN-PROG");
 
         public void Dispose() => _device.Dispose();
-
-        private static Task<ResultData<T>> Call<T>(Action<Action<ResultData<T>>> request)
-        {
-            var done = new TaskCompletionSource<ResultData<T>>(TaskCreationOptions.RunContinuationsAsynchronously);
-            request(r => done.TrySetResult(r));
-            return done.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        }
 
         [Fact]
         public async Task TheProgramListGetsFullThumbnailLinksAndDeletionNamesThePrograms()

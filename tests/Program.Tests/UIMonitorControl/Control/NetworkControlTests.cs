@@ -6,6 +6,7 @@ using Brireria.Core.Device.Control.NetWork.model;
 using Device.Standin;
 using Program.Tests.Device;
 using Xunit;
+using static Program.Tests.Device.StandinDevice;
 
 namespace Program.Tests.UIMonitorControl.Control
 {
@@ -22,13 +23,6 @@ namespace Program.Tests.UIMonitorControl.Control
         }
 
         public void Dispose() => _device.Dispose();
-
-        private static Task<ResultData<T>> Call<T>(Action<Action<ResultData<T>>> request)
-        {
-            var done = new TaskCompletionSource<ResultData<T>>(TaskCreationOptions.RunContinuationsAsynchronously);
-            request(r => done.TrySetResult(r));
-            return done.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        }
 
         [Fact]
         public async Task WiredSettingsAndDetectionAddressesSentToTheDeviceAreReadBack()

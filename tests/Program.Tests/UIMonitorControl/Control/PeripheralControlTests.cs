@@ -6,6 +6,7 @@ using brireria.Core.Device.Model.Protocol;
 using Device.Standin;
 using Program.Tests.Device;
 using Xunit;
+using static Program.Tests.Device.StandinDevice;
 
 namespace Program.Tests.UIMonitorControl.Control
 {
@@ -23,13 +24,6 @@ namespace Program.Tests.UIMonitorControl.Control
         }
 
         public void Dispose() => _device.Dispose();
-
-        private static Task<T> Call<T>(Action<Action<T>> request)
-        {
-            var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
-            request(r => done.TrySetResult(r));
-            return done.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        }
 
         [Fact]
         public async Task ARelayIsSwitchedByItsIndexOnItsCard()

@@ -12,6 +12,7 @@ using Device.Standin;
 using Program.Tests.Device;
 using Program.Tests.UIMonitorControl.Home;
 using Xunit;
+using static Program.Tests.Device.StandinDevice;
 
 namespace Program.Tests.UIMonitorControl.Control
 {
@@ -35,13 +36,6 @@ namespace Program.Tests.UIMonitorControl.Control
         }
 
         public void Dispose() => _device.Dispose();
-
-        private static Task<ResultData<T>> Call<T>(Action<Action<ResultData<T>>> request)
-        {
-            var done = new TaskCompletionSource<ResultData<T>>(TaskCreationOptions.RunContinuationsAsynchronously);
-            request(r => done.TrySetResult(r));
-            return done.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        }
 
         [Fact]
         public async Task ProgramCardPlayPauseAndResumeNameTheProgram()

@@ -5,6 +5,7 @@ using Brireria.Core.Device.Log.Model;
 using Device.Standin;
 using Program.Tests.Device;
 using Xunit;
+using static Program.Tests.Device.StandinDevice;
 
 namespace Program.Tests.UIMonitorControl.Home
 {
@@ -19,13 +20,6 @@ namespace Program.Tests.UIMonitorControl.Home
         private readonly DeviceStandin _device = new("SN-LOG");
 
         public void Dispose() => _device.Dispose();
-
-        private static Task<ResultData<T>> Call<T>(Action<Action<ResultData<T>>> request)
-        {
-            var done = new TaskCompletionSource<ResultData<T>>(TaskCreationOptions.RunContinuationsAsynchronously);
-            request(r => done.TrySetResult(r));
-            return done.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        }
 
         private static string Minutes(int ago) => DateTime.Now.AddMinutes(-ago).ToString("yyyy-MM-dd HH:mm:ss");
 

@@ -10,6 +10,7 @@ using Device.Standin;
 using Newtonsoft.Json.Linq;
 using Program.Tests.Device;
 using Xunit;
+using static Program.Tests.Device.StandinDevice;
 
 namespace Program.Tests.UIMonitorControl.Home
 {
@@ -92,13 +93,6 @@ namespace Program.Tests.UIMonitorControl.Home
             Assert.True(result.IsSuccess);
             PlayControlService.Instance.SetDeviceModel(_targetModel);
             Assert.Equal(30, (int)(await Call<VolumeValue>(PlayControlService.Instance.GetVolume)).Data.Ratio);
-        }
-
-        private static Task<ResultData<T>> Call<T>(Action<Action<ResultData<T>>> request)
-        {
-            var done = new TaskCompletionSource<ResultData<T>>(TaskCreationOptions.RunContinuationsAsynchronously);
-            request(r => done.TrySetResult(r));
-            return done.Task.WaitAsync(TimeSpan.FromSeconds(10));
         }
 
         [Fact]

@@ -9,6 +9,7 @@ using Brireria.UI.MonitorControl.ViewModel.LEDScreen;
 using Device.Standin;
 using Program.Tests.Device;
 using Xunit;
+using static Program.Tests.Device.StandinDevice;
 
 namespace Program.Tests.UIMonitorControl.ScreenConfig
 {
@@ -35,13 +36,6 @@ namespace Program.Tests.UIMonitorControl.ScreenConfig
         }
 
         public void Dispose() => _device.Dispose();
-
-        private static Task<ResultData<T>> Call<T>(Action<Action<ResultData<T>>> request)
-        {
-            var done = new TaskCompletionSource<ResultData<T>>(TaskCreationOptions.RunContinuationsAsynchronously);
-            request(r => done.TrySetResult(r));
-            return done.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        }
 
         /// <summary>A 2 × 2 canvas, 128-pixel cabinets, port 1 selected.</summary>
         private static ScreenConfigMainViewMode Canvas(List<List<CabnietData>> posted)
