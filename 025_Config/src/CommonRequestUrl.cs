@@ -31,8 +31,8 @@ namespace Config
         }
 
         /// <summary>
-        /// Setting that points the node list elsewhere (e.g. the cloud stand-in on 127.0.0.1); null
-        /// keeps the built-in addresses.
+        /// Setting (Config/ServerNodesUrl.json beside the program) naming the server that lists the cloud
+        /// nodes; null keeps the built-in addresses.
         /// </summary>
         public static string ServerNodesUrlSetting { get; set; }
 

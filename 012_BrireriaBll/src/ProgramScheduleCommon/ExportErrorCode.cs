@@ -23,60 +23,60 @@ public enum ExportErrorCode
     /// 空间不足
     /// </summary>
     SpaceNotEnough,
+    InsufficientDiskSpace = SpaceNotEnough,
     /// <summary>
     /// 取消了操作
     /// </summary>
     Cancel,
+    Cancelled = Cancel,
     /// <summary>
     /// 不知道的错误
     /// </summary>
     Unknown,
     /// <summary>
-    /// 素材丢失
-    /// </summary>
-    MediaMissing,
-    /// <summary>
-    /// 源不对
-    /// </summary>
-    SourceInvalid = SourceUnavailable,
-    /// <summary>
-    /// 拷贝失败了
-    /// </summary>
-    CopyFailed,
-    /// <summary>
-    /// 协议生成错误
-    /// </summary>
-    ProtocolFailed,
-    /// <summary>
-    /// 写入命令
-    /// </summary>
-    CommandWriteFailed = PlanningFailed,
-    /// <summary>
-    /// 节目丢失
-    /// </summary>
-    ProgramMissing = SourceUnavailable,
-    /// <summary>
-    /// 视频转码失败
-    /// </summary>
-    TranscodeFailed = PlanningFailed,
-    /// <summary>
     /// 导出没有走到完成（即 Unknown）
     /// </summary>
     DataFailed = Unknown,
     /// <summary>
+    /// 素材丢失
+    /// </summary>
+    MediaMissing,
+    SourceUnavailable = MediaMissing,
+    /// <summary>
+    /// 源不对
+    /// </summary>
+    SourceInvalid,
+    /// <summary>
+    /// 拷贝失败了
+    /// </summary>
+    CopyFailed,
+    DiskUnavailable = CopyFailed,
+    /// <summary>
+    /// 协议生成错误
+    /// </summary>
+    ProtocolFailed,
+    PlanningFailed = ProtocolFailed,
+    /// <summary>
+    /// 写入命令
+    /// </summary>
+    CommandWriteFailed,
+    /// <summary>
+    /// 节目丢失
+    /// </summary>
+    ProgramMissing,
+    /// <summary>
+    /// 视频转码失败
+    /// </summary>
+    TranscodeFailed,
+    /// <summary>
     /// 图片无法获取到
     /// </summary>
-    ThumbnailMissing = SourceUnavailable,
+    ThumbnailMissing,
 
-    // 新版导出流程的错误分类（界面按这些名称生成失败提示）；上面的旧名称是其同义名称
-    InsufficientDiskSpace = SpaceNotEnough,
-    Cancelled = Cancel,
-    SourceUnavailable = MediaMissing,
-    DiskUnavailable = CopyFailed,
-    PlanningFailed = ProtocolFailed,
-    ValidationFailed = 12,
-    AccessDenied = 13,
-    SourceIdentityChanged = 14,
-    DestinationIdentityUnavailable = 15,
-    RollbackFailed = 16
+    // 新版导出流程另有的错误分类（界面按这些名称生成失败提示）；与旧码同义的新名称紧随其旧码
+    ValidationFailed,
+    AccessDenied,
+    SourceIdentityChanged,
+    DestinationIdentityUnavailable,
+    RollbackFailed
 }

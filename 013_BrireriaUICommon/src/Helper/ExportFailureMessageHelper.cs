@@ -36,10 +36,12 @@ public static class ExportFailureMessageHelper
             ExportErrorCode.Success => throw new ArgumentException(
                 "A failed export cannot carry Success", nameof(errorCode)),
             ExportErrorCode.InsufficientDiskSpace
+                or ExportErrorCode.CommandWriteFailed or ExportErrorCode.TranscodeFailed
                 or ExportErrorCode.PlanningFailed
                 or ExportErrorCode.ValidationFailed
                 or ExportErrorCode.AccessDenied => true,
             ExportErrorCode.DiskUnavailable
+                or ExportErrorCode.SourceInvalid or ExportErrorCode.ProgramMissing or ExportErrorCode.ThumbnailMissing
                 or ExportErrorCode.Cancelled
                 or ExportErrorCode.SourceUnavailable
                 or ExportErrorCode.SourceIdentityChanged

@@ -13,9 +13,6 @@ namespace Brireria.UI.Program.Helper
     {
         private string _snapshot;
 
-        /// <summary>是否有可粘贴的窗口</summary>
-        public bool HasContent => _snapshot != null;
-
         /// <summary>复制窗口；null 时保留原有内容</summary>
         public void Copy(WidgetContainerData container)
         {

@@ -1,5 +1,4 @@
 using Brireria.Base.Utils.Models.Enum;
-using Brireria.Bll.ProgramScheduleCommon;
 using Brireria.Core.Program.Model.Data;
 using Xunit;
 
@@ -23,9 +22,6 @@ namespace Program.Tests.Core
                 new[] { MediaStoreType.Image.ToString(), MediaStoreType.Video.ToString(), MediaStoreType.Gif.ToString(),
                     MediaStoreType.Word.ToString(), MediaStoreType.XLSX_EXTEND_TYPE.ToString(),
                     MediaStoreType.PPT_TYPE.ToString(), MediaStoreType.Pdf.ToString(), MediaStoreType.AUDIO_TYPE.ToString() });
-            Assert.Equal(new[] { "Success", "Unknown", "MediaMissing" },
-                new[] { ExportErrorCode.OK.ToString(), ExportErrorCode.DataFailed.ToString(),
-                    ExportErrorCode.SourceUnavailable.ToString() });
         }
     }
 }

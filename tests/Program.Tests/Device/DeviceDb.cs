@@ -23,7 +23,6 @@ namespace Program.Tests.Device
         public static void ResetSingletons()
         {
             Reset(typeof(DeviceManager), "_instance");
-            Reset(typeof(DeviceCapabilitiesDBAccess), "_deviceModelDBAccess");
             Reset(typeof(DeviceExtensionDBAccess), "_instance");
             Reset(typeof(DeviceGroupModelDBAccess), "_deviceGroupModelDBAccess");
         }

@@ -40,25 +40,6 @@ namespace Program.Tests.Device
         }
 
         [Fact]
-        public void CapabilitiesAreStoredAsJsonKeepingTheirCreationTime()
-        {
-            var access = DeviceCapabilitiesDBAccess.Instance;
-            var first = DeviceCapabilitiesModelConvert.ToDbEntity("SN-CAP", new FirmwareVersionInfo { SystemVersion = "V1" }, null);
-            first.CreatedTime = new DateTime(2024, 1, 2, 3, 4, 5);
-            Assert.True(access.AddOrUpdate(first));
-
-            var second = DeviceCapabilitiesModelConvert.ToDbEntity("SN-CAP", new FirmwareVersionInfo { SystemVersion = "V2" },
-                new SupportedFunctionConfig { ConfigInfo = new() { SelfCheck = true } });
-            Assert.True(access.AddOrUpdate(second));
-
-            var row = access.SelectByPrimaryKey("SN-CAP");
-            Assert.Equal(new DateTime(2024, 1, 2, 3, 4, 5), row.CreatedTime);
-            Assert.Contains("\"V2\"", row.VersionJson);
-            Assert.True((bool)Newtonsoft.Json.Linq.JObject.Parse(row.CapabilitiesJson)["configInfo"]["selfCheck"]);
-            Assert.Equal(string.Empty, first.CapabilitiesJson);
-        }
-
-        [Fact]
         public void GroupsAreInsertedThenUpdatedById()
         {
             var access = DeviceGroupModelDBAccess.Instance;

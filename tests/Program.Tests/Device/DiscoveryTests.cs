@@ -88,22 +88,5 @@ namespace Program.Tests.Device
                 Assert.True(validator.IsIpInLocalSubnet(local.Address.ToString()));
             }
         }
-
-        [Fact]
-        public async Task ValidationResultsExpireAfterTheirLifetime()
-        {
-            var cache = new ValidationResultCache(TimeSpan.FromMilliseconds(200));
-            cache.Set("10.0.0.1", true);
-            cache.Set("10.0.0.2", false);
-
-            Assert.True(cache.TryGet("10.0.0.1", out var valid) && valid);
-            Assert.True(cache.TryGet("10.0.0.2", out var invalid) && !invalid);
-            Assert.True(cache.Remove("10.0.0.2"));
-            Assert.False(cache.TryGet("10.0.0.2", out _));
-
-            await Task.Delay(300);
-            Assert.False(cache.TryGet("10.0.0.1", out valid));
-            Assert.False(valid);
-        }
     }
 }

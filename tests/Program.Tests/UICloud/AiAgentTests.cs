@@ -6,7 +6,6 @@ using NLog;
 using NLog.Config;
 using NLog.Targets;
 using Program.Tests.Bll.Cloud;
-using Program.Tests.TaskCenter;
 using Xunit;
 
 namespace Program.Tests.UICloud
@@ -151,5 +150,12 @@ namespace Program.Tests.UICloud
             await closed.Task.WaitAsync(TimeSpan.FromSeconds(10));
             Assert.Equal("None", tips.CurrentUserWaitAgentTaskStatus);
         }
+    }
+
+    /// <summary>The log configuration is process-wide, so the tests that read it run alone.</summary>
+    [CollectionDefinition(Name, DisableParallelization = true)]
+    public class TrackingLogCollection
+    {
+        public const string Name = "TrackingLog";
     }
 }

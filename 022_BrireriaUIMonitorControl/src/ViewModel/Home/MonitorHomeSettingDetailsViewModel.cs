@@ -21,8 +21,6 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home
         private string _title;
         private bool _isShowApplyBtn;
         private bool _isShowReadBackBtn;
-        private bool _isMutiScreenError;
-        private bool _isMutiScreenLoading;
 
         public MonitorHomeSettingDetailsViewModel() : base(false)
         {
@@ -59,18 +57,6 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home
         {
             get => _isShowReadBackBtn;
             set => SetProperty(ref _isShowReadBackBtn, value);
-        }
-
-        public bool IsMutiScreenError
-        {
-            get => _isMutiScreenError;
-            set => SetProperty(ref _isMutiScreenError, value);
-        }
-
-        public bool IsMutiScreenLoading
-        {
-            get => _isMutiScreenLoading;
-            set => SetProperty(ref _isMutiScreenLoading, value);
         }
 
         /// <summary>
@@ -122,8 +108,6 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home
 
             IsShowApplyBtn = info.IsShowApplyBtn ?? IsShowApplyBtn;
             IsShowReadBackBtn = info.IsShowReadBackBtn ?? IsShowReadBackBtn;
-            IsMutiScreenError = info.IsMutiScreenError ?? IsMutiScreenError;
-            IsMutiScreenLoading = info.IsMutiScreenLoading ?? IsMutiScreenLoading;
         }
 
         protected override void OnTreeItemSelectChanged(TreeItemModel model)

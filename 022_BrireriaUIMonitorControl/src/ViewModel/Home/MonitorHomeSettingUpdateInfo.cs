@@ -14,15 +14,5 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home
         /// 是否显示“回读”按钮
         /// </summary>
         public bool? IsShowReadBackBtn { get; set; }
-
-        /// <summary>
-        /// 多屏拼接读取失败
-        /// </summary>
-        public bool? IsMutiScreenError { get; set; }
-
-        /// <summary>
-        /// 多屏拼接读取中
-        /// </summary>
-        public bool? IsMutiScreenLoading { get; set; }
     }
 }

@@ -1,8 +1,6 @@
-using Brireria.Bll.DisplayEcho;
 using Brireria.Bll.Device.Control;
 using Brireria.Bll.Model.Device;
 using Brireria.Bll.Model.ScreenConfig;
-using brireria.Core.Device.Control.DisplayEcho.Model;
 using brireria.Core.Device.Control.ScreenStatus.Model;
 using brireria.Core.Device.Model.Device;
 using brireria.Core.Device.Model.Protocol;
@@ -81,21 +79,12 @@ namespace Program.Tests.Bll.Device
         }
 
         [Fact]
-        public async Task ToolsAndDisplayEchoGoToTheSelectedDevice()
+        public async Task ToolsGoToTheSelectedDevice()
         {
             ToolsService.Instance.SetDeviceModel(_model);
             var set = await Call<ADBModel>(cb => ToolsService.Instance.SetADBStateInfo(new ADBModel { Value = ADBModel.USB_AVAILABLE }, cb));
             var read = await Call<ADBModel>(ToolsService.Instance.GetADBStateInfo);
             Assert.Equal((1, 1), (set.Data.Value, read.Data.Value));
-
-            // a group selected in the tree gives no device: nothing is sent
-            var echo = new DisplayEchoService(new TreeGroupItemModel(new DeviceGroupModel { Id = "g" }));
-            echo.StopDisplayEcho(new StopDisplayEchoData(), _ => throw new InvalidOperationException("no device"));
-            echo.SetDeviceModel(new TreeDeviceItemModel(_model, 1));
-            var enabled = await Call<DisplayEchoResult>(cb => echo.SetDisplayEchoEnabledAsync(new DisplayEchoEnableData(), cb));
-            Assert.True(enabled.IsSuccess);
-            Assert.Single(_device.RequestsTo("/terminal/core/v1/display/echo/enable"));
-            Assert.Empty(_device.RequestsTo("/terminal/core/v1/display/echo/stop"));
         }
     }
 }

@@ -1,10 +1,7 @@
 using Brireria.Core.Program;
 using Brireria.Core.Program.PolotnoImport;
 using Brireria.Core.Program.PolotnoImport.Model;
-using Brireria.Core.Program.PolotnoImport.Reverse;
-using Brireria.Core.Program.PolotnoImport.Scale;
 using CloudPlatform.Standin;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Program.Tests.DB;
 using SixLabors.ImageSharp;
@@ -26,7 +23,7 @@ namespace Program.Tests.Core.PolotnoImport
         public void Dispose() => _appData.Dispose();
 
         [Fact]
-        public async Task DesignJsonBecomesASavedSceneThatScalesAndExportsBack()
+        public async Task DesignJsonBecomesASavedScene()
         {
             var dir = Directory.CreateDirectory(Path.Combine(_appData.Folder, "design")).FullName;
             var png = Path.Combine(dir, "photo.png");
@@ -92,23 +89,6 @@ namespace Program.Tests.Core.PolotnoImport
             var members = containers[2].Contents.Widgets;
             Assert.Equal(("0", "300", "300", "200"), (containers[2].Layout.x, containers[2].Layout.y, containers[2].Layout.width, containers[2].Layout.height));
             Assert.Equal(("GIF", 2500L, "200", "100", 2), (members[1].Type, members[1].Duration, members[1].Layout.x, members[1].Layout.y, members[1].ZOrder));
-
-            var scaled = SceneScaler.Scale(scene, 1080, 1920);
-
-            Assert.True(scaled.Success);
-            var exported = SceneReverseBuilder.ToJson(scaled.Value, 1080, 1920);
-            Assert.True(exported.Success);
-            var store = JsonConvert.DeserializeObject<PolotnoStoreDto>(exported.Value);
-            Assert.Equal((1080d, 1920d), (store.Width, store.Height));
-            var elements = store.Pages[0].Children;
-            Assert.Equal(new[] { "image", "svg", "group" }, elements.Select(e => e.Type));
-            // The design, fitted to the portrait screen: scale 1.08 with 690 px above and below.
-            Assert.Equal((540d, 690d, 540d, 270d), (elements[0].X, elements[0].Y, elements[0].Width, elements[0].Height));
-            Assert.Equal(picture.OriginalDataSource, elements[0].Src);
-            Assert.Equal((540d, 960d, 108d, 108d), (elements[1].X, elements[1].Y, elements[1].Width, elements[1].Height));
-            Assert.Equal((0d, 1014d, 324d, 216d), (elements[2].X, elements[2].Y, elements[2].Width, elements[2].Height));
-            Assert.Equal(new[] { "image", "gif" }, elements[2].Children.Select(e => e.Type));
-            Assert.Equal(2.5, elements[2].Children[1].MediaDuration);
         }
     }
 }

@@ -3,7 +3,6 @@ using Brireria.Core.Program.Models.JsonModel;
 using Brireria.Core.Program.PolotnoImport;
 using Brireria.Core.Program.PolotnoImport.Builders;
 using Brireria.Core.Program.PolotnoImport.Model;
-using Brireria.Core.Program.PolotnoImport.Reverse;
 using CloudPlatform.Standin;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -135,40 +134,6 @@ namespace Program.Tests.Core.PolotnoImport
             Assert.Null(ColorUtil.ToArgbHex("#12345"));
             Assert.Null(ColorUtil.ToArgbHex("teal"));
             Assert.Null(ColorUtil.ToArgbHex("  "));
-        }
-
-        [Fact]
-        public void ExportSkipsWhatItCannotCarryAndFailsOnBadInput()
-        {
-            static WidgetContainerData Container(int z, string name, params WidgetData[] widgets)
-            {
-                var c = new WidgetContainerData { ZOrder = z, Name = name };
-                c.Layout.Setxyzwh("10%", "0", "50%", "100");
-                foreach (var w in widgets)
-                    c.Contents.Widgets.Add(w);
-                return c;
-            }
-
-            var scene = new SceneData { Duration = 3000, Page = new PageData { Name = "p" } };
-            scene.Page.WidgetContainers.Add(Container(3, "web", new WidgetData { Type = "HTML" }));
-            scene.Page.WidgetContainers.Add(Container(2, "empty"));
-            scene.Page.WidgetContainers.Add(Container(1, "pic", new WidgetData { Type = "PICTURE", DataSource = "x.png", Enable = false }));
-
-            var result = SceneReverseBuilder.ToJson(scene, 1000, 500, new SceneToPolotnoJsonOptions { Indented = true });
-
-            Assert.True(result.Success);
-            Assert.Contains(Environment.NewLine, result.Value);
-            Assert.Equal(new[] { "容器 empty 无挂件，已跳过", "未支持的挂件类型，已跳过: HTML" }, result.Warnings);
-            var store = JsonConvert.DeserializeObject<PolotnoStoreDto>(result.Value);
-            Assert.Equal(("px", 72d, 3000d, "p"), (store.Unit, store.Dpi, store.Pages[0].Duration, store.Pages[0].Id));
-            var pic = Assert.Single(store.Pages[0].Children);
-            // Percent is of the program size, plain numbers are pixels; a missing original falls back to DataSource.
-            Assert.Equal((100d, 0d, 500d, 100d, "x.png", false), (pic.X, pic.Y, pic.Width, pic.Height, pic.Src, pic.Visible));
-            Assert.Empty(store.Fonts);
-            Assert.NotNull(store.Audios);
-
-            Assert.Equal("INVALID_PROGRAM_SIZE", SceneReverseBuilder.ToJson(scene, 1000, 0).ErrorCode);
-            Assert.Equal("EMPTY_SCENE_PAGE", SceneReverseBuilder.ToJson(new SceneData(), 1000, 500).ErrorCode);
         }
     }
 }

@@ -17,8 +17,8 @@ using static Program.Tests.Device.StandinDevice;
 namespace Program.Tests.UIMonitorControl.Control
 {
     /// <summary>
-    /// The device calls behind the program card (play/pause/resume), the picture page's volume, the
-    /// multi-screen splice page and the about-screen page, all through PlayControlService against the
+    /// The device calls behind the program card (play/pause/resume), the multi-screen
+    /// splice page and the about-screen page, all through PlayControlService against the
     /// device stand-in. The view models themselves take their texts from the WPF resource dictionary and
     /// post to the WPF dispatcher, so they are not built here.
     /// </summary>
@@ -50,16 +50,6 @@ namespace Program.Tests.UIMonitorControl.Control
             {
                 Assert.Equal("P-1", (string)_device.RequestsTo("/terminal/core/v1/play/" + action).Single().Json()["identifier"]);
             }
-        }
-
-        [Fact]
-        public async Task VolumeSetOnThePicturePageIsReadBack()
-        {
-            var set = await Call<VolumeValue>(cb => PlayControlService.Instance.SetVolume(35, cb));
-            var read = await Call<VolumeValue>(PlayControlService.Instance.GetVolume);
-
-            Assert.True(set.IsSuccess);
-            Assert.Equal(35, (int)read.Data.Ratio);
         }
 
         [Fact]

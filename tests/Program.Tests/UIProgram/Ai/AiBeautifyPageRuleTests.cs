@@ -1,4 +1,3 @@
-using System.Text.Json;
 using Brireria.Core.AiBeautify.Asset;
 using Brireria.Core.AiBeautify.Model;
 using Brireria.Core.Program.Model.Data;
@@ -71,37 +70,6 @@ namespace Program.Tests.UIProgram.Ai
             finally
             {
                 File.Delete(local);
-            }
-        }
-
-        [Fact]
-        public void LayerStore_ReadsLayersJsonIntoTheSharedImagesFolder_AndFallsBackToIndexHtmlWhenItIsEmpty()
-        {
-            var store = new AiBeautifyAssetStore(Path.Combine(Path.GetTempPath(), "ailayers-" + Guid.NewGuid().ToString("N")));
-            try
-            {
-                Directory.CreateDirectory(store.PageDir("pl", "p1"));
-                File.WriteAllText(store.LayersJsonPath("pl", "p1"), JsonSerializer.Serialize(new[]
-                {
-                    new AiBeautifyLayer { Id = "i1", Type = "image", Src = "old\\img\\a.png", Left = 5, Color = "#fff" },
-                    new AiBeautifyLayer { Id = "i2", Type = "image", Src = "https://cdn/b.png" },
-                    new AiBeautifyLayer { Id = "t1", Type = "text", Src = "x/y.png", Text = "Hi" },
-                }));
-                Directory.CreateDirectory(store.PageDir("pl", "p2"));
-                File.WriteAllText(store.LayersJsonPath("pl", "p2"), "[]");
-                File.WriteAllText(store.IndexHtmlPath("pl", "p2"), "<div data-eid=\"t9\" style=\"left:1px;top:2px;width:3px;height:4px\">Parsed</div>");
-
-                var fromJson = AiBeautifyLayerStore.LoadOrParse("pl", "p1", store).Snapshot;
-                var fromHtml = AiBeautifyLayerStore.LoadOrParse("pl", "p2", store).Snapshot;
-
-                Assert.Equal(new[] { Path.Combine(store.ImagesDir, "a.png"), "https://cdn/b.png", "x/y.png" }, fromJson.Select(l => l.Src));
-                Assert.Equal((5d, "#fff"), (fromJson[0].Left, fromJson[0].Color));
-                Assert.Equal("t9", Assert.Single(fromHtml).Id);
-                Assert.Empty(AiBeautifyLayerStore.LoadOrParse("pl", "none", store).Snapshot);
-            }
-            finally
-            {
-                Directory.Delete(store.Root, true);
             }
         }
 

@@ -58,7 +58,6 @@ namespace Program.Tests.UIProgram.Editor
         public void Paste_WrapsPastTheCanvasEdge_ConvertsPercentLayouts_AndNeedsACopyFirst()
         {
             var clipboard = new WidgetContainerClipboard();
-            Assert.False(clipboard.HasContent);
             Assert.Null(clipboard.CreatePasteCopy(1920, 1080, 10));
 
             clipboard.Copy(Window("50%", "50%", "50%", "50%", MediaTypeEnum.PICTURE.ToString()));
