@@ -1157,6 +1157,9 @@ namespace Main
                     if (new HighLevelLoginView(new HighLoginAuthAction()).ShowDialog() == true)
                     {
                         IsHighLevelLogin = true;
+                        CommonAppConfig.IsHighLevelLogin = true;
+                        MessageCenter.Instance.Publish("IsHighLevelLoginMessage",
+                            new MessageEventArgs("IsHighLevelLoginMessage", true), DispatcherPriority.DataBind);
                     }
                 }
                 else

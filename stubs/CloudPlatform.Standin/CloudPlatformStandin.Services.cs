@@ -1,8 +1,9 @@
 // Stand-in for the cloud platform (a host that is not rebuilt): the routes of the program's cloud
 // jobs (OTA node, node list, sign-in, user, token refresh, credits, watermark, AIGC queue, desktop update
-// check, device upgrade package lookup, creator-hub templates and their JSON files, AI resize submit/SSE/status/delete; AI beautify in
+// check and the release it offers, device upgrade package lookup, creator-hub templates and their JSON files, AI resize submit/SSE/status/delete; AI beautify in
 // CloudPlatformStandin.AiBeautify.cs), answering from what was sent and from the state a test set. Sign-in is a plain comparison
 // with the account the test configured; there is no licence, purchase or expiry check.
+using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -40,6 +41,22 @@ public sealed partial class CloudPlatformStandin
 
     /// <summary>The release the update check offers to any caller with a lower versionCode; null offers none.</summary>
     public CloudRelease Release { get; set; }
+
+    /// <summary>
+    /// Offers a file as the newer release (its version code also names the version) and serves it, as it is, under
+    /// downloads/ at the release's url.
+    /// </summary>
+    public void OfferRelease(string file, string versionCode)
+    {
+        var bytes = File.ReadAllBytes(file);
+        var name = Path.GetFileName(file);
+        Map("GET", "downloads/" + name, _ => new CloudResponse { Bytes = bytes, ContentType = "application/octet-stream" });
+        Release = new CloudRelease
+        {
+            Version = versionCode, VersionCode = versionCode, Url = BaseUrl + "downloads/" + Uri.EscapeDataString(name),
+            Md5 = Convert.ToHexStringLower(MD5.HashData(bytes)), Size = bytes.Length.ToString(), PackageName = name,
+        };
+    }
 
     /// <summary>Firmware packages the device upgrade lookup offers, by device sn; a device not listed gets none.</summary>
     public Dictionary<string, CloudDevicePackage> DevicePackages { get; } = new(StringComparer.OrdinalIgnoreCase);

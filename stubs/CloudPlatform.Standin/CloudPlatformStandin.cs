@@ -95,7 +95,7 @@ public sealed partial class CloudPlatformStandin : IDisposable
         try
         {
             var response = Answer(context.Request);
-            var bytes = Encoding.UTF8.GetBytes(response.Body);
+            var bytes = response.Bytes ?? Encoding.UTF8.GetBytes(response.Body);
             context.Response.StatusCode = response.Status;
             context.Response.ContentType = response.ContentType;
             context.Response.ContentLength64 = bytes.Length;

@@ -11,6 +11,9 @@ public sealed class CloudResponse
 
     public string ContentType { get; init; } = "application/json";
 
+    /// <summary>Bytes sent instead of Body (a file served as it is).</summary>
+    public byte[] Bytes { get; init; }
+
     /// <summary>JSON body from an object; property names are written as given (use the wire names).</summary>
     public static CloudResponse Json(int status, object body) => new() { Status = status, Body = JsonSerializer.Serialize(body) };
 

@@ -1,6 +1,7 @@
 // Start code of the cloud platform stand-in (a host that is not rebuilt), for a run of the program against it:
-// `dotnet run --project stubs/CloudPlatform.Standin [port]` serves http://127.0.0.1:{port}/ (17600 by default: the
-// address 016_Main's Config/OtaUrl.json and Config/ServerNodesUrl.json point at) and prints the account it accepts.
+// `dotnet run --project stubs/CloudPlatform.Standin [port [file versionCode]]` serves http://127.0.0.1:{port}/ (17600 by
+// default: the address 016_Main's Config/OtaUrl.json and Config/ServerNodesUrl.json point at) and prints the account it
+// accepts; with a file and a version code it offers that file as a newer release to the update check.
 namespace CloudPlatform.Standin;
 
 internal static class Program
@@ -12,6 +13,12 @@ internal static class Program
             Account = new CloudAccount { Username = "demo", Password = "demo1234", Name = "Demo" },
         };
         Console.WriteLine($"Cloud platform stand-in on {cloud.BaseUrl}: node list {cloud.NodesUrl}, OTA {cloud.BaseUrl}{CloudPlatformStandin.OtaPath}");
+        if (args.Length > 2)
+        {
+            cloud.OfferRelease(args[1], args[2]);
+            Console.WriteLine($"Update check offers version code {cloud.Release.VersionCode}: {cloud.Release.Url}");
+        }
+
         Console.WriteLine($"Account: {cloud.Account.Username}, password {cloud.Account.Password}. Ctrl+C stops it.");
         Thread.Sleep(Timeout.Infinite);
     }

@@ -80,6 +80,14 @@ namespace Brireria.UI.Cloud.Login
         }
 
         /// <summary>
+        /// 浏览器登录：在默认浏览器中打开所选节点的登录页，登录结果经启动链接（login?token&amp;key）回到程序
+        /// </summary>
+        public void GotoBrowserLoginPage(ServerNode node)
+        {
+            _loginService.GotoBrowserLoginPage(node);
+        }
+
+        /// <summary>
         /// 使用节点 Key + Token 登录（启动链接登录）
         /// </summary>
         public Task<bool> LoginByKeyAndTokenAsync(string key, string token)

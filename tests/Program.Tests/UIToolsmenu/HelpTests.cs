@@ -17,19 +17,19 @@ namespace Program.Tests.UIToolsmenu
     public class HelpTests
     {
         [Fact]
-        public async Task ANewerReleaseFoundByTheCheckIsDownloaded()
+        public async Task TheReleaseTheStandinOffersIsFoundByTheCheckAndDownloaded()
         {
             using var session = new CloudSession();
             var before = CommonUrl.DomainUrl;
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "release-" + Guid.NewGuid().ToString("N"))).FullName;
             try
             {
                 CommonUrl.DomainUrl = session.Cloud.BaseUrl;
-                session.Cloud.Map("GET", "downloads/setup-9.exe", _ => new CloudResponse { Body = "installer bytes", ContentType = "application/octet-stream" });
-                session.Cloud.Release = new CloudRelease
-                {
-                    Version = "V9.0.0", VersionCode = (CommonAppConfig.VersionCode + 1).ToString(), Url = session.Cloud.BaseUrl + "downloads/setup-9.exe",
-                    Size = "15", Md5 = "abc", VersionDesc = "fixes", PackageName = "setup-9.exe",
-                };
+                // as the stand-in started with a file and a version code: bytes that are no UTF-8 text
+                var package = Path.Combine(folder, "setup-" + Guid.NewGuid().ToString("N") + ".exe");
+                var bytes = new byte[] { 0x4D, 0x5A, 0x90, 0x00, 0xFF, 0xFE };
+                File.WriteAllBytes(package, bytes);
+                session.Cloud.OfferRelease(package, (CommonAppConfig.VersionCode + 1).ToString());
                 Brireria.Bll.Model.CheckUpdate.CheckUpdateResult found = null;
                 await CheckUpdateService.Instance.CheckUpdate(r => found = r.Data);
 
@@ -37,18 +37,19 @@ namespace Program.Tests.UIToolsmenu
                 var download = new DownloadUpdateViewModel(found.DownloadAddress, found.ProductVersion, long.Parse(found.Size), null);
                 Assert.True(await download.DownloadFileAsync());
 
-                Assert.Equal("installer bytes", File.ReadAllText(download.LocalPath));
+                Assert.Equal(bytes, File.ReadAllBytes(download.LocalPath));
                 Assert.Equal((100, true, false), (download.Progress, download.IsDownloadCompleted, download.IsDownloadFailed));
                 File.Delete(download.LocalPath);
 
                 // a package that is gone fails and can be retried
-                session.Cloud.Map("GET", "downloads/setup-9.exe", _ => CloudResponse.Json(404, new { }));
+                session.Cloud.Map("GET", "downloads/" + Path.GetFileName(package), _ => CloudResponse.Json(404, new { }));
                 Assert.False(await download.DownloadFileAsync());
                 Assert.True(download.IsDownloadFailed);
             }
             finally
             {
                 CommonUrl.DomainUrl = before;
+                Directory.Delete(folder, true);
             }
         }
 

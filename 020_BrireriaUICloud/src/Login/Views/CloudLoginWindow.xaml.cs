@@ -5,7 +5,7 @@ using Brireria.BLL.Cloud.Login.Models;
 namespace Brireria.UI.Cloud.Login.Views
 {
     /// <summary>
-    /// 云平台登录窗口：选择节点，输入账号密码登录；成功后以 true 关闭
+    /// 云平台登录窗口：选择节点，输入账号密码登录（成功后以 true 关闭），或转到浏览器登录
     /// </summary>
     public partial class CloudLoginWindow : Window
     {
@@ -38,6 +38,15 @@ namespace Brireria.UI.Cloud.Login.Views
             ErrorText.Text = string.IsNullOrEmpty(result.ErrorMessage)
                 ? ResourceDictionaryManager.GetResource("Cloud_login_error_def")
                 : result.ErrorMessage;
+        }
+
+        private void BrowserLoginButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (NodeComboBox.SelectedItem is ServerNode node)
+            {
+                CloudLoginManager.Instance.GotoBrowserLoginPage(node);
+                Close();
+            }
         }
     }
 }
