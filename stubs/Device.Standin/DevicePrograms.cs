@@ -1,6 +1,7 @@
 // Plain stand-in for the LED controller (a device/host that is not rebuilt): the programs published to it
-// (/terminal/core/v1/program/publish), listed by /terminal/core/v1/program/list and handed over by
-// /terminal/core/v1/program/import, all from what the publishes sent.
+// (/terminal/core/v1/program/publish), listed by /terminal/core/v1/program/list, handed over by
+// /terminal/core/v1/program/import and the newest played (/terminal/core/v1/program/play/state), all from what the
+// publishes sent.
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 
@@ -17,8 +18,9 @@ public sealed class DevicePrograms
     public const string PublishPath = "/terminal/core/v1/program/publish";
     public const string ListPath = "/terminal/core/v1/program/list";
     public const string ImportPath = "/terminal/core/v1/program/import";
+    public const string PlayStatePath = "/terminal/core/v1/program/play/state";
     public const string PublishFolder = "/sdcard/nova/viplex_terminal/program/";
-    private const string ProgramsFolder = "/sdcard/nova/viplex_terminal/programs/";
+    public const string ProgramsFolder = "/sdcard/nova/viplex_terminal/programs/";
 
     private readonly ConcurrentDictionary<string, byte[]> _files;
     private readonly List<(JsonObject Info, string PlaylistPath)> _programs = new();
@@ -90,6 +92,17 @@ public sealed class DevicePrograms
             }
 
             return DeviceResponse.Ok(new { programInfos = new JsonArray(infos.Select(i => i.DeepClone()).ToArray()) });
+        }
+    }
+
+    /// <summary>What plays: the newest program published, playing (statusCode 1, identifier, name); statusCode 0 when none.</summary>
+    internal DeviceResponse PlayState(DeviceRequest request)
+    {
+        lock (_programs)
+        {
+            var info = _programs.Select(p => p.Info).FirstOrDefault();
+            return DeviceResponse.Ok(info == null ? new { statusCode = 0, identifier = "", name = "" }
+                : new { statusCode = 1, identifier = (string)info["identifier"], name = (string)info["name"] });
         }
     }
 

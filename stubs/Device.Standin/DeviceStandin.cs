@@ -78,8 +78,10 @@ public sealed class DeviceStandin : IDisposable
         _discovery = new DiscoveryResponder(discoveryAddress ?? IPAddress.Loopback, discoveryPort, SearchInfo, JtDirectCommand);
 
         Store(VersionPath, "{\"systemVersion\":\"V1.0.0\",\"systemVersionName\":\"standin\",\"terminalMainVersion\":\"1.0.0\",\"supportRegion\":[{\"region\":\"GLOBAL\"}]}");
-        Store(FunctionConfigPath, "{\"configInfo\":{\"isSupportWebsocket\":true,\"screenPower\":true,\"tbPublicSdk\":true}}");
+        Store(FunctionConfigPath, "{\"configInfo\":{\"isSupportWebsocket\":true,\"screenPower\":true,\"tbPublicSdk\":true,\"selfCheck\":true,\"devService\":{\"isRealTimeLog\":true},"
+                                  + "\"playManager\":{\"downLoadProgramProtocol\":true,\"programCompressPartialUpdate\":true,\"playLog\":true}}}");
         Store(FontPath, "{\"fonts\":[],\"fontPath\":\"/sdcard/fonts\"}");
+        Store(SysLogConfigPath, "{\"basePath\":\"/sdcard/log\",\"mode\":\"android\",\"level\":\"I\",\"totalLimitSize\":512,\"singleLimitSize\":64}");
         Map("POST", LoginPath, Login);
         Map("PUT", "/terminal/core/v1/login/account/modify", ModifyAccount);
         Map("PUT", "/terminal/core/v1/version/userinfo/modify", r => StoreAndAnswer("/terminal/core/v1/screen/name/address", r.Body));
@@ -91,6 +93,9 @@ public sealed class DeviceStandin : IDisposable
         Map("POST", "/terminal/core/v1/traffic/udp", Jt.Answer);
         Map("GET", DevicePrograms.ListPath, _programs.List);
         Map("GET", DevicePrograms.ImportPath, _programs.Import);
+        Map("GET", DevicePrograms.PlayStatePath, _programs.PlayState);
+        Map("GET", ProgramProtocolZipPath, PackProgramProtocol);
+        Map("GET", SelfCheckReportZipPath, _ => PackLog("selfcheck"));
         foreach (var kind in new[] { "system", "running" })
         {
             Map("GET", $"/terminal/core/v1/log/{kind}/zip", _ => PackLog(kind));
@@ -105,6 +110,15 @@ public sealed class DeviceStandin : IDisposable
         Map("PUT", FourGLogPath, FourGLog);
         Map("PUT", RebootPath, _ => Reboot());
         Map("PUT", UpgradeCommandPath, InstallUpgrade);
+        Map("GET", AppsPath + "installed", _ => Apps(_ => true));
+        Map("GET", AppsPath + "running", _ => Apps(running => running));
+        Map("PUT", AppsPath + "run", r => RunApp(r, true));
+        Map("PUT", AppsPath + "stop", r => RunApp(r, false));
+        Map("PUT", "/terminal/core/v1/server/stop/reverse", _ =>
+        {
+            Store("/terminal/core/v1/server/reverse", null);
+            return DeviceResponse.Ok(new { });
+        });
 
         _ = Task.Run(LoopAsync);
     }
@@ -112,6 +126,15 @@ public sealed class DeviceStandin : IDisposable
     public const string RealTimeLogStartPath = "/terminal/core/v1/log/socket/start";
     public const string RealTimeLogStopPath = "/terminal/core/v1/log/socket/stop";
     public const string FourGLogPath = "/terminal/core/v1/log/fourg";
+    public const string SysLogConfigPath = "/terminal/core/v1/log/system/config";
+    public const string AppsPath = "/terminal/core/v1/tools/app/";
+
+    /// <summary>Packs the program protocol (?identifier=: the files of that program; without one, the partial-update contents).</summary>
+    public const string ProgramProtocolZipPath = "/terminal/core/v1/program/protocol/zip";
+    public const string SelfCheckReportZipPath = "/terminal/core/v1/selfcheck/report/zip";
+
+    /// <summary>Where the device keeps its play logs, one file a day ("yyyy-MM-dd.log", a line for each program it starts).</summary>
+    public const string PlayLogFolder = "/sdcard/nova/viplex_terminal/playlog/";
 
     /// <summary>Lines sent to the PC's real-time log server after the start command connects to it.</summary>
     public List<string> RealTimeLogLines { get; } = new() { "I/standin: real-time log line 1", "E/standin: real-time log line 2" };
@@ -154,11 +177,14 @@ public sealed class DeviceStandin : IDisposable
     /// <summary>Run (operation) records the run list answers: { currentTime, operateCategory, operatePlatform, value, operateResult }.</summary>
     public List<JsonObject> RunLogs { get; } = new();
 
+    /// <summary>Installed apps (package name → running): an installed app package adds one, running when the install asks.</summary>
+    public ConcurrentDictionary<string, bool> InstalledApps { get; } = new();
+
     /// <summary>Makes the capability reply carry the traffic block, so the program takes this device for a JT (traffic) device.</summary>
     public void AnswerAsJt()
     {
         var config = JsonNode.Parse(Stored(FunctionConfigPath) ?? "{\"configInfo\":{}}")!;
-        config["configInfo"]!["traffic"] = new JsonObject();
+        config["configInfo"]!["traffic"] = new JsonObject { ["monitoring_Control"] = true };
         Store(FunctionConfigPath, config.ToJsonString());
     }
 
@@ -405,7 +431,8 @@ public sealed class DeviceStandin : IDisposable
     /// <summary>
     /// Publish: { programInfo, solutionType, files: [{ type, name, md5, size }] }. The plan list (the file of
     /// type JSON) must have been uploaded, and so must every file it names (the fileName of each unit in its
-    /// lists) beside it; else 400 naming the missing file. A program that passes is kept by <see cref="DevicePrograms"/>.
+    /// lists) beside it; else 400 naming the missing file. A program that passes is kept by <see cref="DevicePrograms"/>,
+    /// started, and its start logged in the day's play log.
     /// </summary>
     private DeviceResponse PublishProgram(DeviceRequest request)
     {
@@ -416,9 +443,20 @@ public sealed class DeviceStandin : IDisposable
             .Where(list => list.Value is JsonArray).SelectMany(list => list.Value!.AsArray())
             .Select(unit => (string)unit?["fileName"]).Where(name => !string.IsNullOrEmpty(name))
             .FirstOrDefault(name => !Files.ContainsKey(planPath[..(planPath.LastIndexOf('/') + 1)] + name));
-        return missing == null
-            ? _programs.Publish(request)
-            : DeviceResponse.Json(400, new { errorCode = 1, message = "file not uploaded: " + missing });
+        if (missing != null)
+        {
+            return DeviceResponse.Json(400, new { errorCode = 1, message = "file not uploaded: " + missing });
+        }
+
+        // a program taken is started, and the start goes into the day's play log
+        var response = _programs.Publish(request);
+        var playLog = PlayLogFolder + DateTime.Now.ToString("yyyy-MM-dd") + ".log";
+        if (response.Status == 200)
+        {
+            Files[playLog] = [.. Files.GetValueOrDefault(playLog, []), .. Encoding.UTF8.GetBytes($"{DateTime.Now:HH:mm:ss} {(string)body["programInfo"]?["programName"]}\n")];
+        }
+
+        return response;
     }
 
     /// <summary>Start log socket: connect to the PC's {ip, port} and send <see cref="RealTimeLogLines"/>, one a line;
@@ -491,6 +529,7 @@ public sealed class DeviceStandin : IDisposable
 
         if ((string)body["packageType"] == "App")
         {
+            InstalledApps[Path.GetFileNameWithoutExtension(filePath)] = (bool?)body["startupAfterInstalled"] == true;
             return DeviceResponse.Ok(new { });
         }
 
@@ -501,18 +540,54 @@ public sealed class DeviceStandin : IDisposable
     }
 
     /// <summary>Packs a small log archive on the "device" and answers its path.</summary>
-    private DeviceResponse PackLog(string kind)
+    private DeviceResponse PackLog(string kind) => Pack(kind, new Dictionary<string, byte[]> { [kind + ".log"] = Encoding.UTF8.GetBytes($"{Sn} {kind} log") });
+
+    /// <summary>Packs the files (name → content) into /sdcard/logs/{kind}.zip on the "device" and answers its path.</summary>
+    private DeviceResponse Pack(string kind, IDictionary<string, byte[]> files)
     {
         var path = $"/sdcard/logs/{kind}.zip";
         using var zip = new MemoryStream();
         using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
-        using (var writer = new StreamWriter(archive.CreateEntry(kind + ".log").Open()))
         {
-            writer.Write($"{Sn} {kind} log");
+            foreach (var (name, content) in files)
+            {
+                using var entry = archive.CreateEntry(name).Open();
+                entry.Write(content);
+            }
         }
 
         Files[path] = zip.ToArray();
         return DeviceResponse.Ok(new { zipUrl = path });
+    }
+
+    /// <summary>The files of the program named by ?identifier= that the device holds, or without one its partial-update
+    /// contents, packed; 404 when there are none.</summary>
+    private DeviceResponse PackProgramProtocol(DeviceRequest request)
+    {
+        var identifier = request.QueryValue("identifier");
+        var folder = identifier == "" ? JtTraffic.PartialUpdateFolder : DevicePrograms.ProgramsFolder + identifier + "/";
+        var files = Files.Where(f => f.Key.StartsWith(folder, StringComparison.Ordinal)).ToDictionary(f => f.Key[folder.Length..], f => f.Value);
+        return files.Count == 0 ? DeviceResponse.NotFound() : Pack("protocol", files);
+    }
+
+    /// <summary>{ appInfos: [{ packageName, label }] } of the installed apps whose running state passes.</summary>
+    private DeviceResponse Apps(Func<bool, bool> running) => DeviceResponse.Ok(new
+    {
+        appInfos = InstalledApps.Where(app => running(app.Value)).OrderBy(app => app.Key)
+            .Select(app => new { packageName = app.Key, label = app.Key }).ToArray(),
+    });
+
+    /// <summary>Run or stop { packageName }: 400 for an app that is not installed.</summary>
+    private DeviceResponse RunApp(DeviceRequest request, bool running)
+    {
+        var name = (string)JsonNode.Parse(request.Body)?["packageName"] ?? "";
+        if (!InstalledApps.ContainsKey(name))
+        {
+            return DeviceResponse.Json(400, new { errorCode = 1, message = "app not installed: " + name });
+        }
+
+        InstalledApps[name] = running;
+        return DeviceResponse.Ok(new { });
     }
 
     private object SearchInfo() => new

@@ -17,15 +17,15 @@ namespace Brireria.UI.Toolsmenu.Download
     /// <summary>
     /// 下载中心（DownloadTaskManager）的 Download 任务执行器。所有下载共用 TaskType.Download，
     /// 按任务内容 DownloadModel.DownloadType 分派：系统/运行/上位机日志交给 DownLoadLog，4G 日志交给
-    /// FourGLogDownloadExecutor，节目协议与自检报告先让设备打包再下载，播放日志按日期下载后打包。
+    /// FourGLogDownloadExecutor，节目协议与自检报告交给 ProgramProtocolDownloadExecutor 与 SelfCheckReportDownloadExecutor，
+    /// 播放日志按日期下载后打包。
     /// 每次执行以一次 Completed 或 Failed 结束。
     /// </summary>
     public class LogDownloadTaskExecutor : ITaskExecutor
     {
-        private const string ProgramProtocolZipPath = "/terminal/core/v1/program/protocol/zip";
-        private const string SelfCheckReportZipPath = "/terminal/core/v1/selfcheck/report/zip";
-
         private readonly FourGLogDownloadExecutor _fourGLogExecutor = new FourGLogDownloadExecutor();
+        private readonly ProgramProtocolDownloadExecutor _programProtocolExecutor = new ProgramProtocolDownloadExecutor();
+        private readonly SelfCheckReportDownloadExecutor _selfCheckReportExecutor = new SelfCheckReportDownloadExecutor();
 
         public void ExecuteAsync(TaskMetadata task, Action<(CustomTaskStatus Status, int Progress, string FailedMessage)> onUpdateStatusProgress)
         {
@@ -85,10 +85,9 @@ namespace Brireria.UI.Toolsmenu.Download
             switch (model.DownloadType)
             {
                 case DownloadType.ProgramProtocol:
-                    var parameters = string.IsNullOrEmpty(model.Identifier) ? null : new Dictionary<string, string> { ["identifier"] = model.Identifier };
-                    return await DownloadPackedAsync(device, ProgramProtocolZipPath, parameters, model.FileFolder, task, report, fail);
+                    return await _programProtocolExecutor.RunAsync(task, model, device, report, fail);
                 case DownloadType.SelfCheckReport:
-                    return await DownloadPackedAsync(device, SelfCheckReportZipPath, null, model.FileFolder, task, report, fail);
+                    return await _selfCheckReportExecutor.RunAsync(task, model, device, report, fail);
                 case DownloadType.PlayLog:
                     return await DownloadPlayLogAsync(device, model, task, report);
                 default:
@@ -106,7 +105,7 @@ namespace Brireria.UI.Toolsmenu.Download
         /// <summary>
         /// 让设备打包（回应压缩包在设备上的路径），再下载到 folder，文件名同设备上的
         /// </summary>
-        private static async Task<bool> DownloadPackedAsync(DeviceModel device, string path, Dictionary<string, string> parameters, string folder,
+        internal static async Task<bool> DownloadPackedAsync(DeviceModel device, string path, Dictionary<string, string> parameters, string folder,
             TaskMetadata task, Action<(CustomTaskStatus, int, string)> report, Action<string> fail)
         {
             var zip = await GatewayProtocol.Instance.GetTask<LogZipPath>(device, path, parameters);

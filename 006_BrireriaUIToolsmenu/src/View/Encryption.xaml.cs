@@ -1,5 +1,8 @@
 using Brireria.Base.Log;
 using Brireria.Base.Utils.Helper;
+using Brireria.Bll.JTTraffic;
+using Brireria.UI.Common.Enum;
+using Brireria.UI.Common.View;
 using Brireria.UI.Toolsmenu.ViewModel;
 using System;
 using System.Windows;
@@ -34,8 +37,43 @@ namespace Brireria.UI.Toolsmenu.View
             InitializeComponent();
             currentViewModel = DataContext as SysLogSettingViewModel;
             // Confirm starts disabled. It is switched only by validateSetBtn, which runs when the
-            // text changes in one of the three key and password boxes.
+            // text changes in one of the three key and password boxes or the new level changes.
             ConfirmButton.IsEnabled = false;
+            ConfirmButton.Click += ConfirmButton_Click;
+            Loaded += (_, _) => ReadLevel();
+        }
+
+        /// <summary>
+        /// 读取所选设备的当前加密等级：原等级与新等级都指向它
+        /// </summary>
+        private void ReadLevel()
+        {
+            PartialUpdateService.Instance.SetDeviceModel(currentViewModel.CurrentDeviceModel);
+            PartialUpdateService.Instance.GetEncryption(result =>
+            {
+                if (result.IsSuccess && result.Data != null)
+                {
+                    Dispatcher.Invoke(() => Level.SelectedValue = LevelBack.SelectedValue = result.Data.Encry.ToString());
+                }
+            });
+        }
+
+        /// <summary>
+        /// 确认：把新等级、密码、新密钥与原密钥发给设备，窗口随即关闭，结果以提示条给出
+        /// </summary>
+        private void ConfirmButton_Click(object sender, RoutedEventArgs e)
+        {
+            var encryption = new Brireria.Core.Device.Model.JTTraffic.Encryption
+            {
+                Encry = byte.Parse((string)Level.SelectedValue),
+                Password = PasswordImageBoxPWD2.Password,
+                PasswordKey = PasswordImageBoxPWD.Password,
+                OldPasswordKey = PasswordImageBoxPWDold.Password,
+            };
+            PartialUpdateService.Instance.SetDeviceModel(currentViewModel.CurrentDeviceModel);
+            PartialUpdateService.Instance.SetEncryption(encryption, result => ResultBox.Instance.ShowResult(
+                ResourceDictionaryManager.GetResource(result.IsSuccess ? "Debug_SetSuccessTip" : "Debug_SetFailedTip"), result.IsSuccess ? ResultType.Success : ResultType.Fail));
+            this.Close();
         }
 
         private void CloseWindow(object sender, RoutedEventArgs e)
@@ -63,6 +101,7 @@ namespace Brireria.UI.Toolsmenu.View
         
         private void Level_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            validateSetBtn();
         }
 
         private void PasswordImageBoxPWD2_TextChanged(object sender, TextChangedEventArgs e)

@@ -1,3 +1,8 @@
+using Brireria.Base.Utils.Helper;
+using Brireria.Bll.JTTraffic;
+using Brireria.Core.Device.Model.JTTraffic;
+using Brireria.UI.Common.Enum;
+using Brireria.UI.Common.View;
 using Brireria.UI.Toolsmenu.ViewModel;
 using System.Windows;
 using System.Windows.Controls;
@@ -20,10 +25,37 @@ namespace Brireria.UI.Toolsmenu.View
     {
         private SysLogSettingViewModel currentViewModel;
 
+        /// <summary>
+        /// 设备上的公共 SDK 配置（读到之前为空配置）；应用时换上输入的 IP，工作模式与端口保持设备的
+        /// </summary>
+        private PublicSdk _publicSdk = new PublicSdk();
+
+        private string _ip;
+
         public PublicSDK()
         {
             InitializeComponent();
             currentViewModel = DataContext as SysLogSettingViewModel;
+            // Apply follows whether the IP typed parses, so it starts disabled with the box empty.
+            ConfirmButton.IsEnabled = false;
+            ConfirmButton.Click += ConfirmButton_Click;
+            Loaded += (_, _) =>
+            {
+                PartialUpdateService.Instance.SetDeviceModel(currentViewModel.CurrentDeviceModel);
+                PartialUpdateService.Instance.GetPublicSDK(result => _publicSdk = result.Data ?? _publicSdk);
+            };
+        }
+
+        /// <summary>
+        /// 应用：把配置发给设备，窗口随即关闭，结果以提示条给出
+        /// </summary>
+        private void ConfirmButton_Click(object sender, RoutedEventArgs e)
+        {
+            _publicSdk.IP = _ip;
+            PartialUpdateService.Instance.SetDeviceModel(currentViewModel.CurrentDeviceModel);
+            PartialUpdateService.Instance.SetPublicSDK(_publicSdk, result => ResultBox.Instance.ShowResult(
+                ResourceDictionaryManager.GetResource(result.IsSuccess ? "Debug_SetSuccessTip" : "Debug_SetFailedTip"), result.IsSuccess ? ResultType.Success : ResultType.Fail));
+            this.Close();
         }
 
         private void CloseWindow(object sender, RoutedEventArgs e)
@@ -44,6 +76,7 @@ namespace Brireria.UI.Toolsmenu.View
         /// </summary>
         private void IpAddressControl_IPValidated(object sender, string e)
         {
+            _ip = e;
             if (IPAddress.TryParse(e, out var _))
             {
                 ConfirmButton.IsEnabled = true;

@@ -6,7 +6,7 @@ using Brireria.Core.Device.Model.JTTraffic;
 namespace Brireria.Bll.JTTraffic
 {
     /// <summary>
-    /// 交通（JT）设备的局部更新文件、切换协议与公共 SDK 配置。
+    /// 交通（JT）设备的局部更新文件、切换协议、数据加密与公共 SDK 配置。
     /// 作用于最近一次 SetDeviceModel 的设备；非交通设备没有 JT 仓储，调用不做任何事。
     /// </summary>
     public class PartialUpdateService
@@ -49,6 +49,21 @@ namespace Brireria.Bll.JTTraffic
         public void GetPublicSDK(Action<ResultData<PublicSdk>> onResult)
         {
             _jtRepository?.GetPublicSDK(onResult);
+        }
+
+        public void SetPublicSDK(PublicSdk publicSdk, Action<ResultData<PublicSdk>> onResult)
+        {
+            _jtRepository?.SetPublicSDK(publicSdk, onResult);
+        }
+
+        public void GetEncryption(Action<ResultData<Encryption>> onResult)
+        {
+            _jtRepository?.GetEncryption(onResult);
+        }
+
+        public void SetEncryption(Encryption encryption, Action<ResultData<Encryption>> onResult)
+        {
+            _jtRepository?.SetEncryption(encryption, onResult);
         }
     }
 }

@@ -169,12 +169,11 @@ namespace Program.Tests.Device
         [Fact]
         public async Task InstalledAppsAreListedAndOneIsStartedByPackageName()
         {
-            _gateway.Store("/terminal/core/v1/tools/app/installed",
-                "{\"appInfos\":[{\"packageName\":\"com.example.player\",\"label\":\"Player\"}]}");
+            _gateway.InstalledApps["com.example.player"] = false;
             var tools = _repositories.ToolsRepository;
 
             var app = (await Call<InstalledAppInfoList>(tools.GetInstalledSoftwareInfo)).Data.AppInfos.Single();
-            Assert.Equal(("Player", SoftwareStatus.NotRunning), (app.Label, app.Status));
+            Assert.Equal(("com.example.player", SoftwareStatus.NotRunning), (app.Label, app.Status));
             Assert.True((await Call<object>(cb => tools.RunSoftware(new RunSoftwareRequest { PackageName = app.PackageName }, cb))).IsSuccess);
             Assert.Equal("com.example.player", (string)_gateway.RequestsTo("/terminal/core/v1/tools/app/run").Single().Json()["packageName"]);
 

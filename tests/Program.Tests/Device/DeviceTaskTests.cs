@@ -45,9 +45,11 @@ namespace Program.Tests.Device
 
             var started = await core.StartAsync(device, new TbPublicSdkConfig("10.0.0.9", 9000, 2500, true), CancellationToken.None);
             Assert.Equal(("10.0.0.9", 9000, 2500L), (started.Data.Host, started.Data.Port, started.Data.Timeout));
-            Assert.True((await core.StopAsync(device, CancellationToken.None)).IsSuccess);
             var read = await core.GetAsync(device, CancellationToken.None);
             Assert.Equal(("10.0.0.9", true), (read.Data.Host, read.Data.IsEncrypt));
+            // a stopped server is no longer read
+            Assert.True((await core.StopAsync(device, CancellationToken.None)).IsSuccess);
+            Assert.False((await core.GetAsync(device, CancellationToken.None)).IsSuccess);
 
             // the start request waits config.Timeout milliseconds
             _device.Map("PUT", "/terminal/core/v1/server/start/reverse", r => { Thread.Sleep(1500); return DeviceResponse.Ok(new { }); });

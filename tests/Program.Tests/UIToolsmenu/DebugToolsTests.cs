@@ -3,6 +3,7 @@ using System.Reflection;
 using Brireria.Bll.Device;
 using Brireria.Bll.Device.Log;
 using Brireria.Bll.Device.Control;
+using Brireria.Bll.Device.Maintenance;
 using Brireria.Bll.JTTraffic;
 using Brireria.Bll.Model.Device;
 using brireria.Core.Device.Model.Device;
@@ -10,6 +11,7 @@ using brireria.Core.Device.Model.Protocol;
 using Brireria.UI.Toolsmenu.SshShell.Models;
 using Brireria.UI.Toolsmenu.SshShell.Services;
 using Brireria.Core.Device.Model.JTTraffic;
+using Brireria.Core.Device.Control.Tools.Model;
 using Brireria.UI.Toolsmenu.ViewModel;
 using Device.Standin;
 using Program.Tests.DB;
@@ -21,8 +23,9 @@ namespace Program.Tests.UIToolsmenu
 {
     /// <summary>
     /// The debug tools' device and local jobs below their view models: SSH switch-on, system log settings, the
-    /// signalling-protocol switch and certificate upload, and the SSH window's device selection.
-    /// The ADB/485/play-service switches and the user software list run only through WPF (dispatcher, result box);
+    /// signalling-protocol switch and certificate upload, the encryption and public-SDK windows' calls, the user
+    /// software list's calls, and the SSH window's device selection.
+    /// The ADB/485/play-service switches run only through WPF (dispatcher, result box);
     /// the settings dialogs' view models read their texts from the WPF resources when they are made.
     /// </summary>
     [Collection(Program.Tests.DB.LocalDbCollection.Name)]
@@ -88,6 +91,53 @@ namespace Program.Tests.UIToolsmenu
             Assert.True(set.IsSuccess);
             Assert.Equal(new byte[] { 8 }, _device.Jt.Settings[0x06]);
             Assert.Equal(8, read.Data.Protocol);
+        }
+
+        [Fact]
+        public async Task TheEncryptionLevelIsSetOnAJtDeviceAndReadBack()
+        {
+            // the encryption window's confirm, then its readback when it opens again
+            _device.AnswerAsJt();
+            PartialUpdateService.Instance.SetDeviceModel(_device.LoggedIn("SN-ENCRYPT"));
+
+            var set = await Call<Encryption>(cb => PartialUpdateService.Instance.SetEncryption(new Encryption { Encry = 1, Password = "pass_1", PasswordKey = "12345678" }, cb));
+            var read = await Call<Encryption>(PartialUpdateService.Instance.GetEncryption);
+
+            Assert.True(set.IsSuccess);
+            Assert.Equal(1, read.Data.Encry);
+        }
+
+        [Fact]
+        public async Task ThePublicSdkReceiverIsSetOnAJtDevice()
+        {
+            // the public-SDK window reads the device's receiver when it opens and applies it with the IP typed
+            _device.AnswerAsJt();
+            PartialUpdateService.Instance.SetDeviceModel(_device.LoggedIn("SN-PUBLICSDK"));
+            var sdk = (await Call<PublicSdk>(PartialUpdateService.Instance.GetPublicSDK)).Data;
+            sdk.IP = "127.0.0.1";
+
+            Assert.True((await Call<PublicSdk>(cb => PartialUpdateService.Instance.SetPublicSDK(sdk, cb))).IsSuccess);
+            var read = (await Call<PublicSdk>(PartialUpdateService.Instance.GetPublicSDK)).Data;
+            Assert.Equal("127.0.0.1", read.IP);
+        }
+
+        [Fact]
+        public async Task AnInstalledAppIsListedRunAndStopped()
+        {
+            // the APK install of the user software tab, then its list, run and stop
+            var device = _device.LoggedIn("SN-APPS");
+            var apk = Path.Combine(_folder, "com.example.player.apk");
+            File.WriteAllBytes(apk, new byte[] { 1, 2, 3 });
+            Assert.True(await Call<bool>(cb => UpgradeService.Instance.UpgradeApk(device, apk, false, false, cb)));
+            ToolsService.Instance.SetDeviceModel(device);
+            async Task<string> Running() => string.Join(",", (await Call<InstalledAppInfoList>(ToolsService.Instance.GetRunningSoftwareInfo)).Data.AppInfos.Select(a => a.PackageName));
+
+            var installed = (await Call<InstalledAppInfoList>(ToolsService.Instance.GetInstalledSoftwareInfo)).Data.AppInfos.Single();
+            Assert.Equal(("com.example.player", ""), (installed.PackageName, await Running()));
+            Assert.True((await Call<object>(cb => ToolsService.Instance.RunSoftware(new RunSoftwareRequest { PackageName = installed.PackageName }, cb))).IsSuccess);
+            Assert.Equal("com.example.player", await Running());
+            Assert.True((await Call<object>(cb => ToolsService.Instance.StopSoftware(new RunSoftwareRequest { PackageName = installed.PackageName }, cb))).IsSuccess);
+            Assert.Equal("", await Running());
         }
 
         [Fact]

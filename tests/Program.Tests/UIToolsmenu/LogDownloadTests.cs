@@ -1,7 +1,9 @@
 using System.IO.Compression;
 using System.Reflection;
+using System.Text;
 using Brireria.Base.DB.DAL.DapperData;
 using Brireria.Base.Utils.Models;
+using Brireria.Bll.Program;
 using brireria.Core.Device;
 using brireria.Core.Device.Model.Device;
 using Brireria.Core.TaskCenter;
@@ -14,6 +16,7 @@ using Newtonsoft.Json;
 using Program.Tests.DB;
 using Program.Tests.Device;
 using Xunit;
+using static Program.Tests.Device.StandinDevice;
 using DownLoadLogTask = Brireria.Core.Device.DownLoadLog.DownLoadLog;
 
 namespace Program.Tests.UIToolsmenu
@@ -88,6 +91,29 @@ namespace Program.Tests.UIToolsmenu
             Assert.Equal((TaskType.Download, "SN-LOG", "Screen"), (task.TaskType, task.DeviceSn, task.DeviceName));
             Assert.Equal(CustomTaskStatus.Completed, updates.Last().Status);
             Assert.Equal(_device.Files["/sdcard/logs/system.zip"], File.ReadAllBytes(Path.Combine(_folder, "system.zip")));
+        }
+
+        [Fact]
+        public async Task TheProgramProtocolOfAJtDevicesPartialUpdateIsDownloaded()
+        {
+            _device.AnswerAsJt();
+            var device = _device.LoggedIn("SN-PROTOCOL");
+            // a partial update the traffic platform sent the device
+            Assert.True((await Call<bool>(cb => new DeviceControlRepositories(device).JTRepository.SendPartialUpdate(3, Encoding.UTF8.GetBytes("[update]"), cb))).Data);
+
+            // what the debug tools resolve, then the task they queue (OnProgramProtocolDownLoadCommand)
+            var context = await ProgramProtocolPlaybackResolver.ResolveAsync(device);
+            var task = new CustomTask
+            {
+                TaskId = Guid.NewGuid().ToString(), TaskType = TaskType.Single, TaskTime = DateTime.Now, DeviceSn = "SN-PROTOCOL", TaskStatus = CustomTaskStatus.InitStatus,
+                TaskContent = JsonConvert.SerializeObject(new DownLoadLogTask.DownloadModel { DownloadType = DownLoadLogTask.DownloadType.ProgramProtocol, FileFolder = _folder, FileName = "", Identifier = context.Identifier }),
+            };
+
+            Assert.True(context.IsPartialUpdateOnly);
+            Assert.Equal(CustomTaskStatus.Completed, (await Run(task)).Last().Status);
+            using var zip = ZipFile.OpenRead(Path.Combine(_folder, "protocol.zip"));
+            using var reader = new StreamReader(zip.GetEntry("3")!.Open());
+            Assert.Equal("[update]", reader.ReadToEnd());
         }
 
         [Fact]
