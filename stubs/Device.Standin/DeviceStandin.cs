@@ -78,7 +78,7 @@ public sealed class DeviceStandin : IDisposable
         _discovery = new DiscoveryResponder(discoveryAddress ?? IPAddress.Loopback, discoveryPort, SearchInfo, JtDirectCommand);
 
         Store(VersionPath, "{\"systemVersion\":\"V1.0.0\",\"systemVersionName\":\"standin\",\"terminalMainVersion\":\"1.0.0\",\"supportRegion\":[{\"region\":\"GLOBAL\"}]}");
-        Store(FunctionConfigPath, "{\"configInfo\":{\"isSupportWebsocket\":true,\"screenPower\":true,\"tbPublicSdk\":true}}");
+        Store(FunctionConfigPath, "{\"configInfo\":{\"isSupportWebsocket\":true,\"screenPower\":true,\"tbPublicSdk\":true,\"playManager\":{\"programImport\":true}}}");
         Store(FontPath, "{\"fonts\":[],\"fontPath\":\"/sdcard/fonts\"}");
         Map("POST", LoginPath, Login);
         Map("PUT", "/terminal/core/v1/login/account/modify", ModifyAccount);

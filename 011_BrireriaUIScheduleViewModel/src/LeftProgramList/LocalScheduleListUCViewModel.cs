@@ -29,6 +29,7 @@ using Brireria.Bll.Model.Device;
 using brireria.Core.Device.Model.Device;
 using Brireria.Base.Log;
 using Brireria.UI.Program.ViewModel;
+using Brireria.UI.Program.View.LeftProgramList;
 using Brireria.UI.Schedule.Models;
 using Brireria.Base.TrackingPoint;
 using Brireria.Base.TrackingPoint.Helper;
@@ -1021,6 +1022,11 @@ namespace Brireria.UI.Schedule.ViewModel.LeftProgramList
         /// </summary>
         public void OnOpenDeviceProgramWindow(object obj)
         {
+            // 交给节目列表的播放盒节目窗口：选中设备上的节目导入为本地节目
+            if (DeviceModel != null)
+            {
+                new DeviceProgramWindow(DeviceModel).ShowDialog();
+            }
         }
 
         private ICommand _OpenDeviceProgramWindowCommand;
@@ -2116,6 +2122,7 @@ namespace Brireria.UI.Schedule.ViewModel.LeftProgramList
             SaveSelectionForDevice(previousSn);
 
             _device = treeModel.DeviceModel;
+            DeviceImportBtnVisibility = _device?.SFConfig?.ConfigInfo?.PlayManager?.ProgramImport == true ? Visibility.Visible : Visibility.Collapsed;
 
             // Same device as last time and a non-empty list: keep the list and only restore the
             // remembered selection and reload its edit page.

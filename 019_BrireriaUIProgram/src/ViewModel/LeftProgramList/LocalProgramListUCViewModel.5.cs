@@ -113,6 +113,9 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
             {
                 WindowTitle = ResourceDictionaryManager.GetResource("Program_UDiskPlay"),
                 ConfirmCommand = UDiskPlayConfirmCommand,
+                // 从上次导出目录开始（同单个导出）；右键点击的节目随窗口交给确定命令
+                SelectedPath = GetLastExportPath(),
+                Tag = uuid,
                 PlayPassword = GetPlayPassword()
             };
             dialog.ShowDialog();
@@ -156,9 +159,9 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
                          // The input window is closed before exporting so the progress window does
                          // not open on top of it.
                          vm.Close();
-                         // This exports the currently selected program, using the path, modes and
-                         // password taken from the window.
-                         await UDiskExportPlayList(SelectedProgram.Uuid, selectedPath, playMode, copyMode, password);
+                         // This exports the right-clicked program (the window's Tag), using the path,
+                         // modes and password taken from the window.
+                         await UDiskExportPlayList(vm.Tag as string, selectedPath, playMode, copyMode, password);
                      }
                  }, (arg) => true);
             }
@@ -239,6 +242,8 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
                     ctx.SetDialogType(DialogType.OkCancelType);
                     ctx.Content = string.Format(ResourceDictionaryManager.GetResource("Program_Export_CancelConfirmTip"), playlistData.Name);
                     ctx.ConfirmCallback = () => cts.Cancel();
+                    // 取消的任务不再回调，进度窗口在此关闭
+                    ctx.ConfirmCallback += progressWindow.Close;
                     dlg.ShowDialog();
                 }
             });

@@ -31,6 +31,7 @@ namespace Brireria.UI.Common.View
         private void UDiskPlayWindow_OnLoaded(object sender, RoutedEventArgs e)
         {
             PasswordInput.Password = PlayPassword ?? string.Empty;
+            PathTextBox.Text = SelectedPath ?? string.Empty;
         }
 
         private void PasswordInput_OnPasswordChanged(object sender, RoutedEventArgs e)
