@@ -79,7 +79,7 @@ public sealed class DeviceStandin : IDisposable
 
         Store(VersionPath, "{\"systemVersion\":\"V1.0.0\",\"systemVersionName\":\"standin\",\"terminalMainVersion\":\"1.0.0\",\"supportRegion\":[{\"region\":\"GLOBAL\"}]}");
         Store(FunctionConfigPath, "{\"configInfo\":{\"isSupportWebsocket\":true,\"screenPower\":true,\"tbPublicSdk\":true,\"selfCheck\":true,\"devService\":{\"isRealTimeLog\":true},"
-                                  + "\"playManager\":{\"downLoadProgramProtocol\":true,\"programCompressPartialUpdate\":true,\"playLog\":true}}}");
+                                  + "\"playManager\":{\"programImport\":true,\"downLoadProgramProtocol\":true,\"programCompressPartialUpdate\":true,\"playLog\":true}}}");
         Store(FontPath, "{\"fonts\":[],\"fontPath\":\"/sdcard/fonts\"}");
         Store(SysLogConfigPath, "{\"basePath\":\"/sdcard/log\",\"mode\":\"android\",\"level\":\"I\",\"totalLimitSize\":512,\"singleLimitSize\":64}");
         Map("POST", LoginPath, Login);
