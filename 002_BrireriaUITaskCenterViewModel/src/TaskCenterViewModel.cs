@@ -121,10 +121,13 @@ namespace Brireria.UI.TaskCenter.ViewModel
             FailedTasksView = new CollectionViewSource { Source = AllTasks }.View;
             FailedTasksView.SortDescriptions.Add(new SortDescription("TaskTime", ListSortDirection.Descending));
 
-            // Statuses outside this list and outside Complete/Error appear only on the All tab.
             RunningTasksView.Filter = item => item is TaskMetadata task && (task.TaskStatus == CustomTaskStatus.Ready || task.TaskStatus == CustomTaskStatus.Prepare || task.TaskStatus == CustomTaskStatus.Running || task.TaskStatus == CustomTaskStatus.Paused || task.TaskStatus == CustomTaskStatus.TModelMounting);
             CompletedTasksView.Filter = item => item is TaskMetadata task && task.TaskStatus == CustomTaskStatus.Complete;
             FailedTasksView.Filter = item => item is TaskMetadata task && task.TaskStatus == CustomTaskStatus.Error;
+            // The executors report their working phases (transcoding, transferring, downloading) as statuses of
+            // their own: a task in one is running as well, so it shows here and cancel-all reaches it.
+            var statusFilter = RunningTasksView.Filter;
+            RunningTasksView.Filter = item => statusFilter(item) || item is TaskMetadata { IsInWorkingPhase: true };
 
             OnAllTasksCollectionBind();
 

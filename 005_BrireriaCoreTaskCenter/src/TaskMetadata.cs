@@ -12,6 +12,12 @@ namespace Brireria.Core.TaskCenter
         /// <summary>是否已交给执行器</summary>
         public bool IsExecuting { get; set; }
 
+        /// <summary>
+        /// 执行器报告的工作阶段（节目转码、文件传输、下载、命令已下发）：任务仍在进行中
+        /// </summary>
+        public bool IsInWorkingPhase => TaskStatus is CustomTaskStatus.TranscodingProgram or CustomTaskStatus.TransferingFile
+            or CustomTaskStatus.Downloading or CustomTaskStatus.CommandSent;
+
         /// <summary>执行器据此取消任务</summary>
         public CancellationTokenSource Cts { get; } = new CancellationTokenSource();
 

@@ -36,6 +36,8 @@ using Brireria.Base.TrackingPoint;
 using Brireria.Base.TrackingPoint.Helper;
 using Brireria.Base.TrackingPoint.Models.Enums;
 using Brireria.UI.Cloud.AIAgent;
+using Brireria.Core.TaskCenter;
+using Brireria.UI.Toolsmenu.Download;
 using Main.Infrastructure;
 using Main.UiMonitor;
 
@@ -373,6 +375,8 @@ namespace Main
                     CommonAppConfig.UpdateIsStartArp(CommonConfigSp.GetInstance().IsStartArp());
                 }
 
+                // 下载中心的执行器在启动时注册：未打开调试页时也能执行（重试）已存的下载任务
+                DownloadTaskManager.GetInstance().AddTaskExecutor(TaskType.Download, new LogDownloadTaskExecutor());
                 InitializeUiMonitoring();
                 TrackingPointManager.Instance.TryTrackStart(() =>
                     TrackingPointBuilder.BuildExpressStartProperties("", "", "", "", "", null));

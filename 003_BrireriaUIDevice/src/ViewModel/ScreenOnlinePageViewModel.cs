@@ -508,6 +508,9 @@ namespace Brireria.UI.Device.ViewModel
                 // Rebound on every visit, so the jump to the program page always targets this
                 // screen view model.
                 ScheduleEdit.Instance.SkipProgramPage = () => SetProgramPageToUcTerminal(false);
+                // 批量发布窗口关闭时弹出任务中心的发布任务
+                ((ScheduleEditViewModel)ScheduleEdit.Instance.DataContext).PopupPublishAction = () =>
+                    MessageCenter.Instance.Publish(this, new MessageEventArgs("TaskCenterShowMessage", TaskCenter.ViewModel.TableItemIndex.PublishTask));
             }
 
             UpdatePage(page);

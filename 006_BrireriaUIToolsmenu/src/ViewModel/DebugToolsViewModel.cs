@@ -181,9 +181,6 @@ namespace Brireria.UI.Toolsmenu.ViewModel
             MessageCenter.Instance.Subscribe("IsHighLevelLoginMessage", OnIsHighLevelLoginMessage, true, System.Windows.Threading.DispatcherPriority.DataBind, MessageDispatchMode.Default);
             global::Config.CommonAppConfig.AppLanguageChanged += OnLanguageChanged;
             RefreshFourGLogDurationList();
-            // The log download tasks queued from this page run through one executor for all Download kinds;
-            // a second registration is ignored by the task manager.
-            Brireria.Core.TaskCenter.DownloadTaskManager.GetInstance().AddTaskExecutor(Brireria.Core.TaskCenter.TaskType.Download, new Download.LogDownloadTaskExecutor());
         }
 
         private void RefreshFourGLogDurationList()

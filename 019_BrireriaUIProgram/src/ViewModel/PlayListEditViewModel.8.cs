@@ -648,6 +648,9 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayLis
 
     private void OnPublishCommand(object obj)
     {
+        // The publish buttons stay enabled, so that hovering them opens the publish check; while the check fails
+        // (or this program's publish runs) the publish is refused here.
+        if (!IsPublishButtonEnabled) return;
         // An offline or logged-out device triggers login instead of publishing.
         if (_deviceModel.Status == DeviceStatus.Offline || DeviceModel.Status == DeviceStatus.UnLogin)
         {
@@ -741,6 +744,7 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel, IPlayLis
     {
         try
         {
+            if (!IsBatchPublishButtonEnabled) return;
             if (SelectedTreeItemModel is null) return;
             if (SelectedTreeItemModel?.DeviceModel is not { } deviceModel) return;
             if (PlayListModel is null) return;

@@ -43,14 +43,17 @@ namespace brireria.Core.Device.Model.Protocol
 			return new ResultData<T>(0, data) { Sn = sn };
 		}
 
+		/// <summary>
+		/// 失败结果：message 也是读取方（如发布任务的失败原因）所读的 OriginalMessage
+		/// </summary>
 		public static ResultData<T> Error(int code, string message = null)
 		{
-			return new ResultData<T>(code, default, message);
+			return new ResultData<T>(code, default, message, message);
 		}
 
 		public static ResultData<T> Create(int code, string message)
 		{
-			return new ResultData<T>(code, default, message);
+			return new ResultData<T>(code, default, message, message);
 		}
 
 		public static ResultData<T> Create(int code, T data, string message)

@@ -23,6 +23,7 @@ using Brireria.Core.TaskCenter;
 using Brireria.Core.Program.JtProgram;
 using ResourceDictionaryManager = Brireria.Base.Utils.Helper.ResourceDictionaryManager;
 using FileInfo = brireria.Core.Device.Model.Publish.FileInfo;
+using OsReturnType = Brireria.Core.Program.Overspec.OverspecManager.OverSpecCode;
 using System.Threading;
 using Brireria.Core.Program.Publish;
 
@@ -183,7 +184,7 @@ public class Publish
         var genErr = string.Empty;
         // A transcoding failure is delivered to requestCallback with the transcoder's message.
         // True is returned because the caller has already been told the result.
-        if (overspecManager.VideoTranscodingProtocolConversion(playListDatas,deviceModel,cancelToken,PublishPreprocessProgressMapper.BridgeToProgressCallback(progressCallback), ref genErr) != OverspecManager.OverSpecCode.Success)
+        if (overspecManager.VideoTranscodingProtocolConversion(playListDatas,deviceModel,cancelToken,PublishPreprocessProgressMapper.BridgeToProgressCallback(progressCallback), out genErr) != OsReturnType.Success)
         {
             requestCallback?.Invoke(ResultData<string>.Create(-1, genErr));
             return true;
@@ -549,7 +550,7 @@ public class Publish
         // list.
         overspecManager.PicTranscodingProtocolConversion(new() { playListModel });
         var genErr = string.Empty;
-        if (overspecManager.VideoTranscodingProtocolConversion(new() { playListModel }, deviceModel,cancelToken, PublishPreprocessProgressMapper.BridgeToProgressCallback(progressCallback), ref genErr) != OverspecManager.OverSpecCode.Success)
+        if (overspecManager.VideoTranscodingProtocolConversion(new() { playListModel }, deviceModel,cancelToken, PublishPreprocessProgressMapper.BridgeToProgressCallback(progressCallback), out genErr) != OsReturnType.Success)
         {
             requestCallback?.Invoke(ResultData<string>.Create(-1, genErr));
             // True because the transcoder error was already sent to requestCallback.

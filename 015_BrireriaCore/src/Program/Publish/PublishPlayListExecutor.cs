@@ -110,7 +110,7 @@ public class PublishPlayListExecutor : ITaskExecutor
                     DeviceModel? deviceModel = null;
                     // deviceModel stays null when no device matches, and the code below tolerates
                     // that through null-conditionals.
-                    DeviceManager.Instance.QueryDeviceModelsBySn(task.DeviceSn, out deviceModel);
+                    DeviceManager.Instance.QueryDeviceModelsBySn(task.DeviceSn, ref deviceModel);
 
                     var operationType = PublishOperationType.PublishProgram;
                     // The count includes this task itself, so only a batch with two or more

@@ -208,6 +208,35 @@ namespace Program.Tests.Core.Publish
         }
 
         [Fact]
+        public async Task ATaskTransferringItsFilesIsOnTheRunningTabAndCancelAllCancelsIt()
+        {
+            ListedDevice();
+            var manager = PublichTaskManager.GetInstance();
+            var playList = Saved(PlayList("pl-cancel", "Cancel", Scene("p", 5000, Container(Layout("0", "0", "1920", "1080"), Picture(Png("cancel.png", 64, 64))))));
+            // as the task manager hands it to its executor
+            var task = new TaskMetadata(Stored(TaskType.Program, playList)) { IsExecuting = true };
+            var onRunningTab = new TaskCompletionSource<bool>();
+
+            new PublishPlayListExecutor().ExecuteAsync(task, report =>
+            {
+                if (report.Status != CustomTaskStatus.TransferingFile || onRunningTab.Task.IsCompleted)
+                {
+                    return;
+                }
+                // the task center shows the report; cancel-all then cancels each task of the Running tab
+                task.UpdateStatusProgress(report.Status, report.Progress, report.FailedMessage);
+                var shown = task.IsInWorkingPhase;
+                manager.CancelTask(task);
+                onRunningTab.TrySetResult(shown);
+            });
+
+            Assert.True(await onRunningTab.Task.WaitAsync(TimeSpan.FromSeconds(30)));
+            // a running task's token is cancelled, and its executor reports how it ends
+            Assert.True(task.Cts.IsCancellationRequested);
+            Assert.Equal(CustomTaskStatus.TransferingFile, task.TaskStatus);
+        }
+
+        [Fact]
         public async Task AScheduleTaskPublishesEveryStoredPlaylistOfItsRelations()
         {
             ListedDevice();
