@@ -1,6 +1,7 @@
 // Plain stand-in for the LED controller (a device/host that is not rebuilt): the programs published to it
 // (/terminal/core/v1/program/publish), listed by /terminal/core/v1/program/list and handed over by
-// /terminal/core/v1/program/import, all from what the publishes sent.
+// /terminal/core/v1/program/import, all from what the publishes sent; a program it holds that starts playing
+// (/terminal/core/v1/play/start) is told on the WebSocket push (av_event_play).
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 
@@ -17,13 +18,15 @@ public sealed class DevicePrograms
     public const string PublishPath = "/terminal/core/v1/program/publish";
     public const string ListPath = "/terminal/core/v1/program/list";
     public const string ImportPath = "/terminal/core/v1/program/import";
+    public const string PlayStartPath = "/terminal/core/v1/play/start";
     public const string PublishFolder = "/sdcard/nova/viplex_terminal/program/";
     private const string ProgramsFolder = "/sdcard/nova/viplex_terminal/programs/";
 
     private readonly ConcurrentDictionary<string, byte[]> _files;
+    private readonly Func<string, object, int> _push;
     private readonly List<(JsonObject Info, string PlaylistPath)> _programs = new();
 
-    internal DevicePrograms(ConcurrentDictionary<string, byte[]> files) => _files = files;
+    internal DevicePrograms(ConcurrentDictionary<string, byte[]> files, Func<string, object, int> push) => (_files, _push) = (files, push);
 
     internal DeviceResponse Publish(DeviceRequest request)
     {
@@ -91,6 +94,26 @@ public sealed class DevicePrograms
 
             return DeviceResponse.Ok(new { programInfos = new JsonArray(infos.Select(i => i.DeepClone()).ToArray()) });
         }
+    }
+
+    /// <summary>{ identifier }: a program the device holds starts playing and the play event (playType 0, start) is
+    /// pushed; null for another program.</summary>
+    internal DeviceResponse Play(DeviceRequest request)
+    {
+        var identifier = (string)JsonNode.Parse(request.Body)?["identifier"];
+        JsonObject info;
+        lock (_programs)
+        {
+            info = _programs.Select(p => p.Info).FirstOrDefault(i => (string)i["identifier"] == identifier);
+        }
+
+        if (info == null)
+        {
+            return null;
+        }
+
+        _push("av_event_play", new { playType = 0, id = (string)info["id"], identifier, name = (string)info["name"] });
+        return DeviceResponse.Ok(new { });
     }
 
     /// <summary>?id=…: { filePath } of the program's playlist; 404 for a program the device does not hold.</summary>

@@ -3,7 +3,8 @@
 // run from tests. No firmware logic beyond keeping what was set and answering it. The real-time log start
 // command (on the gateway, or the JT 0x22 datagram on its UDP port) makes it connect back to the PC's log
 // server and send a few lines. A reboot (the reboot command, an installed upgrade) leaves the search unanswered
-// for a while.
+// for a while. It pushes the play event when a program it holds starts playing, takes screenshots of the asked
+// size, switches the relays of its multi-function card and its current video source.
 using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Net;
@@ -32,6 +33,9 @@ public sealed class DeviceStandin : IDisposable
     public const string FunctionConfigPath = "/terminal/core/v1/support/function/config";
     public const string UploadPath = "/terminal/tools/v1/file/uploadUseBinary";
     public const string RebootPath = "/terminal/core/v1/reboot";
+    public const string ScreenShotPath = "/terminal/core/v1/screenshot";
+    public const string RelayPath = "/terminal/core/v1/power/function";
+    public const string SourceListPath = "/terminal/core/v1/video/source/all";
     public const string UpgradeCommandPath = "/terminal/core/v1/upgrade/local";
     private const string LoginPath = "/terminal/core/v1/login";
     private const string FontPath = "/terminal/core/v1/update/font";
@@ -74,11 +78,13 @@ public sealed class DeviceStandin : IDisposable
             }
         }
         Jt = new JtTraffic(Files);
-        _programs = new DevicePrograms(Files);
+        _programs = new DevicePrograms(Files, PushTopic);
         _discovery = new DiscoveryResponder(discoveryAddress ?? IPAddress.Loopback, discoveryPort, SearchInfo, JtDirectCommand);
 
         Store(VersionPath, "{\"systemVersion\":\"V1.0.0\",\"systemVersionName\":\"standin\",\"terminalMainVersion\":\"1.0.0\",\"supportRegion\":[{\"region\":\"GLOBAL\"}]}");
-        Store(FunctionConfigPath, "{\"configInfo\":{\"isSupportWebsocket\":true,\"screenPower\":true,\"tbPublicSdk\":true}}");
+        Store(FunctionConfigPath, "{\"configInfo\":{\"isSupportWebsocket\":true,\"screenPower\":true,\"tbPublicSdk\":true," +
+                                  "\"monitoring\":{\"historyRecord\":true},\"network\":{\"mobile\":true}}}");
+        Store("/terminal/core/v1/network/mobile", "{\"enable\":false}");
         Store(FontPath, "{\"fonts\":[],\"fontPath\":\"/sdcard/fonts\"}");
         Map("POST", LoginPath, Login);
         Map("PUT", "/terminal/core/v1/login/account/modify", ModifyAccount);
@@ -91,6 +97,10 @@ public sealed class DeviceStandin : IDisposable
         Map("POST", "/terminal/core/v1/traffic/udp", Jt.Answer);
         Map("GET", DevicePrograms.ListPath, _programs.List);
         Map("GET", DevicePrograms.ImportPath, _programs.Import);
+        Map("PUT", DevicePrograms.PlayStartPath, r => _programs.Play(r) ?? StoreAndAnswer(r.Path, r.Body));
+        Map("POST", ScreenShotPath, ScreenShot);
+        Map("PUT", RelayPath + "/index", SwitchRelays);
+        Map("PUT", "/terminal/core/v1/video/source/current", SwitchSource);
         foreach (var kind in new[] { "system", "running" })
         {
             Map("GET", $"/terminal/core/v1/log/{kind}/zip", _ => PackLog(kind));
@@ -419,6 +429,78 @@ public sealed class DeviceStandin : IDisposable
         return missing == null
             ? _programs.Publish(request)
             : DeviceResponse.Json(400, new { errorCode = 1, message = "file not uploaded: " + missing });
+    }
+
+    /// <summary>Screenshot { width, height, suffix }: a picture of the asked size (a plain grey 24-bit bitmap) kept as
+    /// a device file; answers its { path }.</summary>
+    private DeviceResponse ScreenShot(DeviceRequest request)
+    {
+        var body = JsonNode.Parse(request.Body);
+        int width = Math.Max(1, (int?)body?["width"] ?? 1), height = Math.Max(1, (int?)body?["height"] ?? 1);
+        var stride = (width * 3 + 3) & ~3;
+        using var image = new MemoryStream();
+        using (var writer = new BinaryWriter(image, Encoding.ASCII, true))
+        {
+            writer.Write("BM"u8);
+            foreach (var value in new[] { 54 + stride * height, 0, 54, 40, width, height })
+            {
+                writer.Write(value);
+            }
+
+            writer.Write((short)1);
+            writer.Write((short)24);
+            writer.Write(new byte[24]);
+            writer.Write(Enumerable.Repeat((byte)0x80, stride * height).ToArray());
+        }
+
+        const string path = "/sdcard/screenshot/screen.bmp";
+        Files[path] = image.ToArray();
+        return DeviceResponse.Ok(new { path });
+    }
+
+    /// <summary>{ source }: the source list it keeps (<see cref="SourceListPath"/>) names that source as the current one.</summary>
+    private DeviceResponse SwitchSource(DeviceRequest request)
+    {
+        if (Stored(SourceListPath) is { } list)
+        {
+            var sources = JsonNode.Parse(list)!;
+            sources["currentSource"] = (int?)JsonNode.Parse(request.Body)?["source"];
+            Store(SourceListPath, sources.ToJsonString());
+        }
+
+        return StoreAndAnswer(request.Path, request.Body);
+    }
+
+    /// <summary>Relays switched on the multi-function card: [{ PortIndex, ConnectIndex, Conditions: [{ PowerIndex, Status }] }]; each
+    /// relay's status is kept in the card list the GET of <see cref="RelayPath"/> answers (funStatusInfos, powesrInfo).</summary>
+    private DeviceResponse SwitchRelays(DeviceRequest request)
+    {
+        var caseless = new JsonNodeOptions { PropertyNameCaseInsensitive = true };
+        var cards = JsonNode.Parse(Stored(RelayPath) ?? "{}", caseless)!.AsObject();
+        var list = cards["funStatusInfos"] as JsonArray ?? (JsonArray)(cards["funStatusInfos"] = new JsonArray());
+        foreach (var set in JsonNode.Parse(request.Body, caseless)!.AsArray())
+        {
+            var card = list.FirstOrDefault(c => (int?)c?["portIndex"] == (int?)set?["portIndex"] && (int?)c?["connectIndex"] == (int?)set?["connectIndex"]);
+            if (card == null)
+            {
+                list.Add(card = new JsonObject { ["portIndex"] = (int?)set?["portIndex"], ["connectIndex"] = (int?)set?["connectIndex"], ["powesrInfo"] = new JsonArray() });
+            }
+
+            var relays = card["powesrInfo"]!.AsArray();
+            foreach (var condition in set?["conditions"]?.AsArray() ?? new JsonArray())
+            {
+                var relay = relays.FirstOrDefault(r => (int?)r?["powerIndex"] == (int?)condition?["powerIndex"]);
+                if (relay == null)
+                {
+                    relays.Add(relay = new JsonObject { ["powerIndex"] = (int?)condition?["powerIndex"], ["type"] = "" });
+                }
+
+                relay["status"] = (int?)condition?["status"];
+            }
+        }
+
+        Store(RelayPath, cards.ToJsonString());
+        return DeviceResponse.Ok(new { });
     }
 
     /// <summary>Start log socket: connect to the PC's {ip, port} and send <see cref="RealTimeLogLines"/>, one a line;

@@ -1757,6 +1757,13 @@ namespace Brireria.UI.MonitorControl.ViewModel.DeviceOperationLog
 
         private void OnBack(object obj)
         {
+            // 单台设备的日志页开在监控路由上，分组的开在分组路由上
+            if (!IsGroup)
+            {
+                RouterManager.Instance.MonitorRouter?.GoBack();
+                return;
+            }
+
             RouterManager.Instance.ScreenSelectedGroupRouter?.NavigateTo(ScreenSelectedGroupRouterName.DeviceTypeView);
         }
 

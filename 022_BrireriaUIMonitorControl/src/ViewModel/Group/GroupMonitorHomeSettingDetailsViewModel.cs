@@ -2,12 +2,14 @@ using System.Windows.Input;
 using Brireria.Base.FrameRouter.ViewModel;
 using Brireria.Base.Uitls.Models;
 using Brireria.UI.Common.Component;
+using Brireria.UI.MonitorControl.ViewModel.UserControlViewMode;
 using Microsoft.Practices.Composite.Presentation.Commands;
 
 namespace Brireria.UI.MonitorControl.ViewModel.Group
 {
     /// <summary>
-    /// 分组监控首页卡片的详情页：记下导航参数中的详情类型与页签（index），返回上一页
+    /// 分组监控首页卡片的详情页：记下导航参数中的详情类型与页签（index），返回上一页。
+    /// 分组异常卡片带 isGroup、index 打开它，页面显示分组内设备的日志（DeviceLog，与设备日志页同样取这两个参数）。
     /// </summary>
     public class GroupMonitorHomeSettingDetailsViewModel : LifecycleViewModelBase, IRouterViewModelLifecycle
     {
@@ -20,6 +22,20 @@ namespace Brireria.UI.MonitorControl.ViewModel.Group
         }
 
         public ICommand BackCommand { get; }
+
+        public DeviceOperationLogGroupViewModel DeviceLog { get; } = new DeviceOperationLogGroupViewModel();
+
+        public override void OnLoaded()
+        {
+            base.OnLoaded();
+            DeviceLog.OnLoaded();
+        }
+
+        public override void OnUnLoad()
+        {
+            base.OnUnLoad();
+            DeviceLog.OnUnLoad();
+        }
 
         public int SelectedIndex
         {
@@ -35,6 +51,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.Group
 
         public void OnNavigatedTo(Dictionary<string, object> parameter = null)
         {
+            DeviceLog.OnNavigatedTo(parameter);
             if (parameter == null)
             {
                 return;

@@ -81,9 +81,11 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home
             return viewType switch
             {
                 MonitorHomeSettingDetailsViewType.ScreenState => new ControlPictureViewModel(),
-                MonitorHomeSettingDetailsViewType.Netwoek => new NetworkControlVM(),
+                MonitorHomeSettingDetailsViewType.InputSource => new InputSourceControlViewModel(),
+                MonitorHomeSettingDetailsViewType.Netwoek => new NetworkControlVM { FourGVM = new FourGViewModel() },
                 MonitorHomeSettingDetailsViewType.MultiScreenSplice => new MultiScreenSpliceControlViewModel(),
-                MonitorHomeSettingDetailsViewType.Peripheral => new ExternalDeviceVM(),
+                // 时钟同步在外设页的 LoRa 页签，由 DisplayTab 参数打开
+                MonitorHomeSettingDetailsViewType.Peripheral or MonitorHomeSettingDetailsViewType.TimeSynchronizationManager => new ExternalDeviceVM(),
                 _ => null,
             };
         }
@@ -95,8 +97,9 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home
             SettingControlViewModel = parameter.TryGetValue(MonitorHomeSettingRouterName.ViewTypeParameter, out var viewType) && viewType is MonitorHomeSettingDetailsViewType type
                 ? CreateSettingControlViewModel(type)
                 : null;
-            IsShowApplyBtn = false;
-            IsShowReadBackBtn = false;
+            // 设置页开始时两个按钮都可用，由设置页自己关掉不支持的
+            IsShowApplyBtn = SettingControlViewModel != null;
+            IsShowReadBackBtn = SettingControlViewModel != null;
             if (SettingControlViewModel == null)
             {
                 Title = string.Empty;
@@ -106,6 +109,11 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home
             // 卡片带来的设备节点只给本页使用，不传给设置页
             var treeItem = parameter.TryGetValue(MonitorHomeSettingRouterName.TreeItemParameter, out var item) ? item as TreeItemModel : null;
             var attachParameter = parameter.Where(x => x.Key != MonitorHomeSettingRouterName.TreeItemParameter).ToDictionary(x => x.Key, x => x.Value);
+            if (viewType is MonitorHomeSettingDetailsViewType.TimeSynchronizationManager)
+            {
+                attachParameter["DisplayTab"] = 2;
+            }
+
             Title = SettingControlViewModel.GetTitle();
             SettingControlViewModel.SetOnUpdateParentHandle(OnUpdateParent);
             SettingControlViewModel.OnLoaded();

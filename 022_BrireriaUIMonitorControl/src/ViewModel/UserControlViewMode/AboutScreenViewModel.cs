@@ -1079,8 +1079,9 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
 
             NLogHelper.LogInfo(LogModuleType.Normal, "GetTerminalTime 异步获取终端时区和时间");
 
-            // The zone is read for CurrentDevice, not for the deviceModel passed to GetInfo.
-            new TimeManagerService(CurrentDevice).GetZone(obj =>
+            // The zone is read for the SN returned by AppContext.RequestSn(), not for the
+            // deviceModel passed to GetInfo.
+            new TimeManagerService(AppContext.RequestSn()).GetZone(obj =>
             {
                 OnGetTerminalTimeSuccess(obj);
                 tcs.SetResult(true);

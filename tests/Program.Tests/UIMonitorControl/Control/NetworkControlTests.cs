@@ -3,6 +3,7 @@ using brireria.Core.Device.Control.NetWork;
 using brireria.Core.Device.Model.Device;
 using brireria.Core.Device.Model.Protocol;
 using Brireria.Core.Device.Control.NetWork.model;
+using Brireria.UI.MonitorControl.ViewModel.ControlChildVM;
 using Device.Standin;
 using Program.Tests.Device;
 using Xunit;
@@ -72,6 +73,21 @@ namespace Program.Tests.UIMonitorControl.Control
             Assert.Equal(("Lab", "secret123", false, "WPA2"), ((string)connect["ssid"], (string)connect["password"], (bool)connect["hidden"], (string)connect["security"]));
             Assert.Empty(_device.RequestsTo("/terminal/core/v1/network/wifi/connect"));
             Assert.Equal("Lab", (string)_device.RequestsTo("/terminal/core/v1/network/wifi/disconnect").Single().Json()["ssid"]);
+        }
+
+        /// <summary>The 4G tab (NetworkControlVM.FourGVM) read back: the device's mobile data switch, set through the network service.</summary>
+        [Fact]
+        public async Task TheFourGTabReadsTheMobileDataSwitch()
+        {
+            await Call<MobileNetworkInfo>(cb => NetWorkService.Instance.SetMobileInfo(new MobileNetworkInfo { enable = true }, cb));
+            var fourG = new FourGViewModel();
+            var read = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            fourG.PropertyChanged += (_, e) => read.TrySetResult();
+
+            fourG.LoadedCommand.Execute(null);
+
+            await read.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.True(fourG.IsMobileOpen);
         }
 
         [Fact]

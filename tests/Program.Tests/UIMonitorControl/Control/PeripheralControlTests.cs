@@ -42,6 +42,9 @@ namespace Program.Tests.UIMonitorControl.Control
             var sent = _device.RequestsTo("/terminal/core/v1/power/function/index").Single().Json().Single();
             Assert.Equal((0, 1), ((int)sent["PortIndex"], (int)sent["ConnectIndex"]));
             Assert.Equal((0, 0), ((int)sent["Conditions"][0]["PowerIndex"], (int)sent["Conditions"][0]["Status"]));
+            // the card read again shows the relay switched, the other as it was
+            var back = (await Call<ResultData<FunPowerInfo>>(PowerService.Instance.GetFunpowerInfo)).Data.FunStatusInfos.Single().PowesrInfo;
+            Assert.Equal(new[] { (0, 0, ""), (1, 0, "Fan") }, back.Select(x => (x.PowerIndex, x.Status, x.Type)));
         }
 
         [Fact]

@@ -5,6 +5,16 @@ using brireria.Core.Device.Control.PlayControl.Model;
 using brireria.Core.Device.Model.Device;
 using brireria.Core.Device.Model.Protocol;
 using Brireria.Core.Device.Model.TbPublicSdk;
+using brireria.Core.Device.Model.Publish;
+using brireria.Core.Device.Model.Publish.Enum;
+using Brireria.Bll.Program;
+using Brireria.Core.Device.Program.Model;
+using Brireria.Core.Device.WebSocketChannel;
+using Brireria.Core.Device.WebSocketChannel.Model;
+using Brireria.Core.Device.WebSocketChannel.Model.Program;
+using System.Net.WebSockets;
+using System.Text;
+using Newtonsoft.Json;
 using Brireria.UI.Controls.ViewModel;
 using Brireria.UI.MonitorControl.ViewModel.Home;
 using Brireria.UI.MonitorControl.ViewModel.UserControlViewMode;
@@ -50,6 +60,40 @@ namespace Program.Tests.UIMonitorControl.Control
             {
                 Assert.Equal("P-1", (string)_device.RequestsTo("/terminal/core/v1/play/" + action).Single().Json()["identifier"]);
             }
+        }
+
+        /// <summary>
+        /// A program published to the device and started there is pushed back (av_event_play, the topic the screenshot
+        /// tiles hand on to the program card as DEVICE_PLAY_STATUS_CHANGED) as playing, by the id the card's list gives it.
+        /// </summary>
+        [Fact]
+        public async Task AStartedProgramIsPushedAsPlayingByTheIdOfItsEntryInTheCardsList()
+        {
+            using var db = new DeviceDb();
+            var model = _device.LoggedIn("SN-PLAY");
+            var plan = Path.GetTempFileName();
+            File.WriteAllText(plan, "{}");
+            var published = new TaskCompletionSource<ResultData<string>>(TaskCreationOptions.RunContinuationsAsynchronously);
+            new DeviceControlRepositories(model).PublishRepository.Publish((_, _) => { }, r => published.TrySetResult(r),
+                new List<FileDetailInfo> { new(FileType.JSON, new brireria.Core.Device.Model.Publish.FileInfo(plan, "m0", 2)) },
+                new PublishRequest(new programInfoData { uuid = "u-play", programName = "Menu" }));
+            Assert.True((await published.Task.WaitAsync(TimeSpan.FromSeconds(20))).IsSuccess);
+            File.Delete(plan);
+            var pushed = new TaskCompletionSource<WSPlayEvent>(TaskCreationOptions.RunContinuationsAsynchronously);
+            WebSocketManager.Instance.RegisterTopicHandler("SN-PLAY", MessageTopic.av_event_play, true,
+                (_, _, data) => pushed.TrySetResult(JsonConvert.DeserializeObject<WSMessage<WSPlayEvent>>(Encoding.UTF8.GetString(data.Span)).data), "card");
+            for (var waited = 0; WebSocketManager.Instance.GetWebSocketState("SN-PLAY") != WebSocketState.Open && waited < 100; waited++)
+            {
+                await Task.Delay(100);
+            }
+
+            DeviceProgramService.Instance.SetDeviceModel(model);
+            var entry = (await Call<DevicePlayListData>(cb => DeviceProgramService.Instance.GetDeviceProgramList(cb, GetDeviceProgramRequest.ToDictionary(new GetDeviceProgramRequest())))).Data.programInfos.Single();
+            await Call<object>(cb => PlayControlService.Instance.StartPlay(cb, entry.identifier));
+
+            var play = await pushed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            WebSocketManager.Instance.UnregisterTopicHandler("SN-PLAY", MessageTopic.av_event_play, "card");
+            Assert.Equal((0, entry.id, "Menu"), (play.PlayType, play.Id, play.Name));
         }
 
         [Fact]

@@ -7,6 +7,7 @@ using Brireria.Core.Device.Program.Model;
 using Brireria.Core.Program.Models.Enums;
 using Brireria.UI.MonitorControl.Models;
 using Brireria.UI.MonitorControl.ViewModel.Group;
+using Brireria.UI.MonitorControl.ViewModel.UserControlViewMode;
 using Device.Standin;
 using Program.Tests.Device;
 using Xunit;
@@ -68,6 +69,30 @@ namespace Program.Tests.UIMonitorControl.Home
             Assert.True(source.ErrorUCViewMode.IsError);
             Assert.Empty(source.InputSourceModels);
             Assert.True(source.HaveSourceConfig);
+        }
+
+        /// <summary>The input source card's detail page: the source chosen there is applied and read back as the current one.</summary>
+        [Fact]
+        public async Task TheInputSourceDetailPageSwitchesToTheChosenSource()
+        {
+            _device.Store("/terminal/core/v1/video/source/all",
+                "{\"currentSource\":0,\"videoSourceList\":[{\"sourceNum\":0,\"isInternalSource\":true,\"name\":\"Player\"},{\"sourceNum\":1,\"isInternalSource\":false,\"name\":\"HDMI1\"}]}");
+            var page = new InputSourceControlViewModel();
+            async Task Read(Action read)
+            {
+                var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+                page.InputSourceInfo.SourceChanged = () => done.TrySetResult();
+                read();
+                await done.Task.WaitAsync(TimeSpan.FromSeconds(10));
+            }
+
+            await Read(() => page.OnAttached(new TreeDeviceItemModel(_model, 1), new Dictionary<string, object>()));
+            Assert.Equal("Player", page.InputSourceInfo.SelectSourceModel.SourceName);
+            page.InputSourceInfo.SelectSourceModel = page.InputSourceInfo.InputSourceModels[1];
+
+            Assert.True(await page.OnApply());
+            await Read(() => page.OnReadBack());
+            Assert.Equal("HDMI1", page.InputSourceInfo.SelectSourceModel.SourceName);
         }
 
         [Fact]

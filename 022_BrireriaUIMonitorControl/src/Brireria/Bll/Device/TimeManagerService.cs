@@ -1,3 +1,4 @@
+using brireria.Core.Device;
 using brireria.Core.Device.Model.Device;
 using Brireria.Core.Device.Control.NetWork.model;
 using Brireria.Core.Device.Control.TimeManager;
@@ -15,6 +16,13 @@ namespace Brireria.Bll.Device
 		public TimeManagerService(DeviceModel deviceModel)
 		{
 			_repository = new TimeManagerRepository(deviceModel);
+		}
+
+		/// <summary>
+		/// 设备列表中该 SN 的终端
+		/// </summary>
+		public TimeManagerService(string sn) : this(DeviceManager.Instance.QueryDeviceModelsBySn(sn, out var deviceModel) ? deviceModel : null)
+		{
 		}
 
 		public void GetCorrectTimeInfo(Action<CorrectTimeConfig> onSuccess, Action<int> onFailed)
