@@ -1,7 +1,8 @@
 // Plain stand-in for the LED controller (a device/host that is not rebuilt): the programs published to it
 // (/terminal/core/v1/program/publish), listed by /terminal/core/v1/program/list, handed over by
-// /terminal/core/v1/program/import and the newest played (/terminal/core/v1/program/play/state), all from what the
-// publishes sent.
+// /terminal/core/v1/program/import and played (/terminal/core/v1/program/play/state: the one started last, else the
+// newest), all from what the publishes sent; a program it holds that starts playing (/terminal/core/v1/play/start) is
+// told on the WebSocket push (av_event_play).
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 
@@ -19,13 +20,16 @@ public sealed class DevicePrograms
     public const string ListPath = "/terminal/core/v1/program/list";
     public const string ImportPath = "/terminal/core/v1/program/import";
     public const string PlayStatePath = "/terminal/core/v1/program/play/state";
+    public const string PlayStartPath = "/terminal/core/v1/play/start";
     public const string PublishFolder = "/sdcard/nova/viplex_terminal/program/";
     public const string ProgramsFolder = "/sdcard/nova/viplex_terminal/programs/";
 
     private readonly ConcurrentDictionary<string, byte[]> _files;
+    private readonly Func<string, object, int> _push;
     private readonly List<(JsonObject Info, string PlaylistPath)> _programs = new();
+    private string _playing;
 
-    internal DevicePrograms(ConcurrentDictionary<string, byte[]> files) => _files = files;
+    internal DevicePrograms(ConcurrentDictionary<string, byte[]> files, Func<string, object, int> push) => (_files, _push) = (files, push);
 
     internal DeviceResponse Publish(DeviceRequest request)
     {
@@ -95,15 +99,41 @@ public sealed class DevicePrograms
         }
     }
 
-    /// <summary>What plays: the newest program published, playing (statusCode 1, identifier, name); statusCode 0 when none.</summary>
+    /// <summary>What plays: the program started last, else the newest published, playing (statusCode 1, identifier,
+    /// name); statusCode 0 when none.</summary>
     internal DeviceResponse PlayState(DeviceRequest request)
     {
         lock (_programs)
         {
-            var info = _programs.Select(p => p.Info).FirstOrDefault();
+            var info = _programs.Select(p => p.Info).FirstOrDefault(i => (string)i["identifier"] == _playing)
+                       ?? _programs.Select(p => p.Info).FirstOrDefault();
             return DeviceResponse.Ok(info == null ? new { statusCode = 0, identifier = "", name = "" }
                 : new { statusCode = 1, identifier = (string)info["identifier"], name = (string)info["name"] });
         }
+    }
+
+    /// <summary>{ identifier }: a program the device holds starts playing and the play event (playType 0, start) is
+    /// pushed; null for another program.</summary>
+    internal DeviceResponse Play(DeviceRequest request)
+    {
+        var identifier = (string)JsonNode.Parse(request.Body)?["identifier"];
+        JsonObject info;
+        lock (_programs)
+        {
+            info = _programs.Select(p => p.Info).FirstOrDefault(i => (string)i["identifier"] == identifier);
+            if (info != null)
+            {
+                _playing = identifier;
+            }
+        }
+
+        if (info == null)
+        {
+            return null;
+        }
+
+        _push("av_event_play", new { playType = 0, id = (string)info["id"], identifier, name = (string)info["name"] });
+        return DeviceResponse.Ok(new { });
     }
 
     /// <summary>?id=…: { filePath } of the program's playlist; 404 for a program the device does not hold.</summary>
