@@ -171,7 +171,7 @@ namespace Brireria.UI.Device.ViewModel
 
         private void NotifyUdpPortInUseAndTryRestore()
         {
-            var dialog = new DialogWindow(true);
+            var dialog = new DialogWindow(isDarkAdaptive: true);
             var vm = dialog.DataContext as DialogBoxViewModel;
             // If the dialog's DataContext is not a DialogBoxViewModel, no warning is shown, and
             // the caller still starts the search.
@@ -366,7 +366,7 @@ namespace Brireria.UI.Device.ViewModel
             NLogHelper.LogDebug("调试窗口,右键启动获取窗口");
             // When no main router exists, nothing happens. The flag asks the log view to open on
             // its log-file tab.
-            RouterManager.Instance.MainBasePageRouter?.NavigateTo(MainBasePageRouterName.LogFileView, new Dictionary<string, object>() { { "ResetToLogFileTab", true } });
+            RouterManager.Instance.MainBasePageRouter?.NavigateTo(MainBasePageRouterName.LogFileView, new Dictionary<string, object>() { { "ResetToLogFileTab", true } }, null);
         }
 
         /// <summary>
@@ -406,7 +406,7 @@ namespace Brireria.UI.Device.ViewModel
         /// <param name="device"></param>
         private void OnDeviceLoginOutCommand(DeviceModel device)
         {
-            var dialog = new DialogWindow(true);
+            var dialog = new DialogWindow(isDarkAdaptive: true);
             var viewModel = (DialogBoxViewModel)dialog.DataContext;
             viewModel.SetDialogType(DialogType.OkCancel);
             viewModel.Content = ResourceDictionaryManager.GetResource("Device_RightItemLoginOutTipTitle");

@@ -1081,6 +1081,9 @@ namespace Brireria.UI.Device.ViewModel
             // 当前设备登录完成时（包括自动登录成功）同步状态
             var deviceStatus = treeDeviceItemModel.DeviceModel.Status;
 
+            // The tree item's status is copied from its device model, so both agree after login.
+            treeDeviceItemModel.Status = deviceStatus; // 同步状态
+
             _lastDeviceStatus = deviceStatus;
 
             IsLogin = deviceStatus == DeviceStatus.Online;
@@ -1132,8 +1135,8 @@ namespace Brireria.UI.Device.ViewModel
                 return;
             }
 
-            if (treeDeviceItemModel.Status == CoreDeviceOnlineStatus.IPNotSet ||
-                    treeDeviceItemModel.Status == CoreDeviceOnlineStatus.SetIpFailed)
+            if (treeDeviceItemModel.Status == CoreDeviceOnlineStatus.IpEmpty ||
+                    treeDeviceItemModel.Status == CoreDeviceOnlineStatus.IpError)
             {
                 NLogHelper.LogInfo(LogModuleType.UI,
                     $"[PerfTiming] ScreenOnline OnTreeItemSelectChanged skip reason=ipGate status={treeDeviceItemModel.Status} sn={treeDeviceItemModel.SN}");

@@ -418,6 +418,7 @@ namespace Brireria.Bll.Device
             if (cameOnline)
             {
                 DeviceManager.Instance.UpdateDeviceStatusInfo(device.Sn, new DeviceUpdateModel(DeviceStatus.OnlineNotLogged));
+                ClearRebootAction(device.Sn);
             }
 
             var item = AddToTree(device);
@@ -461,7 +462,10 @@ namespace Brireria.Bll.Device
             }
         }
 
-        private TreeDeviceItemModel AddToTree(DeviceModel device)
+        /// <summary>
+        /// 设备加入当前树（其分组下，没有时在根下）与树的索引；已在索引中时返回原节点
+        /// </summary>
+        public TreeDeviceItemModel AddToTree(DeviceModel device)
         {
             TreeGroupItemModel parent;
             TreeDeviceItemModel item;
@@ -824,12 +828,24 @@ namespace Brireria.Bll.Device
                     SupportedFunctionConfig = success.SFConfig,
                 });
                 DeviceManager.Instance.SaveDeviceModelBySn(deviceModel.Sn);
+                ClearRebootAction(deviceModel.Sn);
             }
             else
             {
                 NLogHelper.LogInfo(LogModuleType.DeviceService, $"设备 {deviceModel.Sn} 登录失败: {result?.GetType().Name}");
             }
             return result;
+        }
+
+        /// <summary>
+        /// 重启的设备回来了（重新搜到或登录上）：清除重启标记
+        /// </summary>
+        private static void ClearRebootAction(string sn)
+        {
+            if (DeviceManager.Instance.GetDeviceAction(sn) == DeviceAction.Reboot)
+            {
+                DeviceManager.Instance.UpdateDeviceAction(sn, DeviceAction.None);
+            }
         }
 
         /// <summary>

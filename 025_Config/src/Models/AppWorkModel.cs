@@ -9,7 +9,9 @@ namespace Config.Models
         Local,
         Demo,
         Dev,
-        ExperienceMode,
-        DemoDeviceWork
+
+        // 以下是演示模式在各处的别称
+        ExperienceMode = Demo,
+        DemoDeviceWork = Demo
     }
 }

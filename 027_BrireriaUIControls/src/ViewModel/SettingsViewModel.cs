@@ -119,7 +119,7 @@ namespace Brireria.UI.Controls.ViewModel
         }
 
         /// <summary>
-        /// 重启选项卡：经设置页共用的设备服务重启选中的设备；设备接受后记为重启中（自动登录回来后清除）
+        /// 重启选项卡：经设置页共用的设备服务重启选中的设备；设备接受后记为重启中（设备重新搜到或登录上后清除）
         /// </summary>
         public void Restart()
         {

@@ -3,6 +3,7 @@ using Brireria.Base.DB.DAL.DapperData;
 using Brireria.Bll.Device;
 using Brireria.Bll.Model.Device;
 using Brireria.UI.Device.Models;
+using Brireria.UI.Device.ViewModel.Demo;
 using Brireria.UI.Device.ViewModel.list;
 using brireria.Core.Device;
 using brireria.Core.Device.DAL.DBModel;
@@ -75,6 +76,32 @@ namespace Program.Tests.UIDevice
             // all, logged in, online not logged in, offline
             Assert.Equal((3, 1, 1, 1), DeviceTree.Count(root));
             Assert.Equal((0, 0, 0, 0), DeviceTree.Count(null));
+        }
+
+        /// <summary>
+        /// Demo mode's device list (Init for the demo tree) and its add/edit dialog: a virtual device added is in the
+        /// tree and its index (which status changes and edits go through); an edit changes the same node.
+        /// </summary>
+        [Fact]
+        public async Task AVirtualDeviceAddedInDemoModeIsInTheTreesIndexAndAnEditKeepsItsNode()
+        {
+            var done = new TaskCompletionSource<TreeGroupItemModel>(TaskCreationOptions.RunContinuationsAsynchronously);
+            DeviceListService.Instance.Init(true, tree => done.TrySetResult(tree));
+            var root = await done.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+            var dialog = new AddVirtualDeviceViewModel { DeviceName = "Lobby", ScreenWidth = 640, ScreenHeight = 480 };
+            Assert.True(dialog.OnConfirm());
+            var item = DeviceListService.Instance.QueryTreeDevice(x => x.Name == "Lobby").Single();
+            Assert.Same(item, root.Children.Single());
+            Assert.Equal(DeviceType.VirtualDevice, item.DeviceModel.DeviceType);
+
+            var changed = new List<string>();
+            item.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+            dialog.SetDeviceModel(item.DeviceModel);
+            dialog.DeviceName = "Hall";
+            Assert.True(dialog.OnConfirm());
+            Assert.Equal(("Hall", 640), (root.Children.OfType<TreeDeviceItemModel>().Single().Name, item.DeviceModel.DisplayWidth));
+            Assert.Contains(nameof(TreeDeviceItemModel.Name), changed);
         }
 
         /// <summary>The tree job: a device the search finds, a group added, the device dropped on it.</summary>

@@ -6,7 +6,6 @@ using Brireria.Base.Threading;
 using Brireria.Base.Uitls.Models;
 using Brireria.Base.Utils.Helper;
 using Brireria.Bll.Device;
-using Brireria.Bll.Model.Device;
 using Brireria.UI.Common.Enum;
 using Brireria.UI.Common.View;
 
@@ -62,13 +61,11 @@ namespace Brireria.UI.Device.ViewModel.Demo
             var name = DeviceName?.Trim();
             if (string.IsNullOrEmpty(name))
             {
-                ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("Common_RenameEmpty"), ResultType.Warning);
-                return false;
+                return Warn("Common_RenameEmpty");
             }
             if (ScreenWidth <= 0 || ScreenHeight <= 0)
             {
-                ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("Control_OverLenthScreenFailedTip"), ResultType.Warning);
-                return false;
+                return Warn("Control_OverLenthScreenFailedTip");
             }
 
             var device = _deviceModel;
@@ -89,19 +86,20 @@ namespace Brireria.UI.Device.ViewModel.Demo
             device.ScreenHeight = 0;
             DeviceManager.Instance.SaveDeviceModelBySn(device.Sn);
 
-            var item = DeviceListService.Instance.QueryTreeDevice(x => x.SN == device.Sn).FirstOrDefault();
-            if (item != null)
-            {
-                UiDispatcherProvider.Post(item.NotifyDevicePropertiesChanged);
-            }
-            else if (_deviceModel == null && DeviceListService.Instance.DeviceTreeModel is TreeGroupItemModel root)
-            {
-                var newItem = new TreeDeviceItemModel(device, root.Level + 1);
-                UiDispatcherProvider.Invoke(() => root.Children.Add(newItem));
-            }
+            var item = DeviceListService.Instance.AddToTree(device);
+            UiDispatcherProvider.Post(item.NotifyDevicePropertiesChanged);
 
             NLogHelper.LogInfo(LogModuleType.Device, $"虚拟设备已保存 sn={device.Sn} name={name} {ScreenWidth}x{ScreenHeight}");
             return true;
+        }
+
+        /// <summary>
+        /// 提示 key 对应的文字，返回 false
+        /// </summary>
+        private static bool Warn(string key)
+        {
+            ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource(key), ResultType.Warning);
+            return false;
         }
     }
 }

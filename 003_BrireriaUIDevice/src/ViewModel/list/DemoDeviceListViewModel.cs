@@ -104,6 +104,7 @@ public class DemoDeviceListViewModel : AbsDeviceListViewModel
         // main window.
         new AddVirtualDeviceWindow(device)
         {
+            OnConfirmAction = UpdateTreeViewItemsToView,
             Owner = System.Windows.Application.Current.MainWindow,
             WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner
         }.ShowDialog();
@@ -124,6 +125,7 @@ public class DemoDeviceListViewModel : AbsDeviceListViewModel
     {
         new AddVirtualDeviceWindow(null)
         {
+            OnConfirmAction = UpdateTreeViewItemsToView,
             Owner = System.Windows.Application.Current.MainWindow,
             WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner
         }.ShowDialog();

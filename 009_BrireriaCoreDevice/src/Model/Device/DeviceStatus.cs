@@ -71,5 +71,7 @@ namespace brireria.Core.Device.Model.Device
 		AuthenticationSuccess = Online,
 		DeActivate = NotActivated,
 		IpConflict = IPConflict,
+		IpEmpty = IPNotSet,
+		IpError = SetIpFailed,
 	}
 }

@@ -14,9 +14,13 @@ namespace Brireria.Bll.Device.Maintenance
         {
         }
 
+        /// <summary>
+        /// 安装的调用方只认 UpgradeSuccessed 与 SendUpgradeCommandFailed：上传失败与异常都报告为 SendUpgradeCommandFailed
+        /// </summary>
         public override void OnUpgrade(BaseUpgradeRequest baseUpgradeRequest, UpgradeCallback upgradeCallback)
         {
-            Upgrade(baseUpgradeRequest, upgradeCallback, false, true);
+            Upgrade(baseUpgradeRequest, (state, result) => upgradeCallback(
+                state is UpgradeState.TransferFailed or UpgradeState.UnknownFailed ? UpgradeState.SendUpgradeCommandFailed : state, result), false, true);
         }
 
         protected override Task SendUpgradeCommand(IUpgradeRepository upgradeRepository, BaseUpgradeRequest localUpgradeRequest, UpgradeCallback upgradeCallback, bool isOnlineTrigger = false)

@@ -25,7 +25,11 @@ namespace Brireria.Bll.Model.Device
 
         public override string SN => DeviceModel?.Sn ?? string.Empty;
 
-        public override DeviceStatus Status => DeviceModel?.Status ?? DeviceStatus.NotVisible;
+        public override DeviceStatus Status
+        {
+            get => DeviceModel?.Status ?? DeviceStatus.NotVisible;
+            set => DeviceModel.Status = value;
+        }
 
         public override bool IsGroup => false;
 

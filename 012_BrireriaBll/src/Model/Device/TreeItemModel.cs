@@ -26,7 +26,14 @@ namespace Brireria.Bll.Model.Device
 
         public virtual string SN => string.Empty;
 
-        public virtual DeviceStatus Status => DeviceStatus.NotVisible;
+        /// <summary>
+        /// 分组没有状态：取 NotVisible，设置不起作用
+        /// </summary>
+        public virtual DeviceStatus Status
+        {
+            get => DeviceStatus.NotVisible;
+            set { }
+        }
 
         public abstract bool IsGroup { get; }
 

@@ -12,6 +12,7 @@ using Device.Standin;
 using Program.Tests.DB;
 using Program.Tests.Device;
 using Xunit;
+using static Program.Tests.Device.StandinDevice;
 
 namespace Program.Tests.Bll.Device
 {
@@ -141,6 +142,16 @@ namespace Program.Tests.Bll.Device
                 DeviceListService.StopSearchDevices();
                 (DeviceListService.SearchEndPoint, DeviceListService.SearchInterval, DeviceListService.OfflineTimeout) = previous;
             }
+        }
+
+        /// <summary>The debug tools' APK install: a package the device does not take ends the install as failed.</summary>
+        [Fact]
+        public async Task AnApkTheDeviceDoesNotTakeEndsTheInstallAsFailed()
+        {
+            _device.Map("PUT", DeviceStandin.UploadPath, _ => DeviceResponse.Json(500, new { message = "no space" }));
+
+            Assert.False(await Call<bool>(done => UpgradeService.Instance.UpgradeApk(_model, _package, true, false, done)));
+            Assert.Empty(_device.RequestsTo(Command));
         }
 
         [Fact]

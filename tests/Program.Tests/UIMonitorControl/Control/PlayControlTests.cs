@@ -1,6 +1,8 @@
+using Brireria.Bll.Device;
 using Brireria.Bll.Device.Control;
 using Brireria.Bll.Model.Device;
 using brireria.Core.Device;
+using brireria.Core.Device.Control.Auth;
 using brireria.Core.Device.Control.PlayControl.Model;
 using brireria.Core.Device.Model.Device;
 using brireria.Core.Device.Model.Protocol;
@@ -144,7 +146,7 @@ namespace Program.Tests.UIMonitorControl.Control
         /// <summary>
         /// The restart tab's button (RestartViewVM.RestartAction, assigned by the settings page to the settings
         /// view model's Restart): the selected device, handed to the settings' shared device services, is asked
-        /// to reboot and is then marked as restarting.
+        /// to reboot and is then marked as restarting, until it is back.
         /// </summary>
         [Fact]
         public async Task TheRestartTabRebootsTheSelectedDevice()
@@ -160,6 +162,10 @@ namespace Program.Tests.UIMonitorControl.Control
                 await Task.Delay(100);
             }
             Assert.Equal((1, DeviceAction.Reboot), (_device.Reboots, DeviceManager.Instance.GetDeviceAction("SN-PLAY")));
+
+            // logged in again by hand (not automatically): the device is back
+            Assert.IsType<ConnectSuccess>(DeviceListService.Instance.Connect(false, _device.Password, model));
+            Assert.Equal(DeviceAction.None, DeviceManager.Instance.GetDeviceAction("SN-PLAY"));
         }
 
         [Fact]

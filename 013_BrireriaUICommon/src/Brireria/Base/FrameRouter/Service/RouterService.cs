@@ -46,9 +46,9 @@ public class RouterService
 
     /// <summary>
     /// 导航到 name，返回显示的页面；路由未注册或当前页面拒绝离开时返回 null。
-    /// 单例页面已在返回历史中时，回退到它（其上的页面移出历史）。
+    /// 单例页面已在返回历史中时，回退到它（其上的页面移出历史）。显示页面后以该页面调用 callback。
     /// </summary>
-    public Task<object> NavigateTo(string name, Dictionary<string, object> parameter = null)
+    public Task<object> NavigateTo(string name, Dictionary<string, object> parameter = null, Action<object> callback = null)
     {
         if (name == null || !_routes.TryGetValue(name, out var route))
         {
@@ -64,6 +64,7 @@ public class RouterService
         if (route.StartType == RouterPageStartType.Singleton && CurrentRoute == name)
         {
             GetLifecycle(CurrentPage)?.OnNavigatedTo(parameter);
+            callback?.Invoke(CurrentPage);
             return Task.FromResult(CurrentPage);
         }
 
@@ -91,6 +92,7 @@ public class RouterService
         var lifecycle = GetLifecycle(page);
         lifecycle?.OnNavigatedTo(parameter);
         lifecycle?.OnPageShow();
+        callback?.Invoke(page);
         return Task.FromResult(page);
     }
 
