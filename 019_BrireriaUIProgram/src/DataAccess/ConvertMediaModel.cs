@@ -105,10 +105,13 @@ public static class ConvertMediaModel
     {
         return fileExtendType switch
         {
-            MediaStoreType.PICTURE => MediaTypeEnum.PICTURE,
-            MediaStoreType.VIDEO => MediaTypeEnum.VIDEO,
-            MediaStoreType.PDF or MediaStoreType.WORD => MediaTypeEnum.OfficeControl,
-            _ => MediaTypeEnum.None
+            MediaStoreType.Image => MediaTypeEnum.Image,
+            MediaStoreType.Video => MediaTypeEnum.Video,
+            MediaStoreType.Audio => MediaTypeEnum.Audio,
+            MediaStoreType.Swf or MediaStoreType.Pdf or MediaStoreType.Html or MediaStoreType.Word => MediaTypeEnum.Text,
+            MediaStoreType.Webpage => MediaTypeEnum.URL,
+            MediaStoreType.AIWeather => MediaTypeEnum.AIWeather,
+            _ => MediaTypeEnum.Unknown
         };
     }
 }

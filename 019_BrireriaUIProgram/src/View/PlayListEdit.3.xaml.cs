@@ -49,6 +49,12 @@ namespace Brireria.UI.Program.View
                 return;
             }
 
+            // The bottom tabs' drag handler makes dragged items for this program's type (JT text
+            // carries its audio attributes); its size comes from the tab lists.
+            if (TryFindResource("WidgetDragHandler") is TabItemDragHandler widgetDragHandler)
+            {
+                widgetDragHandler.ProgramType = pLEditVM.ProgramType;
+            }
             // The DPI scale is re-read on every call, because the window may have moved to another
             // monitor.
             dpiScale = GetDpiScale();

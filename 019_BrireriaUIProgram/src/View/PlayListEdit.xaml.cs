@@ -19,6 +19,7 @@ using Brireria.UI.Program.Controls;
 using Brireria.UI.Program.Helper;
 using Brireria.UI.Program.Models;
 using Brireria.UI.Program.View.BottomTab;
+using Brireria.UI.Program.ViewModel.BottomTab;
 using Brireria.UI.Program.ViewModel;
 using Brireria.UI.Program.ViewModel.AiBeautify.Editor;
 using System;
@@ -242,6 +243,9 @@ namespace Brireria.UI.Program.View
         {
             NLogHelper.LogInfo(LogModuleType.UI, $"[PerfTiming] PlayListEdit ctor begin tsUtc={DateTime.UtcNow:O} managedThreadId={Environment.CurrentManagedThreadId}");
             InitializeComponent();
+            // The Document tab imports through the media list's import; its list reloads after it.
+            ((MediaListControlViewModel)FindResource("MediaListViewModel")).Imported +=
+                ((OfficeWidgetListControlViewModel)FindResource("OfficeListViewModel")).OnRefreshList;
 
             bool reuseExistingShell;
             if (_sharedEditViewModel == null)

@@ -91,6 +91,9 @@ namespace Brireria.UI.Program.ViewModel.BottomTab
         /// <summary>滚动到顶部（由列表控件提供）</summary>
         public Action OnScrollToTop { get; set; }
 
+        /// <summary>导入对话框的文件已导入（文档页签经同一导入，借此重新加载）</summary>
+        public event Action Imported;
+
         /// <summary>只显示图片</summary>
         public bool IsImageOnly
         {
@@ -328,6 +331,7 @@ namespace Brireria.UI.Program.ViewModel.BottomTab
                 }
             }
 
+            Imported?.Invoke();
             OnScrollToSelectedItem?.Invoke();
         }
 

@@ -1,5 +1,6 @@
 using BLL.Program;
 using Brireria.Bll.Schedule;
+using Brireria.Core.Program;
 using Brireria.Core.Program.Model.Data;
 using Program.Tests.DB;
 using Xunit;
@@ -63,6 +64,22 @@ namespace Program.Tests.Bll.Program
             Assert.True(Playlists.DeletePlayList("p-1"));
             Assert.Null(Playlists.GetPlayListDataByUuid("p-1"));
             Assert.Equal(new[] { "Show copy" }, Playlists.GetPlayListDatas().Select(p => p.Name));
+        }
+
+        [Fact]
+        public void PagePlayRuleDurationAndRepeatCountAreSavedWithTheProgram()
+        {
+            Assert.True(Playlists.AddPlayList(Show("p-1")));
+            var program = Playlists.GetPlayListDataByUuid("p-1");
+            var page = program.SceneItems[0];
+
+            // the editor's page fields, then its rule handler: the page recalculated, the program saved
+            (page.Rules, page.Duration, page.RepeatCount) = ("DURATION", 30000, 3);
+            Utils.RecalculatePageDurationCalcOnly(page, false);
+            Assert.True(Playlists.UpdatePlayList(program));
+
+            var saved = Playlists.GetPlayListDataByUuid("p-1").SceneItems[0];
+            Assert.Equal(("DURATION", 30000L, 3, page.CalculatedDuration), (saved.Rules, saved.Duration, saved.RepeatCount, saved.CalculatedDuration));
         }
 
         [Fact]

@@ -1,9 +1,13 @@
 using Brireria.Base.Utils.Helper;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models.Enums;
+using Brireria.Core.Program.Models.JsonModel.ColorfulText;
 using Brireria.Core.Program.Models.JsonModel.Office;
+using Brireria.Core.Program.Models.JsonModel.WeatherMedia.RealTimeMedia;
 using Brireria.UI.Program.qt;
+using Brireria.UI.Program.ViewModel.RightProperty.EnvironmentalMonitoring;
 using Brireria.UI.Program.ViewModel.RightProperty.Office;
+using Brireria.UI.Program.ViewModel.RightProperty.Text;
 using Xunit;
 
 namespace Program.Tests.UIProgram.Editor
@@ -61,6 +65,27 @@ namespace Program.Tests.UIProgram.Editor
 
             vm.IsCheckedPlayTypeScroll = false;
             Assert.Equal((SwitchingType.PAGE_SWITCH, 4000L), (((OfficeData)widget.Metadata).Type, widget.Duration));
+        }
+
+        [Fact]
+        public void ColourTextAndRealTimePanels_WriteTheirEditsIntoTheWidgetAndSave()
+        {
+            var saves = 0;
+            var colourText = new ColorTextPropertyControlViewModel();
+            colourText.ResisterSaveCallBack(() => saves++);
+            var colourInfo = new ColorfulTextMediaInfo { ContentInfo = new ColorfulTextContent() };
+            colourText.SelectWidget = new WidgetData { Type = MediaTypeEnum.COLORFUL_TEXT.ToString(), Metadata = colourInfo };
+            colourText.FontSize = 48;
+            colourText.IsAutoFontSize = true;
+            Assert.Equal((48, true, 2), (colourInfo.ContentInfo.TextProperty.Font.Size, colourInfo.IsAutoFontSize, saves));
+
+            var realTime = new RealTimePropertyControlViewModel();
+            realTime.ResisterSaveCallBack(() => saves++);
+            var realTimeInfo = new RealTimeMediaInfo();
+            realTime.SelectWidget = new WidgetData { Type = MediaTypeEnum.RT_MEDIA.ToString(), Metadata = realTimeInfo };
+            realTime.FontSize = 24;
+            realTime.TextColor = "#FF0000";
+            Assert.Equal((24, "#FF0000", 4), (realTimeInfo.TextInfo.Font.Size, realTimeInfo.TextInfo.TextColor, saves));
         }
 
         [Fact]

@@ -37,6 +37,8 @@ namespace Program.Tests.UIProgram.ProgramList
             Assert.Equal((MediaStoreType.PICTURE, MediaTypeEnum.PICTURE, true), (picture.FileExtendType, picture.MediaType, picture.CanAddToScreen));
             // a video waits for its processing before it can go to a screen
             Assert.Equal((MediaStoreType.VIDEO, MediaTypeEnum.VIDEO, false), (video.FileExtendType, video.MediaType, video.CanAddToScreen));
+            // a document is library text
+            Assert.Equal(MediaTypeEnum.Text, WidgetMediaStore.CreateByFile(NewFile("c.pdf", 5)).MediaType);
 
             var store = MediaStoreDB.Instance;
             Assert.True(store.AddMediaStore(picture));
@@ -69,8 +71,8 @@ namespace Program.Tests.UIProgram.ProgramList
             row.MediaType = "Sticker";
             Assert.Null(ConvertMediaModel.ToMediaStoreModel(row));
 
-            Assert.Equal(new[] { MediaTypeEnum.PICTURE, MediaTypeEnum.VIDEO, MediaTypeEnum.OfficeControl, MediaTypeEnum.OfficeControl, MediaTypeEnum.None },
-                new[] { MediaStoreType.PICTURE, MediaStoreType.VIDEO, MediaStoreType.WORD, MediaStoreType.PDF, MediaStoreType.GIF }.Select(ConvertMediaModel.ConvertMediaType));
+            Assert.Equal(new[] { MediaTypeEnum.Image, MediaTypeEnum.Video, MediaTypeEnum.Audio, MediaTypeEnum.Text, MediaTypeEnum.Text, MediaTypeEnum.URL, MediaTypeEnum.AIWeather, MediaTypeEnum.Unknown },
+                new[] { MediaStoreType.PICTURE, MediaStoreType.VIDEO, MediaStoreType.Audio, MediaStoreType.WORD, MediaStoreType.PDF, MediaStoreType.Webpage, MediaStoreType.AIWeather, MediaStoreType.GIF }.Select(ConvertMediaModel.ConvertMediaType));
         }
 
         [Fact]

@@ -51,5 +51,17 @@ public enum MediaStoreType
 
     /// <summary>音频</summary>
     Audio = 10,
-    AUDIO_TYPE = Audio
+    AUDIO_TYPE = Audio,
+
+    /// <summary>Flash 动画</summary>
+    Swf = 11,
+
+    /// <summary>网页文件</summary>
+    Html = 12,
+
+    /// <summary>网址</summary>
+    Webpage = 13,
+
+    /// <summary>AI 天气</summary>
+    AIWeather = 14
 }

@@ -2,7 +2,7 @@ namespace Brireria.Core.Program.Models.Enums
 {
     /// <summary>
     /// Byte-backed, so every value must fit 0–255, and None uses 255. Gaps such as 13–19, 22–24 and
-    /// 35–99 are unassigned. A new member needs an unused explicit number.
+    /// 36–99 are unassigned. A new member needs an unused explicit number.
     /// Other names for a type share its value. ToString() (the stored widget type) sorts the names by
     /// value (an unstable sort, as the declarations are not in value order) and then finds a value by
     /// binary search over more than 32 names, so each run of names is placed to put the type's own
@@ -17,17 +17,18 @@ namespace Brireria.Core.Program.Models.Enums
         Video = VIDEO,
         VIDEO = 1,         //视频
         VIDEOM = VIDEO,
-        GIF = 2,           //gif动画文件
         GIFANDPIC = GIF,
+        GIF = 2,           //gif动画文件
         H5 = HTML,
         Html = HTML,
+        URL = HTML,
         HTML = 3,          //网页
         RICH_TEXT = 4,     //富文本
-        ARCH_TEXT = 5,     //艺术字
+        TEXT = ARCH_TEXT,
         Image_Text = ARCH_TEXT,
         MultilineText = ARCH_TEXT,
         Rich = ARCH_TEXT,
-        TEXT = ARCH_TEXT,
+        ARCH_TEXT = 5,     //艺术字
         Text = ARCH_TEXT,
         TextProperty = ARCH_TEXT,
         RICHTEXT = ARCH_TEXT,
@@ -53,12 +54,13 @@ namespace Brireria.Core.Program.Models.Enums
         RealTime = RT_MEDIA,
         WIDGET_REALTIME = RT_MEDIA,
         TrueRich = COLORFUL_TEXT,
-        COLORFUL_TEXT = 21,//文本元素
         WIDGET_COLOR_TEXT = COLORFUL_TEXT,
+        COLORFUL_TEXT = 21,//文本元素
         MultilineColorfulText = COLORFUL_TEXT,
-        TimerMedia = COUNT_TIMER,
         COUNT_TIMER = 25,  //计时器
+        TimerMedia = COUNT_TIMER,
         TIMERMEDIA = COUNT_TIMER,
+        Audio = AUDIO,
         AUDIO = 26, //音频
         SOURCE = STREAM_MEDIA,
         STREAM_MEDIA = 27,  //流媒体
@@ -74,6 +76,7 @@ namespace Brireria.Core.Program.Models.Enums
         JT437 = 32,  //JT437 协议组件
         ModelJT437 = 33,  //JT437 协议模板组件
         SPLIT_SYNC_PICTURE = 34,  //分屏同步图片
+        AIWeather = 35,  //AI 天气
 
         // 旧版数据库中组件的类型名（旧库 widget.Type 存这些中文名；Office、RSS 即上方同名成员）
         图片 = 120,
@@ -92,8 +95,8 @@ namespace Brireria.Core.Program.Models.Enums
         倒计时 = 133,
 
         All = 100,
-        WidgetContainer = 101,
         DEFAULT = WidgetContainer,
+        WidgetContainer = 101,
         WidgetContainerFold = 102,
         CrossLineWidgetContainer = 103,
         Excel = OfficeControl,
@@ -108,11 +111,12 @@ namespace Brireria.Core.Program.Models.Enums
         SingleLineColorfulText = 206,
         TimerCountDown = 207,
         TimerCountUp = 208,
-        DataBase = DATABASE,
-        BIG_DATA = DATABASE,
         DATABASE = 209,
+        BIG_DATA = DATABASE,
+        DataBase = DATABASE,
         FONT = 253,
         Page = 254,
         None = 0xFF,
+        Unknown = None,
     }
 }

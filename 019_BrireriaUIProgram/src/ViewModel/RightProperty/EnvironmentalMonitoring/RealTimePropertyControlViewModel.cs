@@ -1,5 +1,6 @@
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models.JsonModel.WeatherMedia.RealTimeMedia;
+using Brireria.UI.Program.qt;
 
 namespace Brireria.UI.Program.ViewModel.RightProperty.EnvironmentalMonitoring
 {
@@ -19,9 +20,54 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.EnvironmentalMonitoring
             set => SetProperty(ref _mediaInfo, value);
         }
 
+        /// <summary>
+        /// 文字字号；改动同步预览并保存
+        /// </summary>
+        public int FontSize
+        {
+            get => MediaInfo?.TextInfo?.Font?.Size ?? 0;
+            set
+            {
+                if (MediaInfo?.TextInfo?.Font == null)
+                {
+                    return;
+                }
+                MediaInfo.TextInfo.Font.Size = value;
+                PreviewAndSave();
+            }
+        }
+
+        /// <summary>
+        /// 文字颜色；改动同步预览并保存
+        /// </summary>
+        public string TextColor
+        {
+            get => MediaInfo?.TextInfo?.TextColor;
+            set
+            {
+                if (MediaInfo?.TextInfo == null)
+                {
+                    return;
+                }
+                MediaInfo.TextInfo.TextColor = value;
+                PreviewAndSave();
+            }
+        }
+
         protected override void OnSetWidgetData(WidgetData value)
         {
             MediaInfo = value?.GetMetadata<RealTimeMediaInfo>();
+            RaisePropertyChanged(nameof(FontSize));
+            RaisePropertyChanged(nameof(TextColor));
+        }
+
+        /// <summary>
+        /// 以改后的组件数据重建预览，再保存节目
+        /// </summary>
+        private void PreviewAndSave()
+        {
+            PreviewManager.Instance.GetWidgetPreview(SelectWidget?.Uuid.ToString())?.InitWidget();
+            SaveWidgetData();
         }
     }
 }

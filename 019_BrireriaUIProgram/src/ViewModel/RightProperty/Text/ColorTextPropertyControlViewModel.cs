@@ -16,10 +16,48 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Text
         /// </summary>
         public ColorfulTextMediaInfo MediaInfo { get; private set; }
 
+        /// <summary>
+        /// 自动字号（随窗口高度）；改动即保存
+        /// </summary>
+        public bool IsAutoFontSize
+        {
+            get => MediaInfo?.IsAutoFontSize == true;
+            set
+            {
+                if (MediaInfo == null)
+                {
+                    return;
+                }
+                MediaInfo.IsAutoFontSize = value;
+                SaveWidgetData();
+            }
+        }
+
+        /// <summary>
+        /// 字号；改动同步预览并保存
+        /// </summary>
+        public int FontSize
+        {
+            get => MediaInfo?.ContentInfo?.TextProperty?.Font?.Size ?? 0;
+            set
+            {
+                var font = MediaInfo?.ContentInfo?.TextProperty?.Font;
+                if (font == null)
+                {
+                    return;
+                }
+                font.Size = value;
+                (PreviewManager.Instance.GetWidgetPreview(SelectWidget?.Uuid.ToString()) as ColorTextWidgetPreview)?.SetFontSize(value);
+                SaveWidgetData();
+            }
+        }
+
         protected override void OnSetWidgetData(WidgetData value)
         {
             MediaInfo = value?.GetMetadata<ColorfulTextMediaInfo>();
             RaisePropertyChanged(nameof(MediaInfo));
+            RaisePropertyChanged(nameof(IsAutoFontSize));
+            RaisePropertyChanged(nameof(FontSize));
         }
 
         /// <summary>
@@ -34,6 +72,7 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Text
             }
             font.Size = WidgetDataManager.GetAutoFontSize(height);
             (PreviewManager.Instance.GetWidgetPreview(SelectWidget?.Uuid.ToString()) as ColorTextWidgetPreview)?.SetFontSize(font.Size);
+            RaisePropertyChanged(nameof(FontSize));
             SaveWidgetData();
         }
     }
