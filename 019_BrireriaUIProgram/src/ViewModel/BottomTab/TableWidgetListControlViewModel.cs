@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using Microsoft.Practices.Composite.Presentation.Commands;
@@ -13,7 +12,6 @@ using Brireria.Base.Utils.Models.Enum;
 using Brireria.UI.Common.Enum;
 using Brireria.UI.Common.View;
 using Brireria.UI.Common.ViewModel;
-using Brireria.UI.Device.ViewModel;
 using Brireria.UI.Program.DataAccess;
 using Brireria.UI.Program.Models;
 
@@ -98,47 +96,12 @@ namespace Brireria.UI.Program.ViewModel.BottomTab
         });
 
         /// <summary>删除：确认后从媒体库删除</summary>
-        public ICommand DeleteMediaCommand => _deleteMediaCommand ??= new DelegateCommand<object>(item =>
-        {
-            if (item is not DragWidgetItem<WidgetMediaStore> tableItem)
-            {
-                return;
-            }
-
-            var dialog = new DialogWindow(true);
-            if (dialog.DataContext is not DialogBoxViewModel vm)
-            {
-                return;
-            }
-
-            vm.SetDialogType(DialogType.YesNoType);
-            vm.Content = string.Format(ResourceDictionaryManager.GetResource("Program_DeleteTip1"), tableItem.ItemData.FileName);
-            vm.ConfirmCallback = () =>
-            {
-                if (!MediaStoreDB.Instance.DeleteMediaStore(tableItem.ItemData))
-                {
-                    NLogHelper.LogError($"表格删除失败 uuid={tableItem.ItemData.GuidStr}");
-                    return;
-                }
-
-                TableItems.Remove(tableItem);
-                ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("Common_DeleteSuccess"), ResultType.Success);
-            };
-            dialog.ShowDialog();
-        });
+        public ICommand DeleteMediaCommand => _deleteMediaCommand ??= new DelegateCommand<object>(item => ConfirmDeleteStore(item, TableItems));
 
         /// <summary>从媒体库表重新加载表格</summary>
         public override void OnRefreshList()
         {
-            var stores = MediaStoreDB.Instance.QueryMediaStoreListsByType(TableTypes);
-            if (stores == null)
-            {
-                NLogHelper.LogError("表格列表加载失败");
-                return;
-            }
-
-            TableItems = new ObservableCollection<DragWidgetItem<WidgetMediaStore>>(
-                stores.Where(x => x != null).Select(x => new DragWidgetItem<WidgetMediaStore>(WidgetTabType.Media, x)));
+            TableItems = LoadStores(TableTypes) ?? TableItems;
         }
     }
 }
