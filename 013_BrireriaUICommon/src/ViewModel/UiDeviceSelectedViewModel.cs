@@ -1,5 +1,6 @@
 using System.Windows.Threading;
 using Base.MessageCenter;
+using Brireria.Base.Utils.Helper;
 using Brireria.Base.Uitls.Models;
 using Brireria.Bll.Model.Device;
 using brireria.Core.Device.Model.Device;
@@ -193,6 +194,16 @@ public abstract class UiDeviceSelectedViewModel : LifecycleViewModelBase
             CommonAppConfig.AppThemeTypeChanged += handler;
         }
     }
+
+    /// <summary>
+    /// 多语言/资源字典获取，交给 ResourceDictionaryManager
+    /// </summary>
+    protected static string GetResource(string key, string defaultValue = null) => ResourceDictionaryManager.GetResource(key, defaultValue);
+
+    /// <summary>
+    /// 资源字典对象获取，交给 ResourceDictionaryManager
+    /// </summary>
+    protected static T GetResourceObj<T>(string key, T defaultValue = default) => ResourceDictionaryManager.GetResourceObj(key, defaultValue);
 
     private void OnSelectDeviceTreeItemMessage(object sender, MessageEventArgs e)
     {

@@ -28,24 +28,13 @@ namespace Program.Tests.Device
             _db.Dispose();
         }
 
-        /// <summary>The device as the list holds it: known to DeviceManager, pointing at the stand-in.</summary>
-        private DeviceModel ListedDevice(string sn, DeviceStatus status)
-        {
-            DeviceManager.Instance.TryMarkDeviceIpNotSet(sn, 7, "Screen");
-            DeviceManager.Instance.UpdateDeviceStatusInfo(sn, new DeviceUpdateModel(status));
-            DeviceManager.Instance.QueryDeviceModelsBySn(sn, out var device);
-            device.IpAddress = "127.0.0.1";
-            device.TerminalEntrancePortHttps = _device.HttpPort;
-            return device;
-        }
-
         private void DeviceAnswersVersionFor(string region) =>
             _device.Store(Version, "{\"systemVersion\":\"V1.2\",\"terminalMainVersion\":\"3.4\",\"supportRegion\":[{\"region\":\"" + region + "\"}]}");
 
         [Fact]
         public async Task LoggingInStoresTheTokenAndReturnsVersionAndCapabilities()
         {
-            var device = ListedDevice("SN-LOGIN", DeviceStatus.OnlineNotLogged);
+            var device = _device.Listed("SN-LOGIN", DeviceStatus.OnlineNotLogged);
             (_device.Password, _device.Token) = ("pw-1", "tok-1");
             DeviceAnswersVersionFor("GLOBAL");
 
@@ -69,7 +58,7 @@ namespace Program.Tests.Device
         [InlineData(500, "{}", typeof(OtherFail))]
         public async Task ARefusedLoginIsReportedByItsCause(int status, string answer, Type expected)
         {
-            var device = ListedDevice("SN-REFUSED", DeviceStatus.OnlineNotLogged);
+            var device = _device.Listed("SN-REFUSED", DeviceStatus.OnlineNotLogged);
             if (answer != null)
             {
                 _device.Map("POST", Login, _ => DeviceResponse.Raw(status, answer));
@@ -90,7 +79,7 @@ namespace Program.Tests.Device
         [Fact]
         public async Task VersionRegionAndCapabilityChecksDecideTheResult()
         {
-            var device = ListedDevice("SN-CHECKS", DeviceStatus.OnlineNotLogged);
+            var device = _device.Listed("SN-CHECKS", DeviceStatus.OnlineNotLogged);
             _device.Password = "pw";
             var auth = new DeviceControlRepositories(device).AuthRepository;
 
@@ -116,7 +105,7 @@ namespace Program.Tests.Device
         [Fact]
         public async Task CapabilitySectionsTheDeviceLeavesOutReadAsUnsupported()
         {
-            var device = ListedDevice("SN-CAPS", DeviceStatus.Online);
+            var device = _device.Listed("SN-CAPS", DeviceStatus.Online);
             _device.Store(SfConfig, "{\"configInfo\":{\"isSupportWebsocket\":true}}");
 
             var result = await new DeviceControlRepositories(device).AuthRepository.ConnectAsync(false, _device.Password);
@@ -157,7 +146,7 @@ namespace Program.Tests.Device
             });
             try
             {
-                var online = ListedDevice("SN-RETRY", DeviceStatus.OnlineNotLogged);
+                var online = _device.Listed("SN-RETRY", DeviceStatus.OnlineNotLogged);
                 online.TerminalEntrancePortHttps = ((IPEndPoint)dropper.LocalEndpoint).Port;
                 var result = await new DeviceControlRepositories(online).AuthRepository.ConnectAsync(true, "pw", isRetry: true);
                 Assert.Equal((int)ErrorCode.SDK_LOGIN_FAIL_NETWORK_ERROR, Assert.IsType<OtherFail>(result).ErrorCode);
@@ -170,7 +159,7 @@ namespace Program.Tests.Device
                 await new DeviceControlRepositories(online).AuthRepository.ConnectAsync(true, "pw");
                 Assert.Equal(9, attempts);
 
-                var offline = ListedDevice("SN-OFFLINE", DeviceStatus.Offline);
+                var offline = _device.Listed("SN-OFFLINE", DeviceStatus.Offline);
                 offline.TerminalEntrancePortHttps = online.TerminalEntrancePortHttps;
                 await new DeviceControlRepositories(offline).AuthRepository.ConnectAsync(true, "pw", isRetry: true);
                 Assert.Equal(10, attempts);

@@ -25,16 +25,26 @@ namespace Program.Tests.Device
         };
 
         /// <summary>
-        /// The device as the program holds it once the search has listed it (online, not logged in) and it is
-        /// logged in through DeviceListService, the service the login page calls (with or without auto-login
-        /// from then on). Needs a DeviceDb.
+        /// The device as the list holds it once the search has listed it (under the given name, or its SN) and
+        /// stored it: known to DeviceManager at the given status, pointing at the stand-in. Needs a DeviceDb.
         /// </summary>
-        public static DeviceModel LoggedIn(this DeviceStandin device, string sn, bool autoLogin = false)
+        public static DeviceModel Listed(this DeviceStandin device, string sn, DeviceStatus status, string name = null)
         {
-            DeviceManager.Instance.TryMarkDeviceIpNotSet(sn, 0, sn);
-            DeviceManager.Instance.UpdateDeviceStatusInfo(sn, new DeviceUpdateModel(DeviceStatus.OnlineNotLogged));
+            DeviceManager.Instance.TryMarkDeviceIpNotSet(sn, 1, name ?? sn);
+            DeviceManager.Instance.UpdateDeviceStatusInfo(sn, new DeviceUpdateModel(status));
             DeviceManager.Instance.QueryDeviceModelsBySn(sn, out var model);
             (model.IpAddress, model.TerminalEntrancePortHttps, model.TerminalEntrancePortWebSocket) = (DeviceStandin.IpAddress, device.HttpPort, device.WebSocketPort);
+            DeviceManager.Instance.SaveDeviceModelBySn(sn);
+            return model;
+        }
+
+        /// <summary>
+        /// The listed device (online, not logged in) logged in through DeviceListService, the service the login
+        /// page calls (with or without auto-login from then on). Needs a DeviceDb.
+        /// </summary>
+        public static DeviceModel LoggedIn(this DeviceStandin device, string sn, bool autoLogin = false, string name = null)
+        {
+            var model = device.Listed(sn, DeviceStatus.OnlineNotLogged, name);
             Assert.IsType<ConnectSuccess>(DeviceListService.Instance.Connect(autoLogin, device.Password, model));
             return model;
         }
@@ -63,6 +73,17 @@ namespace Program.Tests.Device
             {
                 DeviceListService.StopSearchDevices();
                 DeviceListService.SearchEndPoint = previous;
+            }
+        }
+
+        /// <summary>Waits (up to 10 s) until the condition holds.</summary>
+        public static async Task WaitUntil(Func<bool> condition)
+        {
+            var until = DateTime.UtcNow.AddSeconds(10);
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < until, "timed out");
+                await Task.Delay(20);
             }
         }
 

@@ -34,17 +34,6 @@ namespace Program.Tests.UIDevice
             _db.Dispose();
         }
 
-        private DeviceModel Listed(string sn, DeviceStatus status)
-        {
-            DeviceManager.Instance.TryMarkDeviceIpNotSet(sn, 1, sn);
-            DeviceManager.Instance.UpdateDeviceStatusInfo(sn, new DeviceUpdateModel(status));
-            DeviceManager.Instance.QueryDeviceModelsBySn(sn, out var device);
-            device.IpAddress = DeviceStandin.IpAddress;
-            device.TerminalEntrancePortHttps = _device.HttpPort;
-            DeviceManager.Instance.SaveDeviceModelBySn(sn);
-            return device;
-        }
-
         [Fact]
         public async Task ADeviceAddedByItsIpIsFoundWhereTheBroadcastDoesNotReach()
         {
@@ -67,7 +56,7 @@ namespace Program.Tests.UIDevice
         public async Task ThePasswordIsChangedOnEachLoggedInDeviceAndKept()
         {
             var logged = _device.LoggedIn("SN-JOB");
-            var notLogged = Listed("SN-ONLINE", DeviceStatus.OnlineNotLogged);
+            var notLogged = _device.Listed("SN-ONLINE", DeviceStatus.OnlineNotLogged);
             var viewModel = new ChangePasswordViewModel(new List<DeviceModel> { logged, notLogged }) { NewPassword = "n3w-pass" };
 
             var results = await viewModel.ChangeAsync();
@@ -100,7 +89,7 @@ namespace Program.Tests.UIDevice
         [Fact]
         public void TheStaticIpNoticeHidesUntilAnotherSingleSelection()
         {
-            var device = new TreeDeviceItemModel(Listed("SN-STATIC", DeviceStatus.IPNotSet), 1);
+            var device = new TreeDeviceItemModel(_device.Listed("SN-STATIC", DeviceStatus.IPNotSet), 1);
             var notice = new Notice();
             notice.OnLoaded();
             notice.Select(device);

@@ -46,16 +46,6 @@ namespace Program.Tests.UIToolsmenu
             Directory.Delete(_folder, true);
         }
 
-        /// <summary>The device in the device list, pointing at the stand-in.</summary>
-        private DeviceModel ListedDevice(string sn)
-        {
-            var device = _device.Model(sn);
-            DeviceManager.Instance.TryMarkDeviceIpNotSet(sn, 1, "Screen");
-            DeviceManager.Instance.QueryDeviceModelsBySn(sn, out var listed);
-            (listed.IpAddress, listed.TerminalEntrancePortHttps, listed.Token, listed.AliasName) = (device.IpAddress, device.TerminalEntrancePortHttps, device.Token, "Screen");
-            return listed;
-        }
-
         private static async Task<List<(CustomTaskStatus Status, int Progress, string Reason)>> Run(CustomTask task, Action<TaskMetadata> whileRunning = null)
         {
             Assert.True(new TaskCenterDB().AddTask(task));
@@ -84,7 +74,7 @@ namespace Program.Tests.UIToolsmenu
         [Fact]
         public async Task ASystemLogTaskBuiltByTheDebugToolsIsDownloadedFromTheDevice()
         {
-            var task = DebugToolsViewModel.BuildLogDownloadTask(ListedDevice("SN-LOG"), _folder, DownLoadLogTask.DownloadType.SystemLog, "System log");
+            var task = DebugToolsViewModel.BuildLogDownloadTask(_device.LoggedIn("SN-LOG", name: "Screen"), _folder, DownLoadLogTask.DownloadType.SystemLog, "System log");
 
             var updates = await Run(task);
 
@@ -142,7 +132,7 @@ namespace Program.Tests.UIToolsmenu
         [Fact]
         public async Task EndingA4GRecordingStopsItOnTheDeviceThenDownloadsTheLog()
         {
-            ListedDevice("SN-4G");
+            _device.LoggedIn("SN-4G");
             var task = FourGTask(new DownLoadLogTask.DownloadModel
             {
                 DownloadType = DownLoadLogTask.DownloadType.FourGLog, FileFolder = _folder, Duration = 5,
@@ -170,7 +160,7 @@ namespace Program.Tests.UIToolsmenu
             Assert.Equal(CustomTaskStatus.Failed, (await Run(unknown)).Last().Status);
 
             // the device refuses to end the 4G recording
-            ListedDevice("SN-4G");
+            _device.LoggedIn("SN-4G");
             _device.Map("PUT", DeviceStandin.FourGLogPath, _ => DeviceResponse.Json(500, new { message = "busy" }));
             var refused = await Run(FourGTask(new DownLoadLogTask.DownloadModel { DownloadType = DownLoadLogTask.DownloadType.FourGLog, FileFolder = _folder }));
             Assert.Equal(CustomTaskStatus.Failed, refused.Last().Status);

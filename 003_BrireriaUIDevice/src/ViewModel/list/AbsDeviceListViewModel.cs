@@ -912,24 +912,24 @@ namespace Brireria.UI.Device.ViewModel.List
             // The menu is rebuilt on every call. The literal strings are used when GetResource
             // returns null.
             ContextMenu helpItems = new ContextMenu { Style = ResourceDictionaryManager.GetResourceObj<Style>("DefaultContextMenu") };
-            helpItems.BorderBrush = ResourceDictionaryManager.GetResourceObj<Brush>("DefaultBorderBrush");
+            helpItems.BorderBrush = GetResourceObj<Brush>("DefaultBorderBrush");
             // 修改密码
-            TopMenuItem changePwdMenu = CreateTopMenuItem(ResourceDictionaryManager.GetResource("Text_Device_ChangePassword") ?? "修改密码", BatchChangePasswordCommand, null, "RightItemChangePwdDrawingImage", "TextColor1");
+            TopMenuItem changePwdMenu = CreateTopMenuItem(GetResource("Text_Device_ChangePassword") ?? "修改密码", BatchChangePasswordCommand, null, "RightItemChangePwdDrawingImage", "TextColor1");
             helpItems.Items.Add(changePwdMenu);
 
             // 退出登录
-            TopMenuItem logoutMenu = CreateTopMenuItem(ResourceDictionaryManager.GetResource("Device_RightItemLoginOut") ?? "退出登录", BatchLogoutCommand, null, "RightItemLoginOutDrawingImage", "TextColor1");
+            TopMenuItem logoutMenu = CreateTopMenuItem(GetResource("Device_RightItemLoginOut") ?? "退出登录", BatchLogoutCommand, null, "RightItemLoginOutDrawingImage", "TextColor1");
             helpItems.Items.Add(logoutMenu);
             Separator separator = new Separator
             {
                 Margin = new Thickness(-30, 4, 0, 4),
-                Background = ResourceDictionaryManager.GetResourceObj<Brush>("DefaultBorderBrush")
+                Background = GetResourceObj<Brush>("DefaultBorderBrush")
             };
             helpItems.Items.Add(separator);
 
             {
                 // 删除
-                TopMenuItem deleteMenu = CreateTopMenuItem(ResourceDictionaryManager.GetResource("Device_RightItemDelete") ?? "删除", BatchDeleteOfflineCommand, null, "RightItemDeleteDrawingImage", "TextColor1");
+                TopMenuItem deleteMenu = CreateTopMenuItem(GetResource("Device_RightItemDelete") ?? "删除", BatchDeleteOfflineCommand, null, "RightItemDeleteDrawingImage", "TextColor1");
                 helpItems.Items.Add(deleteMenu);
             }
 
@@ -954,7 +954,7 @@ namespace Brireria.UI.Device.ViewModel.List
             var _loginedDevices = selectedDevices.Where(d => d.DeviceModel?.Status == DeviceStatus.LoginOk).ToList();
             if (_loginedDevices.Count == 0)
             {
-                ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("Device_BatchNotHasLogined"), ResultType.Warning, 3, null);
+                ResultBox.Instance.ShowResult(GetResource("Device_BatchNotHasLogined"), ResultType.Warning, 3, null);
                 return;
             }
 
@@ -1002,7 +1002,7 @@ namespace Brireria.UI.Device.ViewModel.List
             var _loginedDevices = selectedDevices.Where(d => d.DeviceModel?.Status == DeviceStatus.LoginOk).ToList();
             if (_loginedDevices.Count == 0)
             {
-                ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("Device_BatchNotHasLogined"), ResultType.Warning, 3, null);
+                ResultBox.Instance.ShowResult(GetResource("Device_BatchNotHasLogined"), ResultType.Warning, 3, null);
                 return;
             }
             var dialog = new DialogWindow(true);
@@ -1572,7 +1572,7 @@ namespace Brireria.UI.Device.ViewModel.List
         protected override void OnTreeItemSelectChanged(TreeItemModel model)
         {
             // 当选中项发生变化时，更新设备日志的设备模型
-            LogService.Instance.SetDeviceModel((model as TreeDeviceItemModel)?.DeviceModel);
+            LogService.Instance.SetDeviceModel(model);
         }
 
         /// <summary>

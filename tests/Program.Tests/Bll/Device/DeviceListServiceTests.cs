@@ -38,18 +38,6 @@ namespace Program.Tests.Bll.Device
             return done.Task.WaitAsync(TimeSpan.FromSeconds(10)).GetAwaiter().GetResult();
         }
 
-        /// <summary>A device the list knows, at the given status, answering on the stand-in.</summary>
-        private DeviceModel Listed(string sn, DeviceStatus status)
-        {
-            DeviceManager.Instance.TryMarkDeviceIpNotSet(sn, 1, sn);
-            DeviceManager.Instance.UpdateDeviceStatusInfo(sn, new DeviceUpdateModel(status));
-            DeviceManager.Instance.QueryDeviceModelsBySn(sn, out var device);
-            device.IpAddress = DeviceStandin.IpAddress;
-            device.TerminalEntrancePortHttps = _device.HttpPort;
-            DeviceManager.Instance.SaveDeviceModelBySn(sn);
-            return device;
-        }
-
         private static T Stored<T>(DeviceModel device, Func<DeviceModelEntity, T> read) =>
             read(new DataAccessBase<DeviceModelEntity>().SelectByPrimaryKey(device.Sn));
 
@@ -98,7 +86,7 @@ namespace Program.Tests.Bll.Device
             Assert.False(DeviceListService.CheckGroupNameExists(new TreeGroupItemModel(new DeviceGroupModel { Id = "v", Name = "Group1", GroupType = GroupType.Virtual })));
 
             // a stored device of the group is read back under it, offline until found again
-            var device = Listed("SN-GROUPED", DeviceStatus.OnlineNotLogged);
+            var device = _device.Listed("SN-GROUPED", DeviceStatus.OnlineNotLogged);
             device.DeviceGroupId = group.Id;
             DeviceManager.Instance.SaveDeviceModelBySn(device.Sn);
             group.Name = "Hall";
@@ -123,7 +111,7 @@ namespace Program.Tests.Bll.Device
         public async Task LoginRenameResolutionAndLogoutGoThroughTheDevice()
         {
             Init();
-            var device = Listed("SN-LIST", DeviceStatus.OnlineNotLogged);
+            var device = _device.Listed("SN-LIST", DeviceStatus.OnlineNotLogged);
 
             Assert.IsType<PasswordFail>(await _service.ConnectAsync(true, "wrong", device));
             Assert.Equal(DeviceStatus.OnlineNotLogged, device.Status);
@@ -159,7 +147,7 @@ namespace Program.Tests.Bll.Device
         public void BatchOperationsReportEachDevice()
         {
             var online = _device.LoggedIn("SN-ONLINE");
-            var offline = Listed("SN-OFFLINE", DeviceStatus.Offline);
+            var offline = _device.Listed("SN-OFFLINE", DeviceStatus.Offline);
             var root = Init();
             var items = root.Children.OfType<TreeDeviceItemModel>().ToList();
 
@@ -175,15 +163,6 @@ namespace Program.Tests.Bll.Device
             Assert.Null(new DataAccessBase<DeviceModelEntity>().SelectByPrimaryKey("SN-OFFLINE"));
             Assert.Empty(_service.QueryTreeDevice(x => x.SN == "SN-OFFLINE"));
             Assert.Equal(DeviceStatus.NotVisible, offline.Status);
-        }
-
-        private static async Task WaitUntil(Func<bool> condition)
-        {
-            for (var i = 0; i < 100 && !condition(); i++)
-            {
-                await Task.Delay(100);
-            }
-            Assert.True(condition());
         }
     }
 }

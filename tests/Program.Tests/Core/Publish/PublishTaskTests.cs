@@ -57,10 +57,7 @@ namespace Program.Tests.Core.Publish
         /// <summary>The stand-in listed in the device list, logged in, with a 1920×1080 screen.</summary>
         private DeviceModel ListedDevice()
         {
-            var model = _device.Model(_device.Sn);
-            DeviceManager.Instance.TryMarkDeviceIpNotSet(_device.Sn, 1, "Hall");
-            DeviceManager.Instance.QueryDeviceModelsBySn(_device.Sn, out var listed);
-            (listed.IpAddress, listed.TerminalEntrancePortHttps, listed.Token) = (model.IpAddress, model.TerminalEntrancePortHttps, model.Token);
+            var listed = _device.LoggedIn(_device.Sn);
             (listed.ScreenWidth, listed.ScreenHeight, listed.MaxWidth) = (1920, 1080, 4096);
             return listed;
         }

@@ -12,6 +12,7 @@ using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
 using Xunit;
 using static Program.Tests.Core.Convert.ProgramSamples;
+using static Program.Tests.Device.StandinDevice;
 
 namespace Program.Tests.UIProgram.ProgramList
 {
@@ -106,16 +107,6 @@ namespace Program.Tests.UIProgram.ProgramList
                 (saved.Name, saved.ImportBySn, saved.ProgramId, saved.Width, saved.Height, saved.ImportTaskStatus));
             var widget = Assert.Single(Assert.Single(Assert.Single(saved.SceneItems).Page.WidgetContainers).Contents.Widgets);
             Assert.Equal(File.ReadAllBytes(picture), File.ReadAllBytes(widget.OriginalDataSource));
-        }
-
-        private static async Task WaitUntil(Func<bool> condition)
-        {
-            var until = DateTime.UtcNow.AddSeconds(10);
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < until, "timed out");
-                await Task.Delay(20);
-            }
         }
     }
 }

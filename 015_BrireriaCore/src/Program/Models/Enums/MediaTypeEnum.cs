@@ -6,7 +6,8 @@ namespace Brireria.Core.Program.Models.Enums
     /// Other names for a type share its value. ToString() (the stored widget type) sorts the names by
     /// value (an unstable sort, as the declarations are not in value order) and then finds a value by
     /// binary search over more than 32 names, so each run of names is placed to put the type's own
-    /// name where that search lands (checked by a test). 120–133 are the old database's type names.
+    /// name where that search lands: ToString() gives PICTURE, VIDEO, HTML, ARCH_TEXT and so on, never
+    /// an alias such as Image or Text. 120–133 are the old database's type names.
     /// </summary>
     public enum MediaTypeEnum : byte
     {

@@ -1,5 +1,6 @@
 using Brireria.Base.Log;
 using Brireria.Bll.Device.Log.Model;
+using Brireria.Bll.Model.Device;
 using brireria.Core.Device;
 using Brireria.Core.Device.Log;
 using Brireria.Core.Device.Log.Model;
@@ -33,6 +34,14 @@ namespace Brireria.Bll.Device.Log
         public void SetDeviceModel(DeviceModel deviceModel)
         {
             _deviceModel = deviceModel;
+        }
+
+        /// <summary>
+        /// 设备树选中项：设备时作用于它，分组或 null 时不再作用于任何设备
+        /// </summary>
+        public void SetDeviceModel(TreeItemModel treeItemModel)
+        {
+            SetDeviceModel((treeItemModel as TreeDeviceItemModel)?.DeviceModel);
         }
 
         /// <summary>
