@@ -318,6 +318,14 @@ public partial class WidContainerSettingControl : UserControl
         }
 
         /// <summary>
+        /// 页面名称框失去焦点：编辑区视图模型以框中文字重命名选中页面（框的 Tag 为该页面）
+        /// </summary>
+        private void PageName_LostFocus(object sender, RoutedEventArgs e)
+        {
+            _vm?.LostFocusCommand.Execute(sender);
+        }
+
+        /// <summary>
         /// Wired to MouseLeftButtonUp in the XAML. Because it is async void, exceptions are logged
         /// here rather than escaping.
         /// </summary>

@@ -9,6 +9,7 @@ using Brireria.UI.Common.Component.Lifecycle;
 using Brireria.UI.Program.Helper;
 using Brireria.UI.Program.View.BottomTab;
 using Brireria.UI.Program.ViewModel;
+using Brireria.UI.Program.ViewModel.BottomTab;
 using Brireria.UI.Program.qt;
 using System;
 using System.Threading;
@@ -54,6 +55,12 @@ namespace Brireria.UI.Program.View
             if (TryFindResource("WidgetDragHandler") is TabItemDragHandler widgetDragHandler)
             {
                 widgetDragHandler.ProgramType = pLEditVM.ProgramType;
+            }
+            // The text list offers only the text kinds this program takes.
+            if (TryFindResource("TextListViewModel") is TextWidgetListControlViewModel textList)
+            {
+                textList.ProgramType = pLEditVM.ProgramType;
+                textList.IsSuperWideProgram = pLEditVM.IsSuperWideProgram;
             }
             // The DPI scale is re-read on every call, because the window may have moved to another
             // monitor.

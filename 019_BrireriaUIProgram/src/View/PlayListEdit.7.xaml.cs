@@ -282,6 +282,11 @@ namespace Brireria.UI.Program.View
         {
             // Does nothing until both list controls exist.
             if (MediaTabItem is null || TextTabWidgetListItems is null) return;
+            // In beautify mode the text list offers only what the editor's drop takes.
+            if (TextTabWidgetListItems.DataContext is TextWidgetListControlViewModel textList)
+            {
+                textList.IsAiBeautifyMode = isAiMode;
+            }
 
             // The ??= captures the original handlers only once, so a later call made while already
             // in AI mode does not record the AI handler as the native one to restore.

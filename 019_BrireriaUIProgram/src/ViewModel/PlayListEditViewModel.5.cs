@@ -197,6 +197,8 @@ namespace Brireria.UI.Program.ViewModel
                 // match.
                 ExportImageList = null;
                 UpdatePageIndexColorAsync();
+                // The new order is saved with the program at once, as every page edit is.
+                SaveData(false);
             };
 
             // 插件修改了播放列表时同步回当前 ViewModel，避免 SaveData() 保存旧数据

@@ -37,7 +37,7 @@ public class RightPropertyControlManager : NormalSingleton<RightPropertyControlM
 
         var officeType = type == MediaTypeEnum.OfficeControl ? widget.GetMetadata<OfficeData>()?.OfficeType : null;
         var hasJtPanel = type is MediaTypeEnum.PICTURE or MediaTypeEnum.GIF or MediaTypeEnum.VIDEO or MediaTypeEnum.HTML
-            or MediaTypeEnum.ARCH_TEXT or MediaTypeEnum.SIMPLE_WEATHER;
+            or MediaTypeEnum.ARCH_TEXT or MediaTypeEnum.SIMPLE_WEATHER or MediaTypeEnum.RT_MEDIA;
         var key = $"{type}-{officeType}-{isJt && hasJtPanel}";
         if (_controls.TryGetValue(key, out var control))
         {
@@ -54,7 +54,7 @@ public class RightPropertyControlManager : NormalSingleton<RightPropertyControlM
             MediaTypeEnum.COLORFUL_TEXT => (new ColorTextPropertyControlViewModel(), new ColorTextPropertyControl()),
             MediaTypeEnum.SIMPLE_RSS => (new RssPropertyViewModel(), new RssPropertyControl()),
             MediaTypeEnum.SIMPLE_WEATHER => (isJt ? new WeatherJtPropertyControlViewModel() : new WeatherPropertyControlViewModel(), new WeatherPropertyControl()),
-            MediaTypeEnum.RT_MEDIA => (new RealTimePropertyControlViewModel(), new RealTimePropertyControl()),
+            MediaTypeEnum.RT_MEDIA => (isJt ? new RealTimeJtPropertyControlViewModel() : new RealTimePropertyControlViewModel(), new RealTimePropertyControl()),
             MediaTypeEnum.TABLE => (new TablePropertyControlViewModel(), new TablePropertyControl()),
             MediaTypeEnum.DATABASE => (new DataBasePropertyControlViewModel(), new DataBasePropertyControl()),
             MediaTypeEnum.OfficeControl => officeType switch

@@ -83,6 +83,32 @@ namespace Program.Tests.Bll.Program
         }
 
         [Fact]
+        public void APageRenamedAndThePagesReorderedInTheEditorAreSavedWithTheProgram()
+        {
+            var show = Show("p-1");
+            show.SceneItems.Add(Scene("Page2", 5000));
+            Assert.True(Playlists.AddPlayList(show));
+            var program = Playlists.GetPlayListDataByUuid("p-1");
+
+            // the editor's rename: the name is free, it is set on the page, the program saved
+            Assert.False(Playlists.CheckPageNameIsExists("p-1", "Intro"));
+            program.SceneItems[0].Page.Name = "Intro";
+            // the page strip's drop: the second page dragged first, each scene numbered by its place
+            var dragged = program.SceneItems[1];
+            program.SceneItems.Remove(dragged);
+            program.SceneItems.Insert(0, dragged);
+            for (var i = 0; i < program.SceneItems.Count; i++)
+            {
+                program.SceneItems[i].OrderNumber = i;
+            }
+            Assert.True(Playlists.UpdatePlayList(program));
+
+            var saved = Playlists.GetPlayListDataByUuid("p-1").SceneItems;
+            Assert.Equal(new[] { (dragged.Uuid, "Page2", (int?)0), (show.SceneItems[0].Uuid, "Intro", 1) }, saved.Select(s => (s.Uuid, s.Page.Name, s.OrderNumber)));
+            Assert.True(Playlists.CheckPageNameIsExists("p-1", "Intro"));
+        }
+
+        [Fact]
         public void ScheduleIsStoredWithItsItemsCopiedAndDeleted()
         {
             Assert.True(Playlists.AddPlayList(Show("p-1")));

@@ -89,6 +89,19 @@ namespace Program.Tests.UIProgram.Editor
         }
 
         [Fact]
+        public void JtRealTimePanel_GivesTheValueAndUnitTheFontSize()
+        {
+            var jt = new RealTimeJtPropertyControlViewModel();
+            var info = new RealTimeMediaInfo();
+            jt.SelectWidget = new WidgetData { Type = MediaTypeEnum.RT_MEDIA.ToString(), Metadata = info };
+            jt.FontSize = 32;
+
+            jt.JtFontSizeChangeCommand.Execute(null);
+
+            Assert.Equal((32, 32), (info.ValueTextInfo.Font.Size, info.UnitTextInfo.Font.Size));
+        }
+
+        [Fact]
         public void RendererCallbacks_ReadRectDragAndDurationPayloads()
         {
             var rect = XBitConverter.DataContractJsonDeserialize<PreviewWidgetRect>(

@@ -64,7 +64,7 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.EnvironmentalMonitoring
         /// <summary>
         /// 以改后的组件数据重建预览，再保存节目
         /// </summary>
-        private void PreviewAndSave()
+        internal void PreviewAndSave()
         {
             PreviewManager.Instance.GetWidgetPreview(SelectWidget?.Uuid.ToString())?.InitWidget();
             SaveWidgetData();
