@@ -1,5 +1,5 @@
 // Stand-in for the cloud platform (a host that is not rebuilt): the AI beautify routes (submit, styles,
-// progress SSE) and a plain object store for the OSS upload; the task's result comes from the shared
+// progress SSE of a task held) and a plain object store for the OSS upload; the task's result comes from the shared
 // history status route. The "render" lays the submitted polotno elements out as HTML, one element each.
 using System.Net;
 using System.Text.Json;
@@ -39,12 +39,13 @@ public sealed partial class CloudPlatformStandin
             data = BeautifyStyles.Select(s => new { id = s.Id, type = s.Type, icon = s.Icon, names = s.Names }),
         }));
 
-        Map("GET", Service + "aigc/beautify/*", _ => new CloudResponse
+        Map("GET", Service + "aigc/beautify/*", r => StepStream(r, id =>
         {
-            ContentType = "text/event-stream",
-            Body = string.Concat(new[] { "htmlGeneration", "imageFilling", "manifestExtract", "ossUpload" }
-                .Select(step => "event: stage_start\ndata: {\"stepName\":\"" + step + "\"}\n\n")) + "event: done\ndata: {}\n\n",
-        });
+            lock (BeautifyResults)
+            {
+                return (BeautifyResults.ContainsKey(id), BeautifyErrorCode);
+            }
+        }, "htmlGeneration", "imageFilling", "manifestExtract", "ossUpload"));
 
         Map("PUT", "oss/*", r =>
         {

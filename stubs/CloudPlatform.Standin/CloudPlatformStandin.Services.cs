@@ -1,7 +1,8 @@
 // Stand-in for the cloud platform (a host that is not rebuilt): the routes of the program's cloud
 // jobs (OTA node, node list, sign-in, user, token refresh, credits, watermark, AIGC queue, desktop update
-// check and the release it offers, device upgrade package lookup, creator-hub templates and their JSON files, AI resize submit/SSE/status/delete; AI beautify in
-// CloudPlatformStandin.AiBeautify.cs), answering from what was sent and from the state a test set. Sign-in is a plain comparison
+// check and the release it offers, device upgrade package lookup and the packages it offers, creator-hub templates, their JSON files and covers,
+// AI resize submit/SSE/status/delete; AI beautify in CloudPlatformStandin.AiBeautify.cs), answering from what was sent and from the state a
+// test set or its catalogue holds (LoadCatalogue). Sign-in is a plain comparison
 // with the account the test configured; there is no licence, purchase or expiry check.
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -48,18 +49,66 @@ public sealed partial class CloudPlatformStandin
     /// </summary>
     public void OfferRelease(string file, string versionCode)
     {
-        var bytes = File.ReadAllBytes(file);
-        var name = Path.GetFileName(file);
-        Map("GET", "downloads/" + name, _ => new CloudResponse { Bytes = bytes, ContentType = "application/octet-stream" });
+        var (url, bytes) = Serve("downloads/", file);
         Release = new CloudRelease
         {
-            Version = versionCode, VersionCode = versionCode, Url = BaseUrl + "downloads/" + Uri.EscapeDataString(name),
-            Md5 = Convert.ToHexStringLower(MD5.HashData(bytes)), Size = bytes.Length.ToString(), PackageName = name,
+            Version = versionCode, VersionCode = versionCode, Url = url,
+            Md5 = Convert.ToHexStringLower(MD5.HashData(bytes)), Size = bytes.Length.ToString(), PackageName = Path.GetFileName(file),
         };
     }
 
-    /// <summary>Firmware packages the device upgrade lookup offers, by device sn; a device not listed gets none.</summary>
-    public Dictionary<string, CloudDevicePackage> DevicePackages { get; } = new(StringComparer.OrdinalIgnoreCase);
+    /// <summary>
+    /// Offers a file as a device package of that version ("3": a system package) to the devices of the product (any
+    /// product when null), and serves it, as it is, under packages/ at the package's url.
+    /// </summary>
+    public void OfferDevicePackage(string file, string version, string upgradePackageType, string description, string productName = null)
+    {
+        var (url, bytes) = Serve("packages/", file);
+        DevicePackages.Add(new CloudDevicePackage
+        {
+            Version = version, Size = bytes.Length, UpgradePackageType = upgradePackageType, Url = url,
+            Md5 = Convert.ToHexStringLower(MD5.HashData(bytes)), DescriptionZh = description, ProductName = productName,
+        });
+    }
+
+    /// <summary>
+    /// Takes the catalogue a folder holds (what Program.cs serves): catalogue.json lists the templates (id, name, width,
+    /// height, orientation; their polotno JSON in templates/{id}.json, their covers in covers/{id}.png), the beautify
+    /// styles (id, type, names) and the device packages (file, version, upgradePackageType, description, productName).
+    /// </summary>
+    public void LoadCatalogue(string folder)
+    {
+        var catalogue = JsonNode.Parse(File.ReadAllText(Path.Combine(folder, "catalogue.json")))!;
+        foreach (var t in catalogue["templates"]!.AsArray())
+        {
+            var id = (string)t!["id"];
+            Templates.Add(new CloudTemplate
+            {
+                Id = id, Name = (string)t["name"], Width = (int)t["width"], Height = (int)t["height"], Orientation = (string)t["orientation"],
+                PolotnoJson = File.ReadAllText(Path.Combine(folder, "templates", id + ".json")),
+                Cover = File.ReadAllBytes(Path.Combine(folder, "covers", id + ".png")),
+            });
+        }
+
+        BeautifyStyles.AddRange(catalogue["beautifyStyles"]!.Deserialize<List<CloudBeautifyStyle>>(new JsonSerializerOptions(JsonSerializerDefaults.Web))!);
+        foreach (var p in catalogue["devicePackages"]!.AsArray())
+        {
+            OfferDevicePackage(Path.Combine(folder, (string)p!["file"]), (string)p["version"], (string)p["upgradePackageType"], (string)p["description"], (string)p["productName"]);
+        }
+    }
+
+    /// <summary>Serves a file's bytes as they are under the folder; its url and bytes.</summary>
+    private (string Url, byte[] Bytes) Serve(string folder, string file)
+    {
+        var bytes = File.ReadAllBytes(file);
+        var name = Path.GetFileName(file);
+        Map("GET", folder + name, _ => new CloudResponse { Bytes = bytes, ContentType = "application/octet-stream" });
+        return (BaseUrl + folder + Uri.EscapeDataString(name), bytes);
+    }
+
+    /// <summary>Device packages the upgrade lookup offers: the first for the device's product whose version is above the
+    /// device's (its system version for a system package, else its main version); a device none is above gets none.</summary>
+    public List<CloudDevicePackage> DevicePackages { get; } = new();
 
     /// <summary>The creator-hub templates the list, detail, similar and file routes serve.</summary>
     public List<CloudTemplate> Templates { get; } = new();
@@ -167,7 +216,8 @@ public sealed partial class CloudPlatformStandin
         });
 
         Map("GET", Service + "device/upgrade/package", r =>
-            DevicePackages.TryGetValue(r.Query.GetValueOrDefault("sn", ""), out var p)
+            DevicePackages.FirstOrDefault(p => (p.ProductName == null || p.ProductName == r.Query.GetValueOrDefault("productName"))
+                                               && IsAbove(p.Version, r.Query.GetValueOrDefault(p.UpgradePackageType == "3" ? "systemVersion" : "mainVersion"))) is { } p
                 ? CloudResponse.Ok(new
                 {
                     version = p.Version,
@@ -181,6 +231,28 @@ public sealed partial class CloudPlatformStandin
 
         MapTemplatesAndResize();
         MapAiBeautify();
+    }
+
+    /// <summary>A version above another ("V1.1.0" above "1.0.0"); any version is above an unknown one.</summary>
+    private static bool IsAbove(string version, string other) =>
+        !Version.TryParse(other?.TrimStart('V', 'v'), out var current) || (Version.TryParse(version.TrimStart('V', 'v'), out var offered) && offered > current);
+
+    /// <summary>
+    /// The progress stream of a task held (its id the path segment before the last): one stage_start a cloud step,
+    /// then done, or error with the code the task ends with; 404 for an id no task has.
+    /// </summary>
+    private static CloudResponse StepStream(CloudRequest request, Func<long, (bool Held, int? ErrorCode)> task, params string[] steps)
+    {
+        var segments = request.Path.Split('/');
+        var (held, errorCode) = long.TryParse(segments[^2], out var id) ? task(id) : (false, null);
+        return !held
+            ? CloudResponse.Json(404, new { message = "no such task" })
+            : new CloudResponse
+            {
+                ContentType = "text/event-stream",
+                Body = string.Concat(steps.Select(step => "event: stage_start\ndata: {\"stepName\":\"" + step + "\"}\n\n"))
+                       + (errorCode is int code ? "event: error\ndata: {\"errorCode\":" + code + "}\n\n" : "event: done\ndata: {}\n\n"),
+            };
     }
 
     private void MapTemplatesAndResize()
@@ -212,6 +284,11 @@ public sealed partial class CloudPlatformStandin
                 });
         });
         Map("GET", Service + "creatorhub/recommend/*", r => Page(r, Templates.Where(t => !r.Path.EndsWith("/" + t.Id))));
+        Map("GET", "covers/*", r =>
+        {
+            var template = Templates.FirstOrDefault(t => r.Path == "covers/" + t.Id + ".png" && t.Cover != null);
+            return template == null ? CloudResponse.Json(404, new { message = "not found" }) : new CloudResponse { Bytes = template.Cover, ContentType = "image/png" };
+        });
         Map("GET", "templates/*", r =>
         {
             var template = Templates.FirstOrDefault(t => r.Path == "templates/" + t.Id + ".json");
@@ -233,13 +310,14 @@ public sealed partial class CloudPlatformStandin
             return CloudResponse.Ok(new { id });
         });
 
-        // The progress stream: one event per cloud step, then done (the result comes from the status route).
-        Map("GET", Service + "aigc/resize/*", _ => new CloudResponse
+        // The progress stream of a resize task held (the result comes from the status route).
+        Map("GET", Service + "aigc/resize/*", r => StepStream(r, id =>
         {
-            ContentType = "text/event-stream",
-            Body = string.Concat(new[] { "renderSource", "qwenResize", "reverseToPolotno", "validation" }
-                .Select(step => "event: stage_start\ndata: {\"stepName\":\"" + step + "\"}\n\n")) + "event: done\ndata: {}\n\n",
-        });
+            lock (ResizeResults)
+            {
+                return (ResizeResults.ContainsKey(id), null);
+            }
+        }, "renderSource", "qwenResize", "reverseToPolotno", "validation"));
 
         Map("GET", Service + "aigc/history/status", r =>
         {
@@ -304,6 +382,9 @@ public sealed class CloudTemplate
     public string Orientation { get; init; } = "landscape";
 
     public string PolotnoJson { get; init; } = "{}";
+
+    /// <summary>The PNG its card's cover url (covers/{id}.png) serves; none when null.</summary>
+    public byte[] Cover { get; init; }
 }
 
 /// <summary>The release the desktop update check offers.</summary>
@@ -338,4 +419,7 @@ public sealed class CloudDevicePackage
     public string Md5 { get; init; } = "";
 
     public string DescriptionZh { get; init; } = "";
+
+    /// <summary>The product whose devices it is offered to; any product when null.</summary>
+    public string ProductName { get; init; }
 }

@@ -4,7 +4,8 @@
 // command (on the gateway, or the JT 0x22 datagram on its UDP port) makes it connect back to the PC's log
 // server and send a few lines. A reboot (the reboot command, an installed upgrade) leaves the search unanswered
 // for a while. It pushes the play event when a program it holds starts playing, takes screenshots of the asked
-// size, switches the relays of its multi-function card and its current video source.
+// size, switches the relays of its multi-function card and its current video source. It starts with what a device
+// holds (screen on, video sources, time and zone, memory and disk, a multi-function card with its relays).
 using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Net;
@@ -77,17 +78,27 @@ public sealed class DeviceStandin : IDisposable
                 CloseQuietly();
             }
         }
-        Jt = new JtTraffic(Files);
+        Jt = new JtTraffic(Files, JtDirectCommand);
         _programs = new DevicePrograms(Files, PushTopic);
         _discovery = new DiscoveryResponder(discoveryAddress ?? IPAddress.Loopback, discoveryPort, SearchInfo, JtDirectCommand);
 
         Store(VersionPath, "{\"systemVersion\":\"V1.0.0\",\"systemVersionName\":\"standin\",\"terminalMainVersion\":\"1.0.0\",\"supportRegion\":[{\"region\":\"GLOBAL\"}]}");
         Store(FunctionConfigPath, "{\"configInfo\":{\"isSupportWebsocket\":true,\"screenPower\":true,\"tbPublicSdk\":true,\"selfCheck\":true,\"devService\":{\"isRealTimeLog\":true},"
-                                  + "\"playManager\":{\"programImport\":true,\"downLoadProgramProtocol\":true,\"programCompressPartialUpdate\":true,\"playLog\":true},"
-                                  + "\"monitoring\":{\"historyRecord\":true},\"network\":{\"mobile\":true}}}");
+                                  + "\"playManager\":{\"programImport\":true,\"downLoadProgramProtocol\":true,\"programCompressPartialUpdate\":true,\"playLog\":true,\"isSupportPageDuration\":true},"
+                                  + "\"monitoring\":{\"historyRecord\":true},\"network\":{\"mobile\":true},\"powerManager\":{\"functionPowerConfig\":true,\"functionPower\":true}}}");
         Store("/terminal/core/v1/network/mobile", "{\"enable\":false}");
         Store(FontPath, "{\"fonts\":[],\"fontPath\":\"/sdcard/fonts\"}");
         Store(SysLogConfigPath, "{\"basePath\":\"/sdcard/log\",\"mode\":\"android\",\"level\":\"I\",\"totalLimitSize\":512,\"singleLimitSize\":64}");
+        // what a device always has: its screen on, two video sources (the player playing), its clock synchronised by
+        // NTP in a time zone, its memory, and a multi-function card with two relays
+        Store(ScreenStatusPath, "{\"status\":\"OPEN\"}");
+        Store(SourceListPath, "{\"currentSource\":0,\"videoSourceList\":[{\"sourceNum\":0,\"isInternalSource\":true,\"name\":\"Player\"},{\"sourceNum\":1,\"isInternalSource\":false,\"name\":\"HDMI1\"}]}");
+        Store(HdmiPath, "{\"videoSource\":0,\"isScale\":false}");
+        Store(TimeCorrectPath, "{\"type\":\"NTP_TIMING\",\"enable\":true,\"ntp\":{\"enable\":true,\"server\":\"\",\"syncStatus\":{\"status\":1}},\"gps\":{\"enable\":false}}");
+        Store(TimeZonePath, "{\"timeZone\":\"Etc/UTC\",\"gmt\":\"GMT+00:00\",\"isTimeOffsetEnable\":false,\"timeOffsetValue\":0}");
+        Store(MemoryPath, "{\"totalMemory\":2147483648,\"availableMemory\":1073741824}");
+        Store(PowerConfigPath, "{\"functionPower\":true,\"functionIndexControl\":true}");
+        Store(RelayPath, "{\"funStatusInfos\":[{\"portIndex\":0,\"connectIndex\":0,\"powesrInfo\":[{\"powerIndex\":0,\"status\":0,\"type\":\"\"},{\"powerIndex\":1,\"status\":0,\"type\":\"\"}]}]}");
         Map("POST", LoginPath, Login);
         Map("PUT", "/terminal/core/v1/login/account/modify", ModifyAccount);
         Map("PUT", "/terminal/core/v1/version/userinfo/modify", r => StoreAndAnswer("/terminal/core/v1/screen/name/address", r.Body));
@@ -101,7 +112,9 @@ public sealed class DeviceStandin : IDisposable
         Map("GET", DevicePrograms.ImportPath, _programs.Import);
         Map("GET", DevicePrograms.PlayStatePath, _programs.PlayState);
         Map("GET", ProgramProtocolZipPath, PackProgramProtocol);
-        Map("GET", SelfCheckReportZipPath, _ => PackLog("selfcheck"));
+        Map("GET", SelfCheckReportZipPath, _ => PackSelfCheck());
+        Map("GET", TimeZonePath, _ => TimeAndZone());
+        Map("GET", StoragePath, _ => Storage());
         Map("PUT", DevicePrograms.PlayStartPath, r => _programs.Play(r) ?? StoreAndAnswer(r.Path, r.Body));
         Map("POST", ScreenShotPath, ScreenShot);
         Map("PUT", RelayPath + "/index", SwitchRelays);
@@ -109,7 +122,7 @@ public sealed class DeviceStandin : IDisposable
         foreach (var kind in new[] { "system", "running" })
         {
             Map("GET", $"/terminal/core/v1/log/{kind}/zip", _ => PackLog(kind));
-            Map("GET", $"/terminal/core/v1/log/{kind}/zip/status", _ => DeviceResponse.Ok(new { result = true }));
+            Map("GET", $"/terminal/core/v1/log/{kind}/zip/status", _ => DeviceResponse.Ok(new { result = Files.ContainsKey($"/sdcard/logs/{kind}.zip") }));
         }
 
         Map("POST", "/terminal/core/v1/log/alert/list", r => LogPage(AlertLogs, r, "alterTimeSort"));
@@ -124,6 +137,7 @@ public sealed class DeviceStandin : IDisposable
         Map("GET", AppsPath + "running", _ => Apps(running => running));
         Map("PUT", AppsPath + "run", r => RunApp(r, true));
         Map("PUT", AppsPath + "stop", r => RunApp(r, false));
+        Map("PUT", AppsPath + "uninstall", r => RunApp(r, null));
         Map("PUT", "/terminal/core/v1/server/stop/reverse", _ =>
         {
             Store("/terminal/core/v1/server/reverse", null);
@@ -138,6 +152,16 @@ public sealed class DeviceStandin : IDisposable
     public const string FourGLogPath = "/terminal/core/v1/log/fourg";
     public const string SysLogConfigPath = "/terminal/core/v1/log/system/config";
     public const string AppsPath = "/terminal/core/v1/tools/app/";
+    public const string ScreenStatusPath = "/terminal/core/v1/screen/status";
+    public const string HdmiPath = "/terminal/core/v1/video/hdmi";
+    public const string TimeCorrectPath = "/terminal/core/v1/time/correct";
+    public const string TimeZonePath = "/terminal/core/v1/time/zone";
+    public const string MemoryPath = "/terminal/core/v1/memory/info";
+    public const string StoragePath = "/terminal/core/v1/storage/info";
+    public const string PowerConfigPath = "/terminal/core/v1/power/config";
+
+    /// <summary>The size of the device's own disk; what its files take is used, the rest is free.</summary>
+    public long DiskSize { get; set; } = 8L << 30;
 
     /// <summary>Packs the program protocol (?identifier=: the files of that program; without one, the partial-update contents).</summary>
     public const string ProgramProtocolZipPath = "/terminal/core/v1/program/protocol/zip";
@@ -496,16 +520,23 @@ public sealed class DeviceStandin : IDisposable
         return DeviceResponse.Ok(new { path });
     }
 
-    /// <summary>{ source }: the source list it keeps (<see cref="SourceListPath"/>) names that source as the current one.</summary>
+    /// <summary>{ source }: the source list it keeps (<see cref="SourceListPath"/>) names that source as the current one, and
+    /// the HDMI config (<see cref="HdmiPath"/>) takes its number (0, the player, is the internal source); 400 for a source
+    /// the list does not hold.</summary>
     private DeviceResponse SwitchSource(DeviceRequest request)
     {
-        if (Stored(SourceListPath) is { } list)
+        var source = (int?)JsonNode.Parse(request.Body)?["source"];
+        var sources = JsonNode.Parse(Stored(SourceListPath))!;
+        if (sources["videoSourceList"]!.AsArray().All(s => (int?)s?["sourceNum"] != source))
         {
-            var sources = JsonNode.Parse(list)!;
-            sources["currentSource"] = (int?)JsonNode.Parse(request.Body)?["source"];
-            Store(SourceListPath, sources.ToJsonString());
+            return DeviceResponse.Json(400, new { errorCode = 1, message = "no such source: " + source });
         }
 
+        sources["currentSource"] = source;
+        Store(SourceListPath, sources.ToJsonString());
+        var hdmi = JsonNode.Parse(Stored(HdmiPath))!;
+        hdmi["videoSource"] = source;
+        Store(HdmiPath, hdmi.ToJsonString());
         return StoreAndAnswer(request.Path, request.Body);
     }
 
@@ -621,8 +652,33 @@ public sealed class DeviceStandin : IDisposable
         return Reboot();
     }
 
-    /// <summary>Packs a small log archive on the "device" and answers its path.</summary>
-    private DeviceResponse PackLog(string kind) => Pack(kind, new Dictionary<string, byte[]> { [kind + ".log"] = Encoding.UTF8.GetBytes($"{Sn} {kind} log") });
+    /// <summary>Packs a log archive on the "device" (the gateway requests it has taken, one a line) and answers its path.</summary>
+    private DeviceResponse PackLog(string kind) => Pack(kind, new Dictionary<string, byte[]>
+    {
+        [kind + ".log"] = Encoding.UTF8.GetBytes(string.Concat(_requests.Select(r => $"{Sn} {r.Method} {r.Path}\n"))),
+    });
+
+    /// <summary>Packs the self-check report: what the device holds of its version, screen, video source, memory and
+    /// storage, one item a line.</summary>
+    private DeviceResponse PackSelfCheck() => Pack("selfcheck", new Dictionary<string, byte[]>
+    {
+        ["selfcheck.txt"] = Encoding.UTF8.GetBytes(string.Concat(new[] { VersionPath, ScreenStatusPath, SourceListPath, MemoryPath }
+            .Select(path => $"{path} {Stored(path)}\n").Append($"{StoragePath} {Encoding.UTF8.GetString(Storage().Content)}\n"))),
+    });
+
+    /// <summary>The zone kept (<see cref="TimeZonePath"/>) with the device's clock (the machine's) as utcTimeMillis.</summary>
+    private DeviceResponse TimeAndZone()
+    {
+        var zone = JsonNode.Parse(Stored(TimeZonePath))!;
+        zone["utcTimeMillis"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        return DeviceResponse.Raw(200, zone.ToJsonString());
+    }
+
+    /// <summary>{ storageInfos }: the device's own disk (LOCAL) of <see cref="DiskSize"/>, less what its files take.</summary>
+    private DeviceResponse Storage() => DeviceResponse.Ok(new
+    {
+        storageInfos = new[] { new { name = "sdcard", type = "LOCAL", diskTotalSize = DiskSize, diskAvailableSize = DiskSize - Files.Values.Sum(f => (long)f.Length), isExtend = false } },
+    });
 
     /// <summary>Packs the files (name → content) into /sdcard/logs/{kind}.zip on the "device" and answers its path.</summary>
     private DeviceResponse Pack(string kind, IDictionary<string, byte[]> files)
@@ -659,8 +715,8 @@ public sealed class DeviceStandin : IDisposable
             .Select(app => new { packageName = app.Key, label = app.Key }).ToArray(),
     });
 
-    /// <summary>Run or stop { packageName }: 400 for an app that is not installed.</summary>
-    private DeviceResponse RunApp(DeviceRequest request, bool running)
+    /// <summary>Run, stop or (null) uninstall { packageName }: 400 for an app that is not installed.</summary>
+    private DeviceResponse RunApp(DeviceRequest request, bool? running)
     {
         var name = (string)JsonNode.Parse(request.Body)?["packageName"] ?? "";
         if (!InstalledApps.ContainsKey(name))
@@ -668,7 +724,15 @@ public sealed class DeviceStandin : IDisposable
             return DeviceResponse.Json(400, new { errorCode = 1, message = "app not installed: " + name });
         }
 
-        InstalledApps[name] = running;
+        if (running is bool run)
+        {
+            InstalledApps[name] = run;
+        }
+        else
+        {
+            InstalledApps.TryRemove(name, out _);
+        }
+
         return DeviceResponse.Ok(new { });
     }
 

@@ -11,6 +11,8 @@ namespace Device.Standin;
 /// Body { "trafficData": base64 frame }; the answer is { "trafficData": base64 reply }. A reply starts with the
 /// request code + 1 and 01 (accepted), except where the device answers otherwise: E5 and the reads E6, D3 and
 /// EF echo their code. A set frame keeps its bytes in <see cref="Settings"/> and the matching read answers them.
+/// The log socket frames (22, 23) go to the device as the same datagrams on its UDP port would; a frame of
+/// another code is refused (code + 1, 00).
 /// </summary>
 public sealed class JtTraffic
 {
@@ -18,9 +20,10 @@ public sealed class JtTraffic
     public const string PartialUpdateFolder = "/sdcard/nova/viplex_terminal/updateProgram/";
 
     private readonly ConcurrentDictionary<string, byte[]> _files;
+    private readonly Action<byte[]> _logSocketCommand;
     private string _playlistName = "";
 
-    internal JtTraffic(ConcurrentDictionary<string, byte[]> files) => _files = files;
+    internal JtTraffic(ConcurrentDictionary<string, byte[]> files, Action<byte[]> logSocketCommand) => (_files, _logSocketCommand) = (files, logSocketCommand);
 
     /// <summary>
     /// Settings by the code of the frame that reads them: E6 text box (3 bytes, set by E5), D3 virtual connection
@@ -108,6 +111,12 @@ public sealed class JtTraffic
                 return [0x3B, PlayingId, .. Encoding.UTF8.GetBytes(Playing())];
             case 0x2D:
                 return [0x2E, 0x01, 0x00, PlayingId, .. Encoding.UTF8.GetBytes(Playing())];
+            case 0x22:
+            case 0x23:
+                _logSocketCommand(frame);
+                break;
+            default:
+                return [(byte)(code + 1), 0x00];
         }
 
         return [(byte)(code + 1), 0x01];

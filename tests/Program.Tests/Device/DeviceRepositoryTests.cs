@@ -128,8 +128,6 @@ namespace Program.Tests.Device
         public async Task TheHdmiConfigIsWrittenBackWithTheItemsItWasReadWith()
         {
             _gateway.Store("/terminal/core/v1/video/hdmi", "{\"videoSource\":1,\"isScale\":true,\"edidMode\":3}");
-            _gateway.Store("/terminal/core/v1/video/source/all",
-                "{\"currentSource\":2,\"videoSourceList\":[{\"sourceNum\":1,\"isInternalSource\":true,\"name\":\"Internal\"},{\"sourceNum\":2,\"isInternalSource\":false,\"name\":\"HDMI 1\"}]}");
             var video = _repositories.VideoSourceRepository;
 
             var config = (await Call<VideoSourceConfigData>(video.GetHDMIConfig)).Data;
@@ -139,7 +137,7 @@ namespace Program.Tests.Device
             var written = _gateway.RequestsTo("/terminal/core/v1/video/hdmi").Single(r => r.Method == "PUT").Json();
             Assert.Equal((1, false, 3), ((int)written["videoSource"], (bool)written["isScale"], (int)written["edidMode"]));
             var all = (await Call<AllVideoSourceInfo>(video.GetALLVideoSourceInfo)).Data;
-            Assert.Equal("HDMI 1", all.VideoSourceList.Single(x => x.SourceNum == all.CurrentSource).Name);
+            Assert.Equal("Player", all.VideoSourceList.Single(x => x.SourceNum == all.CurrentSource).Name);
             Assert.Equal(-1, (await Call<int>(cb => video.SetVideoZoom(-1, cb))).Data);
         }
 

@@ -71,11 +71,11 @@ namespace Program.Tests.Bll.Device
                 "{\"resolutions\":[{\"resolution\":\"1920x1080\"},{\"resolution\":\"3840x2160\"}]}");
 
             var supported = await Call<List<string>>(VideoSourceService.Instance.GetSupportedResolution);
-            var switched = await Call<int>(cb => VideoSourceService.Instance.SwitchSource(2, cb));
+            var switched = await Call<int>(cb => VideoSourceService.Instance.SwitchSource(1, cb));
 
             Assert.Equal(new[] { "1920x1080", "3840x2160" }, supported.Data);
-            Assert.Equal((true, 2), (switched.IsSuccess, switched.Data));
-            Assert.Equal(2, (int)_device.RequestsTo("/terminal/core/v1/video/source/current").Single().Json()["source"]);
+            Assert.Equal((true, 1), (switched.IsSuccess, switched.Data));
+            Assert.Equal(1, (int)_device.RequestsTo("/terminal/core/v1/video/source/current").Single().Json()["source"]);
         }
 
         [Fact]

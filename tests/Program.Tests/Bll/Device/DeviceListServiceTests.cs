@@ -75,7 +75,6 @@ namespace Program.Tests.Bll.Device
             Assert.IsType<ConnectSuccess>(_service.Connect(false, _device.Password, listed));
             Assert.Equal((DeviceStatus.Online, _device.Token), (item.Status, listed.Token));
             Assert.True(UpgradeDeviceListViewModel.IsRowCheckable(new UpgradeDeviceModel(listed, null)));
-            _device.Store("/terminal/core/v1/time/correct", "{\"type\":\"NTP_TIMING\",\"enable\":true}");
             var timeSync = new TaskCompletionSource<CorrectTimeConfig>(TaskCreationOptions.RunContinuationsAsynchronously);
             new TimeManagerService(listed).GetCorrectTimeInfo(c => timeSync.TrySetResult(c), code => timeSync.TrySetException(new Exception($"code {code}")));
             Assert.True((await timeSync.Task.WaitAsync(TimeSpan.FromSeconds(10))).Enabled);

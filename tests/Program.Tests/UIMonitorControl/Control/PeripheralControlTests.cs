@@ -28,37 +28,34 @@ namespace Program.Tests.UIMonitorControl.Control
         [Fact]
         public async Task ARelayIsSwitchedByItsIndexOnItsCard()
         {
-            _device.Store("/terminal/core/v1/power/function",
-                "{\"funStatusInfos\":[{\"portIndex\":0,\"connectIndex\":1,\"powesrInfo\":[{\"powerIndex\":0,\"status\":1,\"type\":\"\"},{\"powerIndex\":1,\"status\":0,\"type\":\"Fan\"}]}]}");
             var card = (await Call<ResultData<FunPowerInfo>>(PowerService.Instance.GetFunpowerInfo)).Data.FunStatusInfos.Single();
             var relay = card.PowesrInfo[0];
             var set = new FunPowerInfoSet { PortIndex = card.PortIndex, ConnectIndex = card.ConnectIndex };
-            set.Conditions.Add(new OnePowerInfo { PowerIndex = relay.PowerIndex, Status = 0 });
+            set.Conditions.Add(new OnePowerInfo { PowerIndex = relay.PowerIndex, Status = 1 });
 
             var result = await Call<ResultData<object>>(cb => PowerService.Instance.SetFunPowerInfoByPowerIndex(new List<FunPowerInfoSet> { set }, cb));
 
             Assert.True(result.IsSuccess);
-            Assert.Equal(new[] { "", "Fan" }, card.PowesrInfo.Select(x => x.Type));
             var sent = _device.RequestsTo("/terminal/core/v1/power/function/index").Single().Json().Single();
-            Assert.Equal((0, 1), ((int)sent["PortIndex"], (int)sent["ConnectIndex"]));
-            Assert.Equal((0, 0), ((int)sent["Conditions"][0]["PowerIndex"], (int)sent["Conditions"][0]["Status"]));
+            Assert.Equal((0, 0), ((int)sent["PortIndex"], (int)sent["ConnectIndex"]));
+            Assert.Equal((0, 1), ((int)sent["Conditions"][0]["PowerIndex"], (int)sent["Conditions"][0]["Status"]));
             // the card read again shows the relay switched, the other as it was
             var back = (await Call<ResultData<FunPowerInfo>>(PowerService.Instance.GetFunpowerInfo)).Data.FunStatusInfos.Single().PowesrInfo;
-            Assert.Equal(new[] { (0, 0, ""), (1, 0, "Fan") }, back.Select(x => (x.PowerIndex, x.Status, x.Type)));
+            Assert.Equal(new[] { (0, 1), (1, 0) }, back.Select(x => (x.PowerIndex, x.Status)));
         }
 
         [Fact]
-        public async Task TheDelayIsWrittenAndReadAsSecondsAndMissingCapabilitiesReadAsNull()
+        public async Task TheDelayIsWrittenAndReadAsSecondsAndUnreadCapabilitiesReadAsNull()
         {
             await Call<ResultData<object>>(cb => PowerService.Instance.SetFunDelayTime(30, cb));
 
             var delay = await Call<ResultData<int>>(PowerService.Instance.GetFunDelayTime);
 
             Assert.Equal((true, 30), (delay.IsSuccess, delay.Data));
-            Assert.Null(PowerService.Instance.GetPowerConfig());
-            _device.Store("/terminal/core/v1/power/config", "{\"functionPower\":true,\"functionDelayTime\":true}");
             var config = PowerService.Instance.GetPowerConfig();
-            Assert.Equal((true, true, false), (config.FunctionPower, config.FunctionDelayTime, config.FunctionSensorConfig));
+            Assert.Equal((true, false, true), (config.FunctionPower, config.FunctionSensorConfig, config.FunctionIndexControl));
+            _device.Map("GET", DeviceStandin.PowerConfigPath, _ => DeviceResponse.Json(500, new { message = "busy" }));
+            Assert.Null(PowerService.Instance.GetPowerConfig());
         }
 
         [Fact]

@@ -157,9 +157,6 @@ namespace Program.Tests.UIMonitorControl.Control
         [Fact]
         public async Task AboutScreenReadsVersionMemoryStorageAndReceiveCard()
         {
-            _device.Store("/terminal/core/v1/memory/info", "{\"totalMemory\":4294967296,\"availableMemory\":1073741824}");
-            _device.Store("/terminal/core/v1/storage/info",
-                "{\"storageInfos\":[{\"type\":\"LOCAL\",\"diskTotalSize\":32212254720,\"diskAvailableSize\":10737418240},{\"name\":\"U1\",\"type\":\"EXTERNAL\",\"diskTotalSize\":8589934592,\"diskAvailableSize\":4294967296,\"isExtend\":true}]}");
             var service = PlayControlService.Instance;
             var request = new ReceiveCardGetInfo();
             request.ReceiveCardList.Add(new ReceiveCardRegionModel { PortIndex = 255, ConnectedIndex = 65535 });
@@ -170,8 +167,8 @@ namespace Program.Tests.UIMonitorControl.Control
             var cards = await Call<ReceiveCardGetInfo>(cb => service.GetReceiveCardInfo(request, cb));
 
             Assert.Equal(("SN-PLAY", "1.0.0"), (version.Sn, version.Data.TerminalMainVersion));
-            Assert.Equal((4294967296d, 1073741824d), (memory.TotalMemory, memory.AvailableMemory));
-            Assert.Equal(new[] { ("LOCAL", false), ("EXTERNAL", true) }, storage.StorageInfos.Select(x => (x.Type, x.IsExtend)));
+            Assert.Equal((2147483648d, 1073741824d), (memory.TotalMemory, memory.AvailableMemory));
+            Assert.Equal(new[] { ("LOCAL", false, (double)_device.DiskSize) }, storage.StorageInfos.Select(x => (x.Type, x.IsExtend, x.DiskTotalSize)));
             Assert.True(cards.IsSuccess);
             var asked = _device.RequestsTo("/terminal/core/v1/screen/receivecard/info").Single().Json()["ReceiveCardList"][0];
             Assert.Equal((255, 65535), ((int)asked["PortIndex"], (int)asked["ConnectedIndex"]));

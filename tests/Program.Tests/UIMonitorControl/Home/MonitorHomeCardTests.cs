@@ -37,8 +37,6 @@ namespace Program.Tests.UIMonitorControl.Home
         [Fact]
         public async Task InputSourceCardReadsTheSourcesAndTheCurrentOne()
         {
-            _device.Store("/terminal/core/v1/video/source/all",
-                "{\"currentSource\":1,\"videoSourceList\":[{\"sourceNum\":0,\"isInternalSource\":true,\"name\":\"Player\"},{\"sourceNum\":1,\"isInternalSource\":false,\"name\":\"HDMI1\"}]}");
             var source = new InputSourceBase { TreeDeviceModel = new TreeDeviceItemModel(_model, 1) };
             var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             source.ErrorUCViewMode.OnCompleteAction = ok => done.TrySetResult(ok);
@@ -48,8 +46,8 @@ namespace Program.Tests.UIMonitorControl.Home
 
             Assert.True(await done.Task.WaitAsync(TimeSpan.FromSeconds(10)));
             Assert.Equal(new[] { "Player", "HDMI1" }, source.InputSourceModels.Select(x => x.SourceName));
-            Assert.Equal("HDMI1", source.SelectSourceModel.SourceName);
-            Assert.False(source.SelectSourceModel.IsInside);
+            Assert.Equal("Player", source.SelectSourceModel.SourceName);
+            Assert.True(source.SelectSourceModel.IsInside);
             // two sources: switchable (not single screen); an external source shows its link state
             Assert.False(source.HaveSourceConfig);
             Assert.True(source.ShowSourceLinkState);
@@ -59,6 +57,7 @@ namespace Program.Tests.UIMonitorControl.Home
         [Fact]
         public async Task InputSourceReadFailureEndsTheLoadAsAnError()
         {
+            _device.Map("GET", DeviceStandin.SourceListPath, _ => DeviceResponse.Json(500, new { message = "busy" }));
             var source = new InputSourceBase { TreeDeviceModel = new TreeDeviceItemModel(_model, 1) };
             var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             source.SourceChanged = () => done.TrySetResult(true);
@@ -75,8 +74,6 @@ namespace Program.Tests.UIMonitorControl.Home
         [Fact]
         public async Task TheInputSourceDetailPageSwitchesToTheChosenSource()
         {
-            _device.Store("/terminal/core/v1/video/source/all",
-                "{\"currentSource\":0,\"videoSourceList\":[{\"sourceNum\":0,\"isInternalSource\":true,\"name\":\"Player\"},{\"sourceNum\":1,\"isInternalSource\":false,\"name\":\"HDMI1\"}]}");
             var page = new InputSourceControlViewModel();
             async Task Read(Action read)
             {
@@ -98,7 +95,6 @@ namespace Program.Tests.UIMonitorControl.Home
         [Fact]
         public async Task TimeSyncCardReadsTheTimeConfigAndReportsFailures()
         {
-            _device.Store("/terminal/core/v1/time/correct", "{\"type\":\"NTP_TIMING\",\"enable\":true}");
             var config = new TaskCompletionSource<CorrectTimeConfig>(TaskCreationOptions.RunContinuationsAsynchronously);
             new TimeManagerService(_model).GetCorrectTimeInfo(c => config.TrySetResult(c), code => config.TrySetException(new Exception($"code {code}")));
             Assert.True((await config.Task.WaitAsync(TimeSpan.FromSeconds(10))).Enabled);

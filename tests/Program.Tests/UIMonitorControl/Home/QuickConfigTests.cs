@@ -59,7 +59,6 @@ namespace Program.Tests.UIMonitorControl.Home
         {
             _source.Store(ModePath, "{\"mode\":\"TIMING\"}");
             _source.Store(TimingPath, "{\"conditions\":[{\"status\":\"CLOSE\",\"cron\":\"0 0 22 * * ?\"}]}");
-            _source.Store(TimePath, "{\"type\":\"NTP_TIMING\",\"enable\":true}");
 
             var file = await ExportAsync();
 
@@ -101,16 +100,17 @@ namespace Program.Tests.UIMonitorControl.Home
             _source.Store(ModePath, "{\"mode\":\"MANUALLY\"}");
             var file = await ExportAsync();
 
-            // the file: version and device, then one object per item with what could be read (the timing list could not)
+            // the file: version and device, then one object per item with what could be read (the timing list and the
+            // screen configuration could not)
             var root = JObject.Parse(File.ReadAllText(file));
             Assert.Equal(QuickConfigService.FileVersion, (int)root["fileVersion"]);
             Assert.Equal("SN-QC-A", (string)root["sn"]);
             Assert.Equal(new[] { "mode" }, ((JObject)root["screenState"]).Properties().Select(p => p.Name));
-            Assert.Null(root["timeSync"]);
+            Assert.Null(root["screenTopology"]);
 
             // a sub-item the device refuses fails the item and says which one; an item missing from the file fails
             _target.Map("PUT", ModePath, _ => DeviceResponse.Json(500, new { message = "busy" }));
-            var results = await _service.ImportAllAsync(_targetModel, file, new List<string> { "screenState", "timeSync" }, null, null, CancellationToken.None);
+            var results = await _service.ImportAllAsync(_targetModel, file, new List<string> { "screenState", "screenTopology" }, null, null, CancellationToken.None);
             Assert.False(results[0].IsSuccess);
             Assert.Equal("mode", results[0].SubItemResults.Single(x => !x.IsSuccess).SubKey);
             Assert.False(results[1].IsSuccess);
@@ -118,6 +118,7 @@ namespace Program.Tests.UIMonitorControl.Home
 
             // a device with nothing readable gives no file
             _source.Store(ModePath, null);
+            _source.Store(TimePath, null);
             await Assert.ThrowsAsync<InvalidOperationException>(() => _service.ExportAllAsync(_sourceModel, null, CancellationToken.None));
 
             // a JSON file that is not a quick config file is refused
