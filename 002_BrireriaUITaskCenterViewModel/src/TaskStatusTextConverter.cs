@@ -7,7 +7,7 @@ using System.Windows.Data;
 namespace Brireria.UI.TaskCenter.ViewModel
 {
     /// <summary>
-    /// 任务状态的显示文字（语言键）：完成、失败、下载中，其余状态都是进行中
+    /// 任务状态的显示文字（语言键）：完成、失败、下载中、等待中，其余状态都是进行中
     /// </summary>
     public class TaskStatusTextConverter : IValueConverter
     {
@@ -18,6 +18,7 @@ namespace Brireria.UI.TaskCenter.ViewModel
                 CustomTaskStatus.Completed => "TaskCenter_Completed",
                 CustomTaskStatus.Failed => "TaskCenter_Failed",
                 CustomTaskStatus.Downloading => "TaskCenter_DownloadRunning",
+                CustomTaskStatus.Waiting => "TaskCenter_Waiting",
                 _ => "TaskCenter_Running"
             });
         }

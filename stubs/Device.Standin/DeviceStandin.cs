@@ -441,8 +441,9 @@ public sealed class DeviceStandin : IDisposable
     /// <summary>
     /// Publish: { programInfo, solutionType, files: [{ type, name, md5, size }] }. The plan list (the file of
     /// type JSON) must have been uploaded, and so must every file it names (the fileName of each unit in its
-    /// lists) beside it; else 400 naming the missing file. A program that passes is kept by <see cref="DevicePrograms"/>,
-    /// started, and its start logged in the day's play log.
+    /// lists) beside it; else 406 naming the missing file (406 and 401 are the refusals whose body the program's HTTP
+    /// client reads). A program that passes is kept by <see cref="DevicePrograms"/>, started, and its start logged in
+    /// the day's play log.
     /// </summary>
     private DeviceResponse PublishProgram(DeviceRequest request)
     {
@@ -455,7 +456,7 @@ public sealed class DeviceStandin : IDisposable
             .FirstOrDefault(name => !Files.ContainsKey(planPath[..(planPath.LastIndexOf('/') + 1)] + name));
         if (missing != null)
         {
-            return DeviceResponse.Json(400, new { errorCode = 1, message = "file not uploaded: " + missing });
+            return DeviceResponse.Json(406, new { errorCode = 1, message = "file not uploaded: " + missing });
         }
 
         // a program taken is started, and the start goes into the day's play log

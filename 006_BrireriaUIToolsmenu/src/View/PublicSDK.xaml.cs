@@ -1,6 +1,7 @@
 using Brireria.Base.Utils.Helper;
 using Brireria.Bll.JTTraffic;
 using Brireria.Core.Device.Model.JTTraffic;
+using Brireria.UI.Common.Component.Controls;
 using Brireria.UI.Common.Enum;
 using Brireria.UI.Common.View;
 using Brireria.UI.Toolsmenu.ViewModel;
@@ -42,7 +43,12 @@ namespace Brireria.UI.Toolsmenu.View
             Loaded += (_, _) =>
             {
                 PartialUpdateService.Instance.SetDeviceModel(currentViewModel.CurrentDeviceModel);
-                PartialUpdateService.Instance.GetPublicSDK(result => _publicSdk = result.Data ?? _publicSdk);
+                // 读到的接收端 IP 显示在输入框中（回调在 UI 线程）
+                PartialUpdateService.Instance.GetPublicSDK(result =>
+                {
+                    _publicSdk = result.Data ?? _publicSdk;
+                    ((IpAddressControl)IpInput.Children[0]).Text = _publicSdk.IP ?? string.Empty;
+                });
             };
         }
 

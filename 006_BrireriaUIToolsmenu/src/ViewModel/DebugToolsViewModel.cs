@@ -178,6 +178,8 @@ namespace Brireria.UI.Toolsmenu.ViewModel
             _deviceApkInstallingStatus = new Dictionary<string, bool>();
             _deviceSoftwareOperatingStatus = new Dictionary<string, bool>();
             MessageCenter.Instance.Subscribe("DownLoadTaskCenter_TaskStatusChanged", OnTaskCenter_TaskStatusChanged, false, System.Windows.Threading.DispatcherPriority.DataBind, MessageDispatchMode.Default);
+            // 页面在高级登录之后才创建时，从登录记下的状态开始；之后由 IsHighLevelLoginMessage 更新
+            IsHighLevelLogin = global::Config.CommonAppConfig.IsHighLevelLogin;
             MessageCenter.Instance.Subscribe("IsHighLevelLoginMessage", OnIsHighLevelLoginMessage, true, System.Windows.Threading.DispatcherPriority.DataBind, MessageDispatchMode.Default);
             global::Config.CommonAppConfig.AppLanguageChanged += OnLanguageChanged;
             RefreshFourGLogDurationList();

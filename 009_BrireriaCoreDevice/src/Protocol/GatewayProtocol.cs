@@ -140,8 +140,12 @@ namespace brireria.Core.Device.Protocol
 			return headers;
 		}
 
+		/// <summary>
+		/// 回调在发起请求的上下文中执行（UI 线程发起的在 UI 线程回调，可直接关窗口、显示结果）；没有同步上下文时在线程池执行
+		/// </summary>
 		private static void Callback<T>(Task<ResultData<T>> task, GatewayProtocolCallBack<T> callBack)
 		{
+			var scheduler = SynchronizationContext.Current != null ? TaskScheduler.FromCurrentSynchronizationContext() : TaskScheduler.Default;
 			task.ContinueWith(t =>
 			{
 				try
@@ -154,7 +158,7 @@ namespace brireria.Core.Device.Protocol
 				{
 					NLogHelper.LogError(LogModuleType.Device, "网关请求回调异常", e);
 				}
-			});
+			}, scheduler);
 		}
 
 		private static ResultData<T> ToResult<T>(DeviceModel deviceModel, HttpResponseData<JToken> response)

@@ -1025,7 +1025,14 @@ namespace Brireria.UI.Schedule.ViewModel.LeftProgramList
             // 交给节目列表的播放盒节目窗口：选中设备上的节目导入为本地节目
             if (DeviceModel != null)
             {
-                new DeviceProgramWindow(DeviceModel).ShowDialog();
+                var window = new DeviceProgramWindow(DeviceModel);
+                if (window.DataContext is Brireria.UI.Program.ViewModel.LeftProgramList.DeviceProgramWindowViewModel viewModel)
+                {
+                    // 导入的节目随即列入排期编辑器可选的节目
+                    viewModel.CreateNewProgramAction = (_, _, _, _) =>
+                        (Brireria.UI.Schedule.View.ScheduleEdit.Instance.DataContext as ScheduleEditViewModel)?.LoadPlaylist(DeviceModel);
+                }
+                window.ShowDialog();
             }
         }
 
@@ -1566,6 +1573,7 @@ namespace Brireria.UI.Schedule.ViewModel.LeftProgramList
             {
                 WindowTitle = ResourceDictionaryManager.GetResource("Program_UDiskPlay"),
                 ConfirmCommand = UDiskPlayConfirmCommand,
+                SelectedPath = GetLastExportPath(),  // 从上次导出目录开始
                 PlayPassword = devicePassword  // 使用已设置的设备密码
             };
             window.ShowDialog();

@@ -78,7 +78,7 @@ namespace brireria.Core.Device.Control.Publish
 						}
 						else
 						{
-							Fail(requestCallback, 6, "Publish_Error");
+							Fail(requestCallback, 6, "Publish_Error", result.OriginalData);
 						}
 						return;
 					}
@@ -112,7 +112,7 @@ namespace brireria.Core.Device.Control.Publish
 				}
 				else
 				{
-					Fail(requestCallback, 4, "Publish_Error");
+					Fail(requestCallback, 4, "Publish_Error", result.OriginalData);
 				}
 			});
 		}
@@ -127,8 +127,17 @@ namespace brireria.Core.Device.Control.Publish
 				: file.FileInfo.Name;
 		}
 
-		private static void Fail(RequestCallback requestCallback, int code, string resourceKey)
+		/// <summary>
+		/// 失败结果：设备回了内容（deviceReply）时原样交出，发布任务以它为失败原因；否则为 resourceKey 的提示
+		/// </summary>
+		private static void Fail(RequestCallback requestCallback, int code, string resourceKey, string deviceReply = null)
 		{
+			if (!string.IsNullOrEmpty(deviceReply))
+			{
+				requestCallback?.Invoke(ResultData<string>.Create(code, deviceReply));
+				return;
+			}
+
 			requestCallback?.Invoke(ResultData<string>.Create(code, ResourceDictionaryManager.GetResource(resourceKey)));
 			PublishLanHelper.Instance.AddData(resourceKey);
 		}

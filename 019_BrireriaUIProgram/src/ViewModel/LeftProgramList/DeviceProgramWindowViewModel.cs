@@ -92,9 +92,11 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
             }
 
             var task = new ProgramImportFromDeviceTask(_deviceModel.Sn, record.Uuid, record, program.id);
+            // 交出去的是入队前的等待状态：AddTask 开始的任务随即改写记录的状态
+            var status = record.ImportTaskStatus;
             NormalSingleton<ProgramImportFromDeviceTaskManager>.Instance.AddTask(task);
             // 设备关联记录指向本地节目，与列表中的节目 Uuid 对应
-            CreateNewProgramAction?.Invoke(record.Uuid, record.ImportTaskStatus, true, record.Uuid);
+            CreateNewProgramAction?.Invoke(record.Uuid, status, true, record.Uuid);
             CloseAction?.Invoke();
         }
 

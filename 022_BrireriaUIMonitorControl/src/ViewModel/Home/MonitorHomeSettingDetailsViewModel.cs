@@ -21,6 +21,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home
         private string _title;
         private bool _isShowApplyBtn;
         private bool _isShowReadBackBtn;
+        private bool _isLoading;
 
         public MonitorHomeSettingDetailsViewModel() : base(false)
         {
@@ -118,8 +119,27 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home
             IsShowReadBackBtn = info.IsShowReadBackBtn ?? IsShowReadBackBtn;
         }
 
+        public override void OnLoaded()
+        {
+            _isLoading = true;
+            try
+            {
+                base.OnLoaded();
+            }
+            finally
+            {
+                _isLoading = false;
+            }
+        }
+
         protected override void OnTreeItemSelectChanged(TreeItemModel model)
         {
+            // 页面加载时补发的选中项若是设置页已加载的设备（OnNavigatedTo 刚按卡片的设备加载），不再加载一次
+            if (_isLoading && model != null && ReferenceEquals(model, SettingControlViewModel?.CurrentTreeItemModel))
+            {
+                return;
+            }
+
             SetServicesDeviceModel(model);
             SettingControlViewModel?.OnTreeItemModelChanged(model);
         }

@@ -86,5 +86,36 @@ namespace Program.Tests.Bll.Device
             var read = await Call<ADBModel>(ToolsService.Instance.GetADBStateInfo);
             Assert.Equal((1, 1), (set.Data.Value, read.Data.Value));
         }
+
+        /// <summary>The resize dialog sets the resolution from the UI thread and closes itself in the callback, so the callback runs where the call started.</summary>
+        [Fact]
+        public async Task TheResolutionSetCallsBackOnTheCallersContext()
+        {
+            ScreenControlService.Instance.SetDeviceModel(_model);
+            var caller = new CallerContext();
+            var calledBack = new TaskCompletionSource<(SynchronizationContext, bool)>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(caller);
+            try
+            {
+                ScreenControlService.Instance.SetRealScreenResolution(1280, 720, r => calledBack.TrySetResult((SynchronizationContext.Current, r.IsSuccess)));
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
+            }
+
+            Assert.Equal((caller, true), await calledBack.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        }
+
+        /// <summary>Runs what is posted to it with itself as the current context, as a UI thread runs its dispatcher's work.</summary>
+        private sealed class CallerContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback d, object state) => ThreadPool.QueueUserWorkItem(_ =>
+            {
+                SetSynchronizationContext(this);
+                try { d(state); } finally { SetSynchronizationContext(null); }
+            });
+        }
     }
 }

@@ -281,6 +281,20 @@ namespace Program.Tests.Core.Publish
         }
 
         [Fact]
+        public async Task APublishTheDeviceRefusesFailsWithTheDevicesReply()
+        {
+            ListedDevice();
+            // the device answers each upload but keeps none, so it refuses the publish command for the missing plan list
+            _device.Map("PUT", DeviceStandin.UploadPath, _ => DeviceResponse.Ok(new { filePath = "" }));
+            var playList = Saved(PlayList("pl-lost", "Lost", Scene("p", 5000, Container(Layout("0", "0", "1920", "1080"), Picture(Png("lost.png", 4, 4))))));
+
+            var reports = await Run(new PublishPlayListExecutor(), TaskType.Program, playList);
+
+            Assert.Equal(CustomTaskStatus.Failed, reports[^1].Status);
+            Assert.Contains("file not uploaded: planlist.json", reports[^1].FailedMessage);
+        }
+
+        [Fact]
         public void AMissingMediaFileStopsThePublishBeforeAnythingIsSent()
         {
             ListedDevice();

@@ -9,14 +9,28 @@ namespace Brireria.UI.Common.View
     /// </summary>
     public partial class UDiskPlayWindow : Window
     {
+        public static readonly DependencyProperty WindowTitleProperty =
+            DependencyProperty.Register(nameof(WindowTitle), typeof(string), typeof(UDiskPlayWindow));
+
+        public static readonly DependencyProperty ConfirmCommandProperty =
+            DependencyProperty.Register(nameof(ConfirmCommand), typeof(ICommand), typeof(UDiskPlayWindow));
+
         public UDiskPlayWindow()
         {
             InitializeComponent();
         }
 
-        public string WindowTitle { get; set; }
+        public string WindowTitle
+        {
+            get => (string)GetValue(WindowTitleProperty);
+            set => SetValue(WindowTitleProperty, value);
+        }
 
-        public ICommand ConfirmCommand { get; set; }
+        public ICommand ConfirmCommand
+        {
+            get => (ICommand)GetValue(ConfirmCommandProperty);
+            set => SetValue(ConfirmCommandProperty, value);
+        }
 
         /// <summary>即插即播</summary>
         public bool PlayMode { get; set; }
