@@ -32,11 +32,7 @@ namespace Program.Tests.ProgramImport
 
         public DeviceImportTests()
         {
-            DeviceManager.Instance.TryMarkDeviceIpNotSet(Sn, 7, "Screen");
-            DeviceManager.Instance.QueryDeviceModelsBySn(Sn, out var device);
-            device.IpAddress = DeviceStandin.IpAddress;
-            device.TerminalEntrancePortHttps = _device.HttpPort;
-            device.Token = _device.Token;
+            _device.LoggedIn(Sn, name: "Screen");
         }
 
         public void Dispose()

@@ -264,6 +264,7 @@ namespace Program.Tests.Core.Publish
         [Fact]
         public async Task ADeviceThatCannotPlayAPageForATimeGetsItOnceWithItsSingleMediaStretched()
         {
+            _device.Store(DeviceStandin.FunctionConfigPath, _device.Stored(DeviceStandin.FunctionConfigPath).Replace("\"isSupportPageDuration\":true", "\"isSupportPageDuration\":false"));
             ListedDevice();
             var scene = Scene("timed", 30000, Container(Layout("0", "0", "1920", "1080"), Picture(Png("c.png", 4, 4), 10000)));
             scene.Rules = "DURATION";

@@ -30,11 +30,7 @@ namespace Program.Tests.UIProgram.ProgramList
 
         public DeviceProgramImportTests()
         {
-            DeviceManager.Instance.TryMarkDeviceIpNotSet(Sn, 7, "Screen");
-            DeviceManager.Instance.QueryDeviceModelsBySn(Sn, out var device);
-            device.IpAddress = DeviceStandin.IpAddress;
-            device.TerminalEntrancePortHttps = _device.HttpPort;
-            device.Token = _device.Token;
+            var device = _device.LoggedIn(Sn, name: "Screen");
             (device.ScreenWidth, device.ScreenHeight, device.MaxWidth) = (1920, 1080, 4096);
         }
 
