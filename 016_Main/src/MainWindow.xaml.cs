@@ -115,6 +115,11 @@ namespace Main
         public MainWindow()
         {
             InitializeComponent();
+            // The window buttons' art is a blank placeholder, so each shows its action as text.
+            btnMin.SetResourceReference(ContentProperty, "MainWindow_Minimize");
+            btnmax.SetResourceReference(ContentProperty, "MainWindow_Maximize");
+            btnReset.SetResourceReference(ContentProperty, "MainWindow_Restore");
+            closebtn.SetResourceReference(ContentProperty, "Common_Close");
             // The value is discarded; the read exists only so that whatever Instance initializes
             // runs now, on the UI thread.
             _ = Brireria.UI.Common.View.CommonSavingMask.Instance;

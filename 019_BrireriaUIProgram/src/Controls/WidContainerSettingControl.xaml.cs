@@ -52,6 +52,9 @@ public partial class WidContainerSettingControl : UserControl
         public WidContainerSettingControl()
         {
             InitializeComponent();
+            // 按钮图片为空白占位，按钮以文字显示其操作
+            btn_add.SetResourceReference(ContentProperty, "PlayList_MusicAdd");
+            btn_delete.SetResourceReference(ContentProperty, "PlayList_MusicDel");
         }
 
         #endregion Constructor

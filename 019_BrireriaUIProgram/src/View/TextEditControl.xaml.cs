@@ -79,6 +79,15 @@ namespace Brireria.UI.Program.View
         private bool _isStop;
         private bool _isUpdatingSelection;
 
+        public TextEditControl()
+        {
+            InitializeComponent();
+            // 样式按钮图片为空白占位，按钮以文字显示其操作
+            BoldButton.SetResourceReference(ContentProperty, "Program_Text_Bold");
+            ItalicButton.SetResourceReference(ContentProperty, "Program_Text_Italic");
+            UnderlineButton.SetResourceReference(ContentProperty, "Program_Text_Underline");
+        }
+
         /// <summary>
         /// 输入防抖完成后调用（由画布加载保存缩放快照）。
         /// </summary>

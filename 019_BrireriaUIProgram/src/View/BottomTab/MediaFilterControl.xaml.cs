@@ -19,6 +19,7 @@ namespace Brireria.UI.Program.View.BottomTab
         public MediaFilterControl()
         {
             InitializeComponent();
+            btnSearch.SetResourceReference(ContentControl.ContentProperty, "Filter_Search");
 
             // Re-applies the resolution button image after a theme change so it picks up the new
             // theme's image for the popup's current open state. PopupIsOpenChanged only reads the

@@ -28,6 +28,7 @@ public partial class LEDScreenConfigView : LifecyclePage
     public LEDScreenConfigView()
     {
         InitializeComponent();
+        test.SetResourceReference(ContentProperty, "TestScreen");
         _initialDelayTimer  = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
         _initialDelayTimer .Tick += InitialDelayTimer_Tick;
         _repeatTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
