@@ -1,6 +1,8 @@
 using brireria.Core.Device.Model.Device;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models.JsonModel;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.PixelFormats;
 
 namespace Program.Tests.Core.Convert
 {
@@ -15,6 +17,14 @@ namespace Program.Tests.Core.Convert
             var layout = new Layout();
             layout.Setxyzwh(x, y, w, h);
             return layout;
+        }
+
+        /// <summary>A picture file of the given size at the path; the path.</summary>
+        public static string Png(string path, int width, int height)
+        {
+            using var image = new Image<Rgba32>(width, height, new Rgba32(200, 10, 10));
+            image.SaveAsPng(path);
+            return path;
         }
 
         public static WidgetData Picture(string file, string dataSource, long duration = 5000) => new WidgetData

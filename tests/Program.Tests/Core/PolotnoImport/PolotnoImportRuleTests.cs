@@ -7,8 +7,6 @@ using CloudPlatform.Standin;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Program.Tests.DB;
-using SixLabors.ImageSharp;
-using SixLabors.ImageSharp.PixelFormats;
 using Xunit;
 
 namespace Program.Tests.Core.PolotnoImport
@@ -68,11 +66,7 @@ namespace Program.Tests.Core.PolotnoImport
         [Fact]
         public async Task DesignIsFittedIntoTheOutputAndFailedAssetsAreDroppedOrFailTheImport()
         {
-            var png = Path.Combine(_dir, "a.png");
-            using (var image = new Image<Rgba32>(10, 10))
-            {
-                image.SaveAsPng(png);
-            }
+            var png = Program.Tests.Core.Convert.ProgramSamples.Png(Path.Combine(_dir, "a.png"), 10, 10);
 
             using var cloud = new CloudPlatformStandin();
             var missing = cloud.BaseUrl + "cdn/missing.png";

@@ -62,13 +62,7 @@ namespace Program.Tests.Core.Publish
             return listed;
         }
 
-        private string Png(string name, int width, int height)
-        {
-            var path = Path.Combine(_dir, name);
-            using var image = new Image<Rgba32>(width, height, new Rgba32(200, 10, 10));
-            image.SaveAsPng(path);
-            return path;
-        }
+        private string Png(string name, int width, int height) => Program.Tests.Core.Convert.ProgramSamples.Png(Path.Combine(_dir, name), width, height);
 
         private static WidgetData Picture(string path, long duration = 5000) =>
             Program.Tests.Core.Convert.ProgramSamples.Picture(path, FileManager.GetMD5WithFilePath(path) + Path.GetExtension(path), duration);

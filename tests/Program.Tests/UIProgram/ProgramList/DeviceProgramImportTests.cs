@@ -43,11 +43,7 @@ namespace Program.Tests.UIProgram.ProgramList
         [Fact]
         public async Task AProgramPublishedToTheDeviceIsListedThereAndImportedBackAsALocalProgram()
         {
-            var picture = Path.Combine(CommonFolderHelper.TempFolder, "logo.png");
-            using (var image = new Image<Rgba32>(8, 8, new Rgba32(200, 10, 10)))
-            {
-                image.SaveAsPng(picture);
-            }
+            var picture = Png(Path.Combine(CommonFolderHelper.TempFolder, "logo.png"), 8, 8);
             var md5Name = FileManager.GetMD5WithFilePath(picture) + ".png";
             var scene = Scene("page1", 5000, Container(Layout("0", "0", "1920", "1080"), Picture(picture, md5Name)));
             var program = PlayList("pl-lobby", "Lobby", scene);

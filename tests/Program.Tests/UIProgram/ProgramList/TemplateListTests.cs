@@ -6,8 +6,6 @@ using CloudPlatform.Standin;
 using Newtonsoft.Json.Linq;
 using Program.Tests.Bll.Cloud;
 using Program.Tests.DB;
-using SixLabors.ImageSharp;
-using SixLabors.ImageSharp.PixelFormats;
 using Xunit;
 using static Program.Tests.Core.Convert.ProgramSamples;
 
@@ -57,11 +55,7 @@ namespace Program.Tests.UIProgram.ProgramList
         public async Task AppliedTemplateReplacesTheCurrentPageOfTheStoredProgramAndOffersAResize()
         {
             TempAppData.NewDbAtVersion11(_appData);
-            var png = Path.Combine(_appData.Folder, "poster.png");
-            using (var image = new Image<Rgba32>(40, 20))
-            {
-                image.SaveAsPng(png);
-            }
+            var png = Png(Path.Combine(_appData.Folder, "poster.png"), 40, 20);
             var design = new JObject
             {
                 ["width"] = 1920,

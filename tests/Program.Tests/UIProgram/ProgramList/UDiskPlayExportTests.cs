@@ -5,8 +5,6 @@ using Brireria.Core.Program.Models.JsonModel.USBProgram;
 using Config;
 using Device.Standin;
 using Program.Tests.Device;
-using SixLabors.ImageSharp;
-using SixLabors.ImageSharp.PixelFormats;
 using Xunit;
 using static Program.Tests.Core.Convert.ProgramSamples;
 
@@ -37,11 +35,7 @@ namespace Program.Tests.UIProgram.ProgramList
             var device = _device.LoggedIn(Sn);
             foreach (var (uuid, name) in new[] { ("p-shop", "Shop"), ("p-menu", "Menu") })
             {
-                var picture = Path.Combine(CommonFolderHelper.TempFolder, name + ".png");
-                using (var image = new Image<Rgba32>(8, 8))
-                {
-                    image.SaveAsPng(picture);
-                }
+                var picture = Png(Path.Combine(CommonFolderHelper.TempFolder, name + ".png"), 8, 8);
                 var scene = Scene("page1", 5000, Container(Layout("0", "0", "1920", "1080"), Picture(picture, FileManager.GetMD5WithFilePath(picture) + ".png")));
                 File.WriteAllText(CommonFolderHelper.GetThumbnailPath($"{scene.Uuid}.jpg", uuid), "thumb-" + name);
                 Assert.True(PlayListService.Instance.AddPlayList(PlayList(uuid, name, scene)));
