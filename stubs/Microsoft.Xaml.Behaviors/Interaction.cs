@@ -9,11 +9,14 @@ namespace Microsoft.Xaml.Behaviors;
 /// </summary>
 public static class Interaction
 {
+    // Registered under another name than "Behaviors": WPF's XAML reader reads a dependency property
+    // of the property element's name with GetValue (null here until made), while without one it
+    // calls GetBehaviors, which makes the collection.
     private static readonly DependencyPropertyKey BehaviorsPropertyKey =
-        DependencyProperty.RegisterAttachedReadOnly("Behaviors", typeof(BehaviorCollection), typeof(Interaction),
+        DependencyProperty.RegisterAttachedReadOnly("ShadowBehaviors", typeof(BehaviorCollection), typeof(Interaction),
             new PropertyMetadata(null));
 
-    public static readonly DependencyProperty BehaviorsProperty = BehaviorsPropertyKey.DependencyProperty;
+    private static readonly DependencyProperty BehaviorsProperty = BehaviorsPropertyKey.DependencyProperty;
 
     /// <summary>The element's collection, made on first use.</summary>
     public static BehaviorCollection GetBehaviors(DependencyObject obj)

@@ -2034,6 +2034,8 @@ namespace Brireria.UI.Program.View
                         // manager's cache and then from the shared list.
                         CustomFontManager.Instance.RemoveFont(fontItem.FontFamilyName);
                         FontList.Remove(fontItem);
+                        // The list raises no change, so the font box is refreshed to show the font gone.
+                        CbxFontFamily.Items.Refresh();
                         ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("Common_DeleteSuccess"), ResultType.Success);
                     };
                     dialog.ShowDialog();

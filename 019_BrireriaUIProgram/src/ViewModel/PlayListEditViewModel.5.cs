@@ -160,7 +160,7 @@ namespace Brireria.UI.Program.ViewModel
                 // Drops the cached export image list so it is not reused for another page.
                 ExportImageList = null;
                 // The chosen page is loaded onto the canvas, as when the program is opened at that page.
-                var index = pageInfo == null || PlayListModel == null ? -1 : PlayListModel.SceneItems.IndexOf(PlayListModel.SceneItems.FirstOrDefault(s => s.Uuid == pageInfo.Uuid));
+                var index = SceneIndexOf(pageInfo?.Uuid);
                 if (index >= 0)
                 {
                     LoadParams(PlayListModel, index);
@@ -196,6 +196,13 @@ namespace Brireria.UI.Program.ViewModel
                 // Page order changed, so the cached export list and the index colors no longer
                 // match.
                 ExportImageList = null;
+                // The selected page moved with the drag: its new place is the index the editor
+                // reads (CurrentSceneIndex, the template apply, the resolution reload).
+                var selectedIndex = SceneIndexOf(SelectedSceneListItem?.Uuid);
+                if (selectedIndex >= 0)
+                {
+                    _selectSceneIndex = selectedIndex;
+                }
                 UpdatePageIndexColorAsync();
                 // The new order is saved with the program at once, as every page edit is.
                 SaveData(false);
@@ -203,6 +210,14 @@ namespace Brireria.UI.Program.ViewModel
 
             // 插件修改了播放列表时同步回当前 ViewModel，避免 SaveData() 保存旧数据
             vm.OnPlayListModelUpdatedAction = (updatedModel) => PlayListModel = updatedModel;
+        }
+
+        /// <summary>
+        /// 页在当前节目中的序号（按 Uuid）；无节目或无此页时为 -1
+        /// </summary>
+        private int SceneIndexOf(Guid? sceneUuid)
+        {
+            return sceneUuid == null || PlayListModel == null ? -1 : PlayListModel.SceneItems.IndexOf(PlayListModel.SceneItems.FirstOrDefault(s => s.Uuid == sceneUuid));
         }
 
         /// <summary>
