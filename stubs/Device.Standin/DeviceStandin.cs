@@ -4,8 +4,9 @@
 // command (on the gateway, or the JT 0x22 datagram on its UDP port) makes it connect back to the PC's log
 // server and send a few lines. A reboot (the reboot command, an installed upgrade) leaves the search unanswered
 // for a while. It pushes the play event when a program it holds starts playing, takes screenshots of the asked
-// size, switches the relays of its multi-function card and its current video source. It starts with what a device
-// holds (screen on, video sources, time and zone, memory and disk, a multi-function card with its relays).
+// size, switches the relays of its multi-function card (and keeps their labels) and its current video source. It starts
+// with what a device holds (screen on, its brightness, its wired network on the address it answers on, video sources,
+// time and zone, memory and disk, a multi-function card with its relays, a LoRa module with its RF settings).
 using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Net;
@@ -85,19 +86,27 @@ public sealed class DeviceStandin : IDisposable
         Store(VersionPath, "{\"systemVersion\":\"V1.0.0\",\"systemVersionName\":\"standin\",\"terminalMainVersion\":\"1.0.0\",\"supportRegion\":[{\"region\":\"GLOBAL\"}]}");
         Store(FunctionConfigPath, "{\"configInfo\":{\"isSupportWebsocket\":true,\"screenPower\":true,\"tbPublicSdk\":true,\"selfCheck\":true,\"devService\":{\"isRealTimeLog\":true},"
                                   + "\"playManager\":{\"programImport\":true,\"downLoadProgramProtocol\":true,\"programCompressPartialUpdate\":true,\"playLog\":true,\"isSupportPageDuration\":true},"
-                                  + "\"monitoring\":{\"historyRecord\":true},\"network\":{\"mobile\":true},\"powerManager\":{\"functionPowerConfig\":true,\"functionPower\":true}}}");
+                                  + "\"monitoring\":{\"historyRecord\":true},\"network\":{\"mobile\":true},\"powerManager\":{\"functionPowerConfig\":true,\"functionPower\":true},"
+                                  + "\"radioFrequencyManage\":{\"isSupport\":true,\"isSupportLoraInfo\":true,\"isSupportProduct\":true}}}");
         Store("/terminal/core/v1/network/mobile", "{\"enable\":false}");
         Store(FontPath, "{\"fonts\":[],\"fontPath\":\"/sdcard/fonts\"}");
         Store(SysLogConfigPath, "{\"basePath\":\"/sdcard/log\",\"mode\":\"android\",\"level\":\"I\",\"totalLimitSize\":512,\"singleLimitSize\":64}");
-        // what a device always has: its screen on, two video sources (the player playing), its clock synchronised by
-        // NTP in a time zone, its memory, and a multi-function card with two relays
+        // what a device always has: its screen on at full manual brightness, its wired network (DHCP, on the address it
+        // answers on), two video sources (the player playing), its clock synchronised by NTP in a time zone, its memory,
+        // a multi-function card with two relays (its relay label kept on the device), and a LoRa module with its RF settings
         Store(ScreenStatusPath, "{\"status\":\"OPEN\"}");
+        Store(BrightnessModePath, "{\"adjustModel\":\"MANUALLY\"}");
+        Store(BrightnessPath, "{\"ratio\":100}");
+        Store(EthernetPath, JsonSerializer.Serialize(new { ethernetList = new[] { new { dhcpEnabled = true, ipAddress = IpAddress, subnetMask = "255.0.0.0", defaultGateway = "", dns = Array.Empty<string>() } } }));
+        Store(LoraPath, "{\"exist\":true}");
+        Store(RFPath, "{\"enable\":false,\"mode\":0,\"address\":1,\"channel\":23,\"groupId\":\"\",\"retryCount\":3,\"interval\":1000,"
+                      + "\"regulation\":{\"timeEnable\":true,\"brightnessEnable\":false,\"volumeEnable\":false,\"environmentalMonitoring\":false},\"syncStatus\":{}}");
         Store(SourceListPath, "{\"currentSource\":0,\"videoSourceList\":[{\"sourceNum\":0,\"isInternalSource\":true,\"name\":\"Player\"},{\"sourceNum\":1,\"isInternalSource\":false,\"name\":\"HDMI1\"}]}");
         Store(HdmiPath, "{\"videoSource\":0,\"isScale\":false}");
         Store(TimeCorrectPath, "{\"type\":\"NTP_TIMING\",\"enable\":true,\"ntp\":{\"enable\":true,\"server\":\"\",\"syncStatus\":{\"status\":1}},\"gps\":{\"enable\":false}}");
         Store(TimeZonePath, "{\"timeZone\":\"Etc/UTC\",\"gmt\":\"GMT+00:00\",\"isTimeOffsetEnable\":false,\"timeOffsetValue\":0}");
         Store(MemoryPath, "{\"totalMemory\":2147483648,\"availableMemory\":1073741824}");
-        Store(PowerConfigPath, "{\"functionPower\":true,\"functionIndexControl\":true}");
+        Store(PowerConfigPath, "{\"functionPower\":true,\"functionIndexControl\":true,\"relayPower\":true}");
         Store(RelayPath, "{\"funStatusInfos\":[{\"portIndex\":0,\"connectIndex\":0,\"powesrInfo\":[{\"powerIndex\":0,\"status\":0,\"type\":\"\"},{\"powerIndex\":1,\"status\":0,\"type\":\"\"}]}]}");
         Map("POST", LoginPath, Login);
         Map("PUT", "/terminal/core/v1/login/account/modify", ModifyAccount);
@@ -117,7 +126,8 @@ public sealed class DeviceStandin : IDisposable
         Map("GET", StoragePath, _ => Storage());
         Map("PUT", DevicePrograms.PlayStartPath, r => _programs.Play(r) ?? StoreAndAnswer(r.Path, r.Body));
         Map("POST", ScreenShotPath, ScreenShot);
-        Map("PUT", RelayPath + "/index", SwitchRelays);
+        Map("PUT", RelayPath + "/index", r => SetRelays(JsonNode.Parse(r.Body, Caseless)!.AsArray(), "conditions", "status", "status"));
+        Map("PUT", RelayPath + "/label", r => SetRelays(JsonNode.Parse(r.Body, Caseless)!["funCardList"]!.AsArray(), "powerBeanList", "powerType", "type"));
         Map("PUT", "/terminal/core/v1/video/source/current", SwitchSource);
         foreach (var kind in new[] { "system", "running" })
         {
@@ -125,8 +135,8 @@ public sealed class DeviceStandin : IDisposable
             Map("GET", $"/terminal/core/v1/log/{kind}/zip/status", _ => DeviceResponse.Ok(new { result = Files.ContainsKey($"/sdcard/logs/{kind}.zip") }));
         }
 
-        Map("POST", "/terminal/core/v1/log/alert/list", r => LogPage(AlertLogs, r, "alterTimeSort"));
-        Map("POST", "/terminal/core/v1/log/run/list", r => LogPage(RunLogs, r, "timeSortOrder"));
+        Map("POST", "/terminal/core/v1/log/alert/list", r => LogPage(AlertLogs, r));
+        Map("POST", "/terminal/core/v1/log/run/list", r => LogPage(RunLogs, r));
 
         Map("PUT", RealTimeLogStartPath, StartRealTimeLog);
         Map("PUT", RealTimeLogStopPath, _ => StopRealTimeLog());
@@ -159,6 +169,13 @@ public sealed class DeviceStandin : IDisposable
     public const string MemoryPath = "/terminal/core/v1/memory/info";
     public const string StoragePath = "/terminal/core/v1/storage/info";
     public const string PowerConfigPath = "/terminal/core/v1/power/config";
+    public const string BrightnessModePath = "/terminal/core/v1/screen/brightness/mode";
+    public const string BrightnessPath = "/terminal/core/v1/screen/brightness";
+    public const string EthernetPath = "/terminal/core/v1/network/ethernet";
+    public const string LoraPath = "/terminal/core/v1/external/lora";
+    public const string RFPath = "/terminal/core/v1/external/rf";
+
+    private static readonly JsonNodeOptions Caseless = new() { PropertyNameCaseInsensitive = true };
 
     /// <summary>The size of the device's own disk; what its files take is used, the rest is free.</summary>
     public long DiskSize { get; set; } = 8L << 30;
@@ -433,20 +450,29 @@ public sealed class DeviceStandin : IDisposable
         return DeviceResponse.Ok(new { filePath = path });
     }
 
-    /// <summary>One page of the kept records whose time lies in [startTime, endTime] (ms) and whose operateCategory
-    /// (alarms: type) matches when asked, in time order (DESC when the sort field says so): { totalCount, currentPage,
-    /// totalPages, records }.</summary>
-    private static DeviceResponse LogPage(List<JsonObject> logs, DeviceRequest request, string sortField)
+    /// <summary>One page of the kept records whose time lies in [startTime, endTime] (ms) and that match the filters asked:
+    /// operateCategory (alarms: type), operateResult, operatePlatform (one of the list), operateAction (alarms: 2 recovered,
+    /// 1 not); in time order (alarms by recovery time when alterRecoverTimeSort is sent), DESC when the sort says so:
+    /// { totalCount, currentPage, totalPages, records }.</summary>
+    private static DeviceResponse LogPage(List<JsonObject> logs, DeviceRequest request)
     {
         var query = JsonNode.Parse(request.Body)!;
         var start = (long?)query["startTime"] ?? long.MinValue;
         var end = (long?)query["endTime"] ?? long.MaxValue;
         var category = (int?)query["operateCategory"];
+        var result = (int?)query["operateResult"];
+        var platforms = query["operatePlatform"]?.AsArray().Select(p => (int?)p).ToList();
+        var action = (int?)query["operateAction"];
+        var byRecovery = query["alterRecoverTimeSort"] != null;
         static long Time(JsonObject log) => new DateTimeOffset(DateTime.Parse((string)log["currentTime"]!)).ToUnixTimeMilliseconds();
+        static long Recovered(JsonObject log) => long.TryParse(log["alarmRecoverTime"]?.ToJsonString(), out var ms) ? ms : 0;
         var matching = logs.Where(log => Time(log) >= start && Time(log) <= end
-                                         && (category == null || (int?)(log["operateCategory"] ?? log["type"]) == category))
-            .OrderBy(Time).ToList();
-        if ((string)query[sortField] == "DESC")
+                                         && (category == null || (int?)(log["operateCategory"] ?? log["type"]) == category)
+                                         && (result == null || (int?)log["operateResult"] == result)
+                                         && (platforms == null || platforms.Contains((int?)log["operatePlatform"]))
+                                         && (action == null || (Recovered(log) > 0 ? 2 : 1) == action))
+            .OrderBy(log => byRecovery ? Recovered(log) : Time(log)).ToList();
+        if ((string)(query["alterRecoverTimeSort"] ?? query["alterTimeSort"] ?? query["timeSortOrder"]) == "DESC")
         {
             matching.Reverse();
         }
@@ -541,14 +567,14 @@ public sealed class DeviceStandin : IDisposable
         return StoreAndAnswer(request.Path, request.Body);
     }
 
-    /// <summary>Relays switched on the multi-function card: [{ PortIndex, ConnectIndex, Conditions: [{ PowerIndex, Status }] }]; each
-    /// relay's status is kept in the card list the GET of <see cref="RelayPath"/> answers (funStatusInfos, powesrInfo).</summary>
-    private DeviceResponse SwitchRelays(DeviceRequest request)
+    /// <summary>Relays set on the multi-function card: the cards [{ PortIndex, ConnectIndex, &lt;list&gt;: [{ PowerIndex, &lt;from&gt; }] }]
+    /// (switched by index: Conditions/Status; labelled: PowerBeanList/PowerType); each relay's &lt;to&gt; (status, type) is
+    /// kept in the card list the GET of <see cref="RelayPath"/> answers (funStatusInfos, powesrInfo).</summary>
+    private DeviceResponse SetRelays(JsonArray sets, string listName, string from, string to)
     {
-        var caseless = new JsonNodeOptions { PropertyNameCaseInsensitive = true };
-        var cards = JsonNode.Parse(Stored(RelayPath) ?? "{}", caseless)!.AsObject();
+        var cards = JsonNode.Parse(Stored(RelayPath) ?? "{}", Caseless)!.AsObject();
         var list = cards["funStatusInfos"] as JsonArray ?? (JsonArray)(cards["funStatusInfos"] = new JsonArray());
-        foreach (var set in JsonNode.Parse(request.Body, caseless)!.AsArray())
+        foreach (var set in sets)
         {
             var card = list.FirstOrDefault(c => (int?)c?["portIndex"] == (int?)set?["portIndex"] && (int?)c?["connectIndex"] == (int?)set?["connectIndex"]);
             if (card == null)
@@ -557,15 +583,15 @@ public sealed class DeviceStandin : IDisposable
             }
 
             var relays = card["powesrInfo"]!.AsArray();
-            foreach (var condition in set?["conditions"]?.AsArray() ?? new JsonArray())
+            foreach (var condition in set?[listName]?.AsArray() ?? new JsonArray())
             {
                 var relay = relays.FirstOrDefault(r => (int?)r?["powerIndex"] == (int?)condition?["powerIndex"]);
                 if (relay == null)
                 {
-                    relays.Add(relay = new JsonObject { ["powerIndex"] = (int?)condition?["powerIndex"], ["type"] = "" });
+                    relays.Add(relay = new JsonObject { ["powerIndex"] = (int?)condition?["powerIndex"], ["status"] = 0, ["type"] = "" });
                 }
 
-                relay["status"] = (int?)condition?["status"];
+                relay[to] = condition?[from]?.DeepClone();
             }
         }
 

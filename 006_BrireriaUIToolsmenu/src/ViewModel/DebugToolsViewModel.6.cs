@@ -98,6 +98,8 @@ namespace Brireria.UI.Toolsmenu.ViewModel
                     // yyyyMMddHHmmss has 14 digits and second resolution, so two exports started
                     // in the same second get the same file name.
                     var folderName = $"{CommonAppConfig.DefaultAppDataFolderName}_{now:yyyyMMddHHmmss}.zip";
+                    // The zip the download writes there, which the "…" beside the log path opens.
+                    ViplexExpressLogFullPath = Path.Combine(path, folderName);
                     return new CustomTask
                     {
                         TaskId = Guid.NewGuid().ToString(),

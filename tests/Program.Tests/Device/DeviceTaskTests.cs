@@ -91,10 +91,7 @@ namespace Program.Tests.Device
         [Fact]
         public void ASystemLogIsPackedOnTheDeviceThenDownloaded()
         {
-            var device = _device.Model("SN-LOG");
-            DeviceManager.Instance.TryMarkDeviceIpNotSet("SN-LOG", 1, "Screen");
-            DeviceManager.Instance.QueryDeviceModelsBySn("SN-LOG", out var listed);
-            (listed.IpAddress, listed.TerminalEntrancePortHttps, listed.Token) = (device.IpAddress, device.TerminalEntrancePortHttps, device.Token);
+            _device.LoggedIn("SN-LOG", name: "Screen");
 
             // the task center the download reads from is the one on this test's database
             typeof(DataAccessBase<TaskCenterEntity>).GetField("_dbPath", BindingFlags.NonPublic | BindingFlags.Instance)!

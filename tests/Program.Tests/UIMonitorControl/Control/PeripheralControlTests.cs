@@ -59,17 +59,34 @@ namespace Program.Tests.UIMonitorControl.Control
         }
 
         [Fact]
-        public async Task LoraIsSupportedOnlyWhenTheDeviceReportsTheModule()
+        public async Task ARelayLabelIsWrittenToTheDeviceAndItsRelaysCarryIt()
         {
-            Assert.False(await Call<bool>(ExternalDeviceService.Instance.IsSupportLora));
-            _device.Store("/terminal/core/v1/external/lora", "{\"exist\":true}");
+            // the relay label's rename is written to the device only with relayPower, and read from it on the next load
+            Assert.True(PowerService.Instance.GetPowerConfig().RelayPower);
+            Assert.True((await Call<ResultData<object>>(cb => PowerService.Instance.SetRelayPowerLable(new RelayPower { Name = "Fans" }, cb))).IsSuccess);
+            Assert.Equal("Fans", (await Call<ResultData<RelayPower>>(PowerService.Instance.GetRelayPowerInfo)).Data.Name);
+
+            // a relay given the label on the card (the card's apply) reads back with it, the other as it was
+            var card = new FunPowerDataForLCT { PowerBeanList = { new PowerBeanInfo { PowerIndex = 1, PowerType = "Fans" } } };
+            Assert.True((await Call<ResultData<object>>(cb => PowerService.Instance.SetFunPowerLable(new FunPowerInfoForLCT { FunCardList = { card } }, cb))).IsSuccess);
+            var relays = (await Call<ResultData<FunPowerInfo>>(PowerService.Instance.GetFunpowerInfo)).Data.FunStatusInfos.Single().PowesrInfo;
+            Assert.Equal(new[] { (0, ""), (1, "Fans") }, relays.Select(x => (x.PowerIndex, x.Type)));
+        }
+
+        [Fact]
+        public async Task LoraIsSupportedOnlyWhileTheDeviceReportsTheModule()
+        {
             Assert.True(await Call<bool>(ExternalDeviceService.Instance.IsSupportLora));
+            _device.Store(DeviceStandin.LoraPath, "{\"exist\":false}");
+            Assert.False(await Call<bool>(ExternalDeviceService.Instance.IsSupportLora));
         }
 
         [Fact]
         public async Task RfSettingsRoundTripAndAFailedReadGivesTheCode()
         {
             var error = new TaskCompletionSource<int>();
+            // a device without RF settings
+            _device.Store(DeviceStandin.RFPath, null);
             ExternalDeviceService.Instance.GetRFInfo(_ => error.TrySetResult(0), code => error.TrySetResult(code));
             Assert.Equal(404, await error.Task.WaitAsync(TimeSpan.FromSeconds(10)));
 
