@@ -9,9 +9,16 @@ using Brireria.Core.Program.Helper;
 using Brireria.Core.Program.Model.Data;
 using Brireria.Core.Program.Models.Enums;
 using Brireria.Core.Program.Models.JsonModel;
+using Brireria.Core.Program.Models.JsonModel.AnalogClockMedia;
 using Brireria.Core.Program.Models.JsonModel.ColorfulText;
+using Brireria.Core.Program.Models.JsonModel.CountdownMedia;
+using Brireria.Core.Program.Models.JsonModel.DigitalClockMedia;
+using Brireria.Core.Program.Models.JsonModel.HtmlMedia;
 using Brireria.Core.Program.Models.JsonModel.Office;
 using Brireria.Core.Program.Models.JsonModel.RichText;
+using Brireria.Core.Program.Models.JsonModel.RSS;
+using Brireria.Core.Program.Models.JsonModel.TimerMedia;
+using Brireria.Core.Program.Models.JsonModel.WeatherMedia;
 using Brireria.Core.Program.Models.JsonModel.WeatherMedia.RealTimeMedia;
 using Brireria.UI.Program.Models;
 using Brireria.UI.Program.qt;
@@ -147,15 +154,17 @@ public class WidgetDataManager : NormalSingleton<WidgetDataManager>
     }
 
     /// <summary>
-    /// 组件库条目（单行/多行文字、单行/多行炫彩字）的组件数据。单行文字字号随窗口高度 height 自动适配；
-    /// JT 节目的文字带语音播报设置。其他类型返回 null。
+    /// 组件库条目的组件数据：文字页签的单行/多行文字、单行/多行炫彩字（单行文字字号随窗口高度 height 自动适配；
+    /// JT 节目的文字带语音播报设置），组件页签的时钟、天气、实时数据、网页、资讯、HDMI 输入、推流、倒计时与计时器
+    /// （各取其元数据类的默认值，文字用默认字体）。其他类型返回 null。
     /// </summary>
     public WidgetData? CreateWidgetData(DragWidgetItem<DragItemData> item, int pageExtent, ProgramType programType, int height)
     {
         var mediaType = item?.ItemData?.MediaType;
         var singleLine = mediaType is MediaTypeEnum.SingleLineText or MediaTypeEnum.SingleLineColorfulText;
         var fontSize = singleLine ? GetAutoFontSize(height) : DefaultFontSize;
-        var font = new CustomFont { Family = new ObservableCollection<string> { CustomFontManager.DefaultFontName }, Size = fontSize };
+        CustomFont NewFont() => new CustomFont { Family = new ObservableCollection<string> { CustomFontManager.DefaultFontName }, Size = fontSize };
+        var font = NewFont();
         WidgetData widget;
         switch (mediaType)
         {
@@ -204,6 +213,17 @@ public class WidgetDataManager : NormalSingleton<WidgetDataManager>
                         ScrollAttributes = new ScrollAttributes { Effect = { MoveType = MoveType.MARQUEE_LEFT, Speed = 3 } }
                     }
                 };
+                break;
+            case MediaTypeEnum.ANALOG_CLOCK or MediaTypeEnum.DIGITAL_CLOCK or MediaTypeEnum.SIMPLE_WEATHER or MediaTypeEnum.RT_MEDIA
+                or MediaTypeEnum.HTML or MediaTypeEnum.SIMPLE_RSS or MediaTypeEnum.HDMI or MediaTypeEnum.STREAM_MEDIA
+                or MediaTypeEnum.COUNT_DOWNER or MediaTypeEnum.COUNT_TIMER:
+                widget = NewWidget(mediaType.Value, item.ItemData.WidgetName);
+                widget.Metadata = NewWidgetMetadata(mediaType.Value, NewFont);
+                if (mediaType == MediaTypeEnum.HTML)
+                {
+                    // 网页地址在属性面板中填写；面板与发布检查都读它
+                    widget.DataSource = string.Empty;
+                }
                 break;
             default:
                 NLogHelper.LogWarn(LogModuleType.Program, $"WidgetDataManager: no widget for {mediaType}");
@@ -270,6 +290,31 @@ public class WidgetDataManager : NormalSingleton<WidgetDataManager>
                 (PreviewManager.Instance.GetWidgetPreview(widget.Uuid.ToString()) as DocumentWidgetPreview)?.SetPictureList(office.ImagePaths);
             });
         }
+    }
+
+    /// <summary>
+    /// 组件页签各组件的元数据：其类的默认值，文字用默认字体；天气的显示格式为空串（JT 协议转换读它），
+    /// 资讯带翻页与滚动设置（属性面板读它）。HDMI 输入没有元数据。
+    /// </summary>
+    private static object? NewWidgetMetadata(MediaTypeEnum type, Func<CustomFont> font)
+    {
+        return type switch
+        {
+            MediaTypeEnum.ANALOG_CLOCK => new AnalogClock { Text = { TextAttributes = { Font = font() } }, Date = { TextAttributes = { Font = font() } } },
+            MediaTypeEnum.DIGITAL_CLOCK => new DigitalClock { TextAttributes = { Font = font() } },
+            MediaTypeEnum.SIMPLE_WEATHER => new WeatherMediaInfo { Regular = string.Empty, TextInfo = { Font = font() } },
+            MediaTypeEnum.RT_MEDIA => new RealTimeMediaInfo { TextInfo = { Font = font() } },
+            MediaTypeEnum.HTML => new HtmlMediaInfo(),
+            MediaTypeEnum.SIMPLE_RSS => new RssMediaInfo
+            {
+                DisplayStyle = { PageSwitchAttributes = new PageSwitchAttributes(), ScrollAttributes = new ScrollAttributes() },
+                TextAttributes = { Title = { Font = font() }, PubTime = { Font = font() }, Body = { Font = font() } }
+            },
+            MediaTypeEnum.STREAM_MEDIA => new SteamMediaData(),
+            MediaTypeEnum.COUNT_DOWNER => new Countdown { TextAttributes = { Font = font() } },
+            MediaTypeEnum.COUNT_TIMER => new TimerMedia { TextInfo = { Font = font() } },
+            _ => null
+        };
     }
 
     private static WidgetData NewWidget(MediaTypeEnum type, string name)

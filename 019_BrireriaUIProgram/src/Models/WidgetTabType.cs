@@ -6,5 +6,6 @@ namespace Brireria.UI.Program.Models;
 public enum WidgetTabType
 {
     Media,
-    Text
+    Text,
+    Widget
 }

@@ -62,6 +62,11 @@ namespace Brireria.UI.Program.View
                 textList.ProgramType = pLEditVM.ProgramType;
                 textList.IsSuperWideProgram = pLEditVM.IsSuperWideProgram;
             }
+            // The widget list offers only the widgets this program type can make.
+            if (TryFindResource("WidgetListViewModel") is WidgetListControlViewModel widgetList)
+            {
+                widgetList.ProgramType = pLEditVM.ProgramType;
+            }
             // The DPI scale is re-read on every call, because the window may have moved to another
             // monitor.
             dpiScale = GetDpiScale();
