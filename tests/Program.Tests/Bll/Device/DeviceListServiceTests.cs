@@ -130,8 +130,9 @@ namespace Program.Tests.Bll.Device
             Assert.Equal((1280, 720, 1280, 720), (device.Width, device.Height, Stored(device, x => x.Width), Stored(device, x => x.Height)));
             _device.Store("/terminal/core/v1/screen/resolution/real", "{\"width\":3840,\"height\":1080}");
             _service.UpdateScreenSize(device);
-            await WaitUntil(() => device.ScreenWidth == 3840);
-            Assert.Equal(1080, Stored(device, x => x.Height));
+            // the read answers on another thread; the store is written after the model
+            await WaitUntil(() => Stored(device, x => x.Height) == 1080);
+            Assert.Equal(3840, device.ScreenWidth);
             // 0 × 0 falls back to the device's own resolution
             device.DisplayWidth = 1920;
             _service.ResetScreenSize(device, 0, 0);
