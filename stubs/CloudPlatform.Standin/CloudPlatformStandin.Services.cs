@@ -58,23 +58,23 @@ public sealed partial class CloudPlatformStandin
     }
 
     /// <summary>
-    /// Offers a file as a device package of that version ("3": a system package) to the devices of the product (any
-    /// product when null), and serves it, as it is, under packages/ at the package's url.
+    /// Offers a file as a device package of that version ("3": a system package), and serves it, as it is, under
+    /// packages/ at the package's url.
     /// </summary>
-    public void OfferDevicePackage(string file, string version, string upgradePackageType, string description, string productName = null)
+    public void OfferDevicePackage(string file, string version, string upgradePackageType, string description)
     {
         var (url, bytes) = Serve("packages/", file);
         DevicePackages.Add(new CloudDevicePackage
         {
             Version = version, Size = bytes.Length, UpgradePackageType = upgradePackageType, Url = url,
-            Md5 = Convert.ToHexStringLower(MD5.HashData(bytes)), DescriptionZh = description, ProductName = productName,
+            Md5 = Convert.ToHexStringLower(MD5.HashData(bytes)), DescriptionZh = description,
         });
     }
 
     /// <summary>
     /// Takes the catalogue a folder holds (what Program.cs serves): catalogue.json lists the templates (id, name, width,
     /// height, orientation; their polotno JSON in templates/{id}.json, their covers in covers/{id}.png), the beautify
-    /// styles (id, type, names) and the device packages (file, version, upgradePackageType, description, productName).
+    /// styles (id, type, names) and the device packages (file, version, upgradePackageType, description).
     /// </summary>
     public void LoadCatalogue(string folder)
     {
@@ -93,7 +93,7 @@ public sealed partial class CloudPlatformStandin
         BeautifyStyles.AddRange(catalogue["beautifyStyles"]!.Deserialize<List<CloudBeautifyStyle>>(new JsonSerializerOptions(JsonSerializerDefaults.Web))!);
         foreach (var p in catalogue["devicePackages"]!.AsArray())
         {
-            OfferDevicePackage(Path.Combine(folder, (string)p!["file"]), (string)p["version"], (string)p["upgradePackageType"], (string)p["description"], (string)p["productName"]);
+            OfferDevicePackage(Path.Combine(folder, (string)p!["file"]), (string)p["version"], (string)p["upgradePackageType"], (string)p["description"]);
         }
     }
 
@@ -216,8 +216,7 @@ public sealed partial class CloudPlatformStandin
         });
 
         Map("GET", Service + "device/upgrade/package", r =>
-            DevicePackages.FirstOrDefault(p => (p.ProductName == null || p.ProductName == r.Query.GetValueOrDefault("productName"))
-                                               && IsAbove(p.Version, r.Query.GetValueOrDefault(p.UpgradePackageType == "3" ? "systemVersion" : "mainVersion"))) is { } p
+            DevicePackages.FirstOrDefault(p => IsAbove(p.Version, r.Query.GetValueOrDefault(p.UpgradePackageType == "3" ? "systemVersion" : "mainVersion"))) is { } p
                 ? CloudResponse.Ok(new
                 {
                     version = p.Version,
@@ -419,7 +418,4 @@ public sealed class CloudDevicePackage
     public string Md5 { get; init; } = "";
 
     public string DescriptionZh { get; init; } = "";
-
-    /// <summary>The product whose devices it is offered to; any product when null.</summary>
-    public string ProductName { get; init; }
 }

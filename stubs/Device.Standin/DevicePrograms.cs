@@ -1,7 +1,7 @@
 // Plain stand-in for the LED controller (a device/host that is not rebuilt): the programs published to it
 // (/terminal/core/v1/program/publish), listed by /terminal/core/v1/program/list, handed over by
-// /terminal/core/v1/program/import and played (/terminal/core/v1/program/play/state: the one started last, else the
-// newest), all from what the publishes sent; a program it holds that starts playing (/terminal/core/v1/play/start) is
+// /terminal/core/v1/program/import and played (/terminal/core/v1/program/play/state: the one published or started
+// last), all from what the publishes sent; a program it holds that starts playing (/terminal/core/v1/play/start) is
 // told on the WebSocket push (av_event_play).
 using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
@@ -78,6 +78,7 @@ public sealed class DevicePrograms
         {
             _programs.RemoveAll(p => (string)p.Info["id"] == id);
             _programs.Insert(0, (info, playlist == null ? null : folder + playlist));
+            _playing = id;
         }
 
         return DeviceResponse.Ok(new { });
@@ -99,8 +100,8 @@ public sealed class DevicePrograms
         }
     }
 
-    /// <summary>What plays: the program started last, else the newest published, playing (statusCode 1, identifier,
-    /// name); statusCode 0 when none.</summary>
+    /// <summary>What plays: the program published or started last (statusCode 1, identifier, name); statusCode 0
+    /// when none.</summary>
     internal DeviceResponse PlayState(DeviceRequest request)
     {
         lock (_programs)

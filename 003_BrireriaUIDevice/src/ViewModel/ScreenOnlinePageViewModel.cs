@@ -509,8 +509,8 @@ namespace Brireria.UI.Device.ViewModel
                 // screen view model.
                 ScheduleEdit.Instance.SkipProgramPage = () => SetProgramPageToUcTerminal(false);
                 // 批量发布窗口关闭时弹出任务中心的发布任务
-                ((ScheduleEditViewModel)ScheduleEdit.Instance.DataContext).PopupPublishAction = () =>
-                    MessageCenter.Instance.Publish(this, new MessageEventArgs("TaskCenterShowMessage", TaskCenter.ViewModel.TableItemIndex.PublishTask));
+                var scheduleEditViewModel = (ScheduleEditViewModel)ScheduleEdit.Instance.DataContext;
+                scheduleEditViewModel.PopupPublishAction = () => scheduleEditViewModel.OnPublishingTaskCenterClick(null);
             }
 
             UpdatePage(page);

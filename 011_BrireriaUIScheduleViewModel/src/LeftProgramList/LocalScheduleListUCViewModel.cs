@@ -1028,9 +1028,12 @@ namespace Brireria.UI.Schedule.ViewModel.LeftProgramList
                 var window = new DeviceProgramWindow(DeviceModel);
                 if (window.DataContext is Brireria.UI.Program.ViewModel.LeftProgramList.DeviceProgramWindowViewModel viewModel)
                 {
-                    // 导入的节目随即列入排期编辑器可选的节目
-                    viewModel.CreateNewProgramAction = (_, _, _, _) =>
+                    // 导入的节目记下与设备的关联（同节目列表），随即列入排期编辑器可选的节目
+                    viewModel.CreateNewProgramAction = (_, _, _, programId) =>
+                    {
+                        NormalSingleton<PlayListService>.Instance.UpdateDeviceRelatedProgram(DeviceModel.Sn, programId, 0);
                         (Brireria.UI.Schedule.View.ScheduleEdit.Instance.DataContext as ScheduleEditViewModel)?.LoadPlaylist(DeviceModel);
+                    };
                 }
                 window.ShowDialog();
             }

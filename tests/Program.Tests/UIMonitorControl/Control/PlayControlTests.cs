@@ -84,10 +84,7 @@ namespace Program.Tests.UIMonitorControl.Control
             var pushed = new TaskCompletionSource<WSPlayEvent>(TaskCreationOptions.RunContinuationsAsynchronously);
             WebSocketManager.Instance.RegisterTopicHandler("SN-PLAY", MessageTopic.av_event_play, true,
                 (_, _, data) => pushed.TrySetResult(JsonConvert.DeserializeObject<WSMessage<WSPlayEvent>>(Encoding.UTF8.GetString(data.Span)).data), "card");
-            for (var waited = 0; WebSocketManager.Instance.GetWebSocketState("SN-PLAY") != WebSocketState.Open && waited < 100; waited++)
-            {
-                await Task.Delay(100);
-            }
+            await WaitUntil(() => WebSocketManager.Instance.GetWebSocketState("SN-PLAY") == WebSocketState.Open);
 
             DeviceProgramService.Instance.SetDeviceModel(model);
             var entry = (await Call<DevicePlayListData>(cb => DeviceProgramService.Instance.GetDeviceProgramList(cb, GetDeviceProgramRequest.ToDictionary(new GetDeviceProgramRequest())))).Data.programInfos.Single();
