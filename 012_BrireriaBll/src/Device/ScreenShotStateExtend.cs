@@ -48,9 +48,9 @@ namespace Brireria.Bll.Device
         {
             switch (screenShotState)
             {
-                // Only Offline and LogOut return true. Every other state returns false.
-                case ScreenShotState.Offline:
-                case ScreenShotState.LogOut:
+                // Only the two screenshot states return true. Every other state returns false.
+                case ScreenShotState.ScreenShot:
+                case ScreenShotState.ManualScreenShot:
                     return true;
             }
             return false;
@@ -65,9 +65,9 @@ namespace Brireria.Bll.Device
         {
             switch (screenShotState)
             {
-                // Same set as IsDisplayScreenShot: only Offline and LogOut count.
-                case ScreenShotState.Offline:
-                case ScreenShotState.LogOut:
+                // Same set as IsDisplayScreenShot: only ScreenShot and ManualScreenShot count.
+                case ScreenShotState.ScreenShot:
+                case ScreenShotState.ManualScreenShot:
                     return true;
             }
             return false;

@@ -551,14 +551,14 @@ namespace Brireria.UI.Program.View
         }
 
         public List<string> FontSizeListMulti { get; set; } = new() 
-        { ResourceDictionaryManager.GetResource("Program_Text_AutoFontSize"), "108px", "128px", "160px", "240px", "280px", "320px" };
+        { ResourceDictionaryManager.GetResource("Program_Text_AutoFontSize"), "108", "128", "160", "240", "280", "320" };
 
         /// <summary>
         /// Index 0 holds the localized auto label, which LangChanged rewrites on each language
         /// change.
         /// </summary>
         public List<string> FontSizeListSingle { get; } = new() 
-        { ResourceDictionaryManager.GetResource("Program_Text_AutoFontSize"), "108px", "128px", "160px", "240px", "280px", "320px" };
+        { ResourceDictionaryManager.GetResource("Program_Text_AutoFontSize"), "108", "128", "160", "240", "280", "320" };
 
         private static double ClampFontSize(double fontSize)
         {

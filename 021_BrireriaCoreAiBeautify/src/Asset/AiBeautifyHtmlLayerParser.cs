@@ -23,9 +23,9 @@ public static class AiBeautifyHtmlLayerParser
         RegexOptions.Compiled | RegexOptions.IgnoreCase, RegexTimeout);
     private static readonly Regex SrcRegex = new(@"\bsrc\s*=\s*[""']([^""']+)[""']",
         RegexOptions.Compiled | RegexOptions.IgnoreCase, RegexTimeout);
-    private static readonly Regex StyleAttributeRegex = new(@"\bstyle\s*=\s*[""']([^""']+)[""']",
+    private static readonly Regex StyleAttributeRegex = new(@"\bstyle\s*=\s*(?<q>[""'])(.*?)\k<q>",
         RegexOptions.Compiled | RegexOptions.IgnoreCase, RegexTimeout);
-    private static readonly Regex StylePropertyRegex = new(@"(left|top|width|height|font-family|font-size|color)\s*:\s*([^;""']+)",
+    private static readonly Regex StylePropertyRegex = new(@"(?:^|;)\s*(left|top|width|height|font-family|font-size|color)\s*:\s*([^;]+)",
         RegexOptions.Compiled | RegexOptions.IgnoreCase, RegexTimeout);
     private static readonly Regex StripTagsRegex = new(@"<[^>]+>", RegexOptions.Compiled, RegexTimeout);
     private static readonly HashSet<string> VoidElements = new(StringComparer.OrdinalIgnoreCase)

@@ -181,6 +181,15 @@ namespace Program.Tests.AiBeautify
             Assert.Equal(("image", null, 0d, 12.5, 0d), (layer.Type, layer.Src, layer.Left, layer.Width, layer.Height));
         }
 
+        [Fact]
+        public void LayerParser_ReadsEachPropertyByItsWholeName_AndAStyleUpToItsOwnQuote()
+        {
+            var layer = Assert.Single(AiBeautifyHtmlLayerParser.Parse(
+                "<p data-eid=\"t\" style=\"left:10px;padding-left:8px;height:40px;line-height:1.2;font-family:'Noto Sans';font-size:24px;color:#f00\">Hi</p>", "/r"));
+
+            Assert.Equal((10d, 40d, "Noto Sans", (double?)24, "#f00"), (layer.Left, layer.Height, layer.Font, layer.FontSize, layer.Color));
+        }
+
         // ---- asset store and page key guards ----
 
         [Fact]

@@ -72,10 +72,10 @@ public static class PublishPreprocessProgressMapper
             return null;
         }
 
-        // The bridged value is already the overall 0 to 30 figure, not the 0 to 100 sub-progress.
+        // The bridged value is the 0 to 100 sub-progress; the executors map it into 0 to 30.
         return progress =>
             progressCallback(
                 ToTaskCenterStatus(progress),
-                ToPublishOverall(progress));
+                System.Math.Clamp(progress.UnifiedProgress, 0d, 100d));
     }
 }

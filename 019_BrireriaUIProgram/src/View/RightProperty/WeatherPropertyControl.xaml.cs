@@ -13,6 +13,13 @@ public partial class WeatherPropertyControl : UserControl
     public WeatherPropertyControl()
     {
         InitializeComponent();
+        // The factory reuses this panel, so a widget it takes while already shown gets the
+        // defaults as Loaded gives them.
+        DataContextChanged += (_, e) =>
+        {
+            if (e.NewValue is WeatherPropertyControlViewModel vm)
+                vm.PropertyChanged += (_, p) => { if (p.PropertyName == nameof(vm.SelectWidget)) UserControl_Loaded(this, null); };
+        };
     }
 
     private void Slider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)

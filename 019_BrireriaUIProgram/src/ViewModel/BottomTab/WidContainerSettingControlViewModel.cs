@@ -477,6 +477,8 @@ namespace Brireria.UI.Program.ViewModel.BottomTab
                 // Runs only after the service has deleted the page, so the hooks never see a page
                 // that still exists.
                 AiBeautifyListLifecycleHooks.AfterDeletePage(playListModel.Uuid, pageUuid.ToString());
+                if (NormalSingleton<PlayListService>.Instance.GetPlayListDataByUuid(playListModel.Uuid) is { } updatedModel)
+                    OnPlayListModelUpdatedAction?.Invoke(updatedModel);
 
                 var pageInfo = CurrentPages?.FirstOrDefault(p => p.Uuid == pageUuid);
                 if (pageInfo != null)
@@ -772,6 +774,7 @@ namespace Brireria.UI.Program.ViewModel.BottomTab
                             var updatedModel = NormalSingleton<PlayListService>.Instance.GetPlayListDataByUuid(playListModel.Uuid);
                             if (updatedModel != null)
                             {
+                                OnPlayListModelUpdatedAction?.Invoke(updatedModel);
                                 UpdatePages(updatedModel);
                                 var copiedPage = CurrentPages?.FirstOrDefault(p => p.Uuid == copiedPageUuid);
                                 if (copiedPage != null)

@@ -547,7 +547,7 @@ public class RssPropertyViewModel : WidgetPropertyBaseViewModel
 
 
     /// <summary>
-    /// Every widget property change is saved. "duration" is also pushed to the live preview, and
+    /// Every widget property change is saved. "Duration" is also pushed to the live preview, and
     /// "DataSource" triggers ProgramCheckAction after the save.
     /// </summary>
     private void WidgetModel_PropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -564,7 +564,7 @@ public class RssPropertyViewModel : WidgetPropertyBaseViewModel
         var isCheck = false;
         switch (e.PropertyName)
         {
-            case "duration":
+            case "Duration":
                 if (rssWidgetPreview == null) break;
                 rssWidgetPreview.SetWidgetDuration(SelectWidget.Duration);
                 break;

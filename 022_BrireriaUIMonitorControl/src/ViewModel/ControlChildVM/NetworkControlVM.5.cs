@@ -42,7 +42,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
                 if (WifiConfigInfo != null)
                 {
                     NLogHelper.LogDebug($"连接WIFI【{WifiConfigInfo.Name}】开始", "OnDataGridSelectionChanged");
-                    NetWorkService.Instance.TryConnect(WifiConfigInfo.Name, WifiConfigInfo.Name, false, "", result =>
+                    NetWorkService.Instance.TryConnect(WifiConfigInfo.Name, "", false, WifiConfigInfo.Security, result =>
                     {
                         // A null result counts as failure. The logged name is read from
                         // WifiConfigInfo when the callback runs, so it shows whatever row is
@@ -428,8 +428,8 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
                     break;
 
                 case 2:
-                    // Forget is keyed by the device Id, not by the selected network's name.
-                    NetWorkService.Instance.Forget(DeviceModel.Id, result =>
+                    // Forget is keyed by the selected network's name, as Disconnect is.
+                    NetWorkService.Instance.Forget(WifiConfigInfo.Name, result =>
                     {
                         if (result != null && result.IsSuccess)
                         {

@@ -378,7 +378,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
                     if (local != null)
                     {
                         TotalDiskCapacity = local.DiskTotalSize;
-                        UsedDiskCapacity = local.DiskAvailableSize;
+                        UsedDiskCapacity = local.DiskTotalSize - local.DiskAvailableSize;
                     }
 
                     // The new list is built first, and then the existing bound collection is

@@ -63,5 +63,18 @@ namespace Program.Tests.Bll.Device
             await Assert.ThrowsAsync<OperationCanceledException>(() => ScreenShotPowerGuard.CaptureAsync(
                 _ => Task.FromResult("OPEN"), _ => Task.FromResult(new byte[1]), CancellationToken.None, () => false));
         }
+
+        /// <summary>
+        /// The tile takes the image of an automatic or a manual screenshot, and the monitoring window opens on
+        /// it; the hint states (offline, logged out, …) show their icon instead. (The tile's image is a WPF
+        /// bitmap, so the two checks the tile and the window ask are asked here.)
+        /// </summary>
+        [Fact]
+        public void OnlyTheScreenshotStatesShowTheirImage()
+        {
+            var states = Enum.GetValues<ScreenShotState>();
+            Assert.Equal(new[] { ScreenShotState.ScreenShot, ScreenShotState.ManualScreenShot }, states.Where(s => s.IsScreenShot()));
+            Assert.Equal(new[] { ScreenShotState.ScreenShot, ScreenShotState.ManualScreenShot }, states.Where(s => s.IsDisplayScreenShot()));
+        }
     }
 }

@@ -15,19 +15,19 @@ namespace Program.Tests.Core.Publish
         [Fact]
         public void PreprocessingFillsTheFirstThirtyPercentOfTheTask()
         {
-            var reports = new List<(CustomTaskStatus Status, double Progress)>();
-            var bridge = PublishPreprocessProgressMapper.BridgeToProgressCallback((s, p) => reports.Add((s, p)));
+            // what the task center shows: the publish executors map each bridged report through the stage table
+            var shown = new List<(CustomTaskStatus Status, int Progress)>();
+            var bridge = PublishPreprocessProgressMapper.BridgeToProgressCallback((s, p) =>
+                shown.Add((s, (int)ITaskExecutor.CalculateOverallProgress(s, p, PublishUtils.GetProgressRange()))));
 
             bridge(new PublishPreprocessProgress(PublishPreprocessPhase.Rotating, 12.5));
+            bridge(new PublishPreprocessProgress(PublishPreprocessPhase.Transcoding, 50));
             bridge(new PublishPreprocessProgress(PublishPreprocessPhase.Transcoding, 100));
             bridge(new PublishPreprocessProgress(PublishPreprocessPhase.Transcoding, 140));
 
-            // Every phase is reported as program transcoding; 12.5 % of the band is 3.75, kept to one decimal.
-            Assert.Equal(new[] { (CustomTaskStatus.TranscodingProgram, 3.8), (CustomTaskStatus.TranscodingProgram, 30.0), (CustomTaskStatus.TranscodingProgram, 30.0) }, reports);
+            // Every phase is reported as program transcoding and fills 0–30 once: 12.5 % is 3, half is 15, done is 30.
+            Assert.Equal(new[] { (CustomTaskStatus.TranscodingProgram, 3), (CustomTaskStatus.TranscodingProgram, 15), (CustomTaskStatus.TranscodingProgram, 30), (CustomTaskStatus.TranscodingProgram, 30) }, shown);
             Assert.Null(PublishPreprocessProgressMapper.BridgeToProgressCallback(null));
-
-            // The executors map the bridged value once more through the same table: 30 stays 30.
-            Assert.Equal(30, ITaskExecutor.CalculateOverallProgress(CustomTaskStatus.TranscodingProgram, 100, PublishUtils.GetProgressRange()));
         }
 
         [Fact]

@@ -6,7 +6,10 @@ using Brireria.Core.Device.Control.TimeManager.Model;
 using Brireria.Core.Device.Program.Model;
 using Brireria.Core.Program.Models.Enums;
 using Brireria.UI.MonitorControl.Models;
+using Brireria.Core.Device.WebSocketChannel;
+using Brireria.Core.Device.WebSocketChannel.Model;
 using Brireria.UI.MonitorControl.ViewModel.Group;
+using Brireria.UI.MonitorControl.ViewModel.Home.SettingItem;
 using Brireria.UI.MonitorControl.ViewModel.UserControlViewMode;
 using Device.Standin;
 using Program.Tests.Device;
@@ -139,6 +142,46 @@ namespace Program.Tests.UIMonitorControl.Home
             root.Children.Add(new TreeDeviceItemModel(new DeviceModel { Sn = "S1" }, 1));
             root.Children.Add(sub);
             Assert.Equal(new[] { "S1", "S2" }, GroupDeviceSelection.DevicesOf(root).Select(x => x.SN));
+        }
+
+        /// <summary>
+        /// Switching the single or group error card to another screen removes the handlers it registered on the
+        /// screen it leaves (the topics it registers, under its tag), so that screen's alarms no longer reach it;
+        /// another component's handler on the same screen stays.
+        /// </summary>
+        [Fact]
+        public async Task SwitchingTheErrorCardsAwayRemovesTheirTopicHandlers()
+        {
+            var manager = WebSocketManager.Instance;
+            var topics = new[]
+            {
+                MessageTopic.player_play_event, MessageTopic.Hardware_FpGAState, MessageTopic.monitor_memory_info, MessageTopic.monitor_cpu_temperature,
+                MessageTopic.monitor_board_temperature, MessageTopic.device_out_port_net, MessageTopic.monitor_fan_speed, MessageTopic.media_success, MessageTopic.media_error
+            };
+            var cards = new List<string>();
+            var other = new List<string>();
+            foreach (var tag in new[] { nameof(ErrorInfoSettingItemViewModel), nameof(ErrorInfoSettingItemGroupViewModel) })
+            {
+                foreach (var topic in topics)
+                {
+                    manager.RegisterTopicHandler(_model.Sn, topic, false, (t, _, _) => { lock (cards) cards.Add(t); }, tag);
+                }
+            }
+            manager.RegisterTopicHandler(_model.Sn, MessageTopic.NetState, false, (t, _, _) => { lock (other) other.Add(t); }, "other");
+            await StandinDevice.WaitUntil(() => _device.PushTopic(MessageTopic.NetState, new { }) == 1);
+
+            ErrorInfoWebSocketRegistration.UnregisterSingleDeviceCard(_model.Sn, nameof(ErrorInfoSettingItemViewModel));
+            ErrorInfoWebSocketRegistration.UnregisterGroupDeviceCard(_model.Sn, nameof(ErrorInfoSettingItemGroupViewModel));
+            foreach (var topic in topics.Append(MessageTopic.NetState))
+            {
+                _device.PushTopic(topic, new { });
+            }
+
+            // the handlers run in the order the messages come: once the last one reached the other component,
+            // every earlier one has been handed on
+            await StandinDevice.WaitUntil(() => { lock (other) return other.Count == 2; });
+            lock (cards) Assert.Empty(cards);
+            manager.UnregisterTopicHandler(_model.Sn, MessageTopic.NetState, "other");
         }
     }
 

@@ -154,7 +154,7 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.HTML
             bool isToCheckProgram = false;
             switch (e.PropertyName)
             {
-                case "duration":
+                case "Duration":
                     if (htmlWidgetPreview != null)
                     {
                         htmlWidgetPreview.SetWidgetDuration(SelectWidget.Duration);

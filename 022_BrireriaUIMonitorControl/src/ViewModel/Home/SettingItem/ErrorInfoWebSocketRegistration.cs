@@ -27,15 +27,15 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
             }
 
             var m = WebSocketManager.Instance;
-            m.UnregisterTopicHandler(sn, MessageTopic.device_video_check, tag);
-            m.UnregisterTopicHandler(sn, MessageTopic.display_control_status, tag);
-            m.UnregisterTopicHandler(sn, MessageTopic.music_control_status, tag);
-            m.UnregisterTopicHandler(sn, MessageTopic.command_control_status, tag);
-            m.UnregisterTopicHandler(sn, MessageTopic.ir_control_status, tag);
-            m.UnregisterTopicHandler(sn, MessageTopic.usb_control_status, tag);
-            m.UnregisterTopicHandler(sn, MessageTopic.sensor_control_status, tag);
-            m.UnregisterTopicHandler(sn, MessageTopic.app_control_status, tag);
-            m.UnregisterTopicHandler(sn, MessageTopic.platform_control_status, tag);
+            m.UnregisterTopicHandler(sn, MessageTopic.play_event, tag);
+            m.UnregisterTopicHandler(sn, MessageTopic.monitor_fpga_state, tag);
+            m.UnregisterTopicHandler(sn, MessageTopic.monitor_memory_info, tag);
+            m.UnregisterTopicHandler(sn, MessageTopic.monitor_cpu_temperature, tag);
+            m.UnregisterTopicHandler(sn, MessageTopic.monitor_board_temperature, tag);
+            m.UnregisterTopicHandler(sn, MessageTopic.device_out_port_net, tag);
+            m.UnregisterTopicHandler(sn, MessageTopic.monitor_fan_speed, tag);
+            m.UnregisterTopicHandler(sn, MessageTopic.media_success, tag);
+            m.UnregisterTopicHandler(sn, MessageTopic.media_error, tag);
         }
     }
 }
