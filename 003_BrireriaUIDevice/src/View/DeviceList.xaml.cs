@@ -72,7 +72,7 @@ namespace Brireria.UI.Device.View
 
             // Keeps the tree 94 units shorter than the control to leave room for the other rows,
             // e.g. an ActualHeight of 600 gives a tree height of 506.
-            this.deviceTree.Height = this.ActualHeight - 94;
+            this.deviceTree.Height = Math.Max(0, this.ActualHeight - 94);
             NLogHelper.LogDebug("分组树重绘控件高度:" + this.ActualHeight);
         }
 
