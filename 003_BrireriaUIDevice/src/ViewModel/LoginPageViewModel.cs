@@ -219,8 +219,8 @@ namespace Brireria.UI.Device.ViewModel
             catch (OperationCanceledException)
             {
                 NLogHelper.LogDebug($"等待自动登录结果取消 sn={sn}");
-                // On cancellation, complete is never called and the page is left as it is.
-                return;
+                // A cancellation also becomes a null result, so the page leaves its loading state.
+                result = null;
             }
             catch (Exception ex)
             {
