@@ -58,6 +58,7 @@ namespace Brireria.UI.Device.ViewModel
                 // ConfirmCmd is notified as well because its can-execute depends on IsConfirm.
                 NotifyPropertyChanged("IsConfirm");
                 NotifyPropertyChanged("ConfirmCmd");
+                (ConfirmCmd as DelegateCommand<object>)?.RaiseCanExecuteChanged();
             }
         }
 
