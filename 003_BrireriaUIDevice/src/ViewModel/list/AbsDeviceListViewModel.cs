@@ -1981,7 +1981,7 @@ namespace Brireria.UI.Device.ViewModel.List
                 }
             }
 
-            if (startIndex == null || endIndex == null || targetStartIndex == null || targetEndIndex == null)
+            if (startIndex == null || startIndex < 0 || endIndex == null || targetStartIndex == null || targetEndIndex == null)
             {
                 // 兼容处理：如果无法确定范围，退化为全选目标分组
                 SelectAllDevicesInGroup(targetGroup);
@@ -2224,7 +2224,7 @@ namespace Brireria.UI.Device.ViewModel.List
             }
 
             // A target that is not among the visible devices degrades to a single toggle.
-            if (startIndex == null || endIndex == null || targetIndex == -1)
+            if (startIndex == null || startIndex < 0 || endIndex == null || targetIndex == -1)
             {
                 ToggleDeviceSelection(targetDevice);
                 return;
