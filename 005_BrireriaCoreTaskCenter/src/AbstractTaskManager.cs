@@ -96,6 +96,13 @@ namespace Brireria.Core.TaskCenter
                 // the rest wait in queue order until a terminal callback or the catch block
                 // releases a slot.
                 await _semaphore.WaitAsync();
+                // A task cancelled while it waited for a slot gives the slot back and is dropped.
+                if (ShouldSkipDequeuedTask(task))
+                {
+                    NLogHelper.LogInfo($"Skip dequeued task, taskId={task.TaskId} status={task.TaskStatus}");
+                    _semaphore.Release();
+                    continue;
+                }
                 UpdateTaskStatusProgressToUI(task, CustomTaskStatus.Running, 0);
                 // This runs without waiting so the loop can go back to the semaphore and dequeue
                 // the next task.
@@ -426,7 +433,7 @@ namespace Brireria.Core.TaskCenter
                 task.UpdateStatusProgress(taskStatus, progress, failedReason);
                 PublishMessage("TaskCenter_TaskStatusChanged", task);
                 CalculateAndPublishTaskGroupProgress(task.TaskName);
-            }, waitToComplete: false, DispatcherPriority.Normal);
+            }, waitToComplete: true, DispatcherPriority.Normal);
 
             lock (lockObj)
             {
