@@ -31,7 +31,7 @@ namespace Brireria.UI.Toolsmenu.View.SSHResource.Helper
                 doneEvent.Set();
             };
 
-            connection.Connect(settings, DefaultTerminalCols, DefaultTerminalRows);
+            connection.Connect(settings, terminalCols, terminalRows);
 
             await Task.Run(() =>
             {
