@@ -181,9 +181,9 @@ namespace Brireria.UI.Toolsmenu.ViewModel
                     // 遍历所有设备状态，查找匹配IP的设备
                     foreach (var kvp in _deviceStates)
                     {
-                        // An IP sender is matched against each state's LocalIp. The first matching
-                        // entry in dictionary order supplies the SN.
-                        if (kvp.Value.LocalIp == deviceSn || CurrentDeviceModel?.IpAddress == deviceSn)
+                        // An IP sender is matched against each state's LocalIp, or against the
+                        // selected device's IP for that device's own entry.
+                        if (kvp.Value.LocalIp == deviceSn || (CurrentDeviceModel?.IpAddress == deviceSn && kvp.Key == CurrentDeviceModel.Sn))
                         {
                             actualSn = kvp.Key;
                             NLogHelper.LogDebug($"通过IP {deviceSn} 找到设备SN: {actualSn}");
@@ -668,8 +668,8 @@ namespace Brireria.UI.Toolsmenu.ViewModel
 
         /// <summary>
         /// Every derived property that reads HasSelectedDevice, the device status, IsSupport or the
-        /// support flags must be listed here, or its binding goes stale. Only the HasSelectedDevice
-        /// setter calls this.
+        /// support flags must be listed here, or its binding goes stale. The HasSelectedDevice and
+        /// CurrentDeviceModel setters call this.
         /// </summary>
         private void RefreshLogAvailabilityBindings()
         {
@@ -720,9 +720,13 @@ namespace Brireria.UI.Toolsmenu.ViewModel
         public DeviceModel CurrentDeviceModel
         {
             get => _currentDeviceModel;
-            // Setting the device alone raises no change for the derived visibility and download
-            // properties. They refresh only through RefreshLogAvailabilityBindings.
-            set { SetProperty(ref _currentDeviceModel, value); }
+            // Changing the device refreshes the derived visibility and download properties
+            // through RefreshLogAvailabilityBindings.
+            set
+            {
+                if (SetProperty(ref _currentDeviceModel, value))
+                    RefreshLogAvailabilityBindings();
+            }
         }
 
         public bool HasSelectedDevice
