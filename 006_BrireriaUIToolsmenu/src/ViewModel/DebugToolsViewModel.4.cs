@@ -456,6 +456,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
                 {
                     NLogHelper.LogError("回读ADB失败！");
                 }
+                tcs.TrySetResult(IsDebugADBChecked);
             });
             return tcs.Task;
         }
