@@ -133,6 +133,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
                 {
                     NLogHelper.LogError("回读485串口失败！");
                 }
+                tcs.SetResult(IsDebug485Checked);
             });
             return tcs.Task;
         }
@@ -251,6 +252,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
                 {
                     NLogHelper.LogError("回读PlayService状态失败！");
                 }
+                tcs.SetResult(IsDebugPlayServiceChecked);
             });
             return tcs.Task;
         }
