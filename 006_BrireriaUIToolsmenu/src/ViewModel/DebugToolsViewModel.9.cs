@@ -376,6 +376,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
 
         private void RefreshRunningStatus(bool hideOverlayAfterComplete = false)
         {
+            string deviceSn = CurrentDeviceModel?.Sn;
             // Querying running apps shows no overlay of its own. One passed in from a load is
             // still cleared when the device is gone.
             if (CurrentDeviceModel == null || CurrentDeviceModel.Status != DeviceStatus.Login)
@@ -418,9 +419,9 @@ namespace Brireria.UI.Toolsmenu.ViewModel
                     // The view is refreshed so the filter is applied again after the status
                     // changes.
                     _programListView?.Refresh();
-                    if (hideOverlayAfterComplete && CurrentDeviceModel != null)
+                    if (hideOverlayAfterComplete)
                     {
-                        SetDeviceSoftwareOperatingStatus(CurrentDeviceModel.Sn, false);
+                        SetDeviceSoftwareOperatingStatus(deviceSn, false);
                     }
                 });
             });
