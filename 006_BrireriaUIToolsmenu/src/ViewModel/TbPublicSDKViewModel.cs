@@ -139,8 +139,9 @@ namespace Brireria.UI.Toolsmenu.ViewModel
             {
                 return;
             }
-            var result = await CreateService().GetAsync(_currentDevice);
-            if (result.IsSuccess)
+            var device = _currentDevice;
+            var result = await CreateService().GetAsync(device);
+            if (result.IsSuccess && ReferenceEquals(device, _currentDevice))
             {
                 Model = _adapter.ToUiModel(result.Data);
             }
