@@ -162,10 +162,22 @@ public class CurlDll
     /// <summary>
     /// 特殊编码
     /// </summary>
+    public static string curl_escape(byte[] pCurl, int parm) => TakeCurlString(curl_escape_native(pCurl, parm));
+    public static string curl_escape(string pCurl, int parm) => TakeCurlString(curl_escape_native(pCurl, parm));
+
     [DllImport(LIBCURL, EntryPoint = "curl_escape", CallingConvention = CallingConvention.Cdecl)]
-    public static extern string curl_escape(byte[] pCurl, int parm);
+    private static extern IntPtr curl_escape_native(byte[] pCurl, int parm);
     [DllImport(LIBCURL, EntryPoint = "curl_escape", CallingConvention = CallingConvention.Cdecl)]
-    public static extern string curl_escape(string pCurl, int parm);
+    private static extern IntPtr curl_escape_native(string pCurl, int parm);
+    [DllImport(LIBCURL, EntryPoint = "curl_free", CallingConvention = CallingConvention.Cdecl)]
+    private static extern void curl_free(IntPtr p);
+
+    private static string TakeCurlString(IntPtr p)
+    {
+        if (p == IntPtr.Zero) return null;
+        try { return Marshal.PtrToStringAnsi(p); }
+        finally { curl_free(p); }
+    }
 
 
     // CURL 执行 HTTP 请求
