@@ -134,9 +134,9 @@ namespace Brireria.Base.Network
             string userpass = $"{_username}:{_password}";
             NLogHelper.LogInfo(LogModuleType.Http, $"ConnectCurl ip={_ip}, port={_port}, username={_username}");
 
-            CurlDll.curl_easy_setopt(_curl, CurlOption.UserPwd, Encoding.UTF8.GetBytes(userpass));
+            CurlDll.curl_easy_setopt(_curl, CurlOption.UserPwd, GetNullTerminatedBytes(userpass));
             //设置地址和端口
-            CurlDll.curl_easy_setopt(_curl, CurlOption.Url, Encoding.UTF8.GetBytes(login));
+            CurlDll.curl_easy_setopt(_curl, CurlOption.Url, GetNullTerminatedBytes(login));
 
             //手动输出日志
             CurlDll.curl_easy_setopt(_curl, CurlOption.Verbose, 1L);
@@ -196,7 +196,7 @@ namespace Brireria.Base.Network
             {
                 _receivedProgressCallback = progressCallback;
 
-                CurlDll.curl_easy_setopt(_curl, CurlOption.Url, Encoding.UTF8.GetBytes(login));
+                CurlDll.curl_easy_setopt(_curl, CurlOption.Url, GetNullTerminatedBytes(login));
 
                 CurlDll.curl_easy_setopt(_curl, CurlOption.WriteData, file);
                 CurlDll.curl_easy_setopt(_curl, CurlOption.WriteFunction, _CurlWriteDataCallback);
@@ -259,7 +259,7 @@ namespace Brireria.Base.Network
                 _sentProgressCallback = progressCallback;
                 string login = GetFtpUrl(romatePath);
 
-                CurlDll.curl_easy_setopt(_curl, CurlOption.Url, Encoding.UTF8.GetBytes(login));
+                CurlDll.curl_easy_setopt(_curl, CurlOption.Url, GetNullTerminatedBytes(login));
                 CurlDll.curl_easy_setopt(_curl, CurlOption.Upload, 1L);
                 CurlDll.curl_easy_setopt(_curl, CurlOption.ReadFunction, _CurlReadDataCallback);
                 CurlDll.curl_easy_setopt(_curl, CurlOption.ReadData, file);
@@ -280,6 +280,7 @@ namespace Brireria.Base.Network
             }
             finally
             {
+                CurlDll.curl_easy_setopt(_curl, CurlOption.Upload, 0L);
                 FileUtil.fclose(file);
             }
         }
@@ -296,7 +297,7 @@ namespace Brireria.Base.Network
                 if (file == IntPtr.Zero)
                 {
                     NLogHelper.LogInfo(LogModuleType.Http, $"UploadFileForCurlAsync: fopen {localPath} failed.");
-                    _curlCallback?.Invoke(1, "File open fail");
+                    curlCallback?.Invoke(1, "File open fail");
                     return;
                 }
 
@@ -306,7 +307,7 @@ namespace Brireria.Base.Network
                     _curlCallback = curlCallback!;
                     string login = GetFtpUrl(romatePath);
 
-                    CurlDll.curl_easy_setopt(_curl, CurlOption.Url, Encoding.UTF8.GetBytes(login));
+                    CurlDll.curl_easy_setopt(_curl, CurlOption.Url, GetNullTerminatedBytes(login));
                     CurlDll.curl_easy_setopt(_curl, CurlOption.Upload, 1L);
                     CurlDll.curl_easy_setopt(_curl, CurlOption.ReadFunction, _CurlReadDataCallback);
                     CurlDll.curl_easy_setopt(_curl, CurlOption.ReadData, file);
@@ -328,6 +329,7 @@ namespace Brireria.Base.Network
                 }
                 finally
                 {
+                    CurlDll.curl_easy_setopt(_curl, CurlOption.Upload, 0L);
                     FileUtil.fclose(file);
                 }
             });
@@ -378,8 +380,9 @@ namespace Brireria.Base.Network
                 CurlDll.curl_easy_setopt(ptrCurl, CurlOption.FtpListOnly, true);
 
                 // 设置捕获响应数据的回调函数
+                CurlDll._CurlGenericCallback writeCallback;
                 CurlDll.curl_easy_setopt(ptrCurl, CurlOption.WriteFunction,
-                    new CurlDll._CurlGenericCallback((buffer, size, nmemb, userdata) =>
+                    writeCallback = new CurlDll._CurlGenericCallback((buffer, size, nmemb, userdata) =>
                 {
                     int dataSize = size * nmemb;
                     byte[] data = new byte[dataSize];
@@ -391,6 +394,7 @@ namespace Brireria.Base.Network
 
                 // 执行FTP命令
                 CurlCode res = CurlDll.curl_easy_perform(ptrCurl);
+                GC.KeepAlive(writeCallback);
 
                 // 检查命令是否成功执行
                 if (res != CurlCode.Ok)
@@ -429,6 +433,7 @@ namespace Brireria.Base.Network
 
             IntPtr curl = IntPtr.Zero;
             bool success = false;
+            GCHandle errorHandle = default;
 
             try
             {
@@ -468,14 +473,16 @@ namespace Brireria.Base.Network
 
                 // 调试输出控制
                 CurlDll.curl_easy_setopt(curl, CurlOption.Verbose, (IntPtr)1); // 设置启用详细输出
+                CurlDll._CurlDebugCallback debugCallback;
                 CurlDll.curl_easy_setopt(curl, CurlOption.DebugFunction,
-                    new CurlDll._CurlDebugCallback((ptrCurl, infoType, message, size, ptrUserData) =>
+                    debugCallback = new CurlDll._CurlDebugCallback((ptrCurl, infoType, message, size, ptrUserData) =>
                     {
                         NLogHelper.LogDebug("Debug: " + message);
                         return 0;
                     }));
                 byte[] errorBuffer = new byte[CURL_ERROR_SIZE];
-                CurlDll.curl_easy_setopt(curl, CurlOption.ErrorBuffer, errorBuffer);
+                errorHandle = GCHandle.Alloc(errorBuffer, GCHandleType.Pinned);
+                CurlDll.curl_easy_setopt(curl, CurlOption.ErrorBuffer, errorHandle.AddrOfPinnedObject());
 
                 // 创建DELE命令列表 - 传入文件的绝对路径
                 var uri = new Uri(ftpUrlPath);
@@ -486,6 +493,7 @@ namespace Brireria.Base.Network
 
                 // 执行传输
                 result = CurlDll.curl_easy_perform(curl);
+                GC.KeepAlive(debugCallback);
                 if (result != CurlCode.Ok)
                 {
                     // libcurl writes a zero-terminated message, and the trailing zeros of the
@@ -507,6 +515,10 @@ namespace Brireria.Base.Network
                 if (curl != IntPtr.Zero)
                 {
                     CurlDll.curl_easy_cleanup(curl);
+                }
+                if (errorHandle.IsAllocated)
+                {
+                    errorHandle.Free();
                 }
             }
 
@@ -554,17 +566,19 @@ namespace Brireria.Base.Network
                 try
                 {
                     // 5. 设置写回调函数（直接写入文件流）
-                    CurlDll.curl_easy_setopt(ptrCurl, CurlOption.WriteFunction, new CurlDll._CurlGenericCallback(
+                    CurlDll._CurlProgressCallback progressDelegate = null!;
+                    CurlDll._CurlGenericCallback writeCallback = new CurlDll._CurlGenericCallback(
                         (buffer, size, nmemb, stream) => FileUtil.fwrite(buffer, size, nmemb, stream)
-                    ));
+                    );
+                    CurlDll.curl_easy_setopt(ptrCurl, CurlOption.WriteFunction, writeCallback);
                     CurlDll.curl_easy_setopt(ptrCurl, CurlOption.WriteData, localFile);
 
                     // 6. 配置进度监控系统
                     if (progressCallback != null)
                     {
                         // 设置进度回调（总字节数/已下载字节数）
-                        CurlDll.curl_easy_setopt(ptrCurl, CurlOption.ProgressFunction,
-                            new CurlDll._CurlProgressCallback((extraData, dlTotal, dlNow, ulTotal, ulNow) =>
+                        CurlDll.curl_easy_setopt(ptrCurl, CurlOption.CURLOPT_XFERINFOFUNCTION,
+                            progressDelegate = new CurlDll._CurlProgressCallback((extraData, dlTotal, dlNow, ulTotal, ulNow) =>
                         {
                             // 转发进度到外部回调
                             progressCallback(dlNow, dlTotal);
@@ -579,6 +593,8 @@ namespace Brireria.Base.Network
 
                     // 执行传输
                     var res = CurlDll.curl_easy_perform(ptrCurl);
+                    GC.KeepAlive(writeCallback);
+                    GC.KeepAlive(progressDelegate);
                     if (res != CurlCode.Ok)
                     {
                         NLogHelper.LogError("FTP download failed: " + res.ToString());
@@ -687,15 +703,17 @@ namespace Brireria.Base.Network
                     CurlDll.curl_easy_setopt(ptrCurl, CurlOption.InFileSizeLarge, fileSize);
 
                     // 7. 设置读取回调（从文件流读取并上传）
-                    CurlDll.curl_easy_setopt(ptrCurl, CurlOption.ReadFunction, new CurlDll._CurlGenericCallback(
+                    CurlDll._CurlProgressCallback progressDelegate = null!;
+                    CurlDll._CurlGenericCallback readCallback = new CurlDll._CurlGenericCallback(
                         (buffer, size, nmemb, stream) => FileUtil.fread(buffer, size, nmemb, stream)
-                    ));
+                    );
+                    CurlDll.curl_easy_setopt(ptrCurl, CurlOption.ReadFunction, readCallback);
                     CurlDll.curl_easy_setopt(ptrCurl, CurlOption.ReadData, localFile);
 
                     // 8. 配置进度监控（可选）
                     if (progressCallback != null)
                     {
-                        CurlDll.curl_easy_setopt(ptrCurl, CurlOption.ProgressFunction, new CurlDll._CurlProgressCallback(
+                        CurlDll.curl_easy_setopt(ptrCurl, CurlOption.CURLOPT_XFERINFOFUNCTION, progressDelegate = new CurlDll._CurlProgressCallback(
                             (extraData, dlTotal, dlNow, ulTotal, ulNow) =>
                             {
                                 // 上传进度：ulNow=当前上传量 ulTotal=总大小
@@ -708,6 +726,8 @@ namespace Brireria.Base.Network
 
                     // 执行传输
                     var res = CurlDll.curl_easy_perform(ptrCurl);
+                    GC.KeepAlive(readCallback);
+                    GC.KeepAlive(progressDelegate);
                     if (res != CurlCode.Ok)
                     {
                         NLogHelper.LogError("FTP upload failed: " + res.ToString());
@@ -757,7 +777,7 @@ namespace Brireria.Base.Network
                 _CurlDirectoryListCallback ??= new CurlDll._CurlDataCallback(CurlDirectoryListCallback);
 
                 // 设置FTP URL
-                CurlDll.curl_easy_setopt(_curl, CurlOption.Url, Encoding.UTF8.GetBytes(login));
+                CurlDll.curl_easy_setopt(_curl, CurlOption.Url, GetNullTerminatedBytes(login));
 
                 // 设置捕获响应数据的回调函数
                 CurlDll.curl_easy_setopt(_curl, CurlOption.WriteFunction, _CurlDirectoryListCallback);
@@ -821,9 +841,10 @@ namespace Brireria.Base.Network
             string login = GetFtpUrl(filePath.TrimEnd('/'));
             IntPtr command = IntPtr.Zero;
             byte[] errorBuffer = new byte[CURL_ERROR_SIZE];
+            GCHandle errorHandle = GCHandle.Alloc(errorBuffer, GCHandleType.Pinned);
             try
             {
-                CurlDll.curl_easy_setopt(_curl, CurlOption.ErrorBuffer, errorBuffer);
+                CurlDll.curl_easy_setopt(_curl, CurlOption.ErrorBuffer, errorHandle.AddrOfPinnedObject());
                 CurlDll.curl_easy_setopt(_curl, CurlOption.Verbose, 1L); // 启用详细调试日志
 
                 // Null-terminated because libcurl reads these options as C strings.
@@ -866,12 +887,13 @@ namespace Brireria.Base.Network
             {
                 // 统一清理资源
                 if (command != IntPtr.Zero)
-                    CurlDll.curl_easy_cleanup(command);
+                    CurlDll.curl_slist_free_all(command);
 
                 // Rebuilding the handle drops the Quote list, error buffer and verbose setting
                 // installed here, so they do not reach the next transfer on _curl. It also
                 // restores the ConnectCurl defaults of a 20 s connect and 6000 s total timeout.
                 ResetCurlConnection();
+                errorHandle.Free();
             }
         }
 
@@ -954,9 +976,10 @@ namespace Brireria.Base.Network
             string resultUlr= GetFtpUrl(filePath);
             IntPtr command = IntPtr.Zero;
             byte[] errorBuffer = new byte[CURL_ERROR_SIZE];
+            GCHandle errorHandle = GCHandle.Alloc(errorBuffer, GCHandleType.Pinned);
             try
             {
-                CurlDll.curl_easy_setopt(_curl, CurlOption.ErrorBuffer, errorBuffer);
+                CurlDll.curl_easy_setopt(_curl, CurlOption.ErrorBuffer, errorHandle.AddrOfPinnedObject());
                 CurlDll.curl_easy_setopt(_curl, CurlOption.Verbose, 1L); // 启用详细调试日志
                 // With directory creation off, walking to a missing directory in the URL fails
                 // instead of creating it. ResetCurlConnection turns it back on afterwards.
@@ -1008,9 +1031,10 @@ namespace Brireria.Base.Network
             {
                 if (command != IntPtr.Zero)
                 {
-                    CurlDll.curl_easy_cleanup(command);
+                    CurlDll.curl_slist_free_all(command);
                 }
                 ResetCurlConnection();
+                errorHandle.Free();
             }
         }
 

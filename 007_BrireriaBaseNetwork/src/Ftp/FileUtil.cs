@@ -193,4 +193,8 @@ public class CurlDll
     /// </summary>
     [DllImport(LIBCURL, EntryPoint = "curl_slist_append", CallingConvention = CallingConvention.Cdecl)]
     public static extern IntPtr curl_slist_append(IntPtr list, byte[] str);
+
+    // 释放 CURL list 列表
+    [DllImport(LIBCURL, EntryPoint = "curl_slist_free_all", CallingConvention = CallingConvention.Cdecl)]
+    public static extern void curl_slist_free_all(IntPtr list);
 }
