@@ -330,14 +330,14 @@ public class NetHttpClient : IHttpClient
 
                 using (var contentStream = await response.Content.ReadAsStreamAsync(cts.Token))
                 {
-                    // Without Content-Length the method returns the successful HTTP status, and no
-                    // file is written.
+                    // Without Content-Length the file is still written, but no progress is
+                    // reported because the total is unknown.
                     if (!response.Content.Headers.ContentLength.HasValue)
                     {
-                        return httpResponse;
+                        NLogHelper.LogInfo($"download file {remotePath} 无 Content-Length");
                     }
 
-                    long totleBytes = response.Content.Headers.ContentLength.Value;
+                    long totleBytes = response.Content.Headers.ContentLength ?? 0;
                     long receivedBytes = 0;
                     byte[] buffer = new byte[10240];
                     using (var fileStream = new FileStream(localTempPath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
@@ -350,7 +350,8 @@ public class NetHttpClient : IHttpClient
                         {
                             await fileStream.WriteAsync(buffer, 0, byteRead, CreateCancellationTokenSource(TimeSpan.FromSeconds(5)).Token);
                             receivedBytes += byteRead;
-                            progressAction.Invoke(receivedBytes, totleBytes);
+                            if (totleBytes > 0)
+                                progressAction.Invoke(receivedBytes, totleBytes);
                         }
 
                         // 尝试关闭文件流，如果失败则记录日志（防止文件占用）
@@ -450,10 +451,10 @@ public class NetHttpClient : IHttpClient
                     {
                         if (!response.Content.Headers.ContentLength.HasValue)
                         {
-                            return httpResponse;
+                            NLogHelper.LogInfo($"Http_Download file {remotePath} 无 Content-Length");
                         }
 
-                        long totleBytes = response.Content.Headers.ContentLength.Value;
+                        long totleBytes = response.Content.Headers.ContentLength ?? 0;
                         NLogHelper.LogInfo($"Http_Download file {remotePath}  totleBytes: {totleBytes}");
                         long receivedBytes = 0;
                         byte[] buffer = new byte[81920];
@@ -466,7 +467,8 @@ public class NetHttpClient : IHttpClient
                             {
                                 await fileStream.WriteAsync(buffer, 0, byteRead, CreateCancellationTokenSource(TimeSpan.FromSeconds(5)).Token);
                                 receivedBytes += byteRead;
-                                progressAction.Invoke(receivedBytes, totleBytes);
+                                if (totleBytes > 0)
+                                    progressAction.Invoke(receivedBytes, totleBytes);
                             }
 
                             // 尝试关闭文件流，如果失败则记录日志（防止文件占用）

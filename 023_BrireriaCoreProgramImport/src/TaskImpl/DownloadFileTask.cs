@@ -50,7 +50,6 @@ namespace Brireria.Core.ProgramImport.TaskImpl
             NLogHelper.LogDebug(LogModuleType.ImportExport, $"{_deviceModel.Sn} 下载 {_remotePath} code={result.Code} message={result.Message}");
             if (result.IsSuccess)
             {
-                // 没有 Content-Length 的回应不写文件
                 return File.Exists(_localPath) ? DownloadFileResultEnum.Success : DownloadFileResultEnum.Fail_WriteError;
             }
 
