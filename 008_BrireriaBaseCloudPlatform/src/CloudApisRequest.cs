@@ -292,7 +292,7 @@ public sealed class CloudApisRequest : ICloudApisRequest
         // Pairs follow dictionary enumeration order, and values are formatted with their ToString.
         // A null or empty dictionary leaves the path unchanged.
         var parametersString = parameters != null && parameters.Count > 0
-            ? string.Join("&", parameters.Select(item => $"{item.Key}={item.Value}"))
+            ? string.Join("&", parameters.Select(item => $"{item.Key}={Uri.EscapeDataString(item.Value?.ToString() ?? string.Empty)}"))
             : string.Empty;
 
         return string.IsNullOrEmpty(parametersString)

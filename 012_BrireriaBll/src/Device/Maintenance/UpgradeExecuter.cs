@@ -69,7 +69,7 @@ namespace Brireria.Bll.Device.Maintenance
             var parameters = new System.Collections.Generic.Dictionary<string, object>
             {
                 ["sn"] = _deviceModel.Sn,
-                ["productName"] = Uri.EscapeDataString(_deviceModel.ProductName ?? string.Empty),
+                ["productName"] = _deviceModel.ProductName ?? string.Empty,
                 ["systemVersion"] = _systemVersion,
                 ["mainVersion"] = _mainVersion,
             };
