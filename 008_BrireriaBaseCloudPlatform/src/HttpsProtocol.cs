@@ -79,7 +79,7 @@ public sealed class HttpsProtocol : IHttpsProtocol
         // An already-cancelled token throws synchronously instead of returning a task. In
         // CloudApisRequest this is caught, logged as HttpCanceled and rethrown.
         cancellationToken.ThrowIfCancellationRequested();
-        return _httpClient.Get<T>(url, headers, parameters, content, timeout);
+        return _httpClient.Get<T>(url, headers, parameters, content, timeout).WaitAsync(cancellationToken);
     }
 
     public Task<HttpResponseData<T?>> PostAsync<T>(
@@ -124,7 +124,7 @@ public sealed class HttpsProtocol : IHttpsProtocol
         if (errorTask != null) return errorTask;
 
         cancellationToken.ThrowIfCancellationRequested();
-        return _httpClient.Delete<T>(url, headers, parameters, content, timeout);
+        return _httpClient.Delete<T>(url, headers, parameters, content, timeout).WaitAsync(cancellationToken);
     }
 
     /// <summary>
