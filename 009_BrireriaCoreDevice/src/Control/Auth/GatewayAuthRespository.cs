@@ -62,7 +62,7 @@ namespace brireria.Core.Device.Control.Auth
 		{
 			if (_isConnecting)
 			{
-				return OnConnectResult(new Connecting());
+				return new Connecting();
 			}
 			_isConnecting = true;
 			var loginData = new LoginRequestData(this.DeviceModel.Sn,username, password, 9,
@@ -175,7 +175,7 @@ namespace brireria.Core.Device.Control.Auth
 			// flag after they finish.
 			if (!isRetry && _isConnecting)
 			{
-				return OnConnectResult(new Connecting());
+				return new Connecting();
 			}
 			
 			if (!isRetry)
