@@ -469,9 +469,9 @@ namespace Brireria.Core.Device.Control.JTTraffic
                         OriginalMessage = result.OriginalMessage,
                         Data = null
                     };
-                    // On failure, the second reply byte (or 0 when there is no reply data) is
+                    // On failure, the second reply byte (or 0 when the reply has no second byte) is
                     // handed back in Data.Encry alongside code -1002.
-                    d41.Data = new Encryption { Encry = result.Data?.TrafficData?[1] ?? 0 };
+                    d41.Data = new Encryption { Encry = result.Data?.TrafficData?.Length > 1 ? result.Data.TrafficData[1] : (byte)0 };
                     onResult?.Invoke(d41);
                 }
             });
