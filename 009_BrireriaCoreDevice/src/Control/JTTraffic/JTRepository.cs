@@ -272,7 +272,7 @@ namespace Brireria.Core.Device.Control.JTTraffic
             {
                 JTData receiveData = result.Data;
                 // Request 06 is answered by 07, and the protocol value is the second reply byte.
-                if (receiveData != null && SuccessData(result, receiveData) && receiveData.TrafficData[0] == 0x07)
+                if (receiveData != null && SuccessData(result, receiveData, 1) && receiveData.TrafficData[0] == 0x07)
                 {
                     NLogHelper.LogDebug("Success：" + BitConverter.ToString(result.Data.TrafficData));
                     var d5 = new ResultData<SwitchingProtocol>(result.Code, null)
@@ -704,7 +704,7 @@ namespace Brireria.Core.Device.Control.JTTraffic
             GetJTData(sendData, result =>
             {
                 JTData resInfo = result.Data;
-                if (resInfo != null && SuccessData(result, resInfo) && resInfo.TrafficData[0] == 0xae && resInfo.TrafficData[1] == 0x01)
+                if (resInfo != null && SuccessData(result, resInfo, 1) && resInfo.TrafficData[0] == 0xae && resInfo.TrafficData[1] == 0x01)
                 {
                     SetResultInvoke(result, onResult, true);
                 }

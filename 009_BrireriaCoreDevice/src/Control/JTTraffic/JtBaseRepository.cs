@@ -116,7 +116,7 @@ public abstract class JtBaseRepository : BaseRepository
         GetJTData(pushData, result =>
         {
             var recvData = result.Data;
-            if (recvData != null && SuccessData(result, recvData, 0) &&
+            if (recvData != null && SuccessData(result, recvData, 1) &&
                 recvData.TrafficData[0] == 0x89 && recvData.TrafficData[1] == 1)
             {
                 SetResultInvoke(result, onResult, true);
