@@ -63,12 +63,8 @@ namespace brireria.Core.Device.Control.Publish
                 return;
             }
 
-            // Without a source, the token from an earlier publish stays in effect, or the default
-            // token, which never cancels.
-            if (cancellationTokenSource != null)
-            {
-                _publishCt = cancellationTokenSource.Token;
-            }
+            // Without a source, the default token, which never cancels, is used.
+            _publishCt = cancellationTokenSource?.Token ?? CancellationToken.None;
 
             // Duplicate paths keep only their first entry, so a file listed twice is neither
             // uploaded twice nor counted twice in _allFileSize.
@@ -82,6 +78,8 @@ namespace brireria.Core.Device.Control.Publish
             _filePaths.Clear();
             _fontFilePaths.Clear();
             _curFileIndex = _curFontFileIndex = 0;
+            _allFileSize = _transferred = 0;
+            _progress = 0;
             foreach (var fileDetail in fileDetailInfos)
             {
                 if (fileDetail.FileType == FileType.Media)
@@ -323,6 +321,7 @@ namespace brireria.Core.Device.Control.Publish
                 }
                 else
                 {
+                    _isPublishing = false;
                     _requestCallback?.Invoke(ResultData<string>.Error(4, ResourceDictionaryManager.GetResource("Publish_Error")));
                 }
             });
@@ -341,6 +340,7 @@ namespace brireria.Core.Device.Control.Publish
                 }
                 else
                 {
+                    _isPublishing = false;
                     _requestCallback?.Invoke(ResultData<string>.Error(4, ResourceDictionaryManager.GetResource("Publish_Error")));
                 }
             });
@@ -354,6 +354,7 @@ namespace brireria.Core.Device.Control.Publish
             {
                 NLogHelper.LogDebug(LogModuleType.ViplexManager, DeviceModel.Sn + " JT节目发布 SendId:" + res.Message, memberName: nameof(SendId)); 
                 var recvData = res.Data;
+                _isPublishing = false;
                 if (recvData != null && ValidateData(recvData, 0x1C, 1, 1))
                 {
                     _requestCallback?.Invoke(ResultData<string>.Success());
@@ -374,6 +375,7 @@ namespace brireria.Core.Device.Control.Publish
                 NLogHelper.LogDebug(LogModuleType.ViplexManager, DeviceModel.Sn +
                     " JT节目发布 SendProgarmPartialUpdate:" + result.Message, memberName: nameof(SendProgarmPartialUpdate));
                 var recvData = result.Data;
+                _isPublishing = false;
                 if (recvData != null && ValidateData(recvData, 0x89, 1, 1))
                 {
                     _requestCallback?.Invoke(ResultData<string>.Success());
