@@ -1567,8 +1567,13 @@ namespace Brireria.UI.Schedule.ViewModel.LeftProgramList
                 .SetValue(ConfigKey_LastProgramExportPath, path);
         }
 
+        private string _uDiskPlayUuid;
+        private string _uDiskPlayName;
+
         private void UDiskPlay(string uuid, string name)
         {
+            _uDiskPlayUuid = uuid;
+            _uDiskPlayName = name;
             // 获取设备密码
             var devicePassword = GetPlayPassword();
 
@@ -1580,6 +1585,8 @@ namespace Brireria.UI.Schedule.ViewModel.LeftProgramList
                 PlayPassword = devicePassword  // 使用已设置的设备密码
             };
             window.ShowDialog();
+            _uDiskPlayUuid = null;
+            _uDiskPlayName = null;
         }
 
         /// <summary>
@@ -1600,7 +1607,7 @@ namespace Brireria.UI.Schedule.ViewModel.LeftProgramList
             get
             {
                 // A new command is built on every get. An empty password keeps the window open
-                // with a prompt, and the export then uses SelectedSchedule.
+                // with a prompt, and the export then uses the schedule UDiskPlay was opened for.
                 return new DelegateCommand<object>(
                     res =>
                     {
@@ -1621,7 +1628,8 @@ namespace Brireria.UI.Schedule.ViewModel.LeftProgramList
                             }
 
                             win.Close();
-                            UDiskExportScheduleData(SelectedSchedule.Uuid, selectedPath, playMode, copyMode, password, SelectedSchedule.Name);
+                            UDiskExportScheduleData(_uDiskPlayUuid ?? SelectedSchedule?.Uuid, selectedPath, playMode, copyMode, password,
+                                _uDiskPlayName ?? SelectedSchedule?.Name);
                         }
                     }, (arg) => true);
             }
@@ -1790,19 +1798,22 @@ namespace Brireria.UI.Schedule.ViewModel.LeftProgramList
         /// </summary>
         private void DeleteNoCheck(List<ScheduleModel> items)
         {
+            var allDeleted = true;
             foreach (var item in items)
             {
                 if (!NormalSingleton<ScheduleListService>.Instance.DeleteScheduleData(item.Uuid))
                 {
+                    allDeleted = false;
                     ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("Common_DeleteFailed"),
                         ResultType.Fail);
+                    continue;
                 }
 
-                NormalSingleton<ScheduleListService>.Instance.DeleteScheduleData(item.Uuid);
-                FilterSchedules();
                 PostDeletionProcessingOfSchedules(item.Uuid);
+                FilterSchedules();
             }
 
+            if (!allDeleted) return;
             ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("Common_DeleteSuccess"),
                 ResultType.Success);
         }
@@ -1823,8 +1834,8 @@ namespace Brireria.UI.Schedule.ViewModel.LeftProgramList
                         isDeleteSuccess, isDeleteSuccess ? "" : "删除排期失败", ""));
                 if (isDeleteSuccess)
                 {
-                    FilterSchedules();
                     PostDeletionProcessingOfSchedules(uuid);
+                    FilterSchedules();
                     ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("Common_DeleteSuccess"),
                         ResultType.Success);
                     return;
