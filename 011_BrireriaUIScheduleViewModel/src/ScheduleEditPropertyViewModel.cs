@@ -238,7 +238,7 @@ namespace Brireria.UI.Schedule.ViewModel
                         {
                             Base.Log.NLogHelper.LogWarn(Base.Log.LogModuleType.WPF,
                                 "[ScheduleEditProperty] RelationChangeAction skipped: device not ready, schedule=" +
-                                _scheduleModel.Uuid);
+                                _scheduleModel?.Uuid);
                             return;
                         }
 
@@ -590,8 +590,8 @@ namespace Brireria.UI.Schedule.ViewModel
                 }
             }
 
-            // A new selection is picked only when nothing is selected.
-            if (SelectedSchedule2Playlist == null)
+            // A new selection is picked when nothing is selected or the selected link was removed.
+            if (SelectedSchedule2Playlist == null || SelectedSchedule2Playlist.PlaylistUuid == playListUuid)
             {
                 SelectedSchedule2Playlist = ScheduleModel?.RelationList.FirstOrDefault();
             }
