@@ -604,7 +604,7 @@ namespace Brireria.UI.Schedule.ViewModel
             // them to list passing programs first.
             ProgramCheckAll(AllPlayListDatas);
             PlayListDatas = SortPlaylist(AllPlayListDatas, deviceModel);
-            UnExistProgramVisibility = PlayListDatas?.Count == 0;
+            UnExistProgramVisibility = PlayListDatas == null || PlayListDatas.Count == 0;
             UnFindProgramVisibility = false;
         }
 
