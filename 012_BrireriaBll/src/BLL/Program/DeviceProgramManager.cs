@@ -100,9 +100,19 @@ namespace BLL.Program
                 {
                     // Locks on the list itself, the same lock the completion path holds while
                     // invoking the waiters.
+                    bool added = false;
                     lock (callbacks)
                     {
-                        callbacks.Add(onResult);
+                        if (_deviceRequestingCallbacks.TryGetValue(dataKey, out var current) && current == callbacks)
+                        {
+                            callbacks.Add(onResult);
+                            added = true;
+                        }
+                    }
+                    if (!added)
+                    {
+                        GetDeviceProgramList(onResult, deviceModel, paramInfo);
+                        return;
                     }
                     NLogHelper.LogInfo($"Sn={deviceModel.Sn} GetDeviceProgramList 复用已有请求，当前等待回调数: {callbacks.Count}");
                     return;
@@ -144,6 +154,10 @@ namespace BLL.Program
                             }
                         }
                     },paramInfo);
+                }
+                else
+                {
+                    GetDeviceProgramList(onResult, deviceModel, paramInfo);
                 }
             }
         }
