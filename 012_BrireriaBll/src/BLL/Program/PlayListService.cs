@@ -264,12 +264,13 @@ namespace BLL.Program
                 return false;
             }
 
-            // The copy is edited below. Widgets inside containers get new uuids so they are
-            // distinct from the source's widgets; other values, including OrderNumber, stay as
+            // The copy is edited below. Containers and the widgets inside them get new uuids so
+            // they are distinct from the source's; other values, including OrderNumber, stay as
             // copied.
             SceneData scene = iJsonConvert.CopyObject(oldScene);
             foreach (var vWidgetContainerData in scene.Page.WidgetContainers)
             {
+                vWidgetContainerData.Uuid = Guid.NewGuid();
                 foreach (var widgetContainerData in vWidgetContainerData.Contents.Widgets)
                 {
                     widgetContainerData.Uuid = Guid.NewGuid();
