@@ -16,7 +16,7 @@ namespace BLL.Program
     public sealed class PlaylistDurationBackfillService
     {
         /// <summary>
-        /// Rows fetched and processed per loop pass.
+        /// Rows fetched and processed per loop pass, plus the rows already skipped in the run.
         /// </summary>
         public const int BatchSize = 50;
 
@@ -50,17 +50,19 @@ namespace BLL.Program
             var batch = 0;
             var updated = 0;
             var skipped = 0;
+            var skippedUuids = new HashSet<string>();
 
             try
             {
                 List<PlaylistDurationBackfillRow> rows;
                 var batchUpdated = 0;
+                var batchSkipped = 0;
                 do
                 {
-                    // The loop continues only while the previous batch updated at least one row. A
-                    // batch where every row is skipped or unchanged ends it instead of fetching
-                    // again.
-                    rows = _dataAccess.FetchPendingTotalDurationBatch(BatchSize);
+                    // The loop continues only while the previous batch updated or newly skipped at
+                    // least one row. A batch of rows already skipped or unchanged ends it instead
+                    // of fetching again.
+                    rows = _dataAccess.FetchPendingTotalDurationBatch(BatchSize + skippedUuids.Count);
                     if (rows.Count == 0)
                     {
                         break;
@@ -69,12 +71,18 @@ namespace BLL.Program
                     batch++;
                     var batchSw = Stopwatch.StartNew();
                     batchUpdated = 0;
-                    var batchSkipped = 0;
+                    batchSkipped = 0;
 
                     foreach (var row in rows)
                     {
+                        if (skippedUuids.Contains(row.Uuid))
+                        {
+                            continue;
+                        }
+
                         if (!TryComputeDurationMs(row.PlaylistJson, row.ProgramType, out var durationMs))
                         {
+                            skippedUuids.Add(row.Uuid);
                             batchSkipped++;
                             skipped++;
                             NLogHelper.LogWarn(LogModuleType.Default,
@@ -94,7 +102,7 @@ namespace BLL.Program
                         $"[PerfTiming][Backfill] batch={batch} rows={rows.Count} updated={batchUpdated} skipped={batchSkipped} " +
                         $"elapsedMs={batchSw.ElapsedMilliseconds} totalUpdated={updated}");
                 }
-                while (batchUpdated > 0);
+                while (batchUpdated > 0 || batchSkipped > 0);
 
                 // A non-empty last batch with no updates counts as stalled. The marker stays
                 // unwritten, so the next launch retries.

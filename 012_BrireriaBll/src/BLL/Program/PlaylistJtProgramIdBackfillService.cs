@@ -25,7 +25,7 @@ public sealed class PlaylistJtProgramIdBackfillService
     }
 
     /// <summary>
-    /// Rows fetched per query. Each query re-reads the pending rows from the start, so a row leaves
+    /// Rows fetched per query, plus the rows already skipped in the run. Each query re-reads the pending rows from the start, so a row leaves
     /// the queue only once it has been updated.
     /// </summary>
     public const int BatchSize = 50;
@@ -62,13 +62,14 @@ public sealed class PlaylistJtProgramIdBackfillService
         int totalBatches = 0;
         int totalUpdated = 0;
         int totalSkipped = 0;
+        HashSet<string> skippedUuids = new HashSet<string>();
         try
         {
             while (true)
             {
                 // There is no offset. Skipped rows stay pending and come back in every later
                 // batch.
-                List<PlaylistDurationBackfillRow> batch = _dataAccess.FetchPendingJtProgramIdBatch(BatchSize);
+                List<PlaylistDurationBackfillRow> batch = _dataAccess.FetchPendingJtProgramIdBatch(BatchSize + skippedUuids.Count);
                 if (batch.Count == 0)
                     break;
 
@@ -76,11 +77,19 @@ public sealed class PlaylistJtProgramIdBackfillService
                 Stopwatch batchStopwatch = Stopwatch.StartNew();
                 int batchUpdated = 0;
                 int batchSkipped = 0;
+                int batchKnown = 0;
 
                 foreach (PlaylistDurationBackfillRow row in batch)
                 {
+                    if (skippedUuids.Contains(Convert.ToString(row.Uuid)))
+                    {
+                        batchKnown++;
+                        continue;
+                    }
+
                     if (!TryExtractJtProgramId(row.PlaylistJson, out int jtProgramId))
                     {
+                        skippedUuids.Add(Convert.ToString(row.Uuid));
                         batchSkipped++;
                         totalSkipped++;
                         NLogHelper.LogWarn(LogModuleType.DataBase, $"Playlist JTProgramId backfill: skip uuid={row.Uuid}, keep JTProgramId=-1");
@@ -98,10 +107,13 @@ public sealed class PlaylistJtProgramIdBackfillService
                 NLogHelper.LogInfo(LogModuleType.PerfTiming,
                     $"[PerfTiming][JtProgramIdBackfill] batch={totalBatches} rows={batch.Count} updated={batchUpdated} skipped={batchSkipped} elapsedMs={batchStopwatch.ElapsedMilliseconds} totalUpdated={totalUpdated}");
 
-                // If a batch updates nothing, the same rows would be fetched again forever. This
-                // also ends the run once only unparseable rows remain, for example 50 skipped
-                // rows.
-                if (batchUpdated == 0) // 防止死循环
+                // Once only rows already skipped in this run remain, the loop ends.
+                if (batchKnown == batch.Count)
+                    break;
+
+                // If a batch neither updates nor newly skips anything, the same rows would be
+                // fetched again forever.
+                if (batchUpdated == 0 && batchSkipped == 0) // 防止死循环
                 {
                     NLogHelper.LogError(LogModuleType.DataBase,
                         $"Playlist JTProgramId backfill stalled: batch={totalBatches} had {batch.Count} pending rows but none updated");
