@@ -566,6 +566,16 @@ namespace Brireria.Bll.Device
                 {
                     NLogHelper.LogDebug($"设备{sn}离线，不标记自动登录失败，保持Waiting状态");
                     NLogHelper.LogInfo($"设备{sn}自动 {autoLogin} 登录失败（设备离线）：{result}");
+                    if (_autoLoginDeviceStatusDic.TryGetValue(sn, out var offlineInfo)
+                        && (offlineInfo.LoginStatus == DeviceAutoLoginStatus.Waiting || offlineInfo.LoginStatus == DeviceAutoLoginStatus.LoggingIn)
+                        && _autoLoginDeviceStatusDic.TryRemove(sn, out _))
+                    {
+                        foreach (var keyValuePair in offlineInfo.LoginCallbackDic)
+                        {
+                            keyValuePair.Value?.Invoke(false);
+                        }
+                        offlineInfo.LoginCallbackDic.Clear();
+                    }
                     return;
                 }
             }
