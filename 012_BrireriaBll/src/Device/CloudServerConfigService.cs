@@ -99,7 +99,7 @@ namespace Brireria.Bll.Device
                         }
                         // User-added servers always come after the cloud nodes, whether the nodes
                         // came from the network or from the cache.
-                        nodes.AddRange(GetServerListFromDB());
+                        nodes = nodes.Concat(GetServerListFromDB()).ToList();
                         onResult?.Invoke(nodes);
                     }), "https://download.cloud.example/api_host/host.json", null, null, null);
 
@@ -128,7 +128,7 @@ namespace Brireria.Bll.Device
             var cacheNodes = GetServerListForCurrentLanguage();
             if (cacheNodes != null)
             {
-                nodes = cacheNodes;
+                nodes = new List<ServerAddress>(cacheNodes);
             }
             nodes.AddRange(GetServerListFromDB());
             return nodes;
