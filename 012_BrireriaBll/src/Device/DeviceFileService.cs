@@ -264,7 +264,7 @@ namespace Brireria.Bll.Device
                 });
                 if (code != CurlCode.Ok)
                 {
-                    updateProgress?.Invoke((int)code, progress, null);
+                    updateProgress?.Invoke(_cancelDownload ? CANCEL : (int)code, progress, null);
                     return false;
                 }
             }
