@@ -539,8 +539,41 @@ namespace Brireria.Bll.Device
                 return GetFallbackBroadcastAddress();
             }
 
+            var mask = GetLocalSubnetMaskForIp(ipAddress);
+            if (mask != null && IsValidSubnetMask(mask))
+            {
+                var maskBytes = mask.GetAddressBytes();
+                for (int i = 0; i < 4; i++)
+                {
+                    ipBytes[i] = (byte)(ipBytes[i] | ~maskBytes[i]);
+                }
+                return new IPAddress(ipBytes);
+            }
+
             ipBytes[3] = 255;
             return new IPAddress(ipBytes);
+        }
+
+        private static IPAddress GetLocalSubnetMaskForIp(IPAddress ipAddress)
+        {
+            try
+            {
+                foreach (var adapter in NetworkInterface.GetAllNetworkInterfaces())
+                {
+                    foreach (var unicast in adapter.GetIPProperties().UnicastAddresses)
+                    {
+                        if (unicast.Address.Equals(ipAddress))
+                        {
+                            return unicast.IPv4Mask;
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                NLogHelper.LogError(LogModuleType.Api, "获取本地网卡子网掩码时发生异常", ex);
+            }
+            return null;
         }
 
     }
