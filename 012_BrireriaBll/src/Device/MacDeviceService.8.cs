@@ -261,7 +261,7 @@ namespace Brireria.Bll.Device
                             LogHelper.LogInfo(LogModuleType.Device,$"[Perf][第二包][DeviceInfoGet] traceId={traceId} d_networkLoop={msNetworkLoop - msBeforeNetworkLoop}ms needSendNetworkInfo={needSendNetworkInfo}");
                         }
 						// 如果需要设置网络信息
-						if (needSendNetworkInfo)
+						if (needSendNetworkInfo && deviceNetworksInfo.Networks?.Count > 0)
 						{
 							// 先在DeviceManager层检查和应用冲突状态（确保状态一致性）
 							if (brireria.Core.Device.DeviceManager.Instance.HasIpConflictForDevice(sn))
