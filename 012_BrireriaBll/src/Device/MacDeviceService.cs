@@ -396,6 +396,10 @@ namespace Brireria.Bll.Device
                 {
                     deviceToIps[networkDevice] = GetDeviceIPAddress(networkDevice);
                 }
+                else
+                {
+                    deviceToIps[networkDevice] = null;
+                }
                 // Promiscuous mode with a 1000 ms read timeout. The "arp" filter means only ARP
                 // frames reach the handler, and the handler is attached before StartCapture so
                 // early packets are not missed.
