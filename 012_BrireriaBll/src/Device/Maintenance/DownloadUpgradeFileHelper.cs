@@ -133,11 +133,13 @@ namespace Brireria.Bll.Device.Maintenance
                 else
                 {
                     NLogHelper.LogInfo(LogModuleType.Upgrade, $"重命名文件失败:{localPathTemp}");
+                    OnDownloadComplete?.Invoke(localPath, DownloadType.Failed);
                 }
             }
             else
             {
                 NLogHelper.LogInfo(LogModuleType.Upgrade, $"文件MD5不一致:{localPathTemp}");
+                OnDownloadComplete?.Invoke(localPath, DownloadType.Failed);
             }
         }
     }
