@@ -556,10 +556,12 @@ public class UpgradeService
         // callback calls GetWaitingStartUpgradeDevice.
         if (UpgradingCout >= MAX_UPGRADE_COUNT) return;
 
+        var method = ResolveUpgradeMethod(upgradeDevice);
+
         // The URL is checked before the state moves to Transferring, so a bad online package fails
         // without being counted in a slot. FailInvalidOnlinePackage sets the 1008 text first, and
         // AnalysisUpgradeFailed then keeps it.
-        if (UpgradeMethodType == UpgradeMethodType.OnLine &&
+        if (method == UpgradeMethodType.OnLine &&
             !TryGetOnlineUpgradeFileName(upgradeDevice.UpgradePackageInfo.GetUpgradePackageResult1.Url, out _))
         {
             FailInvalidOnlinePackage(upgradeDevice);
@@ -568,10 +570,9 @@ public class UpgradeService
 
         upgradeDevice.UpgradeState = UpgradeState.Transferring;
         NotifyUpgradeStateChanged();
-        // The executor follows the service-wide UpgradeMethodType at the moment of this call, not
-        // the tab the device came from. A queued device started later uses whatever method is set
-        // by then.
-        if (UpgradeMethodType == UpgradeMethodType.LocalUpgrade || UpgradeMethodType == UpgradeMethodType.LocalDegrade)
+        // The executor follows the method of the local session the device came from. Devices
+        // without a known session use the service-wide UpgradeMethodType.
+        if (method == UpgradeMethodType.LocalUpgrade || method == UpgradeMethodType.LocalDegrade)
         {
             var pkgInfoModel = ResolveLocalPkgInfo(upgradeDevice);
             if (pkgInfoModel == null)
@@ -583,7 +584,7 @@ public class UpgradeService
             }
 
             AbsUpgradeExecuter upgradeExecuter;
-            if (UpgradeMethodType == UpgradeMethodType.LocalDegrade)
+            if (method == UpgradeMethodType.LocalDegrade)
             {
                 upgradeExecuter = new DegradeExecuter(upgradeDevice.DeviceModel, GetMd5Task(pkgInfoModel.Path));
             }else
@@ -599,7 +600,7 @@ public class UpgradeService
 
             SingleUpgrade(upgradeDevice, pkgInfoModel, upgradeExecuter, upgradeFileName);
         }
-        else if (UpgradeMethodType == UpgradeMethodType.OnLine)
+        else if (method == UpgradeMethodType.OnLine)
         {
             SingleOnlineUpgrade(upgradeDevice);
         }
@@ -609,6 +610,17 @@ public class UpgradeService
                 $"{upgradeDevice.DeviceModel.Sn} UpgradeCommand error _upgradeMethodType:{UpgradeMethodType}");
             UpdateView(upgradeDevice, UpgradeState.UpgradeFailed);
         }
+    }
+
+    private UpgradeMethodType ResolveUpgradeMethod(UpgradeDeviceModel upgradeDevice)
+    {
+        if (!string.IsNullOrEmpty(upgradeDevice.PackageId))
+        {
+            var session = _localPackages.FirstOrDefault(p => p.PackageId == upgradeDevice.PackageId);
+            if (session != null) return session.Method;
+        }
+
+        return UpgradeMethodType;
     }
 
     /// <summary>
@@ -934,6 +946,7 @@ public class UpgradeService
         if (!File.Exists(file))
         {
             NLogHelper.LogWarn(LogModuleType.AppUpgrade, "APK文件不存在: " + file);
+            callback.Invoke(false);
             return;
         }
 
@@ -955,7 +968,7 @@ public class UpgradeService
         };
 
         // The callback runs only on success or SendUpgradeCommandFailed. Any other state is only
-        // logged, and a missing file returns at the check above without calling back.
+        // logged, and a missing file calls back with false at the check above.
         upgradeExecuter.OnUpgrade(task, (state, result) =>
         {
             NLogHelper.LogInfo(LogModuleType.AppUpgrade, $"{deviceModel.Sn} APK安装状态: {state}");
