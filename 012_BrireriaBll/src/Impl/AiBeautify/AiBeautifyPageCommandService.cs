@@ -64,7 +64,15 @@ namespace Brireria.Bll.Impl.AiBeautify
             }
 
             // 按 md5 引用计数回收全局单例图（仍有引用则保留）
-            ReleasePageImageIfNeeded(oldMd5);
+            try
+            {
+                ReleasePageImageIfNeeded(oldMd5);
+            }
+            catch (Exception ex)
+            {
+                NLogHelper.LogError(LogModuleType.Other,
+                    "【AiBeautify】RevertToOriginal ReleasePageImage failed pl=" + playListUuid + " md5=" + oldMd5, ex);
+            }
             NLogHelper.LogInfo(LogModuleType.Other,
                 $"【AiBeautify】RevertToOriginal done ok={ok} pl={playListUuid} page={pageUuid}");
             BroadcastStatusFeed(playListUuid, pageUuid, "RevertToOriginal");
@@ -228,7 +236,15 @@ namespace Brireria.Bll.Impl.AiBeautify
             // 按 md5 引用计数释放单例图
             foreach (var m in md5Set)
             {
-                ReleasePageImageIfNeeded(m);
+                try
+                {
+                    ReleasePageImageIfNeeded(m);
+                }
+                catch (Exception ex)
+                {
+                    NLogHelper.LogError(LogModuleType.Other,
+                        "【AiBeautify】DeleteByPlayList ReleasePageImage failed pl=" + playListUuid + " md5=" + m, ex);
+                }
             }
 
             // 尝试删除节目单资源空目录（非空则跳过）
@@ -347,7 +363,15 @@ namespace Brireria.Bll.Impl.AiBeautify
             }
 
             // 释放 md5 单例
-            ReleasePageImageIfNeeded(oldMd5);
+            try
+            {
+                ReleasePageImageIfNeeded(oldMd5);
+            }
+            catch (Exception ex)
+            {
+                NLogHelper.LogError(LogModuleType.Other,
+                    "【AiBeautify】DeleteByPage ReleasePageImage failed pl=" + playListUuid + " md5=" + oldMd5, ex);
+            }
             BroadcastStatusFeed(playListUuid, pageUuid, "DeleteByPage");
             return ok;
         }
