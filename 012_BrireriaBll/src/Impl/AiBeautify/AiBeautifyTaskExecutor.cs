@@ -131,7 +131,16 @@ namespace Brireria.Bll.Impl.AiBeautify
             try
             {
                 // 读取当前版本作为回滚快照。
-                var prevRow = _repo.Get(request.PlayListUuid, request.PageUuid);
+                AiBeautifyPageEntity? prevRow;
+                try
+                {
+                    prevRow = _repo.Get(request.PlayListUuid, request.PageUuid);
+                }
+                catch
+                {
+                    _slot.Release();
+                    throw;
+                }
                 // All five active fields are published together under _ctsGate. CancelAsync and
                 // IsRunningInProcess then see one consistent task, never a mix of two.
                 lock (_ctsGate)
