@@ -64,7 +64,7 @@ public static class AiBeautifyCanRevert
 /// <summary>素材页功能类型：去痕 / 改尺寸。</summary>
 public enum AiPageFeatureKind
 {
-    /// <summary>不指定功能类型（接口的默认值；调用方都给出具体类型）</summary>
+    /// <summary>不指定功能类型</summary>
     None = -1,
     Beautify = 0,
     Resize = 1,

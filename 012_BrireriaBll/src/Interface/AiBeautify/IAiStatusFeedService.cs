@@ -17,7 +17,7 @@ namespace Brireria.Bll.Interface.AiBeautify
         /// <summary>
         /// 标记“打开AI页面”的未读状态
         /// </summary>
-        void MarkAiPageViewed(string playListUuid, string pageUuid, Brireria.Core.AiBeautify.Model.AiPageFeatureKind kind = Brireria.Core.AiBeautify.Model.AiPageFeatureKind.None);
+        void MarkAiPageViewed(string playListUuid, string pageUuid, Brireria.Core.AiBeautify.Model.AiPageFeatureKind kind = Brireria.Core.AiBeautify.Model.AiPageFeatureKind.Beautify);
 
         /// <summary>
         /// 标记“美化状态”有变化（用于压缩计数更新）
