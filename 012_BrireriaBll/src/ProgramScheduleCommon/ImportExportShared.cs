@@ -306,8 +306,8 @@ namespace Brireria.Bll.ProgramScheduleCommon
                 exportPath = Path.Combine(exportPath, _baseFolder);
 
             }
-            Path.Combine(exportPath, _baseFolder, subFolder);
-            // Only the base folder is created and returned, whatever subFolder is.
+            exportPath = Path.Combine(exportPath, subFolder);
+            // The combined folder is created and returned; an empty subFolder gives the base folder.
             if (!Directory.Exists(exportPath))
                 Directory.CreateDirectory(exportPath);
             return exportPath;

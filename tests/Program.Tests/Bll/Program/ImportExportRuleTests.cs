@@ -122,10 +122,10 @@ namespace Program.Tests.Bll.Program
         {
             Assert.Equal(Path.Combine(_folder, "nova", "program"), ImportExportShared.GetImportPath(_folder, "program"));
             Assert.Equal(Path.Combine(_folder, "nova", ""), ImportExportShared.GetImportPath(Path.Combine(_folder, "nova")));
-            // Only the base folder is created and returned.
-            Assert.Equal(Path.Combine(_folder, "nova"), ImportExportShared.GetExportPath(_folder, "program"));
+            // The subfolder under the base folder is created and returned.
+            Assert.Equal(Path.Combine(_folder, "nova", "program"), ImportExportShared.GetExportPath(_folder, "program"));
             Assert.True(Directory.Exists(Path.Combine(_folder, "nova")));
-            Assert.False(Directory.Exists(Path.Combine(_folder, "nova", "program")));
+            Assert.True(Directory.Exists(Path.Combine(_folder, "nova", "program")));
 
             var names = new List<string> { "Show" };
             Assert.Equal("show2", ImportExportShared.GetUniqueProgramName("show2", ref names));
