@@ -58,7 +58,7 @@ namespace Brireria.Base.Utils.Helper
                         return;
                     }
 
-                    var currentIndex = collection.IndexOf(sortedItems[i]);
+                    var currentIndex = IndexOfFrom(collection, sortedItems[i], i);
                     if (currentIndex == -1)
                     {
                         NLogHelper.LogInfo(LogModuleType.UserInterface, $"ObservableCollection.Sort 警告: 元素不在集合中 - 索引={i}, 元素={sortedItems[i]}");
@@ -120,7 +120,7 @@ namespace Brireria.Base.Utils.Helper
                         NLogHelper.LogInfo(LogModuleType.UserInterface, $"ObservableCollection.Sort(Comparison) 中断: 排序过程中集合被修改 原始={originalCount} 当前={collection.Count}");
                         return;
                     }
-                    var currentIndex = collection.IndexOf(sortedItems[i]);
+                    var currentIndex = IndexOfFrom(collection, sortedItems[i], i);
                     // Items no longer present are skipped without logging.
                     if (currentIndex >= 0 && currentIndex != i)
                         collection.Move(currentIndex, i);
@@ -130,6 +130,17 @@ namespace Brireria.Base.Utils.Helper
             {
                 NLogHelper.LogError(LogModuleType.UserInterface, $"ObservableCollection.Sort(Comparison) 异常: {ex.GetType().Name} 当前={collection.Count} 原始={originalCount}", ex);
             }
+        }
+
+        private static int IndexOfFrom<T>(ObservableCollection<T> collection, T item, int startIndex)
+        {
+            var comparer = EqualityComparer<T>.Default;
+            for (int j = startIndex; j < collection.Count; j++)
+            {
+                if (comparer.Equals(collection[j], item))
+                    return j;
+            }
+            return -1;
         }
     }
 }
