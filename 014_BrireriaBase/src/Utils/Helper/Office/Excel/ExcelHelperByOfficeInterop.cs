@@ -143,9 +143,9 @@ public class ExcelHelperByOfficeInterop : IOfficeHelper
             int actualLastColumn = 1;
 
             var usedRange = worksheet.UsedRange;
-            var maxRows = usedRange.Rows.Count;
-            var maxColumns = usedRange.Columns.Count;
-            // The search box is anchored at A1 and sized by UsedRange's row and column counts,
+            var maxRows = usedRange.Row + usedRange.Rows.Count - 1;
+            var maxColumns = usedRange.Column + usedRange.Columns.Count - 1;
+            // The search box is anchored at A1 and extends to UsedRange's last row and column,
             // then capped.
             var lastRow = Math.Min(600, maxRows); // 限制最大600行
             var lastColumn = Math.Min(50, maxColumns); // 限制最大50列
