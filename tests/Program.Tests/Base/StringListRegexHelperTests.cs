@@ -19,7 +19,7 @@ namespace Program.Tests.Base
 
         [Theory]
         [InlineData("1.10.0", "1.9.9", true)]
-        [InlineData("1.2.3", "1.2.3", true)]
+        [InlineData("1.2.3", "1.2.3", false)]
         [InlineData("1.2.3", "1.2.4", false)]
         [InlineData("1.2", "1.0.0", false)]
         [InlineData("", "1.0.0", false)]

@@ -60,7 +60,7 @@ public static class StringHelper
             if (num1 < num2) return false;
         }
 
-        return true;
+        return false;
     }
 
     public static string FormatSystemVersion(string systemVersion)
