@@ -288,6 +288,8 @@ namespace Nova.GrabText
                     // Cancellation does not end this wait. The result only comes once the process
                     // exits, either on its own after cancel or after the kill.
                     var exitCode = await exited.Task.ConfigureAwait(false);
+                    // Also waits until the redirected stdout/stderr streams have been fully read.
+                    await process.WaitForExitAsync().ConfigureAwait(false);
                     // The exit event can come before the last stdout lines are handled, so
                     // allFinished gets up to 2 s more to arrive.
                     await Task.WhenAny(protocolFinished.Task, Task.Delay(2000)).ConfigureAwait(false);
