@@ -311,7 +311,7 @@ namespace Brireria.Core.Program.Convert
                     PlaySolutionSource = "play_solution.json",
                     Relations = scheduleData.RelationList?.Select(s => new Relation()
                     {
-                        TaskId = 1,
+                        TaskId = solutionId,
                         PlaySolutionSource = "play_solution.json",
                         ScheduleConstraints = new ConstraintsRelation[]{
                         new ConstraintsRelation()
@@ -1097,7 +1097,7 @@ namespace Brireria.Core.Program.Convert
             var appImageMd5 = FileManager.GetMD5WithFilePath(tmpPlaceholderPath);
             var appImageMd5es = appImageMd5 + ".png";
 
-            int aIndex = 0;
+            int aIndex = audioDataList.Count;
             foreach (var su in SceneItems)
             {
                 //音频转换
@@ -1248,7 +1248,7 @@ namespace Brireria.Core.Program.Convert
                     return; // 没有音频数据直接跳过
                 }
                 // Increments once, so the first scene with audio gets audioList1.json. The counter
-                // is shared by the scenes of one Convert_SceneItems call.
+                // goes on from the groups already in audioDataList, across Convert_SceneItems calls.
                 nIndex = ++nIndex;
                 //调用lower接口时,需要特殊处理
                 if (isLower)
@@ -1336,7 +1336,7 @@ namespace Brireria.Core.Program.Convert
                     var fileData = new DesUnit();
                     if (string.IsNullOrWhiteSpace(item.DataSource))
                     {
-                        return;
+                        continue;
                     }
                     fileData.FileName = item.DataSource;
                     if (item.DataSource.Contains("."))
@@ -2084,11 +2084,11 @@ namespace Brireria.Core.Program.Convert
             double height = LayoutValueToPixels(data.Layout.height, foldModel.FoldHeight);
             for (int i = 0; i < foldModel.Count; i++)
             {
-                double rx = foldModel.Orientation == "HORIZONTAL" ? i * foldModel.RealWidth : 0;
-                double ry = foldModel.Orientation == "HORIZONTAL" ? 0 : i * foldModel.RealHeight;
+                double rx = foldModel.Orientation == "HORIZONTAL" ? (i + 1) * foldModel.RealWidth : 0;
+                double ry = foldModel.Orientation == "HORIZONTAL" ? 0 : (i + 1) * foldModel.RealHeight;
                 // && binds tighter than ||. A widget counts as crossing when it straddles the
                 // vertical line at rx or the horizontal line at ry. GetLongScreenFoldModel sets
-                // Count to 1, so only i 0 is tested and both lines sit at 0.
+                // Count to 1, so only i 0 is tested and the fold line sits at the real size.
                 if (x < rx && x + width > rx || y < ry && y + height > ry)
                 {
                     return true;
