@@ -71,9 +71,10 @@ namespace Brireria.Core.Program.JtProgram.MediaWidget
             AnimationName = weatherWidget.Effects.MoveType.ToString();
             TemperatureUnit = weatherWidget.TemperatureUnit.ToString();
             RefreshPeriod = weatherWidget.RefreshPeriod;
-            // Newlines become the two characters \n because Regular is placed inside a JSON string
-            // on a single protocol line ending in \r\n.
-            Regular = weatherWidget.Regular.Replace("\n", "\\n");
+            // Quotes, backslashes and control characters (newlines become the two characters \n) are
+            // escaped because Regular is placed inside a JSON string on a single protocol line ending in \r\n.
+            string escapedRegular = JsonConvert.ToString(weatherWidget.Regular);
+            Regular = escapedRegular.Substring(1, escapedRegular.Length - 2);
             // Only the first font family is sent; an empty Family list throws here.
             Family = weatherWidget.TextInfo.Font.Family[0];
             IsUnderline = weatherWidget.TextInfo.Font.IsUnderline;
