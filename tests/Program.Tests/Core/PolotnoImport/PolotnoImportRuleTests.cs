@@ -120,8 +120,8 @@ namespace Program.Tests.Core.PolotnoImport
         {
             Assert.Equal("#FFFF8800", ColorUtil.ToArgbHex("#f80"));
             Assert.Equal("#80112233", ColorUtil.ToArgbHex(" #112233 ", 0.5));
-            // Eight digits are kept as given; the opacity is not applied to them.
-            Assert.Equal("#11223344", ColorUtil.ToArgbHex("#11223344", 0.5));
+            // Eight digits are read as RRGGBBAA and moved to AARRGGBB; the opacity is not applied to them.
+            Assert.Equal("#44112233", ColorUtil.ToArgbHex("#11223344", 0.5));
             Assert.Equal("#80FF0000", ColorUtil.ToArgbHex("rgba(300, 0, 0, 0.5)"));
             Assert.Equal("#4000FF00", ColorUtil.ToArgbHex("RGB(0,255,0)", 0.25));
             Assert.Equal("#00000000", ColorUtil.ToArgbHex("Transparent"));

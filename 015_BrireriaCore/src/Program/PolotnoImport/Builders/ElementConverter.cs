@@ -582,10 +582,10 @@ internal static class ColorUtil
                 return $"#{alpha:X2}{hex.ToUpperInvariant()}";
             }
 
-            // Eight-digit hex is returned as given in upper case, and the opacity argument is
-            // ignored.
+            // Eight-digit hex is read as RRGGBBAA and returned as AARRGGBB in upper case, and the
+            // opacity argument is ignored.
             if (hex.Length == 8)
-                return "#" + hex.ToUpperInvariant();
+                return "#" + (hex[6..] + hex[..6]).ToUpperInvariant();
         }
 
         var rgba = System.Text.RegularExpressions.Regex.Match(
