@@ -68,7 +68,7 @@ public sealed class MediaPipeline
         if (!Uri.TryCreate(src, UriKind.Absolute, out var uri)
             || (uri.Scheme != Uri.UriSchemeHttp && uri.Scheme != Uri.UriSchemeHttps))
         {
-            Warnings.Add($"无法识别的媒体源: {src}");
+            lock (_inflight) Warnings.Add($"无法识别的媒体源: {src}");
             return null;
         }
 
@@ -80,20 +80,31 @@ public sealed class MediaPipeline
         if (File.Exists(cachePath))
             return MaterializeLocalFile(cachePath, mediaType, displayName);
 
-        if (_inflight.TryGetValue(inflightKey, out var existing))
+        Task<MediaLocalFile?>? existing;
+        Task<MediaLocalFile?> task = null!;
+        lock (_inflight)
+        {
+            if (!_inflight.TryGetValue(inflightKey, out existing))
+            {
+                task = DownloadAndMaterializeAsync(src, cachePath, mediaType, displayName, ct);
+                _inflight[inflightKey] = task;
+            }
+        }
+        if (existing is not null)
             return await existing.ConfigureAwait(false);
 
-        var task = DownloadAndMaterializeAsync(src, cachePath, mediaType, displayName, ct);
-        _inflight[inflightKey] = task;
         try
         {
             var result = await task.ConfigureAwait(false);
-            if (result is not null) DownloadedCount++;
+            if (result is not null)
+            {
+                lock (_inflight) DownloadedCount++;
+            }
             return result;
         }
         finally
         {
-            _inflight.Remove(inflightKey);
+            lock (_inflight) _inflight.Remove(inflightKey);
         }
     }
 
@@ -133,7 +144,7 @@ public sealed class MediaPipeline
             TryDelete(tmp);
             Brireria.Base.Log.NLogHelper.LogWarn(Base.Log.LogModuleType.GlobalVariable,
                 $"Polotno 媒体下载失败 elapsedMs={sw.ElapsedMilliseconds} url={url}: {ex.Message}");
-            Warnings.Add($"媒体下载失败: {url}");
+            lock (_inflight) Warnings.Add($"媒体下载失败: {url}");
             return null;
         }
     }
