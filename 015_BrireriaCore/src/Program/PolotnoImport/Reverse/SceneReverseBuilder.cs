@@ -198,7 +198,7 @@ public static class SceneReverseBuilder
         var content = " ";
         var fontSize = 20;
         var fontFamily = CustomFontManager.DefaultFontName;
-        var fill = "#FF000000";
+        var fill = "#000000";
         var align = "left";
         double letterSpacing = 0;
         double strokeWidth = 0;
