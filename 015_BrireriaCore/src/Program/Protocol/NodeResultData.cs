@@ -25,7 +25,7 @@ namespace brireria.Core.Program.Protocol
         /// <summary>
         /// 运行成功
         /// </summary>
-        public bool IsSuccess => StatusCode == 10000;
+        public bool IsSuccess => StatusCode == 10000 || StatusCode == SUCCESS_CODE;
 
         public NodeResultData(int code, T data = default(T), string originalMessage = null, string originalData = null, string sn = null)
         {
