@@ -64,7 +64,7 @@ public static class Preview
         lock (_previewLock)
         {
             // 检查是否已有预览进程在运行
-            if (_previewProcess != null && !_previewProcess.HasExited)
+            if (_previewProcess != null && IsProcessRunning(_previewProcess))
             {
                 // 已有预览进程，激活预览窗口
                 ActivatePreviewWindow(_previewProcess);
@@ -193,7 +193,7 @@ public static class Preview
     private static void CleanupExitedProcess()
     {
         // Takes no lock of its own; it is called only with _previewLock held.
-        if (_previewProcess != null && _previewProcess.HasExited)
+        if (_previewProcess != null && !IsProcessRunning(_previewProcess))
         {
             try
             {
@@ -201,6 +201,21 @@ public static class Preview
             }
             catch { }
             _previewProcess = null;
+        }
+    }
+
+    /// <summary>
+    /// 判断进程是否仍在运行（已释放的进程视为已退出）
+    /// </summary>
+    private static bool IsProcessRunning(Process process)
+    {
+        try
+        {
+            return !process.HasExited;
+        }
+        catch (InvalidOperationException)
+        {
+            return false;
         }
     }
 
