@@ -184,7 +184,7 @@ public class Publish
         var genErr = string.Empty;
         // A transcoding failure is delivered to requestCallback with the transcoder's message.
         // True is returned because the caller has already been told the result.
-        if (overspecManager.VideoTranscodingProtocolConversion(playListDatas,deviceModel,cancelToken,PublishPreprocessProgressMapper.BridgeToProgressCallback(progressCallback), out genErr) != OsReturnType.Success)
+        if (overspecManager.VideoTranscodingProtocolConversion(playListDatas,deviceModel,cancelToken ?? new CancellationTokenSource(),PublishPreprocessProgressMapper.BridgeToProgressCallback(progressCallback), out genErr) != OsReturnType.Success)
         {
             requestCallback?.Invoke(ResultData<string>.Create(-1, genErr));
             return true;
@@ -210,7 +210,7 @@ public class Publish
         {
             // Every playlist gets its point-to-point conversion before the schedule is turned into
             // the plan list.
-            convert.PointToPointConverter(playListModel, deviceModel,cancelToken.Token,batchId);
+            convert.PointToPointConverter(playListModel, deviceModel,cancelToken?.Token ?? CancellationToken.None,batchId);
         }
 
         List<FileInfo> pageThumbnailList = new List<FileInfo>();
@@ -429,7 +429,7 @@ public class Publish
         NLogHelper.LogDebug(LogModuleType.Common, $"{deviceSn} 节目发布,判断是否空节目完成");
         // Point-to-point conversion runs before the rule downgrade. The rules and durations
         // changed below are therefore the ones that reach ToJson.
-        convert.PointToPointConverter(playListModel, deviceModel, cancelToken.Token,batchId);
+        convert.PointToPointConverter(playListModel, deviceModel, cancelToken?.Token ?? CancellationToken.None,batchId);
         NLogHelper.LogDebug(LogModuleType.Common, $"{deviceSn} 节目发布,点对点协议转换");
 
         #region 2.9.3版本前设备兼容处理
@@ -550,7 +550,7 @@ public class Publish
         // list.
         overspecManager.PicTranscodingProtocolConversion(new() { playListModel });
         var genErr = string.Empty;
-        if (overspecManager.VideoTranscodingProtocolConversion(new() { playListModel }, deviceModel,cancelToken, PublishPreprocessProgressMapper.BridgeToProgressCallback(progressCallback), out genErr) != OsReturnType.Success)
+        if (overspecManager.VideoTranscodingProtocolConversion(new() { playListModel }, deviceModel,cancelToken ?? new CancellationTokenSource(), PublishPreprocessProgressMapper.BridgeToProgressCallback(progressCallback), out genErr) != OsReturnType.Success)
         {
             requestCallback?.Invoke(ResultData<string>.Create(-1, genErr));
             // True because the transcoder error was already sent to requestCallback.
