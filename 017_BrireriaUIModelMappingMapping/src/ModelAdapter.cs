@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Mapster;
@@ -165,11 +166,11 @@ namespace Brireria.UI.ModelMapping.Mapping
                 .GetProperties(BindingFlags.Instance | BindingFlags.Public)
                 .ToDictionary(property => property.Name, StringComparer.OrdinalIgnoreCase);
 
-            // Parameter names are matched to property names ignoring case. Reflection returns
-            // constructors in no guaranteed order, so if several qualify, which one is used is not
-            // fixed.
+            // Parameter names are matched to property names ignoring case. If several qualify, the
+            // one with the most parameters is used; among equals, which one is used is not fixed.
             var constructor = typeof(TTarget)
                 .GetConstructors(BindingFlags.Instance | BindingFlags.Public)
+                .OrderByDescending(candidate => candidate.GetParameters().Length)
                 .FirstOrDefault(candidate => candidate.GetParameters()
                     .All(parameter => targetProperties.ContainsKey(parameter.Name!)));
 
@@ -191,7 +192,23 @@ namespace Brireria.UI.ModelMapping.Mapping
                 })
                 .ToArray();
 
-            return (TTarget)constructor.Invoke(args);
+            var result = constructor.Invoke(args);
+            var parameterNames = new HashSet<string>(
+                constructor.GetParameters().Select(parameter => parameter.Name!),
+                StringComparer.OrdinalIgnoreCase);
+            foreach (var property in targetProperties.Values.Where(property =>
+                property.SetMethod?.IsPublic == true && property.GetMethod?.IsPublic == true
+                && property.GetIndexParameters().Length == 0 && !parameterNames.Contains(property.Name)))
+            {
+                var targetValue = property.GetValue(target);
+                var value = sourceProperties.TryGetValue(property.Name, out var sourceProperty)
+                    && sourceProperty.GetMethod?.IsPublic == true && sourceProperty.GetIndexParameters().Length == 0
+                    ? sourceProperty.GetValue(source) ?? targetValue
+                    : targetValue;
+                property.SetValue(result, value);
+            }
+
+            return (TTarget)result;
         }
     }
 }
