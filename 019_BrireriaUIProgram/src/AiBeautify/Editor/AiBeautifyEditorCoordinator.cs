@@ -624,7 +624,7 @@ namespace Brireria.UI.Program.AiBeautify.Editor
                 {
                     _properties.ConfirmEditingSelection();
                 }
-                else
+                else if (result.ErrorCode != "CANCELED")
                 {
                     _properties.RollbackEditingSelection();
                 }
@@ -645,7 +645,14 @@ namespace Brireria.UI.Program.AiBeautify.Editor
             using var linked = CancellationTokenSource.CreateLinkedTokenSource(context.Token, cancellationToken);
             // The wait uses the linked token, so a queued command is dropped with CANCELED once
             // the page context or the caller cancels.
-            await _commandGate.WaitAsync(linked.Token).ConfigureAwait(false);
+            try
+            {
+                await _commandGate.WaitAsync(linked.Token).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+                return Failure("CANCELED");
+            }
             try
             {
                 // && binds tighter than ||, so the element check only applies when an element ID
