@@ -62,6 +62,7 @@ public sealed class AiBeautifyHtmlEditorHost : IAiBeautifyHtmlEditorSession, IAs
     private Task<HtmlEditorPersistResult>? _activeExportTask;
     private long _sessionSequence;
     private long _exportGeneration;
+    private long _dirtyVersion;
     private bool _hasActiveEditor;
     private bool _isDirty;
     private bool _disposed;
@@ -150,6 +151,7 @@ public sealed class AiBeautifyHtmlEditorHost : IAiBeautifyHtmlEditorSession, IAs
         SessionSnapshot replacedSession;
         string sessionId;
         CancellationTokenSource sessionCancellation;
+        CancellationToken sessionToken;
         TaskCompletionSource<RtPreviewCefEvent> readyCompletion;
         bool hadDirtySession;
         lock (_stateGate)
@@ -160,6 +162,7 @@ public sealed class AiBeautifyHtmlEditorHost : IAiBeautifyHtmlEditorSession, IAs
             // continuations from an earlier id fail IsCurrentSessionLocked and are ignored.
             sessionId = $"html-editor-{++_sessionSequence}";
             sessionCancellation = new CancellationTokenSource();
+            sessionToken = sessionCancellation.Token;
             readyCompletion = NewCompletionSource();
             _context = context;
             _sessionId = sessionId;
@@ -184,7 +187,7 @@ public sealed class AiBeautifyHtmlEditorHost : IAiBeautifyHtmlEditorSession, IAs
         // Either caller cancellation or session replacement ends the load.
         using var linkedCancellation = CancellationTokenSource.CreateLinkedTokenSource(
             cancellationToken,
-            sessionCancellation.Token);
+            sessionToken);
         try
         {
             var documentPath = await _documents.PrepareShowDocumentAsync(context, linkedCancellation.Token)
@@ -647,11 +650,43 @@ public sealed class AiBeautifyHtmlEditorHost : IAiBeautifyHtmlEditorSession, IAs
         }
     }
 
+    private void SetCleanIfUnedited(string sessionId, long dirtyVersion)
+    {
+        bool changed;
+        lock (_stateGate)
+        {
+            if (!IsCurrentSessionLocked(sessionId))
+            {
+                return;
+            }
+
+            if (_dirtyVersion != dirtyVersion)
+            {
+                _state = HtmlEditorState.Dirty;
+                return;
+            }
+
+            changed = _isDirty;
+            _isDirty = false;
+            _state = HtmlEditorState.Clean;
+        }
+
+        if (changed)
+        {
+            PostUi(() => DirtyChanged?.Invoke(this, false));
+        }
+    }
+
     private void MarkDirty(string sessionId)
     {
         var changed = false;
         lock (_stateGate)
         {
+            if (IsCurrentSessionLocked(sessionId) && _hasActiveEditor)
+            {
+                _dirtyVersion++;
+            }
+
             // DirtyChanged(true) is raised only on the clean-to-dirty transition, and only for the
             // current session with an active editor.
             if (IsCurrentSessionLocked(sessionId) && _hasActiveEditor && !_isDirty)
@@ -685,6 +720,7 @@ public sealed class AiBeautifyHtmlEditorHost : IAiBeautifyHtmlEditorSession, IAs
         var tempPngPath = Path.Combine(context.PageDirectory, $"editor-{sessionId}-{requestId}.png");
         var sessionArtifacts = new[] { tempHtmlPath, tempPngPath };
         var completion = NewCompletionSource();
+        long dirtyVersion;
         lock (_stateGate)
         {
             // The session may have been replaced between the call and the yield.
@@ -700,6 +736,7 @@ public sealed class AiBeautifyHtmlEditorHost : IAiBeautifyHtmlEditorSession, IAs
 
             _exportRequestId = requestId;
             _exportCompletion = completion;
+            dirtyVersion = _dirtyVersion;
         }
 
         using var linkedCancellation = CancellationTokenSource.CreateLinkedTokenSource(
@@ -765,13 +802,14 @@ public sealed class AiBeautifyHtmlEditorHost : IAiBeautifyHtmlEditorSession, IAs
                         NLogHelper.LogWarn(LogModuleType.Program,
                             $"{LogPrefix}重置 dirty 失败，跳过重载（导出已提交）session={sessionId} " +
                             $"code={resetResult.ErrorCode} message={resetResult.ErrorMessage}");
-                        // Both branches end clean because the export has already been committed.
-                        SetClean(sessionId);
+                        // Both branches end clean because the export has already been committed,
+                        // unless the page was edited after the export started.
+                        SetCleanIfUnedited(sessionId, dirtyVersion);
                         result = new HtmlEditorPersistResult(true);
                     }
                     else
                     {
-                        SetClean(sessionId);
+                        SetCleanIfUnedited(sessionId, dirtyVersion);
                         NLogHelper.LogInfo(LogModuleType.Program,
                             $"{LogPrefix}导出提交完成 reason={reason} session={sessionId}");
                         result = new HtmlEditorPersistResult(true);
