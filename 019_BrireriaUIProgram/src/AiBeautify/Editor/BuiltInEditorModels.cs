@@ -249,6 +249,7 @@ public sealed record AiBeautifyEditorSelection(
         // Zero, negative, NaN and infinite sizes count as missing.
         return
             data.TryGetProperty(propertyName, out JsonElement property) &&
+            property.ValueKind == JsonValueKind.Number &&
             property.TryGetDouble(out value) &&
             double.IsFinite(value) &&
             value > 0;
