@@ -355,7 +355,7 @@ namespace Brireria.UI.Program.Helper
                 if (!string.IsNullOrEmpty(WindowId))
                 {
                     // 提取水平滚动参数
-                    int delta = -((short)((wParam.ToInt32() >> 16) & 0xFFFF));
+                    int delta = -((short)((wParam.ToInt64() >> 16) & 0xFFFF));
                     // lParam holds screen coordinates, not client ones. Casting each word to short
                     // keeps monitors left of or above the primary one negative, e.g. low word
                     // 0xFFF6 gives x = -10.
@@ -817,6 +817,16 @@ namespace Brireria.UI.Program.Helper
                 try
                 {
                     var pos = dropInfo.DropPosition;
+
+                    var interceptedData = GetDataObject(dropInfo);
+                    if (interceptedData != null && _control.DropInterceptor?.CanHandle(interceptedData) == true)
+                    {
+                        _control.QueueInterceptedDrop(interceptedData, pos, new Size(_control.ActualWidth, _control.ActualHeight));
+                        dropInfo.NotHandled = false;
+                        _hasEntered = false;
+                        _control._isDragging = false;
+                        return;
+                    }
 
                     string mimeJson = ConvertDropInfoDataToMimeJson(dropInfo);
                     int dropAction = ConvertToDropAction(dropInfo.Effects);
