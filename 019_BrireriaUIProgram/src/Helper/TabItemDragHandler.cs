@@ -161,11 +161,11 @@ namespace Brireria.UI.Program.Helper
 				return;
 			}
 			WidgetList dragItemList = new WidgetList(new List<WidgetData>());
-			// A Media item drags every checked item at once. Any other type drags only the first
-			// checked one.
+			// A Media item drags every checked item at once. Any other type drags only the
+			// pressed one.
 			List<DragWidgetItem<WidgetMediaStore>> toAdd = ((mediaItem.Type == WidgetMediaType.Media) ? checkedMediaItems : new List<DragWidgetItem<WidgetMediaStore>>
 			{
-				checkedMediaItems.FirstOrDefault()
+				mediaItem
 			}.Where((DragWidgetItem<WidgetMediaStore> x) => x != null).ToList());
 			foreach (DragWidgetItem<WidgetMediaStore> item in toAdd)
 			{
