@@ -4,6 +4,8 @@ using Brireria.Core.Program.Helper;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text;
 using System.Windows;
 using System.Windows.Media;
 using DrawingGlyphTypeface = System.Windows.Media.GlyphTypeface;
@@ -279,7 +281,8 @@ public sealed class WpfFontFamilyFactory : IFontFamilyFactory
 
     /// <summary>
     /// Fonts outside the system and per-user font folders are exposed through a cache folder under
-    /// local app data. The folder is keyed by source folder name and file stem. On any failure the
+    /// local app data. The folder is keyed by source folder name, a hash of the full source folder
+    /// path and file stem. On any failure the
     /// original path is returned.
     /// </summary>
     private static string IsolateForWpf(string fontPath)
@@ -295,7 +298,7 @@ public sealed class WpfFontFamilyFactory : IFontFamilyFactory
             "ViPlexExpress",
             "Cache",
             "wpf-font",
-            Path.GetFileName(sourceDirectory),
+            Path.GetFileName(sourceDirectory) + "-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(sourceDirectory.ToUpperInvariant()))).Substring(0, 16),
             Path.GetFileNameWithoutExtension(fontPath));
         var target = Path.Combine(directory, Path.GetFileName(fontPath));
         try
