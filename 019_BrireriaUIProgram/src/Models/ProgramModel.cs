@@ -378,7 +378,7 @@ public class ProgramModel : Brireria.Base.Uitls.Models.ViewModelBase
     private void LoadedCommandAction(TextBox textBox)
     {
         // 添加节目时，textbox没加载出来就执行了需要加一个判断
-        if (textBox == null && IsSelected == false)
+        if (textBox == null || IsSelected == false)
         {
             return;
         }
