@@ -62,7 +62,7 @@ namespace Brireria.UI.Program.View
                 // IsOldIncompatibleGpu is not evaluated for remote sessions. A true result turns
                 // GPU mode off.
                 var gpuOldDeviceRecoveryExempt = !smRemote && RenderControlBase.IsOldIncompatibleGpu();
-                var newGpuOk = !smRemote && !gpuOldDeviceRecoveryExempt;
+                var newGpuOk = !smRemote && !gpuOldDeviceRecoveryExempt && !_forceCpuForCurrentResume;
                 _useGpuMode = newGpuOk;
                 NLogHelper.LogInfo(LogModuleType.File, $"[RenderDiag] getHwnd smRemote={smRemote} oldGpu={gpuOldDeviceRecoveryExempt} useGpu={_useGpuMode}");
 
