@@ -821,9 +821,10 @@ namespace Brireria.UI.Program.ViewModel.BottomTab
 
             await FetchAlignedPagesAsync(reset: true, ct).ConfigureAwait(false);
 
-            // The query key is recorded only for a load that was not cancelled. OnActivated and
+            // The query key is recorded only for a load that was not cancelled and did not end in
+            // the login prompt or the failed state. OnActivated and
             // context changes then skip reloading while orientation and language stay the same.
-            if (!ct.IsCancellationRequested)
+            if (!ct.IsCancellationRequested && !ShowLoginPrompt && !ShowLoadFailed)
             {
                 RememberLoadedQueryKey();
                 _hasCompletedLoad = true;
