@@ -201,10 +201,10 @@ namespace Brireria.UI.Program.ViewModel.BottomTab
         {
             try
             {
-                // Filtered lists hold the same item objects as WidgetItems, so renaming here also
-                // renames those shared entries. The AI image-text entry is a separate object with
+                // Filtered lists hold the same item objects as WidgetItems, so shared entries are
+                // renamed once. The AI image-text entry is a separate object with
                 // its own key.
-                foreach (var item in FilteredWidgetItems)
+                foreach (var item in FilteredWidgetItems.Union(WidgetItems ?? Enumerable.Empty<DragWidgetItem<DragItemData>>()))
                 {
                     item.ItemData.WidgetName = ResourceDictionaryManager.GetResource(item.ItemData.LangKey, item.ItemData.WidgetName);
                     // The tooltip is kept equal to the translated name.
