@@ -54,6 +54,7 @@ public abstract partial class LocalProgramListUCViewModel : ViewModelBase
             deviceProgramWindowViewModel.CreateNewProgramAction = async (res, downStatus, refresh, programId) =>
                 {
                     NLogHelper.LogDebug($"节目测试：CreateNewProgramAction start {res} {refresh}");
+                    var semaphoreAcquired = false;
                     try
                     {
                         //  记录关联关系
@@ -65,6 +66,7 @@ public abstract partial class LocalProgramListUCViewModel : ViewModelBase
                         // The device-program link is updated before the semaphore is taken. Only
                         // the reload and the reselection are serialized across repeated callbacks.
                         await  _importSemaphore.WaitAsync();
+                        semaphoreAcquired = true;
                         //  重新加载节目列表
                         await  LoadPlayListFromDB();
                         //  选中创建出来的节目
@@ -75,7 +77,10 @@ public abstract partial class LocalProgramListUCViewModel : ViewModelBase
                     }
                     finally
                     {
-                        _importSemaphore.Release();
+                        if (semaphoreAcquired)
+                        {
+                            _importSemaphore.Release();
+                        }
                         NLogHelper.LogDebug($"节目测试：CreateNewProgramAction end {res} {refresh}");
                     }
                 };
