@@ -286,8 +286,8 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
             if (existingModel == null || existingModel.Name == newName) return;
             NLogHelper.LogInfo("重命名节目更新关联关系");
             // This runs before the name is checked, so even a rejected name updates the links.
-            // DeviceModel must not be null here.
-            RelatedProgram(DeviceModel.Sn, Uuid, true);
+            // With no device set, the links are left as they are.
+            if (DeviceModel != null) RelatedProgram(DeviceModel.Sn, Uuid, true);
 
             // The checks run in order: empty, allowed characters and length, duplicate within the
             // same program type, then symbols only. The first failure restores the old name and
