@@ -188,12 +188,12 @@ namespace Brireria.UI.Program.ViewModel
         {
             layout.screenHeight = height;
             layout.screenWidth = width;
-            // These limits are derived from the layout's x, y, width and height before Setxyzwh
-            // rescales them, but they use the new screen size.
-            layout.XMax = Convert.ToInt32(Math.Ceiling(layout.screenWidth - Convert.ToDouble(layout.width)));
-            layout.YMax = Convert.ToInt32(Math.Ceiling(layout.screenHeight - Convert.ToDouble(layout.height)));
-            layout.WMax = Convert.ToInt32(Math.Ceiling(layout.screenWidth - Convert.ToDouble(layout.x)));
-            layout.HMax = Convert.ToInt32(Math.Ceiling(layout.screenHeight - Convert.ToDouble(layout.y)));
+            // These limits are derived from the layout's x, y, width and height as rescaled for
+            // Setxyzwh, and they use the new screen size.
+            layout.XMax = Convert.ToInt32(Math.Ceiling(layout.screenWidth - Convert.ToInt32(Convert.ToDouble(layout.width) * offsetw)));
+            layout.YMax = Convert.ToInt32(Math.Ceiling(layout.screenHeight - Convert.ToInt32(Convert.ToDouble(layout.height) * offseth)));
+            layout.WMax = Convert.ToInt32(Math.Ceiling(layout.screenWidth - Convert.ToInt32(Convert.ToDouble(layout.x) * offsetw)));
+            layout.HMax = Convert.ToInt32(Math.Ceiling(layout.screenHeight - Convert.ToInt32(Convert.ToDouble(layout.y) * offseth)));
             var separator = CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator;
             // Each coordinate is scaled and rounded to a whole number with ties to even. With a
             // ratio of 2/3, x=960 and width=480 become 640 and 320, and 3.75 becomes 4.
