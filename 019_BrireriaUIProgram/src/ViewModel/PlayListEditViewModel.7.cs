@@ -474,7 +474,7 @@ namespace Brireria.UI.Program.ViewModel
             }
             else
             {
-                if (arr.Count() < 2)
+                if (arr.Count() < 3)
                 {
                     SelectedTabIndex = 1;
                     return layoutBorderModel;
