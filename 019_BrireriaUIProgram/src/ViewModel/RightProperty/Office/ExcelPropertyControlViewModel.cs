@@ -22,9 +22,10 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Office
 
             var preview = PreviewManager.Instance.GetWidgetPreview(SelectWidget.Uuid.ToString()) as DocumentWidgetPreview;
             preview?.SetLoadingShow(true);
-            OfficeToImageGroupHelper.OfficeToImageGroup(SelectWidget, code =>
+            var selectWidget = SelectWidget;
+            OfficeToImageGroupHelper.OfficeToImageGroup(selectWidget, code =>
             {
-                if (code == OfficeHelperResultCode.Success && OfficeData != null)
+                if (code == OfficeHelperResultCode.Success && OfficeData != null && ReferenceEquals(SelectWidget, selectWidget))
                 {
                     preview?.SetPictureList(OfficeData.ImagePaths);
                 }

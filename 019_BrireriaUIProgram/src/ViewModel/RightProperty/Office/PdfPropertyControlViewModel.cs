@@ -112,10 +112,12 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Office
             var preview = PreviewManager.Instance.GetWidgetPreview(SelectWidget.Uuid.ToString()) as Brireria.UI.Program.qt.widgets.DocumentWidgetPreview;
             preview?.SetLoadingShow(true);
             // The preview is captured before conversion. Duration is recomputed only on success in
-            // page mode, and the loading indicator is hidden for every result code.
-            OfficeToImageGroupHelper.OfficeToImageGroup(SelectWidget, code =>
+            // page mode while the widget is still selected, and the loading indicator is hidden for
+            // every result code.
+            var selectWidget = SelectWidget;
+            OfficeToImageGroupHelper.OfficeToImageGroup(selectWidget, code =>
             {
-                if (code == OfficeHelperResultCode.Success && OfficeData != null && !IsCheckedPlayTypeScroll)
+                if (code == OfficeHelperResultCode.Success && OfficeData != null && !IsCheckedPlayTypeScroll && ReferenceEquals(SelectWidget, selectWidget))
                 {
                     SelectWidget.Duration = OfficeData.OnePageDuration * Math.Max(0, OfficeData.ImagePaths.Count);
                     preview?.SetWidgetDuration(SelectWidget.Duration);

@@ -393,7 +393,7 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Office
             documentWidgetPreview?.SetLoadingShow(true);
             OfficeToImageGroupHelper.OfficeToImageGroup(selectWidget, code =>
             {
-                if (code == OfficeHelperResultCode.Success)
+                if (code == OfficeHelperResultCode.Success && ReferenceEquals(SelectWidget, selectWidget))
                 {
                     // The callback rotates the list at completion time, so the preview still
                     // starts at the current page.
