@@ -46,6 +46,7 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Video
             // Normalize before attaching handlers, so forcing IsLocked to false on load does not
             // trigger a save through AspectRatioPropertyChanged.
             NormalizeAspectRatioForJt(value);
+            base.OnSetWidgetData(value);
             value.PropertyChanged -= SelectWidgetPropertyChanged;
             value.PropertyChanged += SelectWidgetPropertyChanged;
 
