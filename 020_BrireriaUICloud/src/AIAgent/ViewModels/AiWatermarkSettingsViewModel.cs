@@ -126,8 +126,11 @@ public class AiWatermarkSettingsViewModel : LifecycleViewModelBase
                 ResourceDictionaryManager.GetResource("Common_SaveSuccess")!, 
                 ResultType.Success, 
                 3);
-            window.DialogResult = true;
-            window.Close();
+            if (window.IsLoaded)
+            {
+                window.DialogResult = true;
+                window.Close();
+            }
         }
         else
         {

@@ -31,7 +31,10 @@ namespace Brireria.UI.Cloud.Login.Views
             LoginButton.IsEnabled = true;
             if (result.IsSuccess)
             {
-                DialogResult = true;
+                if (IsLoaded)
+                {
+                    DialogResult = true;
+                }
                 return;
             }
 
