@@ -339,11 +339,20 @@ public sealed class AiBeautifyHtmlDocumentProcessor
             if (string.IsNullOrWhiteSpace(text))
             {
                 // Whitespace-only text nodes are left untouched. Other nodes lose only leading and
-                // trailing whitespace.
+                // trailing whitespace, keeping one space on a side that has a sibling node.
                 continue;
             }
 
             var trimmed = text.Trim();
+            if (textNode.PreviousSibling is not null && char.IsWhiteSpace(text[0]))
+            {
+                trimmed = " " + trimmed;
+            }
+
+            if (textNode.NextSibling is not null && char.IsWhiteSpace(text[^1]))
+            {
+                trimmed += " ";
+            }
             if (!string.Equals(text, trimmed, StringComparison.Ordinal))
             {
                 textNode.TextContent = trimmed;
