@@ -123,7 +123,7 @@ namespace Brireria.UI.MonitorControl.View.LEDScreen
         {
             // IntPtr.Zero is returned and handled is left false, so WPF still processes the
             // release as usual.
-            if (msg == WM_LBUTTONUP)
+            if (msg == WM_LBUTTONUP && VM != null)
             {
                 VM.UndoMouseUp();
                 VM.IsMouseDown = false;
