@@ -398,6 +398,10 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
                         WifiListConnect = new ObservableCollection<WifiConfigInfo>(newWifiListConnect.Where(x => x.Name.ToLower().Contains(WIFIFilter.ToLower())));
                     }
                 }
+                else
+                {
+                    WifiListConnect = newWifiListConnect;
+                }
                 // Computed from the property rather than the new list, so it reflects whatever
                 // WifiListConnect holds after this pass, including null.
                 IsWifiListConnectEmpty = !(WifiListConnect?.Count > 0);
