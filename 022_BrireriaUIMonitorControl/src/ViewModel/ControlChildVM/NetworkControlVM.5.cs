@@ -49,12 +49,12 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
                         // selected at that moment.
                         if (result != null && result.IsSuccess)
                         {
-                            NLogHelper.LogDebug($"连接WIFI【{WifiConfigInfo.Name}】成功", "OnDataGridSelectionChanged");
+                            NLogHelper.LogDebug($"连接WIFI【{WifiConfigInfo?.Name}】成功", "OnDataGridSelectionChanged");
 
                         }
                         else
                         {
-                            NLogHelper.LogDebug($"连接WIFI【{WifiConfigInfo.Name}】失败", "OnDataGridSelectionChanged");
+                            NLogHelper.LogDebug($"连接WIFI【{WifiConfigInfo?.Name}】失败", "OnDataGridSelectionChanged");
                         }
                     }, null);
                 }
@@ -85,12 +85,12 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
                                         {
                                             if (result != null && result.IsSuccess)
                                             {
-                                                NLogHelper.LogDebug($"连接WIFI【{WifiConfigInfo.Name}】成功", "OnDataGridSelectionChanged");
+                                                NLogHelper.LogDebug($"连接WIFI【{WifiConfigInfo?.Name}】成功", "OnDataGridSelectionChanged");
 
                                             }
                                             else
                                             {
-                                                NLogHelper.LogDebug($"连接WIFI【{WifiConfigInfo.Name}】失败", "OnDataGridSelectionChanged");
+                                                NLogHelper.LogDebug($"连接WIFI【{WifiConfigInfo?.Name}】失败", "OnDataGridSelectionChanged");
                                             }
                                         }, null);
                                     },
@@ -109,12 +109,12 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
                         {
                             if (result != null && result.IsSuccess)
                             {
-                                NLogHelper.LogDebug($"连接WIFI【{WifiConfigInfo.Name}】成功", "OnDataGridSelectionChanged");
+                                NLogHelper.LogDebug($"连接WIFI【{WifiConfigInfo?.Name}】成功", "OnDataGridSelectionChanged");
 
                             }
                             else
                             {
-                                NLogHelper.LogDebug($"连接WIFI【{WifiConfigInfo.Name}】失败", "OnDataGridSelectionChanged");
+                                NLogHelper.LogDebug($"连接WIFI【{WifiConfigInfo?.Name}】失败", "OnDataGridSelectionChanged");
                             }
                         }, null);
 
@@ -416,12 +416,12 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
                     {
                         if (result != null && result.IsSuccess)
                         {
-                            NLogHelper.LogDebug($"断开WIFI【{WifiConfigInfo.Name}】成功", "OnMenuItemSelectedCommand");
+                            NLogHelper.LogDebug($"断开WIFI【{WifiConfigInfo?.Name}】成功", "OnMenuItemSelectedCommand");
                         }
                         else
                         {
                             // A null result logs an empty code.
-                            NLogHelper.LogDebug($"断开WIFI【{WifiConfigInfo.Name}】失败【{result?.Code}】", "OnMenuItemSelectedCommand");
+                            NLogHelper.LogDebug($"断开WIFI【{WifiConfigInfo?.Name}】失败【{result?.Code}】", "OnMenuItemSelectedCommand");
                         }
 
                     }, null);
