@@ -53,6 +53,8 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
         /// </summary>
         public bool IsTimerrunning;
 
+        private int _wifiPollGeneration;
+
         public int SelectTabIndex
         {
             get => _selectIndex;
@@ -383,11 +385,12 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
             }
 
             IsTimerrunning = true;
+            int generation = System.Threading.Interlocked.Increment(ref _wifiPollGeneration);
             Helper.TaskAsyncHelper.Run<bool>(() =>
             {
                 // The loop runs until IsTimerrunning is cleared by OnUnLoad or by selecting a
                 // group node. Each pass waits on the worker thread and never on the UI thread.
-                while (IsTimerrunning)
+                while (IsTimerrunning && generation == System.Threading.Volatile.Read(ref _wifiPollGeneration))
                 {
                     DateTime now = DateTime.Now;
                     var res = Bll.Device.NetWorkService.Instance.GetWifiListSync();
