@@ -1169,10 +1169,16 @@ namespace Brireria.UI.MonitorControl.ViewModel.DeviceOperationLog
                                 }
                             });
                         }
-                        // A failed page completes with false and adds no rows. WhenAll below only
-                        // waits and does not inspect these values, so the export goes ahead with
-                        // whatever rows arrived.
-                        taskCompletion.SetResult(result.IsSuccess);
+                        // A failed page faults its task and adds no rows. WhenAll below then
+                        // throws, so the export is reported as failed.
+                        if (result.IsSuccess)
+                        {
+                            taskCompletion.SetResult(true);
+                        }
+                        else
+                        {
+                            taskCompletion.SetException(new InvalidOperationException(result.Message));
+                        }
                     });
 
                     // Add delay to avoid overwhelming the API
@@ -1315,7 +1321,14 @@ namespace Brireria.UI.MonitorControl.ViewModel.DeviceOperationLog
                                 }
                             });
                         }
-                        taskCompletion.SetResult(result.IsSuccess);
+                        if (result.IsSuccess)
+                        {
+                            taskCompletion.SetResult(true);
+                        }
+                        else
+                        {
+                            taskCompletion.SetException(new InvalidOperationException(result.Message));
+                        }
                     });
 
                     // Add delay to avoid overwhelming the API
