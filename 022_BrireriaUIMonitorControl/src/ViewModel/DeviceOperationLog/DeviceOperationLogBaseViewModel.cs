@@ -416,7 +416,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.DeviceOperationLog
             }
 
             // A missing SFConfig counts the same as the flag being false.
-            if (!(deviceModel.SFConfig?.ConfigInfo.Monitoring.HistoryRecord ?? false))
+            if (!(deviceModel.SFConfig?.ConfigInfo?.Monitoring.HistoryRecord ?? false))
             {
                 string tipResourceKey = deviceModel.IsJtDevice()
                     ? nameof(ResourceKey.DeviceOperationLog_NotSupport)

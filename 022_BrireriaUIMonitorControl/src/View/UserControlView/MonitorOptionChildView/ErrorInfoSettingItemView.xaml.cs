@@ -294,7 +294,7 @@ public partial class ErrorInfoSettingItemView : UserControl
         // false.
         return DataContext switch
         {
-            ErrorInfoSettingItemViewModel deviceViewModel => deviceViewModel.DeviceMode?.SFConfig?.ConfigInfo.Monitoring.HistoryRecord == true,
+            ErrorInfoSettingItemViewModel deviceViewModel => deviceViewModel.DeviceMode?.SFConfig?.ConfigInfo?.Monitoring.HistoryRecord == true,
             ErrorInfoSettingItemGroupViewModel groupViewModel => groupViewModel.CanNavigateToDeviceOperationLog,
             _ => false
         };

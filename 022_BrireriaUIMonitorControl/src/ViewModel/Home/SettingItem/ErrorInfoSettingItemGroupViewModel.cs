@@ -66,7 +66,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
                 SetProperty(ref _noRecordDisplayText, value);
             }
         }
-        public bool CanNavigateToDeviceOperationLog => _deviceModelList.Any(d => d.SFConfig?.ConfigInfo.Monitoring.HistoryRecord ?? false);// 监控中有历史记录数据，才启动操作日志模块
+        public bool CanNavigateToDeviceOperationLog => _deviceModelList.Any(d => d.SFConfig?.ConfigInfo?.Monitoring.HistoryRecord ?? false);// 监控中有历史记录数据，才启动操作日志模块
         public Action VideoSourceChanged { get; set; }
         private readonly object _initProgramLockObj = new();
 
@@ -150,7 +150,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.Home.SettingItem
                 ErrorInfoWebSocketRegistration.UnregisterGroupDeviceCard(deviceModel.Sn, WsHandlerTag);
             }
 
-            foreach (var deviceModel in _deviceModelList)
+            foreach (var deviceModel in _deviceModelList.ToList())
             {
                 // This re-runs the config precheck and overwrites any true flag set earlier by
                 // received messages for this sn.
