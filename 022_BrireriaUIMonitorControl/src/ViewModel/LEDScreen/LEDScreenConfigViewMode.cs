@@ -1425,6 +1425,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.LEDScreen
                     PortUIMode portUI = new PortUIMode();
                     portUI.MasterPortInt = ports.Count;
                     portUI.PortLoadPercent = ports[ports.Count - 1].PortLoadPercent;
+                    portUI.MasterLinkEnable = ports[ports.Count - 1].PortLink;
                     portUI.IsMasterSelected = ports[ports.Count - 1].IsSelected;
                     _portItems.Add(portUI);
                 }
@@ -2197,6 +2198,8 @@ namespace Brireria.UI.MonitorControl.ViewModel.LEDScreen
                             // When no ports are reported, PortCount falls back to defaultPortCount
                             // and the rows are not rebuilt.
                             PortCount = defaultPortCount;
+                            IsGettingPorts = false;
+                            IsShowLoading = IsGettingScreenConfig;
                             return;
                         }
                         RefreshPortStatus(ports);
