@@ -1241,6 +1241,23 @@ public class QuickConfigViewModel : ViewModelBase
     }
 
     /// <summary>
+    /// 将重试得到的结果写回已保存的导入结果（按行的 Index 对应位置）
+    /// </summary>
+    private void StoreRetryResults(List<ImportResultViewModel> retriedItems, List<ImportResult>? newResults)
+    {
+        if (_importResults == null || retriedItems == null || newResults == null) return;
+
+        for (int i = 0; i < retriedItems.Count && i < newResults.Count; i++)
+        {
+            var pos = retriedItems[i].Index - 1;
+            if (pos >= 0 && pos < _importResults.Count)
+            {
+                _importResults[pos] = newResults[i];
+            }
+        }
+    }
+
+    /// <summary>
     /// 处理单个结果项的更新（用于单个重试）
     /// </summary>
     private void UpdateSingleItemResult(ImportResultViewModel failedItem, ImportResult? newResult)
@@ -1601,6 +1618,7 @@ public class QuickConfigViewModel : ViewModelBase
 
             Application.Current.Dispatcher.Invoke(() =>
             {
+                StoreRetryResults(failedItems, results);
                 // 设置导入完成
                 IsImporting = false;
                 IsImportCompleted = true;
@@ -1684,6 +1702,7 @@ public class QuickConfigViewModel : ViewModelBase
             Application.Current.Dispatcher.Invoke(() =>
             {
                 IsImporting = false;
+                StoreRetryResults(new List<ImportResultViewModel> { failedItem }, results);
                 IsImportCompleted = true;
                 SetImportProgressCompleted(1);
                 HasFailedItems = ImportResultViewModels?.Any(vm => !vm.IsSuccess) ?? false;
