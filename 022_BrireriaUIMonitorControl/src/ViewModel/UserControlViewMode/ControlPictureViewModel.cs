@@ -989,8 +989,11 @@ using brireria.Core.Device.Control.CommonModel;
                         var data = result.Data;
                         if (data is not null)
                         {
-                            MinColorTemperature = data.MinValue;
-                            MaxColorTemperature = data.MaxValue;
+                            if (_simpControlVisible != Visibility.Visible)
+                            {
+                                MinColorTemperature = data.MinValue;
+                                MaxColorTemperature = data.MaxValue;
+                            }
 
                             // 等待 GetColorTemp 完成
                             GetColorTemp().ContinueWith(getColorTempTask =>
