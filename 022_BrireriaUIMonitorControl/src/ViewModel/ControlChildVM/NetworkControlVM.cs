@@ -449,7 +449,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
                             // from the device. Dns.First() and Dns.Last() give the primary and
                             // alternate entries, so with a single DNS entry both fields are
                             // compared against that one value.
-                            if ((IsIPEnabled != EthernetConfigBack.DHCPEnabled)
+                            if (((DHCPSelect.Mvalue == 0) != EthernetConfigBack.DHCPEnabled)
                                 || Ip != EthernetConfigBack.IpAddress
                                 || SubnetMask != EthernetConfigBack.SubnetMask
                                 || Gateway != EthernetConfigBack.DefaultGateway

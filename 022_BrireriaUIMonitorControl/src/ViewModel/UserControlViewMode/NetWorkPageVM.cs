@@ -269,7 +269,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
                             else
                             {
                                 // 比较当前参数与备份参数，判断是否启用按钮
-                                if (IsIPEnabled != EthernetConfigBack.DHCPEnabled ||
+                                if ((DHCPSelect.Mvalue == 0) != EthernetConfigBack.DHCPEnabled ||
                                     Ip != EthernetConfigBack.IpAddress ||
                                     SubnetMask != EthernetConfigBack.SubnetMask ||
                                     Gateway != EthernetConfigBack.DefaultGateway ||
@@ -2082,6 +2082,10 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
                         // The filter is a case-insensitive substring match on the network name.
                         WifiListConnect = new ObservableCollection<WifiConfigInfo>(tempConn.Where(x => x.Name.ToLower().Contains(WIFIFilter.ToLower())));
                     }
+                }
+                else
+                {
+                    WifiListConnect = tempConn;
                 }
                 IsWifiListConnectEmpty = WifiListConnect == null || !(WifiListConnect.Count > 0);
                 NLogHelper.LogDebug($"WIFI已连接是否为空>>>:{IsWifiListConnectEmpty}");
