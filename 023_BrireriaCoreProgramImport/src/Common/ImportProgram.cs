@@ -616,6 +616,10 @@ namespace Brireria.Core.ProgramImport.Common
                         });
                         picItem.OriginalDataSource = mediaList[mediaList.Count - 1].Url;
                     }
+                    else if (!File.Exists(picItem.OriginalDataSource))
+                    {
+                        picItem.OriginalDataSource = CommonFolderHelper.GetMediaPath(Path.GetFileName(picItem.DataSource));
+                    }
                     else
                     {
                         NLogHelper.LogInfo("文字点对点图片文件已存在，跳过下载 " + picItem.OriginalDataSource);
