@@ -287,6 +287,18 @@ namespace Program.Tests.Core.Publish
         }
 
         [Fact]
+        public async Task APlaylistPublishedWithoutACancellationSourceStillReachesTheDevice()
+        {
+            ListedDevice();
+            var playList = Saved(PlayList("pl-plain", "Plain", Scene("p", 5000, Container(Layout("0", "0", "1920", "1080"), Picture(Png("plain.png", 4, 4))))));
+            var published = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+
+            Assert.True(Brireria.Core.Program.Publish.Publish.PublishPlaylist(iJsonConvert.SerializeObject(playList), _device.Sn,
+                null, null, r => published.TrySetResult(r.IsSuccess)));
+            Assert.True(await published.Task.WaitAsync(TimeSpan.FromSeconds(30)));
+        }
+
+        [Fact]
         public void AMissingMediaFileStopsThePublishBeforeAnythingIsSent()
         {
             ListedDevice();
