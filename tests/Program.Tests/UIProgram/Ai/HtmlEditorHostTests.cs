@@ -134,6 +134,26 @@ namespace Program.Tests.UIProgram.Ai
         }
 
         [Fact]
+        public async Task AnEditMadeWhileTheExportRuns_KeepsTheSessionDirty()
+        {
+            using var page = new EditorPage();
+            // Subscribed before the host, so the user's edit arrives just ahead of the export result.
+            page.Bridge.EventReceived += (_, e) =>
+            {
+                if (e.Name == "export.html")
+                    page.Bridge.Raise("editor.dirty", "typing", e.SessionId);
+            };
+            await using var host = page.Host();
+            await host.LoadAsync(page.Context, CancellationToken.None);
+            await host.SendCommandAsync(new HtmlEditorCommand("addText", new { text = "New" }), CancellationToken.None);
+
+            var save = await host.PersistIfDirtyAsync(HtmlEditorPersistReason.Save, CancellationToken.None);
+
+            Assert.True(save.Success);
+            Assert.Equal((true, HtmlEditorState.Dirty), (host.IsDirty, host.State));
+        }
+
+        [Fact]
         public async Task ANewLoadReplacesTheSession_AndLateEventsOfTheOldSessionAreIgnored()
         {
             using var page = new EditorPage();
