@@ -76,5 +76,24 @@ namespace Program.Tests.Bll.Program
             Assert.Equal((true, 1), (PlaylistJtProgramIdBackfillService.TryExtractJtProgramId("{\"JTProgramId\": 0}", out var id), id));
             Assert.Equal((true, 1), (PlaylistJtProgramIdBackfillService.TryExtractJtProgramId("", out id), id));
         }
+
+        [Fact]
+        public void AValidRowBehindAFullBatchOfUnreadableOnesIsStillBackfilled()
+        {
+            for (var i = 0; i < PlaylistJtProgramIdBackfillService.BatchSize; i++)
+            {
+                Assert.True(PlayListManager.Instance.AddPlayList(Playlist(new JtPlayListData { JTProgramId = 5 }, "bad" + i, ProgramType.JtProgram, 3000)));
+            }
+            Assert.True(PlayListManager.Instance.AddPlayList(Playlist(new JtPlayListData { JTProgramId = 5 }, "jt", ProgramType.JtProgram, 3000)));
+            var access = new PlaylistDataAccess();
+            access.ExecuteWriteSql("UPDATE Playlist SET TotalDuration = -1, JTProgramId = -1;");
+            access.ExecuteWriteSql("UPDATE Playlist SET PlaylistJson = '{\"SceneItems\": 5' WHERE Uuid LIKE 'bad%';");
+
+            // The unreadable rows stay pending, so neither run completes; the readable one is filled.
+            Assert.False(PlaylistDurationBackfillService.Instance.Run());
+            Assert.False(PlaylistJtProgramIdBackfillService.Instance.Run());
+            Assert.Equal((3000L, 5), access.QueryBySql<(long TotalDuration, int JTProgramId)>(
+                "SELECT TotalDuration, JTProgramId FROM Playlist WHERE Uuid = 'jt';").Single());
+        }
     }
 }
