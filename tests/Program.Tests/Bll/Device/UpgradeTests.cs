@@ -155,6 +155,13 @@ namespace Program.Tests.Bll.Device
         }
 
         [Fact]
+        public async Task AMissingApkEndsTheInstallAsFailed()
+        {
+            Assert.False(await Call<bool>(done => UpgradeService.Instance.UpgradeApk(_model, _package + ".missing", true, false, done)));
+            Assert.Empty(_device.RequestsTo(DeviceStandin.UploadPath));
+        }
+
+        [Fact]
         public async Task ARefusedCommandEndsTheUpgradeAndADegradeIsMarked()
         {
             _device.Map("PUT", Command, _ => DeviceResponse.Json(500, new { message = "busy" }));
