@@ -75,6 +75,18 @@ namespace Program.Tests.Base
         }
 
         [Fact]
+        public void ObservableSort_RepeatedItemsEndSorted()
+        {
+            var byKey = new ObservableCollection<int> { 2, 1, 2, 1 };
+            byKey.Sort(x => x);
+            Assert.Equal(new[] { 1, 1, 2, 2 }, byKey);
+
+            var byComparison = new ObservableCollection<int> { 2, 1, 2, 1 };
+            byComparison.Sort((a, b) => a.CompareTo(b));
+            Assert.Equal(new[] { 1, 1, 2, 2 }, byComparison);
+        }
+
+        [Fact]
         public void Regex_BadPatternGivesFalseOrInput()
         {
             Assert.True(RegexHelper.IsTryMatch("abc123", @"^\w+\d+$"));
