@@ -121,6 +121,23 @@ namespace Program.Tests.Core.GrabText
         }
 
         [Fact]
+        public async Task AllFinishedHandledAfterTheExitStillCompletesTheRun()
+        {
+            var exe = Tool("""
+                echo '{"event":"ready","protocol":1,"pid":42,"taskCount":1}'
+                echo '{"event":"taskFinished","taskId":"a","success":true,"outputs":["/o/a.png"]}'
+                echo '{"event":"allFinished","exitCode":0,"succeeded":1,"failed":0}'
+                """);
+
+            // A slow listener holds up the stdout lines until well after the tool has exited.
+            var result = await new GrabTextCaptureService().CaptureAsync(Request(exe, Task("a", "/o/a.png")),
+                new SyncProgress(p => { if (p.Phase == GrabTextPhase.Ready) Thread.Sleep(3000); }));
+
+            Assert.Equal((GrabTextRunStatus.Completed, 1), (result.Status, result.Succeeded));
+            Assert.Equal(new[] { "/o/a.png" }, result.Outputs);
+        }
+
+        [Fact]
         public async Task BadRequestsFailBeforeTheToolStarts()
         {
             var exe = Tool("echo '{\"event\":\"allFinished\"}'\n");
