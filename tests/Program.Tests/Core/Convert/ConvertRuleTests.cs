@@ -87,6 +87,18 @@ namespace Program.Tests.Core.Convert
         }
 
         [Fact]
+        public void AWidgetWithoutAnUploadNameDoesNotStopTheWidgetsAfterIt()
+        {
+            var unnamed = Picture(MediaFile(_dir, "u.png", "u"), "");
+            var named = Picture(MediaFile(_dir, "n.png", "n"), "cccccccccccccccccccccccccccccccc.png");
+            var media = new List<DesUnit>();
+
+            BaseConvertProtocol.Convert_Widgets(new List<WidgetData> { unnamed, named }, ref media);
+
+            Assert.Equal(new[] { "cccccccccccccccccccccccccccccccc.png" }, media.Select(m => m.FileName));
+        }
+
+        [Fact]
         public void AProgramWiderThanTheDeviceCanShowIsCutFromFullScreenWindows()
         {
             var window = Container(Layout("960", "0", "960", "1080"), Picture(MediaFile(_dir, "w.png", "w"), "99999999999999999999999999999999.png"));
