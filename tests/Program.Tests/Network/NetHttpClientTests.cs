@@ -151,6 +151,30 @@ namespace Program.Tests.Network
         }
 
         [Fact]
+        public async Task Download_ChunkedWithoutContentLength_StillWritesFile()
+        {
+            var payload = new byte[50_000];
+            new Random(2).NextBytes(payload);
+            using var server = new LocalHttpServer(async ctx =>
+            {
+                ctx.Response.ContentType = "application/octet-stream";
+                ctx.Response.SendChunked = true;
+                await ctx.Response.OutputStream.WriteAsync(payload);
+            });
+            var dir = Directory.CreateTempSubdirectory().FullName;
+            var viaInterface = Path.Combine(dir, "a.bin");
+            var direct = Path.Combine(dir, "b.bin");
+
+            var first = await NewClient().Download<string>(server.BaseUrl.TrimEnd('/'), null, viaInterface, "/a.bin", (_, _) => { });
+            var second = await new NetHttpClient(new HttpClient()).Download<string>(server.BaseUrl.TrimEnd('/'), null, direct, "/b.bin", (_, _) => { }, null);
+
+            Assert.Equal(200, first.Code);
+            Assert.Equal(payload, File.ReadAllBytes(viaInterface));
+            Assert.Equal(200, second.Code);
+            Assert.Equal(payload, File.ReadAllBytes(direct));
+        }
+
+        [Fact]
         public async Task Download_JsonBody_GatewayErrorWritesNothing_OtherJsonIsTheFile()
         {
             using var server = new LocalHttpServer(async ctx =>
