@@ -68,6 +68,22 @@ namespace Program.Tests.CloudPlatform
         }
 
         [Fact]
+        public async Task ParameterValues_WithAmpersandAndSpace_ArriveWhole()
+        {
+            using var cloud = new CloudPlatformStandin();
+            cloud.Map("GET", "v1/web-backend-service/credit/balance", _ => CloudResponse.Ok(new { balance = 5 }));
+            var request = CloudApisRequest.ForPlatformNode(cloud.BaseUrl, "node.example", cloud.AccessToken);
+
+            var result = await request.GetAsync<Balance>("v1/web-backend-service/credit/balance",
+                parameters: new Dictionary<string, object> { ["name"] = "Hall A & B", ["size"] = 20 });
+
+            Assert.Equal(5, result.Data.Value);
+            var seen = Assert.Single(cloud.Requests);
+            Assert.Equal("Hall A & B", seen.Query["name"]);
+            Assert.Equal("20", seen.Query["size"]);
+        }
+
+        [Fact]
         public async Task CustomHeaders_ReplaceStandardOnes_IgnoringCase()
         {
             using var cloud = new CloudPlatformStandin();
