@@ -101,6 +101,20 @@ namespace Program.Tests.Device
         }
 
         [Fact]
+        public async Task ReplyOfOnlyTheEchoByteStillReachesTheCallerAsAFailure()
+        {
+            var jt = Jt("SN-JT5");
+            Answer(Tcp, frame => Bytes((byte)(frame[0] + 1)));
+            Answer(Udp, frame => Bytes((byte)(frame[0] + 1)));
+
+            Assert.False((await Call<brireria.Core.Device.Model.Protocol.ResultData<bool>>(cb => jt.RemovePartialUpdate(1, cb))).Data);
+            Assert.False((await Call<brireria.Core.Device.Model.Protocol.ResultData<bool>>(cb => jt.RemovePlaylist(1, cb))).Data);
+            Assert.Equal(-1002, (await Call<brireria.Core.Device.Model.Protocol.ResultData<SwitchingProtocol>>(jt.GetSwitchingProtocol)).Code);
+            var refused = await Call<brireria.Core.Device.Model.Protocol.ResultData<Encryption>>(cb => jt.SetEncryption(new Encryption { Encry = 0 }, cb));
+            Assert.Equal((-1002, 0), (refused.Code, refused.Data.Encry));
+        }
+
+        [Fact]
         public async Task LogSocketCommandsGoStraightToTheDevicesUdpPort()
         {
             var server = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
