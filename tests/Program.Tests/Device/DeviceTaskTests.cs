@@ -89,6 +89,28 @@ namespace Program.Tests.Device
         }
 
         [Fact]
+        public async Task ASecondJtPublishOnTheSameRepositoryRunsWithItsOwnProgress()
+        {
+            var media = Path.Combine(_folder, "again.mp4");
+            File.WriteAllBytes(media, new byte[4096]);
+            var device = _device.Model("SN-PUB2");
+            device.SFConfig = new SupportedFunctionConfig { ConfigInfo = new() { Traffic = new() } };
+            var repository = new DeviceControlRepositories(device).PublishRepository;
+
+            for (var run = 0; run < 2; run++)
+            {
+                var done = new TaskCompletionSource<ResultData<string>>();
+                var progress = new List<double>();
+                repository.Publish((_, p) => { lock (progress) progress.Add(p); }, r => done.TrySetResult(r),
+                    new List<FileDetailInfo> { new(FileType.MEDIA, new brireria.Core.Device.Model.Publish.FileInfo(media, "md5", 4096, "")) },
+                    new JtPublishRequest(5, "[program]", false));
+
+                Assert.True((await done.Task.WaitAsync(TimeSpan.FromSeconds(20))).IsSuccess);
+                Assert.Equal(100, progress.Max());
+            }
+        }
+
+        [Fact]
         public void ASystemLogIsPackedOnTheDeviceThenDownloaded()
         {
             _device.LoggedIn("SN-LOG", name: "Screen");
