@@ -19,7 +19,7 @@ namespace Program.Tests.Base
 
         [Theory]
         [InlineData("1.10.0", "1.9.9", true)]
-        [InlineData("1.2.3", "1.2.3", true)]
+        [InlineData("1.2.3", "1.2.3", false)]
         [InlineData("1.2.3", "1.2.4", false)]
         [InlineData("1.2", "1.0.0", false)]
         [InlineData("", "1.0.0", false)]
@@ -72,6 +72,18 @@ namespace Program.Tests.Base
 
             Assert.Equal(new[] { "d", "a", "c", "b" }, items.Select(x => x.Name));
             Assert.True(moves > 0);
+        }
+
+        [Fact]
+        public void ObservableSort_RepeatedItemsEndSorted()
+        {
+            var byKey = new ObservableCollection<int> { 2, 1, 2, 1 };
+            byKey.Sort(x => x);
+            Assert.Equal(new[] { 1, 1, 2, 2 }, byKey);
+
+            var byComparison = new ObservableCollection<int> { 2, 1, 2, 1 };
+            byComparison.Sort((a, b) => a.CompareTo(b));
+            Assert.Equal(new[] { 1, 1, 2, 2 }, byComparison);
         }
 
         [Fact]
