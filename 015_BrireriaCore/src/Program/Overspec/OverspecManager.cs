@@ -386,7 +386,7 @@ namespace Brireria.Core.Program.Overspec
             #endregion
 
             // StageB: 转码（cropAndScale 裁剪与缩放同时处理）
-            // TestCase3: 根据设备能力和裁剪能力判定，构建转码目标媒体信息
+            // 根据设备能力和裁剪能力判定，构建转码目标媒体信息
             VideoSplitManager.VideoSplitPreparationDecision? videoSplitDecision = null;
             // If building the decision throws, videoSplitDecision stays null.
             // VideoConvertForSplitDeviceStageB then skips transcoding entirely and returns
@@ -488,7 +488,7 @@ namespace Brireria.Core.Program.Overspec
         }
 
         /// <summary>
-        /// TestCase3 StageB: 设备支持拆分且有 nCheckSplitVideoMediaInfo 候选时的转码构建。
+        /// StageB: 设备支持拆分且有 nCheckSplitVideoMediaInfo 候选时的转码构建。
         /// 覆盖三类情况：
         /// 1. nonResolutionOverSpec — 帧率/码率/编码格式超规格 → cropAndScale + 高帧率/码率/格式补偿
         /// 2. splitCandidates — 需要拆分（宽 > 4096）→ cropAndScale 补偿分辨率
@@ -709,7 +709,7 @@ namespace Brireria.Core.Program.Overspec
         /// 每个候选都必须重新执行转码判定（之前 nonResolutionOverSpec 的转码结果不能直接继承到拆分候选）
         /// </summary>
         /// <remarks>
-        /// TestCase7: 超规格转码判定绝对规则（补充）
+        /// 超规格转码判定绝对规则（补充）
         /// 
         /// 场景A：拆分候选压缩后宽度不超过阈值且命中超规格表（overSpecTarget != null）
         /// - 使用超规格表（GetOverSpecSize）的媒体信息进行转码
@@ -770,7 +770,7 @@ namespace Brireria.Core.Program.Overspec
                     continue;
                 }
 
-                // TestCase7: 拆分候选是否使用 overSpecTarget 的判定
+                // 拆分候选是否使用 overSpecTarget 的判定
                 // 当压缩后的宽度不超过阈值时，使用 overSpecTarget
                 // 当压缩后的宽度超出阈值时，保持压缩后的尺寸
                 if (int.TryParse(targetMediaInfo.Width, out var compressedWidth) && 
@@ -1389,13 +1389,13 @@ namespace Brireria.Core.Program.Overspec
             PublishPreprocessCallback? progressCallback,
             CancellationTokenSource cancelToken)
         {
-            // TestCase2: 转码必须在所有拆分/拼装逻辑之前完成
+            // 转码必须在所有拆分/拼装逻辑之前完成
             // 所有视频都必须先完成转码（命中缓存或调用CBB转换），拆分逻辑才能继续执行
             OverSpecCode ret = OverSpecCode.Success;
             List<WidgetData> videoFileListTemp = new List<WidgetData>();
             
             // 第一阶段：检查缓存命中（不进入转码信号量）
-            // TestCase2: 必须先获取所有视频的转码输出文件路径（命中缓存或生成转码产物）
+            // 必须先获取所有视频的转码输出文件路径（命中缓存或生成转码产物）
             foreach (var widgetData in videoFileList)
             {
                 // Cache hits are resolved before taking the semaphore, so a fully cached publish
@@ -1403,7 +1403,7 @@ namespace Brireria.Core.Program.Overspec
                 // and OriginalDataSource at the stable cached file.
                 if (FileHelper.IsExistVideoConvertFile(widgetData.TemporiginalDataSource))
                 {
-                    // TestCase2: 命中缓存，使用缓存的转码输出文件路径
+                    // 命中缓存，使用缓存的转码输出文件路径
                     widgetData.DataSource = widgetData.TemporiginalDataSource;
                     widgetData.OriginalDataSource = Config.CommonFolderHelper.GetVideoConvertPath(widgetData.TemporiginalDataSource, false);
                     SyncWidgetFileSizeFromPath(widgetData);
@@ -1420,7 +1420,7 @@ namespace Brireria.Core.Program.Overspec
                 }
             }
 
-            // 如果全部命中缓存，TestCase2: 所有视频都已获取转码输出文件路径，可继续执行后续拆分/拼装逻辑
+            // 如果全部命中缓存，所有视频都已获取转码输出文件路径，可继续执行后续拆分/拼装逻辑
             if (videoFileListTemp.Count == 0)
             {
                 return OverSpecCode.Success;
@@ -1438,7 +1438,7 @@ namespace Brireria.Core.Program.Overspec
                 NLogHelper.LogDebug(LogModuleType.PublishPrework, 
                     $"VideoSplit TestCase6: Waiting for transcoding semaphore (transcode operation), " +
                     $"videoCount={videoFileListTemp.Count}");
-                // TestCase1: 获取转码信号量，确保信号量在转码线程内持有
+                // 获取转码信号量，确保信号量在转码线程内持有
                 taskManager.WaitForTranscodingAsync(cancelToken.Token);
                 NLogHelper.LogDebug(LogModuleType.PublishPrework, 
                     "VideoSplit TestCase6: Acquired transcoding semaphore (transcode operation)");
@@ -1453,7 +1453,7 @@ namespace Brireria.Core.Program.Overspec
                     NLogHelper.LogDebug(LogModuleType.PublishPrework, 
                         "VideoSplit TestCase7: Transcode operation cancelled, calling nCancelMediaTranscoding");
                     NLogHelper.LogInfo(LogModuleType.GLogTrackingPoint, "超规格视频转码操作已被取消");
-                    // TestCase1: 释放转码信号量
+                    // 释放转码信号量
                     taskManager.ReleaseTranscoding();
                     NLogHelper.LogDebug(LogModuleType.PublishPrework, 
                         "VideoSplit TestCase7: Transcoding semaphore released after cancel");
@@ -1462,7 +1462,7 @@ namespace Brireria.Core.Program.Overspec
                 catch (Exception ex)
                 {
                     NLogHelper.LogError(LogModuleType.GLogTrackingPoint, "超规格视频转码异常", ex);
-                    // TestCase1: 释放转码信号量
+                    // 释放转码信号量
                     taskManager.ReleaseTranscoding();
                     return OverSpecCode.Error_TransCodeFailed;
                 }
@@ -1474,7 +1474,7 @@ namespace Brireria.Core.Program.Overspec
                 return OverSpecCode.Error_TransCodeCancel;
             }
 
-            // TestCase1: 释放转码信号量
+            // 释放转码信号量
             NLogHelper.LogDebug(LogModuleType.PublishPrework, 
                 "VideoSplit TestCase6: Releasing transcoding semaphore (transcode operation)");
             taskManager.ReleaseTranscoding();
@@ -1501,7 +1501,7 @@ namespace Brireria.Core.Program.Overspec
                 // The cache is checked again below because another publish may have produced the
                 // same file while this one waited for the transcoding semaphore.
                 count++;
-                // TestCase2：转码文件存在直接返回
+                // 转码文件存在直接返回
                 if (FileHelper.IsExistVideoConvertFile(widgetData.TemporiginalDataSource))
                 {
                     widgetData.OriginalDataSource = Config.CommonFolderHelper.GetVideoConvertPath(widgetData.TemporiginalDataSource, false);
@@ -1532,7 +1532,7 @@ namespace Brireria.Core.Program.Overspec
                     ret = TranscodingExp(mediaInfoStr, num, schedule, count, videoFileList, progressCallback, cancelToken);
                     if (ret == OverSpecCode.Success) 
                     {
-                        // TestCase2: 转码产物先写入临时输出路径，成功后再移动到正式缓存路径
+                        // 转码产物先写入临时输出路径，成功后再移动到正式缓存路径
                         string tempOutputPath = Config.CommonFolderHelper.GetVideoConvertPath(widgetData.TemporiginalDataSource, true);
                         // Native output lands on the temporary path. Only a successful move places
                         // it on the stable path that cache checks look at, so a partial file is
