@@ -52,14 +52,14 @@ namespace brireria.Core.Device.Discovery
 				result = new byte[count + PACKET_DATA_OFFSET];
 				// The payload goes after the 24-byte header. The header writes below touch only
 				// bytes 0–23.
-				Array.Copy(buffer, offset, result, 24, count);
+				Array.Copy(buffer, offset, result, PACKET_DATA_OFFSET, count);
 			}
 			else
-				result = new byte[24];
+				result = new byte[PACKET_HEADER_SIZE];
 
 			XBitConverter.IntToBytes (result, 0, PACKET_FLAG);
-			XBitConverter.IntToBytes (result, 4, (int)-1);
-			XBitConverter.ShortToBytes (result, 8, (short)MATCHING_CODE);
+			XBitConverter.IntToBytes (result, PACKET_SEQUENCE_OFFSET, (int)-1);
+			XBitConverter.ShortToBytes (result, PACKET_TYPE_OFFSET, (short)MATCHING_CODE);
 			XBitConverter.ShortToBytes (result, PACKET_ARG1_OFFSET, (short)WHAT_SEARCH_ALL);
 			XBitConverter.IntToBytes (result, PACKET_ARG2_OFFSET, 1);
 			XBitConverter.IntToBytes (result, PACKET_DATA_LEN_OFFSET, count);
