@@ -58,7 +58,7 @@ namespace brireria.Core.Device.Discovery
 				result = new byte[PACKET_HEADER_SIZE];
 
 			XBitConverter.IntToBytes (result, 0, PACKET_FLAG);
-			XBitConverter.IntToBytes (result, PACKET_SEQUENCE_OFFSET, (int)-1);
+			XBitConverter.IntToBytes (result, PACKET_SEQUENCE_OFFSET, -1);
 			XBitConverter.ShortToBytes (result, PACKET_TYPE_OFFSET, (short)MATCHING_CODE);
 			XBitConverter.ShortToBytes (result, PACKET_ARG1_OFFSET, (short)WHAT_SEARCH_ALL);
 			XBitConverter.IntToBytes (result, PACKET_ARG2_OFFSET, 1);
