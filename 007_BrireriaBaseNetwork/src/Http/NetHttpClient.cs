@@ -253,8 +253,7 @@ public class NetHttpClient : IHttpClient
                     UpdateResponse(httpResponse, (int)response.StatusCode);
                     if (response.IsSuccessStatusCode)
                     {
-                        var responseBtyes = await response.Content.ReadAsByteArrayAsync(cts.Token);
-                        return responseBtyes;
+                        return await response.Content.ReadAsByteArrayAsync(cts.Token);
                     }
                 }
             }
@@ -705,8 +704,7 @@ public class NetHttpClient : IHttpClient
                 // The cast cannot fail on a type mismatch, because the request key starts with the
                 // full name of T. Only a caller asking for the same result type can find and share
                 // this task.
-                var existing = await ((Task<HttpResponseData<T>>)existingTask).ConfigureAwait(false);
-                return existing;
+                return await ((Task<HttpResponseData<T>>)existingTask).ConfigureAwait(false);
             }
             catch
             {

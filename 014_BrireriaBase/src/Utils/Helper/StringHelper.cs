@@ -123,8 +123,7 @@ public static class StringHelper
             }
         }
 
-        var r = result.ToString().TrimEnd('.');
-        return r;
+        return result.ToString().TrimEnd('.');
     }
 
     /// <summary>
