@@ -23,7 +23,7 @@ public static class iJsonConvert
     /// <summary>格式以 JsonSerMode 给出</summary>
     public static string SerializeObject(object value, Brireria.Base.Utils.Serialization.JsonSerMode mode)
     {
-        return JsonConvert.SerializeObject(value, (Formatting)(int)mode);
+        return JsonConvert.SerializeObject(value, (Formatting)mode);
     }
 
     /// <summary>格式以数值给出（0 不缩进，1 缩进，同 Formatting）</summary>
