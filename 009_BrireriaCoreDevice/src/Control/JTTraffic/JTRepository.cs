@@ -38,11 +38,11 @@ namespace Brireria.Core.Device.Control.JTTraffic
                         // The reply is B9 followed by a UTF-8 JSON string array. A JSON null gives
                         // an empty list, and malformed JSON lands in the catch and is reported
                         // without data.
-                        var d1 = new byte[receiveData.TrafficData.Length - 1];
-                        Array.Copy(receiveData.TrafficData, 1, d1, 0, d1.Length);
+                        var payload = new byte[receiveData.TrafficData.Length - 1];
+                        Array.Copy(receiveData.TrafficData, 1, payload, 0, payload.Length);
                         var jtFileInfo = new JtFileInfo
                         {
-                            FileNames = JsonConvert.DeserializeObject<string[]>(Encoding.UTF8.GetString(d1)) ?? Array.Empty<string>(),
+                            FileNames = JsonConvert.DeserializeObject<string[]>(Encoding.UTF8.GetString(payload)) ?? Array.Empty<string>(),
                             IsSuccess = true
                         };
                         SetResultInvoke(result, onResult, jtFileInfo);
@@ -87,16 +87,16 @@ namespace Brireria.Core.Device.Control.JTTraffic
         //获取字幕框参数
         public void GetTextBoxInfo(Action<ResultData<TextBoxInfo>> onResult)
         {
-            var d1 = new JTData
+            var sendData = new JTData
             {
                 TrafficData = new byte[] { 0xE6 }
             };
-            GetJTData(d1, result =>
+            GetJTData(sendData, result =>
             {
-                JTData d = result.Data;
+                JTData receiveData = result.Data;
                 // Success needs the reply to echo E6; the bytes after it are handed to
                 // TextBoxInfo.ByteArrayToObject.
-                if (d != null && SuccessData(result, d) && d.TrafficData[0] == 0xE6)
+                if (receiveData != null && SuccessData(result, receiveData) && receiveData.TrafficData[0] == 0xE6)
                 {
                     NLogHelper.LogDebug("Get TextBoxInfo Success：" + BitConverter.ToString(result.Data.TrafficData));
                     var resultData = new ResultData<TextBoxInfo>(result.Code, null)
@@ -104,9 +104,9 @@ namespace Brireria.Core.Device.Control.JTTraffic
                         Sn = result.Sn,
                         OriginalMessage = result.OriginalMessage
                     };
-                    var d1 = new byte[d.TrafficData.Length - 1];
-                    Array.Copy(d.TrafficData, 1, d1, 0, d1.Length);
-                    resultData.Data = TextBoxInfo.ByteArrayToObject(d1);
+                    var payload = new byte[receiveData.TrafficData.Length - 1];
+                    Array.Copy(receiveData.TrafficData, 1, payload, 0, payload.Length);
+                    resultData.Data = TextBoxInfo.ByteArrayToObject(payload);
                     onResult?.Invoke(resultData);
                     // Returning here keeps the -1002 result below from also being delivered.
                     return;
@@ -118,34 +118,34 @@ namespace Brireria.Core.Device.Control.JTTraffic
                 // -1002 replaces the underlying Code for every failure of the text box, virtual
                 // connection, protocol, encryption and SDK commands, so callers see one failure
                 // code whatever the cause.
-                var d2 = new ResultData<TextBoxInfo>(-1002, null)
+                var failedResult = new ResultData<TextBoxInfo>(-1002, null)
                 {
                     Sn = result.Sn,
                     OriginalMessage = result.OriginalMessage,
                     Data = null
                 };
-                onResult?.Invoke(d2);
+                onResult?.Invoke(failedResult);
             });
         }
         //设置字幕框参数
         public void SetTextBoxInfo(TextBoxInfo textBoxInfo, Action<ResultData<TextBoxInfo>> onResult)
         {
-            var d1 = new JTData
+            var sendData = new JTData
             {
                 TrafficData = new byte[4]
             };
             // Frame: E5, then one 0/1 byte each for anti-aliasing, adaptation and streaming
             // playback, in that order. Success needs the exact reply E5 01, and Data stays null on
             // both paths.
-            d1.TrafficData[0] = 0xE5;
-            d1.TrafficData[1] = (byte)(textBoxInfo.IsTextAntiAliasing ? 1 : 0);
-            d1.TrafficData[2] = (byte)(textBoxInfo.IsTextAdaptation ? 1 : 0);
-            d1.TrafficData[3] = (byte)(textBoxInfo.IsStreamingPlayback ? 1 : 0);
-            NLogHelper.LogDebug("Set TextBoxInfo" + BitConverter.ToString(d1.TrafficData));
-            GetJTData(d1, result =>
+            sendData.TrafficData[0] = 0xE5;
+            sendData.TrafficData[1] = (byte)(textBoxInfo.IsTextAntiAliasing ? 1 : 0);
+            sendData.TrafficData[2] = (byte)(textBoxInfo.IsTextAdaptation ? 1 : 0);
+            sendData.TrafficData[3] = (byte)(textBoxInfo.IsStreamingPlayback ? 1 : 0);
+            NLogHelper.LogDebug("Set TextBoxInfo" + BitConverter.ToString(sendData.TrafficData));
+            GetJTData(sendData, result =>
             {
-                JTData d = result.Data;
-                if (d != null && SuccessData(result, d) && d.TrafficData[0] == 0xE5 && d.TrafficData.Length == 2 && d.TrafficData[1] == 0x01)
+                JTData receiveData = result.Data;
+                if (receiveData != null && SuccessData(result, receiveData) && receiveData.TrafficData[0] == 0xE5 && receiveData.TrafficData.Length == 2 && receiveData.TrafficData[1] == 0x01)
                 {
                     NLogHelper.LogDebug("Set TextBoxInfo Success：" + BitConverter.ToString(result.Data.TrafficData));
                     var resultData = new ResultData<TextBoxInfo>(result.Code, null)
@@ -153,8 +153,8 @@ namespace Brireria.Core.Device.Control.JTTraffic
                         Sn = result.Sn,
                         OriginalMessage = result.OriginalMessage,
                     };
-                    var d1 = new byte[d.TrafficData.Length - 1];
-                    Array.Copy(d.TrafficData, 1, d1, 0, d1.Length);
+                    var payload = new byte[receiveData.TrafficData.Length - 1];
+                    Array.Copy(receiveData.TrafficData, 1, payload, 0, payload.Length);
                     onResult?.Invoke(resultData);
                 }
                 else
@@ -176,17 +176,17 @@ namespace Brireria.Core.Device.Control.JTTraffic
 
         public void GetVirtualConnection(Action<ResultData<VirtualConnection>> onResult)
         {
-            var d1 = new JTData
+            var sendData = new JTData
             {
                 TrafficData = new byte[1]
             };
-            d1.TrafficData[0] = 0xD3;
-            GetJTData(d1, result =>
+            sendData.TrafficData[0] = 0xD3;
+            GetJTData(sendData, result =>
             {
-                JTData d = result.Data;
+                JTData receiveData = result.Data;
                 // The reply must echo D3; the remaining bytes go to
                 // VirtualConnection.ByteArrayToObject.
-                if (d != null && SuccessData(result, d) && d.TrafficData[0] == 0xD3)
+                if (receiveData != null && SuccessData(result, receiveData) && receiveData.TrafficData[0] == 0xD3)
                 {
                     NLogHelper.LogDebug("GetVirtualConnection Success：" + BitConverter.ToString(result.Data.TrafficData));
                     var resultData = new ResultData<VirtualConnection>(result.Code, null)
@@ -194,9 +194,9 @@ namespace Brireria.Core.Device.Control.JTTraffic
                         Sn = result.Sn,
                         OriginalMessage = result.OriginalMessage
                     };
-                    var d1 = new byte[d.TrafficData.Length - 1];
-                    Array.Copy(d.TrafficData, 1, d1, 0, d1.Length);
-                    resultData.Data = VirtualConnection.ByteArrayToObject(d1);
+                    var payload = new byte[receiveData.TrafficData.Length - 1];
+                    Array.Copy(receiveData.TrafficData, 1, payload, 0, payload.Length);
+                    resultData.Data = VirtualConnection.ByteArrayToObject(payload);
                     onResult?.Invoke(resultData);
                 }
                 else
@@ -215,44 +215,44 @@ namespace Brireria.Core.Device.Control.JTTraffic
 
         public void SetVirtualConnection(VirtualConnection virtualConnection, Action<ResultData<VirtualConnection>> onResult)
         {
-            var d = new JTData
+            var sendData = new JTData
             {
                 TrafficData = new byte[5]
             };
             // The request starts with F3, but success needs the exact two-byte reply F4 01 rather
             // than an echo of the request code.
-            d.TrafficData[0] = 0xF3;
-            d.TrafficData[1] = (byte)(virtualConnection.IsVirtualConnection ? 1 : 0);
+            sendData.TrafficData[0] = 0xF3;
+            sendData.TrafficData[1] = (byte)(virtualConnection.IsVirtualConnection ? 1 : 0);
             // A TimeThreshold of 300 (0x012C) goes out as 2C 01; values above 65535 lose their
             // upper bits.
-            d.TrafficData[2] = (byte)(virtualConnection.TimeThreshold & 0xFF); // 低位字节
-            d.TrafficData[3] = (byte)((virtualConnection.TimeThreshold >> 8) & 0xFF); // 高位字节
+            sendData.TrafficData[2] = (byte)(virtualConnection.TimeThreshold & 0xFF); // 低位字节
+            sendData.TrafficData[3] = (byte)((virtualConnection.TimeThreshold >> 8) & 0xFF); // 高位字节
             // Only the low 8 bits are kept, so a PlayProgramNumber of 256 goes out as 0.
-            d.TrafficData[4] = (byte)virtualConnection.PlayProgramNumber;
-            NLogHelper.LogDebug("Set VirtualConnection" + BitConverter.ToString(d.TrafficData));
-            GetJTData(d, result =>
+            sendData.TrafficData[4] = (byte)virtualConnection.PlayProgramNumber;
+            NLogHelper.LogDebug("Set VirtualConnection" + BitConverter.ToString(sendData.TrafficData));
+            GetJTData(sendData, result =>
             {
                 JTData receiveData = result.Data;
                 if (receiveData != null && SuccessData(result, receiveData) && receiveData.TrafficData[0] == 0xF4 && receiveData.TrafficData.Length == 2 && receiveData.TrafficData[1] == 0x01)
                 {
                     NLogHelper.LogDebug("Success：" + BitConverter.ToString(result.Data.TrafficData));
-                    var d6 = new ResultData<VirtualConnection>(result.Code, null)
+                    var resultData = new ResultData<VirtualConnection>(result.Code, null)
                     {
                         Sn = result.Sn,
                         OriginalMessage = result.OriginalMessage
                     };
-                    onResult?.Invoke(d6);
+                    onResult?.Invoke(resultData);
                 }
                 else
                 {
                     NLogHelper.LogDebug("Error：" + result.Message);
-                    var d61 = new ResultData<VirtualConnection>(-1002, null)
+                    var failedResult = new ResultData<VirtualConnection>(-1002, null)
                     {
                         Sn = result.Sn,
                         OriginalMessage = result.OriginalMessage,
                         Data = null
                     };
-                    onResult?.Invoke(d61);
+                    onResult?.Invoke(failedResult);
                 }
             });
         }
@@ -261,75 +261,75 @@ namespace Brireria.Core.Device.Control.JTTraffic
         #region 切换协议
         public void GetSwitchingProtocol(Action<ResultData<SwitchingProtocol>> onResult)
         {
-            var d = new JTData
+            var sendData = new JTData
             {
                 TrafficData = new byte[1]
             };
-            d.TrafficData[0] = 0x06;
+            sendData.TrafficData[0] = 0x06;
             // The protocol, public SDK and log commands go through GetJTudpData rather than
             // GetJTData.
-            GetJTudpData(d, result =>
+            GetJTudpData(sendData, result =>
             {
                 JTData receiveData = result.Data;
                 // Request 06 is answered by 07, and the protocol value is the second reply byte.
                 if (receiveData != null && SuccessData(result, receiveData, 1) && receiveData.TrafficData[0] == 0x07)
                 {
                     NLogHelper.LogDebug("Success：" + BitConverter.ToString(result.Data.TrafficData));
-                    var d5 = new ResultData<SwitchingProtocol>(result.Code, null)
+                    var resultData = new ResultData<SwitchingProtocol>(result.Code, null)
                     {
                         Sn = result.Sn,
                         OriginalMessage = result.OriginalMessage,
                         Data = new SwitchingProtocol { Protocol = receiveData.TrafficData[1] }
                     };
-                    onResult?.Invoke(d5);
+                    onResult?.Invoke(resultData);
                 }
                 else
                 {
                     NLogHelper.LogDebug("Error：" + result.Message);
-                    var d51 = new ResultData<SwitchingProtocol>(-1002, null)
+                    var failedResult = new ResultData<SwitchingProtocol>(-1002, null)
                     {
                         Sn = result.Sn,
                         OriginalMessage = result.OriginalMessage,
                         Data = null
                     };
-                    onResult?.Invoke(d51);
+                    onResult?.Invoke(failedResult);
                 }
             });
         }
 
         public void SetSwitchingProtocol(SwitchingProtocol switchingProtocol, Action<ResultData<SwitchingProtocol>> onResult)
         {
-            var d = new JTData
+            var sendData = new JTData
             {
                 TrafficData = new byte[2]
             };
             // Request 04 succeeds only on the exact reply 05 01.
-            d.TrafficData[0] = 0x04;
-            d.TrafficData[1] = (byte)switchingProtocol.Protocol;
-            NLogHelper.LogDebug("Set SwitchingProtocol" + BitConverter.ToString(d.TrafficData));
-            GetJTudpData(d, result =>
+            sendData.TrafficData[0] = 0x04;
+            sendData.TrafficData[1] = (byte)switchingProtocol.Protocol;
+            NLogHelper.LogDebug("Set SwitchingProtocol" + BitConverter.ToString(sendData.TrafficData));
+            GetJTudpData(sendData, result =>
             {
-                JTData d22 = result.Data;
-                if (d22 != null && SuccessData(result, d22) && d22.TrafficData[0] == 0x05 && d22.TrafficData.Length == 2 && d22.TrafficData[1] == 0x01)
+                JTData receiveData = result.Data;
+                if (receiveData != null && SuccessData(result, receiveData) && receiveData.TrafficData[0] == 0x05 && receiveData.TrafficData.Length == 2 && receiveData.TrafficData[1] == 0x01)
                 {
                     NLogHelper.LogDebug("Success：" + BitConverter.ToString(result.Data.TrafficData));
-                    var d4 = new ResultData<SwitchingProtocol>(result.Code, null)
+                    var resultData = new ResultData<SwitchingProtocol>(result.Code, null)
                     {
                         Sn = result.Sn,
                         OriginalMessage = result.OriginalMessage
                     };
-                    onResult?.Invoke(d4);
+                    onResult?.Invoke(resultData);
                 }
                 else
                 {
                     NLogHelper.LogDebug("Error：" + result.Message);
-                    var d42 = new ResultData<SwitchingProtocol>(-1002, null)
+                    var failedResult = new ResultData<SwitchingProtocol>(-1002, null)
                     {
                         Sn = result.Sn,
                         OriginalMessage = result.OriginalMessage,
                         Data = null
                     };
-                    onResult?.Invoke(d42);
+                    onResult?.Invoke(failedResult);
                 }
             });
         }
@@ -338,23 +338,23 @@ namespace Brireria.Core.Device.Control.JTTraffic
         #region 加密
         public void GetEncryption(Action<ResultData<Encryption>> onResult)
         {
-            var d = new JTData
+            var sendData = new JTData
             {
                 TrafficData = new byte[4]
             };
             // Query frame EF 0C 01 01. The reply must be four bytes starting EF 0C 01, with the
             // cipher value in the last byte.
-            d.TrafficData[0] = 0xEF;
-            d.TrafficData[1] = 0x0C;
-            d.TrafficData[2] = 0x01;
-            d.TrafficData[3] = 0x01;
-            GetJTData(d, result =>
+            sendData.TrafficData[0] = 0xEF;
+            sendData.TrafficData[1] = 0x0C;
+            sendData.TrafficData[2] = 0x01;
+            sendData.TrafficData[3] = 0x01;
+            GetJTData(sendData, result =>
             {
                 JTData receiveData = result.Data;
                 if (receiveData != null && SuccessData(result, receiveData) && receiveData.TrafficData.Length == 4 && receiveData.TrafficData[0] == 0xEF && receiveData.TrafficData[1] == 0x0C && receiveData.TrafficData[2] == 0x01)
                 {
                     NLogHelper.LogDebug("Success：" + BitConverter.ToString(result.Data.TrafficData));
-                    var d4 = new ResultData<Encryption>(result.Code, null)
+                    var resultData = new ResultData<Encryption>(result.Code, null)
                     {
                         Sn = result.Sn,
                         OriginalMessage = result.OriginalMessage
@@ -368,20 +368,20 @@ namespace Brireria.Core.Device.Control.JTTraffic
                     {
                         encryptionValue--;
                     }
-                    d4.Data = new Encryption { Encry = encryptionValue };
+                    resultData.Data = new Encryption { Encry = encryptionValue };
 
-                    onResult?.Invoke(d4);
+                    onResult?.Invoke(resultData);
                 }
                 else
                 {
                     NLogHelper.LogDebug("Error：" + result.Message);
-                    var d41 = new ResultData<Encryption>(-1002, null)
+                    var failedResult = new ResultData<Encryption>(-1002, null)
                     {
                         Sn = result.Sn,
                         OriginalMessage = result.OriginalMessage,
                         Data = null
                     };
-                    onResult?.Invoke(d41);
+                    onResult?.Invoke(failedResult);
                 }
             });
         }
@@ -442,9 +442,9 @@ namespace Brireria.Core.Device.Control.JTTraffic
             }
             data.AddRange(oldKeyPadded);
             
-            var d = new JTData { TrafficData = data.ToArray() };
+            var sendData = new JTData { TrafficData = data.ToArray() };
             
-            GetJTData(d, result =>
+            GetJTData(sendData, result =>
             {
                 JTData receiveData = result.Data;
                 if (receiveData != null && SuccessData(result, receiveData) && receiveData.TrafficData.Length == 2 && receiveData.TrafficData[0] == 0x71 && receiveData.TrafficData[1] == 0x01)
@@ -453,17 +453,17 @@ namespace Brireria.Core.Device.Control.JTTraffic
                     // The cipher choice is stored only after the device answers with exactly 71
                     // 01. A rejected or unanswered change leaves the saved setting as it was.
                     PersistTrafficEncryption(encryption);
-                    var d4 = new ResultData<Encryption>(result.Code, null)
+                    var resultData = new ResultData<Encryption>(result.Code, null)
                     {
                         Sn = result.Sn,
                         OriginalMessage = result.OriginalMessage
                     };
-                    onResult?.Invoke(d4);
+                    onResult?.Invoke(resultData);
                 }
                 else
                 {
                     NLogHelper.LogDebug("Error：" + result.Message);
-                    var d41 = new ResultData<Encryption>(-1002, null)
+                    var failedResult = new ResultData<Encryption>(-1002, null)
                     {
                         Sn = result.Sn,
                         OriginalMessage = result.OriginalMessage,
@@ -471,8 +471,8 @@ namespace Brireria.Core.Device.Control.JTTraffic
                     };
                     // On failure, the second reply byte (or 0 when the reply has no second byte) is
                     // handed back in Data.Encry alongside code -1002.
-                    d41.Data = new Encryption { Encry = result.Data?.TrafficData?.Length > 1 ? result.Data.TrafficData[1] : (byte)0 };
-                    onResult?.Invoke(d41);
+                    failedResult.Data = new Encryption { Encry = result.Data?.TrafficData?.Length > 1 ? result.Data.TrafficData[1] : (byte)0 };
+                    onResult?.Invoke(failedResult);
                 }
             });
         }
@@ -481,12 +481,12 @@ namespace Brireria.Core.Device.Control.JTTraffic
         #region 公共SDK接收端
         public void GetPublicSDK(Action<ResultData<PublicSdk>> onResult)
         {
-            var d = new JTData
+            var sendData = new JTData
             {
                 TrafficData = new byte[1]
             };
-            d.TrafficData[0] = 0x02;
-            GetJTudpData(d, result =>
+            sendData.TrafficData[0] = 0x02;
+            GetJTudpData(sendData, result =>
             {
                 JTData receiveData = result.Data;
                 // Request 02 is answered by 03; the bytes after it go to
@@ -494,26 +494,26 @@ namespace Brireria.Core.Device.Control.JTTraffic
                 if (receiveData != null && SuccessData(result, receiveData) && receiveData.TrafficData[0] == 0x03)
                 {
                     NLogHelper.LogDebug("Success：" + BitConverter.ToString(result.Data.TrafficData));
-                    var d5 = new ResultData<PublicSdk>(result.Code, null)
+                    var resultData = new ResultData<PublicSdk>(result.Code, null)
                     {
                         Sn = result.Sn,
                         OriginalMessage = result.OriginalMessage
                     };
-                    var d2 = new byte[receiveData.TrafficData.Length - 1];
-                    Array.Copy(receiveData.TrafficData, 1, d2, 0, d2.Length);
-                    d5.Data = PublicSdk.ByteArrayToObject(d2);
-                    onResult?.Invoke(d5);
+                    var payload = new byte[receiveData.TrafficData.Length - 1];
+                    Array.Copy(receiveData.TrafficData, 1, payload, 0, payload.Length);
+                    resultData.Data = PublicSdk.ByteArrayToObject(payload);
+                    onResult?.Invoke(resultData);
                 }
                 else
                 {
                     NLogHelper.LogDebug("Error：" + result.Message);
-                    var d51 = new ResultData<PublicSdk>(-1002, null)
+                    var failedResult = new ResultData<PublicSdk>(-1002, null)
                     {
                         Sn = result.Sn,
                         OriginalMessage = result.OriginalMessage,
                         Data = null
                     };
-                    onResult?.Invoke(d51);
+                    onResult?.Invoke(failedResult);
                 }
             });
         }
@@ -522,53 +522,53 @@ namespace Brireria.Core.Device.Control.JTTraffic
         {
             // Frame: 00, IsClient as one byte, four IPv4 bytes, then the port low byte first.
             // Success needs the exact reply 01 01.
-            var d = new JTData
+            var sendData = new JTData
             {
                 TrafficData = new byte[8]
             };
-            d.TrafficData[0] = 0x00;
-            d.TrafficData[1] = (byte)encryption.IsClient;
+            sendData.TrafficData[0] = 0x00;
+            sendData.TrafficData[1] = (byte)encryption.IsClient;
             // Parse throws FormatException for text that is not an address, and a non-IPv4 address
             // throws ArgumentException below. Both reach the caller before anything is sent, and
             // onResult is not called.
             var ip = System.Net.IPAddress.Parse(encryption.IP).GetAddressBytes();
             if (ip.Length == 4)
             {
-                d.TrafficData[2] = ip[0];
-                d.TrafficData[3] = ip[1];
-                d.TrafficData[4] = ip[2];
-                d.TrafficData[5] = ip[3];
+                sendData.TrafficData[2] = ip[0];
+                sendData.TrafficData[3] = ip[1];
+                sendData.TrafficData[4] = ip[2];
+                sendData.TrafficData[5] = ip[3];
             }
             else
             {
                 throw new ArgumentException("Invalid IP address format");
             }
             // Only the low 16 bits of the port are kept: 8080 (0x1F90) goes out as 90 1F.
-            d.TrafficData[6] = (byte)(encryption.Port & 0xFF); // 低位字节
-            d.TrafficData[7] = (byte)((encryption.Port >> 8) & 0xFF); // 高位字节
-            GetJTudpData(d, result =>
+            sendData.TrafficData[6] = (byte)(encryption.Port & 0xFF); // 低位字节
+            sendData.TrafficData[7] = (byte)((encryption.Port >> 8) & 0xFF); // 高位字节
+            GetJTudpData(sendData, result =>
             {
                 JTData receiveData = result.Data;
                 if (receiveData != null && SuccessData(result, receiveData) && receiveData.TrafficData.Length == 2 && receiveData.TrafficData[0] == 0x01 && receiveData.TrafficData[1] == 0x01)
                 {
                     NLogHelper.LogDebug("Success：" + BitConverter.ToString(result.Data.TrafficData));
-                    var d4 = new ResultData<PublicSdk>(result.Code, null)
+                    var resultData = new ResultData<PublicSdk>(result.Code, null)
                     {
                         Sn = result.Sn,
                         OriginalMessage = result.OriginalMessage
                     };
-                    onResult?.Invoke(d4);
+                    onResult?.Invoke(resultData);
                 }
                 else
                 {
                     NLogHelper.LogDebug("Error：" + result.Message);
-                    var d41 = new ResultData<PublicSdk>(-1002, null)
+                    var failedResult = new ResultData<PublicSdk>(-1002, null)
                     {
                         Sn = result.Sn,
                         OriginalMessage = result.OriginalMessage,
                         Data = null
                     };
-                    onResult?.Invoke(d41);
+                    onResult?.Invoke(failedResult);
                 }
             });
         }
