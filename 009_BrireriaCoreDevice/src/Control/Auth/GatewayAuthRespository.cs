@@ -135,11 +135,11 @@ namespace brireria.Core.Device.Control.Auth
 					// A null region list skips this check. A "GLOBAL" entry accepts every app
 					// language. Otherwise the region mapped from the current language must be in
 					// the list.
-					var res = supportRegionList.Any(x => x.Region == "GLOBAL");
-					if (!res)
+					var acceptsAllRegions = supportRegionList.Any(x => x.Region == "GLOBAL");
+					if (!acceptsAllRegions)
 					{
-						var res1 = supportRegionList.Any(x => x.Region == Config.LanguageTypeExtension.GetRegion(Config.CommonAppConfig.AppCurrentLanguage));
-						if (!res1)
+						var acceptsCurrentRegion = supportRegionList.Any(x => x.Region == Config.LanguageTypeExtension.GetRegion(Config.CommonAppConfig.AppCurrentLanguage));
+						if (!acceptsCurrentRegion)
 						{
 							return OnConnectResult(new UnSupportRegion());
 						}
@@ -252,11 +252,11 @@ namespace brireria.Core.Device.Control.Auth
 				var supportRegionList = versionInfo.SupportRegion;
 				if (supportRegionList != null)
 				{
-					var res = supportRegionList.Any(x => x.Region == "GLOBAL");
-					if (!res)
+					var acceptsAllRegions = supportRegionList.Any(x => x.Region == "GLOBAL");
+					if (!acceptsAllRegions)
 					{
-						var res1 = supportRegionList.Any(x => x.Region == Config.LanguageTypeExtension.GetRegion(Config.CommonAppConfig.AppCurrentLanguage));
-						if (!res1)
+						var acceptsCurrentRegion = supportRegionList.Any(x => x.Region == Config.LanguageTypeExtension.GetRegion(Config.CommonAppConfig.AppCurrentLanguage));
+						if (!acceptsCurrentRegion)
 						{
 							return OnConnectResult(new UnSupportRegion());
 						}
