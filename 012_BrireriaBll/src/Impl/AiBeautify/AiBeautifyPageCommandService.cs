@@ -300,7 +300,7 @@ namespace Brireria.Bll.Impl.AiBeautify
                     CanRevertToOriginal = oldRow.CanRevertToOriginal,
                     PageImageMd5 = oldRow.PageImageMd5
                 };
-                ((DBBaseEntity)newRow).State = ((DBBaseEntity)oldRow).State;
+                newRow.State = oldRow.State;
                 // If the row cannot be written, the copied directory is removed so no files are
                 // left without a row.
                 if (!_repo.Upsert(newRow))

@@ -906,7 +906,7 @@ namespace Brireria.Core.Program.Convert
                         if (widgetItem.Metadata is RichTextInfo richTextInfo && richTextInfo.Content?.BackgroundMusic != null)
                         {
                             long originalDuration = richTextInfo.Content.BackgroundMusic.Duration;
-                            richTextInfo.Content.BackgroundMusic.Duration = (long)(richTextInfo.Content.BackgroundMusic.Duration * 1000);
+                            richTextInfo.Content.BackgroundMusic.Duration = richTextInfo.Content.BackgroundMusic.Duration * 1000;
                             NLogHelper.LogDebug(LogModuleType.Publish, $"窗口 {widgetItem.Name} (UUID: {widgetItem.Uuid}) 背景音乐时长转换：{originalDuration}秒 -> {richTextInfo.Content.BackgroundMusic.Duration}毫秒，窗口媒体播放时长: {widgetItem.Duration}毫秒");
                         }
                     }
@@ -926,7 +926,7 @@ namespace Brireria.Core.Program.Convert
                                 long originalDuration = richTextInfo.Content.BackgroundMusic.Duration;
                                 // Seconds to milliseconds with no threshold: 12 becomes 12000.
                                 // This runs once per call on the fresh copy.
-                                richTextInfo.Content.BackgroundMusic.Duration = (long)(richTextInfo.Content.BackgroundMusic.Duration * 1000);
+                                richTextInfo.Content.BackgroundMusic.Duration = richTextInfo.Content.BackgroundMusic.Duration * 1000;
                                 NLogHelper.LogDebug(LogModuleType.Publish, $"窗口 {widgetItem.Name} (UUID: {widgetItem.Uuid}) 背景音乐时长转换：{originalDuration}秒 -> {richTextInfo.Content.BackgroundMusic.Duration}毫秒，窗口媒体播放时长: {widgetItem.Duration}毫秒");
                             }
                         }

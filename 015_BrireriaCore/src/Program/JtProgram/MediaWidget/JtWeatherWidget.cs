@@ -64,7 +64,7 @@ namespace Brireria.Core.Program.JtProgram.MediaWidget
             CityNewCode = weatherWidget.CityNewCode;
             HeadTailSpacing = weatherWidget.Effects.HeadTailSpacing;
             IsHeadTail = weatherWidget.Effects.IsHeadTail;
-            Speed = (int)weatherWidget.Effects.Speed;
+            Speed = weatherWidget.Effects.Speed;
             IsShowInOneLine = weatherWidget.IsShowInOneLine;
             IsShowUnit = weatherWidget.IsShowUnit;
             // 滚动方式

@@ -365,7 +365,7 @@ namespace Brireria.Core.Program.Model.Data
             else if (this.Metadata is T t)
                 return t;
             else
-                this.Metadata = (T?)iJsonConvert.DeserializeObject<T>(this.Metadata.ToString()!);
+                this.Metadata = iJsonConvert.DeserializeObject<T>(this.Metadata.ToString()!);
             return (T?)this.Metadata;
         }
 
