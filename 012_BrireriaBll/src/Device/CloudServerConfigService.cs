@@ -390,8 +390,7 @@ namespace Brireria.Bll.Device
         {
             // The base URL is trimmed before the request. The returned result is null when there
             // is no repository.
-            var tokenResult = _serverConfigRepository?.GetPlayerToken(model.BaseUrl.Trim(), info);
-            return tokenResult;
+            return _serverConfigRepository?.GetPlayerToken(model.BaseUrl.Trim(), info);
         }
 
         private MessData TransferData(ServerInfo serverMess)

@@ -345,8 +345,7 @@ namespace Brireria.Bll.ProgramScheduleCommon
 
         private static bool InsertPlaylistToDataBase(PlayListData playListData)
         {
-            var result = NormalSingleton<PlayListService>.Instance.AddPlayList(playListData);
-            return result;
+            return NormalSingleton<PlayListService>.Instance.AddPlayList(playListData);
         }
 
         public static USBProgramJsonModel GetJsonFileData(string commandFilePath)

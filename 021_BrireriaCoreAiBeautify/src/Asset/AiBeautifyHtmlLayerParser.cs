@@ -172,8 +172,7 @@ public static class AiBeautifyHtmlLayerParser
 
         var rawInner = html[startIndex..(startIndex + closeMatch.Index)];
         // Nested markup is removed and the text trimmed. HTML entities stay as written.
-        var text = StripTagsRegex.Replace(rawInner, string.Empty).Trim();
-        return text;
+        return StripTagsRegex.Replace(rawInner, string.Empty).Trim();
     }
 
     private sealed record StyleValues(

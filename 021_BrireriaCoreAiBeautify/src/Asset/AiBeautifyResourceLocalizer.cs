@@ -484,8 +484,7 @@ namespace Brireria.Core.AiBeautify.Asset
 
 			extension = SanitizeFileName(extension);
 			var hash = Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(url))).ToLowerInvariant();
-			var fileName = hash[..8] + "_" + extension;
-			return fileName;
+			return hash[..8] + "_" + extension;
 		}
 
 		private static string BuildExistingFontFileName(string family, string sourcePath)

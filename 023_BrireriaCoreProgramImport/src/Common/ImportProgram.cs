@@ -583,8 +583,7 @@ namespace Brireria.Core.ProgramImport.Common
 
             if (widgetData.Type == MediaTypeEnum.VIDEO.ToString())
             {
-                var _defaultMediaPicPath = CommonAppConfig.DefaultMediaPicPath;
-                return _defaultMediaPicPath;
+                return CommonAppConfig.DefaultMediaPicPath;
             }
             return thumbPath;
         }

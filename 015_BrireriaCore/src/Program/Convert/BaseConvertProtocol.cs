@@ -2062,8 +2062,7 @@ namespace Brireria.Core.Program.Convert
         {
             // A single horizontal fold. Fold sizes are the program's, and real sizes are the
             // device display's.
-            FoldModel fm = null;
-            fm = new FoldModel()
+            return new FoldModel()
             {
                 Count = 1,
                 Orientation = "HORIZONTAL",
@@ -2072,8 +2071,6 @@ namespace Brireria.Core.Program.Convert
                 RealWidth = deviceModel.DisplayWidth,
                 RealHeight = deviceModel.DisplayHeight,
             };
-
-            return fm;
         }
 
         private bool IsCrossLine(FoldModel foldModel, WidgetData data)

@@ -61,9 +61,7 @@ public class ConvertPlayListData
         }
         else
         {
-            PlayListData result = new PlayListData();
-
-            return result;
+            return new PlayListData();
         }
     }
 

@@ -877,9 +877,7 @@ namespace Brireria.Core.Program.Overspec
         /// </summary>
         private static MediaInfo BuildMergedTranscodeTargetForSplitCandidateWithOverSpecResolution(MediaInfo origin, MediaInfo overSpecTarget)
         {
-            var target = Helper.iJsonConvert.CopyObject(overSpecTarget) ?? overSpecTarget;
-
-            return target;
+            return Helper.iJsonConvert.CopyObject(overSpecTarget) ?? overSpecTarget;
         }
 
         /// <summary>

@@ -502,8 +502,7 @@ public static class Preview
             MediaPath = [CommonFolderHelper.GetMediaPath("", "")]
         };
 
-        string strJson = Helper.iJsonConvert.SerializeObject(playCoreJsonPath, Newtonsoft.Json.Formatting.Indented);
-        return strJson;
+        return Helper.iJsonConvert.SerializeObject(playCoreJsonPath, Newtonsoft.Json.Formatting.Indented);
     }
 
     /// <summary>
