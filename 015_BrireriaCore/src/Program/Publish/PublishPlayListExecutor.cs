@@ -32,14 +32,14 @@ public class PublishPlayListExecutor : ITaskExecutor
     public void ExecuteAsync(TaskMetadata task, Action<(CustomTaskStatus Status, int Progress,string FailedMessage)> onUpdateStatusProgress)
     {
         NLogHelper.LogInfo($"Executing task start {task.TaskId} of type {task.TaskType} TaskName {task.TaskName}...");
-        CustomTask  tackasEntity =   TaskCenterDB.Instance.QueryTaskByGuid(task.TaskId);
-        if (tackasEntity == null)
+        CustomTask  taskEntity =   TaskCenterDB.Instance.QueryTaskByGuid(task.TaskId);
+        if (taskEntity == null)
         {
             NLogHelper.LogError($"Executing QueryTaskByGuid Failed start {task.TaskId} of type {task.TaskType} TaskName {task.TaskName}...");
             onUpdateStatusProgress?.Invoke((CustomTaskStatus.RunError, 0, ResourceDictionaryManager.GetResource("TaskCenter_Error_RunError")));
             return;
         }
-        ExecuteWithContent(task, tackasEntity.TaskContent, onUpdateStatusProgress);
+        ExecuteWithContent(task, taskEntity.TaskContent, onUpdateStatusProgress);
     }
     
     /// <summary>

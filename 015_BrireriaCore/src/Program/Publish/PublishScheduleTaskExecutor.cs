@@ -20,8 +20,8 @@ public class PublishScheduleTaskExecutor : ITaskExecutor
     public void ExecuteAsync(TaskMetadata task, Action<(CustomTaskStatus Status, int Progress,string FailedMessage)> onUpdateStatusProgress)
     {
         NLogHelper.LogInfo($"Executing task start {task.TaskId} of type {task.TaskType} TaskName {task.TaskName}...");
-        CustomTask tackasEntity = TaskCenterDB.Instance.QueryTaskByGuid(task.TaskId);
-        if (tackasEntity == null)
+        CustomTask taskEntity = TaskCenterDB.Instance.QueryTaskByGuid(task.TaskId);
+        if (taskEntity == null)
         {
             NLogHelper.LogError($"Executing QueryTaskByGuid Failed start {task.TaskId} of type {task.TaskType} TaskName {task.TaskName}...");
             onUpdateStatusProgress?.Invoke((CustomTaskStatus.RunError, 0,ResourceDictionaryManager.GetResource("TaskCenter_Error_RunError")));
@@ -31,7 +31,7 @@ public class PublishScheduleTaskExecutor : ITaskExecutor
         // can supply them.
         ExecuteWithPlayLists(
             task,
-            tackasEntity.TaskContent,
+            taskEntity.TaskContent,
             onUpdateStatusProgress,
             null);
     }
