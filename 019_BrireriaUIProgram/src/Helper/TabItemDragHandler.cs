@@ -171,7 +171,7 @@ namespace Brireria.UI.Program.Helper
 			{
 				// Checked items that cannot go on screen are skipped. If none remain, no data is
 				// set and the drag carries nothing.
-				if (item == null || item.ItemData == null || !((WidgetMediaStore)item.ItemData).CanAddToScreen)
+				if (item == null || item.ItemData == null || !item.ItemData.CanAddToScreen)
 				{
 					continue;
 				}
@@ -205,7 +205,7 @@ namespace Brireria.UI.Program.Helper
 			// AbsDragWidgetItem may start.
 			if (dragInfo.SourceItem is DragWidgetItem<WidgetMediaStore> dragItem && dragItem.Type == WidgetMediaType.Media)
 			{
-				if (dragItem.ItemData == null || !((WidgetMediaStore)dragItem.ItemData).IsLoadcompleted)
+				if (dragItem.ItemData == null || !dragItem.ItemData.IsLoadcompleted)
 				{
 					return false;
 				}

@@ -159,8 +159,8 @@ namespace Brireria.UI.Program.View
                 }
 
                 // 保存初始尺寸
-                LastWindowWidth = (float)previewRenderSize.LogicalWidth;
-                LastWindowHeight = (float)previewRenderSize.LogicalHeight;
+                LastWindowWidth = previewRenderSize.LogicalWidth;
+                LastWindowHeight = previewRenderSize.LogicalHeight;
 
                 // 附加窗口到预览系统
                 RtPreviewDll.AttachWindow(winId);

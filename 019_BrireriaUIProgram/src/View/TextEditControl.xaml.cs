@@ -1425,7 +1425,7 @@ namespace Brireria.UI.Program.View
             // Spacing is not stored in the flow document, so it is copied from the dependency
             // properties on every save. LineSpace is an int, so the model only receives
             // whole-number line spacing.
-            _richTextInfo.LineSpacing = (float)LineSpace;
+            _richTextInfo.LineSpacing = LineSpace;
             _richTextInfo.LetterSpacing = LetterSpace;
             SetVerticalAlignment(_richTextInfo); //对齐方式
             TryLogUpdateRichTextEnd();

@@ -596,7 +596,7 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
                 return false;
             }
             // The default playlist takes the device's width and height, truncated to int.
-            if (!PlayListService.Instance.CreateDefaultPlayList((int)deviceModel.Width, (int)deviceModel.Height, out var playListData, out var fileDirId, IsJT))
+            if (!PlayListService.Instance.CreateDefaultPlayList(deviceModel.Width, deviceModel.Height, out var playListData, out var fileDirId, IsJT))
             {
                 Brireria.Base.Log.NLogHelper.LogDebug("创建节目列表CreateDefaultPlayList失败");
                 TrackProgramManagement(ProgramManagementOperationType.新建节目, "", false, "创建节目失败", "", deviceModel.Height, deviceModel.Width, "指定终端");

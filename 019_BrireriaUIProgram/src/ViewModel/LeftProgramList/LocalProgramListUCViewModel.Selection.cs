@@ -70,7 +70,7 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
             // Loading the editor is deferred to Background priority so the selection change
             // returns first. The uuid is captured here so that a load scheduled for an older
             // selection can tell it has been overtaken.
-            System.Windows.Application.Current.Dispatcher.InvokeAsync((Action)(() =>
+            System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
             {
                 NLogHelper.LogInfo(LogModuleType.UIDebugBtn, "[PerfTiming] LocalProgramList SelectionChanged LoadEditPage begin sn=" + (DeviceModel?.Sn ?? "-") + " progUuid=" + (SelectedProgram?.Uuid ?? "-") + " scheduledUuid=" + scheduledUuid);
 
@@ -99,7 +99,7 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
                 }
                 LoadEditPageAsync(temp, SceneDataChanged, pageIndexCopy, editLoadPageUuid);
                 NLogHelper.LogInfo(LogModuleType.UIDebugBtn, "[PerfTiming] LocalProgramList SelectionChanged LoadEditPage end sn=" + (DeviceModel?.Sn ?? "-") + " progUuid=" + scheduledUuid);
-            }), DispatcherPriority.Background);
+            }, DispatcherPriority.Background);
             NLogHelper.LogInfo(LogModuleType.UIDebugBtn, "[PerfTiming] LocalProgramList SelectionChanged segment=afterScheduleLoadEditPage elapsedMs=" + swTotal.ElapsedMilliseconds + " sn=" + snTiming + " progUuid=" + SelectedProgram.Uuid);
         }
 
