@@ -629,27 +629,6 @@ public sealed class AiBeautifyHtmlEditorHost : IAiBeautifyHtmlEditorSession, IAs
         return new HtmlEditorPersistResult(false, errorCode, errorMessage);
     }
 
-    private void SetClean(string sessionId)
-    {
-        bool changed;
-        lock (_stateGate)
-        {
-            if (!IsCurrentSessionLocked(sessionId))
-            {
-                return;
-            }
-
-            changed = _isDirty;
-            _isDirty = false;
-            _state = HtmlEditorState.Clean;
-        }
-
-        if (changed)
-        {
-            PostUi(() => DirtyChanged?.Invoke(this, false));
-        }
-    }
-
     private void SetCleanIfUnedited(string sessionId, long dirtyVersion)
     {
         bool changed;
