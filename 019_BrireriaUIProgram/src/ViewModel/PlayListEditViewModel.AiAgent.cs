@@ -472,8 +472,7 @@ namespace Brireria.UI.Program.ViewModel
         private bool IsSelectedScenePage(Core.Program.Model.Data.SceneData scene)
         {
             // Pages are matched by name, so pages with the same name all count as selected.
-            var sel=scene.Page.Name.Equals(_selectedSceneListItem.Page.Name);
-            return sel;
+            return scene.Page.Name.Equals(_selectedSceneListItem.Page.Name);
         }
     }
 }
