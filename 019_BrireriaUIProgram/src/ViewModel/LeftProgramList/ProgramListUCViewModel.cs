@@ -9,11 +9,11 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
         private ICommand? _loadedCommand;
 
         /// <summary>
-        /// jsJT picks the list implementation once. The choice is not changed later by this class.
+        /// isJT picks the list implementation once. The choice is not changed later by this class.
         /// </summary>
-        public ProgramListUCViewModel(bool jsJT)
+        public ProgramListUCViewModel(bool isJT)
         {
-            LocalProgramListUCDataContextChange(jsJT);
+            LocalProgramListUCDataContextChange(isJT);
         }
 
         /// <summary> 加载事件 </summary>
@@ -61,10 +61,10 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
         }
 
         /// <summary> 预览Model</summary>
-        /// <param name="jsJT"></param>
-        private void LocalProgramListUCDataContextChange(bool jsJT)
+        /// <param name="isJT"></param>
+        private void LocalProgramListUCDataContextChange(bool isJT)
         {
-            if (jsJT)
+            if (isJT)
             {
                 LocalProgramListUCDataContext = new LocalJTProgramListUCViewModel { SelectJtProgramIdChangeAction = SelectJtProgramIdChangeAction };
             }
