@@ -110,12 +110,12 @@ public partial class PlayListEditViewModel : UiDeviceSelectedViewModel,
             // anything is attached to the page.
             var listViewItem = obj as ListViewItem;
             if (listViewItem == null) return;
-            var xx = listViewItem.DataContext as WidgetData;
-            if (xx == null) return;
+            var widget = listViewItem.DataContext as WidgetData;
+            if (widget == null) return;
             // The same WidgetData instance moves into the new window. Its ZOrder is reset to 1
             // because it is the only widget there.
-            data.Contents.Widgets.Add(xx);
-            xx.ZOrder = 1;
+            data.Contents.Widgets.Add(widget);
+            widget.ZOrder = 1;
 
             _selectedSceneListItem.Page.WidgetContainers.Add(data);
             // This must run after the new window is added to the page and before ContainerSelected
