@@ -429,8 +429,8 @@ namespace Brireria.UI.Program.ViewModel.LeftProgramList
                     // The search also matches the resolution text, for example "1920*1080". A
                     // program matching neither the name nor this text leaves PlayLists but stays
                     // in _allProgramModel.
-                    var str1 = playlist.Width + "*" + playlist.Height;
-                    if (!str1.Contains(SearchText))
+                    var resolutionText = playlist.Width + "*" + playlist.Height;
+                    if (!resolutionText.Contains(SearchText))
                     {
                         this.PlayLists?.Remove(playlist);
                     }
