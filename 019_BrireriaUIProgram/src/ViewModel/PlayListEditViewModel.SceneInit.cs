@@ -502,8 +502,8 @@ namespace Brireria.UI.Program.ViewModel
                 var conUuid = con.Uuid.ToString();
                 if (conUuid != null)
                 {
-                    var con1Preview = PreviewManager.Instance.GetContainerPreview(conUuid);
-                    con1Preview?.SetWidgetSelect(true);
+                    var containerPreview = PreviewManager.Instance.GetContainerPreview(conUuid);
+                    containerPreview?.SetWidgetSelect(true);
                     ContainerSelected = con;
                     // 同步 ContainerSelected 的屏幕尺寸(Layout.width/height 已是相对屏幕比例,无需 Canvas 维度)
                     UpdateContainerSelectedScreenSize();
