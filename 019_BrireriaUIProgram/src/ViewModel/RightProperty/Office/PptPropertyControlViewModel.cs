@@ -61,11 +61,11 @@ namespace Brireria.UI.Program.ViewModel.RightProperty.Office
             }
             if (CurrentPageIndex > 1 && CurrentPageIndex <=pageCount)
             {
-                var list1 = OfficeData.ImagePaths.GetRange(0, CurrentPageIndex - 1).ToList();
+                var leadingPages = OfficeData.ImagePaths.GetRange(0, CurrentPageIndex - 1).ToList();
                 // The tail length is pageCount - index + 1, e.g. 5 - 3 + 1 = 3 paths.
-                var list2 = OfficeData.ImagePaths.GetRange(CurrentPageIndex - 1, pageCount - CurrentPageIndex + 1).ToList();
-                list2.AddRange(list1);
-                return list2;
+                var rotatedPages = OfficeData.ImagePaths.GetRange(CurrentPageIndex - 1, pageCount - CurrentPageIndex + 1).ToList();
+                rotatedPages.AddRange(leadingPages);
+                return rotatedPages;
             }
             else
             {
