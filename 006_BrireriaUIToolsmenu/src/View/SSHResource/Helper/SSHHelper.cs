@@ -7,9 +7,6 @@ namespace Brireria.UI.Toolsmenu.View.SSHResource.Helper
 {
     public class SSHHelper
     {
-        public const int DefaultTerminalCols = 160;
-        public const int DefaultTerminalRows = 40;
-
         /// <summary>
         /// Waits for the first of Connected or Failed on a pool thread, so the caller's thread
         /// stays free. A ManualResetEvent stays signalled, so an event raised before the wait
