@@ -1187,9 +1187,9 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
             // Dropping the last three digits truncates milliseconds to whole seconds, so
             // "1700003600123" becomes 1700003600. The string needs at least three characters.
             stamp = stamp.Substring(0, stamp.Length - 3);
-            double miliseconds = stamp.ToDouble();
+            double seconds = stamp.ToDouble();
             var time = new DateTime(1970, 1, 1);
-            var dt = time.AddSeconds(miliseconds);
+            var dt = time.AddSeconds(seconds);
             return dt;
         }
 
