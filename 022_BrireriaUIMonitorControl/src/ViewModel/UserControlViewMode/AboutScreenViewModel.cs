@@ -1189,8 +1189,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.UserControlViewMode
             stamp = stamp.Substring(0, stamp.Length - 3);
             double seconds = stamp.ToDouble();
             var time = new DateTime(1970, 1, 1);
-            var dt = time.AddSeconds(seconds);
-            return dt;
+            return time.AddSeconds(seconds);
         }
 
         DateTime? AddZoneOffsetTime(DateTime? now, string? timeZoneId, string offset)
