@@ -433,7 +433,7 @@ namespace Brireria.UI.Device.ViewModel
                         device, false, "", ex.Message);
                 }
 
-                MessageCenter.Instance.Publish(this, new MessageEventArgs("MainRouterMessage", (object)""), DispatcherPriority.DataBind);
+                MessageCenter.Instance.Publish(this, new MessageEventArgs("MainRouterMessage", ""), DispatcherPriority.DataBind);
             };
             // Shown modelessly, so this method returns before the user confirms.
             dialog.Show();

@@ -1559,7 +1559,7 @@ namespace Brireria.UI.Device.ViewModel.List
             // A null key keeps the style's foreground.
             if (foregroundKey != null)
             {
-                menuItem.Foreground = (SolidColorBrush)ResourceDictionaryManager.GetResourceObj<SolidColorBrush>(foregroundKey);
+                menuItem.Foreground = ResourceDictionaryManager.GetResourceObj<SolidColorBrush>(foregroundKey);
             }
 
             return menuItem;
