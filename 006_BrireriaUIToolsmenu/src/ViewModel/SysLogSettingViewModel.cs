@@ -237,7 +237,7 @@ namespace Brireria.UI.Toolsmenu.ViewModel
                     NLogHelper.LogDebug("获取日志配置成功");
                     // A Data that is not a SysLogConfigPara becomes null, which setproperty
                     // ignores.
-                    var model = result.Data as SysLogConfigPara;
+                    var model = result.Data;
                     setproperty(model);
                 }
                 else
