@@ -351,7 +351,7 @@ namespace Main
                     NLogHelper.LogInfo(LogModuleType.Program, $"App Version: {CommonAppConfig.VersionName}, Code:{CommonAppConfig.VersionCode}, CTM:{CommonAppConfig.CtmCode}");
 
                     NLogHelper.LogDebug("[StartupTiming] ReadConfigInfo.DbUpgrade.Begin");
-                    ((DbUpgradeHelper)NvDbManager.Instance).Upgrade();
+                    NvDbManager.Instance.Upgrade();
                     NLogHelper.LogDebug("[StartupTiming] ReadConfigInfo.DbUpgrade.End");
 
                     var traceResult = DbClientVersionTrace.UpdateOnLaunch(CommonAppConfig.VersionCode, null);
