@@ -38,8 +38,8 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
                 {
                     //判断是否要修改WiFi连接
                     ShowDialogWindow(DialogType.TwoButton,
-                                  ResourceDictionaryManager.GetResource("ScreenCtl_WIFIChangeWarning") as string,
-                                  ResourceDictionaryManager.GetResource("ScreenCtl_WIFIChangeWarningmsg") as string,
+                                  ResourceDictionaryManager.GetResource("ScreenCtl_WIFIChangeWarning"),
+                                  ResourceDictionaryManager.GetResource("ScreenCtl_WIFIChangeWarningmsg"),
                            () =>
                            {
                                //确定

@@ -1150,7 +1150,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.DeviceOperationLog
                     }
 
                     // Update progress
-                    int progressPercent = (int)(((page - 1) * 80) / (totalPages - 1));
+                    int progressPercent = ((page - 1) * 80) / (totalPages - 1);
                     worker.ReportProgress(10 + progressPercent, $"正在获取告警记录... ({page - 1}/{totalPages - 1})");
 
                     // Requests are fired without waiting for earlier pages. Each callback appends
@@ -1303,7 +1303,7 @@ namespace Brireria.UI.MonitorControl.ViewModel.DeviceOperationLog
                     }
 
                     // Update progress
-                    int progressPercent = (int)(((page - 1) * 80) / (totalPages - 1));
+                    int progressPercent = ((page - 1) * 80) / (totalPages - 1);
                     worker.ReportProgress(10 + progressPercent, $"正在获取运行记录... ({page - 1}/{totalPages - 1})");
 
                     // Responses may arrive out of page order. Adds are serialised through the

@@ -2623,11 +2623,11 @@ namespace Brireria.UI.MonitorControl.ViewModel.ExternalDevice
                     // captured state is null, so nothing changes on screen.
                     if (loraState != null)
                     {
-                        int Mode = (int)loraState.Mode;
+                        int Mode = loraState.Mode;
                         // DataTime is read as milliseconds since the Unix epoch and shown in local
                         // time. Example: 60000 is one minute past the epoch, displayed with the
                         // local offset in yyyy-MM-dd HH:mm:ss.
-                        DateTime dateTime = DateTimeOffset.FromUnixTimeMilliseconds((Int64)loraState.DataTime).LocalDateTime;
+                        DateTime dateTime = DateTimeOffset.FromUnixTimeMilliseconds(loraState.DataTime).LocalDateTime;
                         if (Mode == 1)
                         {
                             loraState.LastSyncTime = ResourceDictionaryManager.GetResource("External_SignalSendTime") + dateTime.ToString("yyyy-MM-dd HH:mm:ss");
