@@ -51,17 +51,17 @@ namespace Brireria.Bll.ProgramScheduleCommon
             {
                 Outcome = BatchImportExportOutcome.Failed,
                 CompletedCount = completed,
-                TotalCount = total,
-                // FailedItem is set only by this factory. Success and canceled results leave it null.
-                FailedItem = new BatchImportExportItemResult
-                {
-                    Name = name,
-                    Outcome = BatchImportExportOutcome.Failed,
-                    ErrorMessage = error,
-                    ErrorCode = errorCode == ExportErrorCode.Success
-                        ? throw new ArgumentException("A failed export cannot carry Success", nameof(errorCode))
-                        : errorCode
-                }
+                TotalCount = total
+            };
+            // FailedItem is set only by this factory. Success and canceled results leave it null.
+            result.FailedItem = new BatchImportExportItemResult
+            {
+                Name = name,
+                Outcome = BatchImportExportOutcome.Failed,
+                ErrorMessage = error,
+                ErrorCode = errorCode == ExportErrorCode.Success
+                    ? throw new ArgumentException("A failed export cannot carry Success", nameof(errorCode))
+                    : errorCode
             };
             return result;
         }
