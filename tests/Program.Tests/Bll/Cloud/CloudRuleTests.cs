@@ -88,6 +88,18 @@ namespace Program.Tests.Bll.Cloud
         }
 
         [Fact]
+        public void ServerNode_EnglishAndVietnameseLookInTheOverseasListFirst()
+        {
+            var nodes = new Brireria.BLL.Cloud.Login.Models.ServerNodeCollection();
+            nodes.CalranoConfig.ZhAddress.Add(new Brireria.BLL.Cloud.Login.Models.ServerNode { Key = "k", Node = "zh" });
+            nodes.CalranoConfig.EnAddress.Add(new Brireria.BLL.Cloud.Login.Models.ServerNode { Key = "k", Node = "en" });
+
+            Assert.Equal("en", AbsCloudService.ResolveCurrentServerNode(nodes, "k", LanguageType.ENGLISH).Node);
+            Assert.Equal("en", AbsCloudService.ResolveCurrentServerNode(nodes, "k", LanguageType.VIETNAMESE).Node);
+            Assert.Equal("zh", AbsCloudService.ResolveCurrentServerNode(nodes, "k", LanguageType.zh_cn).Node);
+        }
+
+        [Fact]
         public async Task Watermark_PositionOutOfRangeIsRefusedWithoutARequest()
         {
             using var session = new CloudSession();

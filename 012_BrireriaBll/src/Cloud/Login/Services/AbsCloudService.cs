@@ -19,12 +19,12 @@ namespace Brireria.BLL.Cloud.Login.Services
             LanguageType currentLanguage)
         {
             IReadOnlyList<ServerNode>? primaryNodes = currentLanguage == LanguageType.ENGLISH || currentLanguage == LanguageType.VIETNAMESE
-                ? serverNodes.CalranoConfig?.ZhAddress
-                : serverNodes.CalranoConfig?.EnAddress;
-
-            IReadOnlyList<ServerNode>? fallbackNodes = currentLanguage == LanguageType.ENGLISH || currentLanguage == LanguageType.VIETNAMESE
                 ? serverNodes.CalranoConfig?.EnAddress
                 : serverNodes.CalranoConfig?.ZhAddress;
+
+            IReadOnlyList<ServerNode>? fallbackNodes = currentLanguage == LanguageType.ENGLISH || currentLanguage == LanguageType.VIETNAMESE
+                ? serverNodes.CalranoConfig?.ZhAddress
+                : serverNodes.CalranoConfig?.EnAddress;
 
             ServerNode? serverNode = primaryNodes?.FirstOrDefault(n => n.Key == nodeName);
             if (serverNode == null)
