@@ -170,9 +170,13 @@ public sealed class AiStatusFeedService : IAiStatusFeedService
                     case BeautifyStatus.Success:
                     case BeautifyStatus.Failed:
                     case BeautifyStatus.BiggerThanOriginal:
-                        // Only read rows land in the failed group; unread rows with these statuses
-                        // join no group.
-                        if (row.AiNotifyState == AiNotifyState.Read)
+                        // Unread rows land in the group their notify state names (the executor
+                        // writes SucceededUnread or FailedUnread); read rows join no group.
+                        if (row.AiNotifyState == AiNotifyState.SucceededUnread)
+                        {
+                            beautifySucceeded.Add(row.PageUuid);
+                        }
+                        else if (row.AiNotifyState == AiNotifyState.FailedUnread)
                         {
                             beautifyFailed.Add(row.PageUuid);
                         }
@@ -212,10 +216,10 @@ public sealed class AiStatusFeedService : IAiStatusFeedService
             }
         }
 
-        // 按优先级合成单一 DotKind：运行中（优化 > 换图）→ 已读组（优化 > 换图）
-        // → 未读组（优化 > 换图）→ None
+        // 按优先级合成单一 DotKind：运行中（优化 > 换图）→ 失败组（优化 > 换图）
+        // → 成功组（优化 > 换图）→ None
         var dotKind = AiProgramDotKind.None;
-        // The first non-empty group wins. For example, one read enhancement page plus one
+        // The first non-empty group wins. For example, one failed enhancement page plus one
         // replacement page with a task id yields ResizeRunning, because the running groups outrank
         // the rest.
         if (beautifyRunning.Count > 0)

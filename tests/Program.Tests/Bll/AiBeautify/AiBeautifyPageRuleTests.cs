@@ -62,7 +62,7 @@ namespace Program.Tests.Bll.AiBeautify
         }
 
         [Fact]
-        public async Task StatusFeed_DotFollowsRunningThenReadThenUnreadGroups_BeautifyBeforeResize()
+        public async Task StatusFeed_DotFollowsRunningThenFailedThenSucceededGroups_BeautifyBeforeResize()
         {
             using var rig = new AiBeautifyRig();
             var feed = new AiStatusFeedService(rig.Repo);
@@ -74,12 +74,31 @@ namespace Program.Tests.Bll.AiBeautify
             rig.Row("pl", "resized", BeautifyStatus.Success, kind: AiPageFeatureKind.Resize, notify: AiNotifyState.Unread);
             Assert.Equal(AiProgramDotKind.ResizeSucceeded, await Dot());
             Assert.Null((await feed.GetProgramStatusAsync("pl")).Beautify);
-            rig.Row("pl", "seen", BeautifyStatus.Success, notify: AiNotifyState.Read);
+            rig.Row("pl", "failed", BeautifyStatus.Failed, notify: AiNotifyState.FailedUnread);
             Assert.Equal(AiProgramDotKind.BeautifyFailed, await Dot());
             rig.Row("pl", "queued", BeautifyStatus.NotStarted, "5", kind: AiPageFeatureKind.Resize);
             Assert.Equal(AiProgramDotKind.ResizeRunning, await Dot());
             rig.Row("pl", "new", BeautifyStatus.NotStarted);
             Assert.Equal(AiProgramDotKind.BeautifyRunning, await Dot());
+        }
+
+        [Fact]
+        public async Task StatusFeed_AnUnreadFinishedEnhancementPageShowsItsDotUntilViewed()
+        {
+            using var rig = new AiBeautifyRig();
+            var feed = new AiStatusFeedService(rig.Repo);
+
+            // as the executor leaves a page it has finished
+            rig.Row("pl", "done", BeautifyStatus.Ready, "1", notify: AiNotifyState.SucceededUnread);
+            var status = await feed.GetProgramStatusAsync("pl");
+            Assert.Equal(AiProgramDotKind.BeautifySucceeded, status.DotKind);
+            Assert.Equal(new[] { "done" }, status.Beautify.SucceededPageUuids);
+
+            // what viewing the page writes (MarkAiPageViewed's broadcast loads WPF)
+            rig.Repo.MarkAiNotifyRead("pl", "done");
+            status = await feed.GetProgramStatusAsync("pl");
+            Assert.Equal(AiProgramDotKind.None, status.DotKind);
+            Assert.Null(status.Beautify);
         }
     }
 }
