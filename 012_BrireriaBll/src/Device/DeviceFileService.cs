@@ -395,8 +395,10 @@ namespace Brireria.Bll.Device
                 checkLocalDirectory?.Invoke(item.FilePath);
 
                 var (code, rawList) = await _ftpManager.GetFtpDirectoryListAsync(item.FilePath).ConfigureAwait(false);
-                if (code == SUCCESS)
-                    await GetDownloadFilePaths(filePaths, GetFileInfoItems(rawList, item.FilePath), checkLocalDirectory);
+                // 文件夹列举失败时整个下载失败，不漏下其中的文件
+                if (code != SUCCESS)
+                    throw new IOException($"FTP list failed code={code} path={item.FilePath}");
+                await GetDownloadFilePaths(filePaths, GetFileInfoItems(rawList, item.FilePath), checkLocalDirectory);
             }
         }
 

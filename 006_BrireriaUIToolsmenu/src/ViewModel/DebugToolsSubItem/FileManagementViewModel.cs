@@ -644,6 +644,9 @@ public class FileManagementViewModel : UiDeviceSelectedViewModel
         catch (Exception ex)
         {
             NLogHelper.LogError("FileManagement download setup failed", ex);
+            // e.g. a folder that could not be listed: nothing is downloaded, and the user is told
+            ResultBox.Instance.ShowResult(ResourceDictionaryManager.GetResource("Download_NetworkError"),
+                ResultType.Warning, owner: ParentWindow);
         }
         finally
         {
