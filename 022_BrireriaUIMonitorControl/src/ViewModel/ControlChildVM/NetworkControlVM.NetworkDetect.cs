@@ -54,13 +54,14 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
                                    //断开连接
                                    NetWorkService.Instance.Disconnect(WifiListConnect[i].Name, (result) =>
                                    {
-                                       BatchOperationResultManager.Instance.ShowPopup(BatchOperationResultBox.OperationStatus.Success, ResourceDictionaryManager.GetResource("ScreenCtl_WIFI") + ResourceDictionaryManager.GetResource("ScreenCtl_DisconnectSuccess"));
                                        if (result != null && result.IsSuccess)
                                        {
+                                           BatchOperationResultManager.Instance.ShowPopup(BatchOperationResultBox.OperationStatus.Success, ResourceDictionaryManager.GetResource("ScreenCtl_WIFI") + ResourceDictionaryManager.GetResource("ScreenCtl_DisconnectSuccess"));
                                            NLogHelper.LogDebug($"断开WIFI【{wifiName}】成功", nameof(OnMenuItemConnectedCommand));
                                        }
                                        else
                                        {
+                                           BatchOperationResultManager.Instance.ShowPopup(BatchOperationResultBox.OperationStatus.Failed, ResourceDictionaryManager.GetResource("ScreenCtl_WIFI") + ResourceDictionaryManager.GetResource("ScreenCtl_SetReturnErrorCode"));
                                            NLogHelper.LogDebug($"断开WIFI【{wifiName}】失败", nameof(OnMenuItemConnectedCommand));
                                        }
                                    });
@@ -83,13 +84,14 @@ namespace Brireria.UI.MonitorControl.ViewModel.ControlChildVM
 
                         NetWorkService.Instance.Disconnect(WifiListConnect[i].Name, (result) =>
                         {
-                            BatchOperationResultManager.Instance.ShowPopup(BatchOperationResultBox.OperationStatus.Success, ResourceDictionaryManager.GetResource("ScreenCtl_WIFI") + ResourceDictionaryManager.GetResource("ScreenCtl_DisconnectSuccess"));
                             if (result != null && result.IsSuccess)
                             {
+                                BatchOperationResultManager.Instance.ShowPopup(BatchOperationResultBox.OperationStatus.Success, ResourceDictionaryManager.GetResource("ScreenCtl_WIFI") + ResourceDictionaryManager.GetResource("ScreenCtl_DisconnectSuccess"));
                                 NLogHelper.LogDebug($"断开WIFI【{wifiName}】成功", nameof(OnMenuItemConnectedCommand));
                             }
                             else
                             {
+                                BatchOperationResultManager.Instance.ShowPopup(BatchOperationResultBox.OperationStatus.Failed, ResourceDictionaryManager.GetResource("ScreenCtl_WIFI") + ResourceDictionaryManager.GetResource("ScreenCtl_SetReturnErrorCode"));
                                 NLogHelper.LogDebug($"断开WIFI【{wifiName}】失败", nameof(OnMenuItemConnectedCommand));
                             }
                         });
