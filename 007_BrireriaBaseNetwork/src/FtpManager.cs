@@ -477,7 +477,7 @@ namespace Brireria.Base.Network
                 CurlDll.curl_easy_setopt(curl, CurlOption.DebugFunction,
                     debugCallback = new CurlDll._CurlDebugCallback((ptrCurl, infoType, message, size, ptrUserData) =>
                     {
-                        NLogHelper.LogDebug("Debug: " + message);
+                        NLogHelper.LogDebug("Debug: " + Marshal.PtrToStringAnsi(message, size));
                         return 0;
                     }));
                 byte[] errorBuffer = new byte[CURL_ERROR_SIZE];

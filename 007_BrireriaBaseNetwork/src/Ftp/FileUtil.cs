@@ -68,7 +68,7 @@ public class CurlDll
     public delegate int _CurlDebugCallback(
         IntPtr ptrCurl,     // curl 本次传输的句柄
         CurlInfoType infoType, // 信息类型
-        [MarshalAs(UnmanagedType.LPStr)] string message,// 字符串信息的指针
+        IntPtr message,     // 字符串信息的指针（不以零结尾，按 size 读取）
         int size,            // 字符串信息的长度
         IntPtr ptrUserData    // 回调函数指定的自定义传输数据（参数 CURLOPT_DEBUGDATA）
         );
