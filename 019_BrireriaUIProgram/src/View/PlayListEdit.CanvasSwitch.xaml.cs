@@ -107,12 +107,13 @@ namespace Brireria.UI.Program.View
 					pLEditVM.AiOverlayState.Mode = AiOverlayMode.LoadingResult;
 				}
 
-				// 加载编辑器页面前确保页面字体就绪
-				await AiBeautifyBootstrapper.EnsurePageFontsAsync(pageAssets.IndexHtmlPath, cancellationToken).ConfigureAwait(true);
-
 				HtmlEditorLoadResult loadResult;
+				// The font wait is inside the try so a cancelled or failed wait also clears the cover.
 				try
 				{
+					// 加载编辑器页面前确保页面字体就绪
+					await AiBeautifyBootstrapper.EnsurePageFontsAsync(pageAssets.IndexHtmlPath, cancellationToken).ConfigureAwait(true);
+
 					int loadRetryCount = 0;
 					// At most three loads run: the first plus two retries. Retries happen only for
 					// transient error codes while the attempt and page are still current.
