@@ -20,14 +20,17 @@ namespace Brireria.UI.Program.View.BottomTab
         {
             InitializeComponent();
             btnSearch.SetResourceReference(ContentControl.ContentProperty, "Filter_Search");
+        }
 
+        /// <summary>
+        /// 主题切换事件
+        /// </summary>
+        private void CommonAppConfig_AppThemeTypeChanged(object sender, AppThemeType e)
+        {
             // Re-applies the resolution button image after a theme change so it picks up the new
             // theme's image for the popup's current open state. PopupIsOpenChanged only reads the
             // sender, so null args are fine.
-            CommonAppConfig.AppThemeTypeChanged += (s, e) =>
-            {
-                PopupIsOpenChanged(mediunpopup, null);
-            };
+            PopupIsOpenChanged(mediunpopup, null);
         }
 
         #region 依赖属性
@@ -253,10 +256,18 @@ namespace Brireria.UI.Program.View.BottomTab
             if (mediunpopup != null)
             {
                 // AddValueChanged fires on every IsOpen change, whatever set it. This keeps the
-                // icon in step even when the popup closes without a button click.
+                // icon in step even when the popup closes without a button click. The descriptor
+                // holds the handler strongly, so it is removed before adding (Loaded can repeat)
+                // and again on Unloaded.
                 DependencyPropertyDescriptor dpd = DependencyPropertyDescriptor.FromProperty(Popup.IsOpenProperty, typeof(Popup));
+                dpd.RemoveValueChanged(mediunpopup, PopupIsOpenChanged);
                 dpd.AddValueChanged(mediunpopup, PopupIsOpenChanged);
             }
+
+            // The theme event is static, so it is added on Loaded and removed on Unloaded like the
+            // main window handler below.
+            CommonAppConfig.AppThemeTypeChanged -= CommonAppConfig_AppThemeTypeChanged;
+            CommonAppConfig.AppThemeTypeChanged += CommonAppConfig_AppThemeTypeChanged;
 
             if (Application.Current?.MainWindow != null)
             {
@@ -274,6 +285,13 @@ namespace Brireria.UI.Program.View.BottomTab
         /// </summary>
         private void MediaFilterControl_OnUnloaded(object sender, RoutedEventArgs e)
         {
+            if (mediunpopup != null)
+            {
+                DependencyPropertyDescriptor.FromProperty(Popup.IsOpenProperty, typeof(Popup)).RemoveValueChanged(mediunpopup, PopupIsOpenChanged);
+            }
+
+            CommonAppConfig.AppThemeTypeChanged -= CommonAppConfig_AppThemeTypeChanged;
+
             if (Application.Current?.MainWindow != null)
             {
                 Application.Current.MainWindow.SizeChanged -= MainWindow_SizeChanged;
