@@ -169,9 +169,9 @@ public abstract partial class LocalProgramListUCViewModel : ViewModelBase
             var programType = IsJT ? ProgramType.JtDiscolor : ProgramType.Edit;
             var initMetaTask = GetOrStartProgramListDataLoadTask(programType);
 
-            // Both tracks are started without awaiting, so this method returns before the list is
-            // bound, and the catch below never sees their exceptions.
-            _ = RunDeviceSwitchListTrackAsync(snTag, snAtStart, related, initMetaTask);
+            // The list track is awaited, so this method returns after the list is bound and the
+            // catch below sees its exceptions. The edit track is started without awaiting.
+            await RunDeviceSwitchListTrackAsync(snTag, snAtStart, related, initMetaTask);
             NLogHelper.LogInfo(LogModuleType.Program,
                 $"[PerfTiming] LocalProgramList LoadPlayListFromDB RunDeviceSwitchListTrackAsyncd end sn={snTag}");
             if (related != null && parallelEditDataTask != null && !string.IsNullOrWhiteSpace(related.ProgramId))
@@ -217,9 +217,9 @@ public abstract partial class LocalProgramListUCViewModel : ViewModelBase
             }
 
             var displayList = PrepareDisplayListForBind(source, plan);
-            // This is not awaited. The SN is checked again on the UI thread because the device may
-            // have switched while the metadata loaded.
-            _ = UiDispatcherProvider.InvokeAsync(() =>
+            // This is awaited, so the list track ends once the list is bound. The SN is checked
+            // again on the UI thread because the device may have switched while the metadata loaded.
+            await UiDispatcherProvider.InvokeAsync(() =>
             {
                 if (!string.Equals(snAtStart, DeviceModel?.Sn, StringComparison.Ordinal))
                 {
